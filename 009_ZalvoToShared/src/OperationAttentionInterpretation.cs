@@ -1,0 +1,1 @@
+using ZalvoTo.Core.Models; namespace ZalvoTo.Shared.Services; public sealed record CanvasWorkLifecycle(string Kind,int Revision=1,bool NeedsReview=false); public sealed record CanvasOperationRuleSnapshot(Guid WorkId,CanvasWorkLifecycle Rule);

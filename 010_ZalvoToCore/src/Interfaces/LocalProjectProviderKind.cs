@@ -1,0 +1,13 @@
+namespace ZalvoTo.Core.Interfaces
+{
+    /// <summary>
+    /// Which provider serves a local project; None means no provider.
+    /// </summary>
+    public enum LocalProjectProviderKind
+    {
+        None,
+        Bridge,
+        Browser,
+        Embedded
+    }
+}
