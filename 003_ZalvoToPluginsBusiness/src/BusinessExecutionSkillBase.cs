@@ -92,7 +92,7 @@ public abstract class BusinessExecutionSkillBase : ISkillPlugin
     /// <summary>
     /// Tuple fields must be given in En, Ko, Ja, Zh order to land in the matching TextSet slots.
     /// </summary>
-    protected static NodeSpec CreateNode((string En, string Ko, string Ja, string Zh) title, TextSet group, (string En, string Ko, string Ja, string Zh) body)
+    protected static NodeSpec N((string En, string Ko, string Ja, string Zh) title, TextSet group, (string En, string Ko, string Ja, string Zh) body)
     {
         return new NodeSpec(
             new TextSet(title.En, title.Ko, title.Ja, title.Zh),
@@ -100,7 +100,7 @@ public abstract class BusinessExecutionSkillBase : ISkillPlugin
             new TextSet(body.En, body.Ko, body.Ja, body.Zh));
     }
 
-    protected static TextSet CreateText(string en, string ko, string ja, string zh)
+    protected static TextSet T(string en, string ko, string ja, string zh)
     {
         return new TextSet(en, ko, ja, zh);
     }

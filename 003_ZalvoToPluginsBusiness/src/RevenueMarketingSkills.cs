@@ -1,6 +1,5 @@
-using ZalvoTo.Core.DomainPacks;
-using ZalvoTo.Core.Execution;
-using ZalvoTo.Core.Shared;
+using ZalvoTo.Core.Skills;
+using G = ZalvoTo.Plugins.Business.LabelSets;
 
 namespace ZalvoTo.Plugins.Business;
 
@@ -10,6 +9,16 @@ namespace ZalvoTo.Plugins.Business;
 /// </summary>
 public sealed class RevenuePricingOfferExperimentSkill : BusinessExecutionSkillBase
 {
+    public RevenuePricingOfferExperimentSkill() : base(new SkillManifest
+    {
+        Id = "Revenue.PricingOfferExperiment", DisplayName = "Pricing Offer Experiment", Category = "Revenue", Version = "1.0.0",
+        Description = "Turns a business note into a pricing board: offer map, buyer trigger, package tiers, price test, and a continue, change or stop decision.",
+        Priority = 30, RequiredPlan = "Pro", InputSchemaJson = BusinessSkillSchemas.StandardBusinessInput,
+        DefaultModelPolicy = "SmartManagedBalanced", BasePointCost = 55, RequiresApprovalForPublish = true
+    }, 7, new[] { "skill", "revenue", "pricing" })
+    {
+    }
+
     /// <summary>
     /// Entries are listed in the order the steps are meant to run, so reordering them changes the
     /// plan a user follows. Each entry pairs a four-language title tuple with a four-language
@@ -46,6 +55,16 @@ public sealed class RevenuePricingOfferExperimentSkill : BusinessExecutionSkillB
 /// </summary>
 public sealed class MarketingMarketContextSkill : BusinessExecutionSkillBase
 {
+    public MarketingMarketContextSkill() : base(new SkillManifest
+    {
+        Id = "Marketing.MarketContext", DisplayName = "Market Context Pack", Category = "Marketing", Version = "1.0.0",
+        Description = "Turns a business note into a market context pack: competitors, pricing context, channel reality, evidence needed, and unknowns to validate.",
+        Priority = 40, RequiredPlan = "Pro", InputSchemaJson = BusinessSkillSchemas.StandardBusinessInput,
+        DefaultModelPolicy = "SmartManagedBalanced", BasePointCost = 50, RequiresApprovalForPublish = true
+    }, 7, new[] { "skill", "marketing", "research" })
+    {
+    }
+
     /// <summary>
     /// Context is gathered before channels and evidence so that "Unknowns and Bets" can close by
     /// sorting what the earlier entries produced. The "Use the context pack" action assumes this
@@ -80,6 +99,16 @@ public sealed class MarketingMarketContextSkill : BusinessExecutionSkillBase
 /// </summary>
 public sealed class MarketingLandingPageSkill : BusinessExecutionSkillBase
 {
+    public MarketingLandingPageSkill() : base(new SkillManifest
+    {
+        Id = "Marketing.LandingPage", DisplayName = "Landing Page", Category = "Marketing", Version = "1.0.0",
+        Description = "Turns a business note into a landing page board: page strategy, hero, problem and promise, proof, objections, CTA path, and a publish checklist.",
+        Priority = 50, RequiredPlan = "Pro", InputSchemaJson = BusinessSkillSchemas.StandardBusinessInput,
+        DefaultModelPolicy = "SmartManagedBalanced", BasePointCost = 60, RequiresApprovalForPublish = true
+    }, 7, new[] { "skill", "marketing", "landing" })
+    {
+    }
+
     /// <summary>
     /// "Publish Checklist" is deliberately last, and the "Publish only after the checklist is
     /// green" action refers to it. Keep it as the final entry so the two stay aligned.
@@ -112,6 +141,16 @@ public sealed class MarketingLandingPageSkill : BusinessExecutionSkillBase
 /// </summary>
 public sealed class MarketingAdCreativeMatrixSkill : BusinessExecutionSkillBase
 {
+    public MarketingAdCreativeMatrixSkill() : base(new SkillManifest
+    {
+        Id = "Marketing.AdCreativeMatrix", DisplayName = "Ad Creative Matrix", Category = "Marketing", Version = "1.0.0",
+        Description = "Turns a business note into an ad creative board: hook matrix, audience variants, image prompts, video scripts, a test grid, and an approval checklist.",
+        Priority = 60, RequiredPlan = "Pro", InputSchemaJson = BusinessSkillSchemas.StandardBusinessInput,
+        DefaultModelPolicy = "SmartManagedBalanced", BasePointCost = 60, RequiresApprovalForPublish = true
+    }, 6, new[] { "skill", "marketing", "ads" })
+    {
+    }
+
     /// <summary>
     /// "Approval Checklist" is placed last so budget and tracking checks close the plan after the
     /// test grid has set a daily budget and stop rule. The "Keep paid spend blocked until approval"
@@ -145,6 +184,16 @@ public sealed class MarketingAdCreativeMatrixSkill : BusinessExecutionSkillBase
 /// </summary>
 public sealed class MarketingContentEngineSkill : BusinessExecutionSkillBase
 {
+    public MarketingContentEngineSkill() : base(new SkillManifest
+    {
+        Id = "Marketing.ContentEngine", DisplayName = "Content Engine", Category = "Marketing", Version = "1.0.0",
+        Description = "Turns a business note into a content plan: position, pillars, SEO/AEO topics, weekly cadence, repurposing, distribution, and metrics.",
+        Priority = 70, RequiredPlan = "Pro", InputSchemaJson = BusinessSkillSchemas.StandardBusinessInput,
+        DefaultModelPolicy = "SmartManagedBalanced", BasePointCost = 55, RequiresApprovalForPublish = true
+    }, 7, new[] { "skill", "marketing", "content" })
+    {
+    }
+
     /// <summary>
     /// "Pillar Map" fixes the count at 4 in every language's text. Changing the number means
     /// editing all four translations together.
@@ -178,6 +227,16 @@ public sealed class MarketingContentEngineSkill : BusinessExecutionSkillBase
 /// </summary>
 public sealed class SalesEmailOutreachSequenceSkill : BusinessExecutionSkillBase
 {
+    public SalesEmailOutreachSequenceSkill() : base(new SkillManifest
+    {
+        Id = "Sales.EmailOutreachSequence", DisplayName = "Email Outreach Sequence", Category = "Sales", Version = "1.0.0",
+        Description = "Turns a business note into an outreach board: lead criteria, sources, opening email, follow-ups, reply handling, a compliance gate, and a tracker.",
+        Priority = 80, RequiredPlan = "Pro", InputSchemaJson = BusinessSkillSchemas.StandardBusinessInput,
+        DefaultModelPolicy = "SmartManagedBalanced", BasePointCost = 55, RequiresApprovalForPublish = true
+    }, 7, new[] { "skill", "sales", "outreach" })
+    {
+    }
+
     /// <summary>
     /// The "Compliance Gate" entry comes after the email drafts and reply handling but before the
     /// tracker. This places the consent and opt-out checks between writing messages and counting

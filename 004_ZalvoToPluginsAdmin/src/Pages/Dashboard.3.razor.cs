@@ -38,7 +38,7 @@ namespace ZalvoTo.Plugins.Admin.Pages
                 var creditLedgerTask = DatabaseService.GetRecentCreditLedgerAsync(limit: 20);
                 var managedAiMarginsTask = DatabaseService.GetManagedAiMarginSummaryAsync(days: 30);
                 var recentPaymentsTask = DatabaseService.GetRecentPaymentsAsync(limit: 20);
-                var billingEventsTask = DatabaseService.GetPaymentEventsAsync(limit: 25, paySource: "dodo");
+                var billingEventsTask = DatabaseService.GetPaymentEventsAsync(limit: 25, provider: "dodo");
                 var entitlementsTask = DatabaseService.GetEntitlementsAsync(limit: 25);
                 var refundReviewsTask = DatabaseService.GetRefundReviewsAsync(limit: 25);
                 var featureLimitsTask = DatabaseService.GetFeatureLimitStatusAsync(limit: 25);

@@ -129,6 +129,7 @@ namespace ZalvoTo.Plugins.Admin.Pages
             }
         }
 
+#if DASHBOARD_OLDER_LOADER // Older version of LoadDashboardDataAsync (Dashboard.3.razor.cs); kept out.
         private async Task LoadDashboardDataAsync()
         {
             try
@@ -177,6 +178,7 @@ namespace ZalvoTo.Plugins.Admin.Pages
                 StateHasChanged();
             }
         }
+#endif
 
         private async Task SearchUserExplorerAsync()
         {

@@ -1,4 +1,4 @@
-namespace ZalvoTo.Plugins.Admin.Models;
+namespace ZalvoTo.Core.Models;
 
 /// <summary>
 /// Id may be null; nothing here keeps CurrentValue within TargetValue.

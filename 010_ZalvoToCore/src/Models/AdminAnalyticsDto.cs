@@ -1,6 +1,6 @@
 using System;
 
-namespace ZalvoTo.Plugins.Admin.Models
+namespace ZalvoTo.Core.Models
 {
     /// <summary>
     /// Positional record, so payments with identical fields compare equal. UserId, PlanType,
@@ -16,7 +16,8 @@ namespace ZalvoTo.Plugins.Admin.Models
         string? PlanType,
         string? RefundReason,
         string? Country,
-        DateTime CreatedAt
+        DateTime CreatedAt,
+        string? Provider
     );
 
     public record HeavyUserDto(
