@@ -44,7 +44,7 @@ public sealed class ConceptKernelHelpTool : IAgentTool
 
                 var store = new SQLiteConceptStore(dbPath);
                 // Ensure DB exists/seeded (no-op if already seeded).
-                SQLiteConceptStoreSeeder.EnsureSeededAsync(store, sourcesFolder, maxMissingHashesToPrint: 0, ct: cancellationToken)
+                SQLiteConceptStoreSeeder.EnsureSeededAsync(store, sourcesFolder, cancellationToken: cancellationToken)
                     .GetAwaiter()
                     .GetResult();
 

@@ -13,7 +13,6 @@ using ZalvoTo.Shared.Components;
 using ZalvoTo.Shared.Layout;
 using ZalvoTo.Shared.Pages;
 using Microsoft.AspNetCore.Components.Authorization;
-using ZalvoTo.Shared.Services.Data;
 using ZalvoTo.Web.Services;
 
 namespace ZalvoTo.Web;

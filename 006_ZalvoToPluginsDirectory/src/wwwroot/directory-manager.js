@@ -39,7 +39,7 @@ function renderNode(element) {
 }
 
 function renderAll(nodeId) {
-    nodeElements(nodeId).forEach(renderNode);
+    if (handles.size > 0) nodeElements(nodeId).forEach(renderNode);
 }
 
 function splitList(value) {
@@ -85,7 +85,13 @@ function targetNode(event) {
 
 function registerRenderer() {
     if (observer) return;
-    observer = new MutationObserver(() => renderAll());
+    // Canvas changes come in bursts; one pass per frame redraws the directory nodes after them.
+    let scheduled = false;
+    observer = new MutationObserver(() => {
+        if (scheduled) return;
+        scheduled = true;
+        requestAnimationFrame(() => { scheduled = false; renderAll(); });
+    });
     observer.observe(document.body, { childList: true, subtree: true });
     renderAll();
 }

@@ -1,6 +1,5 @@
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models.Supabase;
-using ZalvoTo.Core.EventSourcing;
 using ZalvoTo.Core.Interfaces;
 using Newtonsoft.Json;
 using Supabase;
@@ -101,23 +100,6 @@ namespace ZalvoTo.Web.Services
             };
             Console.WriteLine($"[CloudDatabaseService] LoadBoardAsync: mode=rest-fallback nodes={result.Nodes.Count} metadata={metadataStopwatch.ElapsedMilliseconds}ms nodesRead={nodesStopwatch.ElapsedMilliseconds}ms legacyFallback={fallbackStopwatch.ElapsedMilliseconds}ms total={totalStopwatch.ElapsedMilliseconds}ms");
             return result;
-        }
-
-        public async Task UpdateGoalProgressAsync(Guid goalId, decimal currentValue)
-        {
-            try
-            {
-                await _supabase
-                    .From<ZalvoTo.Shared.Models.Supabase.GoalSupabaseDto>()
-                    .Where(x => x.Id == goalId)
-                    .Set(x => x.CurrentValue, currentValue)
-                    .Set(x => x.UpdatedAt, DateTime.UtcNow)
-                    .Update();
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"[CloudDatabaseService] UpdateGoalProgressAsync error: {ex.Message}");
-            }
         }
     }
 }

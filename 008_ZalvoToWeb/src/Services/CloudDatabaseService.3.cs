@@ -170,17 +170,6 @@ namespace ZalvoTo.Web.Services
         /// </summary>
         private static string _FormatBoardLimit(int limit) => limit >= UnlimitedBoardLimit ? "Unlimited" : limit.ToString("N0");
 
-        public async Task DeleteBoardAsync(Guid boardId)
-        {
-            // Without a prepared session the delete returns silently and nothing is removed.
-            if (!await EnsureSessionPreparedAsync())
-            {
-                return;
-            }
-            await _supabase.From<BoardDto>().Where(x => x.Id == boardId).Delete();
-            InvalidateCloudBoardListCache();
-        }
-
         public async Task UpdateBoardTitleAsync(Guid boardId, string newTitle)
         {
             if (!await EnsureSessionPreparedAsync(true))

@@ -13,12 +13,8 @@ namespace ZalvoTo.Web.Services
         /// One row returned by the admin board-summary RPC, with one board per row. It is kept
         /// private so the wire shape never leaves this service.
         /// </summary>
-        private sealed class AdminUserBoardSummaryRpcRow
+        private sealed partial class AdminUserBoardSummaryRpcRow
         {
-            public Guid BoardId { get; set; }
-            public string? Title { get; set; }
-            public int TotalNodes { get; set; }
-            public int TextNodes { get; set; }
             [JsonPropertyName("image_nodes")]
             public int ImageNodes { get; set; }
             [JsonPropertyName("ai_result_nodes")]

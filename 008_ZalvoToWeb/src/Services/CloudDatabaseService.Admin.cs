@@ -265,35 +265,6 @@ public partial class CloudDatabaseService : IDatabaseService
         }
     }
 
-    public async Task<UserExplorerDto?> GetUserExplorerAsync(string emailOrUserId)
-    {
-        try
-        {
-            // A null or whitespace query returns null without calling the RPC. Otherwise the
-            // trimmed text is sent as either an email or a user id.
-            var normalized = (emailOrUserId ?? string.Empty).Trim();
-            if (string.IsNullOrWhiteSpace(normalized))
-            {
-                return null;
-            }
-
-            var result = await ExecuteSingleRpcRowAsync<AdminUserExplorerRpcRow>(
-                "admin_get_user_explorer",
-                new Dictionary<string, object?>
-                {
-                    ["p_email_or_user_id"] = normalized
-                },
-                nameof(GetUserExplorerAsync));
-
-            return result?.ToDto();
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine($"[CloudDatabaseService] GetUserExplorerAsync error: {ex.Message}");
-            return null;
-        }
-    }
-
     public async Task<BillingControlSnapshotDto> GetBillingControlSnapshotAsync(int days = 30)
     {
         try

@@ -1,6 +1,5 @@
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Utils;
 using ZalvoTo.Shared.Models.Supabase;
 using Supabase.Postgrest.Exceptions;
 using Supabase.Postgrest.Responses;

@@ -7,7 +7,6 @@ using ZalvoTo.Core.Services;
 using ZalvoTo.Shared.Models.Supabase;
 using Supabase;
 using Supabase.Gotrue.Constants;
-using Supabase.Postgrest.Constants;
 
 namespace ZalvoTo.Web.Services;
 

@@ -7,10 +7,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Supabase;
 using Supabase.Gotrue;
-using ZalvoTo.Core.Auth;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Data;
 
 namespace ZalvoTo.Web.Services;
 

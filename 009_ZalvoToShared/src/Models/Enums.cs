@@ -22,6 +22,11 @@ public enum GlobalAiInputMode
     Text = 0,
     Image = 1,
     Video = 2,
+    Chat = 3,
+    Smart = 4,
+    Medium = 5,
+    // The fleet's text chat runs are quoted as text.
+    ChatbotText = Text,
 }
 
 public enum MediaEndpointKind

@@ -120,7 +120,7 @@ public static class TaskAiRouting
     /// JSON record of the provider, role models and executor, kept with a run so the settings it
     /// used can be traced later.
     /// </summary>
-    public static string Stamp(AiSettings settings) => System.Text.Json.JsonSerializer.Serialize(
+    public static string Stamp(AiSettings settings) => global::System.Text.Json.JsonSerializer.Serialize(
         new { provider = settings.Provider, models = Snapshot(settings), executor = TaskCodeExecutorPolicy.Snapshot(settings) });
 }
 

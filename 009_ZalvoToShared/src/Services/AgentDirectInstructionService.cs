@@ -29,5 +29,6 @@ public enum AgentRole
     Reviewer,
     Marketer,
     Ops,
-    Specialist
+    Specialist,
+    Agent
 }

@@ -69,7 +69,7 @@ namespace ZalvoTo.Shared.Services
                 // If the launch-list table has not had the vellelin key migration
                 // yet, do not turn a valid signup into a failed public form submission.
                 if (string.Equals(productKey, "vellelin", StringComparison.OrdinalIgnoreCase) &&
-                    attempt.StatusCode == System.Net.HttpStatusCode.BadRequest &&
+                    attempt.StatusCode == global::System.Net.HttpStatusCode.BadRequest &&
                     MentionsProductKeyConstraint(attempt.ErrorBody))
                 {
                     var legacyAttempt = await TryInsertLeadAsync(

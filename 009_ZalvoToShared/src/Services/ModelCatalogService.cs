@@ -380,8 +380,8 @@ public sealed class ModelCatalogService
                             Capabilities = ImageRouterModelCapabilityResolver.Resolve(
                                 id,
                                 outputType,
-                                inputImageSupported: GetBoolean(item, "inputs", "image"),
-                                maskSupported: GetBoolean(item, "inputs", "mask"),
+                                supportsImageInput: GetBoolean(item, "inputs", "image"),
+                                supportsMaskInput: GetBoolean(item, "inputs", "mask"),
                                 supportedSizes: GetStringArray(item, "inputs", "size"),
                                 supportedSeconds: GetStringArray(item, "inputs", "seconds")),
                             VendorPricing = GetImageRouterPricing(item)

@@ -12,5 +12,9 @@ public enum CodexProviderKind
     TypeScriptSdk,
     AppServerJsonRpc,
     LegacyExec,
-    Unavailable
+    Unavailable,
+    Cli,
+    Gemini,
+    ChatGptSubscription,
+    Unknown
 }

@@ -17,5 +17,9 @@ namespace ZalvoTo.Core.Interfaces
         /// Synchronous, unlike the other members here, so it can run on every drag step.
         /// </summary>
         void UpdateNodePosition(Guid nodeId, double x, double y);
+        /// <summary>
+        /// Stops any AI generation still running for the node.
+        /// </summary>
+        void CancelAiGenerationForNode(Guid nodeId);
     }
 }

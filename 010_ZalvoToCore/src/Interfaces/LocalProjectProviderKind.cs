@@ -6,8 +6,10 @@ namespace ZalvoTo.Core.Interfaces
     public enum LocalProjectProviderKind
     {
         None,
-        Bridge,
-        Browser,
-        Embedded
+        BridgeLocalDb,
+        BrowserLocalDb,
+        EmbeddedBrowserStorage,
+        BrowserOpfs,
+        HostPersistentDb
     }
 }

@@ -46,7 +46,7 @@ public class ProjectSymbolIndex
 /// Per-file entry in the index; string fields default to empty, while UpdatedAt and ModifiedAt stay
 /// null when unset.
 /// </summary>
-public class ProjectFileSymbolInfo
+public partial class ProjectFileSymbolInfo
 {
     public string Path { get; set; } = "";
     public string Language { get; set; } = "";
@@ -67,7 +67,7 @@ public class ProjectFileSymbolInfo
 /// One graph vertex; FileId, ParentId and the symbol fields stay null for nodes that have no such
 /// link.
 /// </summary>
-public class ProjectGraphNode
+public partial class ProjectGraphNode
 {
     public string Id { get; set; } = "";
     public string FileId { get; set; }

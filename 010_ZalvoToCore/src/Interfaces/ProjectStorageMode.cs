@@ -6,6 +6,13 @@ namespace ZalvoTo.Core.Interfaces
     public enum ProjectStorageMode
     {
         Local,
-        Cloud
+        Cloud,
+        // Names other parts use for the same two places.
+        Auto = Local,
+        LocalBrowser = Local,
+        LocalWindows = Local,
+        LocalServer = Local,
+        LocalWorkspace = Local,
+        CloudAccount = Cloud
     }
 }

@@ -8,6 +8,7 @@ namespace ZalvoTo.Core.Interfaces
         Auto,
         Cloud,
         Bridge,
-        Local
+        Local,
+        Supabase = Cloud
     }
 }

@@ -6,7 +6,10 @@ namespace ZalvoTo.Shared.Services.AgentCommands;
 public enum AgentCommandMode
 {
     Task,
-    Coding
+    Coding,
+    Auto,
+    Idle = Auto,
+    Next = Auto
 }
 
 /// <summary>

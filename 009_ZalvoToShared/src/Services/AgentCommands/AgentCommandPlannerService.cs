@@ -151,7 +151,7 @@ public sealed class AgentCommandPlannerService
             Mode: plan.Mode,
             RequestedRole: plan.RequestedRole,
             Status: AgentCommandStatus.Planned,
-            Summary: plan.Summary,
+            PlannerSummary: plan.Summary,
             PlannedSkills: plan.PlannedSkills,
             PlannedTools: plan.PlannedTools,
             PlannedConcepts: plan.PlannedConcepts,

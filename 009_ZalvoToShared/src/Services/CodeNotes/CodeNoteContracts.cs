@@ -6,7 +6,8 @@ public enum CodeNoteKind
     Refactor,
     Bugfix,
     Test,
-    Resource
+    Resource,
+    Source
 }
 
 /// <summary>
@@ -31,7 +32,11 @@ public enum CodeNoteSyncState
     InSync,
     OutOfSync,
     NeedsReview,
-    Orphaned
+    Orphaned,
+    Draft = Unlinked,
+    Ready = Planned,
+    Synced = InSync,
+    Drifted = OutOfSync
 }
 
 public static class CodeNoteKeys

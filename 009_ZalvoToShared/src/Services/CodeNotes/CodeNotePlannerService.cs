@@ -55,12 +55,12 @@ public sealed class CodeNotePlannerService
         {
             new(
                 Title: BuildShortTitle(trimmedGoal) + " · 구현 블록",
-                Text: $"이 노트는 \"{trimmedGoal}\" 구현의 핵심 블록을 정의합니다.",
+                Body: $"이 노트는 \"{trimmedGoal}\" 구현의 핵심 블록을 정의합니다.",
                 Kind: kind,
-                Rationale: "요구를 바로 코드로 밀어 넣지 않고, 구현 단위를 먼저 분리해 구조 검토와 수정 여지를 남깁니다.",
-                Tags: filePaths,
-                CodeRefs: Array.Empty<string>(),
-                Symbols: symbols,
+                Why: "요구를 바로 코드로 밀어 넣지 않고, 구현 단위를 먼저 분리해 구조 검토와 수정 여지를 남깁니다.",
+                RelatedFiles: filePaths,
+                RelatedNamespaces: Array.Empty<string>(),
+                RelatedSymbols: symbols,
                 AcceptanceCriteria:
                 [
                     "변경 대상 책임이 한 블록으로 설명된다.",
@@ -68,12 +68,12 @@ public sealed class CodeNotePlannerService
                 ]),
             new(
                 Title: BuildShortTitle(trimmedGoal) + " · 연결/계약",
-                Text: $"이 노트는 \"{trimmedGoal}\" 과정에서 유지해야 할 연결 지점과 계약을 정리합니다.",
+                Body: $"이 노트는 \"{trimmedGoal}\" 과정에서 유지해야 할 연결 지점과 계약을 정리합니다.",
                 Kind: kind == CodeNoteKind.Test ? CodeNoteKind.Feature : kind,
-                Rationale: "파일, 심볼, 호출 경계가 자연어 의도와 어긋나지 않도록 연결 지점을 먼저 고정합니다.",
-                Tags: filePaths,
-                CodeRefs: Array.Empty<string>(),
-                Symbols: symbols,
+                Why: "파일, 심볼, 호출 경계가 자연어 의도와 어긋나지 않도록 연결 지점을 먼저 고정합니다.",
+                RelatedFiles: filePaths,
+                RelatedNamespaces: Array.Empty<string>(),
+                RelatedSymbols: symbols,
                 AcceptanceCriteria:
                 [
                     "관련 파일과 심볼이 최소 1개 이상 연결된다.",
@@ -81,12 +81,12 @@ public sealed class CodeNotePlannerService
                 ]),
             new(
                 Title: BuildShortTitle(trimmedGoal) + " · 검증",
-                Text: $"이 노트는 \"{trimmedGoal}\" 완료를 판단하는 검증 기준을 담습니다.",
+                Body: $"이 노트는 \"{trimmedGoal}\" 완료를 판단하는 검증 기준을 담습니다.",
                 Kind: CodeNoteKind.Test,
-                Rationale: "구현과 검증을 분리해 사후 diff 대신 사전 완료 조건 리뷰를 가능하게 합니다.",
-                Tags: filePaths,
-                CodeRefs: Array.Empty<string>(),
-                Symbols: symbols,
+                Why: "구현과 검증을 분리해 사후 diff 대신 사전 완료 조건 리뷰를 가능하게 합니다.",
+                RelatedFiles: filePaths,
+                RelatedNamespaces: Array.Empty<string>(),
+                RelatedSymbols: symbols,
                 AcceptanceCriteria:
                 [
                     "완료 조건이 자연어로 명확히 적혀 있다.",

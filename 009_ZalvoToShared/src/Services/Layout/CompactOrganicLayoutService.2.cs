@@ -1,5 +1,3 @@
-using ZalvoTo.Shared.Models.Diagrams;
-
 namespace ZalvoTo.Shared.Services.Layout;
 
 /// <summary>
@@ -355,8 +353,8 @@ public sealed partial class CompactOrganicLayoutService
                 ? BuildHamiltonianCycleCellOrders(
                     rowCount,
                     columnCount,
-                    maximumSearchSteps: 20_000,
-                    maximumStartCount: 32)
+                    stateLimit: 20_000,
+                    resultLimit: 32)
                 : Array.Empty<IReadOnlyList<(int Row, int Column)>>();
             if (cellOrders.Count == 0)
             {

@@ -4,7 +4,7 @@ namespace ZalvoTo.Shared.Services.Layout;
 
 public sealed partial class CompactOrganicLayoutService
 {
-    private static IEnumerable<(double X, double Y)> EnumerateTranslationCandidates(
+    private static IEnumerable<(double Dx, double Dy)> EnumerateTranslationCandidates(
         double islandWidth,
         double islandHeight,
         double gridSize)

@@ -58,10 +58,10 @@ public sealed partial class CompactOrganicLayoutService
             return Fallback(seed, padding, gridSize, "duplicate-node-index");
         }
 
-        var virtualWidths = orderedItems.ToDictionary(item => item.Index, item => item.EffectiveWidth);
-        var virtualHeights = orderedItems.ToDictionary(item => item.Index, item => item.EffectiveHeight);
-        var visibleWidths = orderedItems.ToDictionary(item => item.Index, item => item.VisibleWidth);
-        var visibleHeights = orderedItems.ToDictionary(item => item.Index, item => item.VisibleHeight);
+        var virtualWidths = orderedItems.ToDictionary(item => item.Index, item => Quantize(Math.Max(1, NumberOrZero(item.Width)) + padding * 2, gridSize));
+        var virtualHeights = orderedItems.ToDictionary(item => item.Index, item => Quantize(Math.Max(1, NumberOrZero(item.Height)) + padding * 2, gridSize));
+        var visibleWidths = orderedItems.ToDictionary(item => item.Index, item => Math.Max(1, NumberOrZero(item.Width)));
+        var visibleHeights = orderedItems.ToDictionary(item => item.Index, item => Math.Max(1, NumberOrZero(item.Height)));
 
         var validEdges = BuildValidEdges(orderedItems, edges, seed);
         var topology = BuildDirectedTopology(orderedItems, validEdges);
@@ -100,7 +100,7 @@ public sealed partial class CompactOrganicLayoutService
                 {
                     // Candidates that overlap any placed frame are dropped before scoring, so
                     // every surviving state is overlap-free.
-                    if (state.Frames.Values.Any(frame => candidate.Overlaps(frame)))
+                    if (state.Frames.Values.Any(frame => Overlaps(candidate, frame)))
                     {
                         continue;
                     }
@@ -177,7 +177,7 @@ public sealed partial class CompactOrganicLayoutService
         // X subtracts the padding while Y adds it, so the two axes are offset in opposite
         // directions from the anchor.
         var anchorTranslateY = NumberOrZero(anchorY) + padding - rootFrame.Y;
-        var virtualFrames = finalFrames.Values.Select(frame => frame with { X = frame.X + anchorTranslateX, Y = frame.Y + anchorTranslateY }).OrderBy(frame => frame.NodeIndex).ToArray();
+        var virtualFrames = finalFrames.Values.Select(frame => frame with { X = frame.X + anchorTranslateX, Y = frame.Y + anchorTranslateY }).OrderBy(frame => frame.Index).ToArray();
         var bounds = GetBounds(virtualFrames);
         // The whole layout moves as one block to clear existing obstacles; no single node is moved
         // on its own.
@@ -187,14 +187,12 @@ public sealed partial class CompactOrganicLayoutService
             return BuildSafeFlowFallback(orderedItems, obstacles, anchorX, anchorY, seed, padding, gridSize, "no-obstacle-free-position");
         }
 
-        // Reported positions strip the padding back off and add the obstacle shift; width and
-        // height are the visible size plus halos.
-        var positions = virtualFrames.ToDictionary(frame => frame.NodeIndex, frame =>
+        // Reported positions are the visible top-left corners after the obstacle shift, as in the
+        // flow fallback.
+        var positions = virtualFrames.ToDictionary(frame => frame.Index, frame =>
             new CompactOrganicLayoutPosition(
-                frame.X - padding + obstacleTranslation.Value.X,
-                frame.Y - padding + obstacleTranslation.Value.Y,
-                frame.VisibleWidth + frame.LeftHalo + frame.RightHalo,
-                frame.VisibleHeight + frame.TopHalo + frame.BottomHalo));
+                frame.VisibleLeft + obstacleTranslation.Value.Dx,
+                frame.VisibleTop + obstacleTranslation.Value.Dy));
 
         return new CompactOrganicLayoutResult(true, LayoutMode, LayoutVersion, seed, 0, structure.StructuralEdges.Count, padding, gridSize, positions);
     }

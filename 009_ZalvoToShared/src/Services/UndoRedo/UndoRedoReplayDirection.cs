@@ -6,5 +6,6 @@ namespace ZalvoTo.Shared.Services.UndoRedo;
 public enum UndoRedoReplayDirection
 {
     Execute,
-    Undo
+    Undo,
+    Redo
 }

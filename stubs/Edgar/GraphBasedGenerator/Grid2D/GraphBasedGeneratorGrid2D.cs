@@ -42,7 +42,7 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
         }
 
         var search = new Search(this, neighbours, BreadthFirstOrder(neighbours));
-        if (!search.Place(0))
+        if (!search.Place())
         {
             return null;
         }
@@ -139,14 +139,19 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
 
         public Dictionary<TRoom, Box> Placed { get; } = new();
 
-        public bool Place(int depth)
+        public bool Place()
         {
-            if (depth == order.Count)
+            if (Placed.Count == order.Count)
             {
                 return true;
             }
 
-            var room = order[depth];
+            // The room with the most placed neighbours goes next (breadth-first order breaks ties),
+            // so a room closing a cycle is placed as soon as its position is pinned down.
+            var room = order
+                .Where(next => !Placed.ContainsKey(next))
+                .OrderByDescending(next => neighbours[next].Count(Placed.ContainsKey))
+                .First();
             var templates = generator._levelDescription.DescriptionOf(room).RoomTemplates.ToList();
             Shuffle(templates);
             foreach (var template in templates)
@@ -168,7 +173,7 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
                     }
 
                     Placed[room] = candidate;
-                    if (Place(depth + 1))
+                    if (EveryWaitingRoomFits() && Place())
                     {
                         return true;
                     }
@@ -179,6 +184,15 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
 
             return false;
         }
+
+        // A placement is given up at once when it leaves an unplaced neighbour of a placed room
+        // with no free position.
+        private bool EveryWaitingRoomFits() =>
+            order
+                .Where(room => !Placed.ContainsKey(room) && neighbours[room].Any(Placed.ContainsKey))
+                .All(room => generator._levelDescription.DescriptionOf(room).RoomTemplates
+                    .Any(template => Candidates(room, template)
+                        .Any(candidate => !Placed.Values.Any(candidate.Overlaps))));
 
         private bool LimitReached()
         {

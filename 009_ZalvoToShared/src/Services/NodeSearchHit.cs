@@ -1,0 +1,4 @@
+namespace ZalvoTo.Shared.Services;
+
+/// <summary>A node found by the search index, with its relevance score.</summary>
+public sealed record NodeSearchHit(Guid NodeId, double Score);

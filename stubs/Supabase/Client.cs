@@ -1,0 +1,58 @@
+// Stand-in for the Supabase client library and its hosted backend (the client packages are not
+// served here): the client. Every Client made with the same project URL talks to the same
+// in-memory backend, so they share accounts, tables and realtime channels.
+using Supabase.Backend;
+using Supabase.Gotrue;
+using Supabase.Gotrue.Interfaces;
+using Supabase.Interfaces;
+using Supabase.Postgrest;
+using Supabase.Postgrest.Interfaces;
+using Supabase.Postgrest.Models;
+using Supabase.Postgrest.Responses;
+using Supabase.Realtime;
+
+namespace Supabase;
+
+public class Client : ISupabaseClient
+{
+    private readonly HostedBackend _backend;
+    private readonly GotrueClient _auth;
+
+    public Client(string supabaseUrl, string? supabaseKey, SupabaseOptions? options = null)
+    {
+        if (!Uri.TryCreate(supabaseUrl, UriKind.Absolute, out _))
+        {
+            throw new ArgumentException("An absolute Supabase project URL is required.", nameof(supabaseUrl));
+        }
+
+        BackendUrl = supabaseUrl.TrimEnd('/');
+        _backend = HostedBackend.For(BackendUrl);
+        _auth = new GotrueClient(_backend.Auth, options?.SessionHandler);
+        Realtime = new RealtimeClient(_backend);
+    }
+
+    public string BackendUrl { get; }
+
+    public IGotrueClient<User, Session> Auth => _auth;
+
+    public RealtimeClient Realtime { get; }
+
+    public Task InitializeAsync()
+    {
+        _auth.LoadPersistedSession();
+        return Task.CompletedTask;
+    }
+
+    public IPostgrestTable<T> From<T>() where T : BaseModel, new()
+        => new PostgrestTable<T>(_backend, () => _auth.CurrentSession?.AccessToken);
+
+    /// <summary>
+    /// The backend's SQL functions are not part of this project, so a call that the backend lets
+    /// through answers an empty body, which callers read as no rows.
+    /// </summary>
+    public Task<BaseResponse> Rpc(string procedureName, object? parameters) => HostedBackend.Completed(() =>
+    {
+        _backend.Authorize(_auth.CurrentSession?.AccessToken);
+        return new BaseResponse { Content = string.Empty };
+    });
+}
