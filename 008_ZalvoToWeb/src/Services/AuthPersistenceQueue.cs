@@ -5,16 +5,16 @@ namespace ZalvoTo.Web.Services;
 /// write that a newer value has already replaced.
 /// </summary>
 public sealed class AuthPersistenceQueue(
-    Func<string, Task<bool>> persist)
+    Func<string?, Task<bool>> persist)
 {
-    private readonly Func<string, Task<bool>> _persist = persist;
+    private readonly Func<string?, Task<bool>> _persist = persist;
     private readonly object _gate = new();
     private Task<bool> _tail = Task.FromResult(true);
     private long _version;
     private bool _hasValue;
     private string? _value;
 
-    public bool IsCurrent(string value)
+    public bool IsCurrent(string? value)
     {
         lock (_gate)
             return _hasValue &&
@@ -32,7 +32,8 @@ public sealed class AuthPersistenceQueue(
         }
     }
 
-    public Task<bool> Enqueue(string value)
+    /// <summary>A null payload is a clear, queued like any other value.</summary>
+    public Task<bool> Enqueue(string? payload)
     {
         long version;
         Task<bool> settled;
@@ -44,17 +45,17 @@ public sealed class AuthPersistenceQueue(
             if (_hasValue &&
                 string.Equals(
                     _value,
-                    value,
+                    payload,
                     StringComparison.Ordinal))
                 return _tail;
 
             _hasValue = true;
-            _value = value;
+            _value = payload;
             version = ++_version;
             settled = _tail = PersistAfterAsync(
                 _tail,
                 version,
-                value);
+                payload);
         }
 
         return settled;
@@ -63,7 +64,7 @@ public sealed class AuthPersistenceQueue(
     private async Task<bool> PersistAfterAsync(
         Task<bool> previous,
         long version,
-        string value)
+        string? value)
     {
         try
         {

@@ -21,6 +21,8 @@ public sealed class AuthSessionProbe(
     private readonly string _key = publicKey;
     private readonly Uri _base = SafeBase(baseUrl);
 
+    public bool HasServerRejection { get; private set; }
+
     private static Uri SafeBase(string value)
     {
         // Every endpoint resolves relative to this base, so it must end in a slash; otherwise the
@@ -108,7 +110,10 @@ public sealed class AuthSessionProbe(
         // rather than an HTTP error.
         if (response.StatusCode is HttpStatusCode.BadRequest or
             HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+        {
+            HasServerRejection = true;
             throw new AuthSessionRejectedException();
+        }
 
         response.EnsureSuccessStatusCode();
         Session? parsed = JsonConvert.DeserializeObject<Session>(

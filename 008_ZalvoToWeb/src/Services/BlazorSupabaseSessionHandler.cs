@@ -11,7 +11,7 @@ namespace ZalvoTo.Web.Services;
 /// Uses synchronous JSRuntime calls to ensure the Gotrue client
 /// can retrieve persisted sessions even in "pre-rendering" startup phases.
 /// </summary>
-public sealed class BlazorSupabaseSessionHandler : IGotrueSessionPersistence<Session>
+public sealed partial class BlazorSupabaseSessionHandler : IGotrueSessionPersistence<Session>
 {
     /// <summary>
     /// Stored sessions are found only under this exact key. Changing it leaves earlier sessions

@@ -500,26 +500,30 @@ namespace ZalvoTo.Web.Services
 
         private async Task<T?> ExecuteSingleRpcRowAsync<T>(
             string functionName,
-            Dictionary<string, object> payload,
-            string operationName,
-            bool sessionAlreadyPrepared = false)
+            Dictionary<string, object?> payload,
+            string? operationName = null,
+            bool sessionAlreadyPrepared = false,
+            bool allowReauthRetry = true)
         {
-            var rows = await ExecuteRpcRowsAsync<T>(functionName, payload, operationName, sessionAlreadyPrepared);
+            var rows = await ExecuteRpcRowsAsync<T>(functionName, payload, operationName, sessionAlreadyPrepared, allowReauthRetry);
             // Returns default when the RPC produced no rows.
             return rows.FirstOrDefault();
         }
 
         private async Task<List<T>> ExecuteRpcRowsAsync<T>(
             string functionName,
-            Dictionary<string, object> payload,
-            string operationName,
-            bool sessionAlreadyPrepared = false)
+            Dictionary<string, object?> payload,
+            string? operationName = null,
+            bool sessionAlreadyPrepared = false,
+            bool allowReauthRetry = true)
         {
+            // Without an operation name the log lines name the RPC itself.
             var response = await ExecuteWithSessionRetryAsync(
                 () => _supabase.Rpc(functionName, payload),
-                operationName,
+                operationName ?? functionName,
                 requireSession: true,
-                sessionAlreadyPrepared);
+                sessionAlreadyPrepared,
+                allowMutation: allowReauthRetry);
 
             return DeserializeRpcRows<T>(response.Content);
         }

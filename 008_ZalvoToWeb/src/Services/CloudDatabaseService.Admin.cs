@@ -77,9 +77,10 @@ public partial class CloudDatabaseService : IDatabaseService
     /// <summary>
     /// Returns whether the caller may proceed. Without a coordinator, an authenticated user is
     /// required only when ResolveEffectiveUserId(Guid.Empty) yields a non-empty id. Otherwise it
-    /// returns true.
+    /// returns true. With refreshFirst, a session that expires within two minutes is refreshed
+    /// before the caller goes on, instead of in the background.
     /// </summary>
-    private async Task<bool> EnsureSessionPreparedAsync(bool requireAuthenticatedUser = false)
+    private async Task<bool> EnsureSessionPreparedAsync(bool requireAuthenticatedUser = false, bool refreshFirst = false)
     {
         if (_sessionCoordinator is null)
         {
@@ -90,6 +91,12 @@ public partial class CloudDatabaseService : IDatabaseService
 
         try
         {
+            var session = _supabase.Auth.CurrentSession;
+            if (refreshFirst && AuthSessionProbe.IsUsable(session) && AuthSessionProbe.Expiry(session) <= DateTimeOffset.UtcNow.AddMinutes(2))
+            {
+                await _sessionCoordinator.RefreshSessionAsync(requireAuthenticatedUser);
+            }
+
             return await _sessionCoordinator.EnsureSessionAsync(requireAuthenticatedUser);
         }
         catch (Exception ex)
@@ -104,20 +111,24 @@ public partial class CloudDatabaseService : IDatabaseService
     /// <summary>
     /// Runs the operation and, on an expired-token error, refreshes the session and runs it exactly
     /// once more. A failure on the second attempt propagates unchanged, so an operation is never
-    /// run more than twice.
+    /// run more than twice. allowMutation false leaves the session as it is (no refresh, no retry);
+    /// treatRowLevelSecurityAsSessionIssue false lets a row-level security denial propagate
+    /// instead of being retried as an expired session.
     /// </summary>
     private async Task<T> ExecuteWithSessionRetryAsync<T>(
         Func<Task<T>> operation,
         string operationName,
-        bool requireAuthenticatedUser = true,
-        bool sessionAlreadyPrepared = false)
+        bool requireSession = true,
+        bool sessionAlreadyPrepared = false,
+        bool allowMutation = true,
+        bool treatRowLevelSecurityAsSessionIssue = true)
     {
         var hasPreparedSession = sessionAlreadyPrepared;
 
         // Session preparation is skipped when the caller has already prepared it. Otherwise a
         // failed preparation throws the re-authentication message before the operation runs at
         // all.
-        if (!hasPreparedSession && !await EnsureSessionPreparedAsync(requireAuthenticatedUser))
+        if (!hasPreparedSession && !await EnsureSessionPreparedAsync(requireSession))
         {
             throw new InvalidOperationException(GetReauthenticationMessage());
         }
@@ -126,13 +137,14 @@ public partial class CloudDatabaseService : IDatabaseService
         {
             return await operation();
         }
-        catch (Exception ex) when (IsExpiredJwtException(ex) && _sessionCoordinator is not null)
+        catch (Exception ex) when (allowMutation && _sessionCoordinator is not null &&
+                                   (IsExpiredJwtException(ex) || (treatRowLevelSecurityAsSessionIssue && IsRowLevelSecurityDenial(ex))))
         {
             Console.WriteLine($"[CloudDatabaseService] {operationName} auth error; refreshing Supabase session and retrying once: {ex.Message}");
 
             // If the refresh fails, the caller gets the re-authentication message with the
             // original error kept as the inner exception.
-            if (!await _sessionCoordinator.RefreshSessionAsync(requireAuthenticatedUser))
+            if (!await _sessionCoordinator.RefreshSessionAsync(requireSession))
             {
                 throw new InvalidOperationException(GetReauthenticationMessage(), ex);
             }
@@ -169,6 +181,22 @@ public partial class CloudDatabaseService : IDatabaseService
                content.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase) ||
                content.Contains("\"PGRST303\"", StringComparison.OrdinalIgnoreCase) ||
                content.Contains("\"code\":\"PGRST303\"", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// A row-level security denial (SQL state 42501) is what a request sent with a stale or
+    /// anonymous token meets on a user-owned table.
+    /// </summary>
+    private static bool IsRowLevelSecurityDenial(Exception ex)
+    {
+        if (ex is not PostgrestException pex)
+        {
+            return false;
+        }
+
+        var text = $"{pex.Message}\n{pex.Content}";
+        return text.Contains("42501", StringComparison.Ordinal) ||
+               text.Contains("row-level security", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string GetReauthenticationMessage()

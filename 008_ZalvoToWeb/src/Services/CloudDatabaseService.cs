@@ -25,7 +25,7 @@ public partial class CloudDatabaseService(Supabase.Client supabase, SupabaseSess
     private readonly object _adminCreditTotalsCacheGate = new();
     private readonly object _cloudFeatureAccessCacheGate = new();
     private readonly object _cloudBoardListCacheGate = new();
-    private readonly Dictionary<int, (AdminCreditTotalsRpcRow Snapshot, DateTime CachedAtUtc)> _cachedAdminCreditTotalsByHours = new();
+    private readonly Dictionary<int, (AdminCreditTotalsRpcRow Totals, DateTime CachedAtUtc)> _cachedAdminCreditTotalsByHours = new();
     private readonly Dictionary<int, Task<AdminCreditTotalsRpcRow>> _pendingAdminCreditTotalsLoadsByHours = new();
     private readonly Dictionary<Guid, (List<BoardModel> Boards, DateTime CachedAtUtc)> _cachedCloudBoardListsByUser = new();
     public Task InitializeAsync() => Task.CompletedTask;

@@ -11,4 +11,6 @@ public interface IAuthSessionProbe
     /// </summary>
     Task<Session?> VerifyAsync(Session candidate, bool forceRefresh, CancellationToken ct);
     Task<Session?> ExchangeAsync(string code, string? verifier, CancellationToken ct);
+    /// <summary>True once the server has refused a session or grant (not a network failure).</summary>
+    bool HasServerRejection { get; }
 }

@@ -7,9 +7,9 @@ public class NullStorageService : IStorageService, IAsyncStorageUrlResolver, IAs
     public Task<StorageUploadResult> UploadFileAsync(Stream stream, string fileName, string contentType)
     {
         return Task.FromResult(new StorageUploadResult(
-            FilePath: fileName,
-            FileName: fileName,
-            BlobName: null));
+            StoragePath: fileName,
+            DisplayUrl: fileName,
+            ThumbnailUrl: null));
     }
 
     public string GetFileUrl(string fileName) => fileName;

@@ -271,7 +271,7 @@ public sealed class ProjectStorageSelectionService : IProjectStorageSelectionSer
         // cloud session. Otherwise a Cloud request returns an empty list instead of throwing.
         if (_cloudProjectStorageEnabled && mode == ProjectStorageMode.Cloud && _cloudDatabase is not null && await CanUseCloudProjectsAsync())
         {
-            return await _cloudDatabase.GetBoardsAsync();
+            return await _cloudDatabase.GetBoardsAsync(Guid.Empty);
         }
 
         if (mode == ProjectStorageMode.Local)
@@ -533,7 +533,7 @@ public sealed class ProjectStorageSelectionService : IProjectStorageSelectionSer
         var localDatabase = await ResolveAvailableLocalDatabaseAsync(allowEmptyBrowserLocal: true);
         return localDatabase is null
             ? new List<BoardModel>()
-            : await localDatabase.GetBoardsAsync();
+            : await localDatabase.GetBoardsAsync(Guid.Empty);
     }
 
     /// <summary>
@@ -542,7 +542,7 @@ public sealed class ProjectStorageSelectionService : IProjectStorageSelectionSer
     /// </summary>
     private IDatabaseService? ResolveLocalDatabase()
         => _bridgeLocalDatabase as IDatabaseService
-           ?? _browserLocalDatabase
+           ?? (IDatabaseService?)_browserLocalDatabase
            ?? _localDatabase;
 
     /// <summary>

@@ -1,10 +1,8 @@
 using System.Text.Json;
 using ZalvoTo.Core;
 using ZalvoTo.Shared;
-using ZalvoTo.Shared.Skills;
 using ZalvoTo.Shared.Models;
 using ZalvoTo.Kernel;
-using ZalvoTo.Kernel.Models;
 
 namespace ZalvoTo.Shared.Services;
 
@@ -71,7 +69,7 @@ public sealed class AgentFleetWorkItemSnapshot
     public string? CompletedAtUtc { get; set; }
 }
 
-public sealed class AgentFleetAgentSnapshot
+public sealed partial class AgentFleetAgentSnapshot
 {
     public Guid Id { get; set; }
     public int Sequence { get; set; }
@@ -123,7 +121,7 @@ public sealed class AgentFleetAgentSnapshot
     public string? LastHeartbeatAtUtc { get; set; }
 }
 
-public sealed class AgentFleetMailboxSnapshot
+public sealed partial class AgentFleetMailboxSnapshot
 {
     public Guid Id { get; set; }
     public int Sequence { get; set; }

@@ -3,9 +3,7 @@ using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Services;
 using ZalvoTo.Kernel;
 using ZalvoTo.Kernel.Services;
-using ZalvoTo.Kernel.Tools;
 using ZalvoTo.Shared;
-using ZalvoTo.Shared.Database;
 using ZalvoTo.Shared.System;
 
 namespace ZalvoTo.Shared.Services

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel.Design;
-using ZalvoTo.Core.Agent;
 using ZalvoTo.Kernel;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Services.Agent;
 using ZalvoTo.Shared.System;
 
 namespace ZalvoTo.Shared.Services;

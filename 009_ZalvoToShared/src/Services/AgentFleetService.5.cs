@@ -1,4 +1,3 @@
-using ZalvoTo.Core.Extensions;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Kernel.Services;
 using ZalvoTo.Shared.System;

@@ -14,7 +14,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Kernel;
-using ZalvoTo.Shared.IO;
 using ZalvoTo.Shared.System;
 
 namespace ZalvoTo.Shared.Services;
@@ -271,7 +270,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                 return;
 
             // Remote call made outside the lock; at most 256 items are requested per pass.
-            availableMailbox = await _owner._missionControl.GetAvailableMailboxAsync(agentIds, 256, ct);
+            availableMailbox = await _owner._missionControl.LoadWorkerMailboxBacklogAsync(agentIds, 256, ct);
             if (availableMailbox.Count == 0)
                 return;
 

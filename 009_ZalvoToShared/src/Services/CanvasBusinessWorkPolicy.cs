@@ -64,7 +64,7 @@ public static class CanvasBusinessWorkPolicy
                 Instruction = "Execute the full reviewed instruction on the bound original Canvas Task, using its selected sources and required completion checks." });
             // Each edge points from the dependency's Task to this item's Task, so prerequisites
             // come first.
-            foreach (var dependency in item.After) program.Edges.Add(new(taskIds[dependency], taskIds[item.Key]));
+            foreach (var dependency in item.After) program.Edges.Add(new(taskIds[dependency], taskIds[item.Key], "flow"));
         }
         // The finished Program is validated again as a whole before it is returned.
         TaskBusinessProgramPolicy.Validate(program, proposalId);

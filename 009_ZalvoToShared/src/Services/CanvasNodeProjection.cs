@@ -1,5 +1,4 @@
 using ZalvoTo.Shared.Services.Layout;
-using ZalvoTo.Shared.Services.Panels;
 using System.Text.Json;
 
 namespace ZalvoTo.Shared.Services;

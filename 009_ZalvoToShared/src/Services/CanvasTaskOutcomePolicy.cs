@@ -2,7 +2,7 @@ using ZalvoTo.Core.Models;
 
 namespace ZalvoTo.Shared.Services;
 
-internal static class CanvasTaskOutcomePolicy
+internal static partial class CanvasTaskOutcomePolicy
 {
     public static string ResultState(string? status, bool partial)
     {

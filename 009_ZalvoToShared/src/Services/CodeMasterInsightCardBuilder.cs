@@ -1263,7 +1263,7 @@ namespace ZalvoTo.Shared.Services
             // dropped, so "Blast Radius Map" and "blast_radius__map" both become
             // "blast-radius-map"; non-ASCII letters are replaced too, so an all-Korean type
             // becomes empty and callers fall back to "narrative".
-            normalized = System.Text.RegularExpressions.Regex.Replace(normalized, "[^a-z0-9]+", "-").Trim('-');
+            normalized = global::System.Text.RegularExpressions.Regex.Replace(normalized, "[^a-z0-9]+", "-").Trim('-');
             return normalized;
         }
 

@@ -15,6 +15,7 @@ using ZalvoTo.Core;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Kernel.Services;
+using Constants = ZalvoTo.Core.Constants;
 
 namespace ZalvoTo.Shared.Services;
 

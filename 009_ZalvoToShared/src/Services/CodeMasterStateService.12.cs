@@ -103,9 +103,9 @@ namespace ZalvoTo.Shared.Services
                     httpReq.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/event-stream"));
                     // Null properties are left out of the JSON, so optional fields the provider
                     // may reject are never sent.
-                    httpReq.Content = JsonContent.Create(req, options: new System.Text.Json.JsonSerializerOptions
+                    httpReq.Content = JsonContent.Create(req, options: new global::System.Text.Json.JsonSerializerOptions
                     {
-                        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+                        DefaultIgnoreCondition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
                     });
 
                     await LogToConsole($"AI request sent (streaming mode). provider={resolvedAiConfig.Provider}, model={req.Model}");

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using ZalvoTo.Core.Agent;
-using ZalvoTo.Core.Foundry;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Kernel;
 using ZalvoTo.Shared.Models;
@@ -463,7 +461,7 @@ public partial class CodeMasterStateService
     /// </summary>
     private string BuildAiSnapshotFingerprint(Core.Interfaces.ProjectGraphSnapshot graphSnapshot)
     {
-        var builder = new System.Text.StringBuilder(32768);
+        var builder = new global::System.Text.StringBuilder(32768);
         builder.Append(CodeMapPromptPackVersion);
         builder.Append('|');
         builder.Append(NormalizeGraphPath(ProjectRootPath ?? "(no-project)"));
@@ -522,8 +520,8 @@ public partial class CodeMasterStateService
     /// </summary>
     private static string HashStringToHex(string input)
     {
-        using var sha = System.Security.Cryptography.SHA256.Create();
-        var bytes = System.Text.Encoding.UTF8.GetBytes(input ?? string.Empty);
+        using var sha = global::System.Security.Cryptography.SHA256.Create();
+        var bytes = global::System.Text.Encoding.UTF8.GetBytes(input ?? string.Empty);
         var hash = sha.ComputeHash(bytes);
         return Convert.ToHexString(hash);
     }
@@ -598,7 +596,7 @@ public partial class CodeMasterStateService
             // reads it back with case-insensitive property names.
             var json = JsonSerializer.Serialize(envelope, new JsonSerializerOptions
             {
-                DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+                DefaultIgnoreCondition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
             });
 
             if (_browserStorage == null)

@@ -8,8 +8,6 @@ using System.Linq;
 using ZalvoTo.Core;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Search;
-using ZalvoTo.Shared.Utils;
 
 namespace ZalvoTo.Shared.Services
 {

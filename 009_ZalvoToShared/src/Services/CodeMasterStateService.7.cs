@@ -240,8 +240,8 @@ public partial class CodeMasterStateService
             .Where(node => !string.IsNullOrWhiteSpace(node.Id))
             .GroupBy(node => node.Id, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
-        var graphNodeIdsByFile = BuildGraphNodeLookupByFile(graph.Nodes, normalizeUiFolderKind: true);
-        var graphNodeIdsByComparableFile = BuildGraphNodeLookupByFile(graph.Nodes, normalizeUiFolderKind: false);
+        var graphNodeIdsByFile = BuildGraphNodeLookupByFile(graph.Nodes, fileOnly: true);
+        var graphNodeIdsByComparableFile = BuildGraphNodeLookupByFile(graph.Nodes, fileOnly: false);
         var outputLanguage = string.IsNullOrWhiteSpace(raw.OutputLanguage) ? fallbackOutputLanguage : raw.OutputLanguage;
         var sanitized = new ProjectAiAnnotationSnapshot
         {

@@ -146,7 +146,7 @@ namespace ZalvoTo.Shared.Services
             // change the hash.
             var json = JsonSerializer.Serialize(payload, new JsonSerializerOptions
             {
-                DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+                DefaultIgnoreCondition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
             });
             // The prompt pack version is mixed into the hashed text. Changing that version changes
             // every context hash even when the payload is identical.

@@ -438,7 +438,7 @@ namespace ZalvoTo.Shared.Services
             NotifyStateChanged();
 
             // --- Backend API Call ---
-            await GetAiResponseAsync(newNode.Id, prompt);
+            await SendPromptToAiAsync(newNode.Id, prompt);
         }
 
         private async Task LogToConsole(string message)

@@ -284,10 +284,10 @@ namespace ZalvoTo.Shared.Services
                     "generated",
                     string.IsNullOrWhiteSpace(normalizedOrigin) ? "generated" : normalizedOrigin,
                     normalizedPackageManager,
-                    isGenerated: true,
-                    isExternal: isExternal,
-                    isFirstPartyLike: false,
-                    priority: 5);
+                    IsGenerated: true,
+                    IsExternal: isExternal,
+                    IsFirstPartyLike: false,
+                    Priority: 5);
             }
 
             if (normalizedOwnership == "package-managed" || IsPackageManagedSourcePath(normalizedPath))
@@ -296,10 +296,10 @@ namespace ZalvoTo.Shared.Services
                     "package-managed",
                     string.IsNullOrWhiteSpace(normalizedOrigin) ? "package-manager" : normalizedOrigin,
                     normalizedPackageManager,
-                    isGenerated: false,
-                    isExternal: true,
-                    isFirstPartyLike: false,
-                    priority: 4);
+                    IsGenerated: false,
+                    IsExternal: true,
+                    IsFirstPartyLike: false,
+                    Priority: 4);
             }
 
             if (normalizedOwnership == "third-party-source" || IsThirdPartySourcePath(normalizedPath))
@@ -308,10 +308,10 @@ namespace ZalvoTo.Shared.Services
                     "third-party-source",
                     string.IsNullOrWhiteSpace(normalizedOrigin) ? "vendored" : normalizedOrigin,
                     normalizedPackageManager,
-                    isGenerated: false,
-                    isExternal: true,
-                    isFirstPartyLike: false,
-                    priority: 3);
+                    IsGenerated: false,
+                    IsExternal: true,
+                    IsFirstPartyLike: false,
+                    Priority: 3);
             }
 
             if (normalizedOwnership == "tooling" || IsToolingSourcePath(normalizedPath))
@@ -320,10 +320,10 @@ namespace ZalvoTo.Shared.Services
                     "tooling",
                     string.IsNullOrWhiteSpace(normalizedOrigin) ? "workspace" : normalizedOrigin,
                     normalizedPackageManager,
-                    isGenerated: false,
-                    isExternal: false,
-                    isFirstPartyLike: true,
-                    priority: 1);
+                    IsGenerated: false,
+                    IsExternal: false,
+                    IsFirstPartyLike: true,
+                    Priority: 1);
             }
 
             // Anything not matched above falls through to first-party; isExternal is passed
@@ -333,10 +333,10 @@ namespace ZalvoTo.Shared.Services
                 "first-party",
                 string.IsNullOrWhiteSpace(normalizedOrigin) ? "workspace" : normalizedOrigin,
                 normalizedPackageManager,
-                isGenerated: false,
-                isExternal: isExternal,
-                isFirstPartyLike: true,
-                priority: 0);
+                IsGenerated: false,
+                IsExternal: isExternal,
+                IsFirstPartyLike: true,
+                Priority: 0);
         }
 
         private static bool IsPackageManagedSourcePath(string normalizedPath)
@@ -403,7 +403,7 @@ namespace ZalvoTo.Shared.Services
                 var combinedPayload = await BuildExtendedAiAnalysisContextPayloadAsync(graphSnapshot, level, basePayload);
                 return JsonSerializer.Serialize(combinedPayload, new JsonSerializerOptions
                 {
-                    DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+                    DefaultIgnoreCondition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
                 });
             }
             catch (Exception ex)
@@ -411,7 +411,7 @@ namespace ZalvoTo.Shared.Services
                 await LogToConsole($"[CodeMaster AI] Extended context build failed: {ex.Message}");
                 return JsonSerializer.Serialize(basePayload, new JsonSerializerOptions
                 {
-                    DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+                    DefaultIgnoreCondition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
                 });
             }
         }

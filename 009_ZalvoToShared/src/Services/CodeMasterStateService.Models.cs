@@ -1,4 +1,3 @@
-using ZalvoTo.Core.DTOs.Interview;
 using ZalvoTo.Core.Interfaces;
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;

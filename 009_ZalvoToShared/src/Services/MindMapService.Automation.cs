@@ -29,11 +29,6 @@ namespace ZalvoTo.Shared.Services
         private TimeProvider _requestUsageClock = TimeProvider.System;
         private readonly Dictionary<string, RequestAllowanceApproval> _requestAllowanceApprovals = new(StringComparer.Ordinal);
 
-        private IBridgeService _bridgeService { get; }
-
-        private AiProvider CurrentTaskAiProvider { get; }
-        private bool HasCurrentRequestAllowance { get; }
-
         private void RequireUsageProvider()
         {
             if (HasCurrentRequestAllowance && CurrentTaskAiProvider != AiProvider.OpenAiCodex)

@@ -52,9 +52,5 @@ public partial class MindMapStateService : IMindMapService
     private sealed record BusinessAllowanceReceipt(Guid Token, Guid RunId, int Used, int PreviousLimit, int NewLimit, DateTimeOffset ConfirmedAt);
     private sealed record CanvasBusinessContinuationRequest(CanvasBusinessContinuationLink Link, CanvasWorkspaceSource[] Sources, string PreviousWork);
 
-    private sealed partial record BusinessProductionTicket(
-        CanvasBusinessProductionPreview Preview,
-        BoardMutationOwner Owner,
-        DateTime Expires);
 
 }

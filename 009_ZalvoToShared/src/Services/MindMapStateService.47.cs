@@ -5,17 +5,6 @@ namespace ZalvoTo.Shared.Services;
 
 public partial class MindMapStateService : IMindMapService
 {
-    private sealed partial record CanvasDirectorOwnerToken(
-        Guid BoardId,
-        BoardMutationOwner BoardOwner,
-        Guid SourceNodeId,
-        string RunId,
-        string OperationId,
-        string BaseRevision,
-        DateTime StartedAtUtc,
-        IReadOnlyDictionary<Guid, string> ObservedNodeRevisions,
-        IReadOnlySet<Guid> ContextAndWorkerNodeIds,
-        IReadOnlySet<Guid> GeneratedChildNodeIds);
 
     /// <summary>
     /// Carries the owner token with the values read, so later steps can use the same board

@@ -17,12 +17,6 @@ namespace ZalvoTo.Shared.Services;
 
     public partial class MindMapStateService : IMindMapService
     {
-        private sealed partial record CanvasRevisionTicket(
-            string PreviewJson,
-            BoardMutationOwner Board,
-            long PermissionGeneration,
-            string Settings,
-            string VisualContext);
 
         private sealed partial record CanvasTaskRunOwner(
             Guid RootId,

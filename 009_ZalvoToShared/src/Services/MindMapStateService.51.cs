@@ -57,5 +57,5 @@ public partial class MindMapStateService : IMindMapService
 
     private sealed partial record BusinessAutomationLlmResult(
         string Text,
-        BusinessAutomationCodexMetadata? CodexMetadata);
+        BusinessAutomationCodexMetadata? CodexMetadata = null);
 }

@@ -20,10 +20,6 @@ public partial class MindMapStateService : IMindMapService
     /// </summary>
     public readonly record struct NewsletterViewOwner(Guid? BoardId, long Epoch);
 
-    /// <summary>
-    /// Couples the generated text with the metadata of the run that produced it.
-    /// </summary>
-    private sealed record BusinessAutomationLlmResult(string Text, BusinessAutomationCodexMetadata CodexMetadata);
     private sealed record BusinessAutomationCodexMetadata(
         string ProviderKind,
         string ThreadId,

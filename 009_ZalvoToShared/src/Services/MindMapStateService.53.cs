@@ -17,15 +17,6 @@ namespace ZalvoTo.Shared.Services;
 /// </summary>
 public partial class MindMapStateService : IMindMapService
 {
-    /// <summary>Bound to a returned apply/keep/reject command for full canonical revision lineage.</summary>
-    private sealed record OutputRevisionApproval(
-        TaskOutputRevisionPreview Preview,
-        BoardMutationOwner Board,
-        string Workspace,
-        string GraphStamp,
-        AiProvider Provider,
-        TaskProducedFile Source,
-        IReadOnlyList<TaskProducedFile> Files);
 
     /// <summary>Structural identity of one exact recovered personal-image reference.</summary>
     public sealed record PersonalImageRecovery(
@@ -75,7 +66,7 @@ public partial class MindMapStateService : IMindMapService
         IReadOnlyList<string> Markers);
 
     /// <summary>Exact live-branding envelope. Only the owning board may clear its materialization.</summary>
-    private sealed record MemoryEditorOwner(
+    private sealed partial record MemoryEditorOwner(
         BoardMutationOwner Board,
         string Workspace,
         string Original,

@@ -27,7 +27,6 @@ namespace ZalvoTo.Shared.Services
 {
     public partial class MindMapStateService : IMindMapService
     {
-        private sealed record SiteTextApproval(TaskSiteTextDraft Draft, SiteTextSource Source);
         /// <summary>
         /// ExpiresAt limits how long the ticket can be used, while Board, Project and Stamp pin the
         /// board state it was issued against.

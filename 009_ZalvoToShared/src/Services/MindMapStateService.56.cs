@@ -45,6 +45,5 @@ namespace ZalvoTo.Shared.Services
 
         private sealed record TaskPlanAdditionalWork(string Kind, string Title, string Instruction);
 
-        private sealed partial record PrototypeAutoRepairConsent(TaskPrototypeAutoRepairPreview View, TaskPrototypeBrowserInputs Inputs, string Actions, string ActionsStamp, string SettingsStamp, BoardMutationOwner Board, string Project, string BrowserRequestId, string ExpectedSourceHash);
     }
 }

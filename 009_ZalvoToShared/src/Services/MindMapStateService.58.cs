@@ -14,50 +14,6 @@ namespace ZalvoTo.Shared.Services;
 
 public partial class MindMapStateService : IMindMapService
 {
-private sealed partial record TaskValidationCorrectionState
-    {
-        public Guid RootId { get; init; }
-        public Guid SourceId { get; init; }
-        public Guid FailedCheckId { get; init; }
-        public Guid OutputId { get; init; }
-        public Guid ReviseId { get; init; }
-        public Guid RecheckId { get; init; }
-        public string GoalHash { get; init; } = "";
-        public string SourceHash { get; init; } = "";
-        public string FeedbackHash { get; init; } = "";
-        public string Status { get; init; } = "";
-        public int Revision { get; init; }
-
-        /// <summary>
-        /// Explicit deconstruction in declaration order, so all eleven fields can be unpacked
-        /// positionally from this init-only record.
-        /// </summary>
-        public void Deconstruct(
-            out Guid RootId,
-            out Guid SourceId,
-            out Guid FailedCheckId,
-            out Guid OutputId,
-            out Guid ReviseId,
-            out Guid RecheckId,
-            out string GoalHash,
-            out string SourceHash,
-            out string FeedbackHash,
-            out string Status,
-            out int Revision)
-        {
-            RootId = this.RootId;
-            SourceId = this.SourceId;
-            FailedCheckId = this.FailedCheckId;
-            OutputId = this.OutputId;
-            ReviseId = this.ReviseId;
-            RecheckId = this.RecheckId;
-            GoalHash = this.GoalHash;
-            SourceHash = this.SourceHash;
-            FeedbackHash = this.FeedbackHash;
-            Status = this.Status;
-            Revision = this.Revision;
-        }
-    }
 /// <summary>
 /// Holds what the user consented to for a paid video render: the preview, the quote, the board, the
 /// workspace, the stamp, the state hash and the image id.

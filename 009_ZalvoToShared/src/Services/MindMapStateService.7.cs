@@ -14,16 +14,6 @@ namespace ZalvoTo.Shared.Services;
 
 public partial class MindMapStateService : IMindMapService
 {
-    private sealed record BusinessTicket(
-        CanvasBusinessRun Run,
-        BoardMutationOwner Owner,
-        string Settings,
-        DateTime Expires);
-    private sealed record BusinessAllowanceTicket(
-        CanvasBusinessAllowanceReview Review,
-        BoardMutationOwner Owner,
-        string SettledStamp,
-        DateTimeOffset Expires);
 
     private CanvasBusinessPreview StoreBusinessTicket(
         CanvasBusinessRun r, BoardMutationOwner owner)

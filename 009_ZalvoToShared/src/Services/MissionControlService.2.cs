@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using ZalvoTo.Core.Runtime;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using ZalvoTo.Kernel.Models;
 
 namespace ZalvoTo.Shared.Services;
 
@@ -70,35 +69,5 @@ public sealed partial class MissionControlService
             .ToListAsync(ct);
         rows.Reverse();
         return rows.Select(MapArtifact).ToList();
-    }
-
-    /// <summary>
-    /// Same rules as GetActivityAsync, ranked by CompletedAtUtc, with the same parameter order as
-    /// GetArtifactsAsync.
-    /// </summary>
-    public async Task<List<AgentFleetEvaluationRecord>> GetEvaluationsAsync(
-        Guid? missionId = null,
-        Guid? workItemId = null,
-        Guid? agentId = null,
-        int limit = 200,
-        CancellationToken ct = default)
-    {
-        await using var db = await _contextFactory.CreateDbContextAsync(ct);
-        await EnsureSchemaAsync(db, ct);
-
-        IQueryable<MissionOpsEvaluationRunEntity> query = db.EvaluationRuns.AsNoTracking();
-        if (missionId.HasValue && missionId.Value != Guid.Empty)
-            query = query.Where(entity => entity.MissionId == missionId.Value);
-        if (workItemId.HasValue && workItemId.Value != Guid.Empty)
-            query = query.Where(entity => entity.WorkItemId == workItemId.Value);
-        if (agentId.HasValue && agentId.Value != Guid.Empty)
-            query = query.Where(entity => entity.AgentId == agentId.Value);
-
-        var rows = await query
-            .OrderByDescending(entity => entity.CompletedAtUtc)
-            .Take(Math.Max(1, limit))
-            .ToListAsync(ct);
-        rows.Reverse();
-        return rows.Select(MapEvaluationRun).ToList();
     }
 }

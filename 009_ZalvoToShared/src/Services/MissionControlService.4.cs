@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Persistence;
 
 namespace ZalvoTo.Shared.Services;
 
@@ -61,11 +60,11 @@ public sealed partial class MissionControlService
             await EnsureSchemaAsync(context, ct);
             // Mailbox rows are keyed by agent and kind together, so one agent can hold a separate
             // mailbox per kind.
-            var entity = await context.Mailboxes.FirstOrDefaultAsync(item => item.AgentId == mailbox.AgentId && item.AgentKind == mailbox.AgentKind, ct);
+            var entity = await context.Mailbox.FirstOrDefaultAsync(item => item.AgentId == mailbox.AgentId && item.AgentKind == mailbox.AgentKind, ct);
             if (entity is null)
             {
                 entity = new MissionOpsAgentMailboxEntity { AgentId = mailbox.AgentId, AgentKind = mailbox.AgentKind };
-                context.Mailboxes.Add(entity);
+                context.Mailbox.Add(entity);
             }
 
             // Every field is overwritten, so a snapshot replaces the stored mailbox values rather

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Services;
-using ZalvoTo.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 
@@ -112,7 +111,7 @@ public sealed partial class MissionControlService
                 {
                     Id = agent.Id,
                     Name = agent.Name,
-                    Role = agent.Role,
+                    Role = agent.Role.ToString(),
                     Version = agent.Version,
                     Capabilities = agent.Capabilities ?? new List<string>(),
                     Status = agent.Status,
@@ -149,7 +148,7 @@ public sealed partial class MissionControlService
             else
             {
                 row.Name = agent.Name;
-                row.Role = agent.Role;
+                row.Role = agent.Role.ToString();
                 row.Version = agent.Version;
                 // A null capability list is stored as empty so the column never holds null.
                 row.Capabilities = agent.Capabilities ?? new List<string>();

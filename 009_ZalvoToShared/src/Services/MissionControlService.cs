@@ -366,7 +366,7 @@ public sealed partial class MissionControlService
         // The connection is opened here only if EF Core has not already opened it, and it is
         // closed again only in that case. This avoids closing a connection that the context, or a
         // surrounding transaction, still relies on.
-        var shouldClose = connection.State != System.Data.ConnectionState.Open;
+        var shouldClose = connection.State != global::System.Data.ConnectionState.Open;
         if (shouldClose)
             await connection.OpenAsync(ct);
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using ZalvoTo.Core.Services;
-using ZalvoTo.Kernel.Models;
 
 namespace ZalvoTo.Shared.Services;
 

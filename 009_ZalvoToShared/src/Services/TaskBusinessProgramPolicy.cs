@@ -1,4 +1,3 @@
-using ZalvoTo.Shared.Data;
 using System.Text.RegularExpressions;
 
 namespace ZalvoTo.Shared.Services;
@@ -74,7 +73,7 @@ public static class TaskBusinessProgramPolicy
             var ids = p.Blocks.Select(block => block.Id).ToHashSet();
             foreach (var s in steps)
                 foreach (var prior in s.After.Where(ids.Contains))
-                    p.Edges.Add(new TaskBusinessProgramEdge(prior, s.Id));
+                    p.Edges.Add(new TaskBusinessProgramEdge(prior, s.Id, "flow"));
         }
         Validate(p, rootId);
         return p;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using ZalvoTo.Shared.Data;
 
 namespace ZalvoTo.Shared.Services;
 

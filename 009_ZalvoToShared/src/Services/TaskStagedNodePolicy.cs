@@ -55,7 +55,7 @@ public sealed record TaskStagedReviewedOwner(Guid CanvasId,Guid TaskId,Guid RunI
 public sealed record TaskStagedReviewedTextSide(string State,int? Bytes,string Hash,string Text);
 public sealed record TaskStagedReviewedTextFile(string Basis,TaskStagedReviewedOwner Owner,string ReviewToken,string Path,TaskStagedReviewedTextSide Before,TaskStagedReviewedTextSide After);
 /// <summary>Bounded, exact complete-text previews for a staged review.</summary>
-public static class TaskStagedReviewedText
+public static partial class TaskStagedReviewedText
 {
  public const int MaxTextBytes=131_072;
  /// <summary>

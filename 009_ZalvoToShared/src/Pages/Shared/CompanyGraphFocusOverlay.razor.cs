@@ -734,12 +734,11 @@ public class CompanyGraphFocusOverlay : ComponentBase, IDisposable
         // send the same instruction twice.
         var normalizedInstruction = followUpInstruction.Trim();
         followUpInstruction = string.Empty;
-        // open: true is passed with the submit, the same flag name the binding service takes for
-        // this call.
+        // runImmediately: true queues the task and starts it at once.
         await CompanyBinding.SubmitFollowUpTaskAsync(
             model.RootNode,
             normalizedInstruction,
-            open: true);
+            runImmediately: true);
     }
 
     /// <summary>

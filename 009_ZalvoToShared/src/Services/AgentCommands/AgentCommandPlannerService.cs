@@ -1,6 +1,5 @@
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Services.CodeNotes;
-using ZalvoTo.Shared.Services.Canvas;
 
 namespace ZalvoTo.Shared.Services.AgentCommands;
 

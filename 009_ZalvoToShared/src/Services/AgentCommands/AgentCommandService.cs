@@ -238,7 +238,6 @@ public sealed class AgentCommandService
         // The memo body is rebuilt from the merged values rather than edited in place. Any text
         // outside the known sections is therefore replaced.
         after.Response = BuildMemoBody(objective, constraints, mode, requestedRole, plannerSummary, plannedSkills, plannedTools, plannedConcepts);
-        after.UpdatedAt = DateTime.UtcNow;
         after.IsLoading = false;
         after.Metadata ??= new Dictionary<string, string>(StringComparer.Ordinal);
         after.Metadata["SemanticType"] = "AgentCommand";
@@ -281,6 +280,7 @@ public sealed class AgentCommandService
             return false;
         }
 
+        after.UpdatedAt = DateTime.UtcNow;
         return _codeMaster.ReplaceNode(after);
     }
 

@@ -23,13 +23,11 @@ public static class CanvasBusinessWorkflowLayout
         // existing records are dropped.
         var ids = plan.Changes.Where(c => c.Operation == "add").Select(c => c.Key)
             .Concat(plan.Work.Select(w => w.Key)).ToHashSet(StringComparer.Ordinal);
+        string[] After(IEnumerable<string> sources) => sources.Where(ids.Contains).Distinct().ToArray();
         IEnumerable<CanvasBusinessWorkflowNode> changes = plan.Changes.Where(c => c.Operation == "add")
-            .Select(c => new CanvasBusinessWorkflowNode(c.Key, c.Kind.ToString(), c.Name, c.Content.Length,
-                plan.Dependencies.Where(d => d.Target == c.Key && ids.Contains(d.Source)).Select(d => d.Source).Distinct().ToArray()));
-        IEnumerable<CanvasBusinessWorkflowNode> work = plan.Work.Select(w => new CanvasBusinessWorkflowNode(w.Key, w.Kind,
-            w.Title, w.Description.Length,
-            plan.Dependencies.Where(d => d.Target == w.Key && ids.Contains(d.Source)).Select(d => d.Source).Distinct().ToArray(),
-            Width: Math.Max(taskWidth, 680), Height: taskHeight));
+            .Select(c => new CanvasBusinessWorkflowNode(c.Key, After(c.Sources ?? []), taskWidth, TextHeight(c.Content), "create", c.Area));
+        IEnumerable<CanvasBusinessWorkflowNode> work = plan.Work.Select(w => new CanvasBusinessWorkflowNode(w.Key,
+            After(w.After.Concat(w.Sources ?? [])), Math.Max(taskWidth, 680), taskHeight, "execute", w.Area));
         return changes.Concat(work).ToArray();
     }
 

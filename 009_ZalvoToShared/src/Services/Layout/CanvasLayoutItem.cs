@@ -1,6 +1,5 @@
 using System.Text.Json;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Kernel.Records;
 
 namespace ZalvoTo.Shared.Services.Layout;
 

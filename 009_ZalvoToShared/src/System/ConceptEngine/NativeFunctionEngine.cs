@@ -68,7 +68,7 @@ namespace ZalvoTo.Shared.System.ConceptEngine
                 if (result is not decimal value)
                     return;
                 object stored = leftIsInt && rightIsInt && value == decimal.Truncate(value) && value >= int.MinValue && value <= int.MaxValue
-                    ? (int)value
+                    ? (object)(int)value
                     : (double)value;
                 memory.SetVariable(args[2], 0, stored);
             });

@@ -42,7 +42,7 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
         }
 
         var search = new Search(this, neighbours, BreadthFirstOrder(neighbours));
-        if (!search.Place())
+        if (!search.Run())
         {
             return null;
         }
@@ -134,10 +134,37 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
         List<TRoom> order
     )
     {
+        private const int RestartAfter = 5;
+
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
         private int _iterations;
+        private int _attemptIterations;
+        private bool _stopped;
+        private bool _abandoned;
 
         public Dictionary<TRoom, Box> Placed { get; } = new();
+
+        // A search that has spent its share of tries is started again from nothing with other
+        // random choices, as long as the configured limits allow; one that tried everything
+        // without being cut short proves that no layout exists.
+        public bool Run()
+        {
+            while (true)
+            {
+                Placed.Clear();
+                _attemptIterations = 0;
+                _abandoned = false;
+                if (Place())
+                {
+                    return true;
+                }
+
+                if (_stopped || !_abandoned)
+                {
+                    return false;
+                }
+            }
+        }
 
         public bool Place()
         {
@@ -197,8 +224,10 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
         private bool LimitReached()
         {
             var configuration = generator._configuration;
-            return ++_iterations > (configuration.EarlyStopIfIterationsExceeded ?? int.MaxValue) ||
+            _stopped = ++_iterations > (configuration.EarlyStopIfIterationsExceeded ?? int.MaxValue) ||
                 (configuration.EarlyStopIfTimeExceeded is { } limit && _stopwatch.Elapsed > limit);
+            _abandoned = ++_attemptIterations > RestartAfter * order.Count;
+            return _stopped || _abandoned;
         }
 
         private List<Box> Candidates(TRoom room, RoomTemplateGrid2D template)

@@ -1,0 +1,129 @@
+// Stand-in for an LLM provider, which cannot be had here: the plain-text answer. It is composed
+// from the words of the prompt itself: the sentences of the last user message are ranked by how
+// many of its most frequent content words they hold, and the answer is a summary of the best, an
+// outline of the key points and the terms that came up most. The same prompt always gives the same
+// answer.
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace Llm;
+
+public sealed partial class PromptText
+{
+    private static readonly HashSet<string> StopWords = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "the", "a", "an", "and", "or", "but", "if", "then", "of", "to", "in", "on", "at", "for", "with", "by", "from",
+        "as", "is", "are", "was", "were", "be", "been", "it", "its", "this", "that", "these", "those", "there", "here",
+        "i", "you", "he", "she", "we", "they", "me", "my", "your", "our", "their", "them", "us", "do", "does", "did",
+        "not", "no", "yes", "can", "could", "should", "would", "will", "shall", "may", "might", "must", "have", "has",
+        "had", "so", "than", "too", "very", "just", "also", "into", "about", "over", "under", "what", "which", "who",
+        "whom", "when", "where", "why", "how", "all", "any", "each", "every", "some", "such", "only", "own", "same",
+        "other", "more", "most", "please", "using", "use", "make", "give", "write", "return", "json", "reply", "want",
+        "need", "like", "explain", "summarize", "describe", "list", "tell", "get", "let", "know", "think", "i'm", "it's", "don't", "via", "per", "etc", "one", "two"
+    };
+
+    public PromptText(string text)
+    {
+        Text = (text ?? string.Empty).Trim();
+        var all = SentenceSplit().Split(Text)
+            .Select(s => LeadingLabel().Replace(s.Trim(' ', '\t', '-', '*', '#', '>'), ""))
+            .Where(s => s.Length > 0)
+            .ToList();
+        // Code fences, labels such as "Goal (DATA):" and directions about the JSON to return are
+        // no content; they stay only when nothing else is left.
+        var content = all.Where(s => !s.StartsWith("```", StringComparison.Ordinal) && !s.EndsWith(':') &&
+                                     !JsonWord().IsMatch(s) && WordPattern().Matches(s).Count >= 2).ToList();
+        Sentences = content.Count > 0 ? content : all;
+        Keywords = WordPattern().Matches(Text)
+            .Select(m => m.Value)
+            .Where(w => w.Length > 2 && !StopWords.Contains(w) && !w.All(char.IsDigit))
+            .GroupBy(w => w.ToLowerInvariant())
+            .Select(g => (Word: g.First(), Count: g.Count(), First: Text.IndexOf(g.First(), StringComparison.Ordinal)))
+            .OrderByDescending(g => g.Count).ThenBy(g => g.First)
+            .Select(g => g.Word)
+            .Take(8)
+            .ToList();
+    }
+
+    public string Text { get; }
+
+    public IReadOnlyList<string> Sentences { get; }
+
+    /// <summary>The most frequent content words, most frequent first (ties in order of appearance).</summary>
+    public IReadOnlyList<string> Keywords { get; }
+
+    /// <summary>Sentences holding the most keywords first; ties keep their order in the text.</summary>
+    public IReadOnlyList<string> RankedSentences => Sentences
+        .Select((s, i) => (s, i, Score: Keywords.Count(k => s.Contains(k, StringComparison.OrdinalIgnoreCase))))
+        .OrderByDescending(x => x.Score).ThenBy(x => x.i)
+        .Select(x => x.s)
+        .ToList();
+
+    /// <summary>A short title: the leading keywords, or the first words of the text.</summary>
+    public string Title()
+    {
+        if (Keywords.Count > 0)
+            return Capitalize(string.Join(' ', Keywords.Take(4)));
+        return Capitalize(Clip(Text, 60));
+    }
+
+    /// <summary>The best sentence, clipped to <paramref name="max"/> characters.</summary>
+    public string Summary(int max = 240) => Capitalize(Clip(RankedSentences.FirstOrDefault() ?? Text, max));
+
+    /// <summary>The n-th point of the text (wrapping round), for filling list items.</summary>
+    public string Point(int index)
+    {
+        var ranked = RankedSentences;
+        if (ranked.Count == 0)
+            return Keywords.Count > 0 ? Keywords[index % Keywords.Count] : "";
+        return Capitalize(Clip(ranked[index % ranked.Count], 200));
+    }
+
+    public string Compose()
+    {
+        if (Text.Length == 0)
+            return "The message was empty, so there is nothing to answer yet.";
+        var answer = new StringBuilder();
+        answer.Append("## ").AppendLine(Title()).AppendLine();
+        answer.AppendLine(Summary(400)).AppendLine();
+        var points = RankedSentences.Skip(1).Take(4).ToList();
+        if (points.Count > 0)
+        {
+            answer.AppendLine("Key points:");
+            foreach (var point in points)
+                answer.Append("- ").AppendLine(Capitalize(Clip(point, 200)));
+            answer.AppendLine();
+        }
+
+        if (Keywords.Count > 0)
+            answer.Append("Main terms: ").AppendLine(string.Join(", ", Keywords.Take(6)));
+        return answer.ToString().TrimEnd();
+    }
+
+    public static string Clip(string text, int max)
+    {
+        var flat = Whitespace().Replace(text ?? "", " ").Trim();
+        if (flat.Length <= max)
+            return flat;
+        var cut = flat.LastIndexOf(' ', Math.Max(0, max - 1));
+        return (cut > max / 2 ? flat[..cut] : flat[..(max - 1)]) + "…";
+    }
+
+    private static string Capitalize(string text) => text.Length == 0 ? text : char.ToUpperInvariant(text[0]) + text[1..];
+
+    [GeneratedRegex(@"(?<=[.!?])\s+|\r?\n+")]
+    private static partial Regex SentenceSplit();
+
+    [GeneratedRegex(@"[\p{L}][\p{L}\p{Nd}'-]*")]
+    private static partial Regex WordPattern();
+
+    // A short lead-in such as "Summarize:" or "Note 2:" before the text itself.
+    [GeneratedRegex(@"^[\p{L}\p{Nd} ]{1,24}:\s+(?=\S)")]
+    private static partial Regex LeadingLabel();
+
+    [GeneratedRegex(@"\bJSON\b", RegexOptions.IgnoreCase)]
+    private static partial Regex JsonWord();
+
+    [GeneratedRegex(@"\s+")]
+    private static partial Regex Whitespace();
+}
