@@ -38,7 +38,7 @@ public sealed class PlanMasterAgentPlugin : IAgentPlugin
     {
         if (_mindMapService is not null && _planMasterService is not null)
         {
-            return PlanMasterTools.CreateForPlanMaster(_mindMapService, _planMasterService);
+            return AgentPlanExecutionTools.CreateForPlanMaster(_mindMapService, _planMasterService);
         }
 
         return Array.Empty<IAgentTool>();

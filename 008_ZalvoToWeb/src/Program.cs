@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Services.ConceptRuntime;
@@ -22,6 +23,8 @@ services.AddScoped<IAuthService, LocalAuthService>();
 services.AddScoped<IBridgeService>(sp => new HostedOptInBridgeService(sp.GetRequiredService<IJSRuntime>(), config["Bridge:Url"]));
 services.AddScoped<LocalFileService>();
 services.AddScoped<BrowserLocalDatabaseService>();
+services.AddDbContextFactory<LocalDbContext>(options => options.UseSqlite("Data Source=knowledge.db"));
+services.AddScoped<LocalDatabaseService>();
 services.AddScoped<IDatabaseService>(sp => sp.GetRequiredService<BrowserLocalDatabaseService>());
 services.AddScoped<IWorkspaceService, WebWorkspaceService>();
 services.AddScoped<IWindowService, WebWindowService>();
@@ -46,5 +49,22 @@ services.AddScoped<SessionStatePersistenceService>();
 services.AddScoped<LaunchLeadCaptureService>();
 services.AddScoped<PointSimulationService>();
 services.AddScoped<ExecutionViewStateService>();
+services.AddSingleton<AgentRuntimeSettingsStore>();
+services.AddScoped<RuntimeSettingsPersistenceService>();
+services.AddScoped<CalsaVexService>();
+services.AddScoped<GatewayAIClient>();
+services.AddScoped<PointQuoteService>();
+services.AddScoped<ProductionPaneSession>();
+
+// Agents, missions and the CompanyCore cockpit.
+services.AddScoped(sp => new BridgePageAuthentication(sp.GetRequiredService<HttpClient>(), config["Bridge:Url"]));
+services.AddScoped<ZalvoTo.Shared.Services.CompanyCore.CompanyCoreBridgeClient>();
+services.AddScoped<ZalvoTo.Shared.Services.CompanyCore.CompanyGraphOverlayService>();
+services.AddScoped<ZalvoTo.Shared.Services.CompanyCore.CompanyGraphProjectionService>();
+services.AddScoped<MissionStructuredTaskService>();
+services.AddScoped<RoleCatalogService>();
+services.AddScoped<RemoteFleetCanvasService>();
+services.AddScoped<IVectorStore, WebVectorStore>();
+services.AddScoped<LocalRagService>();
 
 await builder.Build().RunAsync();

@@ -3,10 +3,7 @@ using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Shared.Services;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Shared.Components.Canvas;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Services.Authentication;
-using ZalvoTo.Shared.Services.Gallery;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -60,7 +57,7 @@ namespace ZalvoTo.Shared.Layout
                         canUseLocalProjects = storageStatus.CanUseLocalProjects,
                         canUseCloudProjects = storageStatus.CanUseCloudProjects
                     });
-                await OpenProjectGalleryOnStartupIfEnabledAsync();
+                await MaybeOpenProjectPopupOnStartupAsync();
 
                 var boardIdToLoad = await SessionStatePersistence.LoadLastActiveBoardIdAsync();
                 if (boardIdToLoad.HasValue)
@@ -208,7 +205,7 @@ namespace ZalvoTo.Shared.Layout
                         // board stays open instead of causing a search.
                         if (!MapStateService.AllNodes.Any() && availableBoards.Count > 1)
                         {
-                            var fallbackBoard = await FindFirstNonEmptyBoardAsync(availableBoards, targetBoardId);
+                            var fallbackBoard = await FindFallbackBoardWithNodesAsync(availableBoards, targetBoardId);
                             if (fallbackBoard != null)
                             {
                                 await LogToConsole($"[MainLayout] Last active board was empty. Falling back to non-empty board: {fallbackBoard.Id}");
@@ -272,7 +269,7 @@ namespace ZalvoTo.Shared.Layout
                 // list are refreshed so tab restore uses the mode now in effect.
                 if (!MapStateService.AllNodes.Any())
                 {
-                    if (await TryRecoverHostedCloudBoardAsync(storageStatus, boardIdToLoad))
+                    if (await EnsureHostedBoardPreferenceIfCloudAccessibleAsync(storageStatus, boardIdToLoad))
                     {
                         storageStatus = await ProjectStorageSelectionService.GetStatusAsync();
                         availableBoards = await ProjectStorageSelectionService.GetBoardsAsync(storageStatus.CurrentMode);

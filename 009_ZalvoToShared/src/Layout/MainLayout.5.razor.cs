@@ -9,13 +9,8 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Models.Outlines;
-using ZalvoTo.Services;
-using ZalvoTo.Services.UIComponents;
-using ZalvoTo.Shared.Authentication;
 using ZalvoTo.Shared.Models;
 using ZalvoTo.Shared.Services;
-using ZalvoTo.Shared.State;
 
 namespace ZalvoTo.Shared.Layout
 {

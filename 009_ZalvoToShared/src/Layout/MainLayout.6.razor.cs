@@ -23,7 +23,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         isProfileMenuOpen = false;
         _isCreditMenuOpen = false;
         await InvokeAsync(StateHasChanged);
-        NavManager.NavigateTo("/login", forceLoad: false, replaceHistory: false);
+        NavManager.NavigateTo("/login", forceLoad: false, replace: false);
     }
 
     private async Task HandleBrowserDocumentVisibilityChanged(bool isVisible, string? eventAtUtc)
@@ -200,7 +200,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         }
         // Creative mode needs the purpose set on the current canvas; failure means the canvas
         // changed.
-        if (action.Mode == VelleLinInputMode.Creative
+        if (action.Mode == GlobalAiInputMode.Text
             && !MapStateService.TrySetCreativeStudioPurpose(action.Purpose))
         {
             _marketingNavigationError = MarketingText(

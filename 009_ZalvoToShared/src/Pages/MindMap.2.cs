@@ -22,14 +22,6 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
     /// </summary>
     private List<NodeModel> _cachedNodes = new(); // Cache for JS interop compatibility
 
-    // Inject JSRuntime
-    [Inject] public IJSRuntime JS { get; set; }
-    [Inject] public MindMapStateService StateService { get; set; }
-    [Inject] public PluginManager PluginManager { get; set; }
-    [Inject] public TextChunkService TextChunkService { get; set; } // Inject TextChunkService
-    [Inject] public IServiceProvider Services { get; set; }
-    [Inject] public CompanyNodeBindingService CompanyNodeBinding { get; set; }
-
     /// <summary>
     /// Nothing happens when the Id is malformed or unknown. The copy gets a new Id and is shifted
     /// by +50 on X and -50 on Y so it does not sit exactly on the original. For example, a node at

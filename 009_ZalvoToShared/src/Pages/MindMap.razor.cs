@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Helpers;
 using ZalvoTo.Shared.Services;
 
 namespace ZalvoTo.Shared.Pages;
@@ -22,7 +21,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
         // compares against it, so a newer board load makes this one stop at its next checkpoint
         // instead of drawing into the canvas the newer load owns.
         var loadVersion = Interlocked.Increment(ref _boardLoadRenderVersion);
-        var totalStopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var totalStopwatch = global::System.Diagnostics.Stopwatch.StartNew();
         long jsTransferElapsedMs = 0;
 
         Console.WriteLine($"[OnBoardLoadedHandler] Board loaded: {board?.Title}, Nodes: {boardNodeCount}, Version: {loadVersion}");
@@ -175,7 +174,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
 
             if (board?.Nodes != null && board.Nodes.Count > 0)
             {
-                var jsAddStopwatch = System.Diagnostics.Stopwatch.StartNew();
+                var jsAddStopwatch = global::System.Diagnostics.Stopwatch.StartNew();
                 Console.WriteLine($"[OnBoardLoadedHandler] Adding {board.Nodes.Count} nodes directly to JS...");
                 // Nodes on the upper layer are added to renderedNodeIds before any transfer, so
                 // the set already names them while batches are still in flight.
@@ -231,7 +230,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
 
                     var chunk = ConvertNodesToJsObjects(batch);
 
-                    var chunkStopwatch = System.Diagnostics.Stopwatch.StartNew();
+                    var chunkStopwatch = global::System.Diagnostics.Stopwatch.StartNew();
                     try
                     {
                         // A failed batch is only logged; the loop continues and its count is still
@@ -434,7 +433,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
         {
             // 100 MB limit
             await using var stream = await streamRef.OpenReadStreamAsync(100 * 1024 * 1024);
-            using var reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8);
+            using var reader = new global::System.IO.StreamReader(stream, global::System.Text.Encoding.UTF8);
 
             // Efficiently read all text
             string fullContent = await reader.ReadToEndAsync();
@@ -516,7 +515,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
         if (files == null || files.Length == 0) return;
 
         Console.WriteLine($"[C#] 📥 Batch processing {files.Length} text files...");
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var stopwatch = global::System.Diagnostics.Stopwatch.StartNew();
 
         // Phase 1: Read all files in parallel
         var readTasks = files.Select(async fileDto =>
@@ -524,7 +523,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
             try
             {
                 await using var stream = await fileDto.StreamRef.OpenReadStreamAsync(100 * 1024 * 1024);
-                using var reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8);
+                using var reader = new global::System.IO.StreamReader(stream, global::System.Text.Encoding.UTF8);
                 string fullContent = await reader.ReadToEndAsync();
                 
                 // Prepare preview
@@ -580,7 +579,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
             try
             {
                 // Serialize to JSON string first to avoid marshalling issues
-                var jsonData = System.Text.Json.JsonSerializer.Serialize(
+                var jsonData = global::System.Text.Json.JsonSerializer.Serialize(
                     jsUpdates.Select(x => new { nodeId = x.NodeId, preview = x.Preview }).ToArray()
                 );
                 

@@ -157,7 +157,7 @@ namespace ZalvoTo.Shared.Pages
                 {
                     foreach (var node in nodes)
                         renderedNodeIds.Add(node.Id);
-                    _cachedNodes = StateService.AllNodes;
+                    _cachedNodes = StateService.AllNodes.ToList();
                 });
                 // The result or the error is written only if the view owner did not change during
                 // the await.
@@ -664,7 +664,7 @@ namespace ZalvoTo.Shared.Pages
 
         protected override void OnInitialized()
         {
-            _cachedNodes = StateService.AllNodes;
+            _cachedNodes = StateService.AllNodes.ToList();
             StateService.OnChange += OnStateChange;
             StateService.OnNodeStatesSyncRequested += OnNodeStatesSyncRequested;
             StateService.OnNodeStatesImmediateSyncRequested += OnNodeStatesImmediateSyncRequested;

@@ -16,7 +16,16 @@ public enum AgentFleetState
     Paused,
     Completed,
     Failed,
-    Stopped
+    Stopped,
+    Deciding,
+    Acting,
+    AwaitingApproval,
+    Learning,
+    Executing,
+    Error,
+    RunningTool,
+    Waiting,
+    Scheduled
 }
 
 public enum AgentFleetMissionState
@@ -39,5 +48,7 @@ public enum AgentFleetWorkItemState
     Completed,
     Failed,
     Stopped,
-    Archived
+    Archived,
+    WaitingApproval,
+    Blocked
 }

@@ -71,7 +71,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
     /// This is the mutable state kept for one agent. It is meant to be changed only while holding
     /// the service lock.
     /// </summary>
-    private sealed class ManagedAgentRecord
+    private sealed partial class ManagedAgentRecord
     {
         public Guid Id { get; init; }
         public int Sequence { get; set; }
@@ -135,7 +135,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
         public decimal EstimatedCostUsd { get; set; }
     }
 
-    private sealed class AgentDevelopmentWorkspace(
+    private sealed partial class AgentDevelopmentWorkspace(
         string agentHome,
         string programRoot,
         string notesRoot,

@@ -114,7 +114,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
 
         // Returning to a visible tab forces mailbox hydration, so work that arrived while the tab
         // was hidden is picked up without waiting for the normal hydration interval.
-        await TriggerSchedulerAsync(forceMailboxHydration: true, ct: ct);
+        await TriggerSchedulerAsync(forceHydrate: true, ct: ct);
     }
 
     public bool HasState

@@ -519,6 +519,17 @@ public partial class CodeMasterStateService
         // Ties in score are broken by clusterId with ordinal comparison, so the output order is
         // stable.
         return clusters.Values
+            .Select(item => new
+            {
+                clusterId = item.Scope,
+                score = item.Files.Count + item.KeySymbols.Count + item.Snippets.Count + item.RecentChanges.Count * 2,
+                files = item.Files.Take(20).ToList(),
+                keySymbols = item.KeySymbols.Take(12).ToList(),
+                keywords = item.Keywords.Take(12).ToList(),
+                languages = item.Languages.ToList(),
+                recentChanges = item.RecentChanges,
+                snippets = item.Snippets
+            })
             .OrderByDescending(item => item.score)
             .ThenBy(item => item.clusterId, StringComparer.Ordinal)
             .Take(clusterLimit)

@@ -55,11 +55,11 @@ namespace ZalvoTo.Shared.Services
             return string.Equals(leftJson, rightJson, StringComparison.Ordinal);
         }
 
-        private static List<(string Category, string Title, string[] Lenses, string Intent)> BuildInsightBundleSpecs(string level)
+        private static List<(string BundleKey, string BundleLabel, string[] CardTypes, string Guidance)> BuildInsightBundleSpecs(string level)
         {
             // The level is accepted but unused; every level gets the same five bundles.
             _ = level;
-            return new List<(string Category, string Title, string[] Lenses, string Intent)>
+            return new List<(string BundleKey, string BundleLabel, string[] CardTypes, string Guidance)>
             {
                 (
                     "architecture",

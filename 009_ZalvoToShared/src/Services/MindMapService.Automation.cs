@@ -109,7 +109,7 @@ namespace ZalvoTo.Shared.Services
                     throw new InvalidOperationException("The request allowance changed during save.");
                 root.Metadata["TaskRequestAllowanceV1"] = "true";
                 root.Metadata["TaskRequestUsageV1"] = raw;
-                ReplaceNodeSnapshotWithoutUndo(root, notify: false, persist: true, requiresVisualSave: true);
+                ReplaceNodeSnapshotWithoutUndo(root, false, true);
             })) throw new OperationCanceledException(ct);
             await CheckpointIndependentExecutionAsync(ct);
         }
@@ -392,7 +392,7 @@ namespace ZalvoTo.Shared.Services
                 owner.Metadata["AutomationLastRunStatusLabel"] = "Review request allowance";
                 owner.Metadata["AutomationLastRunError"] = TaskRequestUsagePolicy.Message(run.RequestAllowanceBoundary);
                 owner.Metadata["CanvasDirectorStatus"] = "waiting-user";
-                ReplaceNodeSnapshotWithoutUndo(owner, notify: true, persist: true, requiresVisualSave: true);
+                ReplaceNodeSnapshotWithoutUndo(owner, true, true);
             });
         }
 

@@ -73,7 +73,7 @@ public partial class MindMapStateService : IMindMapService
         // Teams from the plan replace stored definitions that have the same key. Areas without a
         // definition get the fallback.
         foreach (var item in preview.Plan.Teams) prior[item.Key] = item;
-        return System.Text.Json.JsonSerializer.Serialize(nodes
+        return global::System.Text.Json.JsonSerializer.Serialize(nodes
             .Select(n => Layout.CanvasCompanyLayout.Area(LayoutItem(n)))
             .Concat(preview.Plan.TeamAssignments.Select(a => a.Team))
             .Distinct().ToArray().Select(a => prior.GetValueOrDefault(a) ?? CanvasCompanyTeams.Fallback(a)),
@@ -112,7 +112,7 @@ public partial class MindMapStateService : IMindMapService
     /// and not on enumeration order.
     /// </summary>
     private static string CompanyTeamDefinitionStamp(IEnumerable<CanvasCompanyTeamView> teams)
-        => CanvasBusinessPolicy.Hash(System.Text.Json.JsonSerializer.Serialize(teams.OrderBy(t => t.Key,
+        => CanvasBusinessPolicy.Hash(global::System.Text.Json.JsonSerializer.Serialize(teams.OrderBy(t => t.Key,
             StringComparer.Ordinal).Select(t => new { t.Key, t.Title, t.Purpose,
                 Tasks = t.Tasks.Order(), Records = t.Records.Order(),
                 Work = t.CodeProjects.Order(StringComparer.Ordinal) }), CanvasWorkspaceRevisionPolicy.Json));
@@ -194,8 +194,8 @@ public partial class MindMapStateService : IMindMapService
     /// </summary>
     private static DateTimeOffset CompletedResultTime(NodeModel node)
         => DateTimeOffset.TryParse(TryGetNodeMetadata(node, "AutomationLastRunAtUtc"),
-            System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed)
+            global::System.Globalization.CultureInfo.InvariantCulture,
+            global::System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed)
             ? parsed
             : new DateTimeOffset(DateTime.SpecifyKind(node.CreatedAt, DateTimeKind.Utc));
 
@@ -207,8 +207,8 @@ public partial class MindMapStateService : IMindMapService
         // return null.
         var fingerprintSource = node.Id.ToString("N") + "\n"
             + TryGetNodeMetadata(node, "AutomationLastRunAtUtc") + "\n" + text;
-        var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-            System.Text.Encoding.UTF8.GetBytes(fingerprintSource))).ToLowerInvariant();
+        var fingerprint = Convert.ToHexString(global::System.Security.Cryptography.SHA256.HashData(
+            global::System.Text.Encoding.UTF8.GetBytes(fingerprintSource))).ToLowerInvariant();
         // The preview clips to 700 characters first, then keeps up to three non-empty lines that
         // don't start with an HTML comment, joined with spaces. The result is clipped again to 180
         // characters.

@@ -3,17 +3,7 @@ using ZalvoTo.Shared.Services.UndoRedo;
 using ZalvoTo.Shared.Services;
 using ZalvoTo.Shared.Services.UndoRedo.Commands;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Utilities;
 using ZalvoTo.Shared.Services.Layout;
-using ZalvoTo.Shared.Services.Prompts;
-using ZalvoTo.Core.Services.AI;
-using ZalvoTo.Core.Services.Review;
-using ZalvoTo.Core.Services.ContextAware;
-using ZalvoTo.Core.Services.MapAgent;
-using ZalvoTo.Core.Services.Network;
-using ZalvoTo.Core.Services.Governance;
-using ZalvoTo.Shared.Services.Shared;
-using ZalvoTo.Core.Services.Local.Management;
 using System.Linq;
 using System;
 using System.Threading.Tasks;
@@ -69,7 +59,7 @@ public partial class MindMapStateService : IMindMapService
                     // target exists when it is applied.
                     AddNodesSyncWithUndo(new[]{card2},"Add information card");
                     ApplyTopologyPlan(topologyPlan);
-                    NotifyStateChanged(hasContentChanges:true);
+                    NotifyStateChanged(true);
                     result=card2.Id;})){throw new OperationCanceledException("The Canvas changed.");}
         return result;
     }
@@ -117,7 +107,7 @@ public partial class MindMapStateService : IMindMapService
         // The need is added only if absent, so repeating this never overwrites an existing need.
         // The change is stored without undo but bumps the revision, so open previews of this
         // question expire.
-        if(!n.Metadata.ContainsKey("CanvasInformationNeedV1")){var need=new CanvasInformationNeed(TaskUserFacing.Name(n.Prompt,"Project information"),"",new[]{"Project information"});n.Metadata["CanvasInformationNeedV1"]=CanvasBusinessInformation.Encode(need);n.Metadata["CanvasInformationOwnerClassificationV1"]="user-classified-as-information";ReplaceNodeSnapshotWithoutUndo(n,propertyChange:true,bumpRevision:true,automationProgress:true);}})){
+        if(!n.Metadata.ContainsKey("CanvasInformationNeedV1")){var need=new CanvasInformationNeed(TaskUserFacing.Name(n.Prompt,"Project information"),"",new[]{"Project information"});n.Metadata["CanvasInformationNeedV1"]=CanvasBusinessInformation.Encode(need);n.Metadata["CanvasInformationOwnerClassificationV1"]="user-classified-as-information";ReplaceNodeSnapshotWithoutUndo(n,true,true);}})){
             throw new OperationCanceledException("The Canvas changed.");
         }
         OpenCanvasInformation(reviewId);

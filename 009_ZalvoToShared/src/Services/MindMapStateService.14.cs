@@ -2,8 +2,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Kernel.Runtime;
-using ZalvoTo.Shared.Services.CodexExecution;
 using ZalvoTo.Kernel;
 using ZalvoTo.Shared.Services.UndoRedo;
 using ZalvoTo.Shared.Services.Layout;

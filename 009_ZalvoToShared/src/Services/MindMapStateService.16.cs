@@ -51,8 +51,8 @@ public partial class MindMapStateService : IMindMapService
             // The started marker is written before the run begins, so a second start is refused
             // even if the run later fails or is canceled.
             current.Metadata[CanvasFollowUpStartedKey] = DateTimeOffset.UtcNow.ToString("O");
-            ReplaceNodeSnapshotWithoutUndo(current, recordActivity: true, knowledgeSourceChanged: true,
-                recomputeWorkState: true);
+            ReplaceNodeSnapshotWithoutUndo(current, true,
+                true);
         });
         // Returning false means the board owner was replaced during the check. Nothing was marked
         // started, so no run begins.

@@ -19,7 +19,6 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using System.Collections.Generic;
-using ZalvoTo.Core.Serialization;
 
 namespace ZalvoTo.Shared.Services;
 

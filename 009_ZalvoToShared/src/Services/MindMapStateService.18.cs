@@ -32,13 +32,13 @@ public partial class MindMapStateService : IMindMapService
         {
             try
             {
-                var metadataIds = System.Text.Json.JsonSerializer.Deserialize<string[]>(metadataJson)
+                var metadataIds = global::System.Text.Json.JsonSerializer.Deserialize<string[]>(metadataJson)
                     ?? Array.Empty<string>();
                 ids.AddRange(metadataIds
                     .Select(value => Guid.TryParse(value, out var id) ? id : Guid.Empty)
                     .Where(id => id != Guid.Empty));
             }
-            catch (System.Text.Json.JsonException)
+            catch (global::System.Text.Json.JsonException)
             {
             }
         }

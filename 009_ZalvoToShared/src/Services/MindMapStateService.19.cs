@@ -3,7 +3,6 @@ using Markdig.Extensions.Tables;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Kernel.Services;
-using ZalvoTo.Shared.QualityHarness;
 using ZalvoTo.Shared.Services.UndoRedo;
 using ZalvoTo.Shared.Services.UndoRedo.Commands;
 using Supabase.Postgrest;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Edgar;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 

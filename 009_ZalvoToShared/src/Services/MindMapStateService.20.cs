@@ -11,9 +11,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Core.Serialization;
 using ZalvoTo.Shared.Services.Layout;
-using ZalvoTo.Shared.Services.ObjectStorage;
 using ZalvoTo.Shared.Services.UndoRedo;
 using ZalvoTo.Shared.Services.UndoRedo.Commands;
 

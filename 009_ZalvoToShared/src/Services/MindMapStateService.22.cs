@@ -1,7 +1,5 @@
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Kernel.Execution.Policies;
-using ZalvoTo.Kernel.Execution.Runners;
 using ZalvoTo.Shared.Models;
 using Microsoft.JSInterop;
 using System.Linq.Expressions;

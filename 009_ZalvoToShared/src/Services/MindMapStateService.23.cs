@@ -15,12 +15,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Kernel.Interfaces;
-using ZalvoTo.Kernel.Modules.BusinessExecutors;
-using ZalvoTo.Kernel.Modules.BusinessExecutors.Approvals;
-using ZalvoTo.Kernel.Plugins.Interfaces;
-using ZalvoTo.Kernel.Services.Interfaces;
-using ZalvoTo.Shared.Data;
 using ZalvoTo.Shared.Models;
 
 namespace ZalvoTo.Shared.Services
@@ -138,7 +132,7 @@ namespace ZalvoTo.Shared.Services
                 target.Metadata["TaskProducedFilesV1"]=JsonSerializer.Serialize(state.Items
                     .Where(i=>i.Status=="ready"&&i.File!=null).Select(i=>i.File),
                         ProductionSpacePolicy.Json);
-                ReplaceNodeSnapshotWithoutUndo(target,recordForUndo:false,syncDatabase:true,force:true);
+                ReplaceNodeSnapshotWithoutUndo(target,true,true);
             }))throw new OperationCanceledException(ct);
             await CheckpointIndependentExecutionAsync(ct);
         }

@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.JSInterop;
-using ZalvoTo.Core.Configuration;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 
@@ -358,7 +357,7 @@ public partial class MindMapStateService : IMindMapService
             TryExecuteBoardOwnerMutation(run.Board, () =>
             {
                 var root = GetNodeClone(rootId); if (root is null) return;
-                root.Metadata["TaskProjectBriefV1"] = json; ReplaceNodeSnapshotWithoutUndo(root, persist: false, notify: true, allowProtected: true);
+                root.Metadata["TaskProjectBriefV1"] = json; ReplaceNodeSnapshotWithoutUndo(root, true, false);
             });
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }

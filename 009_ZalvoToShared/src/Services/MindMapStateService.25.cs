@@ -12,13 +12,8 @@ using System.Text.RegularExpressions;
 using Markdig;
 using System.IO.Compression;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Interfaces;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Docking;
-using ZalvoTo.Core.Layout;
-using ZalvoTo.Core.Serialization;
-using ZalvoTo.Shared.Resources;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -1,10 +1,8 @@
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Client.Storage;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
-using ZalvoTo.Shared.PathHandlers;
 
 namespace ZalvoTo.Shared.Services;
 
@@ -112,7 +110,7 @@ public partial class MindMapStateService : IMindMapService
         if (entry.Bytes > 1_000_000) throw new IOException("The page is too large for this editor.");
         // The decoder throws on invalid UTF-8 instead of substituting characters, so a damaged
         // page cannot be silently rewritten. The page was also already capped at 1,000,000 bytes.
-        var encoding = new System.Text.UTF8Encoding(false, true); var html = encoding.GetString(await VerifyTaskFileAsync(entry, folder, ct));
+        var encoding = new global::System.Text.UTF8Encoding(false, true); var html = encoding.GetString(await VerifyTaskFileAsync(entry, folder, ct));
         // Non-site files are deduplicated by path, keeping the first entry, and then verified, so
         // the edit can only go ahead on an intact file set.
         var keep = GetTaskProducedFiles(root).Concat(GetTaskSubagentFiles(root)).Where(f => !f.Path.StartsWith(TaskProducedFiles.SiteFolder(root) + "/", StringComparison.Ordinal)).GroupBy(f => f.Path).Select(g => g.First()).ToArray();
@@ -130,14 +128,14 @@ public partial class MindMapStateService : IMindMapService
         // The preview has to show exactly the captured HTML. Otherwise the hash given to the user
         // would describe a different page.
         if (preview.Html != source.Html || OutputRevisionGraphStamp(root) != source.Stamp) throw new InvalidOperationException("The site changed. Refresh the preview.");
-        var hash = CanvasImageBatchPolicy.Hash(System.Text.Encoding.UTF8.GetBytes(source.Html));
+        var hash = CanvasImageBatchPolicy.Hash(global::System.Text.Encoding.UTF8.GetBytes(source.Html));
         return new TaskSiteTextSnapshot(root, hash, TaskSiteText.Blocks(source.Html), preview);
     }
     public async Task<TaskSiteTextDraft> ProposeTaskSiteTextAsync(Guid root, string sourceHash, string key, string feedback, CancellationToken ct = default)
     {
         feedback = TaskOutputRevision.Feedback(feedback); var start = await CaptureSiteTextAsync(root, ct); var source = start;
         // The caller's hash ties the proposal to the page the user actually selected from.
-        if (CanvasImageBatchPolicy.Hash(System.Text.Encoding.UTF8.GetBytes(source.Html)) != sourceHash) throw new InvalidOperationException("The page changed since selection. Refresh it first.");
+        if (CanvasImageBatchPolicy.Hash(global::System.Text.Encoding.UTF8.GetBytes(source.Html)) != sourceHash) throw new InvalidOperationException("The page changed since selection. Refresh it first.");
         var block = TaskSiteText.Blocks(source.Html).SingleOrDefault(b => b.Key == key) ?? throw new InvalidOperationException("Select one of this page's editable text blocks.");
         Exception? fail = null;
         var result = await RunOwnedCanvasTaskAsync(root, ct, async token =>
@@ -158,7 +156,7 @@ public partial class MindMapStateService : IMindMapService
                 // changed while waiting for the reply.
                 await CheckSiteTextSourceAsync(source, token);
                 var proposed = TaskSiteText.ReadReply(answer.Text ?? ""); var next = TaskSiteText.Replace(source.Html, block, proposed);
-                if (System.Text.Encoding.UTF8.GetByteCount(next) > 1_000_000) throw new InvalidOperationException("The proposed page exceeds the preview size limit.");
+                if (global::System.Text.Encoding.UTF8.GetByteCount(next) > 1_000_000) throw new InvalidOperationException("The proposed page exceeds the preview size limit.");
                 var draft = new TaskSiteTextDraft(Guid.NewGuid().ToString("N"), root, sourceHash, block, feedback, proposed, next, source.Affected.Select(a => new TaskOutputRevisionStep(a.Id, a.Title, a.Kind, a.Kind == "validate")).ToArray(), TaskProducedFiles.SiteFolder(root) + "/index.html", DateTimeOffset.UtcNow.AddMinutes(15));
                 lock (_siteTextApprovals)
                 {

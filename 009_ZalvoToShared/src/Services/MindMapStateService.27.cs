@@ -16,7 +16,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Kernel;
 
 namespace ZalvoTo.Shared.Services
 {

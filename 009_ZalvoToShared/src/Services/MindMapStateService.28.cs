@@ -1,14 +1,7 @@
-using Edgar.GraphBasedPositioning.Input;
-using Edgar.GraphBasedPositioning.Routing;
-using Edgar.GraphBasedPositioning.Routing.OrthogonalRouting;
-using ZalvoTo.Core.Canvas;
-using ZalvoTo.Core.CanvasLayout;
-using ZalvoTo.Core.Card;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Kernel;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Services.ActionEngine;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
 using System.Collections.Concurrent;

@@ -174,7 +174,7 @@ namespace ZalvoTo.Shared.Services
                     TaskBusinessOutcomePolicy.EntryId(rootId, file.StepId, "artifact", hash),
                     rootId, file.StepId, "artifact",
                     string.IsNullOrWhiteSpace(file.Name) ? file.Path : file.Name,
-                    file.Bytes.ToString(System.Globalization.CultureInfo.InvariantCulture) + " bytes",
+                    file.Bytes.ToString(global::System.Globalization.CultureInfo.InvariantCulture) + " bytes",
                     file.Path + "\nsha256:" + hash, "task-produced-file", recordedAt, MediaGenerationStatusCompleted));
             }
             foreach (var node in children)

@@ -5,9 +5,7 @@ using System.Linq;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Services.AI;
 using System.Web;
-using ZalvoTo.Shared.Services.Logging;
 using System.IO.Compression;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
@@ -16,7 +14,6 @@ using Markdig;
 using CoreModels = ZalvoTo.Core.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using ZalvoTo.Shared.Services.ImageGeneration;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -17,7 +17,7 @@ public partial class MindMapStateService : IMindMapService
     /// Updates a run's status under the runtime gate; a run already in a finished state is left
     /// untouched, so a late caller cannot reopen or overwrite an ended run.
     /// </summary>
-    private async Task SetProgramRunStatusAsync(Guid programRootId, Guid runId, string status, string reason, System.Threading.CancellationToken ct, bool finish = false)
+    private async Task SetProgramRunStatusAsync(Guid programRootId, Guid runId, string status, string reason, global::System.Threading.CancellationToken ct, bool finish = false)
     {
         await _taskBusinessProgramRuntimeGate.WaitAsync(ct);
         try
@@ -87,7 +87,7 @@ public partial class MindMapStateService : IMindMapService
             }
             // No wake is scheduled when nothing is due or while the desktop exit is pending.
             if (due is null || DesktopTaskExitPending) return;
-            wake = new TaskBusinessProgramTimerWake(due.Value, new System.Threading.CancellationTokenSource());
+            wake = new TaskBusinessProgramTimerWake(due.Value, new global::System.Threading.CancellationTokenSource());
             _taskBusinessProgramTimerWakes[programRootId] = wake;
         }
         // Started without awaiting; the wake method catches and logs its own failures.
@@ -180,7 +180,7 @@ public partial class MindMapStateService : IMindMapService
     /// </summary>
     private async Task<TaskCarryPreview?> PrepareTaskCarryoverAsync(
         Guid root, BoardMutationOwner owner, string workspace,
-        System.Threading.CancellationToken ct)
+        global::System.Threading.CancellationToken ct)
     {
         var panel = GetCanvasTaskPanelSnapshot(root) ??
             throw new InvalidOperationException("The source Task was removed.");
@@ -218,18 +218,18 @@ public partial class MindMapStateService : IMindMapService
             if (file.Kind is "document" or "code" or "website")
             {
                 if (bytes.Length > 1_000_000)
-                    throw new System.IO.IOException("A document is too large to reuse safely.");
+                    throw new global::System.IO.IOException("A document is too large to reuse safely.");
                 // A strict decoder, so bytes that are not valid UTF-8 throw instead of being
                 // quietly replaced.
                 var text = new UTF8Encoding(false, true).GetString(bytes);
                 if (ProjectLaunchPolicy.ContainsSecret(text))
-                    throw new System.IO.IOException("A previous document looks like it contains credentials. Remove them before sharing it with another Task.");
+                    throw new global::System.IO.IOException("A previous document looks like it contains credentials. Remove them before sharing it with another Task.");
                 if (file.Kind == "document") excerpt = ProductionSpacePolicy.Clip(text, 880);
             }
             // An image shorter than 33 bytes, or one without the PNG signature, is rejected.
             if (file.Kind == "image" && (bytes.Length < 33 ||
                     !bytes.AsSpan(0, 8).SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 })))
-                throw new System.IO.IOException("A carried image is not the recorded PNG format.");
+                throw new global::System.IO.IOException("A carried image is not the recorded PNG format.");
             // Called only for its check; its result is not used.
             if (file.Kind == "video") TaskVideo.Mime(bytes);
             data.Add(new TaskCarryFile(file, excerpt, null));
@@ -238,23 +238,23 @@ public partial class MindMapStateService : IMindMapService
         // Checks the stamp again after reading the files, so an edit made during the checks cannot
         // slip through.
         if (IsCanvasTaskBusy(root) || CarrySourceStamp(root) != sourceStamp)
-            throw new System.IO.IOException("The previous work changed while checking its files. Refresh before starting.");
+            throw new global::System.IO.IOException("The previous work changed while checking its files. Refresh before starting.");
         return new TaskCarryPreview(root, ProjectLaunchPolicy.WorkspaceToken(workspace), sourceStamp, data);
     }
     /// <summary>
     /// Checks a preview again against the current source before use: the limits, the workspace, the
     /// stamp, and that each file is still produced by that source.
     /// </summary>
-    private async Task VerifyCarryPreviewAsync(TaskCarryPreview preview, BoardMutationOwner owner, string workspace, System.Threading.CancellationToken ct)
+    private async Task VerifyCarryPreviewAsync(TaskCarryPreview preview, BoardMutationOwner owner, string workspace, global::System.Threading.CancellationToken ct)
     {
-        if (preview.SourceRootId == Guid.Empty || preview.Files.Count is < 1 or > DeltaSaveMaxChangedNodes || preview.Files.Sum(file => file.Source.Bytes) > 64_000_000L) throw new System.IO.IOException("Invalid previous output selection.");
+        if (preview.SourceRootId == Guid.Empty || preview.Files.Count is < 1 or > DeltaSaveMaxChangedNodes || preview.Files.Sum(file => file.Source.Bytes) > 64_000_000L) throw new global::System.IO.IOException("Invalid previous output selection.");
         await RequireLaunchWorkspaceAsync(preview.SourceRootId, owner, preview.WorkspaceToken, ct);
         if (IsCanvasTaskBusy(preview.SourceRootId) ||
             CarrySourceStamp(preview.SourceRootId) != preview.SourceStamp)
-            throw new System.IO.IOException("The previous Task changed after review. Prepare the next Task again.");
+            throw new global::System.IO.IOException("The previous Task changed after review. Prepare the next Task again.");
         var isPack = GetNodeClone(preview.SourceRootId)?.Metadata.ContainsKey("CanvasImageBatchV1") == true;
         var packFiles = isPack ? (await PrepareImagePackInputsAsync(preview.SourceRootId, owner, workspace, ct))?.Files ??
-            throw new System.IO.IOException("The image pack is not complete anymore.") : null;
+            throw new global::System.IO.IOException("The image pack is not complete anymore.") : null;
         var available = isPack ? Array.Empty<TaskProducedFile>() : GetTaskProducedFiles(preview.SourceRootId)
             .Concat(GetTaskSubagentFiles(preview.SourceRootId)).ToArray();
         foreach (var file in preview.Files)
@@ -263,17 +263,17 @@ public partial class MindMapStateService : IMindMapService
             // entry and only files still produced by the source.
             if (isPack ? !packFiles!.Contains(file) : file.ImagePack is not null ||
                 !available.Contains(file.Source))
-                throw new System.IO.IOException("A reviewed file is no longer a produced output of the source Task.");
+                throw new global::System.IO.IOException("A reviewed file is no longer a produced output of the source Task.");
             TaskCarryover.ValidateSource(file.Source, preview.SourceRootId, file.ImagePack);
             await ReadCarrySourceBytesAsync(file, workspace, ct);
         }
         await RequireLaunchWorkspaceAsync(preview.SourceRootId, owner, preview.WorkspaceToken, ct);
         if (IsCanvasTaskBusy(preview.SourceRootId) ||
             CarrySourceStamp(preview.SourceRootId) != preview.SourceStamp)
-            throw new System.IO.IOException("The source changed while the files were being checked.");
+            throw new global::System.IO.IOException("The source changed while the files were being checked.");
     }
     private async Task InitializeCarriedInputsAsync(
-        Guid root, TaskCarryPreview? preview, System.Threading.CancellationToken ct)
+        Guid root, TaskCarryPreview? preview, global::System.Threading.CancellationToken ct)
     {
         if (preview is null) return;
         var run = _canvasTaskRunOwner.Value ??
@@ -290,7 +290,7 @@ public partial class MindMapStateService : IMindMapService
         // An existing snapshot is never overwritten; each Task gets exactly one set of carried
         // inputs.
         if (await ReadTaskCheckpointAsync(root, workspace, "previous-files.json", ct) is not null)
-            throw new System.IO.IOException("An input snapshot already exists; it was not replaced.");
+            throw new global::System.IO.IOException("An input snapshot already exists; it was not replaced.");
         foreach (var file in preview.Files)
         {
             var bytes = await ReadCarrySourceBytesAsync(file, workspace, ct);
@@ -316,12 +316,12 @@ public partial class MindMapStateService : IMindMapService
         // raced in.
         if (!await _bridgeService.CreateDirectoryAsync(directory, ct) ||
             await ReadTaskCheckpointAsync(root, workspace, "previous-files.json", ct) is not null)
-            throw new System.IO.IOException("The new input checkpoint could not be created safely.");
+            throw new global::System.IO.IOException("The new input checkpoint could not be created safely.");
         // The file is read back and must match exactly; a failed write or a changed read both
         // count as failure.
         if (!await _bridgeService.WriteFileAsync($"{directory}/previous-files.json", json, ct) ||
             await _bridgeService.ReadFileAsync($"{directory}/previous-files.json", ct) != json)
-            throw new System.IO.IOException("Input snapshot save could not be verified.");
+            throw new global::System.IO.IOException("Input snapshot save could not be verified.");
         EnsureCanvasTaskRunCurrent(ct);
         if (!TryExecuteBoardOwnerMutation(run.Board, () =>
         {
@@ -329,16 +329,16 @@ public partial class MindMapStateService : IMindMapService
             // An existing record means another writer got here first, so the existing record is
             // not replaced.
             if (node.Metadata.ContainsKey("TaskPreviousFilesV1"))
-                throw new System.IO.IOException("The input record changed while saving.");
+                throw new global::System.IO.IOException("The input record changed while saving.");
             node.Metadata["TaskPreviousFilesV1"] = json;
-            ReplaceNodeSnapshotWithoutUndo(node, persist: false, syncCanvas: true, notify: true);
+            ReplaceNodeSnapshotWithoutUndo(node, true, false);
         })) throw new OperationCanceledException(ct);
         // The README is written last, after the metadata commit.
         await WriteNewTaskBytesAsync(root, workspace, TaskProducedFiles.RootFolder(root) + "/inputs/README.md", Encoding.UTF8.GetBytes(TaskCarryover.Report(state)), ct);
     }
     private async Task<string> CurrentOutputHandoffAsync(
         Guid root, BoardMutationOwner owner, string workspace,
-        System.Threading.CancellationToken ct)
+        global::System.Threading.CancellationToken ct)
     {
         var preview = await PrepareTaskCarryoverAsync(root, owner, workspace, ct);
         // Gives an explicit "nothing verified" section so the model does not assume outputs exist.

@@ -215,7 +215,7 @@ public partial class MindMapStateService : IMindMapService
         node.IsLoading = false;
         node.UpdatedAt = DateTime.UtcNow;
         // The prompt state is cleared so no AI request remains queued for this step.
-        ReplaceNodeSnapshotWithoutUndo(node, clearBusinessPromptState: true);
+        ReplaceNodeSnapshotWithoutUndo(node);
         await LogToConsole($"[CanvasTask] External wait is sleeping without an AI request: {nodeId:D}.");
     }
 

@@ -6,7 +6,6 @@ using Markdig;
 using Microsoft.AspNetCore.Components.Forms;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Widgets;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -90,7 +89,7 @@ namespace ZalvoTo.Shared.Services
                 string.IsNullOrWhiteSpace(_canvasTaskRunOwner.Value?.ProductionWorkspace)) return;
             var rootId = TaskRootFor(result);
             var workspace = await RequireTaskFilesWorkspaceAsync(rootId, ct);
-            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            var bytes = global::System.Text.Encoding.UTF8.GetBytes(text);
             var hash = CanvasImageBatchPolicy.Hash(bytes);
             var relative = TaskProducedFiles.RootFolder(rootId) +
                 $"/handoff/{result.Id:N}-{hash[..12]}.md";

@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZalvoTo.Core.Entities;
-using ZalvoTo.Core.Enums;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;

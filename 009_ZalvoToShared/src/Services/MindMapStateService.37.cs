@@ -12,7 +12,6 @@ using Microsoft.JSInterop;
 using Microsoft.Extensions.Logging;
 using System.IO.Compression;
 using UglyToad.PdfPig.DocumentLayoutAnalysis;
-using UglyToad.PdfPig.DocumentLayoutAnalysis.TextLineDetector;
 using System.Threading;
 
 namespace ZalvoTo.Shared.Services;

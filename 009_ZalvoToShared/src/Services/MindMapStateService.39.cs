@@ -2,7 +2,6 @@ using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Services;
 using System.Text.Json;
-using ZalvoTo.Core.ConnectionModels;
 using ZalvoTo.Shared.Models;
 using System.Net.Http.Headers;
 using System.Net.Mail;

@@ -13,7 +13,6 @@ using UglyToad.PdfPig.Annotations;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.PageSegmenter;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.ReadingOrderDetector;
-using UglyToad.PdfPig.DocumentLayoutAnalysis.TextLineDetector;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 
 namespace ZalvoTo.Shared.Services;
@@ -239,7 +238,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         // The workspace token is rechecked after the file read, so text is returned only if the
         // same workspace is still launched.
         await RequireLaunchWorkspaceAsync(root, owner, ProjectLaunchPolicy.WorkspaceToken(workspace), ct);
-        return System.Text.Encoding.UTF8.GetString(text);
+        return global::System.Text.Encoding.UTF8.GetString(text);
     }
 
 private async Task<bool> ApplyAgentRevisionAsync(string previewToken, CancellationToken ct)

@@ -31,7 +31,7 @@ namespace ZalvoTo.Shared.Services
         private async Task SaveTaskValidationCorrectionAsync(TaskValidationCorrectionState state, string previous, CanvasTaskRunOwner run, CancellationToken ct)
         {
             EnsureCanvasTaskRunCurrent(ct);
-            string folder = run.ProductionWorkspace ?? throw new System.IO.IOException("The original Task workspace is unavailable.");
+            string folder = run.ProductionWorkspace ?? throw new global::System.IO.IOException("The original Task workspace is unavailable.");
             await RequireTaskFilesWorkspaceAsync(state.RootId, ct, folder);
             NodeModel root = GetNodeClone(state.RootId) ?? throw new OperationCanceledException(ct);
             // Both the stored correction record and the hashed goal must still match what this
@@ -39,11 +39,11 @@ namespace ZalvoTo.Shared.Services
             // goal.
             if (!string.Equals(root.Metadata.GetValueOrDefault(TaskValidationCorrectionKey), previous, StringComparison.Ordinal) ||
                 CanvasImageBatchPolicy.Hash(ResolveBusinessAutomationInstruction(root)) != state.GoalHash)
-                throw new System.IO.IOException("The Task goal or correction record changed.");
+                throw new global::System.IO.IOException("The Task goal or correction record changed.");
             // The workspace checkpoint must still hold the previous record, so a second run cannot
             // save over a correction that is already in progress.
             if (await ReadTaskCheckpointAsync(state.RootId, folder, TaskValidationCorrectionFile, ct) != previous)
-                throw new System.IO.IOException("The saved correction record differs from this Task. No correction was repeated.");
+                throw new global::System.IO.IOException("The saved correction record differs from this Task. No correction was repeated.");
             string json = JsonSerializer.Serialize(state, ProductionSpacePolicy.Json);
             // Reading the new JSON back before any write rejects a state that could not be loaded
             // later.
@@ -54,14 +54,14 @@ namespace ZalvoTo.Shared.Services
             if (!await _bridgeService.CreateDirectoryAsync(directory, ct) ||
                 !await _bridgeService.WriteFileAsync(directory + "/validation-correction.json", json, ct) ||
                 await _bridgeService.ReadFileAsync(directory + "/validation-correction.json", ct) != json)
-                throw new System.IO.IOException("Could not verify the saved Task correction. No new work was started.");
+                throw new global::System.IO.IOException("Could not verify the saved Task correction. No new work was started.");
             if (!TryExecuteBoardOwnerMutation(run.Board, () =>
             {
                 NodeModel n = GetNodeClone(state.RootId) ?? throw new OperationCanceledException(ct);
                 // The record is checked again inside the mutation because it may have changed
                 // while the file write was awaited.
                 if (!string.Equals(n.Metadata.GetValueOrDefault(TaskValidationCorrectionKey), previous, StringComparison.Ordinal))
-                    throw new System.IO.IOException("The Task correction changed before its canvas record was saved.");
+                    throw new global::System.IO.IOException("The Task correction changed before its canvas record was saved.");
                 n.Metadata[TaskValidationCorrectionKey] = json;
                 // This replaces the node without an undo entry, so a user undo cannot bring back
                 // an older correction record.
@@ -84,12 +84,12 @@ namespace ZalvoTo.Shared.Services
             // The step must have exactly one produced file, a handoff document of 1 to 100000
             // bytes. Take(2) is enough to tell one match from several.
             if (files.Count != 1 || documents.Length != 1 || documents[0].Bytes is < 1 or > 100000)
-                throw new System.IO.IOException("The failed validation has no single bounded saved source draft to correct.");
+                throw new global::System.IO.IOException("The failed validation has no single bounded saved source draft to correct.");
             string folder = await RequireTaskFilesWorkspaceAsync(rootId, ct);
             byte[] bytes = await VerifyTaskFileAsync(documents[0], folder, ct);
             // The strict UTF-8 decoder throws on invalid bytes instead of silently replacing them.
             string text = new UTF8Encoding(false, true).GetString(bytes);
-            if (!string.Equals(text, source.Metadata.GetValueOrDefault("AutomationLastOutput"), StringComparison.Ordinal)) throw new System.IO.IOException("The saved source draft differs from the completed Task step.");
+            if (!string.Equals(text, source.Metadata.GetValueOrDefault("AutomationLastOutput"), StringComparison.Ordinal)) throw new global::System.IO.IOException("The saved source draft differs from the completed Task step.");
             return text;
         }
         /// <summary>
@@ -118,21 +118,21 @@ namespace ZalvoTo.Shared.Services
         private async Task RestoreUnaddedTaskValidationCorrectionGraphAsync(TaskValidationCorrectionState state, NodeModel source, NodeModel failed, NodeModel output, CanvasTaskRunOwner run, CancellationToken ct)
         {
             EnsureCanvasTaskRunCurrent(ct);
-            CanvasTaskPanelSnapshot task = GetCanvasTaskPanelSnapshot(state.RootId) ?? throw new System.IO.IOException("The original Task is unavailable for correction recovery.");
+            CanvasTaskPanelSnapshot task = GetCanvasTaskPanelSnapshot(state.RootId) ?? throw new global::System.IO.IOException("The original Task is unavailable for correction recovery.");
             // Untouched means one create, one validate and one output step, no revise, recheck,
             // stop or review steps, at most 22 steps, and the failed check runs only after the
             // source step. Anything else cannot be rebuilt from saved IDs alone.
             bool untouched = task.Steps.Count <= 22 && task.Steps.Count(step => step.Kind == "create") == 1 && task.Steps.Count(step => step.Kind == "validate") == 1 && task.Steps.Count(step => step.Kind == "output") == 1 && !task.Steps.Any(step => step.Kind is "revise" or "recheck" or "stop" or "review") && task.Steps.Single(step => step.Id == state.FailedCheckId).After is { Count: 1 } after && after[0] == state.SourceId;
             string? status = untouched ? task.Steps.Single(step => step.Id == state.OutputId).Status : null;
             if (!untouched || (status != "blocked" && status != MediaGenerationStatusQueued) || failed.Metadata.GetValueOrDefault("AutomationLastRunSourceMode") != "content-validation" || GetTaskCompletion(state.RootId)?.GoalReviewRequired != true)
-                throw new System.IO.IOException("The untouched Task graph cannot be safely rebuilt from its saved correction IDs.");
+                throw new global::System.IO.IOException("The untouched Task graph cannot be safely rebuilt from its saved correction IDs.");
             if (HasTaskRequestAllowance(state.RootId))
             {
                 TaskRequestUsageState tripleState = (await ReadRequestUsageAsync(state.RootId, run.Board, ct)).Usage;
                 // A resumed correction sends three text requests, so the Task needs no current
                 // denial and at least three unused requests under its newest grant. With a limit
                 // of 10 and 8 attempts, 8 + 3 = 11 > 10, so resuming is refused.
-                if (TaskRequestUsagePolicy.Denial(tripleState, _requestUsageClock.GetUtcNow(), run.RunId) != null || tripleState.Attempts.Count + 3 > tripleState.Grants[tripleState.Grants.Count - 1].RequestLimit) throw new System.IO.IOException("Three remaining text requests are needed to resume the saved correction.");
+                if (TaskRequestUsagePolicy.Denial(tripleState, _requestUsageClock.GetUtcNow(), run.RunId) != null || tripleState.Attempts.Count + 3 > tripleState.Grants[tripleState.Grants.Count - 1].RequestLimit) throw new global::System.IO.IOException("Three remaining text requests are needed to resume the saved correction.");
             }
             List<BusinessAutomationEdge> edges;
             lock (_lock) edges = GetBusinessAutomationEdgesLocked().Where(IsBusinessAutomationFlowEdge).ToList();
@@ -140,7 +140,7 @@ namespace ZalvoTo.Shared.Services
             // If either saved node or the continuation edge already exists, the graph was partly
             // added and must not be rebuilt automatically.
             if (GetNodeClone(state.ReviseId) != null || GetNodeClone(state.RecheckId) != null || edges.Any(edge => edge.Id == state.ContinuationEdgeId))
-                throw new System.IO.IOException("The saved correction graph was partly added. Review it before continuing.");
+                throw new global::System.IO.IOException("The saved correction graph was partly added. Review it before continuing.");
             string sourceKey = state.SourceId.ToString("D"), failedKey = state.FailedCheckId.ToString("D"), outputKey = state.OutputId.ToString("D");
             BusinessAutomationEdge[] oldCheckEdge = edges.Where(edge => string.Equals(edge.FromNodeId, sourceKey, StringComparison.Ordinal) && string.Equals(edge.ToNodeId, failedKey, StringComparison.Ordinal)).Take(2).ToArray();
             BusinessAutomationEdge[] oldDraftEdge = edges.Where(edge => string.Equals(edge.FromNodeId, failedKey, StringComparison.Ordinal) && string.Equals(edge.ToNodeId, outputKey, StringComparison.Ordinal)).Take(2).ToArray();
@@ -148,7 +148,7 @@ namespace ZalvoTo.Shared.Services
             // Exactly one source-to-check edge must exist to move, and at most one check-to-output
             // edge. Flow edges outside this Task plus the three new ones must stay within 96.
             if (oldCheckEdge.Length != 1 || oldDraftEdge.Length > 1 || edges.Count(edge => IsBusinessAutomationFlowEdge(edge) && !taskIds.Contains(edge.FromNodeId) && !taskIds.Contains(edge.ToNodeId)) + 3 > 96)
-                throw new System.IO.IOException("The original Task connections changed or cannot fit a correction.");
+                throw new global::System.IO.IOException("The original Task connections changed or cannot fit a correction.");
             List<NodeModel> added = CreateTextValidationCorrectionNodes(state.RootId, task.Request, failed, output, state.ReviseId, state.RecheckId);
             // Looks in the new nodes first, because they are not yet on the canvas when the pins
             // are checked.
@@ -157,7 +157,7 @@ namespace ZalvoTo.Shared.Services
             {
                 BusinessAutomationPin? result = GetBusinessAutomationPin(CorrectionNode(from), "result", "AutomationOutputPins");
                 BusinessAutomationPin? input = GetBusinessAutomationPin(CorrectionNode(to), "input", "AutomationInputPins");
-                if (result == null || input == null || !BusinessAutomationPinTypesCompatible(result.Type, input.Type)) throw new System.IO.IOException("The saved Task correction no longer has compatible result pins.");
+                if (result == null || input == null || !BusinessAutomationPinTypesCompatible(result.Type, input.Type)) throw new global::System.IO.IOException("The saved Task correction no longer has compatible result pins.");
             }
             string stamp = OutputRevisionGraphStamp(state.RootId);
             if (!TryExecuteBoardOwnerMutation(run.Board, () =>
@@ -167,18 +167,18 @@ namespace ZalvoTo.Shared.Services
                 // have changed during the awaits. The stamp comparison rejects any change to this
                 // Task's graph since the pins were checked.
                 if (OutputRevisionGraphStamp(state.RootId) != stamp || GetNodeClone(state.SourceId) == null || GetNodeClone(state.FailedCheckId) == null || GetNodeClone(state.OutputId) == null || GetNodeClone(state.ReviseId) != null || GetNodeClone(state.RecheckId) != null || GetBusinessAutomationEdgeClone(state.ContinuationEdgeId) != null)
-                    throw new System.IO.IOException("The selected Task graph changed before its correction could be added.");
+                    throw new global::System.IO.IOException("The selected Task graph changed before its correction could be added.");
                 // An edge already joining the saved correction IDs means the correction was partly
                 // applied elsewhere, so adding it again would duplicate work.
                 foreach (var (from, to) in new[] { (sourceKey, reviseId), (failedKey, reviseId), (reviseId, recheckId), (recheckId, outputKey) })
                     if (GetBusinessAutomationEdgesLocked().Any(edge => IsBusinessAutomationFlowEdge(edge) && !taskIds.Contains(edge.FromNodeId) && !taskIds.Contains(edge.ToNodeId) && string.Equals(edge.FromNodeId, from, StringComparison.Ordinal) && string.Equals(edge.ToNodeId, to, StringComparison.Ordinal)))
-                        throw new System.IO.IOException("A completed correction edge appeared outside the recorded pair.");
+                        throw new global::System.IO.IOException("A completed correction edge appeared outside the recorded pair.");
                 BusinessAutomationEdge? oldDraftOutput = oldDraftEdge.Length == 1 ? oldDraftEdge[0] : null;
                 List<NodeModel> clonedNodes = CloneBusinessAutomationNodes(added)!;
                 List<BusinessAutomationEdge> clonedEdges = CloneBusinessAutomationEdges(new[] { new BusinessAutomationEdge { FromNodeId = recheckId, FromPort = "result", ToNodeId = outputKey, ToPort = "input", Kind = BusinessAutomationEdgeKind.CanvasStep } })!;
                 List<BusinessAutomationEdge> movedEdges = CloneBusinessAutomationEdges(new[] { oldCheckEdge[0] })!;
                 if (!SaveBusinessAutomationGraphLocked(new BusinessAutomationGraphSnapshot { Nodes = clonedNodes, Edges = clonedEdges, PositionTEdgeIds = movedEdges }))
-                    throw new System.IO.IOException("Could not prepare the saved correction in memory.");
+                    throw new global::System.IO.IOException("Could not prepare the saved correction in memory.");
                 // The old check-to-output edge keeps its ID, target and position but now starts at
                 // the recheck step, so the output waits for the corrected text.
                 if (oldDraftOutput != null) SaveBusinessAutomationGraphSnapshot(new List<NodeModel>(), new List<BusinessAutomationEdge> { new BusinessAutomationEdge { Id = oldDraftOutput.Id, FromNodeId = recheckId, FromPort = "result", ToNodeId = oldDraftOutput.ToNodeId, ToPort = oldDraftOutput.ToPort, Kind = oldDraftOutput.Kind, PositionT = oldDraftOutput.PositionT } });
@@ -225,13 +225,13 @@ namespace ZalvoTo.Shared.Services
         {
             NodeModel n = GetNodeClone(step) ?? throw new InvalidOperationException("Video step not found.");
             if (TaskRootFor(n) != root) throw new InvalidOperationException("Video belongs to a different Task.");
-            string json = n.Metadata.GetValueOrDefault("TaskVideoProductionV1") ?? throw new System.IO.IOException("The video preparation record is missing.");
+            string json = n.Metadata.GetValueOrDefault("TaskVideoProductionV1") ?? throw new global::System.IO.IOException("The video preparation record is missing.");
             TaskVideoState state = TaskVideo.Read(json, root, step);
             // The state is tied to the workspace and to the input stamp it was made from. A
             // mismatch stops the request instead of sending it again.
-            if (state.WorkspaceToken != ProjectLaunchPolicy.WorkspaceToken(workspace)) throw new System.IO.IOException("The original video workspace changed.");
-            if (state.InputHash != VideoSourceStamp(root, step, false)) throw new System.IO.IOException("The original video instructions or linked inputs changed. No new request was sent.");
-            if (await ReadTaskCheckpointAsync(root, workspace, TaskVideo.Checkpoint(step), ct) != json) throw new System.IO.IOException("The video record differs from its saved checkpoint. No request was repeated.");
+            if (state.WorkspaceToken != ProjectLaunchPolicy.WorkspaceToken(workspace)) throw new global::System.IO.IOException("The original video workspace changed.");
+            if (state.InputHash != VideoSourceStamp(root, step, false)) throw new global::System.IO.IOException("The original video instructions or linked inputs changed. No new request was sent.");
+            if (await ReadTaskCheckpointAsync(root, workspace, TaskVideo.Checkpoint(step), ct) != json) throw new global::System.IO.IOException("The video record differs from its saved checkpoint. No request was repeated.");
             // Every referenced file is verified before the state is used.
             foreach (TaskVideoReference reference in state.References) await VerifyTaskFileAsync(reference.File, workspace, ct);
             return (state, json);
@@ -242,23 +242,23 @@ namespace ZalvoTo.Shared.Services
             // workspace or owner may have changed during the await.
             await RequireLaunchWorkspaceAsync(state.RootId, board, state.WorkspaceToken, ct);
             NodeModel n = GetNodeClone(state.StepId) ?? throw new OperationCanceledException(ct);
-            if (TaskRootFor(n) != state.RootId || n.Metadata.GetValueOrDefault("TaskVideoProductionV1") != previous || state.InputHash != VideoSourceStamp(state.RootId, state.StepId, false)) throw new System.IO.IOException("Video state changed before saving.");
-            if (await ReadTaskCheckpointAsync(state.RootId, workspace, TaskVideo.Checkpoint(state.StepId), ct) != previous) throw new System.IO.IOException("Video checkpoint changed externally.");
+            if (TaskRootFor(n) != state.RootId || n.Metadata.GetValueOrDefault("TaskVideoProductionV1") != previous || state.InputHash != VideoSourceStamp(state.RootId, state.StepId, false)) throw new global::System.IO.IOException("Video state changed before saving.");
+            if (await ReadTaskCheckpointAsync(state.RootId, workspace, TaskVideo.Checkpoint(state.StepId), ct) != previous) throw new global::System.IO.IOException("Video checkpoint changed externally.");
             // The revision is raised before serializing so the saved JSON differs from the
             // previous one even if nothing else changed.
             state.Revision++;
             string json = JsonSerializer.Serialize(state, ProductionSpacePolicy.Json);
             TaskVideo.Read(json, state.RootId, state.StepId);
             string directory = workspace + $"/.vellelin/tasks/{state.RootId:N}";
-            if (!await _bridgeService.CreateDirectoryAsync(directory, ct)) throw new System.IO.IOException("Video checkpoint folder is unavailable.");
+            if (!await _bridgeService.CreateDirectoryAsync(directory, ct)) throw new global::System.IO.IOException("Video checkpoint folder is unavailable.");
             await RequireLaunchWorkspaceAsync(state.RootId, board, state.WorkspaceToken, ct);
-            if (await ReadTaskCheckpointAsync(state.RootId, workspace, TaskVideo.Checkpoint(state.StepId), ct) != previous || state.InputHash != VideoSourceStamp(state.RootId, state.StepId, false)) throw new System.IO.IOException("The video owner or checkpoint changed before write.");
+            if (await ReadTaskCheckpointAsync(state.RootId, workspace, TaskVideo.Checkpoint(state.StepId), ct) != previous || state.InputHash != VideoSourceStamp(state.RootId, state.StepId, false)) throw new global::System.IO.IOException("The video owner or checkpoint changed before write.");
             if (!await _bridgeService.WriteFileAsync(directory + "/" + TaskVideo.Checkpoint(state.StepId), json, ct) ||
-                await _bridgeService.ReadFileAsync(directory + "/" + TaskVideo.Checkpoint(state.StepId), ct) != json) throw new System.IO.IOException("Video checkpoint could not be verified.");
+                await _bridgeService.ReadFileAsync(directory + "/" + TaskVideo.Checkpoint(state.StepId), ct) != json) throw new global::System.IO.IOException("Video checkpoint could not be verified.");
             if (!TryExecuteBoardOwnerMutation(board, () =>
             {
                 NodeModel n = GetNodeClone(state.StepId) ?? throw new OperationCanceledException(ct);
-                if (n.Metadata.GetValueOrDefault("TaskVideoProductionV1") != previous || state.InputHash != VideoSourceStamp(state.RootId, state.StepId, false)) throw new System.IO.IOException("Video changed during save.");
+                if (n.Metadata.GetValueOrDefault("TaskVideoProductionV1") != previous || state.InputHash != VideoSourceStamp(state.RootId, state.StepId, false)) throw new global::System.IO.IOException("Video changed during save.");
                 n.Metadata["TaskVideoProductionV1"] = json;
                 // Keep this owned record together with the node state that references it.
                 if (state.Status == MediaGenerationStatusCompleted && state.File != null) n.Metadata["TaskProducedFilesV1"] = JsonSerializer.Serialize(new[] { state.File }, ProductionSpacePolicy.Json);

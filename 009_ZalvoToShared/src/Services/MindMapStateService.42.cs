@@ -422,7 +422,7 @@ namespace ZalvoTo.Shared.Services
                 if (state.SavedRevision == state.Revision) return;
                 revision = state.Revision;
                 // Serialized inside the lock so the JSON matches the revision captured with it.
-                json = System.Text.Json.JsonSerializer.Serialize(state.Nodes.Values,
+                json = global::System.Text.Json.JsonSerializer.Serialize(state.Nodes.Values,
                     ProductionSpacePolicy.Json);
             }
             var saved = false;

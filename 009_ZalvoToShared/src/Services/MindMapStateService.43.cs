@@ -7,21 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Panels;
-using IMarkdownConverter = ZalvoTo.Core.Interfaces.IMarkdownConverter;
-using IAiService = ZalvoTo.Core.Interfaces.IAiService;
-using ChatMessage = ZalvoTo.Core.Models.ChatMessage;
-using ExecutionResult = ZalvoTo.Core.Models.ExecutionResult;
-using IExecutionService = ZalvoTo.Core.Interfaces.IExecutionService;
 using DiagnosticsProcess = System.Diagnostics.Process;
-using CoreEdge = ZalvoTo.Core.Models.Edge;
-using CanvasImageManifestRow = global::ZalvoTo.Shared.Panels.CanvasImageManifestRow;
-using CanvasImageVariant = global::ZalvoTo.Shared.Panels.CanvasImageVariant;
-using CanvasPressureMonitor = global::ZalvoTo.Shared.Panels.CanvasPressureMonitor;
-using CanvasScope = global::ZalvoTo.Shared.Panels.CanvasScope;
-using IndependentProductionApplyResult = global::ZalvoTo.Shared.Models.IndependentProductionApplyResult;
-using IndependentProductionOutcome = global::ZalvoTo.Shared.Models.IndependentProductionOutcome;
-using IndependentProductionPreview = global::ZalvoTo.Shared.Models.IndependentProductionPreview;
 
 namespace ZalvoTo.Shared.Services;
 

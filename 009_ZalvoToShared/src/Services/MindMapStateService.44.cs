@@ -1,6 +1,5 @@
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Core.Models.MCP;
 using ZalvoTo.Core.Services;
 using System.Text.Json;
 using System.Net.Http.Json;

@@ -13,8 +13,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.ReadingOrderDetector;
-using Edgar;
-using ZalvoTo.Kernel.Abstractions;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -1,8 +1,6 @@
 using Microsoft.JSInterop;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Shared.Interfaces;
 using ZalvoTo.Shared.Services.UndoRedo;
-using ZalvoTo.Shared.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

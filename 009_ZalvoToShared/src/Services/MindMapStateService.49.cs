@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using ZalvoTo.Shared.Data;
 using ZalvoTo.Shared.Models;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Components.Authorization;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.UI;
 
 namespace ZalvoTo.Shared.Services;
 

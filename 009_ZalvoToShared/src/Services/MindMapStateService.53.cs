@@ -2,12 +2,8 @@ using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.JSInterop;
-using ZalvoTo.Core.Entities;
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Kernel.Sandbox;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Security;
-using ZalvoTo.Shared.Services.Files;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -1,6 +1,5 @@
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Network;
 using ZalvoTo.Shared.Models;
 using Supabase.Postgrest.Models;
 using System.IO.Compression;

@@ -13,8 +13,6 @@ using Microsoft.Extensions.Logging;
 using System.Net.Http.Json;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Interfaces;
-using Ontology = ZalvoTo.Core.Models.Ontology;
-using ZalvoTo.Kernel.Models;
 using ZalvoTo.Kernel.Services;
 using Supabase.Gotrue;
 using Supabase.Postgrest;

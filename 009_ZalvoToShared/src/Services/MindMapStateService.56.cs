@@ -3,8 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Shared.Components.Mindmap;
-using ZalvoTo.Shared.Inputs;
 
 namespace ZalvoTo.Shared.Services
 {

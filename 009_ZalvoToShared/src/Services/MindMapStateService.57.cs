@@ -1,10 +1,7 @@
 using Microsoft.AspNetCore.Components;
-using ZalvoTo.Core.Brains;
-using ZalvoTo.Core.Brains.Agents;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Services;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Models.Entities;
 
 namespace ZalvoTo.Shared.Services;
 

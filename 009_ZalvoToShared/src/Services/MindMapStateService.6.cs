@@ -83,7 +83,7 @@ public partial class MindMapStateService : IMindMapService
             if (n.ContentType is not ("text" or "note" or "markdown" or "memo"))
                 throw new InvalidOperationException("This first business review accepts text notes only. Images and file links are not automatically read.");
             return new CanvasBusinessSource(
-                "ref-" + (index + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), id,
+                "ref-" + (index + 1).ToString(global::System.Globalization.CultureInfo.InvariantCulture), id,
                 ProductionSpacePolicy.Clip(n.Prompt ?? "Note", 180),
                 CanvasBusinessPolicy.Text(n.Response, 3000, "Selected note"), CanvasBusinessPolicy.Revision(n));
         }).ToArray();

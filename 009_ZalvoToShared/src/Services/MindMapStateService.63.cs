@@ -21,7 +21,6 @@ using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Services;
-using ZalvoTo.Kernel.Core;
 
 namespace ZalvoTo.Shared.Services
 {

@@ -73,7 +73,7 @@ public partial class MindMapStateService : IMindMapService
     }
     internal async Task persistResultAsync(TaskSubagent a, string text)
     {
-        byte[] data = System.Text.Encoding.UTF8.GetBytes(text);
+        byte[] data = global::System.Text.Encoding.UTF8.GetBytes(text);
         // The file name includes the first 12 hash characters, so different text for the same
         // agent gets a different path.
         string hash = CanvasImageBatchPolicy.Hash(data), relative = TaskProducedFiles.RootFolder(root) + $"/subagents/{state.SessionId:N}/{a.Id:N}-{hash.Substring(0, 12)}.md";

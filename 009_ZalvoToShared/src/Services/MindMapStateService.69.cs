@@ -14,8 +14,6 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Shared.Helpers;
-using ZalvoTo.Core.Application;
 
 namespace ZalvoTo.Shared.Services
 {
@@ -110,11 +108,11 @@ namespace ZalvoTo.Shared.Services
                             // A missing anchor or missing key reads as an empty list; malformed
                             // JSON is swallowed and also leaves the list empty, so the record is
                             // created with no sources rather than failing.
-                            ids = System.Text.Json.JsonSerializer.Deserialize<Guid[]>(
+                            ids = global::System.Text.Json.JsonSerializer.Deserialize<Guid[]>(
                                 anchor?.Metadata.GetValueOrDefault("CanvasDirectorSourceNodeIdsJson") ?? "[]")
                                 ?? Array.Empty<Guid>();
                         }
-                        catch (System.Text.Json.JsonException) { }
+                        catch (global::System.Text.Json.JsonException) { }
                         // At most 12 sources are attached, taken in the order
                         // ReadCanvasInformationSources returns them, not the order of the stored
                         // ids.
@@ -142,7 +140,7 @@ namespace ZalvoTo.Shared.Services
                                 ["CanvasBusinessInformationV1"] = CanvasBusinessInformation.Encode(document),
                                 ["CanvasWorkspaceAuthorV1"] = "ai",
                                 ["CanvasWorkspaceChangeV1"] = "information:" + parent.ToString("D"),
-                                ["CanvasWorkspaceSourcesV1"] = System.Text.Json.JsonSerializer.Serialize(
+                                ["CanvasWorkspaceSourcesV1"] = global::System.Text.Json.JsonSerializer.Serialize(
                                     sources.Select(s => s.Id)),
                                 ["CanvasBusinessSpaceV1"] = anchor?.Metadata.GetValueOrDefault(
                                     "CanvasBusinessSpaceV1") ?? "business-information",

@@ -2,7 +2,6 @@ using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;
 using ZalvoTo.Shared.Services.UndoRedo;
-using ZalvoTo.Shared.Updates;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text.Json;

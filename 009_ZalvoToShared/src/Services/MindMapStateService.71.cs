@@ -1,7 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
-using ZalvoTo.Core.Builders;
-using ZalvoTo.Core.Editor;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;

@@ -1,12 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
-using ZalvoTo.Core.Engine;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Services.Bridge;
-using ZalvoTo.Shared.Services.Integrations;
-using ZalvoTo.Shared.Translations;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Configuration;
 using Microsoft.JSInterop;

@@ -9,12 +9,8 @@ using System.Threading.Tasks;
 using Markdig;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.EntityFrameworkCore;
-using ZalvoTo.Core.Entities;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Utils;
-using ZalvoTo.Data;
-using ZalvoTo.Shared.Identity;
 using Supabase.Gotrue;
 
 namespace ZalvoTo.Shared.Services;

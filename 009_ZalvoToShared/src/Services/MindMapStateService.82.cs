@@ -10,7 +10,6 @@ using ZalvoTo.Core.Models;
 using Markdig;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.PageSegmenter;
-using Edgar;
 using ZalvoTo.Shared.Services;
 using ZalvoTo.Kernel;
 namespace ZalvoTo.Shared.Services

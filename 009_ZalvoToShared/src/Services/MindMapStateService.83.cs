@@ -6,11 +6,9 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using ZalvoTo.Core.Extensions;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Services;
-using ZalvoTo.Kernel.Navigation;
 using ZalvoTo.Shared.Models;
 
 namespace ZalvoTo.Shared.Services

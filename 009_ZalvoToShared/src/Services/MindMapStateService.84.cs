@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Numerics.Tensors;
 using System.Security.Claims;
 using System.Security.Cryptography;
-using Edgar;
 using System.Text.Json;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
@@ -23,11 +22,6 @@ using Microsoft.ML.OnnxRuntime.Tensors;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Geometry;
 using Markdig;
-using ZalvoTo.Shared.Contracts;
-using DecompositionRequest = ZalvoTo.Shared.Contracts.DecompositionRequest;
-using DecompositionResponse = ZalvoTo.Shared.Contracts.DecompositionResponse;
-using DecompositionStateResponse = ZalvoTo.Shared.Contracts.DecompositionStateResponse;
-using DecompositionStatus = ZalvoTo.Shared.Contracts.DecompositionStatus;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -10,7 +10,6 @@ using System.Reflection;
 using System.Text.Json;
 using System.Collections.Generic;
 using ZalvoTo.Shared.Models;
-using ZalvoTo.Shared.Services.Providers;
 using Microsoft.JSInterop;
 using Supabase;
 using Supabase.Gotrue;

@@ -12,18 +12,13 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Edgar;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using ZalvoTo.Core.Exceptions;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Kernel;
-using static ZalvoTo.Core.Models.MediaGenerationPolicy;
-using ZalvoTo.Shared.BrowserAI;
-using ZalvoTo.Shared.Guards;
-using ZalvoTo.Shared.Agent;
+
 using NodeModel = ZalvoTo.Core.Models.NodeModel;
 
 namespace ZalvoTo.Shared.Services;

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.IO.Compression;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Utils;
 using Microsoft.JSInterop;
 
 namespace ZalvoTo.Shared.Services;

@@ -1,7 +1,5 @@
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Shared.Components.Chat;
-using ZalvoTo.Shared.Helpers;
 using ZalvoTo.Shared.Services.Layout;
 using ZalvoTo.Shared.Services.UndoRedo;
 using Microsoft.JSInterop;

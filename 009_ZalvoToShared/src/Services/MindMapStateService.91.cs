@@ -12,7 +12,6 @@ using System.Numerics.Tensors;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;
-using Edge = ZalvoTo.Core.Models.EdgeModel;
 using Node = ZalvoTo.Core.Models.NodeModel;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;

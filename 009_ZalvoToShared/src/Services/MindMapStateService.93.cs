@@ -34,8 +34,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 using Microsoft.ML.OnnxRuntime;
 using ZalvoTo.Core;
-using ZalvoTo.Core.Configuration;
-using ZalvoTo.Core.Data;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using Supabase;
@@ -44,7 +42,6 @@ using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.PageSegmenter;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 using ZalvoTo.Kernel;
-using Edgar;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -1,10 +1,6 @@
 using ZalvoTo.Core;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Kernel.Budget;
-using ZalvoTo.Kernel.Evidence;
-using ZalvoTo.Kernel.FileSystem;
-using ZalvoTo.Kernel.Validation;
 using Microsoft.EntityFrameworkCore;
 using Supabase;
 using System;

@@ -7,17 +7,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalvoTo.Shared.Helpers;
 using Microsoft.AspNetCore.Components;
 using ZalvoTo.Core;
-using ZalvoTo.Kernel.Toolchain;
-using ZalvoTo.Kernel.Runtime.Contracts;
 using ZalvoTo.Kernel;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using SharedSupabaseRequest = global::ZalvoTo.Shared.Services.SupabaseRequest;
-using ZalvoTo.Core.Security;
-using ZalvoTo.Shared.Configuration;
 using ZalvoTo.Shared.Models;
 
 namespace ZalvoTo.Shared.Services

@@ -4,16 +4,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Encodings.Web;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalvoTo.Shared.Helpers;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Search;
-using ZalvoTo.Core.Security;
-using ZalvoTo.Shared.Configuration;
 
 namespace ZalvoTo.Shared.Services
 {

@@ -13,13 +13,8 @@ using System.Threading.Tasks;
 using Markdig;
 using Markdig.Extensions.Tables;
 using Microsoft.AspNetCore.Components.Authorization;
-using ZalvoTo.BrowserQa;
-using ZalvoTo.Kernel.Runtime.Contracts;
-using ZalvoTo.Kernel.Runtime.Core;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Search;
-using ZalvoTo.Core.Security;
 
 namespace ZalvoTo.Shared.Services
 {
@@ -145,13 +140,13 @@ namespace ZalvoTo.Shared.Services
             {
                 try
                 {
-                    if (System.Text.Json.JsonSerializer.Deserialize<CanvasTaskExecutionLease>(rawLease, CanvasImageBatchPolicy.JsonOptions) is { Active: true } lease)
+                    if (global::System.Text.Json.JsonSerializer.Deserialize<CanvasTaskExecutionLease>(rawLease, CanvasImageBatchPolicy.JsonOptions) is { Active: true } lease)
                     {
                         previousRunId = lease.RunId;
                         previousStage = lease.Stage;
                     }
                 }
-                catch (System.Text.Json.JsonException)
+                catch (global::System.Text.Json.JsonException)
                 {
                     // Replacing an unreadable lease must not be blocked by serialized garbage.
                 }
@@ -160,7 +155,7 @@ namespace ZalvoTo.Shared.Services
                 workingDir, CanvasImageBatchPolicy.BeginTaskRun(root, now));
             // The resumed flag is true only when an earlier active run id exists and BeginTaskRun
             // returned an image batch revision.
-            root.Metadata[TaskExecutionLeaseMetadataKey] = System.Text.Json.JsonSerializer.Serialize(new CanvasTaskExecutionLease(
+            root.Metadata[TaskExecutionLeaseMetadataKey] = global::System.Text.Json.JsonSerializer.Serialize(new CanvasTaskExecutionLease(
                 true, ownerId.ToString("D"), CanvasLeaseOwnerFactPolicy.ProcessId7(), now, now, CanvasTaskOwner.WorkSession,
                 CanvasTaskOwner.RedactForDisplay(workingDir),
                 !string.IsNullOrWhiteSpace(previousRunId) && !string.IsNullOrWhiteSpace(owner.ImageBatchRevision?.ToString()),
@@ -199,7 +194,7 @@ namespace ZalvoTo.Shared.Services
                 {
                     try
                     {
-                        var trace = System.Text.Json.JsonSerializer.Deserialize<CanvasTaskDurableTrace>(
+                        var trace = global::System.Text.Json.JsonSerializer.Deserialize<CanvasTaskDurableTrace>(
                             raw, CanvasImageBatchPolicy.JsonOptions);
                         if (trace is not null)
                         {
@@ -213,7 +208,7 @@ namespace ZalvoTo.Shared.Services
                             }
                         }
                     }
-                    catch (System.Text.Json.JsonException)
+                    catch (global::System.Text.Json.JsonException)
                     {
                         // Identity removal below still clears the unreadable bounded evidence.
                     }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.JSInterop;
-using ZalvoTo.Core.Common;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 

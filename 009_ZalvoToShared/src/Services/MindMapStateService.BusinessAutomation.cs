@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZalvoTo.Core.Kernel;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;
 using Markdig;

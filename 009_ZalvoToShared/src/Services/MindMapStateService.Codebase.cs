@@ -1,7 +1,5 @@
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Core.Logic;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Shared.Logic;
 using ZalvoTo.Shared.Models;
 using Microsoft.JSInterop;
 using System;

@@ -6,24 +6,9 @@ using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Services;
 using ZalvoTo.Shared.Services.AgentCommands;
-using ZalvoTo.Shared.Services.ExecutionAgent;
-using ZalvoTo.Shared.Services.ExplorationAgent;
-using ZalvoTo.Shared.Services.MemoryServices;
-using ZalvoTo.Shared.Services.Providers;
 using ZalvoTo.Shared.Services.UndoRedo;
 using ZalvoTo.Shared.Services.UndoRedo.Commands;
-using ZalvoTo.Shared.Services.VirtualFileSystem;
-using ZalvoTo.Shared.Services.Workers;
-using ZalvoTo.Shared.Services.Integrations;
 using ZalvoTo.Shared.System;
-using ZalvoTo.Shared.System.Skills;
-using ZalvoTo.Services.BusinessAutomation;
-using ZalvoTo.Shared.Services.FileProcessors;
-using ZalvoTo.Shared.Services.PromptPipeline;
-using ZalvoTo.Services.PromptPipeline;
-using ZalvoTo.Services.Canvas;
-using ZalvoTo.Services.Canvas.Adapters;
-using ZalvoTo.Services.Conductor;
 
 namespace ZalvoTo.Shared.Services
 {

@@ -34,7 +34,7 @@ public partial class MindMapStateService : IMindMapService
         node.Response = waitingBody;
         node.IsLoading = false;
         node.UpdatedAt = DateTime.UtcNow;
-        ReplaceNodeSnapshotWithoutUndo(node, persist: true, notifyChange: true, recomputeBoundsIfNeeded: true);
+        ReplaceNodeSnapshotWithoutUndo(node, true, true);
         if (node.Metadata.ContainsKey("CanvasInformationNeedV1")) EnsureCanvasInformationNode(nodeId);
         await LogToConsole($"[CanvasTask] Human Review is waiting for user input: {nodeId:D}.");
     }
@@ -111,14 +111,14 @@ public partial class MindMapStateService : IMindMapService
             detected.Metadata["AutomationHumanReviewQuestion"] = question;
             detected.Metadata["AutomationHumanReviewWaitingBody"] = waitingBody;
             detected.Metadata["AutomationHumanReviewAnswer"] = answer;
-            detected.Metadata["AutomationHumanReviewAnsweredAtUtc"] = answeredAt.ToString("O", System.Globalization.CultureInfo.InvariantCulture);
+            detected.Metadata["AutomationHumanReviewAnsweredAtUtc"] = answeredAt.ToString("O", global::System.Globalization.CultureInfo.InvariantCulture);
             detected.Metadata["AutomationRunState"] = MediaGenerationStatusCompleted;
             detected.Metadata["AutomationLastRunStatus"] = "answered";
             detected.Metadata["AutomationLastRunStatusLabel"] = "Answered";
             detected.Metadata["AutomationLastRunError"] = string.Empty;
             detected.Metadata["AutomationLastRunSummary"] = handoff;
             detected.Metadata["AutomationLastOutput"] = handoff;
-            detected.Metadata["AutomationLastRunAtUtc"] = answeredAt.ToString("O", System.Globalization.CultureInfo.InvariantCulture);
+            detected.Metadata["AutomationLastRunAtUtc"] = answeredAt.ToString("O", global::System.Globalization.CultureInfo.InvariantCulture);
             detected.Response = BuildCanvasTaskHumanReviewAnsweredBody(question, answer);
             detected.IsLoading = false;
             detected.UpdatedAt = answeredAt;
@@ -126,7 +126,7 @@ public partial class MindMapStateService : IMindMapService
             QueueSearchWorkerUpsertLocked(detected);
         }
         RequestNodeStatesSync(new[] { nodeId });
-        NotifyStateChanged(persist: true, dirtyChangeKind: DirtyChangeKind.Content);
+        NotifyStateChanged(true, null, DirtyChangeKind.Content);
         await LogToConsole($"[CanvasTask] Human Review answered: {nodeId:D}. Resuming dependent work.");
         if (rootTaskNodeId == Guid.Empty)
         {
@@ -208,7 +208,7 @@ public partial class MindMapStateService : IMindMapService
             inboundSummaries = await VerifiedTaskValidationCorrectionInputsAsync(node, correctionKind, ct);
         var goal = correctionKind is "revise" or "validate"
             ? GetTaskCompletion(TaskRootFor(node))?.Goal
-                ?? throw new System.IO.IOException("The saved original Task goal is unavailable for text correction.")
+                ?? throw new global::System.IO.IOException("The saved original Task goal is unavailable for text correction.")
             : null;
         var systemPrompt = isValidation
             ? "You are the quality-validation worker for a VelleLin AI Task.\n" +
@@ -359,7 +359,7 @@ public partial class MindMapStateService : IMindMapService
         {
             var explicitMatch = explicitPattern.Match(text);
             if (explicitMatch.Success && explicitMatch.Groups.Count > 1 &&
-                int.TryParse(explicitMatch.Groups[1].Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var explicitCount))
+                int.TryParse(explicitMatch.Groups[1].Value, global::System.Globalization.NumberStyles.Integer, global::System.Globalization.CultureInfo.InvariantCulture, out var explicitCount))
                 return Math.Clamp(explicitCount, 1, 24);
         }
         var matches = CanvasTaskImageCountRegex.Matches(text);
@@ -369,7 +369,7 @@ public partial class MindMapStateService : IMindMapService
             // Use the last concrete count to match the latest image instruction in a
             // multi-request note instead of accidentally reusing an earlier sentence.
             if (match.Groups.Count > 1 &&
-                int.TryParse(match.Groups[1].Value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var count))
+                int.TryParse(match.Groups[1].Value, global::System.Globalization.NumberStyles.Integer, global::System.Globalization.CultureInfo.InvariantCulture, out var count))
                 return Math.Clamp(count, 1, 24);
         }
         return 1;

@@ -173,7 +173,7 @@ public partial class MindMapStateService
             model.Metadata["AutomationLastRunToolWarnings"] =
                 "Read-only document revision. Retained source references are not newly verified evidence.";
             model.Metadata["AutomationLastRunEvidenceCount"] = "0";
-            model.Metadata["AutomationLastRunAtUtc"] = DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture);
+            model.Metadata["AutomationLastRunAtUtc"] = DateTime.UtcNow.ToString("O", global::System.Globalization.CultureInfo.InvariantCulture);
             // Keep only the newest changed file as the direct output; the
             // previous versions are listed separately.
             model.Metadata["TaskProducedFilesV1"] = JsonSerializer.Serialize(new[] { changedFile }, ProductionSpacePolicy.Json);

@@ -6,8 +6,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Execution;
-using ZalvoTo.Shared.Models.Canvas;
 
 namespace ZalvoTo.Shared.Services;
 
@@ -95,15 +93,15 @@ public partial class MindMapStateService
             // mutations; otherwise the rollback would write into a different board.
             try
             {
-                ReplaceNodeSnapshotWithoutUndo(node, refreshWorkspace: true,
-                    raiseDocumentChanged: true, persistDocument: true);
+                ReplaceNodeSnapshotWithoutUndo(node, true,
+                    true);
                 await PersistTaskBusinessProgramAsync(view.ProposalId, ticket.Board, ct);
             }
             catch
             {
                 if (IsBoardMutationOwnerCurrent(ticket.Board))
-                    ReplaceNodeSnapshotWithoutUndo(before, refreshWorkspace: true,
-                        raiseDocumentChanged: true, persistDocument: true);
+                    ReplaceNodeSnapshotWithoutUndo(before, true,
+                        true);
                 throw;
             }
         }
@@ -494,8 +492,8 @@ public partial class MindMapStateService
         var originalNode = GetNodeClone(root)!;
         originalNode.Metadata[CanvasContinuationMembersKey] =
             JsonSerializer.Serialize(existing.Append(proposalId).ToArray());
-        ReplaceNodeSnapshotWithoutUndo(originalNode, refreshWorkspace: false,
-            raiseDocumentChanged: false, persistDocument: true);
+        ReplaceNodeSnapshotWithoutUndo(originalNode, false,
+            true);
     }
 
     private int LimitCanvasContinuationRunRequests(Guid proposalId, int requested)

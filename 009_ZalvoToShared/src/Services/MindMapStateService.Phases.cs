@@ -98,7 +98,7 @@ public partial class MindMapStateService : IMindMapService
             if (text.Length < 1 || text.Length > 12000 || IsBusinessAutomationAgentFailureOutput(text)
                 || text.Contains("\"vellelin_subagents\"", StringComparison.Ordinal))
                 throw new InvalidOperationException("The AI did not return a usable revised document.");
-            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            var bytes = global::System.Text.Encoding.UTF8.GetBytes(text);
             var hash = CanvasImageBatchPolicy.Hash(bytes);
             // An identical hash means the AI returned the same bytes, so no version is added and
             // no dependents are reopened.
@@ -173,8 +173,8 @@ public partial class MindMapStateService : IMindMapService
                     // Only the team step carries the subagent state; downstream steps are just
                     // requeued.
                     if (id == team.StepId) node.Metadata["TaskSubagentsV1"] = newState;
-                    ReplaceNodeSnapshotWithoutUndo(node, recordSchemaMigration: true,
-                        preserveUserOverride: true, wakeAutomation: true);
+                    ReplaceNodeSnapshotWithoutUndo(node, true,
+                        true);
                 }
                 SetCanvasTaskRootStatus(preview.RootId, "running");
             })) throw new OperationCanceledException(token);

@@ -1,6 +1,5 @@
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Kernel.Canvas;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -158,7 +157,7 @@ namespace ZalvoTo.Shared.Services
                 var current = GetNodeClone(rootId);
                 if (current == null) return;
                 current.Metadata["ProductionSceneLayoutV1"] = normalized;
-                ReplaceNodeSnapshotWithoutUndo(current, selected:false, persist:true, forceSave:true);
+                ReplaceNodeSnapshotWithoutUndo(current, true, true, false);
             });
             // Files are written after the mutation, using the captured owner, so a board switch in
             // between is seen by the writer.
@@ -185,7 +184,7 @@ namespace ZalvoTo.Shared.Services
                     if (root != null && !root.Metadata.ContainsKey("ProductionGuideVersion"))
                     {
                         root.Metadata["ProductionGuideVersion"] = "2026-09-20.1";
-                        ReplaceNodeSnapshotWithoutUndo(root, selected: false, persist: true, forceSave: true);
+                        ReplaceNodeSnapshotWithoutUndo(root, true, true, false);
                     }
                 }
             }
@@ -241,7 +240,7 @@ namespace ZalvoTo.Shared.Services
                 {
                     var root = GetNodeClone(rootId); if (root == null) return;
                     root.Metadata["ProductionSaveNotice"] = "The Task finished, but its latest canvas checkpoint could not be verified. Keep the app open and save the project again.";
-                    ReplaceNodeSnapshotWithoutUndo(root, selected: false, persist: true, forceSave: true);
+                    ReplaceNodeSnapshotWithoutUndo(root, true, true, false);
                 });
             }
         }

@@ -1,4 +1,3 @@
-using ZalvoTo.Core.Interfaces; using ZalvoTo.Core.Models; using ZalvoTo.Core.Utils; using ZalvoTo.Shared.Models; using System.Runtime.InteropServices; using System.Text; using System.Text.Json;
 namespace ZalvoTo.Shared.Services;
 public partial class MindMapStateService:IMindMapService{private string OutputRevisionReferenceStamp(Guid rootId){var ids=GetCanvasTaskGeneratedChildNodes(rootId).Select(n=>n.Id).Append(rootId).Select(id=>id.ToString("D")).ToHashSet(StringComparer.Ordinal);lock(_lock){var links=GetBusinessAutomationEdgesLocked().Where(e=>ids.Contains(e.SourceNodeId)&&ids.Contains(e.TargetNodeId)).OrderBy(e=>e.TargetNodeId,StringComparer.Ordinal).ThenBy(e=>e.SourceNodeId,StringComparer.Ordinal).ToArray();var references=links.Select(e=>e.SourceNodeId).Distinct().Order().Select(f=>{var s=GetNodeClone(Guid.Parse(f));var p=LocalSkillPackageCatalog.SelectActiveVersions(s.Metadata,t=>TryGetNode(t)?.Metadata);
 // Links and references are sorted with ordinal comparison so the same graph always serializes to
@@ -72,7 +71,7 @@ public async Task<string>RunPersonalOpenAiImageAsync(string prompt,IReadOnlyList
 {
  const string unavailable="AI image generation is not available.";
  // Generation needs exactly one primary user row. Zero or several rows both count as unavailable.
- var ownerCheck=await _supabase.Client.From<UserModel>().Where(user=>user.IsPrimary==true).Limit(1).Get(cancellationToken);
+ var ownerCheck=await _supabase.From<UserModel>().Where(user=>user.IsPrimary==true).Limit(1).Get(cancellationToken);
  if(ownerCheck.Models.Count!=1)throw new InvalidOperationException(unavailable);
  // The board must still be the one the caller expected. An empty board id is rejected.
  if(cancellationToken.IsCancellationRequested||expectedBoardId==Guid.Empty||expectedBoardId!=_currentBoardId)throw new InvalidOperationException(unavailable);

@@ -19,7 +19,7 @@ public partial class MindMapStateService
             var root = GetNodeClone(rootId);
             if (root == null) return;
             root.Metadata["ProductionSceneLayoutV1"] = normalized;
-            ReplaceNodeSnapshotWithoutUndo(root, suppressDownstream: false, notifyUi: true);
+            ReplaceNodeSnapshotWithoutUndo(root, true);
         }, "BMP layout snapshot");
     }
 }

@@ -349,7 +349,7 @@ public sealed partial class MindMapStateService
             mutableRoot.Metadata["TaskBusinessProgramLayoutV1"] = normalized;
             // persist false: the node is only replaced in memory here, and the board save happens
             // on settle when requested.
-            ReplaceNodeSnapshotWithoutUndo(mutableRoot, persist: false, expandRoot: true, bubbleParentOrder: true);
+            ReplaceNodeSnapshotWithoutUndo(mutableRoot, true, false);
         });
         if (waitForBoardSave)
             await PersistProductionBoardOnSettleAsync(programRootId, boardOwner);

@@ -1,7 +1,5 @@
 using System.Text.Json;
-using ZalvoTo.Core.Entities;
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Core.Logic;
 using ZalvoTo.Shared.Models;
 
 namespace ZalvoTo.Shared.Services;

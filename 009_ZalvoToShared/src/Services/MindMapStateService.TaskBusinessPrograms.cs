@@ -61,7 +61,7 @@ public partial class MindMapStateService
             occurrenceRoot.Metadata["AutomationNodeRole"] = "root";
             // Written without an undo entry, so an undo on the Canvas cannot strip the occurrence
             // metadata from a running Task.
-            ReplaceNodeSnapshotWithoutUndo(occurrenceRoot, refreshLifecycle: true, flushSharedBoard: true, registerBackendFacts: true);
+            ReplaceNodeSnapshotWithoutUndo(occurrenceRoot, true, true);
             SelectNode(programRootId, false);
             // The Task link is saved before launch, so even a launch that throws leaves the
             // occurrence pointing at its Canvas Task.

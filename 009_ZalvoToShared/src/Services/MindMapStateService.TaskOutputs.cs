@@ -52,7 +52,7 @@ public partial class MindMapStateService
                     return;
                 current.Metadata["ProductionOutputFolder"] = outputFolder;
                 current.Metadata["ProductionSaveNotice"] = "";
-                ReplaceNodeSnapshotWithoutUndo(current, suppressDownstream: false, notifyUi: true);
+                ReplaceNodeSnapshotWithoutUndo(current, true);
             });
         }
         catch (OperationCanceledException)
@@ -75,7 +75,7 @@ public partial class MindMapStateService
                     return;
                 current.Metadata["ProductionSaveNotice"] =
                     "The canvas still holds your work. Project file export could not be verified; reopen the original folder and retry.";
-                ReplaceNodeSnapshotWithoutUndo(current, suppressDownstream: false, notifyUi: true);
+                ReplaceNodeSnapshotWithoutUndo(current, true);
             });
         }
     }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ZalvoTo.Core.Enums;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;

@@ -73,7 +73,7 @@ public class TextChunkService
             NodeId = nodeId,
             FilePath = null, // 无文件，运行时读缓存
             TotalLineCount = lines.Length,
-            TotalByteSize = System.Text.Encoding.UTF8.GetByteCount(content),
+            TotalByteSize = global::System.Text.Encoding.UTF8.GetByteCount(content),
             CachedLines = lines
         };
         

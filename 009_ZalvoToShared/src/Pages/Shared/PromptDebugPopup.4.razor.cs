@@ -1,11 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using ZalvoTo.Kernel.ZalvoTo;
-using ZalvoTo.Kernel.Workspaces;
-using ZalvoTo.Shared.Security;
 using ZalvoTo.Shared.Services;
-using ZalvoTo.Shared.Services.Diagnostics;
-using Service.Workspaces;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

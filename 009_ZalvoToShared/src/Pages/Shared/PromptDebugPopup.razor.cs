@@ -1,11 +1,8 @@
 using JsInterop = Microsoft.JSInterop;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using Microsoft.AspNetCore.Components;
-using ZalvoTo.Shared.Ai.UnifiedPrompts;
 using ZalvoTo.Shared.Models;
 using ZalvoTo.Shared.Services;
-using ZalvoTo.Shared.States.Kingdom;
-using ZalvoTo.Shared.Utilities;
 using System;
 using System.Net.Http.Json;
 using System.Text.Json;

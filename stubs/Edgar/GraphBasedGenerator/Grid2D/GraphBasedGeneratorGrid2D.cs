@@ -1,8 +1,8 @@
 // Stand-in for the Edgar layout library: places every room of a level on the integer grid so that
 // no two rooms overlap and every pair of connected rooms touches along a side with room for a door.
-// Rooms are placed one by one in breadth-first order of the level graph; each takes a position,
-// drawn with the injected random generator, that touches all its placed neighbours, and the search
-// backs up when a room has none left. The same seed gives the same layout.
+// Rooms are placed one by one; each takes a position, drawn with the injected random generator,
+// that touches all its placed neighbours, and the search backs up when a room has none left. The
+// same seed gives the same layout.
 using System.Diagnostics;
 using Edgar.GraphBasedGenerator.Common;
 
@@ -17,11 +17,11 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
 
     public GraphBasedGeneratorGrid2D(
         LevelDescriptionGrid2D<TRoom> levelDescription,
-        GraphBasedGeneratorConfiguration<TRoom>? configuration = null
+        GraphBasedGeneratorConfiguration<TRoom> configuration
     )
     {
         _levelDescription = levelDescription;
-        _configuration = configuration ?? new GraphBasedGeneratorConfiguration<TRoom>();
+        _configuration = configuration;
     }
 
     public void InjectRandomGenerator(Random random)
@@ -54,8 +54,8 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
 
     private List<TRoom> BreadthFirstOrder(Dictionary<TRoom, List<TRoom>> neighbours)
     {
-        // Each part of the graph is walked from its first added room, so a room (after the first)
-        // always has a placed neighbour unless its part of the graph has none.
+        // Each part of the graph is walked from its first added room; a part with no room placed
+        // yet starts from the first room of this order that is still unplaced.
         var order = new List<TRoom>();
         var seen = new HashSet<TRoom>();
         foreach (var start in _levelDescription.Rooms)
@@ -134,7 +134,7 @@ public sealed class GraphBasedGeneratorGrid2D<TRoom>
         List<TRoom> order
     )
     {
-        private const int RestartAfter = 5;
+        private const int RestartAfter = 20;
 
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
         private int _iterations;

@@ -1,0 +1,201 @@
+// window.codeAgent: the /code project graph that CodeMaster drives, drawn into its
+// #code-master-viewport. Top-level graph nodes (files, classes) are boxes laid out in one column
+// per group (the layout hint's group order first), child nodes (members) are listed inside their
+// parent's box while method expansion is on, and edges are lines between boxes, inheritance and
+// import edges each shown only while their option is on. Drag pans, the wheel zooms.
+// window.codeMaster: the memo notes CodeMasterStateService updates by id ("node-<id>").
+(function () {
+    const ColumnWidth = 280, ColumnGap = 80, RowGap = 24, LineHeight = 18, BoxPadding = 40;
+    let snapshot = null, executionMode = false, lens = "all-class-map", recent = new Set();
+    let options = { showInheritanceEdges: true, showImportEdges: true, showMethodExpansion: false };
+    let view = { x: 40, y: 40, s: 1 }, boxes = new Map(), host = null, plane = null, gridType = "dot";
+
+    function viewport() {
+        const el = document.getElementById("code-master-viewport");
+        if (el !== host) {
+            host = el;
+            plane = null;
+            if (el) bind(el);
+        }
+        return host;
+    }
+
+    function bind(el) {
+        let pan = null;
+        el.addEventListener("pointerdown", e => {
+            if (e.button !== 0) return;
+            pan = { x: e.clientX, y: e.clientY, vx: view.x, vy: view.y };
+            el.setPointerCapture(e.pointerId);
+        });
+        el.addEventListener("pointermove", e => {
+            if (!pan) return;
+            view.x = pan.vx + e.clientX - pan.x;
+            view.y = pan.vy + e.clientY - pan.y;
+            applyView();
+        });
+        el.addEventListener("pointerup", () => { pan = null; });
+        el.addEventListener("wheel", e => {
+            e.preventDefault();
+            const r = el.getBoundingClientRect(), px = e.clientX - r.left, py = e.clientY - r.top;
+            const s = Math.min(3, Math.max(0.1, view.s * Math.exp(-e.deltaY * 0.0015)));
+            view.x = px - (px - view.x) * s / view.s;
+            view.y = py - (py - view.y) * s / view.s;
+            view.s = s;
+            applyView();
+        }, { passive: false });
+    }
+
+    function applyView() {
+        if (plane) plane.style.transform = `translate(${view.x}px, ${view.y}px) scale(${view.s})`;
+    }
+
+    const field = (o, name) => o ? (o[name] ?? o[name[0].toUpperCase() + name.slice(1)]) : undefined;
+
+    function edgeShown(type) {
+        const t = String(type || "").toLowerCase();
+        if (t.includes("inherit") || t.includes("implement")) return options.showInheritanceEdges;
+        if (t.includes("import") || t.includes("using") || t.includes("reference")) return options.showImportEdges;
+        return true;
+    }
+
+    function render() {
+        const el = viewport();
+        if (!el) return;
+        el.style.display = executionMode ? "none" : "block";
+        el.dataset.lens = lens;
+        el.dataset.grid = gridType;
+        el.replaceChildren();
+        boxes.clear();
+        plane = document.createElement("div");
+        plane.className = "code-graph-plane";
+        const svg = document.createElementNS("http://www.w3.org/2000/svg", "svg");
+        svg.setAttribute("class", "code-graph-edges");
+        plane.appendChild(svg);
+        el.appendChild(plane);
+        applyView();
+        if (!snapshot) return;
+
+        const all = field(snapshot, "nodes") || [];
+        const ids = new Set(all.map(n => field(n, "id")));
+        const children = new Map();
+        const top = [];
+        for (const n of all) {
+            const parent = field(n, "parentId");
+            if (parent && ids.has(parent)) {
+                if (!children.has(parent)) children.set(parent, []);
+                children.get(parent).push(n);
+            } else {
+                top.push(n);
+            }
+        }
+        const order = [...(field(field(snapshot, "layoutHint"), "groups") || [])];
+        for (const n of top) if (!order.includes(field(n, "group") || "")) order.push(field(n, "group") || "");
+        const columns = order.map(g => top.filter(n => (field(n, "group") || "") === g)).filter(c => c.length);
+
+        columns.forEach((column, ci) => {
+            let y = 0;
+            for (const n of column) {
+                const id = field(n, "id");
+                const kids = options.showMethodExpansion ? (children.get(id) || []) : [];
+                const box = document.createElement("div");
+                box.className = "code-graph-node";
+                box.dataset.nodeId = id;
+                box.dataset.kind = field(n, "kind") || "";
+                box.classList.toggle("recent", recent.has(id));
+                box.style.left = ci * (ColumnWidth + ColumnGap) + "px";
+                box.style.top = y + "px";
+                box.style.width = ColumnWidth + "px";
+                box.title = field(n, "filePath") || "";
+                const label = document.createElement("div");
+                label.className = "code-graph-label";
+                label.textContent = field(n, "label") || field(n, "symbolName") || id;
+                box.appendChild(label);
+                for (const kid of kids) {
+                    const line = document.createElement("div");
+                    line.className = "code-graph-member";
+                    line.dataset.nodeId = field(kid, "id");
+                    line.textContent = field(kid, "label") || field(kid, "symbolName") || "";
+                    box.appendChild(line);
+                }
+                plane.appendChild(box);
+                const height = BoxPadding + kids.length * LineHeight;
+                boxes.set(id, { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: n });
+                for (const kid of kids) boxes.set(field(kid, "id"), { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: kid });
+                y += height + RowGap;
+            }
+        });
+
+        for (const e of field(snapshot, "edges") || []) {
+            if (!edgeShown(field(e, "type"))) continue;
+            const a = boxes.get(field(e, "from")), b = boxes.get(field(e, "to"));
+            if (!a || !b || a.box === b.box) continue;
+            const line = document.createElementNS("http://www.w3.org/2000/svg", "line");
+            line.setAttribute("x1", a.x + ColumnWidth / 2);
+            line.setAttribute("y1", a.y + a.h / 2);
+            line.setAttribute("x2", b.x + ColumnWidth / 2);
+            line.setAttribute("y2", b.y + b.h / 2);
+            line.setAttribute("data-type", field(e, "type") || "");
+            svg.appendChild(line);
+        }
+    }
+
+    function focus(entry) {
+        const el = viewport();
+        if (!entry || !el) return false;
+        boxes.forEach(b => b.box.classList.remove("focused"));
+        entry.box.classList.add("focused");
+        view.x = el.clientWidth / 2 - (entry.x + ColumnWidth / 2) * view.s;
+        view.y = el.clientHeight / 2 - (entry.y + entry.h / 2) * view.s;
+        applyView();
+        return true;
+    }
+
+    window.codeAgent = {
+        renderProjectGraph(graph) { snapshot = graph || null; render(); },
+        hasProjectGraphSnapshot: () => !!snapshot && !!viewport() && !!plane,
+        setExecutionMode(enabled) {
+            executionMode = !!enabled;
+            const el = viewport();
+            if (el) el.style.display = executionMode ? "none" : "block";
+        },
+        setLensView(value) { lens = value || "all-class-map"; const el = viewport(); if (el) el.dataset.lens = lens; },
+        applyGraphViewOptions(value) { options = { ...options, ...(value || {}) }; render(); },
+        applyRecentlyChangedIds(ids) {
+            recent = new Set(ids || []);
+            boxes.forEach((b, id) => { if (b.box.dataset.nodeId === id) b.box.classList.toggle("recent", recent.has(id)); });
+        },
+        focusGraphNode: id => focus(boxes.get(id)),
+        focusEvidenceFile(path, startLine, endLine) {
+            const wanted = String(path || "").replace(/\\/g, "/").toLowerCase();
+            let best = null;
+            for (const entry of boxes.values()) {
+                const file = String(field(entry.node, "filePath") || "").replace(/\\/g, "/").toLowerCase();
+                if (!file || !(file === wanted || file.endsWith("/" + wanted) || wanted.endsWith("/" + file))) continue;
+                const line = field(entry.node, "line") || 0;
+                if (!best || (line >= startLine && line <= endLine)) best = entry;
+            }
+            return focus(best);
+        },
+        openInsightByQuery(query) {
+            const q = String(query || "").toLowerCase();
+            if (!q) return false;
+            for (const entry of boxes.values()) {
+                const text = `${field(entry.node, "label") || ""} ${field(entry.node, "filePath") || ""}`.toLowerCase();
+                if (text.includes(q)) return focus(entry);
+            }
+            return false;
+        },
+        applySettings(value) { gridType = (value && value.gridType) || gridType; const el = viewport(); if (el) el.dataset.grid = gridType; }
+    };
+
+    window.codeMaster = {
+        updateNodeContent(id, content) {
+            const field = document.getElementById("node-response-" + id) || document.getElementById("node-textarea-" + id);
+            if (field && document.activeElement !== field) field.value = content ?? "";
+        },
+        updateNodeSelection(oldId, newId) {
+            if (oldId) document.getElementById("node-" + oldId)?.classList.remove("selected");
+            if (newId) document.getElementById("node-" + newId)?.classList.add("selected");
+        }
+    };
+})();

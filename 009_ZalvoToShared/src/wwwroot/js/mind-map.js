@@ -1,0 +1,610 @@
+// window.mindMap: the MindCanvas canvas that MindMap (Pages/MindMap*.cs) drives. One DOM renderer:
+// a plane inside #mind-map-viewport, moved and scaled by the camera, holds one positioned box per
+// node. World Y points up, a node's (PositionX, PositionY) is its top-left corner, and camera
+// (x, y) is the world point at the centre of the view; z is the camera distance (1200 = scale 1).
+// Where MindMap renders a node's own view (MapNode in .mind-map-upper-layer, found through
+// data-node-id), that view is laid over the box at the same spot and the box only frames it.
+// Pointer, key, paste and drop input call back MindMap's [JSInvokable] methods.
+(function () {
+    const DefaultZ = 1200, MinZ = 150, MaxZ = 12000;
+    const nodes = new Map(); // id -> { data, el }
+    const selected = new Set();
+    let dotNet = null, viewport = null, plane = null, edges = null, upper = null, observer = null;
+    let camera = { x: 0, y: 0, z: DefaultZ, cursorX: 0, cursorY: 0 };
+    let bookmarks = null, activeBoardId = null, authToken = "", ready = false, inputBound = false;
+    let drag = null, capture = null, generation = 1;
+    let settings = { gridSnap: false, gridType: "dot", swapWheelZoomControls: false };
+    const GridSize = 20;
+    const textTimers = new Map();
+
+    const scale = () => DefaultZ / camera.z;
+    const call = (method, ...args) => dotNet
+        ? dotNet.invokeMethodAsync(method, ...args).catch(e => console.warn(`[mindMap] ${method} failed:`, e))
+        : Promise.resolve(null);
+    const isEditable = el => !!el && (el.isContentEditable || /^(INPUT|TEXTAREA|SELECT|BUTTON|A|OPTION)$/.test(el.tagName));
+    const isImage = t => /^(image|imagestack)$/i.test(t || "");
+    const isVideo = t => /^video$/i.test(t || "");
+
+    function applyCamera() {
+        if (!plane) return;
+        const s = scale();
+        const w = viewport.clientWidth, h = viewport.clientHeight;
+        const transform = `translate(${w / 2 - camera.x * s}px, ${h / 2 + camera.y * s}px) scale(${s})`;
+        plane.style.transform = transform;
+        if (upper) {
+            const vr = viewport.getBoundingClientRect(), pr = upper.offsetParent ? upper.offsetParent.getBoundingClientRect() : vr;
+            upper.style.left = (vr.left - pr.left) + "px";
+            upper.style.top = (vr.top - pr.top) + "px";
+            upper.style.transform = transform;
+        }
+    }
+
+    function screenToWorld(sx, sy) {
+        if (!viewport) return [0, 0];
+        const r = viewport.getBoundingClientRect(), s = scale();
+        return [camera.x + (sx - r.left - r.width / 2) / s, camera.y - (sy - r.top - r.height / 2) / s];
+    }
+
+    // The MapNode view of a node, if MindMap renders one.
+    function viewOf(id) {
+        if (!upper) return null;
+        for (const wrapper of upper.children) {
+            const tagged = wrapper.querySelector("[data-node-id]");
+            if (tagged && tagged.getAttribute("data-node-id") === id) return wrapper;
+        }
+        return null;
+    }
+
+    function placeViews() {
+        if (!upper) return;
+        for (const wrapper of upper.children) {
+            const tagged = wrapper.querySelector("[data-node-id]");
+            const node = tagged && nodes.get(tagged.getAttribute("data-node-id"));
+            wrapper.style.position = "absolute";
+            if (!node) { wrapper.style.display = "none"; continue; }
+            wrapper.style.display = "";
+            wrapper.style.left = node.data.x + "px";
+            wrapper.style.top = -node.data.y + "px";
+            wrapper.style.outline = selected.has(node.data.id) ? "2px solid #2563eb" : "";
+            node.el.classList.add("mm-has-view");
+        }
+        for (const [id, node] of nodes) if (!viewOf(id)) node.el.classList.remove("mm-has-view");
+    }
+
+    function normalize(raw) {
+        const d = raw || {};
+        const id = String(d.id ?? d.Id ?? d.nodeId ?? "");
+        return {
+            id,
+            contentType: d.contentType ?? d.ContentType ?? "text",
+            prompt: d.prompt ?? d.Prompt ?? "",
+            response: d.response ?? d.Response ?? "",
+            x: Number(d.positionX ?? d.PositionX ?? d.x ?? d.X ?? 0),
+            y: Number(d.positionY ?? d.PositionY ?? d.y ?? d.Y ?? 0),
+            width: Number(d.width ?? d.Width ?? 0) || 400,
+            height: Number(d.height ?? d.Height ?? 0) || 300,
+            isLoading: !!(d.isLoading ?? d.IsLoading),
+            metadata: d.metadata ?? d.Metadata ?? {}
+        };
+    }
+
+    function renderBody(node) {
+        const { data, el } = node;
+        el.style.left = data.x + "px";
+        el.style.top = -data.y + "px";
+        el.style.width = data.width + "px";
+        el.style.height = data.height + "px";
+        el.dataset.contentType = data.contentType;
+        el.classList.toggle("mm-loading", data.isLoading);
+        el.classList.toggle("selected", selected.has(data.id));
+        const title = el.querySelector(".mm-node-title");
+        title.textContent = data.prompt || "";
+        const body = el.querySelector(".mm-node-body");
+        body.replaceChildren();
+        if (isImage(data.contentType) && data.response) {
+            const img = document.createElement("img");
+            img.src = data.response;
+            img.alt = data.prompt || "";
+            img.draggable = false;
+            img.onerror = () => call("ReportMissingNodeAsset", data.id, data.response);
+            body.appendChild(img);
+        } else if (isVideo(data.contentType) && data.response) {
+            const video = document.createElement("video");
+            video.src = data.response;
+            video.controls = true;
+            body.appendChild(video);
+        } else {
+            body.textContent = data.isLoading && !data.response ? "…" : data.response;
+        }
+    }
+
+    function upsert(raw) {
+        const data = normalize(raw);
+        if (!data.id || !plane) return;
+        let node = nodes.get(data.id);
+        if (!node) {
+            const el = document.createElement("div");
+            el.className = "mm-node";
+            el.setAttribute("data-node-id", data.id);
+            el.innerHTML = '<div class="mm-node-title"></div><div class="mm-node-body"></div>';
+            plane.appendChild(el);
+            node = { data, el };
+            nodes.set(data.id, node);
+        } else {
+            node.data = data;
+        }
+        renderBody(node);
+    }
+
+    function removeNode(id) {
+        id = String(id);
+        const node = nodes.get(id);
+        if (node) node.el.remove();
+        nodes.delete(id);
+        selected.delete(id);
+        placeViews();
+    }
+
+    function clearNodes() {
+        generation++;
+        for (const node of nodes.values()) node.el.remove();
+        nodes.clear();
+        selected.clear();
+        if (edges) edges.replaceChildren();
+    }
+
+    function select(ids, notify) {
+        selected.clear();
+        ids.forEach(id => selected.add(id));
+        for (const node of nodes.values()) node.el.classList.toggle("selected", selected.has(node.data.id));
+        placeViews();
+        if (notify) call("SelectNodeInBlazor", ids.length ? ids[ids.length - 1] : null);
+        window.dispatchEvent(new CustomEvent("mindmap:selection", { detail: { ids: [...selected], userActivated: !!notify } }));
+    }
+
+    function nodeIdAt(target) {
+        if (!(target instanceof Element)) return null;
+        if (!viewport.contains(target) && !(upper && upper.contains(target))) return null;
+        const tagged = target.closest("[data-node-id]");
+        return tagged ? tagged.getAttribute("data-node-id") : null;
+    }
+
+    function onPointerDown(e) {
+        if (!ready || e.button !== 0 || viewport.style.display === "none") return;
+        const inCanvas = viewport.contains(e.target) || (upper && upper.contains(e.target));
+        if (!inCanvas) return;
+        if (isEditable(e.target) || e.target.closest(".node-menu-wrapper")) return;
+        const id = nodeIdAt(e.target);
+        const handle = e.target.closest(".resize-handle");
+        if (handle) {
+            const node = nodes.get(id);
+            const view = viewOf(id);
+            const bubble = view && view.querySelector(".map-node-bubble");
+            if (node) drag = { kind: "resize", id, sx: e.clientX, sy: e.clientY, w: node.data.width, h: node.data.height, bubble, moved: false };
+            e.preventDefault();
+            return;
+        }
+        if (id && nodes.has(id)) {
+            if (e.shiftKey || e.ctrlKey || e.metaKey) {
+                const ids = [...selected];
+                if (selected.has(id)) ids.splice(ids.indexOf(id), 1); else ids.push(id);
+                select(ids, true);
+            } else if (!selected.has(id)) {
+                select([id], true);
+            }
+            drag = { kind: "nodes", sx: e.clientX, sy: e.clientY, moved: false,
+                start: [...selected].filter(n => nodes.has(n)).map(n => ({ id: n, x: nodes.get(n).data.x, y: nodes.get(n).data.y })) };
+        } else {
+            if (selected.size) select([], true);
+            drag = { kind: "pan", sx: e.clientX, sy: e.clientY, cx: camera.x, cy: camera.y, moved: false };
+        }
+        e.preventDefault();
+    }
+
+    function onPointerMove(e) {
+        if (!ready) return;
+        const [wx, wy] = screenToWorld(e.clientX, e.clientY);
+        camera.cursorX = wx;
+        camera.cursorY = wy;
+        if (!drag) return;
+        const s = scale(), dx = (e.clientX - drag.sx) / s, dy = (e.clientY - drag.sy) / s;
+        if (Math.abs(e.clientX - drag.sx) + Math.abs(e.clientY - drag.sy) > 3) drag.moved = true;
+        if (drag.kind === "resize") {
+            const node = nodes.get(drag.id);
+            if (!node) return;
+            node.data.width = Math.max(80, Math.round(drag.w + dx));
+            node.data.height = Math.max(40, Math.round(drag.h + dy));
+            node.el.style.width = node.data.width + "px";
+            node.el.style.height = node.data.height + "px";
+            if (drag.bubble) { drag.bubble.style.width = node.data.width + "px"; drag.bubble.style.height = node.data.height + "px"; }
+        } else if (drag.kind === "pan") {
+            camera.x = drag.cx - dx;
+            camera.y = drag.cy + dy;
+            applyCamera();
+        } else if (drag.moved) {
+            for (const item of drag.start) {
+                const node = nodes.get(item.id);
+                if (!node) continue;
+                node.data.x = item.x + dx;
+                node.data.y = item.y - dy;
+                node.el.style.left = node.data.x + "px";
+                node.el.style.top = -node.data.y + "px";
+            }
+            placeViews();
+        }
+    }
+
+    function onPointerUp() {
+        const done = drag;
+        drag = null;
+        if (!done || !done.moved || done.kind === "pan") return;
+        const moved = done.kind === "resize" ? [{ id: done.id }] : done.start;
+        if (settings.gridSnap && done.kind === "nodes") {
+            for (const item of moved) {
+                const node = nodes.get(item.id);
+                if (!node) continue;
+                node.data.x = Math.round(node.data.x / GridSize) * GridSize;
+                node.data.y = Math.round(node.data.y / GridSize) * GridSize;
+                renderBody(node);
+            }
+            placeViews();
+        }
+        const updates = moved.filter(item => nodes.has(item.id)).map(item => {
+            const d = nodes.get(item.id).data;
+            return { nodeId: d.id, x: d.x, y: d.y, width: d.width, height: d.height };
+        });
+        if (updates.length) call("UpdateMultipleNodesPositionFromJs", updates);
+    }
+
+    function onWheel(e) {
+        if (!ready || !viewport.contains(e.target) && !(upper && upper.contains(e.target))) return;
+        if (e.target.closest && e.target.closest("textarea") && !e.ctrlKey) return;
+        e.preventDefault();
+        // Wheel zooms; with swapped controls, Ctrl+wheel zooms and the wheel alone pans.
+        if (settings.swapWheelZoomControls && !e.ctrlKey) {
+            const s = scale();
+            camera.x += (e.shiftKey ? e.deltaY : e.deltaX) / s;
+            camera.y -= (e.shiftKey ? 0 : e.deltaY) / s;
+            applyCamera();
+            return;
+        }
+        const [wx, wy] = screenToWorld(e.clientX, e.clientY);
+        camera.z = Math.min(MaxZ, Math.max(MinZ, camera.z * Math.exp(e.deltaY * 0.0015)));
+        const [nx, ny] = screenToWorld(e.clientX, e.clientY);
+        camera.x += wx - nx;
+        camera.y += wy - ny;
+        applyCamera();
+    }
+
+    function snapshotOf(id) {
+        const node = nodes.get(id);
+        const textarea = document.getElementById("node-textarea-" + id) || document.getElementById("node-response-" + id);
+        return { nodeId: id, content: textarea ? textarea.value : null, prompt: null, contentType: node ? node.data.contentType : null };
+    }
+
+    function onKeyDown(e) {
+        if (!ready || viewport.style.display === "none" || isEditable(document.activeElement)) return;
+        if ((e.key === "Delete" || e.key === "Backspace") && selected.size) {
+            e.preventDefault();
+            const ids = [...selected];
+            if (ids.length === 1) call("DeleteSingleNodeSnapshotFromJs", snapshotOf(ids[0]));
+            else call("DeleteMultipleNodeSnapshotsFromJs", ids.map(snapshotOf));
+        } else if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === "s") {
+            e.preventDefault();
+            call("TriggerBoardSave");
+        } else if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === "d" && selected.size === 1) {
+            e.preventDefault();
+            call("DuplicateNodeFromJs", [...selected][0]);
+        }
+    }
+
+    // Typing in a note's text area commits the text to MindMap after a short pause.
+    function onInput(e) {
+        const t = e.target;
+        if (!(t instanceof HTMLTextAreaElement) || !/^node-(textarea|response)-/.test(t.id)) return;
+        const id = t.id.replace(/^node-(textarea|response)-/, "");
+        const node = nodes.get(id);
+        if (node) node.data.response = t.value;
+        clearTimeout(textTimers.get(id));
+        textTimers.set(id, setTimeout(() => {
+            textTimers.delete(id);
+            call("UpdateNodeContentFromJs", id, t.value);
+        }, 400));
+    }
+
+    function readAsDataUrl(file) {
+        return new Promise((resolve, reject) => {
+            const reader = new FileReader();
+            reader.onload = () => resolve(reader.result);
+            reader.onerror = () => reject(reader.error);
+            reader.readAsDataURL(file);
+        });
+    }
+
+    async function addFiles(files, wx, wy) {
+        const dtos = [];
+        let offset = 0;
+        for (const file of files) {
+            const image = file.type.startsWith("image/"), video = file.type.startsWith("video/");
+            const text = !image && !video && (file.type.startsWith("text/") || /\.(txt|md|json|csv|cs|js|ts|html|css|xml|ya?ml)$/i.test(file.name));
+            let response = "";
+            if (image) response = await readAsDataUrl(file);
+            else if (video) response = URL.createObjectURL(file);
+            else if (text) response = await file.text();
+            dtos.push({
+                tempId: "tmp-" + Math.random().toString(36).slice(2), fileName: file.name,
+                contentType: image ? "image" : video ? "video" : text ? "text" : "file",
+                response, isLoading: false, x: wx + offset, y: wy - offset, width: image || video ? 320 : 400,
+                height: image || video ? 240 : 300, isChunkedText: false, totalLineCount: 0, sourceFilePath: null,
+                metadata: { originalFileName: file.name, mimeType: file.type || "" }
+            });
+            offset += 40;
+        }
+        if (dtos.length) await call("AddFileNodesFromJs", dtos);
+    }
+
+    function onPaste(e) {
+        if (!ready || viewport.style.display === "none" || isEditable(document.activeElement)) return;
+        const files = [...(e.clipboardData?.files || [])];
+        if (files.length) {
+            e.preventDefault();
+            addFiles(files, camera.cursorX, camera.cursorY);
+            return;
+        }
+        const text = e.clipboardData?.getData("text/plain");
+        if (!text) return;
+        e.preventDefault();
+        if (/^https?:\/\/\S+$/i.test(text.trim())) call("AddUrlNodeFromJs", text.trim(), camera.cursorX, camera.cursorY);
+        else call("PasteTextFromClipboard", text, camera.cursorX, camera.cursorY);
+    }
+
+    function onDrop(e) {
+        if (!ready || !viewport.contains(e.target) && !(upper && upper.contains(e.target))) return;
+        const files = [...(e.dataTransfer?.files || [])];
+        if (!files.length) return;
+        e.preventDefault();
+        const [wx, wy] = screenToWorld(e.clientX, e.clientY);
+        addFiles(files, wx, wy);
+    }
+
+    function bindInput() {
+        if (inputBound) return;
+        inputBound = true;
+        document.addEventListener("pointerdown", onPointerDown);
+        document.addEventListener("pointermove", onPointerMove);
+        document.addEventListener("pointerup", onPointerUp);
+        document.addEventListener("keydown", onKeyDown);
+        document.addEventListener("input", onInput);
+        document.addEventListener("paste", onPaste);
+        document.addEventListener("dragover", e => { if (viewport && viewport.contains(e.target)) e.preventDefault(); });
+        document.addEventListener("drop", onDrop);
+        document.addEventListener("wheel", onWheel, { passive: false });
+        window.addEventListener("resize", applyCamera);
+    }
+
+    function build(viewportId, helper) {
+        const host = document.getElementById(viewportId);
+        if (!host) return false;
+        dotNet = helper || dotNet;
+        viewport = host;
+        viewport.replaceChildren();
+        viewport.dataset.grid = settings.gridType || "none";
+        plane = document.createElement("div");
+        plane.className = "mm-plane";
+        edges = document.createElementNS("http://www.w3.org/2000/svg", "svg");
+        edges.setAttribute("class", "mm-edges");
+        plane.appendChild(edges);
+        viewport.appendChild(plane);
+        upper = viewport.parentElement ? viewport.parentElement.querySelector(".mind-map-upper-layer") : null;
+        if (observer) observer.disconnect();
+        if (upper) {
+            observer = new MutationObserver(placeViews);
+            observer.observe(upper, { childList: true, subtree: true });
+        }
+        for (const node of nodes.values()) { plane.appendChild(node.el); renderBody(node); }
+        bindInput();
+        ready = true;
+        applyCamera();
+        placeViews();
+        return true;
+    }
+
+    async function init(viewportId, helper) {
+        for (let i = 0; i < 50; i++) {
+            if (build(viewportId, helper)) return true;
+            await new Promise(r => setTimeout(r, 50));
+        }
+        return false;
+    }
+
+    function frameReport(status, reason) {
+        const frames = capture ? capture.frames : [];
+        const avg = frames.length ? frames.reduce((a, b) => a + b, 0) / frames.length : 0;
+        return {
+            schemaVersion: 1, status, reason: reason || "",
+            metadata: {
+                recordedAt: new Date().toISOString(), coreBuild: "", boardId: activeBoardId || "", nodeCount: nodes.size,
+                theme: document.documentElement.dataset.theme || "light", runtime: "dom", userAgent: navigator.userAgent,
+                viewportWidth: viewport ? viewport.clientWidth : 0, viewportHeight: viewport ? viewport.clientHeight : 0,
+                devicePixelRatio: window.devicePixelRatio, renderPixelRatio: window.devicePixelRatio, cameraZ: camera.z,
+                gpu: "", renderFlags: {}
+            },
+            requestedDurationMs: capture ? capture.duration : 0, settleMs: 0, unobservedTailMs: 0,
+            cameraZMin: camera.z, cameraZMax: camera.z,
+            renderPixelRatioMin: window.devicePixelRatio, renderPixelRatioMax: window.devicePixelRatio,
+            rows: frames.length ? [{ mode: "dom", frames: frames.length, averageFrameMs: avg, maxFrameMs: Math.max(...frames) }] : []
+        };
+    }
+
+    window.mindMap = {
+        queueInit: init,
+        retryInitialization: (viewportId, helper) => { ready = false; return init(viewportId, helper); },
+        isReady: () => ready,
+        show: () => { if (viewport) viewport.style.display = ""; if (upper) upper.style.display = ""; applyCamera(); placeViews(); },
+        hide: () => { if (viewport) viewport.style.display = "none"; if (upper) upper.style.display = "none"; drag = null; },
+        setAuthToken: token => { authToken = token || ""; },
+        getCameraState: () => ({ ...camera }),
+        setCameraState: (x, y, z, cursorX, cursorY) => {
+            camera = { x: Number(x) || 0, y: Number(y) || 0, z: Number(z) > 0 ? Number(z) : DefaultZ,
+                cursorX: Number(cursorX) || 0, cursorY: Number(cursorY) || 0 };
+            applyCamera();
+        },
+        getCameraBookmarks: () => bookmarks,
+        screenToWorld,
+        addNodes: list => { (Array.isArray(list) ? list : [list]).forEach(upsert); placeViews(); },
+        addNodesForBoard: (boardId, list) => {
+            if (activeBoardId && boardId && String(boardId) !== activeBoardId) return;
+            (list || []).forEach(upsert);
+            placeViews();
+        },
+        removeNode,
+        removeNodes: ids => (ids || []).forEach(removeNode),
+        getNodeIds: () => [...nodes.keys()],
+        editNode: id => {
+            select([String(id)], false);
+            const field = document.getElementById("node-textarea-" + id) || document.getElementById("node-response-" + id);
+            if (field) { field.focus(); field.setSelectionRange(field.value.length, field.value.length); }
+        },
+        updateNodeContent: (id, content) => {
+            const node = nodes.get(String(id));
+            if (!node) return;
+            node.data.response = content ?? "";
+            node.data.isLoading = false;
+            renderBody(node);
+        },
+        updateNodeContentType: (id, type) => {
+            const node = nodes.get(String(id));
+            if (node) { node.data.contentType = type; renderBody(node); }
+        },
+        updateMultipleTextContentsJson: json => {
+            for (const item of JSON.parse(json || "[]")) window.mindMap.updateNodeContent(item.nodeId, item.preview);
+        },
+        syncNodeStates: states => {
+            for (const state of states || []) {
+                const old = nodes.get(String(state.id ?? state.Id));
+                upsert(old ? { ...state, width: state.width || old.data.width, height: state.height || old.data.height } : state);
+            }
+            placeViews();
+        },
+        setActiveBoardId: id => { activeBoardId = id ? String(id) : null; },
+        resetBoard: boardId => {
+            if (activeBoardId && boardId && String(boardId) !== activeBoardId) return false;
+            clearNodes();
+            return true;
+        },
+        forceResetBoard: boardId => { activeBoardId = boardId ? String(boardId) : null; clearNodes(); return true; },
+        setLoadingForBoard: (boardId, loading) => {
+            if (viewport && (!activeBoardId || String(boardId) === activeBoardId)) viewport.classList.toggle("mm-board-loading", !!loading);
+        },
+        markBoardLoadCompleteForBoard: boardId => {
+            const current = !activeBoardId || String(boardId) === activeBoardId;
+            if (current && viewport) viewport.classList.remove("mm-board-loading");
+            placeViews();
+            return current;
+        },
+        measureImageSize: url => new Promise(resolve => {
+            const img = new Image();
+            img.onload = () => resolve([img.naturalWidth, img.naturalHeight]);
+            img.onerror = () => resolve([]);
+            img.src = url;
+        }),
+        searchNodeIds: (query, limit) => {
+            const q = String(query || "").toLowerCase();
+            const hits = [];
+            for (const { data } of nodes.values()) {
+                if (hits.length >= (limit || 50)) break;
+                if (q && (data.prompt.toLowerCase().includes(q) || String(data.response).toLowerCase().includes(q))) hits.push(data.id);
+            }
+            return hits;
+        },
+        openUrlWithAuth: url => {
+            if (!url) return false;
+            window.open(url, "_blank", "noopener");
+            return true;
+        },
+        // One DOM renderer: both modes select the node; the CSS3D switch also puts the caret in its text.
+        switchToWebGL: id => { if (id && nodes.has(String(id))) select([String(id)], false); },
+        switchToCss3D: id => window.mindMap.editNode(id),
+        startFrameCapture: () => {
+            capture = { frames: [], duration: 5000, last: performance.now(), done: false };
+            const started = capture;
+            const tick = now => {
+                if (capture !== started || started.done) return;
+                started.frames.push(now - started.last);
+                started.last = now;
+                if (started.frames.reduce((a, b) => a + b, 0) >= started.duration) started.done = true;
+                else requestAnimationFrame(tick);
+            };
+            requestAnimationFrame(tick);
+            return frameReport("running");
+        },
+        // For the canvas modules (overlays, layout sync): board, render generation, world layers,
+        // node frames and camera focus.
+        canvas: {
+            boardId: () => activeBoardId || "",
+            generation: () => generation,
+            layer(name) {
+                if (!plane) return null;
+                let el = plane.querySelector(`:scope > [data-layer="${name}"]`);
+                if (!el) {
+                    el = document.createElement("div");
+                    el.className = "mm-layer";
+                    el.dataset.layer = name;
+                    plane.appendChild(el);
+                }
+                return el;
+            },
+            frame(id) {
+                const node = nodes.get(String(id));
+                return node ? { x: node.data.x, y: node.data.y, width: node.data.width, height: node.data.height } : null;
+            },
+            focus(ids) {
+                const frames = (ids || []).map(id => nodes.get(String(id))).filter(Boolean).map(n => n.data);
+                if (!frames.length || !viewport) return false;
+                const left = Math.min(...frames.map(f => f.x)), right = Math.max(...frames.map(f => f.x + f.width));
+                const top = Math.max(...frames.map(f => f.y)), bottom = Math.min(...frames.map(f => f.y - f.height));
+                camera.x = (left + right) / 2;
+                camera.y = (top + bottom) / 2;
+                const fit = Math.min(viewport.clientWidth / (right - left + 200), viewport.clientHeight / (top - bottom + 200));
+                camera.z = Math.min(MaxZ, Math.max(MinZ, DefaultZ / Math.min(1, fit)));
+                applyCamera();
+                select(frames.map(f => f.id), true);
+                return true;
+            }
+        },
+        getFrameCaptureResult: () => {
+            if (!capture) return frameReport("idle");
+            if (!capture.done) { capture.done = true; return frameReport("interrupted", "panel-opened"); }
+            return frameReport("complete");
+        }
+    };
+
+    // Canvas settings from the settings dialog and toolbar: grid look, snap on drop, wheel controls.
+    window.mindCanvas = {
+        applySettings: value => {
+            const v = value || {};
+            settings = {
+                gridSnap: !!(v.gridSnap ?? v.gridSnapEnabled ?? settings.gridSnap),
+                gridType: v.gridType ?? settings.gridType,
+                swapWheelZoomControls: !!(v.swapWheelZoomControls ?? settings.swapWheelZoomControls)
+            };
+            if (viewport) viewport.dataset.grid = settings.gridType || "none";
+        },
+        // Agent runs live in the desktop app; a browser page has none to observe.
+        observeAgentRuns: () => { },
+        activeAgentRunLiveness: () => "[]"
+    };
+
+    window.clearAllNodes = clearNodes;
+    window.clearAllEdges = () => { if (edges) edges.replaceChildren(); };
+    window.ensureBridgeSubContainer = () => {
+        let el = document.getElementById("bridge-sub-container");
+        if (!el) {
+            el = document.createElement("div");
+            el.id = "bridge-sub-container";
+            el.hidden = true;
+            document.body.appendChild(el);
+        }
+        return true;
+    };
+})();

@@ -1,0 +1,57 @@
+using ZalvoTo.Shared.Services;
+using ZalvoTo.Shared.Services.Layout;
+
+namespace ZalvoTo.Tests;
+
+public class SharedCanvasTests
+{
+    [Fact]
+    public void Catalog_loads_and_instantiates()
+    {
+        var resolver = new CanvasTemplateVariableResolver();
+        var validator = new CanvasTemplateValidator(resolver);
+        var catalog = new CanvasTemplateCatalogService(validator);
+        Assert.Equal(5, catalog.GetLaunchers().Count);
+        Assert.Equal(5, catalog.GetMainSidebarItems().Count);
+        var inst = new CanvasTemplateInstantiationService(catalog, resolver, validator);
+        var launcher = catalog.GetLauncher("business")!;
+        var ok = inst.Instantiate(launcher, null, new Dictionary<string, string> { ["idea"] = "Bike repair" });
+        Assert.True(ok.Validation.IsValid, string.Join(";", ok.Validation.Issues.Select(i => i.Code)));
+        Assert.Equal("Bike repair", ok.BoardTitle);
+        var missing = inst.Instantiate(launcher, null, new Dictionary<string, string>());
+        Assert.Contains(missing.Validation.Issues, i => i.Code == "instantiation.requiredInput");
+        var blank = inst.Instantiate(catalog.GetLauncher("blank")!, null, null);
+        Assert.True(blank.Validation.IsValid);
+    }
+
+    static bool Overlap((double X, double Y, double W, double H) a, (double X, double Y, double W, double H) b)
+        => a.X < b.X + b.W && a.X + a.W > b.X && a.Y - a.H < b.Y && a.Y > b.Y - b.H;
+
+    [Fact]
+    public void CompactOrganic_places_small_tree_without_overlaps()
+    {
+        var items = Enumerable.Range(0, 7).Select(i => new CompactOrganicLayoutItem(i, 300, 180)).ToArray();
+        var edges = new[] { (0,1),(0,2),(1,3),(1,4),(2,5),(2,6) }.Select(e => new CompactOrganicLayoutEdge(e.Item1, e.Item2)).ToArray();
+        var obstacles = new[] { new CompactOrganicLayoutObstacle(0, 0, 400, 200) };
+        var result = new CompactOrganicLayoutService().Generate(items, edges, obstacles, 0, 0, 42u);
+        Assert.True(result.Applied);
+        Assert.Equal(7, result.Positions.Count);
+        var rects = result.Positions.Select(p => (p.Value.X, p.Value.Y, 300.0, 180.0)).ToList();
+        for (int i = 0; i < rects.Count; i++)
+        {
+            Assert.False(Overlap(rects[i], (0, 0, 400, 200)));
+            for (int j = i + 1; j < rects.Count; j++) Assert.False(Overlap(rects[i], rects[j]));
+        }
+    }
+
+    [Fact]
+    public void Tidy_grid_has_no_overlaps()
+    {
+        var items = Enumerable.Range(0, 5).Select(i => new TidyNodeLayoutItem { NodeId = Guid.NewGuid(), X = i * 37, Y = -i * 53, Width = 100 + i * 20, Height = 80 + i * 10, SelectionIndex = i }).ToList();
+        var svc = new TidyLayoutService();
+        var result = svc.ComputeLayout(items, new TidyLayoutOptions { Mode = "grid" }, TidyLayoutService.ComputeBounds(items));
+        var rects = result.After.Values.Select(r => (r.X, r.Y, r.Width, r.Height)).ToList();
+        Assert.Equal(5, rects.Count);
+        for (int i = 0; i < rects.Count; i++) for (int j = i + 1; j < rects.Count; j++) Assert.False(Overlap(rects[i], rects[j]));
+    }
+}
