@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
@@ -18,14 +19,53 @@ services.AddAuthorizationCore();
 // Concept kernel: the natives are registered once, before any agent or tool runs.
 ZalvoTo.Kernel.Registry.KernelRegistry.RegisterAll(ConceptKernel.Registry);
 
-// Local mode: no Supabase URL set, so the user is always signed in and boards stay in the browser.
-services.AddScoped<IAuthService, LocalAuthService>();
-services.AddScoped<IBridgeService>(sp => new HostedOptInBridgeService(sp.GetRequiredService<IJSRuntime>(), config["Bridge:Url"]));
+// Storage services that ProjectStorageSelectionService picks from by mode.
 services.AddScoped<LocalFileService>();
 services.AddScoped<BrowserLocalDatabaseService>();
 services.AddDbContextFactory<LocalDbContext>(options => options.UseSqlite("Data Source=knowledge.db"));
 services.AddScoped<LocalDatabaseService>();
-services.AddScoped<IDatabaseService>(sp => sp.GetRequiredService<BrowserLocalDatabaseService>());
+services.AddScoped<IBridgeService>(sp => new HostedOptInBridgeService(sp.GetRequiredService<IJSRuntime>(), config["Bridge:Url"]));
+services.AddScoped(sp => new BridgeLocalDatabaseService(sp.GetRequiredService<IBridgeService>(), config["Bridge:Url"], config));
+services.AddScoped(sp => new BridgeStorageService(sp.GetRequiredService<HttpClient>(), config["Bridge:Url"] ?? string.Empty, sp.GetRequiredService<BridgePageAuthentication>()));
+services.AddScoped<IStorageSettingsService>(sp => new StorageSettingsService(
+    sp.GetRequiredService<IJSRuntime>(), config, sp.GetRequiredService<HttpClient>(),
+    sp.GetRequiredService<BridgePageAuthentication>(), sp.GetService<IAuthService>(), config["Bridge:Url"]));
+services.AddScoped<IProjectStorageSelectionService, ProjectStorageSelectionService>();
+
+var supabaseUrl = config["Supabase:Url"];
+var supabaseKey = config["Supabase:Key"] ?? config["Supabase:AnonKey"] ?? config["Supabase:PublishableKey"];
+if (string.IsNullOrWhiteSpace(supabaseUrl))
+{
+    // Local mode: no Supabase URL set, so the user is always signed in and boards stay in the browser.
+    services.AddScoped<IAuthService, LocalAuthService>();
+    services.AddScoped<IDatabaseService>(sp => sp.GetRequiredService<BrowserLocalDatabaseService>());
+    services.AddScoped<IStorageService, NullStorageService>();
+    services.AddScoped<AuthenticationStateProvider, LocalAuthenticationStateProvider>();
+}
+else
+{
+    // Cloud mode: accounts, cloud boards and assets through the Supabase client.
+    services.AddScoped<BlazorSupabaseSessionHandler>();
+    services.AddScoped(sp => new Supabase.Client(supabaseUrl, supabaseKey, new Supabase.SupabaseOptions
+    {
+        SessionHandler = sp.GetRequiredService<BlazorSupabaseSessionHandler>()
+    }));
+    // The session probe refuses non-HTTPS backends, so the coordinated restore is left out for a
+    // plain-HTTP one (the Supabase stand-in); the services then use the client's own session.
+    if (supabaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+    {
+        services.AddScoped<AuthRecoveryTiming>();
+        services.AddScoped<IAuthSessionProbe>(sp => new AuthSessionProbe(sp.GetRequiredService<HttpClient>(), supabaseUrl, supabaseKey ?? string.Empty));
+        services.AddScoped<SupabaseSessionCoordinator>();
+    }
+    services.AddScoped<IAuthService, SupabaseAuthService>();
+    services.AddScoped<AuthenticationStateProvider, SupabaseAuthProvider>();
+    services.AddScoped<CloudDatabaseService>();
+    services.AddScoped<IDatabaseService>(sp => sp.GetRequiredService<CloudDatabaseService>());
+    services.AddScoped<CloudStorageService>();
+    services.AddScoped<IStorageService>(sp => sp.GetRequiredService<CloudStorageService>());
+    services.AddScoped<IRemoteFleetRegistryService, SupabaseRemoteFleetRegistryService>();
+}
 services.AddScoped<IWorkspaceService, WebWorkspaceService>();
 services.AddScoped<IWindowService, WebWindowService>();
 

@@ -151,5 +151,5 @@ public class CanvasBusinessAllowance : ComponentBase
     /// The preview is cleared before the callback runs, so a second click during the await finds no
     /// review and cannot confirm the same token twice.
     /// </summary>
-    async System.Threading.Tasks.Task Confirm() { var r = _review; if (r is null || Busy) return; _review = null; await OnConfirm.InvokeAsync(r.Token); }
+    async global::System.Threading.Tasks.Task Confirm() { var r = _review; if (r is null || Busy) return; _review = null; await OnConfirm.InvokeAsync(r.Token); }
 }

@@ -9,7 +9,7 @@ namespace ZalvoTo.Shared.Components;
 /// <summary>A concise, whole-Task report of recorded requests and allowance.</summary>
 public partial class TaskRequestUsagePanel : IDisposable
 {
-    private readonly System.Threading.CancellationTokenSource _life = new();
+    private readonly global::System.Threading.CancellationTokenSource _life = new();
     private TaskRequestExtension _preview;
     private bool _working;
     private bool _disposed;

@@ -26,7 +26,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         NavManager.NavigateTo("/login", forceLoad: false, replace: false);
     }
 
-    private async Task HandleBrowserDocumentVisibilityChanged(bool isVisible, string? eventAtUtc)
+    [JSInvokable]
+    public async Task HandleBrowserDocumentVisibilityChanged(bool isVisible, string? eventAtUtc)
     {
         var observedAtUtc = DateTime.UtcNow;
         // The browser's own event time is preferred when it parses, so hide and resume are

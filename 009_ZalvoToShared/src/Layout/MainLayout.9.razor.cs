@@ -18,7 +18,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     /// Shortcut handler: toggles the cursor direction setting, then pushes the updated general
     /// settings to the canvas so it reflects the change immediately.
     /// </summary>
-    private async Task InvokeToggleCursorDirectionShortcut()
+    [JSInvokable]
+    public async Task InvokeToggleCursorDirectionShortcut()
     {
         // Outside the mind-map page there is no canvas to apply settings to, so the shortcut does
         // nothing.
@@ -34,7 +35,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         await InvokeAsync(StateHasChanged);
     }
 
-    private async Task InvokeToggleSwapWheelZoomControlsShortcut()
+    [JSInvokable]
+    public async Task InvokeToggleSwapWheelZoomControlsShortcut()
     {
         if (!IsOnMindMapPage)
         {

@@ -187,7 +187,7 @@ public partial class CodeMaster : ComponentBase, IAsyncDisposable
                 CodeNoteService.UpdateCodeNote(node.Id, new CodeNotePatch(
                     Status: CodeNoteStatus.Implementing,
                     SyncState: CodeNoteSyncState.Planned,
-                    MissionId: missionId),
+                    LinkedMissionId: missionId),
                     "Queue code note implementation");
             }
 

@@ -7,20 +7,16 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using ZalvoTo.Core;
-using ZalvoTo.Core.Chat;
-using ZalvoTo.Core.Git;
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Core.Intellisense;
 using ZalvoTo.Core.Models;
-using ZalvoTo.Core.Models.Vision;
-using ZalvoTo.Core.Vision;
 using ZalvoTo.Kernel;
 using ZalvoTo.Shared.Services;
 using Newtonsoft.Json;
 using Supabase.Postgrest.Models;
+using ExecutionAgentVm = ZalvoTo.Shared.Services.AgentFleetAgentSnapshot;
+using ExecutionTimelineEntry = ZalvoTo.Shared.Services.AgentFleetTimelineEntry;
 using ExecutionStreamSession =
     ZalvoTo.Shared.Services.AgentFleetService.AgentFleetStreamSession;
-using StreamingChatState = ZalvoTo.Core.Chat.ChatResponseStreamService.AgentStreamingState;
 
 namespace ZalvoTo.Shared.Pages
 {

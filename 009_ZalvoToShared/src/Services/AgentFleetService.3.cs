@@ -282,17 +282,17 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                         {
                             if (!string.IsNullOrWhiteSpace(developmentWorkspace?.DevelopmentRoot))
                             {
-                                await runtime.Runner.ChangeDirectoryAsync(developmentWorkspace.DevelopmentRoot!);
+                                await runtime.Runner.EnsureDirectoriesAsync(developmentWorkspace.GetAllDirectories(), runCt);
                                 Environment.CurrentDirectory = developmentWorkspace.DevelopmentRoot!;
                             }
 
                             if (!string.IsNullOrWhiteSpace(seededNodeMemoryJson)
                                 && !string.IsNullOrWhiteSpace(nodeMemoryPath))
                             {
-                                await runtime.Runner.WriteAllTextAsync(nodeMemoryPath!, seededNodeMemoryJson!, runCt);
+                                await runtime.Runner.WriteWorkspaceFileAsync(nodeMemoryPath!, seededNodeMemoryJson!, runCt);
                             }
 
-                            await runtime.Runner.Agent.RunAsync(runtimeGoal, maxIterations, runCt);
+                            await runtime.Runner.StartAgentAsync(runtimeGoal, null, maxIterations);
 
                             // The agent loop may return normally after cancellation instead of
                             // throwing; both paths must end in a terminal state and drop pending

@@ -483,7 +483,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
             {
                 try
                 {
-                    var catalog = await _owner._modelCatalogService.RefreshTextModelsAsync(config.Provider, ct: ct);
+                    var catalog = await _owner._modelCatalogService.RefreshTextModelsAsync(config.Provider, null, ct);
                     pricing = catalog.FirstOrDefault(option => string.Equals(option.Id, normalizedModelId, StringComparison.OrdinalIgnoreCase))?.VendorPricing;
                 }
                 catch
@@ -513,7 +513,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
             // A subscription reservation with reserved output tokens is charged once per run,
             // whatever the call count. Otherwise points and cost scale with calls, so a quote of 3
             // points over 4 calls gives 12 points.
-            var usesFlatReservation = quote.BillingKind == AiBillingKind.SubscriptionReserved && quote.ReservedOutputTokens.HasValue;
+            var usesFlatReservation = quote.BillingKind == BillingKind.SubscriptionReserved && quote.ReservedOutputTokens.HasValue;
             charge.EstimatedPoints = usesFlatReservation
                 ? Math.Max(0, quote.DisplayPoints)
                 : Math.Max(0, quote.DisplayPoints * normalizedLlmCalls);

@@ -90,9 +90,9 @@ public sealed partial class AgentFleetService
                     codeContexts,
                     AgentRole.Specialist,
                     targetIds.Count == 1 ? targetIds[0] : null,
-                    executionStarted: false,
-                    planningCompleted: false,
-                    contextSnapshot: null)
+                    routeToChiefExecutive: false,
+                    createAgentIfNone: false,
+                    skillIds: Array.Empty<string>())
                 : null;
             foreach (var agentId in targetIds)
             {

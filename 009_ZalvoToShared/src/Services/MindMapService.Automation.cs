@@ -320,9 +320,9 @@ namespace ZalvoTo.Shared.Services
             long progressCursor = 0;
             async Task drainAsync()
             {
-                CodexProgressSnapshot? progress = await _bridgeService.GetCodexProgressAsync(requestId, progressCursor, ct);
+                BridgeCodexProgress? progress = await _bridgeService.GetCodexProgressPageAsync(requestId, progressCursor, ct);
                 if (progress == null) return;
-                progressCursor = progress.Cursor;
+                progressCursor = progress.NextCursor;
                 RecordCodexTaskProgress(stepId, requestId, progress);
             }
             try

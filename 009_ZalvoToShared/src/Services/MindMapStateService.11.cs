@@ -31,7 +31,7 @@ public partial class MindMapStateService : IMindMapService
             var request_state_complete = automation.Select((node, index) => (node, index))
                 .All(item => Guid.TryParse(
                     item.node.Metadata.GetValueOrDefault("ActiveTaskExecutionAttemptV1"), out var id)
-                    && automation_requests[item.index]?.Attempts.Any(a => a.ExecutionId == id) == true);
+                    && automation_requests[item.index]?.Attempts.Any(a => a.RunId == id) == true);
             var team_busy = team_follow_ups.Select(item => item.Operation).OfType<NodeModel>()
                 .Where(n => IsCanvasTaskBusy(n.Id)).ToArray();
             // The anchor is the leftmost node of the team, taking the lowest on screen when

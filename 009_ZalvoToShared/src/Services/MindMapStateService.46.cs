@@ -16,7 +16,7 @@ public partial class MindMapStateService : IMindMapService
     private sealed class CanvasCompanyAssignmentCommand : IUndoableCommand, IUndoRedoReplayGuard
     {
         private MindMapStateService owner = null!;
-        private BoardMutationOwner boardOwner = null!;
+        private BoardMutationOwner boardOwner = default;
         private Dictionary<Guid, string?> before = null!, after = null!;
         public string Description => "Review business team responsibilities";
         public string? MergeKey => null;

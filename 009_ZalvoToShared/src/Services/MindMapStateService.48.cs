@@ -20,7 +20,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         int Height,
         string? Placement);
 
-    private sealed class CanvasTemplateFrameCommand : IUndoableCommand, IUndoRedoReplayGuard
+    private sealed partial class CanvasTemplateFrameCommand : IUndoableCommand, IUndoRedoReplayGuard
     {
         private MindMapStateService _owner = null!;
         private BoardMutationOwner _board;

@@ -30,7 +30,7 @@ namespace ZalvoTo.Shared.Services;
             public CanvasProjectReadConnection ProjectRead { get; init; }
             public string Objective { get; set; }
             public TaskAiRunModels TextModels { get; init; }
-            public TaskCodeExecutorChoice CodeExecutor { get; init; } = new("codex");
+            public TaskCodeExecutorChoice CodeExecutor { get; init; } = new("codex", "", 0, 0);
             public bool StagedNodeExecution { get; set; }
             public CanvasCodeProjectBinding CodeProject { get; set; }
             public TaskAiModelCatalog ModelCatalog { get; set; }

@@ -277,7 +277,7 @@ public partial class MindMapStateService : IMindMapService
         // overwrite the stored workflow.
         state.Stage = continuedFrom == null ? "planning" : "flow-replanning";
         state.Error = "";
-        PublishImageBatch(rootId, state, ct, saveCheckpoint: false, presentPage: false);
+        PublishImageBatch(rootId, state, ct, false, false);
         // The snapshot of the copy is sent to the provider, so it can keep step and item IDs and
         // finished outputs stable.
         var previous = continuedFrom == null ? "None" : JsonSerializer.Serialize(
@@ -371,7 +371,7 @@ User's change request: {feedback}";
         state.Stage = "flow-review";
         // A checkpoint is written at publish time only for a replan. Both paths then reach the
         // explicit checkpoint below.
-        PublishImageBatch(rootId, state, ct, saveCheckpoint: continuedFrom != null, presentPage: false);
+        PublishImageBatch(rootId, state, ct, continuedFrom != null, false);
         // Store a fully-human-readable agreement page before the first AI draw call.
         await CheckpointImageBatchAsync(rootId, state, ct);
     }

@@ -19,7 +19,7 @@ namespace ZalvoTo.Shared.Services
         /// returns counts of outcomes. It calls itself again whenever a repair, correction or
         /// missing work is appended, so each appended job set gets a fresh full pass.
         /// </summary>
-        private async Task<CanvasTaskLaunchResult> RunGeneratedBusinessAutomationGraphParallelAsync(Guid rootNodeId, NodeModel[] generatedNodes, CancellationToken ct = default)
+        private async Task<CanvasTaskLaunchResult> RunGeneratedBusinessAutomationGraphParallelAsync(Guid rootNodeId, IReadOnlyList<NodeModel> generatedNodes, CancellationToken ct = default)
         {
             // Single-shot recovery first.
             if (GetNodeClone(rootNodeId)?.Metadata.ContainsKey(TaskValidationCorrectionKey) ?? false)

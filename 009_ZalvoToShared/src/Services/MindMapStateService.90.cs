@@ -51,7 +51,7 @@ namespace ZalvoTo.Shared.Services
             await CheckpointIndependentExecutionAsync(ct);
         }
 
-        private async Task SaveTaskBusinessProgramAsync(MindMapStateService.BoardMutationOwner board, TaskBusinessProgram program, int expectedRevision, string description, CancellationToken ct)
+        private async Task SaveTaskBusinessProgramAsync(TaskBusinessProgram program, int expectedRevision, MindMapStateService.BoardMutationOwner board, string description, CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
             if (!IsBoardMutationOwnerCurrent(board))

@@ -170,7 +170,7 @@ public partial class MindMapStateService
                 // "flow-paused", and all others become "paused".
                 current.Stage = current.Items.Count == 0 ? "plan-failed" : current.Version == 2 ? "flow-paused" : "paused";
                 // The failure state is published locally only (broadcast: false).
-                PublishImageBatch(rootId, current, token, broadcast: false);
+                PublishImageBatch(rootId, current, token, false);
                 return false;
             }
             });
@@ -211,7 +211,7 @@ public partial class MindMapStateService
             state.Stage = state.Items.Any(i => i.Status is "failed" or "uncertain")
                 ? "paused"
                 : CanvasImageBatchPolicy.SamplesApproved(state) ? "results-review" : "sample-review";
-            PublishImageBatch(rootId, state, ct, broadcast: false);
+            PublishImageBatch(rootId, state, ct, false);
             await CheckpointImageBatchAsync(rootId, state, ct);
         }
         private async Task<bool> GenerateImageBatchItemAsync(Guid rootId, CanvasImageBatch state, CanvasImageBatchItem item, CancellationToken ct)
@@ -236,12 +236,12 @@ public partial class MindMapStateService
             // id, so repeated attempts never overwrite an earlier version's file or node.
             item.AttemptId = Guid.NewGuid();
             state.UsedRequests++;
-            PublishImageBatch(rootId, state, ct, broadcast: false);
+            PublishImageBatch(rootId, state, ct, false);
             await CheckpointImageBatchAsync(rootId, state, ct);
 
             var success = await GenerateCanvasBatchImageAsync(rootId, state, item, references, ct);
             EnsureImageBatch(rootId, state, ct);
-            PublishImageBatch(rootId, state, ct, broadcast: false);
+            PublishImageBatch(rootId, state, ct, false);
             await CheckpointImageBatchAsync(rootId, state, ct);
             return success;
         }

@@ -129,9 +129,9 @@ public partial class MindMapStateService
                 // An "uncertain" status never selects a choice, even when a choiceId is present.
                 // The next check turns it into a distinct failure that asks for review of the
                 // Repeat.
-                var selected = judgment.Choice == "choose" ? decision.Choices.FirstOrDefault(item => item.Id == judgment.ChoiceId) : null;
+                var selected = judgment.Status == "choose" ? decision.Choices.FirstOrDefault(item => item.Id == judgment.ChoiceId) : null;
                 if (completion?.Success != true || selected is null)
-                    throw new InvalidOperationException(judgment.Choice == "uncertain" ? "Repeat child AI Decision returned uncertain. Review the Repeat before another occurrence." : "Repeat child AI Decision did not return one of the saved choices.");
+                    throw new InvalidOperationException(judgment.Status == "uncertain" ? "Repeat child AI Decision returned uncertain. Review the Repeat before another occurrence." : "Repeat child AI Decision did not return one of the saved choices.");
                 choiceId = selected.Id;
                 reason = judgment.Reason;
                 trigger = "ai-judgment";

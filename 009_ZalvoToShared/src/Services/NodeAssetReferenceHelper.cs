@@ -50,6 +50,12 @@ public static class NodeAssetReferenceHelper
         return GetPreferredDisplayReference(node);
     }
 
+    /// <summary>An image node whose stored or original asset is a GIF, which may be animated.</summary>
+    public static bool IsAnimatedGifImageNode(NodeModel? node) =>
+        node != null &&
+        string.Equals(node.ContentType, "image", StringComparison.OrdinalIgnoreCase) &&
+        GetPreferredDisplayReference(node).Split('?', '#')[0].EndsWith(".gif", StringComparison.OrdinalIgnoreCase);
+
     public static Task<string> ResolveDisplayUrlAsync(NodeModel node, IStorageService? storage) =>
         Task.FromResult(Resolve(GetPreferredDisplayReference(node), storage));
 

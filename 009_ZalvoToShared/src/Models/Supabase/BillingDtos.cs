@@ -32,6 +32,9 @@ public class EntitlementSupabaseDto : BaseModel
 
     [Column("capabilities_json")]
     public string? CapabilitiesJson { get; set; }
+
+    [Column("updated_at")]
+    public DateTime? UpdatedAt { get; set; }
 }
 
 /// <summary>A payment provider's webhook as received, with what processing made of it.</summary>

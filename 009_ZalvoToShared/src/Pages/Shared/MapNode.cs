@@ -14,9 +14,7 @@ using ZalvoTo.Core.Models;
 using Markdig;
 using ZalvoTo.Shared.Services.CompanyCore;
 using System.Text.Json;
-using ZalvoTo.Kernel.KernelSkills.Utils;
 using ZalvoTo.Shared.Services.CodeNotes;
-using ZalvoTo.Core.Services.CompanyCore;
 
 namespace ZalvoTo.Shared.Pages.Shared
 {
@@ -76,8 +74,8 @@ namespace ZalvoTo.Shared.Pages.Shared
 		{
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "map-node-instance-wrapper");
-        __builder.AddAttribute(2, "onmouseenter", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(HandleMouseEnter)));
-        __builder.AddAttribute(3, "onmouseleave", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new System.Action(HandleMouseLeave)));
+        __builder.AddAttribute(2, "onmouseenter", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Action(HandleMouseEnter)));
+        __builder.AddAttribute(3, "onmouseleave", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new global::System.Action(HandleMouseLeave)));
         __builder.AddAttribute(4, "b-yfe2jwc13i");
             // The node menu exists in the DOM only while the node is selected or hovered, so
             // NodeMenu is created again each time either state turns on.
@@ -190,7 +188,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                         __builder.AddAttribute(54, "title", "Agent role");
                         __builder.AddAttribute(55, "value", CurrentMindCanvasAgentRole.ToString());
                         __builder.AddAttribute(56, "disabled", IsMindCanvasAgentRoleLocked);
-                        __builder.AddAttribute(57, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, new System.Action<Microsoft.AspNetCore.Components.ChangeEventArgs>(HandleMindCanvasAgentRoleChanged)));
+                        __builder.AddAttribute(57, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, new global::System.Action<Microsoft.AspNetCore.Components.ChangeEventArgs>(HandleMindCanvasAgentRoleChanged)));
                         // Stopping propagation on the select keeps clicks and drags on the picker
                         // from reaching the canvas, which would otherwise select or start dragging
                         // the node.
@@ -836,7 +834,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                 return "(artifact)";
             }
 
-            string fileName = System.IO.Path.GetFileName(normalized);
+            string fileName = global::System.IO.Path.GetFileName(normalized);
             return string.IsNullOrWhiteSpace(fileName) ? normalized : fileName;
         }
 

@@ -164,15 +164,15 @@ public sealed class EdgarTaskGraphLayoutService
             // BuildTopologicalRanks returns null for zero nodes.
             var layerCount = ranks.Values.DefaultIfEmpty().Max() + 1;
             return new CompactOrganicLayoutResult(
-                success: true,
-                layoutMode: LayoutMode,
-                layoutVersion: LayoutVersion,
-                seed: seed,
-                layerCount: layerCount,
-                edgeCount: normalizedEdges.Count,
-                minimumScale: 32,
-                scaleStep: maxWidth + HorizontalGap,
-                positions: positions
+                true,
+                LayoutMode,
+                LayoutVersion,
+                seed,
+                layerCount,
+                normalizedEdges.Count,
+                32,
+                maxWidth + HorizontalGap,
+                positions
             );
         }
         catch (Exception exception)

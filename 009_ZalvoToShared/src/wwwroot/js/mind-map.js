@@ -11,7 +11,7 @@
     const selected = new Set();
     let dotNet = null, viewport = null, plane = null, edges = null, upper = null, observer = null;
     let camera = { x: 0, y: 0, z: DefaultZ, cursorX: 0, cursorY: 0 };
-    let bookmarks = null, activeBoardId = null, authToken = "", ready = false, inputBound = false;
+    let activeBoardId = null, authToken = "", ready = false, inputBound = false;
     let drag = null, capture = null, generation = 1;
     let settings = { gridSnap: false, gridType: "dot", swapWheelZoomControls: false };
     const GridSize = 20;
@@ -21,6 +21,7 @@
     const call = (method, ...args) => dotNet
         ? dotNet.invokeMethodAsync(method, ...args).catch(e => console.warn(`[mindMap] ${method} failed:`, e))
         : Promise.resolve(null);
+    const hidden = () => !viewport || viewport.offsetParent === null;
     const isEditable = el => !!el && (el.isContentEditable || /^(INPUT|TEXTAREA|SELECT|BUTTON|A|OPTION)$/.test(el.tagName));
     const isImage = t => /^(image|imagestack)$/i.test(t || "");
     const isVideo = t => /^video$/i.test(t || "");
@@ -57,6 +58,7 @@
 
     function placeViews() {
         if (!upper) return;
+        const withView = new Set();
         for (const wrapper of upper.children) {
             const tagged = wrapper.querySelector("[data-node-id]");
             const node = tagged && nodes.get(tagged.getAttribute("data-node-id"));
@@ -66,9 +68,9 @@
             wrapper.style.left = node.data.x + "px";
             wrapper.style.top = -node.data.y + "px";
             wrapper.style.outline = selected.has(node.data.id) ? "2px solid #2563eb" : "";
-            node.el.classList.add("mm-has-view");
+            withView.add(node.data.id);
         }
-        for (const [id, node] of nodes) if (!viewOf(id)) node.el.classList.remove("mm-has-view");
+        for (const [id, node] of nodes) node.el.classList.toggle("mm-has-view", withView.has(id));
     }
 
     function normalize(raw) {
@@ -101,18 +103,21 @@
         title.textContent = data.prompt || "";
         const body = el.querySelector(".mm-node-body");
         body.replaceChildren();
-        if (isImage(data.contentType) && data.response) {
+        const loadable = /^(blob:|data:|https?:)/i.test(data.response || "");
+        if (isImage(data.contentType) && loadable) {
             const img = document.createElement("img");
             img.src = data.response;
             img.alt = data.prompt || "";
             img.draggable = false;
             img.onerror = () => call("ReportMissingNodeAsset", data.id, data.response);
             body.appendChild(img);
-        } else if (isVideo(data.contentType) && data.response) {
+        } else if (isVideo(data.contentType) && loadable) {
             const video = document.createElement("video");
             video.src = data.response;
             video.controls = true;
             body.appendChild(video);
+        } else if (isImage(data.contentType) || isVideo(data.contentType)) {
+            body.textContent = data.prompt ? "" : "…";
         } else {
             body.textContent = data.isLoading && !data.response ? "…" : data.response;
         }
@@ -170,7 +175,7 @@
     }
 
     function onPointerDown(e) {
-        if (!ready || e.button !== 0 || viewport.style.display === "none") return;
+        if (!ready || e.button !== 0 || hidden()) return;
         const inCanvas = viewport.contains(e.target) || (upper && upper.contains(e.target));
         if (!inCanvas) return;
         if (isEditable(e.target) || e.target.closest(".node-menu-wrapper")) return;
@@ -283,12 +288,15 @@
     }
 
     function onKeyDown(e) {
-        if (!ready || viewport.style.display === "none" || isEditable(document.activeElement)) return;
+        if (!ready || hidden() || isEditable(document.activeElement)) return;
         if ((e.key === "Delete" || e.key === "Backspace") && selected.size) {
             e.preventDefault();
             const ids = [...selected];
             if (ids.length === 1) call("DeleteSingleNodeSnapshotFromJs", snapshotOf(ids[0]));
             else call("DeleteMultipleNodeSnapshotsFromJs", ids.map(snapshotOf));
+        } else if ((e.ctrlKey || e.metaKey) && (e.key.toLowerCase() === "z" || e.key.toLowerCase() === "y")) {
+            e.preventDefault();
+            call(e.key.toLowerCase() === "y" || e.shiftKey ? "RedoFromJs" : "UndoFromJs");
         } else if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === "s") {
             e.preventDefault();
             call("TriggerBoardSave");
@@ -340,11 +348,19 @@
             });
             offset += 40;
         }
-        if (dtos.length) await call("AddFileNodesFromJs", dtos);
+        if (!dtos.length) return;
+        // MindMap records the nodes and answers their ids; the canvas draws them under those ids.
+        const idMap = await call("AddFileNodesFromJs", dtos) || {};
+        for (const dto of dtos) {
+            const id = idMap[dto.tempId];
+            if (id) upsert({ id, contentType: dto.contentType, prompt: dto.fileName, response: dto.response,
+                positionX: dto.x, positionY: dto.y, width: dto.width, height: dto.height });
+        }
+        placeViews();
     }
 
     function onPaste(e) {
-        if (!ready || viewport.style.display === "none" || isEditable(document.activeElement)) return;
+        if (!ready || hidden() || isEditable(document.activeElement)) return;
         const files = [...(e.clipboardData?.files || [])];
         if (files.length) {
             e.preventDefault();
@@ -449,7 +465,8 @@
                 cursorX: Number(cursorX) || 0, cursorY: Number(cursorY) || 0 };
             applyCamera();
         },
-        getCameraBookmarks: () => bookmarks,
+        // The canvas keeps no bookmarks of its own; null leaves the board's saved ones in place.
+        getCameraBookmarks: () => null,
         screenToWorld,
         addNodes: list => { (Array.isArray(list) ? list : [list]).forEach(upsert); placeViews(); },
         addNodesForBoard: (boardId, list) => {
@@ -500,6 +517,7 @@
             const current = !activeBoardId || String(boardId) === activeBoardId;
             if (current && viewport) viewport.classList.remove("mm-board-loading");
             placeViews();
+            if (current) window.dispatchEvent(new CustomEvent("mindmap:board-ready", { detail: { boardId: String(boardId), generation } }));
             return current;
         },
         measureImageSize: url => new Promise(resolve => {
@@ -517,9 +535,23 @@
             }
             return hits;
         },
-        openUrlWithAuth: url => {
+        // Opens the URL in a new tab; with a signed-in token, http(s) files are fetched with it
+        // and shown from a blob, so private assets open too.
+        openUrlWithAuth: async url => {
             if (!url) return false;
-            window.open(url, "_blank", "noopener");
+            if (!authToken || !/^https?:/i.test(url)) {
+                window.open(url, "_blank", "noopener");
+                return true;
+            }
+            const tab = window.open("", "_blank");
+            try {
+                const response = await fetch(url, { headers: { Authorization: `Bearer ${authToken}` } });
+                if (!response.ok) throw new Error(String(response.status));
+                const blobUrl = URL.createObjectURL(await response.blob());
+                if (tab) tab.location.href = blobUrl; else window.open(blobUrl, "_blank");
+            } catch {
+                if (tab) tab.location.href = url; else window.open(url, "_blank", "noopener");
+            }
             return true;
         },
         // One DOM renderer: both modes select the node; the CSS3D switch also puts the caret in its text.
@@ -558,7 +590,7 @@
                 const node = nodes.get(String(id));
                 return node ? { x: node.data.x, y: node.data.y, width: node.data.width, height: node.data.height } : null;
             },
-            focus(ids) {
+            focus(ids, selectThem = true) {
                 const frames = (ids || []).map(id => nodes.get(String(id))).filter(Boolean).map(n => n.data);
                 if (!frames.length || !viewport) return false;
                 const left = Math.min(...frames.map(f => f.x)), right = Math.max(...frames.map(f => f.x + f.width));
@@ -568,7 +600,7 @@
                 const fit = Math.min(viewport.clientWidth / (right - left + 200), viewport.clientHeight / (top - bottom + 200));
                 camera.z = Math.min(MaxZ, Math.max(MinZ, DefaultZ / Math.min(1, fit)));
                 applyCamera();
-                select(frames.map(f => f.id), true);
+                if (selectThem) select(frames.map(f => f.id), true);
                 return true;
             }
         },

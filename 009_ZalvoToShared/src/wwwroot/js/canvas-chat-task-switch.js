@@ -1,0 +1,39 @@
+// CanvasChatTaskSwitch's link to the canvas: canvas selection changes are reported
+// (OnCanvasSelectionChanged), and a press of the global prompt box's Send button is reported with the current
+// chat/task mode and selection (OnGlobalCanvasAiSubmitObserved).
+let ref = null, mode = "chat", selection = [];
+
+function onSelection(e) {
+    selection = e.detail?.ids ?? [];
+    ref?.invokeMethodAsync("OnCanvasSelectionChanged", selection, !!e.detail?.userActivated).catch(() => { });
+}
+
+function report(textarea) {
+    const prompt = textarea?.value ?? "";
+    if (!ref || !prompt.trim()) return;
+    ref.invokeMethodAsync("OnGlobalCanvasAiSubmitObserved", prompt, mode, Date.now(), selection).catch(() => { });
+}
+
+// Captured before the Send button's own handler clears the text.
+function onClick(e) {
+    const button = e.target.closest?.(".global-ai-input > button");
+    if (button && !button.disabled) report(button.parentElement.querySelector("textarea"));
+}
+
+export function attach(dotNetRef) {
+    detach();
+    ref = dotNetRef;
+    window.addEventListener("mindmap:selection", onSelection);
+    document.addEventListener("click", onClick, true);
+}
+
+export function setMode(value) {
+    mode = value === "task" ? "task" : "chat";
+    document.body.dataset.canvasSubmitMode = mode;
+}
+
+export function detach() {
+    window.removeEventListener("mindmap:selection", onSelection);
+    document.removeEventListener("click", onClick, true);
+    ref = null;
+}
