@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.JSInterop;
+using ZalvoTo.Core.Agents;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Services.ConceptRuntime;
 using ZalvoTo.Core.Skills;
@@ -78,6 +79,11 @@ services.RegisterPluginsFromAssembly(typeof(ZalvoTo.Plugins.YouTube.YouTubeNodeP
 services.AddSingleton<SkillRegistry>();
 services.AddScoped<SkillRunner>();
 services.AddCanvasTemplateManifestSystem();
+
+// Agents: the execution mode's agent, and the agent plug-ins the runtime finds through IAgentPlugin.
+services.AddScoped<IAgent>(sp => AgentFactory.Create(config["Execution:Mode"] ?? "Concept", ConceptKernel.Registry));
+services.AddScoped<IAgentPlugin, ZalvoTo.Plugins.Concept.ConceptAgentPlugin>();
+services.AddScoped<IAgentPlugin, WebResearchAgentPlugin>();
 
 // App-wide services of the shared pages.
 services.AddScoped<AppLanguageService>();

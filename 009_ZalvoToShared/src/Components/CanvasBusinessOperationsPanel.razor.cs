@@ -404,7 +404,7 @@ public class CanvasBusinessOperationsPanel : ComponentBase, IDisposable
             _rules[id] = Map.ReadCanvasWorkLifecycle(id);
             _error = "";
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.Text.Json.JsonException or OperationCanceledException)
+        catch (Exception ex) when (ex is InvalidOperationException or global::System.Text.Json.JsonException or OperationCanceledException)
         {
             _error = TaskFailureAlertPolicy.SafeDetail(ex.Message);
         }
@@ -421,7 +421,7 @@ public class CanvasBusinessOperationsPanel : ComponentBase, IDisposable
             _rules[id] = Map.ReadCanvasWorkLifecycle(id);
             _error = "";
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.Text.Json.JsonException or OperationCanceledException)
+        catch (Exception ex) when (ex is InvalidOperationException or global::System.Text.Json.JsonException or OperationCanceledException)
         {
             _error = TaskFailureAlertPolicy.SafeDetail(ex.Message);
         }
@@ -440,7 +440,7 @@ public class CanvasBusinessOperationsPanel : ComponentBase, IDisposable
             _review = Map.PrepareCanvasBusinessOperation(ProposalId, _input, _requested, int.Parse(_limitText));
             _error = "";
         }
-        catch (Exception ex) when (ex is InvalidOperationException or System.Text.Json.JsonException or OperationCanceledException)
+        catch (Exception ex) when (ex is InvalidOperationException or global::System.Text.Json.JsonException or OperationCanceledException)
         {
             _error = TaskFailureAlertPolicy.SafeDetail(ex.Message);
         }
@@ -477,7 +477,7 @@ public class CanvasBusinessOperationsPanel : ComponentBase, IDisposable
         // A second click closes the history. Reopening reads it fresh and resets the limit to 12.
         if (_history.Remove(id)) return;
         try { _history[id] = Map.ReadCanvasOperationHistory(ProposalId, id); _historyLimits[id] = 12; }
-        catch (Exception ex) when (ex is InvalidOperationException or System.Text.Json.JsonException) { _error = TaskFailureAlertPolicy.SafeDetail(ex.Message); }
+        catch (Exception ex) when (ex is InvalidOperationException or global::System.Text.Json.JsonException) { _error = TaskFailureAlertPolicy.SafeDetail(ex.Message); }
     }
     /// <summary>
     /// Each click shows 12 more records, for example 12 to 24 to 36.

@@ -175,7 +175,7 @@ public class CanvasWorkspaceEditor : ComponentBase, IDisposable
                     _selectedContinuationResults.Add(result.RootId);
             }
             catch (Exception ex) when (ex is InvalidOperationException
-                or System.Text.Json.JsonException)
+                or global::System.Text.Json.JsonException)
             {
                 _error = ex.Message;
             }

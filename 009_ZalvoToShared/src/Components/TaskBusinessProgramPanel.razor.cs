@@ -727,7 +727,7 @@ public class TaskBusinessProgramPanel : ComponentBase
             builder.AddAttribute(406, "max", "0.99");
             builder.AddAttribute(407, "step", "0.01");
             builder.AddAttribute(408, "value",
-                decision.MinConfidence.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+                decision.MinConfidence.ToString("0.00", global::System.Globalization.CultureInfo.InvariantCulture));
             builder.AddAttribute(409, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                 (ChangeEventArgs e) => ChangeDecisionConfidenceAsync(block, e)));
             builder.CloseElement();
@@ -858,7 +858,7 @@ public class TaskBusinessProgramPanel : ComponentBase
                 builder.AddAttribute(488, "max", "0.99");
                 builder.AddAttribute(489, "step", "0.01");
                 builder.AddAttribute(490, "value",
-                    repeat.MinConfidence.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+                    repeat.MinConfidence.ToString("0.00", global::System.Globalization.CultureInfo.InvariantCulture));
                 builder.AddAttribute(491, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this,
                     (ChangeEventArgs e) => ChangeRepeatConfidenceAsync(block, e)));
                 builder.CloseElement();
@@ -1495,8 +1495,8 @@ public class TaskBusinessProgramPanel : ComponentBase
     private Task ChangeRepeatConfidenceAsync(TaskBusinessProgramBlock block, ChangeEventArgs e)
     {
         if (block.Repeat is null) return Task.CompletedTask;
-        if (!double.TryParse(Value(e), System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out var confidence)) confidence = 0;
+        if (!double.TryParse(Value(e), global::System.Globalization.NumberStyles.Float,
+            global::System.Globalization.CultureInfo.InvariantCulture, out var confidence)) confidence = 0;
         block.Repeat = block.Repeat with { MinConfidence = confidence };
         return SaveBlockAsync(block);
     }
@@ -1566,8 +1566,8 @@ public class TaskBusinessProgramPanel : ComponentBase
             return Task.CompletedTask;
         // An empty or unparsable value clears the due time instead of keeping the old one. The
         // occurrence view then shows "unscheduled".
-        if (!DateTime.TryParse(Value(e), System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.AllowWhiteSpaces, out var local))
+        if (!DateTime.TryParse(Value(e), global::System.Globalization.CultureInfo.InvariantCulture,
+            global::System.Globalization.DateTimeStyles.AllowWhiteSpaces, out var local))
         {
             block.Event = block.Event with { DueAtUtc = null };
             return SaveBlockAsync(block);
@@ -1630,8 +1630,8 @@ public class TaskBusinessProgramPanel : ComponentBase
     private Task ChangeDecisionConfidenceAsync(TaskBusinessProgramBlock block, ChangeEventArgs e)
     {
         if (block.Decision is null) return Task.CompletedTask;
-        if (!double.TryParse(Value(e), System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out var confidence)) confidence = 0;
+        if (!double.TryParse(Value(e), global::System.Globalization.NumberStyles.Float,
+            global::System.Globalization.CultureInfo.InvariantCulture, out var confidence)) confidence = 0;
         block.Decision.MinConfidence = confidence;
         return SaveBlockAsync(block);
     }
@@ -1783,9 +1783,9 @@ public class TaskBusinessProgramPanel : ComponentBase
     /// accepts. A null due time gives an empty input.
     /// </summary>
     private static string TimerInputValue(DateTimeOffset? due) =>
-        due?.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        due?.ToLocalTime().ToString("yyyy-MM-ddTHH:mm:ss", global::System.Globalization.CultureInfo.InvariantCulture) ?? "";
     private static string TimerDisplay(DateTimeOffset? due) =>
-        due?.ToLocalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)
+        due?.ToLocalTime().ToString("yyyy-MM-dd HH:mm", global::System.Globalization.CultureInfo.InvariantCulture)
             ?? "unscheduled";
     /// <summary>
     /// Any unknown kind is labelled WORK.

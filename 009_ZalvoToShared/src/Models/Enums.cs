@@ -10,7 +10,8 @@ public enum AiProvider
     BYOK,
     ManagedCloud,
     OpenAiCodex,
-    GoogleGeminiCli
+    GoogleGeminiCli,
+    ZalvoTo
 }
 
 public enum GlobalAiInputMode
@@ -73,6 +74,7 @@ public enum BillingKind
     Free,
     ManualFixed,
     Unavailable,
+    SubscriptionReserved,
 }
 
 public enum MediaOperationKind

@@ -17,7 +17,9 @@ public enum AgentMailboxKind
     Blocker,
     ReviewRequest,
     ApprovalRequest,
-    System
+    System,
+    Work,
+    Recovery
 }
 
 public enum AgentRole

@@ -758,16 +758,13 @@ public class AgentService
             prompt += "\n\n[Goal]\n" + goal.Trim();
 
             var codexOptions = new CodexSdkTaskRunOptions(
-                WorkingDirectory: _toolWorkspacePath,
+                WorkingDir: _toolWorkspacePath,
                 Model: codexModel,
                 ReasoningEffort: codexEffort,
-                Personality: null,
-                ThreadKey: "agent-run",
-                Origin: "agent-service",
-                SandboxMode: "read_only",
+                NodeKind: "agent-service",
+                Sandbox: "read_only",
                 ApprovalPolicy: "on-request",
-                SkipGitRepoCheck: true,
-                RuntimeMode: "live",
+                WebSearchMode: "live",
                 OutputSchemaJson: null);
 
             var codexRun = await CodexSdkTaskRunner.RunPromptAsync(prompt, _bridgeService, codexOptions, codexRunCts.Token);

@@ -32,4 +32,20 @@ public sealed class BrowserStorageService
     {
         await _jsRuntime.InvokeVoidAsync("localStorage.setItem", key, JsonSerializer.Serialize(value));
     }
+
+    /// <summary>The stored text as it is, or null when the key is missing.</summary>
+    public async Task<string?> GetStringAsync(string key)
+    {
+        return await _jsRuntime.InvokeAsync<string?>("localStorage.getItem", key);
+    }
+
+    public async Task SetStringAsync(string key, string value)
+    {
+        await _jsRuntime.InvokeVoidAsync("localStorage.setItem", key, value);
+    }
+
+    public async Task RemoveItemAsync(string key)
+    {
+        await _jsRuntime.InvokeVoidAsync("localStorage.removeItem", key);
+    }
 }

@@ -1,6 +1,6 @@
 namespace ZalvoTo.Shared.Services;
 
-using System.Text.Json;
+using global::System.Text.Json;
 using ZalvoTo.Shared.Services.Layout;
 
 /// <summary>A validated business brief linked to the Tasks it references.</summary>

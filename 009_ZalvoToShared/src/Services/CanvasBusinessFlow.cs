@@ -91,7 +91,7 @@ public static class CanvasBusinessFlow
         {
             var output = node.Metadata.GetValueOrDefault("AutomationLastOutput") ?? "";
             var file = node.Metadata.GetValueOrDefault("AutomationLastRunError") ?? "";
-            var raw = output.StartsWith("Task failed:", System.StringComparison.Ordinal) ? output : file;
+            var raw = output.StartsWith("Task failed:", global::System.StringComparison.Ordinal) ? output : file;
             // Task reports keep internal contract names for diagnostics. Users
             // see product language; retry/recovery identity stays in metadata.
             return TaskFailureAlertPolicy.SafeDetail(string.IsNullOrWhiteSpace(raw)

@@ -120,7 +120,7 @@ Applying this proposal only prepares work; starting the reviewed work is a separ
     public static void ValidatePlan(CanvasWorkspacePlan plan)
     {
         if (plan.Work.Length == 0)
-            throw new System.InvalidOperationException("The business proposal contains no executable work. Prepare a new proposal with concrete deliverables; nothing was applied.");
+            throw new global::System.InvalidOperationException("The business proposal contains no executable work. Prepare a new proposal with concrete deliverables; nothing was applied.");
     }
 }
 
@@ -142,5 +142,5 @@ public sealed record CanvasInformationDocument(
     CanvasWorkspaceSource[] Sources, bool Confirmed = false, bool ReuseInCanvas = false);
 
 public sealed record CanvasInformationView(
-    System.Guid Id, string Revision, CanvasInformationDocument Document,
-    System.Guid[] WaitingReviews);
+    global::System.Guid Id, string Revision, CanvasInformationDocument Document,
+    global::System.Guid[] WaitingReviews);

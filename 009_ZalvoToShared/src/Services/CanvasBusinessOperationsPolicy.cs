@@ -3,7 +3,7 @@ using ZalvoTo.Core.Models;
 namespace ZalvoTo.Shared.Services;
 /// <summary>Selected visible work inside an explicit business operating cycle.</summary>
 public sealed record CanvasOperationRun(Guid PreviousRunId,Guid[] WorkIds)
-{[System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public CanvasOperationRuleSnapshot[]? Rules{get;init;}}
+{[global::System.Text.Json.Serialization.JsonIgnore(Condition=global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] public CanvasOperationRuleSnapshot[]? Rules{get;init;}}
 public sealed record CanvasOperationItem(Guid Id,string Title,string Kind,bool Reused,string Reason);
 public sealed record CanvasOperationReview(Guid Token,Guid ProposalId,Guid PreviousRunId,int RequestsAvailable,int RequestLimit,CanvasOperationItem[] Items,DateTimeOffset ExpiresAt);
 /// <summary>Typed lifecycle interpretation over bounded work metadata.</summary>

@@ -28,8 +28,8 @@ public sealed record CanvasBusinessRun(
     /// Left out of the JSON when null, so runs without a browser observation serialize without this
     /// property.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(
-        Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [global::System.Text.Json.Serialization.JsonIgnore(
+        Condition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public TaskBusinessBrowserObservation? BrowserObservation { get; init; }
 }
 

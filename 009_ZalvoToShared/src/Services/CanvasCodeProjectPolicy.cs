@@ -32,8 +32,8 @@ public static class CanvasCodeProjectPolicy
     {
         if (plan.CodeProjects == null || plan.CodeProjects.Length > 12)
             throw new InvalidOperationException("Too many or invalid code projects in one proposal.");
-        var keys = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
-        var ids = new System.Collections.Generic.HashSet<Guid>();
+        var keys = new global::System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        var ids = new global::System.Collections.Generic.HashSet<Guid>();
         foreach (var project in plan.CodeProjects)
         {
             // Keys compare ordinally, so a repeated key is rejected rather than merged.
@@ -55,7 +55,7 @@ public static class CanvasCodeProjectPolicy
 
     public static CanvasCodeProjectSelection[] Resolve(
         CanvasWorkspacePlan plan, Guid proposalId, Guid businessId,
-        System.Collections.Generic.IReadOnlyList<CanvasCodeProjectBinding> available)
+        global::System.Collections.Generic.IReadOnlyList<CanvasCodeProjectBinding> available)
     {
         // Resolve re-validates the plan on its own and does not rely on the caller having done so.
         Validate(plan);

@@ -59,7 +59,7 @@ public static class CanvasCompanyTeams
     {
         if (json is null) return Array.Empty<CanvasCompanyTeam>();
         if (json.Length > 64_000) throw new InvalidOperationException("The saved team roles are too large.");
-        var teams = System.Text.Json.JsonSerializer.Deserialize<CanvasCompanyTeam[]>(json,
+        var teams = global::System.Text.Json.JsonSerializer.Deserialize<CanvasCompanyTeam[]>(json,
             CanvasWorkspaceRevisionPolicy.Json) ?? throw new InvalidOperationException("The saved team roles are unreadable.");
         if (teams.Any(t => t is null))
             throw new InvalidOperationException("A saved team role is missing.");

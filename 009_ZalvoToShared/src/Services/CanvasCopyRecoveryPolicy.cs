@@ -1,6 +1,6 @@
 namespace ZalvoTo.Shared.Services;
 
-using System.IO;
+using global::System.IO;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 

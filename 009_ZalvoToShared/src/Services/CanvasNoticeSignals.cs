@@ -1,4 +1,3 @@
-using ZalvoTo.Core.Kernel;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -109,7 +109,7 @@ public static class CanvasPlanningDraftPolicy
             return truncated ? Array.Empty<CanvasPlanningDraftItem>() : nodeRows;
         // Nodes are left out of this payload because they are matched against the parsed plan
         // separately.
-        var json = System.Text.Json.JsonSerializer.Serialize(
+        var json = global::System.Text.Json.JsonSerializer.Serialize(
             new { summary, changes, work, visuals,
                 attachment, codeProjects, businessBrief,
                 teams, teamAssignments });

@@ -22,7 +22,7 @@ public static class CanvasProgramRevisionPolicy
     /// </summary>
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
-        UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow
+        UnmappedMemberHandling = global::System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow
     };
     public static CanvasProgramRevisionPlan Parse(
         string text,

@@ -1,4 +1,3 @@
-using ZalvoTo.Core.Entities;
 
 namespace ZalvoTo.Shared.Services;
 

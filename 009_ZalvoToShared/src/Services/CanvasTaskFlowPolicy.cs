@@ -170,12 +170,12 @@ internal static class CanvasTaskFlowPolicy
             var current = next.Flow!.Steps.Single(s => s.Id == id);
             // StepSpec sorts the After, Items and Reference lists, so reordering them alone does
             // not block reuse.
-            if (System.Text.Json.JsonSerializer.Serialize(StepSpec(old)) != System.Text.Json.JsonSerializer.Serialize(StepSpec(current))) return false;
+            if (global::System.Text.Json.JsonSerializer.Serialize(StepSpec(old)) != global::System.Text.Json.JsonSerializer.Serialize(StepSpec(current))) return false;
             var a = CanvasTaskDependencies.Ancestors(id, oldDeps);
             var b = CanvasTaskDependencies.Ancestors(id, newDeps);
             // A step is reusable only when its ancestor set is the same in both plans and every
             // ancestor's spec is identical. A change anywhere upstream therefore blocks reuse.
-            return a.SetEquals(b) && a.All(p => previousSteps.TryGetValue(p, out var prior) && System.Text.Json.JsonSerializer.Serialize(StepSpec(prior)) == System.Text.Json.JsonSerializer.Serialize(StepSpec(next.Flow!.Steps.Single(s => s.Id == p))));
+            return a.SetEquals(b) && a.All(p => previousSteps.TryGetValue(p, out var prior) && global::System.Text.Json.JsonSerializer.Serialize(StepSpec(prior)) == global::System.Text.Json.JsonSerializer.Serialize(StepSpec(next.Flow!.Steps.Single(s => s.Id == p))));
         }
         var generatedContextUnchanged = previous.Style == next.Style && previous.Context == next.Context && previous.Model == next.Model && previous.Quality == next.Quality;
         foreach (var item in next.Items)

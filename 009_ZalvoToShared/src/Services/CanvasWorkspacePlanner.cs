@@ -11,15 +11,15 @@ public sealed record CanvasWorkspacePlan(string Summary, CanvasWorkspaceChange[]
     /// Nodes is written first in JSON output because of the negative order, and it is left out
     /// entirely when null, so a reader can tell an absent node list from an empty array.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyOrder(-10)]
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [global::System.Text.Json.Serialization.JsonPropertyOrder(-10)]
+    [global::System.Text.Json.Serialization.JsonIgnore(Condition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public CanvasNodeDeclaration[]? Nodes { get; init; }
     /// <summary>
     /// These arrays default to empty rather than null, so consumers can enumerate them without
     /// checks even when a serialized plan omits them.
     /// </summary>
     public CanvasVisualDraft[] Visuals { get; init; } = [];
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [global::System.Text.Json.Serialization.JsonIgnore(Condition = global::System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public CanvasBusinessBrief? BusinessBrief { get; init; }
     public CanvasBusinessAttachment? Attachment { get; init; }
     public CanvasCodeProjectSpec[] CodeProjects { get; init; } = [];

@@ -37,7 +37,7 @@ public static class CanvasWorkspaceRevisionPolicy
     /// permission fields. The schema's `additionalProperties:false` is only advice to the model, so
     /// this is the enforcement.
     /// </summary>
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow };
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { UnmappedMemberHandling = global::System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow };
     /// <summary>
     /// A node counts as AI-authored either through the author marker or by carrying a
     /// business-candidate entry at all, whatever its value.

@@ -49,49 +49,30 @@ internal static class CodexSdkImageRunner
             .ToArray() ?? Array.Empty<BridgeCodexImageReference>();
 
         // When dispatch is given, the identical request goes to it instead of the bridge service.
-        // Both branches build the same request with a fixed 120000 ms (two-minute) timeout, so a
-        // change to one must be copied to the other.
+        // Both branches build the same request, so a change to one must be copied to the other.
         var result = await (dispatch is null
-            ? bridgeService.GenerateCodexImageAsync(new BridgeCodexImageRequest(
-                normalizedPrompt,
-                WorkingDir: workingDir,
-                Model: model,
-                Size: size,
-                Quality: quality,
-                TimeoutMs: 120000,
-                ReferenceImages: references,
-                Action: action,
-                ImageOptions: imageOptions is null
-                    ? null
-                    : new BridgeCodexImageOptions(
-                        Size: imageOptions.Size,
-                        Ratio: imageOptions.Ratio,
-                        Quality: imageOptions.Quality,
-                        Candidates: imageOptions.Candidates,
-                        PersonGeneration: imageOptions.PersonGeneration,
-                        PromptOptimizer: imageOptions.PromptOptimizer,
-                        Enhance: imageOptions.Enhance,
-                        Seed: imageOptions.Seed)), cancellationToken)
-            : dispatch(new BridgeCodexImageRequest(
-                normalizedPrompt,
-                WorkingDir: workingDir,
-                Model: model,
-                Size: size,
-                Quality: quality,
-                TimeoutMs: 120000,
-                ReferenceImages: references,
-                Action: action,
-                ImageOptions: imageOptions is null
-                    ? null
-                    : new BridgeCodexImageOptions(
-                        Size: imageOptions.Size,
-                        Ratio: imageOptions.Ratio,
-                        Quality: imageOptions.Quality,
-                        Candidates: imageOptions.Candidates,
-                        PersonGeneration: imageOptions.PersonGeneration,
-                        PromptOptimizer: imageOptions.PromptOptimizer,
-                        Enhance: imageOptions.Enhance,
-                        Seed: imageOptions.Seed)), cancellationToken))
+            ? bridgeService.RunCodexImageAsync(new BridgeCodexImageRequest
+            {
+                Prompt = normalizedPrompt,
+                WorkingDir = workingDir,
+                Model = model,
+                Size = size,
+                Quality = quality,
+                ReferenceImages = [.. references],
+                Action = action,
+                ImageOptions = imageOptions
+            }, cancellationToken)
+            : dispatch(new BridgeCodexImageRequest
+            {
+                Prompt = normalizedPrompt,
+                WorkingDir = workingDir,
+                Model = model,
+                Size = size,
+                Quality = quality,
+                ReferenceImages = [.. references],
+                Action = action,
+                ImageOptions = imageOptions
+            }, cancellationToken))
             .ConfigureAwait(false);
 
         // On success DataBase64 is assumed non-null and valid base64; FromBase64String throws if
@@ -129,7 +110,8 @@ internal static class CodexSdkTaskRunner
 {
     /// <summary>
     /// Runs a text task prompt through the bridge, or through dispatch if supplied, and copies
-    /// every field of the reply into a CodexRunResult unchanged.
+    /// the reply's fields into a CodexRunResult unchanged; the working directory and model are
+    /// the request's, as the reply does not carry them.
     /// </summary>
     public static async Task<CodexRunResult> RunPromptAsync(
         string prompt,
@@ -144,21 +126,23 @@ internal static class CodexSdkTaskRunner
 
         // A null options argument means the record defaults above apply.
         var resolved = options ?? new CodexSdkTaskRunOptions();
-        var request = new BridgeCodexRunRequest(
-            normalizedPrompt,
-            WorkingDir: resolved.WorkingDir,
-            Model: resolved.Model,
-            ReasoningEffort: resolved.ReasoningEffort,
-            ThreadId: resolved.ThreadId,
-            Intent: resolved.Intent,
-            NodeKind: resolved.NodeKind,
-            Sandbox: resolved.Sandbox,
-            ApprovalPolicy: resolved.ApprovalPolicy,
-            NetworkAccessEnabled: resolved.NetworkAccessEnabled,
-            WebSearchMode: resolved.WebSearchMode,
-            OutputSchemaJson: resolved.OutputSchemaJson);
+        var request = new BridgeCodexRunRequest
+        {
+            Prompt = normalizedPrompt,
+            WorkingDir = resolved.WorkingDir,
+            Model = resolved.Model,
+            ReasoningEffort = resolved.ReasoningEffort,
+            ThreadId = resolved.ThreadId,
+            Intent = resolved.Intent,
+            NodeKind = resolved.NodeKind,
+            Sandbox = resolved.Sandbox,
+            ApprovalPolicy = resolved.ApprovalPolicy,
+            NetworkAccessEnabled = resolved.NetworkAccessEnabled,
+            WebSearchMode = resolved.WebSearchMode,
+            OutputSchemaJson = resolved.OutputSchemaJson
+        };
         var result = await (dispatch is null
-            ? bridgeService.RunCodexPromptAsync(request, cancellationToken)
+            ? bridgeService.RunCodexThreadAsync(request, cancellationToken)
             : dispatch(request, cancellationToken))
             .ConfigureAwait(false);
 
@@ -169,14 +153,14 @@ internal static class CodexSdkTaskRunner
             result.ProviderKind,
             result.ThreadId,
             result.TurnId,
-            result.ActiveTurnId,
+            string.Empty,
             result.Status,
-            result.WorkingDir,
-            result.Model,
+            request.WorkingDir ?? string.Empty,
+            request.Model ?? string.Empty,
             result.ChangedFiles,
             result.CommandLogs,
             result.ApprovalEvents,
-            result.HookExecutionCount,
+            0,
             result.ToolEvents,
             result.Progress);
     }

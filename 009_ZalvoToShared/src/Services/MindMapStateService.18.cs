@@ -343,7 +343,7 @@ public partial class MindMapStateService : IMindMapService
                 return generated;
             },
             Array.Empty<NodeModel>(),
-            requireOwnership: true);
+            true);
     }
 
     public event Action? CanvasTaskRunsChanged;

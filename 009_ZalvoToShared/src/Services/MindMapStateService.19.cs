@@ -280,7 +280,7 @@ public partial class MindMapStateService : IMindMapService
         Guid rootId,
         CancellationToken ct,
         Func<CancellationToken, Task<T>> execute,
-        T duplicateResult,
+        T duplicateResult = default!,
         bool checkpointBeforeExecute = true)
     {
         // The owned-run flow is: check for a duplicate, capture the board, resolve the workspace,

@@ -251,7 +251,7 @@ public partial class MindMapStateService : IMindMapService
             .Where(o => o.BlockId == workId && o.Kind == "work" && o.Trigger != "reused-result"
                 && o.Status == MediaGenerationStatusCompleted && o.ResultSha256 != null && o.TaskRootId != Guid.Empty)
             .OrderByDescending(o => o.Sequence).Select(o => new CanvasOperationHistoryEntry(
-                o.Id, o.Sequence, o.FinishedAt ?? o.StartedAt, o.ResultSha256, o.TaskRootId)).ToArray() ?? [];
+                o.Id, o.Sequence, o.Status, o.Trigger == CanvasBusinessOperationsPolicy.ReuseTrigger, o.TaskRootId, o.FinishedAt ?? o.StartedAt)).ToArray() ?? [];
         // A board change while reading returns an empty history rather than entries from another
         // board.
         return IsBoardMutationOwnerCurrent(board) ? result : [];

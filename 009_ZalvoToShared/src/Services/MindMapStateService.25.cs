@@ -14,6 +14,7 @@ using System.IO.Compression;
 using ZalvoTo.Shared.Models;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
+using OpenRouterRequest = ZalvoTo.Shared.Services.CodeMasterStateService.OpenRouterRequest;
 
 namespace ZalvoTo.Shared.Services;
 

@@ -204,7 +204,7 @@ public partial class MindMapStateService : IMindMapService
             var target = GetNodeClone(owner.RootId) ?? throw new OperationCanceledException(ct);
             if (target.Metadata.GetValueOrDefault("TaskPlanningCorrectionV1") != previous) throw new IOException("The planning correction changed while saving.");
             target.Metadata["TaskPlanningCorrectionV1"] = json;
-            ReplaceNodeSnapshotWithoutUndo(target, refreshVisuals: false, updateResizeMetadata: true, suppressSaveState: true);
+            ReplaceNodeSnapshotWithoutUndo(target, false, true, true);
         }))
             throw new OperationCanceledException(ct);
         await CheckpointIndependentExecutionAsync(ct);

@@ -319,7 +319,7 @@ public partial class MindMapStateService : IMindMapService
         // CancellationToken.None is passed on purpose. Once claimed, the run does not depend on
         // the tick's token. The limits allow 12 requests.
         session.Completion = RunIndependentOperationAsync(session, () => session.Runtime.RunOwnedCanvasTaskAsync(rootId, CancellationToken.None,
-            token => session.Runtime.ConfigureAndRunCanvasTaskAsync(rootId, session.Record.Goal, session.Record.ReferenceIds.ToArray(), token, allowRollback: false, deliverContent: false, limits: new TaskRequestLimits(12, PrototypeAutoRepairMinutes))));
+            token => session.Runtime.ConfigureAndRunCanvasTaskAsync(rootId, session.Record.Goal, session.Record.ReferenceIds.ToArray(), token, false, false, false, new TaskRequestLimits(12, PrototypeAutoRepairMinutes))));
         IndependentTasksChanged?.Invoke();
     }
 

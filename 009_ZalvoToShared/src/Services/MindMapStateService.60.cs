@@ -5,7 +5,7 @@ namespace ZalvoTo.Shared.Services
 {
     public partial class MindMapStateService : IMindMapService
     {
-        async Task<string> PublishSitePreviewSnapshotForRepairAsync(TaskAutoRepairEvidenceCollector evidence, NodeModel node, Guid root, string folder,
+        async Task<string> PublishSitePreviewSnapshotForRepairAsync(MindMapStateService evidence, NodeModel node, Guid root, string folder,
             Action<CancellationToken> ensureCurrent, TaskRepairAttempt round, CancellationToken cancellation)
         {
             // The ownership check runs before the scan, so nothing is read or written for a task

@@ -8,7 +8,7 @@ namespace ZalvoTo.Shared.Services
     public partial class MindMapStateService : IMindMapService
     {
         /// <summary>Asks for a declarative browser-check plan for a Task and keeps it as a reviewable proposal that has not been executed.</summary>
-        private async Task<TaskBrowserPlanDraft?> ProposeCurrentTaskBrowserPlanAsync(Guid rootId, Guid stepId, string project, string owner, string request, string findings, string folder, string entry, string[] files, string intent, string[] sources, TaskBrowserSourceSnapshot? sourceSnapshot, string stamp, Action<CancellationToken> ensureCurrent, Action<Exception> reportFailure, CancellationToken token = default)
+        private async Task<TaskBrowserPlanDraft?> ProposeCurrentTaskBrowserPlanAsync(Guid rootId, Guid stepId, string project, BoardMutationOwner owner, string request, string findings, string folder, string entry, string[] files, string intent, string[] sources, TaskBrowserSourceSnapshot? sourceSnapshot, string stamp, Action<CancellationToken> ensureCurrent, Action<Exception> reportFailure, CancellationToken token = default)
         {
             // The current value is kept so the finally block can restore it, whether the proposal
             // succeeds or fails.

@@ -32,8 +32,8 @@ namespace ZalvoTo.Shared.Services
         /// throws.
         /// </summary>
         private async Task<bool> ApplyTaskBrowserRepairAsync(
-            TaskBrowserRepairRequest request,
-            CanvasAutomationExecutionContext context,
+            TaskBrowserRepairPreview request,
+            BrowserRepairConsent context,
             Action ensureCurrent,
             CancellationToken token)
         {

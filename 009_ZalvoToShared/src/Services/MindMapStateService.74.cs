@@ -108,7 +108,7 @@ namespace ZalvoTo.Shared.Services
             }
         }
 
-        public async Task<TaskPlanningReadiness> GetTaskPlanningReadinessAsync(string objective,
+        internal async Task<TaskPlanningReadiness> GetTaskPlanningReadinessAsync(string objective,
             CancellationToken ct = default)
         {
             // With no live owner nothing is checked; the snapshot reports every route as unchecked

@@ -15,7 +15,7 @@ namespace ZalvoTo.Shared.Services
 {
     public partial class MindMapStateService : IMindMapService
     {
-        public async Task<List<NodeModel>> ExpandSelectedPdfDocumentsAsync(
+        private async Task<List<NodeModel>> ExpandSelectedPdfDocumentsAsync(
             IReadOnlyCollection<Guid> selectedIds,
             List<NodeModel> snapshot,
             ChatReplyOwner owner)
@@ -141,7 +141,7 @@ namespace ZalvoTo.Shared.Services
             return savedNodes;
         }
 
-        public async Task<List<BridgeCanvasChatImage>> PrepareSelectedCanvasChatImagesAsync(
+        private async Task<List<BridgeCanvasChatImage>> PrepareSelectedCanvasChatImagesAsync(
             IReadOnlyCollection<Guid> selectedIds,
             List<NodeModel> snapshot,
             ChatReplyOwner owner)

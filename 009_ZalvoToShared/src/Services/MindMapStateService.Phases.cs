@@ -20,7 +20,7 @@ public partial class MindMapStateService : IMindMapService
     // immutable, dependent work is reopened explicitly, and the browser does not
     // receive private reasoning or request automatic replay.
     private async Task<bool> ApplyAgentRevisionAsync(
-        AgentRevisionPreview preview,
+        TaskOutputRevisionPreview preview,
         AgentRevisionApproval approval,
         CancellationToken token)
     {

@@ -11,7 +11,7 @@ public sealed record ProjectMemoryEditor(string Token,string Workspace,ProjectMe
 /// <summary>
 /// Unknown JSON members are rejected, so a snapshot carrying extra fields fails to load.
 /// </summary>
-[System.Text.Json.Serialization.JsonUnmappedMemberHandling(System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow)]
+[global::System.Text.Json.Serialization.JsonUnmappedMemberHandling(global::System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow)]
 public sealed record TaskProjectMemorySnapshot(int Version,Guid RootId,string WorkspaceToken,int Revision,DateTimeOffset SavedAt,DateTimeOffset CapturedAt,string SourceHash,bool Enabled,ProjectMemoryContent Content);
 
 public static class ProjectTaskMemory

@@ -26,7 +26,7 @@ public static class TaskBusinessProgramPolicy
     {
         if (string.IsNullOrWhiteSpace(json) || json.Length > MaxSavedCharacters)
             throw new InvalidOperationException("The business program is missing or too large.");
-        var program = System.Text.Json.JsonSerializer.Deserialize<TaskBusinessProgram>(
+        var program = global::System.Text.Json.JsonSerializer.Deserialize<TaskBusinessProgram>(
             json,
             ProductionSpacePolicy.Json);
         if (program is null)
@@ -40,7 +40,7 @@ public static class TaskBusinessProgramPolicy
         // Validation runs against the program's own RootId, so this checks structure but not which
         // root the program belongs to.
         Validate(program, program.RootId);
-        var json = System.Text.Json.JsonSerializer.Serialize(
+        var json = global::System.Text.Json.JsonSerializer.Serialize(
             program,
             ProductionSpacePolicy.Json);
         // The length is checked after serializing because the size limit applies to the saved

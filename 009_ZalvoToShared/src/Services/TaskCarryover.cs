@@ -49,8 +49,8 @@ public static partial class TaskCarryover
         var state = JsonSerializer.Deserialize<TaskCarryState>(json, ProductionSpacePolicy.Json) ??
             throw new IOException("The previous-file record is unreadable.");
         if (state.Version != 1 || state.RootId != root || root == Guid.Empty || state.SourceRootId == Guid.Empty ||
-            state.SourceRootId == root || !System.Text.RegularExpressions.Regex.IsMatch(state.WorkspaceToken ?? "", "^[a-f0-9]{64}$") ||
-            !System.Text.RegularExpressions.Regex.IsMatch(state.SourceStamp ?? "", "^[a-f0-9]{64}$") ||
+            state.SourceRootId == root || !global::System.Text.RegularExpressions.Regex.IsMatch(state.WorkspaceToken ?? "", "^[a-f0-9]{64}$") ||
+            !global::System.Text.RegularExpressions.Regex.IsMatch(state.SourceStamp ?? "", "^[a-f0-9]{64}$") ||
             state.Files == null || state.Files.Count is < 1 or > MaxFiles || state.Files.Any(f => f == null || f.Copy == null ||
             f.Source == null || f.Excerpt == null || f.Excerpt.Length > 900) || state.Files.Sum(f => f.Copy.Bytes) > MaxBytes ||
             state.Files.Select(f => f.Copy.Path).Distinct(StringComparer.OrdinalIgnoreCase).Count() != state.Files.Count)

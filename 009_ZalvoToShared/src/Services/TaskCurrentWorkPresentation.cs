@@ -39,21 +39,21 @@ public static class TaskCurrentWorkPresentation
         var firstLine = value.Trim().Split(['\n', '\r'])[0].Trim().TrimStart('#', '*', ' ', '-', '•');
         // Latest actionable assignment title is secondary UI. Do not expose
         // protocol, prompt, contract, identifier, path or credential fragments.
-        if (System.Text.RegularExpressions.Regex.IsMatch(firstLine,
+        if (global::System.Text.RegularExpressions.Regex.IsMatch(firstLine,
             @"VELLELIN_|VelleLinGoalReview|CanvasBusiness\w*V\d|Task\w*(?:V\d|Key)|```|<!--|[{}<>]|https?://|[A-Za-z]:[/\\]|\\\\|(?:^|\s)/\w+[/\\]|\b(?:sk-|Bearer\s|api[_-]?key\s*[:=])|\b[a-f0-9]{32,}\b|\b[a-f0-9]{8}-(?:[a-f0-9]{4}-){3}[a-f0-9]{12}\b",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant,
+            global::System.Text.RegularExpressions.RegexOptions.IgnoreCase | global::System.Text.RegularExpressions.RegexOptions.CultureInvariant,
             MatchTimeout)) return "";
         // Control and format characters are removed after the filter check, so hidden characters
         // cannot split a blocked fragment while being checked and then rejoin once removed.
-        firstLine = System.Text.RegularExpressions.Regex.Replace(firstLine, @"[\p{Cc}\p{Cf}]", "", System.Text.RegularExpressions.RegexOptions.CultureInvariant, MatchTimeout)
+        firstLine = global::System.Text.RegularExpressions.Regex.Replace(firstLine, @"[\p{Cc}\p{Cf}]", "", global::System.Text.RegularExpressions.RegexOptions.CultureInvariant, MatchTimeout)
             .Replace("**", "").Replace("`", "");
-        firstLine = System.Text.RegularExpressions.Regex.Replace(firstLine, @"\s+", " ", System.Text.RegularExpressions.RegexOptions.CultureInvariant, MatchTimeout).Trim();
+        firstLine = global::System.Text.RegularExpressions.Regex.Replace(firstLine, @"\s+", " ", global::System.Text.RegularExpressions.RegexOptions.CultureInvariant, MatchTimeout).Trim();
         // A title over the limit is cut to limit characters, trailing spaces are trimmed and an
         // ellipsis is appended. With the default limit of 150, a 200-character line becomes at
         // most 151 characters.
         return firstLine.Length <= limit ? firstLine : firstLine[..limit].TrimEnd() + "…";
         }
-        catch (System.Text.RegularExpressions.RegexMatchTimeoutException) { return ""; }
+        catch (global::System.Text.RegularExpressions.RegexMatchTimeoutException) { return ""; }
     }
 
     public static TaskCurrentWorkCaption Read(

@@ -27,22 +27,22 @@ public static class TaskFailureAlertPolicy
         // Multiline mode makes ^ and $ match each line, so a whole log line is replaced when a
         // credential-like name is followed by ':' or '='. This also hides the label, not just the
         // value.
-        text = System.Text.RegularExpressions.Regex.Replace(
+        text = global::System.Text.RegularExpressions.Regex.Replace(
             text,
             @"(?im)^.*(?:authorization|api[-_ ]?key|access[-_ ]?token|refresh[-_ ]?token|bridge[-_ ]?token|cookie|secret|password)\s*[:=].*$",
             "[private value removed]",
-            System.Text.RegularExpressions.RegexOptions.NonBacktracking, TimeSpan.FromMilliseconds(100));
+            global::System.Text.RegularExpressions.RegexOptions.NonBacktracking, TimeSpan.FromMilliseconds(100));
         // This catches bare tokens that have no key name, such as "sk-" keys of 12 or more
         // characters, or a value after "Bearer".
-        text = System.Text.RegularExpressions.Regex.Replace(
+        text = global::System.Text.RegularExpressions.Regex.Replace(
             text, @"(?i)\b(?:sk-(?:proj-)?[a-z0-9_-]{12,}|bearer\s+[a-z0-9._~+/-]+=*)",
             "[private value removed]",
-            System.Text.RegularExpressions.RegexOptions.NonBacktracking, TimeSpan.FromMilliseconds(100));
+            global::System.Text.RegularExpressions.RegexOptions.NonBacktracking, TimeSpan.FromMilliseconds(100));
         // URLs are removed after the credential passes, because a URL can carry tokens in its
         // query string.
-        text = System.Text.RegularExpressions.Regex.Replace(
+        text = global::System.Text.RegularExpressions.Regex.Replace(
             text, @"https?://[^\s<>""']+", "[URL omitted]",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.NonBacktracking, TimeSpan.FromMilliseconds(100));
+            global::System.Text.RegularExpressions.RegexOptions.IgnoreCase | global::System.Text.RegularExpressions.RegexOptions.NonBacktracking, TimeSpan.FromMilliseconds(100));
         // The final length is at most 4000: 3999 characters plus the ellipsis.
         return text.Length <= 4000 ? text : text[..3999] + "…";
     }

@@ -1,4 +1,3 @@
-using ZalvoTo.Kernel.Contracts;
 
 namespace ZalvoTo.Shared.Services;
 

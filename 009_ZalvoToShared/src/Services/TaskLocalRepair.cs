@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Markdig.Renderers.Html;
-using ZalvoTo.Core.Contracts;
 using ZalvoTo.Core.Interfaces;
 
 namespace ZalvoTo.Shared.Services;

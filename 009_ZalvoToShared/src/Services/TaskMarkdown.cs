@@ -47,7 +47,7 @@ public static partial class TaskMarkdown
     public static string Render(string? source)
     {
         if (string.IsNullOrEmpty(source)) return string.Empty;
-        using var output = new StringWriter(System.Globalization.CultureInfo.InvariantCulture); var renderer = new HtmlRenderer(output);
+        using var output = new StringWriter(global::System.Globalization.CultureInfo.InvariantCulture); var renderer = new HtmlRenderer(output);
         Pipeline.Setup(renderer);
         // The default link renderers are replaced after Setup, since Setup installs them and would
         // otherwise override these.

@@ -54,7 +54,7 @@ public static class TaskProducedFiles
         // The length limit applies before parsing, so an oversized index fails fast instead of
         // being deserialized.
         if (json.Length > 200_000) throw new InvalidOperationException("The Task file index is too large.");
-        var values = System.Text.Json.JsonSerializer.Deserialize<List<TaskProducedFile>>(json, ProductionSpacePolicy.Json) ?? new();
+        var values = global::System.Text.Json.JsonSerializer.Deserialize<List<TaskProducedFile>>(json, ProductionSpacePolicy.Json) ?? new();
         // The whole index is rejected if any entry is bad; no partial list is ever returned. When
         // a step is given, every entry must belong to that exact step. The hash must be exactly 64
         // lowercase hex characters.
@@ -68,7 +68,7 @@ public static class TaskProducedFiles
         // one, which throws.
         if (string.IsNullOrWhiteSpace(json)) return null;
         if (json.Length > 240_000) throw new InvalidOperationException("The image checkpoint is too large.");
-        var job = System.Text.Json.JsonSerializer.Deserialize<MixedImageJob>(json, ProductionSpacePolicy.Json);
+        var job = global::System.Text.Json.JsonSerializer.Deserialize<MixedImageJob>(json, ProductionSpacePolicy.Json);
         // Used requests may never exceed authorized ones, and authorized requests are capped at
         // 120, so a resumed job cannot claim extra budget.
         if (job is null || job.Version != 1 || job.RootId != root || job.StepId != step || job.Items is null || job.Items.Count is < 1 or > 24
@@ -80,7 +80,7 @@ public static class TaskProducedFiles
             // An attached file is wrapped as a one-element index and passed through the same
             // checks as the file index, so it must belong to this run and step and have a safe
             // path and hash.
-            if (item.File is not null) Read(System.Text.Json.JsonSerializer.Serialize(new[] { item.File }, ProductionSpacePolicy.Json), root, step);
+            if (item.File is not null) Read(global::System.Text.Json.JsonSerializer.Serialize(new[] { item.File }, ProductionSpacePolicy.Json), root, step);
             // A ready item must point to a saved file on a real node; other statuses may still
             // have no file.
             if (item.Status == "ready" && (item.File is null || item.File.NodeId == Guid.Empty)) throw new InvalidOperationException("An image has no saved result.");

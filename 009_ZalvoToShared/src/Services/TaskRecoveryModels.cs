@@ -45,7 +45,7 @@ public static class TaskRecovery
         if (string.IsNullOrWhiteSpace(json) || json.Length > 10_000) return null;
         try
         {
-            var value = System.Text.Json.JsonSerializer.Deserialize<TaskWorkspaceApproval>(json, ProductionSpacePolicy.Json);
+            var value = global::System.Text.Json.JsonSerializer.Deserialize<TaskWorkspaceApproval>(json, ProductionSpacePolicy.Json);
             // A stored approval is only returned when every field is usable: a non-empty root,
             // project and directory of at most 2000 characters each, and a request hash of exactly
             // 64 characters.

@@ -38,7 +38,7 @@ public static class TaskSiteText
         if (html.Length is < 1 or > 1_000_000) throw new InvalidOperationException("Site HTML is too large or empty.");
         var blocks = new List<TaskSiteTextBlock>();
         var stack = new Stack<Frame>();
-        var source = CanvasImageBatchPolicy.Hash(System.Text.Encoding.UTF8.GetBytes(html));
+        var source = CanvasImageBatchPolicy.Hash(global::System.Text.Encoding.UTF8.GetBytes(html));
         int i = 0, tags = 0;
         while (i < html.Length)
         {
@@ -95,7 +95,7 @@ public static class TaskSiteText
                     // 2,000 below applies to the text itself.
                     if (length >= 1 && length <= 6_000 && html.AsSpan(s, e - s).IndexOf('<') < 0)
                     {
-                        string text = System.Net.WebUtility.HtmlDecode(html[s..e]);
+                        string text = global::System.Net.WebUtility.HtmlDecode(html[s..e]);
                         if (!string.IsNullOrWhiteSpace(text) && text.Length is <= 2_000
                             && !ProjectLaunchPolicy.ContainsSecret(text) && blocks.Count < 160)
                         {

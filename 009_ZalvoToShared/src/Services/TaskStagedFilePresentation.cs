@@ -39,7 +39,7 @@ public static class TaskStagedFilePresentation
         // not be a reserved device name, a tmp or node_modules folder, or a credential or key
         // file.
         foreach(var segment in value.Split('/'))
-            if (segment.Length is>100 or 0||segment!=segment.Trim()||segment.StartsWith('.')||segment.EndsWith('.')||segment.Any(c=>char.IsControl(c)||"<>\"|?*".Contains(c))||segment.Equals("tmp",StringComparison.OrdinalIgnoreCase)||segment.Equals("node_modules",StringComparison.OrdinalIgnoreCase)||System.Text.RegularExpressions.Regex.IsMatch(segment,"^(con|prn|aux|nul|com[1-9¹²³]|lpt[1-9¹²³])(?:\\.|$)",System.Text.RegularExpressions.RegexOptions.IgnoreCase)||System.Text.RegularExpressions.Regex.IsMatch(segment,@"^(auth\.json|credentials(?:\..*)?|.*\.(pem|key|pfx|p12|lnk|url))$",System.Text.RegularExpressions.RegexOptions.IgnoreCase))return false;
+            if (segment.Length is>100 or 0||segment!=segment.Trim()||segment.StartsWith('.')||segment.EndsWith('.')||segment.Any(c=>char.IsControl(c)||"<>\"|?*".Contains(c))||segment.Equals("tmp",StringComparison.OrdinalIgnoreCase)||segment.Equals("node_modules",StringComparison.OrdinalIgnoreCase)||global::System.Text.RegularExpressions.Regex.IsMatch(segment,"^(con|prn|aux|nul|com[1-9¹²³]|lpt[1-9¹²³])(?:\\.|$)",global::System.Text.RegularExpressions.RegexOptions.IgnoreCase)||global::System.Text.RegularExpressions.Regex.IsMatch(segment,@"^(auth\.json|credentials(?:\..*)?|.*\.(pem|key|pfx|p12|lnk|url))$",global::System.Text.RegularExpressions.RegexOptions.IgnoreCase))return false;
         return true;
     }
 

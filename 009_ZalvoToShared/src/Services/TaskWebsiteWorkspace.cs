@@ -12,7 +12,7 @@ public sealed record TaskBrowserRequest(
     string Directory,
     string Entry,
     string[] Files,
-    System.Text.Json.JsonElement[] Steps,
+    global::System.Text.Json.JsonElement[] Steps,
     string ExpectedSourceHash = "",
     TaskBrowserAutoRepairNativeScope? AutoRepair = null,
     string RecheckConsentToken = "");

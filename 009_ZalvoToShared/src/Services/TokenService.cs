@@ -34,7 +34,7 @@ public class TokenService
                 _isInitialized = true;
             }
 
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(2));
+            using var cts = new global::System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(2));
             try
             {
                 return await _jsRuntime.InvokeAsync<int>("TokenManager.countTokens", cts.Token, text);

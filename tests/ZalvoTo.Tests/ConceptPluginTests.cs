@@ -1,0 +1,25 @@
+using ZalvoTo.Core.Services.ConceptRuntime;
+using ZalvoTo.Kernel.Registry;
+using ZalvoTo.Plugins.Concept;
+
+namespace ZalvoTo.Tests;
+
+public class ConceptPluginTests
+{
+    [Fact]
+    public async Task The_plugin_s_execute_tool_runs_an_IR_program_through_the_kernel()
+    {
+        KernelRegistry.RegisterAll(ConceptKernel.Registry);
+        var tools = new ConceptAgentPlugin().GetTools().ToDictionary(t => t.Name);
+        var slot = ConceptId.ToHex64(9);
+        var ir = $$"""
+        {"literals":[{"id":"{{ConceptId.ToHex64(1)}}","type":"int","value":40},{"id":"{{ConceptId.ToHex64(2)}}","type":"int","value":2}],
+         "instructions":[{"op":"CALL","target":"$ZalvoTo.Kernel.Add(System.Int64,System.Int64)","args":["{{ConceptId.ToHex64(1)}}","{{ConceptId.ToHex64(2)}}"],"dstSlot":"{{slot}}"},{"op":"RETURN"}]}
+        """;
+
+        var result = await tools["Concept.Execute"].ExecuteAsync(new() { ["ir"] = ir, ["watch"] = slot });
+
+        Assert.Contains($"- {slot} = 42", result);
+        Assert.Equal(ConceptId.ToHex64(ConceptKernel.Hash64("x")), await tools["Concept.Hash64"].ExecuteAsync(new() { ["signature"] = "x" }));
+    }
+}
