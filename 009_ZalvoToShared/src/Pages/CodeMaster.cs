@@ -15,8 +15,6 @@ using Newtonsoft.Json;
 using Supabase.Postgrest.Models;
 using ExecutionAgentVm = ZalvoTo.Shared.Services.AgentFleetAgentSnapshot;
 using ExecutionTimelineEntry = ZalvoTo.Shared.Services.AgentFleetTimelineEntry;
-using ExecutionStreamSession =
-    ZalvoTo.Shared.Services.AgentFleetService.AgentFleetStreamSession;
 
 namespace ZalvoTo.Shared.Pages
 {

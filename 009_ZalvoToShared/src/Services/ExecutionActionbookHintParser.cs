@@ -9,7 +9,10 @@ namespace ZalvoTo.Shared.Services;
 /// </summary>
 public static class ExecutionActionbookHintParser
 {
-    public sealed record ActionbookHint(string Tool, string RailText, string Tooltip);
+    public sealed record ActionbookHint(string Tool, string RailText, string Tooltip)
+    {
+        public string SummaryText => RailText;
+    }
 
     public static ActionbookHint? TryParse(string? goal)
     {

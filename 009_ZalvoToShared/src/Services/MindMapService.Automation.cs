@@ -273,7 +273,7 @@ namespace ZalvoTo.Shared.Services
             await ApplyIndependentRequestBoundaryAsync(node, request, ct);
             await VerifyBusinessBrowserObservationAsync(_canvasTaskRunOwner.Value?.BusinessRun, ct);
             ApplyCanvasBusinessRequestScope(request);
-            await VerifyBusinessProductionJournalAsync(ct);
+            await VerifyBusinessProductionHandoffAsync(ct);
             ApplyBusinessProductionRequestScope(request);
             await ApplyNormalCodeDeliveryRequestAsync(node, request, ct);
             request.Prompt = AppendTaskProjectMemory(request.Prompt);

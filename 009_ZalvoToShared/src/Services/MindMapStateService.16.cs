@@ -278,7 +278,7 @@ public partial class MindMapStateService : IMindMapService
     public Task<CanvasWorkspacePreview> ProposeCanvasWorkspaceRevisionAsync(
         string request, IEnumerable<Guid>? selectedIds = null, CancellationToken ct = default,
         string layoutTemplateId = "business-auto", bool stagedPlanning = false)
-        => ProposeCanvasWorkspaceRevisionCoreAsync(request, selectedIds, ct, layoutTemplateId, stagedPlanning);
+        => ProposeCanvasWorkspaceRevisionCoreAsync(request, selectedIds, ct, layoutTemplateId, stagedPlanning, false);
 
     /// <summary>
     /// Append an execution continuation to the accepted Task system without writing it. The paid
@@ -289,5 +289,5 @@ public partial class MindMapStateService : IMindMapService
         string request, IEnumerable<Guid>? selectedIds = null, CancellationToken ct = default,
         string layoutTemplateId = "workflow-company")
         => ProposeCanvasWorkspaceRevisionCoreAsync(request, selectedIds, ct,
-            layoutTemplateId, taskFlowOnly: true);
+            layoutTemplateId, false, false, taskFlow: true);
 }

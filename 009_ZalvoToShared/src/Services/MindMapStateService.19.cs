@@ -350,7 +350,7 @@ public partial class MindMapStateService : IMindMapService
         try
         {
             cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            var run = new CanvasTaskRunOwner(rootId, board, productionWorkspace!, initial.Prompt, businessRun, cts);
+            var run = new CanvasTaskRunOwner(rootId, Guid.NewGuid(), board, cts) { ProductionWorkspace = productionWorkspace!, Objective = ResolveBusinessAutomationInstruction(initial), BusinessRun = businessRun };
             lock (_lock)
             {
                 // Re-check after async suspension; concurrent resume/stop requests

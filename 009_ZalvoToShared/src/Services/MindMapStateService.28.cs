@@ -88,7 +88,7 @@ public partial class MindMapStateService : IMindMapService
         var validator = task.Steps.SingleOrDefault(
             s => s.Id == stepId && s.Kind == "validate" && s.CanResolve && s.Status != "running")
             ?? throw new InvalidOperationException("Choose this Task's validation step.");
-        var project = await RequireLaunchWorkspaceAsync(rootId, owner, cancellationToken: ct);
+        var project = await RequireLaunchWorkspaceAsync(rootId, owner, null, ct);
         directory = await CheckTaskRecoveryDirectoryAsync(
             rootId, owner, project, directory, ct);
         await VerifyRetryAllowanceAsync(rootId, owner, ct);
@@ -339,7 +339,7 @@ public partial class MindMapStateService : IMindMapService
         // The recovery stamp captured here is checked again after the awaits below and stored in
         // the consent, so apply can detect any Task change since review.
         var stamp = TaskRecoveryStamp(root);
-        var project = await RequireLaunchWorkspaceAsync(root, board, cancellationToken: ct);
+        var project = await RequireLaunchWorkspaceAsync(root, board, null, ct);
         var source = GetNodeClone(candidate.Failed.Id);
         var directory = await ResolveApprovedTaskDirectoryAsync(
             source, [], ResolveBusinessAutomationInstruction(source), ct);

@@ -221,7 +221,7 @@ public partial class MindMapStateService : IMindMapService
 
     public Task<bool> RecordCanvasTaskExternalObservationAsync(Guid stepId, string? observation,
         string expectedConditionHash, CancellationToken ct = default) =>
-        RecordCanvasTaskExternalObservationAsync(stepId, observation, expectedConditionHash, "", "", ct);
+        SubmitCanvasTaskExternalWaitResultAsync(stepId, observation ?? "", expectedConditionHash, "", "", ct);
 
     public event Action<TaskFailureAlert>? TaskFailureRaised;
 

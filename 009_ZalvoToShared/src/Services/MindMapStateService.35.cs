@@ -25,7 +25,7 @@ public partial class MindMapStateService : IMindMapService
         // A null run, null limit or a limit of zero or below all mean repairs are off, so the
         // check is skipped.
         if (run?.MaxRepairRounds is null or <= 0) return;
-        var state = await VerifyLocalRepairJournalAsync(run.RootId, ct);
+        var state = await ReadLocalRepairAsync(run.RootId, ct);
         if (state is null) return;
         // The same test path can appear in several rounds; DistinctBy verifies each path once,
         // using its first occurrence.
@@ -74,7 +74,7 @@ public partial class MindMapStateService : IMindMapService
     {
         if (node.Metadata.GetValueOrDefault("TaskLocalRepairStepV1") is null)
             return original;
-        var state = await VerifyLocalRepairJournalAsync(TaskRootFor(node), ct) ??
+        var state = await ReadLocalRepairAsync(TaskRootFor(node), ct) ??
             throw new IOException("Repair input journal is missing.");
         // Single throws when there is no matching round or more than one, so an ambiguous journal
         // stops the step.

@@ -21,7 +21,7 @@ public partial class MindMapStateService : IMindMapService
         var board = CaptureBoardMutationOwner();
         var stamp = TaskRecoveryStamp(rootId);
         var provider = CurrentAiSettings.Provider;
-        var project = await RequireLaunchWorkspaceAsync(rootId, board, ct: ct);
+        var project = await RequireLaunchWorkspaceAsync(rootId, board, null, ct);
         await VerifyPlanningRetryAsync(rootId, board, project, ct);
         // The board owner, recovery stamp and provider were captured before the awaits and are
         // compared again here, so a preview never describes a state that changed during
@@ -51,7 +51,7 @@ public partial class MindMapStateService : IMindMapService
         await VerifyPlanningRetryAsync(p.RootId, consent.Board, p.Project, ct);
         return await RunOwnedCanvasTaskAsync(p.RootId, ct, async taskCt =>
             CanvasGeneratedChildReset(await BeginPlanningRetryAsync(p.RootId, CurrentAiSettings.Provider, taskCt)),
-            verifyRoot: true);
+            default!, true);
     }
     private void WakeTaskAfterReview(Guid rootId) => WakeTaskAfterGate(rootId);
     private void WakeTaskAfterGate(Guid rootId)

@@ -185,7 +185,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         var provider = CurrentAiSettings.Provider;
         var code = downstream.Any(TaskOutputRevision.IsSandboxedWebsiteStep);
         if (code && provider != AiProvider.OpenAiCodex) throw new InvalidOperationException("The listed local website updates need Codex. Select it before reviewing this change.");
-        var workspace = await RequireLaunchWorkspaceAsync(root, owner, cancellationToken: ct);
+        var workspace = await RequireLaunchWorkspaceAsync(root, owner, null, ct);
         // Files are deduplicated by relative path, and the first entry for a path wins.
         var files = GetTaskProducedFiles(root).Concat(GetTaskSubagentFiles(root)).DistinctBy(f => f.RelativePath).ToArray();
         if (files.Length > 160) throw new InvalidOperationException("The Task output index is too large.");
@@ -233,7 +233,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         var owner = CaptureBoardMutationOwner();
         var source = ResolveAgentRevision(root, artifactId, false);
         var version = source.Agent.Versions.SingleOrDefault(v => v.ChangeId == changeId) ?? throw new InvalidOperationException("That version does not belong to this specialist.");
-        var workspace = await RequireLaunchWorkspaceAsync(root, owner, cancellationToken: ct);
+        var workspace = await RequireLaunchWorkspaceAsync(root, owner, null, ct);
         var text = await VerifyTaskFileAsync(version.Previous, workspace, ct);
         // The workspace token is rechecked after the file read, so text is returned only if the
         // same workspace is still launched.

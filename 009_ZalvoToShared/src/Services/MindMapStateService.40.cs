@@ -331,7 +331,7 @@ namespace ZalvoTo.Shared.Services;
                 else independent.Metadata.Remove("TaskStagedNodePreviewV1");
                 ReplaceNodeSnapshotWithoutUndo(independent, false, true, true);
             })) throw new IOException("The original Canvas changed.");
-            await CheckpointProductionSpaceAsync();
+            await CheckpointProductionSpaceAsync(CancellationToken.None);
         }
 
         public TaskStagedNodePending[] GetTaskStagedNodeReviews(Guid rootId)

@@ -169,7 +169,6 @@ public partial class MindMapStateService : IMindMapService
         return await CompleteProgramDecisionAsync(frozen, runId, block.Id, judgment.ChoiceId, occurrence);
     }
 
-#if false // older copy: the kept one is in ZalvoTo.WebAssembly.deployment.cs
     private async Task<TaskBusinessProgramOccurrence> RunFrozenProgramWorkOccurrenceAsync(TaskBusinessProgram currentProgram,
         TaskBusinessProgram frozen, TaskBusinessProgramBlock block, Guid runId, string input,
         Guid? parentOccurrenceId, string repeatKind, string repeatIdentity, CancellationToken ct)
@@ -232,7 +231,6 @@ public partial class MindMapStateService : IMindMapService
         }
         finally { ReleaseScopedProgramRequestCapacity(requestReservation); }
     }
-#endif
 
     private async Task<TaskBusinessProgramOccurrence> RunFrozenRepeatIterationAsync(
         TaskBusinessProgram currentProgram, TaskBusinessProgram frozen, TaskBusinessProgramBlock repeatBlock,

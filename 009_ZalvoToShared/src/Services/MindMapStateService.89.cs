@@ -24,7 +24,7 @@ namespace ZalvoTo.Shared.Services
             // Single-shot recovery first.
             if (GetNodeClone(rootNodeId)?.Metadata.ContainsKey(TaskValidationCorrectionKey) ?? false)
             {
-                await RecoverSavedTaskValidationCorrectionAsync(rootNodeId, ct);
+                await RecoverTaskValidationCorrectionAsync(rootNodeId, ct);
                 generatedNodes = GetCanvasTaskGeneratedChildNodes(rootNodeId);
             }
             if (GetNodeClone(rootNodeId)?.Metadata.ContainsKey("TaskLocalRepairV1") ?? false)
@@ -132,11 +132,11 @@ namespace ZalvoTo.Shared.Services
                 // what was finally stored.
                 foreach (Guid id in ids) states[id] = CanvasTaskOutcomePolicy.State(GetNodeClone(id));
                 foreach (Guid id in waiting) await ApplyBusinessAutomationRunStatePatchAsync(id, "blocked", "blocked", "Blocked", "A required preceding job has not succeeded.", running);
-                if (await TryAppendLocalRepairAsync(rootNodeId, running))
+                if (await ResumeAutomaticLocalRepairAsync(rootNodeId, running))
                 {
                     return await RunGeneratedBusinessAutomationGraphParallelAsync(rootNodeId, GetCanvasTaskGeneratedChildNodes(rootNodeId), running);
                 }
-                if (await TryAppendFailedTextValidationCorrectionAsync(rootNodeId, running))
+                if (await TryCreateValidationCorrectionAsync(rootNodeId, running))
                 {
                     return await RunGeneratedBusinessAutomationGraphParallelAsync(rootNodeId, GetCanvasTaskGeneratedChildNodes(rootNodeId), running);
                 }

@@ -39,8 +39,8 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             }
             try
             {
-                await VerifyBusinessProductionJournalAsync( ct );
-                LocalRepairState state = await VerifyLocalRepairJournalAsync
+                await VerifyBusinessProductionHandoffAsync( ct );
+                LocalRepairState state = await ReadLocalRepairAsync
                 (rootId, ct);
 
                 CanvasTaskPanelSnapshot snapshot =

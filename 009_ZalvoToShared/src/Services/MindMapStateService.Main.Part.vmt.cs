@@ -205,7 +205,7 @@ public partial class MindMapStateService : IMindMapService
         var isValidation = string.Equals(executionKind, "validate", StringComparison.OrdinalIgnoreCase);
         var correctionKind = node.Metadata.GetValueOrDefault(TaskValidationCorrectionStepKey);
         if (correctionKind is "revise" or "validate")
-            inboundSummaries = await VerifiedTaskValidationCorrectionInputsAsync(node, correctionKind, ct);
+            inboundSummaries = await ReadValidationCorrectionInputsAsync(node, correctionKind, ct);
         var goal = correctionKind is "revise" or "validate"
             ? GetTaskCompletion(TaskRootFor(node))?.Goal
                 ?? throw new global::System.IO.IOException("The saved original Task goal is unavailable for text correction.")

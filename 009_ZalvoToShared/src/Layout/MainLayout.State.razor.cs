@@ -1,0 +1,404 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.JSInterop;
+using ZalvoTo.Core.Interfaces;
+using ZalvoTo.Core.Models;
+using ZalvoTo.Core.Skills;
+using ZalvoTo.Shared.Models;
+using ZalvoTo.Shared.Services;
+
+namespace ZalvoTo.Shared.Layout;
+
+/// <summary>
+/// The layout's services, page state and lifecycle: which page is shown, the global input text,
+/// the popups' open flags, start-up of the canvas on the canvas routes, and clean-up.
+/// </summary>
+public partial class MainLayout : LayoutComponentBase, IDisposable
+{
+    [Inject] private MindMapStateService MapStateService { get; set; } = default!;
+    [Inject] private IJSRuntime JS { get; set; } = default!;
+    [Inject] private NavigationManager NavManager { get; set; } = default!;
+    [Inject] private AppLanguageService LanguageService { get; set; } = default!;
+    [Inject] private IProjectStorageSelectionService ProjectStorageSelectionService { get; set; } = default!;
+    [Inject] private SessionStatePersistenceService SessionStatePersistence { get; set; } = default!;
+    [Inject] private IDatabaseService DatabaseService { get; set; } = default!;
+    [Inject] private AgentFleetService FleetService { get; set; } = default!;
+    [Inject] private ModelCatalogService ModelCatalogService { get; set; } = default!;
+    [Inject] private IAuthService AuthService { get; set; } = default!;
+    [Inject] private SkillRunner SkillRunner { get; set; } = default!;
+    [Inject] private SkillRegistry SkillRegistry { get; set; } = default!;
+    [Inject] private ExecutionViewStateService ExecutionViewState { get; set; } = default!;
+    [Inject] private PointSimulationService PointSimulation { get; set; } = default!;
+    [Inject] private CanvasTemplateVariableResolver CanvasTemplateVariableResolver { get; set; } = default!;
+    [Inject] private IServiceProvider Services { get; set; } = default!;
+
+    [Inject] private AppProductProfileService ProductProfileService { get; set; } = default!;
+
+    /// <summary>
+    /// The routes on which the canvas is shown. MindCanvasPlaceholder owns them and "/" too, but
+    /// renders the platform home (or a redirect) at "/" and nothing else.
+    /// </summary>
+    private static readonly string[] MindMapRoutes = { "/mindmap", "/mindcanvas" };
+
+    /// <summary>The text of the global AI input.</summary>
+    private string query = string.Empty;
+    private string _businessNavigationError = "";
+    private string _marketingNavigationError = "";
+    private string _mindCanvasToolbarSearchQuery = string.Empty;
+    private List<NodeModel> _mindCanvasToolbarSearchResults = new();
+    private int _mindCanvasToolbarSearchSelectedIndex = -1;
+    private string _mindCanvasSkillStatusKind = "info";
+    private readonly Dictionary<string, string> _mindCanvasSkillInputValues = new(StringComparer.OrdinalIgnoreCase);
+    private List<ModelCatalogOption> _textModelOptions = new();
+    private List<ModelCatalogOption> _imageModelOptions = new();
+    private List<ModelCatalogOption> _videoModelOptions = new();
+    private readonly SemaphoreSlim _inputCatalogLoadGate = new(1, 1);
+    private string? _lastInputCatalogSignature;
+    private CanvasTemplateStudioDraft _templateStudioDraft = new();
+    private readonly Dictionary<string, string> _templateStudioTestInputValues = new(StringComparer.OrdinalIgnoreCase);
+    private bool _isDisposed;
+    private bool _inputCatalogLoadRequested;
+
+    /// <summary>True on the canvas routes, where the kept-alive MindMap is shown behind the page.</summary>
+    private bool IsOnMindMapPage => MindMapRoutes.Contains(CurrentRoutePath, StringComparer.OrdinalIgnoreCase)
+        && !ProductProfileService.ShouldRenderMarketingHome(CurrentRoutePath);
+
+    private string CurrentRoutePath => NormalizeRoutePath(new Uri(NavManager.Uri).AbsolutePath);
+
+    /// <summary>Pages such as the home, pricing and tools pages are shown without the app chrome.</summary>
+    private bool HideAppChrome => ProductProfileService.ShouldHideAppChrome(CurrentRoutePath);
+
+    /// <summary>The global input is hidden in read mode and while the template studio is open.</summary>
+    private bool HideGlobalAiInput => _isMindCanvasReadMode || _isTemplateStudioMode;
+
+    private bool IsTextInputMode => selectedInputMode is GlobalAiInputMode.Text or GlobalAiInputMode.Smart or GlobalAiInputMode.Medium or GlobalAiInputMode.Chat;
+
+    private string T(string key) => LanguageService.T(key);
+
+    protected override async Task OnInitializedAsync()
+    {
+        NavManager.LocationChanged += HandleLocationChanged;
+        MapStateService.OnChange += HandleMapStateChanged;
+        LanguageService.Changed += HandleMapStateChanged;
+        await HydrateAuthStateSafely();
+    }
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (firstRender)
+        {
+            selfRef = DotNetObjectReference.Create(this);
+            _globalAiInputInitialized = true;
+            // The page script calls back on tab visibility changes and on the canvas shortcuts.
+            try
+            {
+                await JS.InvokeVoidAsync("registerMainLayout", selfRef);
+            }
+            catch (JSException ex)
+            {
+                await LogToConsole($"[MainLayout] Page script callbacks unavailable: {ex.Message}");
+            }
+        }
+
+        await FinishMarketingDraftAfterRenderAsync();
+        if (IsOnMindMapPage)
+        {
+            await EnsureMindCanvasBootstrapAsync();
+            // The model lists load once when the canvas is first shown; the picker reloads them on open.
+            if (!_inputCatalogLoadRequested)
+            {
+                _inputCatalogLoadRequested = true;
+                _ = EnsureInputCatalogsLoadedAsync();
+            }
+        }
+    }
+
+    private void HandleLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        if (!IsOnMindMapPage)
+        {
+            CloseBusinessNavigation();
+            CloseProjectPopup();
+        }
+        _ = InvokeAsync(StateHasChanged);
+    }
+
+    private void HandleMapStateChanged()
+    {
+        if (!_isDisposed)
+            _ = InvokeAsync(StateHasChanged);
+    }
+
+    public void Dispose()
+    {
+        _isDisposed = true;
+        NavManager.LocationChanged -= HandleLocationChanged;
+        MapStateService.OnChange -= HandleMapStateChanged;
+        LanguageService.Changed -= HandleMapStateChanged;
+        _inputCatalogRefreshCts?.Cancel();
+        _remoteFleetRegistrySyncCts?.Cancel();
+        _businessAutomationGraphRunCts?.Cancel();
+        _sidebarHoverCardLifetimeCts?.Cancel();
+        _mindCanvasToolbarHintLifetimeCts?.Cancel();
+        selfRef?.Dispose();
+    }
+
+    /// <summary>Lower-case path without a trailing slash; the root stays "/".</summary>
+    private static string NormalizeRoutePath(string? path)
+    {
+        var trimmed = (path ?? string.Empty).Trim().TrimEnd('/').ToLowerInvariant();
+        return trimmed.Length == 0 ? "/" : trimmed;
+    }
+
+    private async Task LogToConsole(string message)
+    {
+        Console.WriteLine(message);
+        await Task.CompletedTask;
+    }
+
+    /// <summary>One start-up timing line: stage, milliseconds since the page loaded and details as JSON.</summary>
+    private Task LogStartupTimingAsync(string stage, object? details = null)
+    {
+        var json = details is null ? "" : " " + JsonSerializer.Serialize(details);
+        Console.WriteLine($"[StartupTiming] {stage} at {DateTime.UtcNow:O}{json}");
+        return Task.CompletedTask;
+    }
+
+    private async Task ShowMindCanvasFeedbackToastAsync(string message, string kind)
+    {
+        SetMindCanvasToolbarHint(kind == "success" ? "Done" : "Notice", message, null);
+        await InvokeAsync(StateHasChanged);
+    }
+
+    /// <summary>Shows a toolbar hint; it hides itself after the tooltip delay and fade.</summary>
+    private void SetMindCanvasToolbarHint(string title, string message, string? shortcut)
+    {
+        _mindCanvasToolbarHintLifetimeCts?.Cancel();
+        _mindCanvasToolbarHint = new MindCanvasToolbarHintModel(title, message, shortcut);
+        _isMindCanvasToolbarHintFading = false;
+        var cts = new CancellationTokenSource();
+        _mindCanvasToolbarHintLifetimeCts = cts;
+        _ = ClearMindCanvasToolbarHintAfterDelayAsync(cts);
+    }
+
+    private void ShowSidebarHoverCard(string title, string description, double top)
+    {
+        _sidebarHoverCardLifetimeCts?.Cancel();
+        _sidebarHoverCard = new SidebarHoverCardModel(title, description, top);
+        _isSidebarHoverCardFading = false;
+        var cts = new CancellationTokenSource();
+        _sidebarHoverCardLifetimeCts = cts;
+        _ = RunMindCanvasSidebarHoverCardLifetimeAsync(cts);
+    }
+
+    private void ClearSidebarHoverCard()
+    {
+        _sidebarHoverCardLifetimeCts?.Cancel();
+        _sidebarHoverCardLifetimeCts = null;
+        _sidebarHoverCard = null;
+        _isSidebarHoverCardFading = false;
+    }
+
+    private void ToggleProjectPopup()
+    {
+        if (isProjectPopupOpen) CloseProjectPopup();
+        else OpenProjectPopup();
+    }
+
+    private void OpenProjectPopup()
+    {
+        CloseCanvasLauncherPanel();
+        ClearSidebarHoverCard();
+        isProjectPopupOpen = true;
+    }
+
+    private void CloseProjectPopup() => isProjectPopupOpen = false;
+
+    private void CloseCanvasLauncherPanel()
+    {
+        _activeCanvasLauncher = null;
+        _selectedCanvasLauncherOptionId = null;
+    }
+
+    private void OpenDebugPopup()
+    {
+        _isMindCanvasToolsMenuOpen = false;
+        isDebugPopupOpen = true;
+    }
+
+    private void CloseDebugPopup()
+    {
+        isDebugPopupOpen = false;
+        _debugPopupRequestedTab = null;
+    }
+
+    private void OpenAiSettings()
+    {
+        _isMindCanvasToolsMenuOpen = false;
+        isAiSettingsOpen = true;
+    }
+
+    private void CloseAiSettings() => isAiSettingsOpen = false;
+
+    private void ToggleImportMenu()
+    {
+        _isMindCanvasImportMenuOpen = !_isMindCanvasImportMenuOpen;
+        _isMindCanvasToolsMenuOpen = _isMindCanvasSkillsMenuOpen = false;
+    }
+
+    private void ToggleToolsMenu()
+    {
+        _isMindCanvasToolsMenuOpen = !_isMindCanvasToolsMenuOpen;
+        _isMindCanvasImportMenuOpen = _isMindCanvasSkillsMenuOpen = false;
+    }
+
+    private void ToggleSkillsMenu()
+    {
+        _isMindCanvasSkillsMenuOpen = !_isMindCanvasSkillsMenuOpen;
+        _isMindCanvasImportMenuOpen = _isMindCanvasToolsMenuOpen = false;
+    }
+
+    private void OpenResetAllDataConfirm()
+    {
+        isProfileMenuOpen = false;
+        isResetAllDataConfirmOpen = true;
+    }
+
+    private void CloseResetAllDataConfirm()
+    {
+        if (!isResetAllDataInProgress)
+            isResetAllDataConfirmOpen = false;
+    }
+
+    /// <summary>Deletes every project of the current storage, then starts the canvas afresh.</summary>
+    private async Task ConfirmResetAllDataAsync()
+    {
+        if (isResetAllDataInProgress)
+            return;
+
+        isResetAllDataInProgress = true;
+        try
+        {
+            var mode = await ProjectStorageSelectionService.GetCurrentModeAsync();
+            await ProjectStorageSelectionService.ResetAllDataAsync(mode);
+            await SessionStatePersistence.ClearBoardSessionAsync();
+            _mindCanvasBootstrapped = false;
+            isResetAllDataConfirmOpen = false;
+            await EnsureMindCanvasBootstrapAsync();
+        }
+        catch (Exception ex)
+        {
+            await LogToConsole($"[MainLayout] Reset all data failed: {ex.Message}");
+        }
+        finally
+        {
+            isResetAllDataInProgress = false;
+        }
+    }
+
+    private async Task SignOutAsync()
+    {
+        if (_isSigningOut)
+            return;
+
+        _isSigningOut = true;
+        _authSignOutFailed = false;
+        try
+        {
+            var result = await AuthService.SignOutAsync();
+            _authSignOutFailed = !result.Success;
+            if (result.Success)
+            {
+                _authPresentationRevision++;
+                ApplyAccountPresentation(new AuthResult());
+                isProfileMenuOpen = false;
+            }
+        }
+        catch
+        {
+            _authSignOutFailed = true;
+        }
+        finally
+        {
+            _isSigningOut = false;
+        }
+    }
+
+    /// <summary>Shows the signed-in account, or the signed-out view for an empty or failed result.</summary>
+    private void ApplyAccountPresentation(AuthResult? user)
+    {
+        _isAuthenticated = user is { Success: true } && !string.IsNullOrWhiteSpace(user.UserId ?? user.Email);
+        _authEmail = _isAuthenticated ? user!.Email ?? string.Empty : string.Empty;
+        _authAvatarUrl = _isAuthenticated ? user!.AvatarUrl ?? string.Empty : string.Empty;
+        if (_isAuthenticated && _mindCanvasBootstrapWaitingForCloudSignIn)
+            _ = InvokeAsync(EnsureMindCanvasBootstrapAsync);
+    }
+
+    /// <summary>Reads the point wallet; without points in this release the balance stays as it is.</summary>
+    private async Task RefreshPointSimulationStateAsync()
+    {
+        if (!VelleLinReleasePolicy.CalsaVexPointsEnabled)
+        {
+            _pointSimulationNotice = null;
+            return;
+        }
+
+        try
+        {
+            var state = await PointSimulation.GetStateAsync();
+            _pointBalance = state.Wallet.Balance;
+            _pointReserved = state.Wallet.Reserved;
+            _pointSimulationNotice = null;
+        }
+        catch (Exception ex)
+        {
+            _pointSimulationNotice = ex.Message;
+        }
+    }
+
+    /// <summary>Lets the remote fleet registry sync loop run its next pass now.</summary>
+    private void WakeRemoteFleetRegistrySyncLoop()
+    {
+        _remoteFleetRegistrySyncWakeVersion++;
+        _remoteFleetRegistrySyncWakeSignal?.TrySetResult(true);
+    }
+
+    private List<TabItem> OpenTabItems => MapStateService.OpenTabs.ToList();
+
+    private async Task SelectTabAsync(Guid boardId)
+    {
+        if (MapStateService.CurrentBoardId != boardId)
+            await MapStateService.SwitchToTab(boardId);
+    }
+
+    private async Task CloseTabAsync(Guid boardId)
+    {
+        MapStateService.DiscardUnopenedTab(boardId);
+        await MapStateService.PersistOpenTabs();
+    }
+
+    private async Task SubmitGlobalInputAsync()
+    {
+        var text = await TakeTextInputQueryAsync();
+        if (text is null)
+            return;
+
+        _globalSubmitActiveCount++;
+        try
+        {
+            await MapStateService.AddPromptNodeAsync(text);
+        }
+        finally
+        {
+            _globalSubmitActiveCount--;
+            await InvokeAsync(StateHasChanged);
+        }
+    }
+
+    private void SetInputMode(GlobalAiInputMode mode)
+    {
+        if (VelleLinReleasePolicy.IsInputModeEnabled(mode))
+            selectedInputMode = mode;
+    }
+}

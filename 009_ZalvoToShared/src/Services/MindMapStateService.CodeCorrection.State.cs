@@ -1,0 +1,43 @@
+using System.IO;
+using ZalvoTo.Core.Interfaces;
+
+namespace ZalvoTo.Shared.Services;
+
+/// <summary>
+/// The state objects that the reviewed code correction save and the program reservation release
+/// (MindMapStateService.90.cs) hand to their board mutation and lookups.
+/// </summary>
+public partial class MindMapStateService : IMindMapService
+{
+    /// <summary>A reviewed code correction being saved: once its file is verified, rii puts it on the Task root.</summary>
+    private sealed class afj
+    {
+        public MindMapStateService rih = null!;
+        public CodeCorrection state = null!;
+        public CancellationToken ct;
+        public string previous = null!;
+        public string json = "";
+
+        /// <summary>
+        /// Runs as the board owner's mutation: the stored correction must still be the one the save
+        /// started from, so two writers cannot both replace it.
+        /// </summary>
+        internal void rii()
+        {
+            var target = rih.GetNodeClone(state.Root) ?? throw new OperationCanceledException(ct);
+            if (target.Metadata.GetValueOrDefault(CodeCorrectionKey) != previous)
+                throw new IOException("The saved correction changed. No new request was sent.");
+            target.Metadata[CodeCorrectionKey] = json;
+            rih.ReplaceNodeSnapshotWithoutUndo(target, false, true, true);
+        }
+    }
+
+    /// <summary>Finds the run and block whose reservation is released.</summary>
+    private sealed class aet
+    {
+        public Guid runId;
+        public Guid blockId;
+        internal bool rhd(TaskBusinessProgramRun run) => run.Id == runId;
+        internal bool rhe(TaskBusinessProgramRunBlockState block) => block.BlockId == blockId;
+    }
+}

@@ -1,0 +1,34 @@
+using Microsoft.JSInterop;
+using ZalvoTo.Shared.Services;
+using ZalvoTo.Shared.Services.AgentCommands;
+
+namespace ZalvoTo.Tests;
+
+public class SharedAgentCommandTests
+{
+    private sealed class NoJs : IJSRuntime
+    {
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) => ValueTask.FromResult(default(TValue)!);
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => ValueTask.FromResult(default(TValue)!);
+    }
+
+    [Fact]
+    public void AgentCommandServiceAddsACommandNodeAndReadsItBack()
+    {
+        var codeMaster = new CodeMasterStateService(new HttpClient(), new NoJs());
+        var commands = new AgentCommandService(codeMaster);
+        var id = commands.AddAgentCommand(new AgentCommandDraft("Fix login", "Repair the login form", "no schema change", AgentCommandMode.Coding, AgentRole.Programmer));
+
+        var node = Assert.Single(commands.GetAgentCommands());
+        Assert.Equal(id, node.Id);
+        Assert.Equal("Repair the login form", commands.GetObjective(node));
+        Assert.Equal(AgentCommandMode.Coding, commands.GetMode(node));
+        Assert.Equal(AgentRole.Programmer, commands.GetRequestedRole(node));
+
+        Assert.True(commands.UpdateAgentCommand(id, new AgentCommandPatch(Status: AgentCommandStatus.Planned, PlannerSummary: "three steps")));
+        var updated = commands.GetAgentCommands()[0];
+        Assert.Equal(AgentCommandStatus.Planned, commands.GetStatus(updated));
+        Assert.Equal("three steps", commands.GetPlannerSummary(updated));
+        Assert.False(commands.UpdateAgentCommand(id, new AgentCommandPatch(Status: AgentCommandStatus.Planned)));
+    }
+}
