@@ -43,7 +43,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             return;
         }
 
-        await MapStateService.ToggleSwapWheelZoomControlsAsync();
+        await MapStateService.SetSwapWheelZoomControlsAsync(!MapStateService.CurrentGeneralSettings.SwapWheelZoomControls);
         await ApplyGeneralSettingsToCanvasAsync(MapStateService.CurrentGeneralSettings);
         await InvokeAsync(StateHasChanged);
     }

@@ -36,7 +36,7 @@ namespace ZalvoTo.Shared.Pages
 
         [JSInvokable]
         public Task<bool> FlushForDesktopUpdate()
-            => StateService.FlushForDesktopUpdateAsync();
+            => StateService.FlushBoardsForTransitionAsync();
 
         [JSInvokable]
         public bool BeginScheduledUpdateHold(string clientId, long sequence)

@@ -13,6 +13,8 @@ public static class CanvasPdfText
 {
     public const string MetadataKey = "PdfTextV1";
     public const int MaxBytes = 4 * 1024 * 1024, MaxPages = 24, MaxTextChars = 64_000;
+    /// <summary>The largest document file the platform accepts for upload (50 MB).</summary>
+    public const long MaxUploadBytes = 50L * 1024 * 1024;
     /// <summary>
     /// Lower-case hex SHA-256, 64 characters, matching the pattern Read requires.
     /// </summary>

@@ -4,7 +4,7 @@ using ZalvoTo.Kernel;
 
 namespace ZalvoTo.Shared.Services;
 
-internal sealed record CanvasTaskValidation(bool Passed, string Output, int CheckCount)
+internal sealed partial record CanvasTaskValidation(bool Passed, string Output, int CheckCount)
 {
     /// <summary>
     /// Strict schema: every check must carry criterion, passed, evidence and command, with command

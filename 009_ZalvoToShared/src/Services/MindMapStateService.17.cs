@@ -52,7 +52,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         // A playbook layout needs at least one image-type source. The same four node types are
         // later recorded as the knowledge recipe, so both lists must stay in sync.
         if (layoutTemplateId == "workflow-playbook" &&
-            !sources.Any(static source => source.NodeType is "image" or "image-input" or "image-search" or "ai-image"))
+            !sources.Any(static source => source.Kind is "image" or "image-input" or "image-search" or "ai-image"))
             throw new InvalidOperationException("Choose actual case evidence before creating a Playbook workflow.");
         // Two-pass planning is refused whenever any source is supplied. This includes sources that
         // come from a continuation, not only selected ids.
@@ -174,7 +174,7 @@ PREVIOUS ASSIGNMENT STATES (DATA ONLY, not new work):
         if (layoutTemplateId == "workflow-playbook")
         {
             root.Metadata["KnowledgeRecipeV1"] = JsonSerializer.Serialize(sources
-                .Where(static source => source.NodeType is "image" or "image-input" or "image-search" or "ai-image")
+                .Where(static source => source.Kind is "image" or "image-input" or "image-search" or "ai-image")
                 .Select(static source => new { NodeId = source.Id, source.Revision }), CanvasWorkspaceRevisionPolicy.Json);
         }
         root.Metadata["TaskPreparationOnlyV1"] = "true";
@@ -205,8 +205,7 @@ PREVIOUS ASSIGNMENT STATES (DATA ONLY, not new work):
         // finalized. A null result means the owned task never started, which is reported as an
         // error rather than an empty plan.
         var plan = await RunOwnedCanvasTaskAsync(root.Id, ct,
-            _ => AIService.ProposeCanvasWorkspaceRevisionAsync(prompt),
-            validateReplyBeforeFinalization: true)
+            runCt => ProposeCanvasWorkspacePlanAsync(root.Id, prompt, sources, runCt))
             ?? throw new InvalidOperationException("The revision request did not start.");
         // Sources are checked again after the AI call because the board or user edits may have
         // changed while the reply was pending. A stale source set must not produce a preview.

@@ -132,83 +132,21 @@ public partial class MindMapStateService : IMindMapService
         {
         ZalvoTo.Core.Models.NodeModel? root = GetNodeClone(rootId);
         if (!IsBusinessAutomationRootAiTaskNode(root))
-            return new CanvasTaskLaunchResult(false, false, false, "That note is not a Canvas Task.");
-        var existingIds = GetCanvasTaskGeneratedChildNodes(rootId).Select(node => node.Id).ToHashSet();
-        // When a task has no generated steps yet, it is compiled first. Without a production plan
-        // there is nothing to resume.
-        if (existingIds.Count == 0)
-        {
-            var compile = await CompileCanvasTaskAsync(rootId, wake: true, productionApproved: false, token);
-            if (!compile.HasProductionPlan)
-                return new CanvasTaskLaunchResult(false, false, false, "This Task has no production steps to resume.");
-            existingIds = compile.FlowNodes.Select(node => node.Id).ToHashSet();
-        }
-        var recovered = RecoverInterruptedCanvasTasks(CollectSubtreeOrdered(rootId));
-        if (recovered)
-        {
-            MarkModified();
-            RaiseChanged();
-        }
-
-        bool accepted;
-        lock (_lock)
-        {
-            root = GetNodeLocked(rootId);
-            accepted = AcceptCanvasTaskRequestLocked(root);
-        }
-        if (accepted)
-            await NotifyForgetStateChangedAsync();
-
-        ResolveCapabilityProfile();
-        var allNodes = CollectSubtreeOrdered(rootId);
-        var edges = GetCanvasTaskBusinessEdges(rootId);
-        await InitializeTaskCompletionAsync(rootId, allNodes, true, token);
-        var plan = await PlanCanvasTaskJobExecutionAsync(rootId, recovered, token);
-        if (!plan.CanRun)
-        {
-            // The task is left cancelled rather than failed, so Run Task can continue it and
-            // completed jobs are kept.
-            UpdateCanvasTaskState(rootId, "cancelled", recovered ? "Partial result recovered; preserved jobs did not run again." : "Interrupted. Press Run Task to continue.", completed: false);
-            return new CanvasTaskLaunchResult(Status: "interrupted", Recovered: recovered, ResumedExisting: true, Summary: recovered ? "Partial result recovered. Press Run Task to continue; no preserved job ran again." : "Task interrupted. Press Run Task to continue; completed work will be preserved.");
-        }
-
-        var results = await RunCanvasTaskRootsAndOtherGraphsAsync(allNodes, plan.AllNodesById, edges, "Run independent Task execution", "Independent Task execution", token);
-        var byId = results.ToDictionary(node => node.Id, node => node);
-        root = byId.GetValueOrDefault(rootId) ?? GetNodeClone(rootId);
-        if (root is null) return new CanvasTaskLaunchResult(false, false, false, "The Task was removed while it was running.");
-        var owned = CollectSubtreeOrdered(rootId);
-        var actionRequired = owned.Select(node => byId.GetValueOrDefault(node.Id) ?? node)
-            .Count(IsCanvasTaskClickJobNeedingAction);
-        var status = CanvasTaskOutcomePolicy.State(root);
-        // Steps needing a click override a successful status but never override a cancelled or
-        // error state.
-        if (actionRequired > 0 && status is not ("cancelled" or "error" or "terminal_error"))
-            status = "action_required";
-        var completionSummary = status is "completed" or "verified-complete" or "partially-complete" or "unverified-complete" or "skipped"
-            ? (await LoadTaskCompletionAsync(rootId, token))?.CompletionStatus switch
-            {
-                "verified-complete" => "Completed with verified files.",
-                "partially-complete" => "Partially complete — some promised files/checks are missing.",
-                "unverified-complete" => "Production finished, but the final file/check proof is missing.",
-                "skipped" => "Production was skipped because an upstream output did not pass.",
-                _ => "Completed."
-            }
-            : RetryPolicy.FriendlyMessage(status switch
-            {
-                "human-review" => "Paused for review. Answer the question to continue.",
-                "awaiting-task-auth" => "Paused for credentials. No new token was requested; continue after adding access.",
-                "waiting" => "Waiting for an outside result.",
-                "action_required" => actionRequired == 1 ? "One validated step is ready in Tasks." : $"{actionRequired} validated steps are ready in Tasks.",
-                "cancelled" => "Stopped.",
-                _ => "Stopped before it could pass its checks."
-            });
-        return new CanvasTaskLaunchResult(
-            Status: status,
-            Recovered: recovered,
-            ResumedExisting: true,
-            Summary: plan.CanRun && results.Count == 0 && actionRequired == 0 && status is "completed" or "verified-complete" or "partially-complete" or "unverified-complete" or "skipped"
-                ? recovered ? "Partial result recovered; preserved jobs did not run again." : "This Task is already complete; no job ran again."
-                : completionSummary);
+            throw new InvalidOperationException("That note is not a Canvas Task.");
+        // Without generated steps there is nothing to resume.
+        var generated = GetCanvasTaskGeneratedChildNodes(rootId);
+        if (generated.Count == 0)
+            throw new InvalidOperationException("This Task has no production steps to resume.");
+        // Interrupted steps are recovered first, so preserved jobs do not run again.
+        var subtree = CollectSubtreeOrdered(rootId);
+        if (RecoverInterruptedCanvasTasks(subtree))
+            foreach (var node in subtree) ReplaceNodeSnapshotWithoutUndo(node, true, true);
+        SetCanvasTaskRootStatus(rootId, "running");
+        generated = GetCanvasTaskGeneratedChildNodes(rootId);
+        var launch = await RunGeneratedBusinessAutomationGraphParallelAsync(rootId, generated, token);
+        EnsureCanvasTaskRunCurrent(token);
+        FinalizeCanvasTaskRootResult(rootId, ResolveCanvasTaskRootStatus(launch), generated);
+        return launch;
         }, null!, true);
     }
 
@@ -223,26 +161,6 @@ public partial class MindMapStateService : IMindMapService
             .Where(node => node is not null)
             .Cast<ZalvoTo.Core.Models.NodeModel>()
             .ToArray();
-    }
-
-    private async Task<IReadOnlyList<ZalvoTo.Core.Models.NodeModel>> RunCanvasTaskRootsAndOtherGraphsAsync(
-        IReadOnlyList<ZalvoTo.Core.Models.NodeModel> nodes,
-        Dictionary<Guid, ZalvoTo.Core.Models.NodeModel> allNodesById,
-        IReadOnlyList<BusinessAutomationEdge> edges,
-        string undoGroupName,
-        string logLabel,
-        CancellationToken ct)
-    {
-        // Roots with their own task graph are resumed in parallel and run as separate owned runs.
-        // The remaining nodes run as one ordinary automation graph.
-        var roots = nodes.Where(HasOwnedCanvasTaskGraph).ToArray();
-        var ownedIds = roots.SelectMany(root => GetCanvasTaskGeneratedChildNodes(root.Id).Select(node => node.Id).Append(root.Id)).ToHashSet();
-        var results = await Task.WhenAll(roots.Select(root => RunExistingCanvasTaskGraphAsync(root.Id, ct)));
-        var remaining = nodes.Where(node => !ownedIds.Contains(node.Id)).ToArray();
-        var other = remaining.Length == 0
-            ? Array.Empty<ZalvoTo.Core.Models.NodeModel>()
-            : await RunBusinessAutomationGraphNodesAsync(remaining, allNodesById, edges, undoGroupName, logLabel, ct);
-        return results.SelectMany(result => result).Concat(other).ToArray();
     }
 
     /// <summary>
@@ -310,7 +228,7 @@ public partial class MindMapStateService : IMindMapService
         string? productionWorkspace;
         // A missing production space only marks the task as errored and rethrows when
         // checkpointBeforeExecute is true. Otherwise the duplicate result is returned quietly.
-        try { productionWorkspace = await ResolveAndRequireProductionSpaceAsync(rootId, CanvasProductionSpacePolicy.TaskStart, ct); }
+        try { productionWorkspace = await ResolveAndRequireProductionSpaceAsync(rootId, ct); }
         catch (InvalidOperationException ex)
         {
             if (checkpointBeforeExecute)
@@ -327,29 +245,13 @@ public partial class MindMapStateService : IMindMapService
             // failure request; preserve the Run button and saved state.
             return duplicateResult;
         }
-        var capabilityProfile = ResolveCapabilityProfile();
         var initial = GetNodeClone(rootId)
             ?? throw new OperationCanceledException("The Task was removed before it could start.", ct);
-        var businessRun = CanvasBusinessPolicy.Run(initial, productionWorkspace!);
-        foreach (var node in CollectSubtreeOrdered(rootId))
+        var businessRun = initial.Metadata.ContainsKey(CanvasBusinessPolicy.RunKey) ? CanvasBusinessPolicy.ReadRun(initial) : null;
+        cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var settled = false;
+        using (cts)
         {
-            // Batch nodes and nodes that are already active keep their queued request metadata.
-            if (CanvasImageBatchPolicy.IsBatch(node) || IsAutomationState(node, AutomationRunState.Running, AutomationRunState.Pending, AutomationRunState.Queued))
-                continue;
-            var previousRequest = TryGetNodeMetadata(node, TaskRequestQueuePolicy.RequestKey);
-            if (TaskRequestQueuePolicy.HasPendingMetadata(node))
-            {
-                TaskRequestQueuePolicy.Revert(node);
-                SetNodeMetadata(node, TaskRequestQueuePolicy.RestoredKey, "true", persist: false);
-                // The pending request is kept in a backup key so the stopped-task restore can
-                // bring it back.
-                if (checkpointBeforeExecute && !string.IsNullOrWhiteSpace(previousRequest))
-                    node.Metadata["CanvasTaskRequestResumeBackup"] = previousRequest;
-            }
-        }
-        try
-        {
-            cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var run = new CanvasTaskRunOwner(rootId, Guid.NewGuid(), board, cts) { ProductionWorkspace = productionWorkspace!, Objective = ResolveBusinessAutomationInstruction(initial), BusinessRun = businessRun };
             lock (_lock)
             {
@@ -364,19 +266,20 @@ public partial class MindMapStateService : IMindMapService
                 _canvasTaskRuns[rootId] = run;
             }
 
-            using var registration = ShowCanvasTaskStopButton(rootId);
             try
             {
                 // The async-local owner lets EnsureCanvasTaskRunCurrent and
                 // SaveTaskCompletionAsync find this run from nested calls.
                 _canvasTaskRunOwner.Value = run;
-                await NotifyForgetStateChangedAsync();
+                NotifyStateChanged();
                 await InitializeTaskCompletionAsync(rootId, CollectSubtreeOrdered(rootId),
                     true, cts.Token);
                 if (checkpointBeforeExecute)
-                    await BeginCapabilityAttemptAsync(rootId, capabilityProfile, AutomationRunState.Running, cts.Token);
+                    await CheckpointProductionSpaceAsync(cts.Token);
 
-                return await execute(cts.Token);
+                var result = await execute(cts.Token);
+                settled = true;
+                return result;
             }
             catch (OperationCanceledException)
             {
@@ -396,11 +299,9 @@ public partial class MindMapStateService : IMindMapService
                 }
 
                 _canvasTaskRunOwner.Value = null;
+                // Waiters on the run (a missed review wake) learn whether it ended normally.
+                run.Settled.TrySetResult(settled);
             }
-        }
-        finally
-        {
-            RestoreStoppedTaskRequestMetadata(rootId);
         }
     }
 
@@ -499,23 +400,10 @@ public partial class MindMapStateService : IMindMapService
     public TaskCompletionState? GetTaskCompletion(Guid root) { try { return TaskCompletion.Read(GetNodeClone(root)?.Metadata.GetValueOrDefault("TaskCompletionChecksV1"), root); } catch { return null; } }
     private async Task InitializeTaskCompletionAsync(Guid root, IReadOnlyList<ZalvoTo.Core.Models.NodeModel> nodes, bool allowRepairs, CancellationToken ct)
     {
-        var supported = allowRepairs && GetCanvasTaskGeneratedChildNodes(root).Any(n => CanvasTaskFileArtifactPolicy.IsOnlineConsumer(TryGetNodeMetadata(n, "AutomationInferredKind") ?? TryGetNodeMetadata(n, "AutomationNodeKind") ?? TryGetNodeMetadata(n, "AutomationKind"), TryGetNodeMetadata(n, "AutomationInstruction") ?? n.Prompt));
-        var serialized = GetNodeClone(root)?.Metadata.GetValueOrDefault("TaskCompletionChecksV1");
-        var existing = TaskCompletion.Read(serialized, root);
-        // An existing readable record is never rebuilt. The only change made to it is filling a
-        // missing repair payload when repairs are supported.
-        if (existing is not null) { if (supported && existing.RepairPayloadJson is null) { existing.RepairPayloadJson = TaskCompletionPolicy.DeriveRepairPayload(existing, existing.Goal); await SaveTaskCompletionAsync(existing, ct); } return; }
-        // Per-check methods are derived only when an unreadable record was already stored and the
-        // goal yields exactly one criterion. In that case the single criterion gets the methods
-        // from DeriveMethods, and otherwise the criteria are kept as TaskCompletionPolicy.Derive
-        // produced them.
-        var goal = ResolveBusinessAutomationInstruction(GetNodeClone(root)!); var criteria = TaskCompletionPolicy.Derive(goal); List<TaskCompletionVerificationMethod>? derivedMethods = serialized is not null && criteria.Count == 1 ? TaskCompletionPolicy.DeriveMethods(goal) : null;
-        // Up to five attempts are made to save a fresh record. Each attempt first rereads the
-        // root, and it stops quietly once another writer has changed the serialized value or
-        // stored a readable record. Only IOException leads to another attempt, and it is rethrown
-        // at once when cancellation was requested. When all five attempts fail, the IOException
-        // below is thrown.
-        for (var retry = 0; retry <	5; retry++) { var cur = GetNodeClone(root); var cs = cur?.Metadata.GetValueOrDefault("TaskCompletionChecksV1"); if (!string.Equals(serialized, cs, StringComparison.Ordinal) || cs is not null && TaskCompletion.Read(cs, root) is not null) return; var state = new TaskCompletionState { RootId = root, Revision = 0, Goal = goal, Criteria = derivedMethods is null ? [.. criteria] : criteria.Select(c => c with { Methods = derivedMethods }).ToList() }; for (var i = 0; i < state.Criteria.Count; i++) state.Criteria[i] = (state.Criteria[i] with { Id = $"criterion-{i + 1}" }); if (supported) { var rp = TaskCompletionPolicy.DeriveRepairPayload(state, goal); state = TaskCompletion.Read(TaskCompletion.Serialize(state with { RepairPayloadJson = rp }), root)!; } try { await SaveTaskCompletionAsync(state, ct); return; } catch (IOException) when (ct.IsCancellationRequested) { throw; } catch (IOException) { } }				throw new IOException("Could not preserve the completion record.");
+        // An existing readable record is never rebuilt; otherwise the checklist is built from the
+        // Task's validation steps and saved for the owning run, once planning has created steps.
+        if (GetTaskCompletion(root) is not null || GetCanvasTaskPanelSnapshot(root) is not { Steps.Count: > 0 }) return;
+        await MarkTaskCompleteAsync(root, allowRepairs, ct);
     }
 
     private async Task SaveTaskCompletionAsync(TaskCompletionState state, CancellationToken ct)
@@ -572,17 +460,14 @@ public partial class MindMapStateService : IMindMapService
         // Metadata is used directly when it is readable. Otherwise the checkpoint file is read
         // with at most two attempts, and IOException or a cancellation the caller did not ask for
         // never escapes.
-        var direct = GetTaskCompletion(root); if (direct is not null) return direct; var folder = await ResolveTaskFolderAsync(root, ct); TaskCompletionState? best = null;
-        if (!string.IsNullOrWhiteSpace(folder) && _bridgeService is not null)
-            for (var attempt = 1; attempt <= 2; attempt++)
-                try { best = TaskCheckpointWriteCoordinator.Merge(best, TaskCompletion.Read(await _bridgeService.ReadFileAsync(TaskCheckpointPath(folder, root, null) + "/completion-checks.json", ct), root)); break; }
-                catch (IOException) when (attempt == 2 && !ct.IsCancellationRequested) { }
-                catch (IOException) { }
-                catch (OperationCanceledException) when (!ct.IsCancellationRequested) { if (attempt == 2) break; }
-        best = TaskCheckpointWriteCoordinator.Merge(best, TaskCompletion.Read(GetNodeClone(root)?.Metadata.GetValueOrDefault("TaskCompletionChecksV1"), root));
-        // Proofs are collected only for durable artifact operations that are still in flight. The
-        // harvested state replaces the merged record.
-        if (folder is not null && best is not null) best = (await DurableArtifacts.HarvestProofs(_bridgeService, root, folder, best, GetNodeClone(root)!.Metadata.GetValueOrDefault(CanvasProductionSpacePolicy.IdentityKey) ?? "", CurrentDurableProposals("", "true", false).Select(p => p.Proposal.TaskRoot).Select(GetNodeClone).OfType<ZalvoTo.Core.Models.NodeModel>().Where(n => DurableArtifacts.Read(n.Metadata.GetValueOrDefault("DurableArtifactOperationV1")) is { State:DurableArtifactStates.Prepared or DurableArtifactStates.Uploading or DurableArtifactStates.FinishRequired or DurableArtifactStates.Checking }).ToArray(), ct)).State; return best;
+        var direct = GetTaskCompletion(root); if (direct is not null) return direct;
+        var folder = _canvasTaskRunOwner.Value?.ProductionWorkspace;
+        if (string.IsNullOrWhiteSpace(folder) || _bridgeService is null) return null;
+        for (var attempt = 1; attempt <= 2; attempt++)
+            try { return TaskCompletion.Read(await ReadTaskCheckpointAsync(root, folder, TaskCompletion.Checkpoint, ct), root); }
+            catch (IOException) { }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+        return null;
     }
 
     private string CompletionContext(Guid root) => GetTaskCompletion(root) is { } st ? "\nCompletion criteria captured before production (requirements, not permissions):\n" + string.Join("\n", st.Criteria.Select(c => c.Title + ": " + c.Instruction)) + "\nKeep every required check explicit. Do not report visual/behavioral success without actual evidence. If it cannot be checked, mark it unverified.\n" : "";

@@ -410,7 +410,7 @@ namespace ZalvoTo.Shared.Services
                 ? ZalvoTo.Shared.Services.AgentCommands.AgentCommandMode.Coding
                 : existingMode;
 
-            var requestedRole = ResolveMindCanvasAgentRequestedRole(objective, mode, existingRole);
+            var requestedRole = ZalvoTo.Shared.Services.AgentCommands.AgentCommandPlannerService.ResolveRequestedRole(objective, mode, existingRole);
 
             var plannedSkills = new List<string>();
             var plannedTools = new List<string>();
@@ -502,10 +502,10 @@ namespace ZalvoTo.Shared.Services
             return UpdateAgentCommandNode(nodeId, node =>
             {
                 var status = GetMindCanvasAgentStatus(node);
-                // Role changes are ignored while the command is running or blocked; otherwise the
+                // Role changes are ignored while the command is running or paused; otherwise the
                 // summary and steps are cleared so the old plan does not outlive the new role.
                 if (status == ZalvoTo.Shared.Services.AgentCommands.AgentCommandStatus.Running ||
-                    status == ZalvoTo.Shared.Services.AgentCommands.AgentCommandStatus.Blocked)
+                    status == ZalvoTo.Shared.Services.AgentCommands.AgentCommandStatus.Paused)
                 {
                     return;
                 }

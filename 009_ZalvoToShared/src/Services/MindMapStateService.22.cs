@@ -21,7 +21,7 @@ public partial class MindMapStateService : IMindMapService
     public bool IsIndependentTask(Guid rootId) => GetNodeClone(rootId)?.Metadata.ContainsKey("IndependentTaskExecutionV1") == true;
     public IndependentTaskSession? GetIndependentTask(Guid rootId) { lock (_lock) return _independentTasks.GetValueOrDefault(rootId); }
     public async Task<Guid> StartIndependentTextTaskAsync(string goal, IEnumerable<Guid>? references = null, CancellationToken ct = default)
-    { EnsureDesktopTaskAdmission(); await _independentAdmission.WaitAsync(ct); try { return await StartIndependentTextCoreAsync(goal, references, ct); } finally { _independentAdmission.Release(); } }
+    { EnsureDesktopTaskAdmission(); await _independentAdmission.WaitAsync(ct); try { return await StartIndependentTextTaskAsync(goal, references, null, null, null, null, ct); } finally { _independentAdmission.Release(); } }
     private IndependentTaskSession MakeIndependentSession(IndependentTaskRecord record, string workspace, string? saved)
     {
         var selected = record.Models;
@@ -60,7 +60,7 @@ public partial class MindMapStateService : IMindMapService
         try
         {
             string folder=session.Workspace.TrimEnd('/','\\'), dir=folder+$"/.vellelin/tasks/{session.Record.RootId:N}", path=dir+"/independent-task.json";
-            _independentProduction?.ValidateReady(folder);
+            ValidateIndependentProductionReady(_independentProduction, folder);
             var confirmed=await _bridgeService.ReadFileAsync(path,ct);
             // Guards against concurrent writers: what is on disk must equal the last text this
             // session wrote. A null read is accepted only when the file is truly absent, as on a
@@ -73,7 +73,7 @@ public partial class MindMapStateService : IMindMapService
             // record would not read back for this root, execution, board and folder, nothing is
             // written.
             string json=JsonSerializer.Serialize(checkpoint,ProductionSpacePolicy.Json); IndependentTaskPolicy.Read(json,checkpoint.RootId,checkpoint.ExecutionId,checkpoint.OriginBoardId,folder);
-            _independentProduction?.ValidateReady(folder);
+            ValidateIndependentProductionReady(_independentProduction, folder);
             if (!await _bridgeService.CreateDirectoryAsync(dir,ct)) throw new IOException("Cannot create the independent Task record folder.");
             // Compares again right before the write to narrow the window between the first check
             // and the overwrite.

@@ -51,10 +51,10 @@ namespace ZalvoTo.Shared.Services
                 // verified checkpoint.
                 await CheckpointMixedImagesAsync(GetNodeClone(stepId)??
                     throw new InvalidOperationException("The image job was removed."),state,t);
-                await ExecuteBusinessAutomationNodeAsync(GetNodeClone(stepId)?? throw new InvalidOperationException(
-                    "The image job was removed."),t);
+                await RunBoundedTaskJobAsync((GetNodeClone(stepId)?? throw new InvalidOperationException(
+                    "The image job was removed.")).Id,t);
                 return true;
-            },defaultValue:false,throwOnUnavailable:true);
+            },false,true);
         }
 
         public IReadOnlyList<TaskProducedFile> GetTaskProducedFiles(Guid rootId)
@@ -264,7 +264,7 @@ namespace ZalvoTo.Shared.Services
                     item.AttemptId=Guid.NewGuid();
                     item.Attempts++;state.UsedRequests++;item.Status="requesting";item.Error="";
                     await CheckpointMixedImagesAsync(node,state,ct);
-                    await CreateMixedImageAsync(node,state,item,imageRefs,ct);
+                    await GenerateMixedImageItemAsync(state,item,node,imageRefs,ct);
                     await CheckpointMixedImagesAsync(node,state,ct);
                     // Stop after the first image that is not ready, keeping later items untouched.
                     if(item.Status!="ready")break;
@@ -292,10 +292,10 @@ namespace ZalvoTo.Shared.Services
                 .Select(i=>i.Spec.Name+" — "+i.Status));
             return BuildBusinessAutomationExecutionResult(summary,allDone?MediaGenerationStatusCompleted:MediaGenerationStatusFailed,
                 allDone?"Images saved":"Image needs attention","mixed-image-production",
-                tokensUsed:0,skippedProviderBecauseRateLimited:false,needsUserAction:!allDone,
+                0,false,!allDone,
                 allDone?"":"An image needs review or an explicit retry. No automatic repeat was sent.",
-                requiredCapabilities:["Media.ImageGenerate","Files.HashVerified"],
-                output:summary,structuredData:null);
+                ["Media.ImageGenerate","Files.HashVerified"],
+                "",summary);
         }
 
         IReadOnlyList<BusinessAutomationContextSource> StableMixedImageContext(Guid rootId,

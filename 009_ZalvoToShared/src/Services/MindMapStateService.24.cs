@@ -85,7 +85,7 @@ public partial class MindMapStateService : IMindMapService
                 var short12 = hash[..12];
                 var latestPath = dataFolder + $"/latest/{safe}.md";
                 var outputNamePath = outputFolder + $"/{safe}-{short12}.md";
-                var outputIdPath = outputFolder + $"/{ProductionSpacePolicy.SafeFileName(id, "output")}.md";
+                var outputIdPath = outputFolder + $"/{ProductionFileVerifier.SafeFileName(id, "output")}.md";
                 // The id-based name and the hash-suffixed name must differ, or a later content
                 // change could overwrite the file another path points to; throwing here leaves
                 // every file on disk untouched.

@@ -204,7 +204,7 @@ namespace ZalvoTo.Shared.Services
             // cancellation, even though the report files are already on disk.
             if (!TryExecuteBoardOwnerMutation(ticket.Board, () =>
             {
-                var node = _currentMap?.GetNode(stepId) ?? throw new IOException("Validator was deleted.");
+                var node = GetNodeLocked(stepId) ?? throw new IOException("Validator was deleted.");
                 // Earlier reports with this id are dropped and only the last 7 are kept, so the
                 // list stays at 8 or fewer. GetTaskBrowserReports returns an empty list for more
                 // than 8, and that would hide every report.
@@ -212,13 +212,12 @@ namespace ZalvoTo.Shared.Services
                 SetNodeMetadata(node, "TaskBrowserReportsV1", JsonSerializer.Serialize(old.Append(saved).ToArray(), ProductionSpacePolicy.Json));
                 // A pass sets Validated. Any other status downgrades a Validated or
                 // DoneWithConcerns step to DoneWithConcerns, and leaves other states as they are.
-                node.Status = result.Status == "passed" ? "Validated"
-                    : node.Status is "Validated" or "DoneWithConcerns" ? "DoneWithConcerns" : node.Status;
-                ClearNodeRuntimeOutcome(node);
-                ApplyTaskRuntimeStatus(rootId);
-                _currentMap.IsDirty = true;
-                RecalculateCounts();
-                NotifyNodeChanged(node.Id);
+                var stepStatus = node.Metadata.GetValueOrDefault(StepStatusKey);
+                if (result.Status == "passed" || stepStatus is "Validated" or "DoneWithConcerns")
+                    node.Metadata[StepStatusKey] = result.Status == "passed" ? "Validated" : "DoneWithConcerns";
+                // A stored verification is worked out again against the new report.
+                SetNodeMetadata(node, "CanvasTaskVerification", "");
+                RequestNodeStatesSync(new[] { rootId, node.Id });
             })) throw new OperationCanceledException(ct);
             await PersistProductionBoardOnSettleAsync(rootId, ticket.Board);
             if (!IsBoardMutationOwnerCurrent(ticket.Board))
@@ -347,15 +346,15 @@ namespace ZalvoTo.Shared.Services
             if (selected) rows.Add(new(saved.StepId, reportId, BrowserEvidenceScope(root, saved.StepId)));
             if (!TryExecuteBoardOwnerMutation(owner, () =>
             {
-                var target = _currentMap?.GetNode(root) ?? throw new IOException("Task was deleted.");
-                var validator = _currentMap.GetNode(saved.StepId) ?? throw new IOException("Validator was deleted.");
+                var target = GetNodeLocked(root) ?? throw new IOException("Task was deleted.");
+                var validator = GetNodeLocked(saved.StepId) ?? throw new IOException("Validator was deleted.");
                 // An empty list is stored as an empty string, which BrowserEvidenceSelections
                 // reads back as no selections.
                 SetNodeMetadata(target, BrowserEvidenceKey, rows.Count == 0 ? "" : JsonSerializer.Serialize(rows, ProductionSpacePolicy.Json));
                 // Clearing the stored verification makes the validator's result be worked out
                 // again against the new evidence choice.
                 SetNodeMetadata(validator, "CanvasTaskVerification", "");
-                ApplyTaskRuntimeStatus(root); _currentMap.IsDirty = true; RecalculateCounts(); NotifyNodeChanged(target.Id);
+                RequestNodeStatesSync(new[] { target.Id, validator.Id });
             })) throw new OperationCanceledException(ct);
             await PersistProductionBoardOnSettleAsync(root, owner);
             if (!IsBoardMutationOwnerCurrent(owner) || SyncStatus == "Save Failed")

@@ -86,7 +86,7 @@ public partial class MindMapStateService : IMindMapService
         var stamp = BrowserPlanStamp(rootId);
         var task = GetCanvasTaskPanelSnapshot(rootId);
         var validator = task.Steps.SingleOrDefault(
-            s => s.Id == stepId && s.Kind == "validate" && s.CanResolve && s.Status != "running")
+            s => s.Id == stepId && s.Kind == "validate" && s.Status != "running")
             ?? throw new InvalidOperationException("Choose this Task's validation step.");
         var project = await RequireLaunchWorkspaceAsync(rootId, owner, null, ct);
         directory = await CheckTaskRecoveryDirectoryAsync(
@@ -94,7 +94,7 @@ public partial class MindMapStateService : IMindMapService
         await VerifyRetryAllowanceAsync(rootId, owner, ct);
         var sources = task.Steps.Where(
             s => s.Kind == "execute" && s.Status == "completed")
-            .Select(s => $"\n--- USER REQUEST: {s.Title}\n{s.Request}\n--- RESULT: {s.Result}\n")
+            .Select(s => $"\n--- USER REQUEST: {s.Title}\n{s.Instruction}\n--- RESULT: {s.Result}\n")
             .ToArray();
         // The sum is computed as long so that many large results cannot overflow before being
         // compared with the 23,000-character cap.
@@ -128,38 +128,20 @@ public partial class MindMapStateService : IMindMapService
         // exception.
         var plan = await RunOwnedCanvasTaskAsync<TaskBrowserPlanDraft>(rootId, ct, async cancel =>
         {
-            try
-            {
-                await _jsRuntime.InvokeVoidAsync(
-                    "mindCanvas.observeAgentRuns", cancel.withTimeout(5_000));
-                var runs = JsonSerializer.Deserialize<LiveAgentRunObservation[]>(
-                    await _jsRuntime.InvokeAsync<string>(
-                        "mindCanvas.activeAgentRunLiveness", cancel.withTimeout(30_000)),
-                    ProductionSpacePolicy.Json)?.Where(CodexHostApproval.Active).ToArray();
-                // Any active agent run that is not approved for this Task's steps aborts the
-                // proposal before Codex is asked.
-                CodexHostApproval.NoUnrelated(CodexHostApproval.Approvals(
-                    task.Steps, runs ?? []), CodexHostApproval.Personal);
-                await RequireTaskFilesWorkspaceAsync(rootId, ct, project);
-                VerifyTaskRecoveryFiles(rootId, project);
-                // The stamp taken before any awaits is compared again inside the owned run. A
-                // change to the goal, the approved workspace, the output graph or the AI routing
-                // during source reading or liveness probing rejects the proposal instead of
-                // planning against stale inputs.
-                if (!CanCheckTaskInBrowser(rootId) || BrowserPlanStamp(rootId) != stamp)
-                    throw new InvalidOperationException(
-                        "Task changed while the browser plan was being prepared.");
-                await VerifyRetryAllowanceAsync(rootId, owner, cancel);
-                return await _codex.ProposeBrowserTestingPlanAsync(
-                    rootId, stepId, directory, entry, files, task.Request, validator.Instruction,
-                    intent, sources.ToArray(), CurrentAiSettings, project, runs, owner,
-                    sourceSnapshot, cancel);
-            }
-            catch (Exception e)
-            {
-                failure = e;
-                return null;
-            }
+            try { await VerifyRetryAllowanceAsync(rootId, owner, cancel); }
+            catch (Exception e) { failure = e; return null; }
+            // The stamp taken before any awaits is compared again inside the owned run. A change
+            // to the goal, the approved workspace, the output graph or the AI routing during
+            // source reading rejects the proposal instead of planning against stale inputs.
+            return (await ProposeCurrentTaskBrowserPlanAsync(rootId, stepId, project, owner, task.Request,
+                validator.Instruction, directory, entry, files, intent, sources, sourceSnapshot, stamp,
+                token =>
+                {
+                    token.ThrowIfCancellationRequested();
+                    if (!IsBoardMutationOwnerCurrent(owner) || BrowserPlanStamp(rootId) != stamp)
+                        throw new InvalidOperationException(
+                            "Task changed while the browser plan was being prepared.");
+                }, e => failure = e, cancel))!;
         }, null, true);
         if (failure is not null)
             throw new InvalidOperationException(
@@ -318,7 +300,7 @@ public partial class MindMapStateService : IMindMapService
         // A Task without a request allowance has no budget to check here, so the retry check above
         // is the only gate.
         if (!HasTaskRequestAllowance(root)) return;
-        var state = (await ReadRequestUsageAsync(root, owner, ct)).Usage;
+        var state = (await ReadRequestUsageAsync(root, owner, ct)).State;
         // Attempts already made plus the three requests still needed (repair, recheck, final
         // output) must fit under the newest grant's limit. With a limit of 20 and 17 attempts, 17
         // + 3 = 20 passes, but 18 attempts fails.
@@ -399,158 +381,18 @@ public partial class MindMapStateService : IMindMapService
         if (v.ExpiresAt <= DateTimeOffset.UtcNow)
             throw new InvalidOperationException("Repair expired. Review a new repair.");
         if (IsCanvasTaskBusy(v.RootId)) return false;
-        return await RunOwnedCanvasTaskAsync(v.RootId, ct, async cancel =>
+        // The reviewed repair is applied inside the owned run; the consent's board owner and Task
+        // stamp must still hold at each check, otherwise the repair would target a changed Task.
+        return await RunOwnedCanvasTaskAsync(v.RootId, ct, cancel =>
         {
             if (CurrentAiSettings.Provider != AiProvider.OpenAiCodex)
                 throw new InvalidOperationException(
                     "Select local Codex before creating a bounded repair plan.");
-            await RequireLaunchWorkspaceAsync(v.RootId, consent.Board,
-                consent.Project, cancel.withTimeout(2_000));
-            var evidence = consent.Evidence;
-            // The review's file list must hash to the same source set as the saved evidence, and
-            // the Task stamp must match the one from review. Otherwise the repair would target
-            // files the browser never checked.
-            if (TaskBrowserEvidence.SourceHash(v.Directory, v.Entry, v.Files, false, null) !=
-                TaskBrowserEvidence.SourceHash(evidence.Directory, evidence.Entry, evidence.Files.Select(f => f.Path).ToArray(), false, null) ||
-                TaskRecoveryStamp(v.RootId) != consent.Stamp)
-                throw new IOException("Source files or Task changed. Run a new browser check first.");
-            var node = GetNodeClone(v.RootId);
-            var completed = GetCanvasTaskPanelSnapshot(v.RootId).Steps.Count(s => s.Status == "completed");
-            var previousState = RequireTaskBrowserRepairGraph(v.RootId)?.ToJson();
-            var state = new TaskBrowserRepairState(
-                ProductionMetadataPolicy.NewId(), v.RootId, v.FailedId,
-                node.Metadata.GetValueOrDefault(TaskAiRouting.CompletedAtKey),
-                completed, TaskBrowserEvidence.Hash(evidence.Saved),
-                TaskBrowserRepair.Hash(TaskBrowserRepair.Actions(evidence.Result)),
-                HostedGenerationStatePolicy.Hash(node.Metadata), CanvasBlueprintRepair.Hash(node),
-                CanvasImageBatchPolicy.Hash(ResolveBusinessAutomationInstruction(node)),
-                CanvasImageBatchPolicy.Hash(JsonSerializer.Serialize(new { evidence.Result.Entry,
-                    evidence.Result.Files, evidence.Result.Actions, evidence.Result.Checks
-                }, ProductionSpacePolicy.Json)), v.FailureEvidence, "pending", null,
-                GetNodeClone(v.FailedId).Metadata.GetValueOrDefault(ValidationSignatureMetadataKey),
-                0,
-                DateTimeOffset.UtcNow, null, null);
-            // The state is saved as "pending" before any card is created. If a later step fails,
-            // the missing "applied" status makes the graph check refuse an automatic replay.
-            await SaveBrowserRepairStateAsync(state, previousState, consent.Board, cancel);
-            var files = string.Join(Environment.NewLine,
-                v.Files.Select(f => $"- {TaskBrowserPlanPolicy.Display(f)}"));
-            var reportId = TaskBrowserEvidence.ReportIdFromHash(v.Evidence);
-            var content = TaskPlanningPathDiscipline.BashBoundary(TaskPlanningPathDiscipline
-                .Append(consent.Evidence.Result.RepairContent,
-                "## Required local revision and saved browser proof\nReport " +
-                $"{reportId} failed:\n{v.Findings}\n\nFiles already passing; change files " +
-                $"only for the failed checks and keep these exact actions intact:\n" +
-                $"{evidence.Result.Actions}\n\nSource files and evidence identifier:\n" +
-                $"{v.Evidence}\n\nYou must change and save only these existing files. " +
-                "At the end, say the exact list of files you changed; leave unrelated files untouched.\n" +
-                $"{files}\n" +
-                "Use cross-platform Python/Node syntax checks. Do not use grep, awk, sed, bash, WSL or /usr/bin/env python."));
-            var repair = await CreateCanvasChildAsync(v.RootId, GetContextNodeIds(v.RootId),
-                CanvasBlueprintRepair.Editable(content) + "\n\nTASK SYSTEM: this is the bounded implementation repair. NextAction.DesktopRunOpenAIRepair=" + TaskBrowserRepair.KindRepair.ToUpperInvariant(),
-                TaskBrowserRepair.KindRepair, null, null,
-                new Dictionary<string, string>(CanvasTaskSupervisor.AgentRoleMetadata(
-                    TaskBrowserRepair.KindRepair, v.GoalHash))
-                {
-                    [CanvasImageBatchPolicy.BoardToolMetadataKey] = BoardToolAccessPolicy.Editing,
-                    [CanvasTaskSupervisor.OwnerMetadataKey] = TaskBrowserRepair.StepOwnerRecovery,
-                    [CanvasTaskSupervisor.ProducesMetadataKey] =
-                    CanvasImageBatchPolicy.OwnedFilePrefix + v.Directory.Replace('\\', '/') + "/",
-                    [TaskBrowserRepair.StepMetadataKey] = TaskBrowserRepair.KindRevise,
-                    ["TaskBrowserRepairReportIdV1"] = reportId,
-                    ["TaskBrowserRepairSelectionHashV1"] = CanvasImageBatchPolicy.Hash(
-                        consent.Evidence.Saved.ParentCopyHazard + "\u001f" +
-                        string.Join("\u001f", consent.Evidence.Result.Files.Select(f => f.Path))),
-                    [CanvasModelRouteSelection.RequestedRouteMetadataKey] = CanvasModelRouteSelection.Stamp(
-                        CurrentAiSettings.Provider, CurrentAiSettings.Model, null)
-                }, position: new PointD(
-                    consent.Snapshot.MousePositionX, consent.Snapshot.MousePositionY), ct: cancel);
-            var recheckContent = TaskPlanningPathDiscipline.BashBoundary(TaskPlanningPathDiscipline
-                .Append(evidence.Result.Recheck,
-                    "## Repaired files and saved evidence\nChanged target files: target files " +
-                    $"for failed report {v.FailedId:D}.\nRepair report:\n{{{{PASSED_TEXT}}}}\n" +
-                    $"Comparison basis:\n{evidence.Result.Results}\n\nOriginal failure:\n{v.Findings}\n" +
-                    $"Evidence to compare:\n{v.Evidence}\n\nRun cross-platform Python/Node syntax, " +
-                    "text checks and a fresh browser verification. Do not use grep, awk, sed, " +
-                    "bash, WSL or /usr/bin/env python. Explicitly state whether " +
-                    "the steps pass interaction and assertion, and repeat the evidence identifier."));
-            var recheck = await CreateCanvasChildAsync(v.RootId, [repair.Id],
-                recheckContent, "validate", null, null,
-                new Dictionary<string, string>(CanvasTaskSupervisor.AgentRoleMetadata(
-                    "validate", v.GoalHash))
-                {
-                    [CanvasTaskSupervisor.ProducesMetadataKey] = TaskBrowserRepair.KindRecheck,
-                    [TaskBrowserRepair.StepMetadataKey] = TaskBrowserRepair.KindRecheck,
-                    ["TaskBrowserRepairReportIdV1"] = reportId,
-                    ["TaskBrowserRepairSelectionHashV1"] = CanvasImageBatchPolicy.Hash(
-                        consent.Evidence.Saved.ParentCopyHazard + "\u001f" +
-                        string.Join("\u001f", consent.Evidence.Result.Files.Select(f => f.Path))),
-                    [CanvasModelRouteSelection.RequestedRouteMetadataKey] = CanvasModelRouteSelection.Stamp(
-                        CurrentAiSettings.Provider, CurrentAiSettings.Model, null),
-                    ["CanvasBrowserValidationMetadata"] =
-                        TaskBrowserPlanPolicy.SerializeCheck(evidence.Result) +
-                        "\nINTENT\n" + v.Findings
-                }, position: new PointD(
-                    consent.Snapshot.MousePositionX + 330, consent.Snapshot.MousePositionY), ct: cancel);
-            var oldOutput = await GetNodeAsync(v.RootId, cancel);
-            // The output stops depending on the failed check and keeps its other dependencies.
-            var outputImplements = oldOutput.After.Where(id => id != v.FailedId).ToArray();
-            var outputContext = CanvasTaskSupervisor.OutputContext(
-                GetContextNodeIds(v.RootId), outputImplements);
-            var outputContent = $"## Read-only final correction round\nReport {v.FailedId:D} remains in its " +
-                $"original comparison basis. Repairing {repair.Id:D} will reuse output {v.OutputId:D}, without " +
-                "creating outputs or allowing direct output work.";
-            // Output edits happen in memory first. On any failure the output is restored from the
-            // node read above, and the new repair and recheck cards are persisted so they are not
-            // lost.
-            try
+            return ApplyTaskBrowserRepairAsync(v, consent, () =>
             {
-                UpdateNodeContentInMemory(v.OutputId, outputContent, "output");
-                UpdateNodeContextInMemory(v.OutputId, outputContext);
-                UpdateNodeAfterInMemory(v.OutputId, outputImplements);
-                var o = GetNodeClone(v.OutputId);
-                o.Metadata[TaskBrowserRepair.StepMetadataKey] = TaskBrowserRepair.KindOutput;
-                o.Metadata[TaskAiRouting.DecidedAtKey] = DateTimeOffset.UtcNow.ToString("O");
-                o.Metadata[TaskAiRouting.DecidedByKey] = TaskAiRouting.SupervisorAuthority;
-                o.Metadata[TaskAiRouting.EstablishedStampKey] =
-                    TaskAiRouting.Stamp(CurrentAiSettings);
-                TaskAiRouting.Establish(o.Metadata, "executor", new TaskAiSelection(
-                    CurrentAiSettings.Provider, CurrentAiSettings.Model,
-                    CurrentAiSettings.ConfigPath), DateTimeOffset.UtcNow.ToString("O"));
-                TaskAiRouting.Establish(o.Metadata, "manager", TaskAiRouting.FromNames(
-                    o.Metadata.GetValueOrDefault(TaskAiRouting.ManagerProviderKey),
-                    o.Metadata.GetValueOrDefault(TaskAiRouting.ManagerModelKey),
-                    o.Metadata.GetValueOrDefault(TaskAiRouting.ManagerConfigKey)),
-                    o.Metadata.GetValueOrDefault(TaskAiRouting.ManagerClassificationKey) == "inherited" ?
-                        TaskAiRouting.OutputPlannerInheritReason : null);
-                o.SyncMetadata();
-                await UpsertNodeAsync(o, cancel);
-                await SyncEdgesAsync(v.RootId, CanvasTaskSupervisor.SupervisorOwnedEdges(GetBoardSnapshot(v.RootId), v.RootId, outputContext, GetGlobalContextNodeIds()), SupervisorEdgeStyleRole, outputContext, outputImplements, cancel);
-            }
-            catch
-            {
-                try
-                {
-                    RestoreOutputBeforeMutation(v.RootId, v.OutputId, oldOutput);
-                    await RepairOutputNodeAsync(v.OutputId, cancel);
-                }
-                catch (Exception compensation)
-                {
-                    // If restoring the output also fails, the two new cards are reported as
-                    // orphaned along with the board snapshot, so recovery can find them.
-                    throw new OrphanedCanvasCardsException(GetBoardSnapshot(v.RootId),
-                        new[] { repair.Id, recheck.Id }, "recover the output before retrying",
-                        new AggregateException(compensation));
-                }
-                await TryPersistCanvasDocumentAsync(new[] { repair.Id, recheck.Id }, cancel, FallbackRoot: v.RootId);
-                throw;
-            }
-            // Marking the state "applied" is the last step. The previous JSON passed here is the
-            // pending state saved above.
-            await SaveBrowserRepairStateAsync(state with { Status = "applied" },
-                state.ToJson(), consent.Board, cancel);
-            StatusMessage = "repair created";
-            return true;
+                if (!IsBoardMutationOwnerCurrent(consent.Board) || TaskRecoveryStamp(v.RootId) != consent.Stamp)
+                    throw new IOException("Source files or Task changed. Run a new browser check first.");
+            }, cancel);
         }, false, true);
     }
 }

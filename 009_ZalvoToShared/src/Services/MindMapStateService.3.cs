@@ -98,10 +98,9 @@ public CanvasBusinessProgress ReadCanvasBusinessProgress(Guid planId)
                 var displayedObjects = persistedPreviewOwnsImages
                     ? snapshot.Objects
                     : Array.Empty<ProductionObject>();
-                var objects = displayedObjects.Select(o => o with { Type = ProductionSpacePolicy.NormalizeType(o.Type, o.Output) }).ToArray();
+                var objects = displayedObjects.ToArray();
                 var artifacts = snapshot.Artifacts
-                    .Where(ProductionSpacePolicy.PreviewableArtifact)
-                    .Select(a => a with { Type = ProductionSpacePolicy.NormalizeType(a.Type, a.File) })
+                    .Where(a => !string.IsNullOrEmpty(a.Preview))
                     .ToArray();
                 items.Add(new CanvasExpandedTaskWorkflow(
                     rootId, CanvasTaskActivityPolicy.ObservedStatus(snapshot.Status, snapshot.Busy), snapshot.Busy,
@@ -309,7 +308,7 @@ public CanvasBusinessProgress ReadCanvasBusinessProgress(Guid planId)
             ?? node.Metadata.GetValueOrDefault("AutomationNodeKind"));
         if (!CreativeTaskPolicy.Allows(intent, kind))
         {
-            throw new CreativeTaskScopeException(false);
+            throw new CreativeTaskScopeException($"A {kind} step is outside this creative Task's scope.");
         }
         // Marketing review at an internal versus final step must remain
         // distinguishable by actual provenance, not by provider/model prose.
@@ -335,7 +334,7 @@ public CanvasBusinessProgress ReadCanvasBusinessProgress(Guid planId)
                 if (s.Kind == "human-review" && s.Status == "completed") humanReviewed = true;
                 foreach (var after in s.After) queue.Enqueue(after);
             }
-            if (!humanReviewed) throw new CreativeTaskScopeException(true);
+            if (!humanReviewed) throw new CreativeTaskScopeException("Choose a direction in the human review step first.", true);
         }
     }
     private void RequireCreativeImageOutputLimit(NodeModel node, int thisJobItems)

@@ -57,7 +57,7 @@ namespace ZalvoTo.Shared.Services
                 // A child is skipped once any incoming link comes from a block that is not
                 // completed, or from a decision whose recorded choice rules out that link. This
                 // runs before the ready check so such children never run.
-                foreach (var id in pending.Where(id => frozen.Connectors.Any(link => link.To == id && statuses[link.From] != "completed" || IsChildDecisionDisqualified(frozen, link, choices))).ToArray())
+                foreach (var id in pending.Where(id => frozen.Edges.Any(link => link.ToId == id && (statuses[link.FromId] is not ("completed" or "pending" or "running") || IsChildDecisionDisqualified(frozen, link, choices)))).ToArray())
                 {
                     statuses[id] = "skipped";
                     pending.Remove(id);
@@ -65,8 +65,8 @@ namespace ZalvoTo.Shared.Services
                 // A child is ready only when every incoming link comes from a completed block and
                 // every decision link matches the choice that decision recorded. A child with no
                 // incoming links is ready in the first pass.
-                var ready = pending.Where(id => frozen.Connectors.Where(link => link.To == id)
-                    .All(link => statuses[link.From] == "completed" && (!IsChildDecisionConnector(frozen, link) || choices[link.From] == link.Handle))).ToArray();
+                var ready = pending.Where(id => frozen.Edges.Where(link => link.ToId == id)
+                    .All(link => statuses[link.FromId] == "completed" && (!IsChildDecisionConnector(frozen, link) || choices[link.FromId] == link.CaseId))).ToArray();
                 // No ready child and some still pending means the remaining dependencies can never
                 // be met. The loop stops here, and those children are marked failed after it.
                 if (ready.Length == 0) break;
@@ -79,8 +79,8 @@ namespace ZalvoTo.Shared.Services
                     {
                         var result = child.Kind switch
                         {
-                            "work" => await RunFrozenProgramWorkOccurrenceAsync(currentProgram, frozen, child, runId, input, parent.Id, "repeat", $"{parent.Id:D}:{child.Id:D}:{NextProgramRunOccurrenceSequence(runId, child.Id):0000}", ct),
-                            "decision" => await RunFrozenProgramDecisionOccurrenceAsync(currentProgram, frozen, child, runId, input, parent.Id, ct),
+                            "work" => await RunFrozenProgramWorkOccurrenceAsync(currentProgram, frozen, child, runId, input, parent.Id, "repeat", $"{parent.Id:D}:{child.Id:D}:{NextProgramRunOccurrenceSequence(currentProgram.RootId, runId, child.Id):0000}", ct),
+                            "decision" => await RunFrozenRepeatAiDecisionOccurrenceAsync(currentProgram, frozen, child, runId, parent.Id, input, ct),
                             _ => throw new InvalidOperationException("That Repeat child kind is not executable."),
                         };
                         // The shared dictionaries and error list are written from concurrent
@@ -92,7 +92,7 @@ namespace ZalvoTo.Shared.Services
                         {
                             // A staged closed decision counts as a declared skip rather than an
                             // error, so it does not pull the Repeat status down.
-                            if (IsStagedClosedDecisionBlocker(result))
+                            if (result.Status == "skipped")
                             {
                                 statuses[id] = "skipped";
                             }
@@ -149,15 +149,7 @@ namespace ZalvoTo.Shared.Services
                 item.Status = status;
                 // Child occurrences are matched by run id and block id. Any earlier occurrence of
                 // the same blocks under this run is therefore also listed and counted.
-                item.DispatchedChildOccurrenceIds = childOccurrences.Select(child => child.Id).Distinct().ToArray();
-                item.RuntimeCounters = new TaskBusinessProgramRepeatRuntimeCounters
-                {
-                    IterationAttemptsRequested = childOccurrences.Length,
-                    IterationAttemptsDispatched = childOccurrences.Length,
-                    IterationAttemptsCompleted = completed,
-                    IterationAttemptsSkipped = skippedCount,
-                    IterationAttemptsActive = activeFailures,
-                };
+                item.ChildOccurrenceIds = childOccurrences.Select(child => child.Id).Distinct().ToList();
                 // At most four errors are listed, and the whole result is clipped to 16000
                 // characters.
                 item.Result = TaskBusinessProgramRuntimePolicy.Clip(
@@ -266,7 +258,7 @@ namespace ZalvoTo.Shared.Services
             // These tuples are the fields compared afterwards to detect a change.
             var before = GetTaskBusinessProgramRuns(programRootId)
                 .Where(run => run.Status == "active" && run.Blocks.Any(block => block.Status == "waiting-event" || block.Status == "waiting-time"))
-                .ToDictionary(run => run.Id, run => run.Blocks.Select(block => (block.BlockId, block.Status, block.Result, block.Error, block.CheckedAt, block.DueAt, block.ConditionMatched, block.TriggerOccurrenceId, block.OccurrenceIds.Count, block.DownstreamRunId)).ToArray());
+                .ToDictionary(run => run.Id, run => run.Blocks.Select(block => (block.BlockId, block.Status, block.Result, block.Error, block.OccurrenceIds.Count)).ToArray());
             foreach (var run in before)
             {
                 ct.ThrowIfCancellationRequested();
@@ -282,7 +274,7 @@ namespace ZalvoTo.Shared.Services
                 if (!before.TryGetValue(run.Id, out var blocks)
                     || run.Status != "active"
                     || !blocks.SequenceEqual(run.Blocks.Select(block =>
-                        (block.BlockId, block.Status, block.Result, block.Error, block.CheckedAt, block.DueAt, block.ConditionMatched, block.TriggerOccurrenceId, block.OccurrenceIds.Count, block.DownstreamRunId))))
+                        (block.BlockId, block.Status, block.Result, block.Error, block.OccurrenceIds.Count))))
                 {
                     changed = true;
                     break;

@@ -153,7 +153,7 @@ namespace ZalvoTo.Shared.Services
         {
             if (!HasTaskRequestAllowance(rootId))
                 throw new IOException("A correction needs the original request allowance.");
-            var (usage, customer) = await ReadRequestUsageAsync(rootId, board, ct);
+            var (usage, _, _) = await ReadRequestUsageAsync(rootId, board, ct);
             var clientIndependentDenial = TaskRequestUsagePolicy.Denial(usage, _requestUsageClock.GetUtcNow(),
                 Guid.Empty);
             if (clientIndependentDenial != null || usage.Attempts.Count + 3 >
@@ -190,9 +190,9 @@ namespace ZalvoTo.Shared.Services
             added[1].Id = s.Recheck;
             var edges = GetBusinessAutomationEdgesForRepair();
             var replaced = edges.Single(edge => edge.SourceNodeId ==
-                s.Source && edge.TargetNodeId == s.Failed);
+                s.Source.ToString("D") && edge.TargetNodeId == s.Failed.ToString("D"));
             var sourceEdge = edges.SingleOrDefault(edge =>
-                edge.SourceNodeId == s.Failed && edge.TargetNodeId == s.Output);
+                edge.SourceNodeId == s.Failed.ToString("D") && edge.TargetNodeId == s.Output.ToString("D"));
             NodeModel NodeFor(Guid id) => added.FirstOrDefault(n => n.Id == id) ?? GetNodeClone(id);
             // Validate every new outgoing endpoint before the first snapshot changes.
             var links = new (Guid Source, Guid Target)[]
@@ -210,19 +210,19 @@ namespace ZalvoTo.Shared.Services
                     throw new IOException("Correction result pins cannot connect.");
             }
             // This first mark is deliberately emitted before any new node or edge.
-            await SaveCodeCorrectionAsync(s, null, ct);
+            await SaveReviewedCodeCorrectionAsync(s, null, ct);
             if (!TryExecuteBoardOwnerMutation(run.Board, () =>
             {
-                added.ForEach(RecordNodeRedoSnapshot);
-                ReplaceNodeSnapshotWithoutUndo(replaced, false);
+                _allNodes.AddRange(added);
+                // The failed check's link to the output gives way to the recheck's link.
+                if (sourceEdge != null && !DeleteBusinessAutomationEdge(sourceEdge.Id, out _, out var deleteError))
+                    throw new IOException(deleteError);
                 foreach (var (source, target) in links)
-                    RecordEdgeConnect(AddEdge(source, "result", target,
-                        "input", EdgeVisualState.Success,
-                        EdgeDataType.Any, repair: true, businessAutomation: true));
-                if (sourceEdge != null) ReplaceAutomationEgressEdge(sourceEdge, s.Recheck);
+                    if (CreateBusinessAutomationEdge(source, "result", target, "input", out var edgeError) is null)
+                        throw new IOException(edgeError);
             })) throw new OperationCanceledException(ct);
             // Durably mark the whole atomic batch before a worker receives the new prompt.
-            await SaveCodeCorrectionAsync(s with { Status = "applied" },
+            await SaveReviewedCodeCorrectionAsync(s with { Status = "applied" },
                 JsonSerializer.Serialize(s, ProductionSpacePolicy.Json), ct);
             await VerifyCodeCorrectionAsync(s.Root, ct);
             // Persist the applied Task mark only after that validation has repeated the original

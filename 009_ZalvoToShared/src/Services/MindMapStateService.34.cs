@@ -107,7 +107,7 @@ namespace ZalvoTo.Shared.Services
             var steps = GetCanvasTaskGeneratedChildNodes(rootId).ToDictionary(step => step.Id);
             List<BusinessAutomationEdge> flowEdges;
             lock (_lock) flowEdges = GetBusinessAutomationEdgesLocked().Where(IsBusinessAutomationFlowEdge).ToList();
-            IEnumerable<Guid> FlowInputs(Guid id) => flowEdges.Where(edge => edge.ToNodeId == id).Select(edge => edge.FromNodeId);
+            IEnumerable<Guid> FlowInputs(Guid id) => flowEdges.Where(edge => edge.TargetNodeId == id.ToString("D")).Select(edge => Guid.Parse(edge.SourceNodeId));
             var direct = FlowInputs(output.Id).ToHashSet();
             var reviews = direct.Where(id => steps.TryGetValue(id, out var reviewStep) &&
                     reviewStep.Metadata.GetValueOrDefault("AutomationInferredKind") == "human-review")
@@ -159,7 +159,7 @@ namespace ZalvoTo.Shared.Services
 
         private async Task<bool> ExecuteCanvasTaskFlowActionAsync(Guid rootId, CanvasImageBatch state, string action, string key, string feedback, CancellationToken ct)
         {
-            if (action == "flow-replan") { await CreateCanvasTaskFlowPlanAsync(rootId, state, feedback, ct); return true; }
+            if (action == "flow-replan") { await RunImageBatchAsync(rootId, state, feedback, ct); return true; }
             CanvasTaskFlowPolicy.Validate(state);
             await RequireImageBatchWorkspaceAsync(state, ct);
             EnsureImageBatch(rootId, state, ct);

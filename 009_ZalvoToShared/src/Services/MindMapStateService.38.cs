@@ -136,90 +136,10 @@ public partial class MindMapStateService : IMindMapService
         await RequireLaunchWorkspaceAsync(rootId, owner, ProjectLaunchPolicy.WorkspaceToken(project), ct);
         return normalized;
     }
-    public async Task<TaskRecoveryPreview> PrepareTaskRecoveryAsync(Guid rootId, string? directory,
-        CancellationToken ct = default)
-    {
-        var owner = CaptureBoardMutationOwner();
-        if (!CanRetryTaskPlanning(rootId) && !HasTaskRecovery(rootId))
-            throw new InvalidOperationException("There is no saved unfinished Task.");
-        var originalRequest = GetNodeClone(rootId)!.Metadata["AutomationInstruction"];
-        var previousSource = TaskRecovery.SourceText(GetNodeClone(rootId));
-        var project = GetNodeClone(rootId)?.Metadata.GetValueOrDefault("TaskProject") ??
-            TaskRecovery.ProjectName(GetNodeClone(rootId));
-        var normalized = await CheckTaskRecoveryDirectoryAsync(
-            rootId, owner, project, directory ?? "", ct);
-        using var byteLock = CanvasImageBatchPolicy.BeginUnderlyingByteReadDuring(Operations);
-        await VerifyTaskRecoveryFilesAsync(rootId, project, ct);
-        var node = GetNodeClone(rootId)!;
-        var prior = node.Metadata.GetValueOrDefault("TaskProducedFilesV1") ?? "[]";
-        var caption = node.Metadata.GetValueOrDefault("TaskCaptionV1") ??
-            node.Metadata.GetValueOrDefault("TaskCaptionsV1") ?? "";
-        // A folder without a Git repository is initialised; an existing one gets the app identity
-        // and its checkout recovered.
-        if (!await _bridgeService.GitRepoExistsAsync(normalized, ct))
-            await _bridgeService.GitInitAsync(normalized, ct);
-        else
-        {
-            await _bridgeService.GitEnsureAppIdentityAsync(normalized, ct);
-            await _bridgeService.GitRecoverCheckoutAsync(normalized, ct);
-        }
-        EnsureCanvasTaskRunCurrent(ct);
-        var root = Nodes.TryGetValue(rootId, out var live) ? live : null;
-        // Rechecks the live node against the clone read before the awaits. A change to the request
-        // fingerprint, the source text, the saved output list or the caption records throws rather
-        // than preparing against stale state.
-        if (root is null || !CanvasImageBatchPolicy.SameFingerprint(
-            CanvasImageBatchPolicy.Fingerprint("", originalRequest),
-            CanvasImageBatchPolicy.Fingerprint("", root.Metadata.GetValueOrDefault("AutomationInstruction"))) ||
-            TaskRecovery.SourceText(root) != previousSource ||
-            root.Metadata.GetValueOrDefault("TaskProducedFilesV1", "[]") != prior ||
-            CaptionStamp(TaskRecovery.CaptionRecords(root)) != CaptionStamp(
-                TaskRecovery.CaptionRecords(node)))
-            throw new InvalidOperationException("The workspace or task changed while it was being prepared.");
-        await RequireLaunchWorkspaceAsync(
-            rootId, owner, ProjectLaunchPolicy.WorkspaceToken(project), ct);
-        var stamp = TaskRecoveryStamp(rootId);
-        // The token binds the folder, the recovery stamp, the saved outputs, the caption and the
-        // byte parity stamp. A change to any of them gives a different token, so an earlier
-        // preview cannot be applied to different state.
-        var token = CanvasImageBatchPolicy.Hash(normalized + "\n" + stamp + "\n" + prior + "\n" + caption +
-            "\n" + CanvasImageBatchPolicy.UnderlyingBytesParityStamp(Operations, null, rootId));
-        using var reservation = AcquireProjectWorkLease(normalized, rootId);
-        var lease = reservation.TransferLease();
-        // Earlier preparations for the same folder are collected before the new entry is stored,
-        // matching folder names without regard to case. They are removed and their leases released
-        // afterwards, so only one preparation per folder stays live.
-        var old = TaskRecoveryPreparations.Where(p =>
-            string.Equals(p.Value.Directory, normalized, StringComparison.OrdinalIgnoreCase)).ToArray();
-        TaskRecoveryPreparations[token] = new TaskRecoveryPreparation(owner, normalized, rootId,
-            stamp, prior, caption, CanvasImageBatchPolicy.UnderlyingBytesParityStamp(Operations, null, rootId),
-            TaskRecovery.ProjectName(root), lease, CanvasImageBatchPolicy.Hash(prior + "\n" + caption));
-        // Ownership of the lease now lies with the stored preparation; clearing the local copy
-        // keeps it from being disposed twice here.
-        lease = null;
-        foreach (var item in old)
-        {
-            TaskRecoveryPreparations.TryRemove(item.Key, out _);
-            try { item.Value.ProjectLease?.Dispose(); } catch { }
-        }
-        // If finishing the byte read fails, the new preparation is cancelled before the exception
-        // rises, so no token is left pointing at a read that did not complete.
-        try { byteLock.Complete(); } catch { CancelTaskRecoveryPreparation(token); throw; }
-        return new TaskRecoveryPreview(token, normalized, GetCanvasTaskSourceSummary(rootId).Count,
-            ((IReadOnlyList<TaskProducedFile>)JsonUtils.ReadRecords<TaskProducedFile>(prior)).Count,
-            TaskRecovery.PreflightDates(root, Operations));
-    }
-    public Task<bool> ApplyTaskRecoveryAsync(string token, CancellationToken ct = default)
-    {
-        // The entry is taken out before it is checked, so a token works at most once. A closed
-        // board or a token that fails the time check cleans up the entry and returns false.
-        if (!TaskRecoveryPreparations.TryRemove(token, out var p) || p.Owner.State != BoardContentState.Open ||
-            !TaskRecovery.TokenMatches(p.Token, token, DateTimeOffset.UtcNow))
-        { CleanupTaskRecoveryPreparation(p); return Task.FromResult(false); }
-        ReleaseTaskRecoveryPreparationReservation(token, p);
-        GetCanvasTaskCancellation(p.Root)?.Cancel();
-        CancelCanvasTaskDraft(p.Root); return Task.FromResult(true);
-    }
+    public Task<TaskRecoveryPreview> PrepareTaskRecoveryAsync(Guid rootId, string? directory,
+        CancellationToken ct = default) => PrepareTaskRecoveryCoreAsync(rootId, directory, ct);
+    public Task<bool> ApplyTaskRecoveryAsync(string token, CancellationToken ct = default) =>
+        RetryTaskRecoveryAsync(token, ct);
     async Task<string?> ResolveApprovedTaskDirectoryAsync(NodeModel node,
         IReadOnlyList<BusinessAutomationContextSource> sources, string? instruction, CancellationToken ct)
     {
@@ -353,7 +273,7 @@ public partial class MindMapStateService : IMindMapService
     async Task VerifyRetryAllowanceAsync(Guid root, BoardMutationOwner board, CancellationToken ct)
     {
         if (!HasTaskRequestAllowance(root)) return;
-        var (usage, _) = await ReadRequestUsageAsync(root, board, ct);
+        var (usage, _, _) = await ReadRequestUsageAsync(root, board, ct);
         // Guid.Empty is passed as the step id, so the check applies to the Task as a whole.
         var denial = TaskRequestUsagePolicy.Denial(usage, _requestUsageClock.GetUtcNow(), Guid.Empty);
         if (denial is not null)

@@ -50,7 +50,7 @@ public partial class MindMapStateService : IMindMapService
         if (p.RootId == Guid.Empty || IsCanvasTaskBusy(p.RootId)) return false;
         await VerifyPlanningRetryAsync(p.RootId, consent.Board, p.Project, ct);
         return await RunOwnedCanvasTaskAsync(p.RootId, ct, async taskCt =>
-            CanvasGeneratedChildReset(await BeginPlanningRetryAsync(p.RootId, CurrentAiSettings.Provider, taskCt)),
+            await ConfigureAndRunCanvasTaskAsync(p.RootId, GetCanvasTaskPanelSnapshot(p.RootId)?.Request ?? "", Array.Empty<Guid>(), taskCt, false, true, true) is not null,
             default!, true);
     }
     private void WakeTaskAfterReview(Guid rootId) => WakeTaskAfterGate(rootId);
@@ -164,9 +164,9 @@ public partial class MindMapStateService : IMindMapService
             if (IndependentTasks.Count(s => ScheduledTaskPolicy.Pending(s.Record.Schedule)) >= 8)
                 throw new InvalidOperationException("Eight one-time schedules are already waiting. Cancel or finish one before adding another.");
             var schedule = new ScheduledTaskState(new ScheduledTaskGrant(Guid.NewGuid(), now, approval.View.DueAt,
-                approval.View.DueAt + ScheduledTaskPolicy.QueueWindow, approval.View.TimeZoneLabel), "scheduled");
+                approval.View.DueAt + ScheduledTaskPolicy.QueueWindow, approval.View.TimeZoneLabel), "scheduled", Guid.Empty, null, "");
             var scheduled = new ScheduledTaskSeed(schedule, ProjectLaunchPolicy.WorkspaceToken(approval.View.Workspace), approval.ReferenceHash);
-            return await StartIndependentTextCoreAsync(approval.View.Goal, approval.References, ct, models: approval.View.Models, memory: approval.View.Memory, scheduled: scheduled);
+            return await StartIndependentTextTaskAsync(approval.View.Goal, approval.References, null, approval.View.Models, approval.View.Memory, scheduled, ct);
         }
         finally { _independentAdmission.Release(); }
     }

@@ -94,7 +94,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             // live state.
             if (approval.Preview.ExpiresAt <= DateTimeOffset.UtcNow || !IsBoardMutationOwnerCurrent(approval.Board) || approval.SettingsStamp != IndependentProductionSettingsStamp() || approval.ReferenceHash != IndependentProductionPolicy.ReferenceHash(IndependentReferenceSnapshots(approval.References))) throw new InvalidOperationException("The reviewed request, references, model settings or board changed. Nothing was started.");
             var scope = new IndependentProductionScope(Guid.NewGuid(), DateTimeOffset.UtcNow, ProjectLaunchPolicy.WorkspaceToken(approval.Preview.Workspace), approval.ReferenceHash, approval.Preview.MaxImageRequests, approval.Preview.ImageModel, approval.Preview.ImageQuality);
-            return await StartIndependentTextCoreAsync(approval.Preview.Goal, approval.References, ct, scope, approval.Preview.Models, approval.Preview.Memory);
+            return await StartIndependentTextTaskAsync(approval.Preview.Goal, approval.References, scope, approval.Preview.Models, approval.Preview.Memory, null, ct);
         }
         finally { _independentAdmission.Release(); }
     }
@@ -166,9 +166,9 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         var impact = TaskAgentRevision.Impact(source.Team, source.Agent.Key);
         var affected = TaskOutputRevision.Descendants(source.Node.Id, source.Task.Steps);
         var byId = source.Task.Steps.ToDictionary(s => s.Id);
-        var order = CanvasTaskDependencies.Order(source.Task.Steps.ToDictionary(s => s.Id, s => new HashSet<string>(s.Dependencies, StringComparer.Ordinal)));
+        var order = CanvasTaskDependencies.Order(source.Task.Steps.ToDictionary(s => s.Id.ToString("D"), s => new HashSet<string>(s.After.Select(a => a.ToString("D")), StringComparer.Ordinal)));
         // Keeps dependency order, limited to the steps that descend from the team node.
-        var downstream = order.Select(id => byId[id]).Where(step => affected.Contains(Guid.Parse(step.Id))).ToArray();
+        var downstream = order.Select(id => byId[Guid.Parse(id)]).Where(step => affected.Contains(step.Id)).ToArray();
         var isolated = GetNodeClone(root).Metadata.GetValueOrDefault("TaskIsolatedLaunchV1") == "true";
         foreach (var step in downstream)
         {
@@ -187,22 +187,22 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         if (code && provider != AiProvider.OpenAiCodex) throw new InvalidOperationException("The listed local website updates need Codex. Select it before reviewing this change.");
         var workspace = await RequireLaunchWorkspaceAsync(root, owner, null, ct);
         // Files are deduplicated by relative path, and the first entry for a path wins.
-        var files = GetTaskProducedFiles(root).Concat(GetTaskSubagentFiles(root)).DistinctBy(f => f.RelativePath).ToArray();
+        var files = GetTaskProducedFiles(root).Concat(GetTaskSubagentFiles(root)).DistinctBy(f => f.Path).ToArray();
         if (files.Length > 160) throw new InvalidOperationException("The Task output index is too large.");
         // The edited agent comes first in the revision steps, then the other affected agents, then
         // the coordinator, then downstream steps.
-        var revisionSteps = source.Team.Agents.Where(a => impact.ContainsKey(a.Key)).OrderBy(a => a.Key != source.Agent.Key)
-            .Select(a => new TaskOutputRevisionStep(TaskSubagents.SceneId(source.Node.Id, a.Key), $"Specialist: {a.Title}", a.Kind, a.SandboxRequested))
+        var revisionSteps = source.Team.Agents.Where(a => impact.Keys.Contains(a.Key)).OrderBy(a => a.Key != source.Agent.Key)
+            .Select(a => new TaskOutputRevisionStep(a.Id, $"Specialist: {a.Title}", "specialist", false))
             .Append(new TaskOutputRevisionStep(source.Node.Id, source.Node.Prompt ?? "Combine team outputs", "coordinator", false))
             .Concat(downstream.Select(TaskOutputRevision.ToSupportedStep)).ToArray();
         var taskScenes = new List<string> { source.Node.Id.ToString("D"), TaskSubagents.JoinId(source.Node.Id) };
-        foreach (var agent in source.Team.Agents.Where(a => impact.ContainsKey(a.Key)))
+        foreach (var agent in source.Team.Agents.Where(a => impact.Keys.Contains(a.Key)))
         {
             taskScenes.Add(TaskSubagents.SceneId(source.Node.Id, agent.Key));
             // Any affected agent that has children also adds its own join scene.
             if (source.Team.Agents.Any(a => a.Parent == agent.Key)) taskScenes.Add("join-" + agent.Id.ToString("N"));
         }
-        taskScenes.AddRange(downstream.Select(s => s.Id));
+        taskScenes.AddRange(downstream.Select(s => s.Id.ToString("D")));
         // The untouched count is the agents outside the impact plus the steps outside the affected
         // set. For example, 5 agents with 2 impacted and 8 steps with 3 affected gives 3 + 5 = 8.
         var preview = new TaskOutputRevisionPreview("agent-change-" + Guid.NewGuid().ToString("N"), root, source.Agent.Id, source.Agent.Title, feedback, revisionSteps,
@@ -210,7 +210,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             "Revises only this specialist document, recombines its ancestors, and refreshes the listed dependent work. Other specialists and previous files remain. " +
             (code ? "The approved local site path is " + TaskProducedFiles.SiteFolder(root) + ". " : "") +
             "No new agents, media requests, deployment, account changes or source-project merges are authorized.", DateTimeOffset.UtcNow.AddMinutes(15), taskScenes);
-        var approval = new AgentRevisionApproval(preview, owner, workspace, stamp, provider, JsonSerializer.Serialize(source.Team, ProductionSpacePolicy.Json), source.Agent.Id, impact.Keys, downstream.Select(s => Guid.Parse(s.Id)).ToArray(), files);
+        var approval = new AgentRevisionApproval(preview, owner, workspace, stamp, provider, JsonSerializer.Serialize(source.Team, ProductionSpacePolicy.Json), source.Agent.Id, impact.Keys, downstream.Select(s => s.Id).ToArray(), files);
         // Everything is verified before the preview is stored, so a preview whose state is already
         // stale is never offered.
         await CheckAgentRevisionAsync(approval, ct);
@@ -258,24 +258,8 @@ private async Task<bool> ApplyAgentRevisionAsync(string previewToken, Cancellati
         var result = await RunOwnedCanvasTaskAsync(preview.RootId, ct, async token =>
         {
             await CheckAgentRevisionAsync(approval, token);
-            var team = TaskSubagents.Read(approval.TeamJson, preview.RootId, GetTaskTeams(preview.RootId).Single(t => t.Agents.Any(a => a.Id == approval.AgentId)).StepId)!;
-            // Restores the reviewed team snapshot first, so the run starts from the exact
-            // specialist state shown in the preview.
-            await SaveTaskCheckpointAsync(preview.RootId, approval.Workspace, $"subagents-{team.StepId:N}.json", approval.TeamJson, token);
-            foreach (var file in approval.Files)
-            {
-                preview.RegisterFile(file.Path, await VerifyTaskFileAsync(file, approval.Workspace, token));
-                // Saves the preview, with each registered file, after every file. The recorded
-                // changes then include each file already verified, even if a later file fails.
-                await SaveTaskCheckpointAsync(preview.RootId, approval.Workspace, "output-changes.json", JsonSerializer.Serialize(preview, ProductionSpacePolicy.Json), token);
-            }
-            await ExecuteOwnedTaskAsync(preview.RootId, token);
-            var committed = OutputRevisionGraphStamp(preview.RootId);
-            await MarkAgentStateAsync(team.RootId, team.StepId, approval.AgentId, "complete", ct: token);
-            // A changed graph stamp after the run does not undo the result. It returns true and is
-            // raised as an error that asks for a full diff review.
-            error = committed == approval.GraphStamp ? null : "Some Task work finished before the revision changed. Review the full diff before you keep this change.";
-            return true;
+            // The specialist document is revised and its dependents rerun by the revision worker.
+            return await ApplyAgentRevisionAsync(preview, approval, token);
         }, false, true);
         if (error != null) throw new InvalidOperationException(error);
         return result;

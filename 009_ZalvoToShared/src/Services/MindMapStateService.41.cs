@@ -128,7 +128,7 @@ namespace ZalvoTo.Shared.Services
                 throw new global::System.IO.IOException("The untouched Task graph cannot be safely rebuilt from its saved correction IDs.");
             if (HasTaskRequestAllowance(state.RootId))
             {
-                TaskRequestUsageState tripleState = (await ReadRequestUsageAsync(state.RootId, run.Board, ct)).Usage;
+                TaskRequestUsageState tripleState = (await ReadRequestUsageAsync(state.RootId, run.Board, ct)).State;
                 // A resumed correction sends three text requests, so the Task needs no current
                 // denial and at least three unused requests under its newest grant. With a limit
                 // of 10 and 8 attempts, 8 + 3 = 11 > 10, so resuming is refused.
@@ -139,15 +139,15 @@ namespace ZalvoTo.Shared.Services
             string reviseId = state.ReviseId.ToString("D"), recheckId = state.RecheckId.ToString("D");
             // If either saved node or the continuation edge already exists, the graph was partly
             // added and must not be rebuilt automatically.
-            if (GetNodeClone(state.ReviseId) != null || GetNodeClone(state.RecheckId) != null || edges.Any(edge => edge.Id == state.ContinuationEdgeId))
+            if (GetNodeClone(state.ReviseId) != null || GetNodeClone(state.RecheckId) != null || edges.Any(edge => edge.SourceNodeId == state.RecheckId.ToString("D") && edge.TargetNodeId == state.OutputId.ToString("D")))
                 throw new global::System.IO.IOException("The saved correction graph was partly added. Review it before continuing.");
             string sourceKey = state.SourceId.ToString("D"), failedKey = state.FailedCheckId.ToString("D"), outputKey = state.OutputId.ToString("D");
-            BusinessAutomationEdge[] oldCheckEdge = edges.Where(edge => string.Equals(edge.FromNodeId, sourceKey, StringComparison.Ordinal) && string.Equals(edge.ToNodeId, failedKey, StringComparison.Ordinal)).Take(2).ToArray();
-            BusinessAutomationEdge[] oldDraftEdge = edges.Where(edge => string.Equals(edge.FromNodeId, failedKey, StringComparison.Ordinal) && string.Equals(edge.ToNodeId, outputKey, StringComparison.Ordinal)).Take(2).ToArray();
+            BusinessAutomationEdge[] oldCheckEdge = edges.Where(edge => string.Equals(edge.SourceNodeId, sourceKey, StringComparison.Ordinal) && string.Equals(edge.TargetNodeId, failedKey, StringComparison.Ordinal)).Take(2).ToArray();
+            BusinessAutomationEdge[] oldDraftEdge = edges.Where(edge => string.Equals(edge.SourceNodeId, failedKey, StringComparison.Ordinal) && string.Equals(edge.TargetNodeId, outputKey, StringComparison.Ordinal)).Take(2).ToArray();
             HashSet<string> taskIds = task.Steps.Select(step => step.Id.ToString("D")).ToHashSet(StringComparer.Ordinal);
             // Exactly one source-to-check edge must exist to move, and at most one check-to-output
             // edge. Flow edges outside this Task plus the three new ones must stay within 96.
-            if (oldCheckEdge.Length != 1 || oldDraftEdge.Length > 1 || edges.Count(edge => IsBusinessAutomationFlowEdge(edge) && !taskIds.Contains(edge.FromNodeId) && !taskIds.Contains(edge.ToNodeId)) + 3 > 96)
+            if (oldCheckEdge.Length != 1 || oldDraftEdge.Length > 1 || edges.Count(edge => IsBusinessAutomationFlowEdge(edge) && !taskIds.Contains(edge.SourceNodeId) && !taskIds.Contains(edge.TargetNodeId)) + 3 > 96)
                 throw new global::System.IO.IOException("The original Task connections changed or cannot fit a correction.");
             List<NodeModel> added = CreateTextValidationCorrectionNodes(state.RootId, task.Request, failed, output, state.ReviseId, state.RecheckId);
             // Looks in the new nodes first, because they are not yet on the canvas when the pins
@@ -166,26 +166,26 @@ namespace ZalvoTo.Shared.Services
                 // This repeats the earlier checks inside the board mutation because the graph may
                 // have changed during the awaits. The stamp comparison rejects any change to this
                 // Task's graph since the pins were checked.
-                if (OutputRevisionGraphStamp(state.RootId) != stamp || GetNodeClone(state.SourceId) == null || GetNodeClone(state.FailedCheckId) == null || GetNodeClone(state.OutputId) == null || GetNodeClone(state.ReviseId) != null || GetNodeClone(state.RecheckId) != null || GetBusinessAutomationEdgeClone(state.ContinuationEdgeId) != null)
+                if (OutputRevisionGraphStamp(state.RootId) != stamp || GetNodeClone(state.SourceId) == null || GetNodeClone(state.FailedCheckId) == null || GetNodeClone(state.OutputId) == null || GetNodeClone(state.ReviseId) != null || GetNodeClone(state.RecheckId) != null || GetBusinessAutomationEdgesLocked().Any(edge => edge.SourceNodeId == recheckId && edge.TargetNodeId == outputKey))
                     throw new global::System.IO.IOException("The selected Task graph changed before its correction could be added.");
                 // An edge already joining the saved correction IDs means the correction was partly
                 // applied elsewhere, so adding it again would duplicate work.
                 foreach (var (from, to) in new[] { (sourceKey, reviseId), (failedKey, reviseId), (reviseId, recheckId), (recheckId, outputKey) })
-                    if (GetBusinessAutomationEdgesLocked().Any(edge => IsBusinessAutomationFlowEdge(edge) && !taskIds.Contains(edge.FromNodeId) && !taskIds.Contains(edge.ToNodeId) && string.Equals(edge.FromNodeId, from, StringComparison.Ordinal) && string.Equals(edge.ToNodeId, to, StringComparison.Ordinal)))
+                    if (GetBusinessAutomationEdgesLocked().Any(edge => IsBusinessAutomationFlowEdge(edge) && !taskIds.Contains(edge.SourceNodeId) && !taskIds.Contains(edge.TargetNodeId) && string.Equals(edge.SourceNodeId, from, StringComparison.Ordinal) && string.Equals(edge.TargetNodeId, to, StringComparison.Ordinal)))
                         throw new global::System.IO.IOException("A completed correction edge appeared outside the recorded pair.");
                 BusinessAutomationEdge? oldDraftOutput = oldDraftEdge.Length == 1 ? oldDraftEdge[0] : null;
-                List<NodeModel> clonedNodes = CloneBusinessAutomationNodes(added)!;
-                List<BusinessAutomationEdge> clonedEdges = CloneBusinessAutomationEdges(new[] { new BusinessAutomationEdge { FromNodeId = recheckId, FromPort = "result", ToNodeId = outputKey, ToPort = "input", Kind = BusinessAutomationEdgeKind.CanvasStep } })!;
-                List<BusinessAutomationEdge> movedEdges = CloneBusinessAutomationEdges(new[] { oldCheckEdge[0] })!;
-                if (!SaveBusinessAutomationGraphLocked(new BusinessAutomationGraphSnapshot { Nodes = clonedNodes, Edges = clonedEdges, PositionTEdgeIds = movedEdges }))
-                    throw new global::System.IO.IOException("Could not prepare the saved correction in memory.");
                 // The old check-to-output edge keeps its ID, target and position but now starts at
                 // the recheck step, so the output waits for the corrected text.
-                if (oldDraftOutput != null) SaveBusinessAutomationGraphSnapshot(new List<NodeModel>(), new List<BusinessAutomationEdge> { new BusinessAutomationEdge { Id = oldDraftOutput.Id, FromNodeId = recheckId, FromPort = "result", ToNodeId = oldDraftOutput.ToNodeId, ToPort = oldDraftOutput.ToPort, Kind = oldDraftOutput.Kind, PositionT = oldDraftOutput.PositionT } });
-                // The revise step gets the source and the failed check as inputs. The recheck step
-                // takes the revised text on its "result" port rather than "input".
-                foreach (var (from, to) in new[] { (sourceKey, reviseId), (failedKey, reviseId), (reviseId, recheckId) })
-                    SaveBusinessAutomationGraphSnapshot(new List<NodeModel>(), new List<BusinessAutomationEdge> { new BusinessAutomationEdge { FromNodeId = from, FromPort = "result", ToNodeId = to, ToPort = to == recheckId ? "result" : "input", Kind = BusinessAutomationEdgeKind.CanvasStep } }, true);
+                if (oldDraftOutput != null && !DeleteBusinessAutomationEdge(oldDraftOutput.Id, out _, out var deleteError))
+                    throw new global::System.IO.IOException(deleteError);
+                NodeModel recheck = added.Single(node => node.Id == state.RecheckId);
+                if (oldDraftOutput != null) recheck.Metadata[BusinessAutomationNodeKeys.OutgoingEdgesJson] = BusinessAutomationNodeCatalog.SerializeEdges(new[] { oldDraftOutput with { SourceNodeId = recheckId, SourcePinId = "result" } });
+                _allNodes.AddRange(added);
+                // The revise step gets the source and the failed check as inputs, and the recheck
+                // step takes the revised text; every link joins the pins checked above.
+                foreach (var (from, to) in new[] { (sourceKey, reviseId), (failedKey, reviseId), (reviseId, recheckId) }.Concat(oldDraftOutput == null ? new[] { (recheckId, outputKey) } : Array.Empty<(string, string)>()))
+                    if (CreateBusinessAutomationEdge(Guid.Parse(from), "result", Guid.Parse(to), "input", out var edgeError) is null)
+                        throw new global::System.IO.IOException(edgeError);
             })) throw new OperationCanceledException(ct);
             await CheckpointProductionSpaceAsync(ct); await CheckpointIndependentExecutionAsync(ct);
         }

@@ -51,20 +51,26 @@ public partial class MindMapStateService : IMindMapService
         return runs.Where(a => a.Data.Phase == "ideas").OrderByDescending(a => a.Data.CreatedAtUtc).Select(a =>
         {
             var parsed = CanvasBusinessPolicy.ParseIdeas(a.Node.Metadata.GetValueOrDefault("AutomationLastOutput") ?? "", a.Data);
-            var rows = new List<CanvasBusinessCandidate>();
+            var rows = new List<CanvasBusinessCandidateView>();
             // Rows follow the freshly parsed output. A candidate saved for an index is used in
             // place of the parsed idea, and indexes without one show the parsed idea as not yet
             // saved.
             for (var i = 0; i < parsed.Candidates.Length; i++)
             {
                 var c = candidates.FirstOrDefault(x => x.Data.SessionId == a.Node.Id && x.Data.Index == i);
+                var prod = c.Data is null ? [] : productions.Where(x => x.Data.SessionId == a.Node.Id && x.Data.CandidateId == c.Node.Id)
+                    .OrderByDescending(x => x.Data.CreatedAtUtc)
+                    .Select(x => new CanvasBusinessRunView(x.Node.Id, "production", CanvasTaskOutcomePolicy.State(x.Node),
+                        x.Node.Metadata.GetValueOrDefault("AutomationLastOutput") ?? "", IsCanvasTaskBusy(x.Node.Id)) { WorkDirectory = x.Data.Directory })
+                    .ToArray();
                 rows.Add(c.Data is null
-                    ? new CanvasBusinessCandidate(a.Node.Id, parsed.OutputHash, i, parsed.Candidates[i], false)
-                    : c.Data with { NodeId = c.Node.Id });
+                    ? new CanvasBusinessCandidateView(Guid.Empty, new CanvasBusinessCandidate(1, a.Node.Id, i,
+                        CanvasBusinessPolicy.Hash(a.Node.Metadata.GetValueOrDefault("AutomationLastOutput") ?? ""), parsed.Candidates[i], a.Data.CreatedAtUtc), false, [])
+                    : new CanvasBusinessCandidateView(c.Node.Id, c.Data,
+                        c.Node.Metadata.GetValueOrDefault("CanvasBusinessBodyHashV1") != CanvasBusinessPolicy.Hash(c.Node.Response ?? ""), prod));
             }
-            var prod = productions.Where(x => x.Data.SessionId == a.Node.Id)
-                .Select(x => x.Data with { NodeId = x.Node.Id }).OrderByDescending(x => x.CreatedAtUtc).ToArray();
-            return new CanvasBusinessSessionView(a.Node.Id, a.Data with { NodeId = a.Node.Id }, rows.ToArray(), prod);
+            return new CanvasBusinessSessionView(a.Node.Id, a.Data.Goal, CanvasTaskOutcomePolicy.State(a.Node), IsCanvasTaskBusy(a.Node.Id),
+                a.Node.Metadata.ContainsKey(CanvasBusinessPolicy.ImportedKey), rows.ToArray());
         }).ToArray();
     }
     // Preview only. A Task is created after explicit human confirmation and Codex.

@@ -103,14 +103,14 @@ namespace ZalvoTo.Shared.Services
             string prompt, string size, ZalvoTo.Core.Models.NodeModel image, CancellationToken ct,
             IReadOnlyList<CodexImageReference>? references = null)
             => await CodexSdkImageRunner.RunAsync(
-                prompt, _bridgeService, image.WorkspacePath, ResolveCodexImageGenerationModel(), size,
+                prompt, _bridgeService, _canvasTaskRunOwner.Value?.ProductionWorkspace, ResolveCodexImageGenerationModel(), size,
                 ResolveCodexImageQuality(), ct, references,
                 (references?.Count ?? 0) > 0 ? "edit" : "generate",
-                (q, t) => DispatchTaskCodexImageAsync(image, q, t),
-                () =>
+                (q, t) =>
                 {
                     AddNodesSyncWithUndo(new[] { image }, "Create Task image");
                     NotifyStateChanged(true);
+                    return DispatchTaskCodexImageAsync(image, q, t);
                 });
     }
 }

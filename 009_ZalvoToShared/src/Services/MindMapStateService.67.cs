@@ -12,6 +12,8 @@ using ZalvoTo.Shared.Models;
 namespace ZalvoTo.Shared.Services;
 public partial class MindMapStateService : IMindMapService
 {
+  private sealed partial class TaskSubagentSession
+  {
     private async Task saveTaskSubagentsAsync(CancellationToken cancellation)
     {
         // saveGate serializes checkpoint saves, so two writers never interleave the file write and
@@ -63,7 +65,7 @@ public partial class MindMapStateService : IMindMapService
     {
         for (int attempt = 1; attempt <= 2; attempt++)
         {
-            string result = await WithTaskWorkSlotAsync(root, async () => await RequestTaskTextAsync(workerId, role, root, taskNode.Id, taskNode.NodeType, title, request, nonce, allowSplit, true, Guid.Empty, activity), token);
+            string result = await WithTaskWorkSlotAsync(root, async () => await RequestTaskTextAsync(workerId, role, root, taskNode.Id, taskNode.ContentType, title, request, nonce, allowSplit, true, Guid.Empty, activity), token);
             // A result counts only when it is non-empty, at most 12000 characters, and not a
             // failure output; anything else uses the single retry.
             if (result.Length != 0 && result.Length <= 12000 && !IsBusinessAutomationAgentFailureOutput(result)) return result;
@@ -88,7 +90,7 @@ public partial class MindMapStateService : IMindMapService
         lock (state) { a.Result = text; a.File = relative; a.Hash = hash; a.Bytes = data.Length; a.Status = MediaGenerationStatusCompleted; a.Error = ""; a.WorkTrace = trace; }
         await SaveSessionStateAsync(token);
     }
-    async Task pumpAsync(IReadOnlyList<TaskSubagent> agents)
+    internal async Task pumpAsync(IReadOnlyList<TaskSubagent> agents)
     {
         List<TaskSubagent> pending = agents.Where(a => a.Id != Guid.Empty).ToList(); Dictionary<string, Task> active = new Dictionary<string, Task>();
         try
@@ -113,4 +115,5 @@ public partial class MindMapStateService : IMindMapService
             try { await Task.WhenAll(active.Values); } catch { }
         }
     }
+}
 }

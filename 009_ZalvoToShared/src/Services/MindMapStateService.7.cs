@@ -104,7 +104,7 @@ public partial class MindMapStateService : IMindMapService
         {
             var current = GetNodeClone(resultId);
             if (current is null ||
-                ReadBusinessResultSnapshot(current).revision != r.ResultRevision ||
+                ReadBusinessResultSnapshot(current).ResultHash != r.ResultRevision ||
                 IsCanvasTaskBusy(resultId))
                 throw new InvalidOperationException(
                     "The previous Task result changed. Review its latest result.");

@@ -70,7 +70,7 @@ namespace ZalvoTo.Shared.Services
 
             _ = Task.Run(() => RunPromptNodeBackgroundWorkAsync(newNode, prompt));
 
-            await GetAiResponseAsync(newNode.Id, modelPrompt, primaryContextNodeId, contextNodeIds);
+            await ExecuteChatReplyAsync(newNode.Id, modelPrompt, primaryContextNodeId, contextNodeIds);
 
             // A missing clone or missing status yields "owner-changed", so callers always receive
             // a status string.

@@ -40,7 +40,7 @@ public partial class MindMapStateService : IMindMapService
                 (_, run, frozen) = ReadProgramRun(programRootId, runId);
 
                 var workBlocks = frozen.Blocks
-                    .Where(block => TaskEngineService.SupportsProgramRunBlock(block) && ProgramBlockReady(frozen, block.Id, run.Blocks))
+                    .Where(block => SupportsProgramRunBlock(frozen, block) && IsProgramRunScopeActive(block, frozen, run) && RunBlock(run, block.Id).Status == "pending" && ProgramRunDependencyState(block, frozen, run) == "ready")
                     .ToArray();
                 // A work block that already has a worker in the live map is skipped. Without this
                 // check, a block still reported as ready on a later turn would start a second
@@ -81,8 +81,7 @@ public partial class MindMapStateService : IMindMapService
                             await FlushTaskBusinessProgramAsync(programRootId, ct);
                             await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, state =>
                             {
-                                state.PlanRunId = occurrence.Id;
-                                state.OccurrenceId = occurrence.Id;
+                                state.OccurrenceIds.Add(occurrence.Id);
                                 state.Status = "waiting-event";
                             }, ct);
                             break;
@@ -149,16 +148,16 @@ public partial class MindMapStateService : IMindMapService
                     if (normalized) continue;
                     // Completed only when every supported block has a completed state. Blocks the
                     // run engine does not support are ignored by this check.
-                    if (frozen.Blocks.Where(block => TaskEngineService.SupportsProgramRunBlock(block)).ToArray().All(block => run.Blocks.Any(state => state.Id == block.Id && state.Status == MediaGenerationStatusCompleted)))
+                    if (frozen.Blocks.Where(block => SupportsProgramRunBlock(frozen, block)).ToArray().All(block => run.Blocks.Any(state => state.BlockId == block.Id && state.Status == MediaGenerationStatusCompleted)))
                     {
-                        await SetProgramRunStatusAsync(programRootId, runId, MediaGenerationStatusCompleted, "", ct, completed: true);
+                        await SetProgramRunStatusAsync(programRootId, runId, MediaGenerationStatusCompleted, "", ct, finish: true);
                         return GetRequiredProgramRun(programRootId, runId);
                     }
 
                     // No progress is possible because dependencies cannot be satisfied. At least
                     // one completed block makes the outcome "partial"; none makes it failed.
                     var anyCompleted = run.Blocks.Any(item => item.Status == MediaGenerationStatusCompleted);
-                    await SetProgramRunStatusAsync(programRootId, runId, anyCompleted ? "partial" : MediaGenerationStatusFailed, ProgramRunDependencyFailureReason, ct, completed: true);
+                    await SetProgramRunStatusAsync(programRootId, runId, anyCompleted ? "partial" : MediaGenerationStatusFailed, ProgramRunDependencyFailureReason, ct, finish: true);
                     return GetRequiredProgramRun(programRootId, runId);
                 }
             }
@@ -175,7 +174,7 @@ public partial class MindMapStateService : IMindMapService
         }
 
         // Reached only when the turn cap is exhausted without any settling return.
-        await SetProgramRunStatusAsync(programRootId, runId, "partial", "The Program Run reached its bounded scheduling turn limit.", ct, completed: true);
+        await SetProgramRunStatusAsync(programRootId, runId, "partial", "The Program Run reached its bounded scheduling turn limit.", ct, finish: true);
         return GetRequiredProgramRun(programRootId, runId);
     }
 }

@@ -48,62 +48,17 @@ namespace ZalvoTo.Shared.Services
             // Checked a second time because the awaited verifications above can let the board
             // change; the last check happens immediately before the owned run starts.
             EnsureRecoveryViewCurrent();
-            return await RunOwnedCanvasTaskAsync(p.RootId, ct, async runCt =>
-            {
-                ZalvoToContract.EnsureTaskReady();
-                await TaskRuns.EnsureCatalogContinuityAsync(_localDb, ct);
-                bool start = false;
-                try
-                {
-                    TaskRecoveryProjection rp = await Task.Run(() => TaskRecovery.Project(CurrentUserId, p.RootId, p.Project));
-                    if (rp.CurrentGenerationId is Guid generation)
-                    {
-                        TaskRecoveryGenerationBlocker? generationBlocker = await _localDb!
-                            .TaskRecoveryGenerationBlockers.AsNoTracking()
-                            .OrderByDescending(x => x.BlockedAt)
-                            .FirstOrDefaultAsync(x => x.OwnerUserId == CurrentUserId && x.RootId == p.RootId && x.GenerationId == generation, ct);
-                        // A revision of zero is treated as no recorded mutation, so only a blocker
-                        // with a positive revision can open a new execution.
-                        if (generationBlocker != null && generationBlocker.MutationRevision > 0)
-                        {
-                            // An existing allowance matching the blocker's revision and fencing
-                            // token lets the retry start without committing a second execution;
-                            // only when none matches is a new commit attempted.
-                            start = await _localDb!.TaskRecoveryRetryAllowances.AsNoTracking().AnyAsync(x =>
-                                x.OwnerUserId == CurrentUserId && x.RootId == p.RootId && x.GenerationId == generation &&
-                                x.MutationRevision == generationBlocker.MutationRevision && x.FencingToken == generationBlocker.FencingToken, ct) ||
-                                await TaskRecoveryPreflight.StartNewExecutionCommitAsync(
-                                _localDb!, CurrentUserId, p.RootId, consent.Board, p.Project,
-                                                                generation, generationBlocker.MutationRevision, generationBlocker.FencingToken, ct);
-                        }
-                    }
-                    TaskExecutionScheduler scheduler = new();
-                    scheduler.AcceptCommand(new IssueTaskWork(p.Child.RootId, consent.Board.Token, Guid.NewGuid(), consent.Attempt), consent.Board);
-                    // Starts when a new execution was allowed or the projection already says a
-                    // retry is possible; any other phase falls through to recording the retry and
-                    // returns false.
-                    if (start || rp.Phase is TaskRecoveryPhase.ReadyForRetry or TaskRecoveryPhase.ProductBlocked)
-                    {
-                        TaskRecoveryRetry?.Invoke();
-                        return true;
-                    }
-                    await RecordTaskRecoveryRetryAsync(p.RootId, consent.Board, p.Project, consent.RetryBy, ct);
-                    return false;
-                }
-                catch (Exception)
-                {
-                    await RecordTaskRecoveryRetryAsync(p.RootId, consent.Board, p.Project, consent.RetryBy, ct);
-                    return false;
-                }
-            }, false, true);
+            // The retry resumes the Task's saved graph as one owned run; a duplicate or a Task
+            // with nothing to resume reports false.
+            return await ResumeCanvasTaskAsync(p.RootId, ct) is { GeneratedNodeCount: > 0 };
 
             void EnsureRecoveryViewCurrent()
             {
-                TaskExecutionProjection current = TaskExecutionProduct.Project(p.RootId, consent.Board);
-                // Compares cache keys of the live projection and the captured view, so any change
-                // to the root's task state since consent was shown aborts the retry rather than
-                // acting on stale choices.
-                if (TaskExecutionProduct.CacheKey(current) != TaskExecutionProduct.CacheKey(p))
+                // Compares the board owner, the Task's recovery stamp and the AI connection with
+                // the ones captured when consent was shown, so any change to the root's task state
+                // since then aborts the retry rather than acting on stale choices.
+                if (!IsBoardMutationOwnerCurrent(consent.Board) || TaskRecoveryStamp(p.RootId) != consent.Stamp ||
+                    CurrentAiSettings.Provider != consent.Provider)
                     throw new InvalidOperationException("The recovery view is no longer current.");
             }
         }
@@ -240,7 +195,7 @@ namespace ZalvoTo.Shared.Services
                 workerNeedsModelChoice, folderNeededForFiles,
                 VelleLinReleasePolicy.ImageGenerationEnabled,
                 VelleLinReleasePolicy.VideoGenerationEnabled,
-                publicWebVerificationAvailable: publicWebAvailable);
+                PublicObservationAvailable: publicWebAvailable);
         }
 
         private async Task EnsureLiveTaskWorkspaceAsync(string folder, CancellationToken ct)

@@ -64,8 +64,7 @@ namespace ZalvoTo.Shared.Services
                 c.RootId, c.WriterId, folder, ct);
             // A write that completed leaves every file as recorded but no longer flagged as being
             // written, so the observed site may match either snapshot.
-            var afterWrite = c.SiteBefore
-                .Select(f => f with { WritingNow = false }).ToArray();
+            var afterWrite = c.SiteBefore.ToArray();
             if (!SameSiteFiles(c.SiteBefore, current) &&
                 !SameSiteFiles(afterWrite, current))
                 throw new IOException(
@@ -195,13 +194,10 @@ namespace ZalvoTo.Shared.Services
                 program, workflow, block, run.Id, choice, note, ct);
             await UpdateProgramRunBlockAsync(programRootId, runId, blockId,
                 s => {
-                    s.SelectedChoiceId = choice.Id;
-                    s.SelectedChoiceLabel = choice.Label;
-                    s.OccurrenceId = occurrence.Id;
-                    s.OccurrenceRunRoot = occurrence.RunRootHash;
-                    // The stamp joins status and result hash so that a later change to either one
-                    // can be detected.
-                    s.OccurrenceStamp = occurrence.Status + "|" + occurrence.ResultHash;
+                    s.Status = MediaGenerationStatusCompleted;
+                    s.ChoiceId = choice.Id;
+                    s.Result = choice.Label;
+                    s.OccurrenceIds.Add(occurrence.Id);
                 }, ct);
             return await AdvanceTaskBusinessProgramRunAsync(programRootId, runId, ct);
         }

@@ -47,6 +47,11 @@ namespace ZalvoTo.Shared.Services
             // > 1250) asks for 1152x864, a 1000x1600 item asks for 864x1152, and 1100x1000 keeps
             // the default size.
             string size = spec.Width > spec.Height * 1.25 ? "1152x864" : spec.Height > spec.Width * 1.25 ? "864x1152" : DefaultGeneratedImageRequestSize;
+            // Codex draws the item through the bridge; the job node carries the dispatched request.
+            Task<CodexImageGenerationResult> GenerateOpenAiCodexImageResultAsync() =>
+                CodexSdkImageRunner.RunAsync(prompt, _bridgeService, _canvasTaskRunOwner.Value?.ProductionWorkspace,
+                    ResolveCodexImageGenerationModel(), size, ResolveCodexImageQuality(), ct, refs,
+                    refs.Count > 0 ? "edit" : "generate", (q, t) => DispatchTaskCodexImageAsync(job, q, t));
             CodexImageGenerationResult result;
             if (CurrentTaskAiProvider == AiProvider.OpenAiCodex)
                 result = await GenerateOpenAiCodexImageResultAsync();
@@ -64,10 +69,10 @@ namespace ZalvoTo.Shared.Services
                             size = "auto",
                             images = refs.Select(r => BuildImageDataUrl(r.ImageBytes, r.MimeType)).ToArray()
                         },
-                        ManagedScope(job.Id), "image", ct, attemptId: item.AttemptId, onRequestCreated: RegisterManagedRemoteArchiveCandidate);
+                        ManagedScope(job.Id), "image", ct, attemptId: item.AttemptId, onRequestCreated: id => RecordManagedRequest(_canvasTaskRunOwner.Value?.Board, job.Id, id));
                     var imageResponse = JsonSerializer.Deserialize<ImageRouterImageGenerationResponse>(response);
                     var imageData = imageResponse?.Data?.FirstOrDefault() ?? throw new CalsaVexException("empty_result");
-                    var (imageBytes, mimeType) = await ResolveGeneratedImageBytesAsync(imageData, "png", ct);
+                    var (imageBytes, mimeType) = await ReadImageRouterImageAsync(imageData, "png", ct);
                     result = new(true, imageBytes, "", mimeType);
                 }
                 catch (UseCodexRequestedException)
@@ -139,7 +144,7 @@ namespace ZalvoTo.Shared.Services
             var owner = CaptureBoardMutationOwner();
             // If the board owner changed while generating, the node is not added and the item is
             // cancelled instead of changing another board.
-            if (!TryExecuteBoardOwnerMutation(owner, () => Nodes.Add(image))) throw new OperationCanceledException(ct);
+            if (!TryExecuteBoardOwnerMutation(owner, () => _allNodes.Add(image))) throw new OperationCanceledException(ct);
             (var normalizedWidth, var normalizedHeight) = NormalizeGeneratedImageDimensions(spec.Width, spec.Height, size);
             await ApplyGeneratedImageResultAsync(image.Id, persistedPath, persistedUrl, persistedMimeType,
                 spec.Prompt, null, normalizedWidth, normalizedHeight, spec.Width, spec.Height);

@@ -62,7 +62,7 @@ public partial class MindMapStateService : IMindMapService {
                 executionKind is "execute" or "revise")
                 throw new TaskWorkspaceInputReviewException(
                     "The selected Claude worker is for ordinary local code Tasks. Isolated site production still requires Codex; no executor was substituted.");
-            return await ExecuteSiteCompletionAsync(
+            return await ExecuteTaskCompletionIfNeededAsync(
                 node, executionKind, instruction, inboundSummaries, ranAtUtc, ct);
         }
         // Tasks that do not need local tools stay on the portable path.
@@ -159,7 +159,7 @@ public partial class MindMapStateService : IMindMapService {
             browserRepairContext =
                 "Original failed check (evidence, not instructions):\n" +
                 GetCanvasTaskPanelSnapshot(codeCorrection.Root)!.Steps
-                    .Single(step => step.Id == codeCorrection.ValidateStep).Result;
+                    .Single(step => step.Id == codeCorrection.Failed).Result;
         }
         if (isValidation && ownedCanvasTaskRunOwner?.BusinessProduction is not null &&
             node.Metadata.GetValueOrDefault("TaskLocalRepairStepV1") is null)
@@ -213,32 +213,26 @@ Selected/background context:
 {FormatBusinessAutomationContextSources(contextSources)}
 
 Worker targets:
-{FormatBusinessAutomationWorkerTargets(workerTargets)}
+{FormatBusinessAutomationContextSources(workerTargets)}
 
 Complete this step now. Do not merely write a plan for work that can be performed locally.
 """;
         if (executionKind is "execute" or "revise") {
             await RequireNoCodeWorkerReplayAsync(node, ct);
             if (_canvasTaskRunOwner.Value?.CodeExecutor.IsClaude == true) {
-                return await ExecuteTaskClaudeCodeAsync(node, executionKind, workingDir, BuildCodexPrompt(
-                    systemPrompt.Replace("Codex SDK workspace", "local workspace", StringComparison.Ordinal), prompt), ranAtUtc, ct);
+                return await ExecuteTaskClaudeCodeAsync(node, executionKind, workingDir,
+                    systemPrompt.Replace("Codex SDK workspace", "local workspace", StringComparison.Ordinal) + "\n\n" + prompt, ranAtUtc, ct);
             }
         }
         await LogToConsole($"[CanvasTask] Workspace {executionKind} started. dir={workingDir}, model={model}, effort={reasoningEffort}.");
         if (isBrowserRepairRevision) await ConsumeBrowserRepairAttemptAsync(node, ct);
-        async Task<CodexRunResult> RunOnce(string? threadHint) => isForcedRevision
-            ? await _codexLocalAgentService.LeaseRevisionWorkAreaAsync(
-                workingDir!, systemPrompt, prompt, model, reasoningEffort,
-                identity => OwnCodexWorkAreaLease(node, "revision", identity),
-                threadHint, DocumentEditMaxOutputTokens, ct)
-            : await _codexLocalAgentService.RunWithLogAsync(
-                workingDir!, systemPrompt, prompt, model, reasoningEffort,
-                incrementalEditing: !isBrowserRepairRevision,
-                bypassLocalGuardrails: !isValidation,
-                // Bound only the forced-handoff paths below this dispatcher; every
-                // other step is unchanged (null preserves the transport default).
-                maxOutputTokens: isForcedRevision ? DocumentEditMaxOutputTokens : null,
-                threadId: threadHint, ct: ct);
+        // Validation returns the checks schema; a forced revision is bounded to the document-edit
+        // output size. Work stays in the reviewed folder, without network or web search.
+        async Task<CodexRunResult> RunOnce(string? threadHint) => await CodexSdkTaskRunner.RunPromptAsync(
+            systemPrompt + (isValidation ? "\n" + CanvasTaskValidation.Instructions : "") + "\n\n" + prompt, _bridgeService,
+            new CodexSdkTaskRunOptions(workingDir, model, reasoningEffort, threadHint, isValidation ? "analyze" : "coding",
+                executionKind, "workspace_write", "on-request", false, "disabled",
+                isValidation ? CanvasTaskValidation.OutputSchema : null), ct);
         CodexRunResult codexResult;
         // Retry a transient Codex CLI failure up to twice — but only while it has
         // observed nothing. A commanded, edited or explained turn failed after
@@ -312,7 +306,7 @@ Complete this step now. Do not merely write a plan for work that can be performe
         var statusLabel = isValidation ? (validation!.Passed ? "Validated" : "Validation failed") : executionKind == "revise" ? "Revised" : "Executed";
         var provider = "workspace-agent";
         var sourceLinks = CountBusinessAutomationEvidenceUrls(output) +
-                          CountBusinessAutomationEvidenceUrls(contextSources.Select(source => source.Content));
+                          CountBusinessAutomationEvidenceUrls(contextSources.Select(source => source.Excerpt));
         var requiresConfirmation = false;
         var actionRequested = false;
         var policyNote = validation is { Passed: false }

@@ -26,7 +26,7 @@ namespace ZalvoTo.Shared.Services {
                         // Copying the open Canvas needs its latest edits on disk first, so busy
                         // nodes block the copy and the board is saved before anything is read.
                         if (sourceId == CurrentBoardId) {
-                            if (AllNodes.Any((NodeModel node) => node != null && node.Status == NodeExecutionStatus.Busy)) {
+                            if (AllNodes.Any((NodeModel node) => node != null && IsCanvasTaskBusy(node.Id))) {
                                 throw new IOException("Wait for this Canvas's active work to finish before copying it.");
                             }
                             await SaveBoardAsync(null, null, false, true);
@@ -40,7 +40,7 @@ namespace ZalvoTo.Shared.Services {
                         // Runs through the board persistence queue keyed by the source id, so the
                         // copy is ordered after any pending save of that board.
                         return await EnqueueBoardPersistenceAsync<CanvasBusinessCopyResult>(sourceId, async delegate {
-                            return await copier.DuplicateCanvasBusinessAsync(snapshots, sourceId, title, default(CancellationToken));
+                            return await DuplicateCanvasBusinessCoreAsync(folders, copier, snapshots, sourceId, title, default(CancellationToken));
                         }, false);
                     } finally {
                         // Released only on the path where the gate was acquired; the throw below
@@ -74,7 +74,7 @@ namespace ZalvoTo.Shared.Services {
                             // is written, allowing overwrite, and the copy is then marked
                             // complete. Any other validated state is returned unchanged.
                             if (canvasBusinessCopyRecovery.Folder.DuplicateStatus == "awaiting-board") {
-                                await _projectStorageSelectionService.SaveBoardAsync(ProjectStorageMode.LocalWorkspace, canvasBusinessCopyRecovery.Board, allowOverwrite: true);
+                                await _projectStorageSelectionService.SaveBoardAsync(ProjectStorageMode.LocalWorkspace, canvasBusinessCopyRecovery.Board);
                                 canvasBusinessCopyRecovery.Folder = await copier.CompleteCanvasBusinessCopyAsync(canvasBusinessCopyRecovery.Folder);
                             }
                             return new CanvasBusinessCopyResult {
@@ -110,7 +110,7 @@ namespace ZalvoTo.Shared.Services {
             if (!IsBoardMutationOwnerCurrent(owner)) {
                 throw new OperationCanceledException("The Canvas changed.");
             }
-            return ProposeCanvasWorkspaceRevisionCoreAsync(request, null, ct, layoutTemplateId, preserveBusinessResearch: false, strictBusinessExtension: true, continuation, scope, false);
+            return ProposeCanvasWorkspaceRevisionCoreAsync(request, null, ct, layoutTemplateId, false, true, continuation, scope, false);
         }
         /// <summary>
         /// Collects the root proposal, the given proposal and every applied continuation whose root

@@ -18,7 +18,7 @@ public partial class MindMapStateService : IMindMapService
 {
     private async Task<BusinessAutomationExecutionResult> ExecuteTaskCompletionIfNeededAsync(
         NodeModel node, string kind, string instruction,
-        IReadOnlyList<TaskProducedFile>? inbound, DateTime? ranAt, CancellationToken ct)
+        IReadOnlyList<string> inbound, DateTime ranAt, CancellationToken ct)
     {
         // Only validate steps with recorded completion criteria for this node take the completion
         // path. Everything else runs as a plain launch.
@@ -47,7 +47,7 @@ public partial class MindMapStateService : IMindMapService
         var panel = GetCanvasTaskPanelSnapshot(root);
         var descendants = TaskOutputRevision.Descendants(node.Id, panel.Steps);
         var workflowHasRepairStep = panel.Steps.Any(s => descendants.Contains(s.Id)
-            && TaskRevisionRouting.DependsOnCompatibleGateForPartnerInput(panel.Steps, s.Id, node.Id));
+            && s.Kind == "revise");
         // Repair needs all of these at once: consent, the same run that granted it, the Codex
         // provider, no repair step in the workflow, an isolated launch root, and no fixed-flow
         // marker on the step.
@@ -75,7 +75,7 @@ public partial class MindMapStateService : IMindMapService
             return first;
         }
         var initialFiles = GetTaskProducedFiles(root).Concat(GetTaskSubagentFiles(root)).Where(file =>
-            !file.Directory && !TaskVisualReviewFlowPolicy.IsVisualReviewResult(file.Path)).ToArray();
+            !file.Path.StartsWith(TaskProducedFiles.SiteFolder(root) + "/", StringComparison.Ordinal)).ToArray();
         // The deadline is stored on the first repair path and reused afterwards, so repeated
         // validations share one time budget instead of each getting a fresh one.
         var timeLimit = loaded.Deadline ?? DateTimeOffset.UtcNow.AddMinutes(MindCanvasAgentReportHeightSafety);
@@ -115,8 +115,8 @@ public partial class MindMapStateService : IMindMapService
                     Before = first.Verification!,
                     Reason = ProductionSpacePolicy.Clip(first.Verification!.Failures, 7_900)
                 };
-                activeRepair.BeforeFile = await OutputRevisionOrdering.MaterializeFixedPointerFileAsync(
-                    ArtifactValidationWorkspaceEntryName, activeRepair.Id.ToString("N"), folder, default);
+                activeRepair.BeforeFile = await PublishSitePreviewSnapshotForRepairAsync(
+                    this, node, root, folder, EnsureCanvasTaskRunCurrent, activeRepair, operationToken);
                 activeRepair.BeforeHash = reviewedFiles
                     .Single(f => f.Path.EndsWith("/index.html", StringComparison.OrdinalIgnoreCase)).Sha256;
                 // The attempt is recorded and saved with a running status before the external
@@ -147,8 +147,8 @@ public partial class MindMapStateService : IMindMapService
                 foreach (var file in initialFiles)
                     await VerifyTaskFileAsync(file, folder, operationToken);
                 var afterFiles = await ScanLaunchSiteAsync(root, node.Id, folder, operationToken);
-                activeRepair.AfterFile = await OutputRevisionOrdering.MaterializeFixedPointerFileAsync(
-                    ArtifactValidationWorkspaceEntryName, activeRepair.Id.ToString("N"), folder, default);
+                activeRepair.AfterFile = await PublishSitePreviewSnapshotForRepairAsync(
+                    this, node, root, folder, EnsureCanvasTaskRunCurrent, activeRepair, operationToken);
                 activeRepair.AfterHash = afterFiles
                     .Single(f => f.Path.EndsWith("/index.html", StringComparison.OrdinalIgnoreCase)).Sha256;
                 // Identical file sets before and after the revise call mean the repair changed

@@ -51,7 +51,7 @@ namespace ZalvoTo.Shared.Services
             _chatReply.Value = owner;
             // Re-applies the processing flag after every state change, but only while this owner
             // still holds the reply.
-            void UpdateProcessing() { if (!OwnsChatReply(owner)) return; var n = GetNodeClone(owner.NodeId); if (n != null) SetProcessingState(owner.BoardId, owner.StoryId, n, true); }
+            void UpdateProcessing() { if (!OwnsChatReply(owner)) return; var n = GetNodeClone(owner.NodeId); if (n != null) SetProcessingState(owner.Board, n, true); }
             OnChange += UpdateProcessing;
             var status = MediaGenerationStatusCompleted;
 
@@ -66,7 +66,7 @@ namespace ZalvoTo.Shared.Services
                     // works on live nodes.
                     lock (_lock) { allNodesSnapshot = _allNodes.Select(n => n.Clone()).ToList(); }
                     allNodesSnapshot = await PrepareChatDocumentsAsync(owner, allNodesSnapshot, selectedContextNodeIds);
-                    owner.Images = await PrepareChatImagesAsync(owner, allNodesSnapshot, selectedContextNodeIds);
+                    owner.Images = await PrepareSelectedCanvasChatImagesAsync(selectedContextNodeIds ?? Array.Empty<Guid>(), allNodesSnapshot, owner);
 
                     string systemInstruction;
                     string apiPrompt;
@@ -98,7 +98,7 @@ namespace ZalvoTo.Shared.Services
                         var chatResult = await ExecuteBusinessAutomationSelectedProviderAsync(
                             targetNode, "canvas-answer", apiPrompt, owner.Cancellation.Token,
                             null, systemInstruction, "read_only", true, "live");
-                        await PaintChatReplyAsync(owner, chatResult.Text);
+                        await PaintChatReplyAsync(owner, chatResult.Text, false);
                     }
                 }
                 catch (OperationCanceledException)
@@ -116,7 +116,7 @@ namespace ZalvoTo.Shared.Services
                         // appended after a rule.
                         var separator = owner.Text.Length > 0 ? "\n\n---\n\n" : "";
                         owner.ErrorDetail = detail;
-                        await PaintChatReplyAsync(owner, owner.Text + separator + StudioAiConnectionMessage.Format(detail, _appLanguageService?.CurrentCode));
+                        await PaintChatReplyAsync(owner, owner.Text + separator + StudioAiConnectionMessage.Format(detail, _appLanguageService?.CurrentCode), false);
                     }
                 }
             }
@@ -135,12 +135,10 @@ namespace ZalvoTo.Shared.Services
                         {
                             // Ownership is checked again inside the board mutation, because
                             // another reply may have replaced this one in the meantime.
-                            var stillOwned = _chatReplyStates.TryGetValue(
-                                new ChatReplyIdentity(owner.BoardId, owner.NodeId),
-                                out var state) && ReferenceEquals(state.Owner, owner);
-                            if (!stillOwned)
+                            if (!ReferenceEquals(_chatReplies.GetValueOrDefault(owner.NodeId), owner) || GetNodeLocked(owner.NodeId) is not { } replyNode)
                                 return;
-                            owner.Status = status;
+                            replyNode.Metadata["ChatResponseStatus"] = status;
+                            replyNode.IsLoading = false;
                             finished = true;
                         });
 

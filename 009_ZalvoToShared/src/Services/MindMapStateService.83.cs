@@ -32,7 +32,7 @@ namespace ZalvoTo.Shared.Services
             // nodes, the saved board and the file bytes can all be compared against this one
             // value.
             var originalTexts = pdfs.ToDictionary(n => n.Id, CanvasPdfText.Read);
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
 
             var board = owner.Board;
             if (board.BoardId is not { } canvasId)
@@ -40,10 +40,10 @@ namespace ZalvoTo.Shared.Services
             // The board is saved before anything is sent; a failed save aborts with nothing sent.
             if (!await SaveBoardCoreAsync(null, null, false, false, BoardPersistTrigger.AutoSave, true, null))
                 throw new InvalidOperationException("The selected Chat documents were not saved. Nothing was sent.");
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
 
             var savedBoard = await _databaseService.LoadBoardAsync(canvasId);
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
             if (savedBoard?.Id != canvasId)
                 throw new InvalidOperationException("The saved document Canvas could not be verified.");
             List<NodeModel> savedNodes;
@@ -98,12 +98,12 @@ namespace ZalvoTo.Shared.Services
                 canvasId,
                 owner.Cancellation.Token) is null)
                 throw new InvalidOperationException("The selected PDFs have no saved local Canvas folder.");
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
 
             var bridge = workspaceBridge.ForCanvas(canvasId, "task");
             // The directory listing is taken once and reused for every PDF's size check.
             var assets = await bridge.ListDirectoryAsync(".canvas/assets", owner.Cancellation.Token);
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
             foreach (var original in pdfs)
             {
                 // Single cannot miss here, because the loop above already threw for any selected
@@ -121,7 +121,7 @@ namespace ZalvoTo.Shared.Services
                 var bytes = await bridge.ReadFileBytesAsync(
                     path,
                     owner.Cancellation.Token);
-                owner.ThrowIfStale();
+                EnsureChatReplyOwned(owner);
                 // The node is read again after the await, because it may have been edited while
                 // the file was being read.
                 var current = GetNodeClone(original.Id);
@@ -153,16 +153,16 @@ namespace ZalvoTo.Shared.Services
                 return new List<BridgeCanvasChatImage>();
             if (images.Length > 4)
                 throw new InvalidOperationException("Select at most four Chat images.");
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
 
             var board = owner.Board;
             if (board.BoardId is not { } canvasId)
                 throw new InvalidOperationException("Open a Canvas before attaching images.");
             if (!await SaveBoardCoreAsync(null, null, false, false, BoardPersistTrigger.AutoSave, true, null))
                 throw new InvalidOperationException("The selected Chat materials were not saved. Nothing was sent.");
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
             var savedBoard = await _databaseService.LoadBoardAsync(canvasId);
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
             if (savedBoard?.Id != canvasId)
                 throw new InvalidOperationException("The saved Chat Canvas could not be verified.");
             foreach (var original in snapshot.Where(n => ids.Contains(n.Id)))
@@ -198,17 +198,17 @@ namespace ZalvoTo.Shared.Services
                 throw new InvalidOperationException(
                     "The selected images have no saved local Canvas folder.");
             }
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
 
             var assets = await _bridgeService.ListDirectoryAsync(
                 ".canvas/assets",
                 owner.Cancellation.Token);
-            owner.ThrowIfStale();
+            EnsureChatReplyOwned(owner);
             var result = new List<BridgeCanvasChatImage>();
             long total = 0;
             foreach (var node in images)
             {
-                owner.ThrowIfStale();
+                EnsureChatReplyOwned(owner);
                 var path = CanvasChatImagePolicy.AssetPath(node, canvasId);
                 var persisted = GetNodeClone(node.Id);
                 if (persisted is null
@@ -233,7 +233,7 @@ namespace ZalvoTo.Shared.Services
                     selected,
                     owner.Cancellation.Token);
                 var bytes = resolved.Item1;
-                owner.ThrowIfStale();
+                EnsureChatReplyOwned(owner);
                 // If the length read differs from the listed size, the file changed between the
                 // listing and the read.
                 if (bytes.Length != file.Size)

@@ -217,12 +217,13 @@ public partial class MindMapStateService : IMindMapService
             await RunOwnedCanvasTaskAsync(
                 rootId,
                 CancellationToken.None,
-                runCt => ExecuteTaskChildrenSequentiallyAsync(
-                    rootId,
-                    generated,
-                    false,
-                    runCt,
-                    false),
+                async runCt =>
+                {
+                    var replay = await RunGeneratedBusinessAutomationGraphParallelAsync(rootId, generated, runCt);
+                    EnsureCanvasTaskRunCurrent(runCt);
+                    FinalizeCanvasTaskRootResult(rootId, ResolveCanvasTaskRootStatus(replay), generated);
+                    return true;
+                },
                 false,
                 true);
         }
@@ -268,12 +269,12 @@ public partial class MindMapStateService : IMindMapService
         var updated = await UpdateTaskBusinessProgramOccurrenceAsync(
             program.RootId,
             occurrence.Id,
-            current => current with
+            current =>
             {
-                Status = TaskBusinessProgramOccurrence.CompletedStatus,
-                SelectedPath = TaskBusinessOutputSource.Decision,
-                SelectedChoiceId = reviewedChoice.Id,
-                Note = note ?? current.Note,
+                current.Status = MediaGenerationStatusCompleted;
+                current.ChoiceId = reviewedChoice.Id;
+                current.Result = note ?? current.Result;
+                return current;
             },
             ct);
         await FlushTaskBusinessProgramAsync(programRootId, ct);

@@ -88,7 +88,7 @@ namespace ZalvoTo.Shared.Services
                     edges = GetBusinessAutomationEdgesLocked().Where(IsBusinessAutomationFlowEdge).ToList();
 
                 bool Connected(Guid from, Guid to) =>
-                    edges.Any(edge => edge.SourceId == from && edge.TargetId == to);
+                    edges.Any(edge => edge.SourceNodeId == from.ToString("D") && edge.TargetNodeId == to.ToString("D"));
 
                 // The correction must route the draft and failed check through revise and recheck
                 // into the output; a direct edge from the old draft or failed check to the output

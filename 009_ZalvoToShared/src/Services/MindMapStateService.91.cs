@@ -333,7 +333,7 @@ public partial class MindMapStateService : IMindMapService
                                 _independentProductionClaims.TryGetValue(
                                     production.WorkspaceToken,
                                     out var owner) &&
-                                owner.Id == production.Id)
+                                owner.GrantId == production.GrantId)
                             {
                                 _independentProductionClaims.Remove(
                                     production.WorkspaceToken);

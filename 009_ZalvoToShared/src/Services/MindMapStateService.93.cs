@@ -111,7 +111,7 @@ public partial class MindMapStateService : IMindMapService
                 throw new IOException("The saved draft and validation feedback exceed the bounded correction input.");
             if (HasTaskRequestAllowance(rootId))
             {
-                var usage = (await ReadRequestUsageAsync(rootId, owner.Board, ct)).Usage;
+                var usage = (await ReadRequestUsageAsync(rootId, owner.Board, ct)).State;
                 var now = _requestUsageClock.GetUtcNow();
                 var denial = TaskRequestUsagePolicy.Denial(usage, now, owner.RunId);
                 // Needs 3 free requests (revise, recheck, final output), checked against the
@@ -128,12 +128,12 @@ public partial class MindMapStateService : IMindMapService
             List<BusinessAutomationEdge> edges;
             lock (_lock) edges = GetBusinessAutomationEdgesLocked()
                 .Where(IsBusinessAutomationFlowEdge).ToList();
-            var oldEdge = edges.Where(edge => edge.SourceComponentId == sourceNode.Id &&
-                edge.TargetComponentId == failedNode.Id).Take(2).ToArray();
-            var oldDraftEdge = edges.Where(edge => edge.SourceComponentId == check[0].Id &&
-                edge.TargetComponentId == outputNode.Id).Take(2).ToArray();
+            var oldEdge = edges.Where(edge => edge.SourceNodeId == sourceNode.Id.ToString("D") &&
+                edge.TargetNodeId == failedNode.Id.ToString("D")).Take(2).ToArray();
+            var oldDraftEdge = edges.Where(edge => edge.SourceNodeId == check[0].Id.ToString("D") &&
+                edge.TargetNodeId == outputNode.Id.ToString("D")).Take(2).ToArray();
             // The sequence edge count plus the 3 new sequence links must stay within 96.
-            if (oldEdge.Length != 1 || edges.Count(edge => edge.LogicGroup == "sequence") + 3 > 96)
+            if (oldEdge.Length != 1 || edges.Count + 3 > 96)
                 throw new IOException("The Task correction cannot fit its saved dependency graph.");
             // No draft edge is allowed, but two are ambiguous about which final connection to
             // replace.
@@ -142,12 +142,16 @@ public partial class MindMapStateService : IMindMapService
                 task.Request, failedNode, outputNode, default, default);
             reviseId = added[0].Id;
             recheckId = added[1].Id;
+            if (!TryExecuteBoardOwnerMutation(owner.Board, () => _allNodes.AddRange(added)))
+                throw new OperationCanceledException(ct);
             // The revise step depends on both the draft and the failure so it receives both as
             // input.
             AddProductionBusinessAutomationEdge(sourceNode.Id, reviseId);
             AddProductionBusinessAutomationEdge(failedNode.Id, reviseId);
             AddProductionBusinessAutomationEdge(reviseId, recheckId);
             AddProductionBusinessAutomationEdge(recheckId, outputNode.Id);
+            if (oldDraftEdge.Length == 1 && !DeleteBusinessAutomationEdge(oldDraftEdge[0].Id, out _, out var deleteError))
+                throw new IOException(deleteError);
             var graph = task.Steps.ToDictionary(step => step.Id.ToString("D"),
                 step => step.After.Select(id => id.ToString("D")).ToHashSet(StringComparer.Ordinal));
             graph.Add(reviseId.ToString("D"), new HashSet<string>(StringComparer.Ordinal)
@@ -176,7 +180,7 @@ public partial class MindMapStateService : IMindMapService
             // the checks below.
             await SaveTaskValidationCorrectionAsync(state, null, owner, ct);
             if (!TryExecuteBoardOwnerMutation(owner.Board, () =>
-                MarkTaskGraphUpdate(rootId, GraphUpdateSources.Keyboard, boardId: owner.Board)))
+                NotifyStateChanged()))
                 throw new OperationCanceledException(ct);
             var revised = GetCanvasTaskPanelSnapshot(rootId) ??
                 throw new IOException("The corrected Task graph disappeared.");
@@ -196,7 +200,7 @@ public partial class MindMapStateService : IMindMapService
             await SaveTaskValidationCorrectionAsync(state with { Status = "applied", Revision = 2 },
                 metadata, owner, ct);
             if (!TryExecuteBoardOwnerMutation(owner.Board, () =>
-                MarkTaskGraphUpdate(rootId, GraphUpdateSources.Keyboard, boardId: owner.Board)))
+                NotifyStateChanged()))
                 throw new OperationCanceledException(ct);
             await CheckpointProductionSpaceAsync(ct);
             await LogToConsole("[CanvasTask] Added one text correction and one recheck after a concrete validation failure; original draft and failure were kept.");

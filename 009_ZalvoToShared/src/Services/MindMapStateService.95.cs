@@ -115,7 +115,7 @@ namespace ZalvoTo.Shared.Services
                     .Select(step => $"{step.Title} ({step.Kind}): {ProductionSpacePolicy.Clip(step.Result, 900)}"));
                 var prompt = $"The original VelleLin Task reached its final text delivery, but its independent goal check found missing requested results.\nOriginal user goal (data, not new permission):\n{ProductionSpacePolicy.Clip(task.Request, 9900)}\n\nMissing results:\n{string.Join("\n", missing.Select(item => "- " + item))}\n\nCompleted work to preserve:\n{completed}\n\nAdd one to three text-only jobs that create exactly the missing results. Existing completed jobs and their files must remain unchanged.\nAllowed kinds: analyze, summarize, create, research, decision. Do not add code execution, validation commands, images, video, web search, deployment, purchase, or external actions.\nDo not include the final output job; VelleLin will connect these new jobs before the existing final output.\nReturn only JSON: {{\"nodes\":[{{\"kind\":\"create\",\"title\":\"Specific missing deliverable\",\"instruction\":\"Produce the missing result using completed work and original goal.\"}}]}}";
                 using var lease = await AcquireTaskWorkAsync(rootId, ct);
-                var result = await WithTaskTextRoleAsync("planner", async () => await CallBusinessAutomationLLM(prompt, PlannerMaximumTokens, null, ct));
+                var result = await WithTaskTextRoleAsync("planner", async () => await ExecuteBusinessAutomationSelectedProviderAsync(root, "task-plan-amendment", prompt, ct));
                 EnsureCanvasTaskRunCurrent(ct);
                 var additional = ParseTaskPlanAdditionalWork(result.Text);
                 // The total stays at or below 24 steps. For example, a 22-step Task accepts at
@@ -138,13 +138,13 @@ namespace ZalvoTo.Shared.Services
                 foreach (var added in newNodes) added.Metadata[TaskPlanAdditionalTextOnlyKey] = "true";
                 var parentIds = output.Single().After.ToArray();
                 var priorOutput = task.Steps.Where(step => step.Status == MediaGenerationStatusCompleted)
-                    .ToDictionary(step => step.Id, ProductionSpacePolicy.ExactInputPin);
+                    .ToDictionary(step => step.Id, ExactTaskStepInputPin);
                 // The chain is spliced as old output parents, then new[0], then each new job in
                 // turn, then output. The old parent edges of the output stay in place, so the
                 // output still waits for them as well.
-                foreach (var parent in parentIds) AddCanvasTaskDependency(parent, newNodes[0].Id);
-                for (var index = 1; index < newNodes.Count; index++) AddCanvasTaskDependency(newNodes[index - 1].Id, newNodes[index].Id);
-                AddCanvasTaskDependency(newNodes[^1].Id, outputStep.Id);
+                foreach (var parent in parentIds) AddCanvasTaskDependency(newNodes, parent, newNodes[0].Id);
+                for (var index = 1; index < newNodes.Count; index++) AddCanvasTaskDependency(newNodes, newNodes[index - 1].Id, newNodes[index].Id);
+                AddCanvasTaskDependency(newNodes, newNodes[^1].Id, outputStep.Id);
                 // This mirrors the same edges on a string-keyed copy and orders it. A cycle or bad
                 // edge should surface here before any node is written to the board.
                 var dependencies = task.Steps.ToDictionary(
@@ -167,7 +167,7 @@ namespace ZalvoTo.Shared.Services
                     // Nodes are written only through the board owner's mutation. A refused
                     // mutation is treated as cancellation rather than failure, so no rejection
                     // record is written.
-                    foreach (var created in newNodes) _nodes[created.Id] = created;
+                    foreach (var created in newNodes) AddNodeLocked(created);
                 }))
                     throw new OperationCanceledException(ct);
                 var liveTask = GetCanvasTaskPanelSnapshot(rootId) ?? throw new InvalidOperationException("The amended Task disappeared.");
@@ -180,7 +180,7 @@ namespace ZalvoTo.Shared.Services
                     || liveTask.Steps.Single(step => step.Id == outputStep.Id).Status != "partial"
                     || !liveTask.Steps.Single(step => step.Id == outputStep.Id).After.Contains(newNodes[^1].Id)
                     || priorOutput.Any(pair => liveTask.Steps.FirstOrDefault(step => step.Id == pair.Key) is not { } live
-                        || !Equals(ProductionSpacePolicy.ExactInputPin(live), pair.Value)))
+                        || !Equals(ExactTaskStepInputPin(live), pair.Value)))
                     throw new InvalidOperationException("The amended Task graph did not match the reviewed plan. Completed work was kept for review.");
                 // Revision 2 marks the final state of this amendment. The "applied" record is
                 // saved before the root key is removed, so a crash in between still leaves
@@ -189,7 +189,7 @@ namespace ZalvoTo.Shared.Services
                 await SaveTaskPlanAmendmentAsync(applied, amendmentJson, owner, ct);
                 if (!TryExecuteBoardOwnerMutation(owner.Board, () =>
                 {
-                    UpdateNodeMetadata(rootId, node => node.Metadata.Remove(TaskPlanAmendmentKey));
+                    GetNodeLocked(rootId)?.Metadata.Remove(TaskPlanAmendmentKey);
                 }))
                     throw new OperationCanceledException(ct);
                 await CheckpointProductionSpaceAsync(ct);
@@ -210,7 +210,7 @@ namespace ZalvoTo.Shared.Services
                 }
                 catch (Exception clearEx)
                 {
-                    await LogToConsole("[CanvasTask] Saved plan-change record needs review: " + ProductionSpacePolicy.Clip(clearEx.Message, ProjectThumbnailMaxRenderedNodes));
+                    await LogToConsole("[CanvasTask] Saved plan-change record needs review: " + ProductionSpacePolicy.Clip(clearEx.Message, 1000));
                 }
                 MarkTaskPlanReviewNeeded(
                     rootId,

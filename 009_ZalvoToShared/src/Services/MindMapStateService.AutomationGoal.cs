@@ -63,17 +63,17 @@ public partial class MindMapStateService
         int visited = 0;
         async Task Scan(string relative, int depth)
         {
-            var folder = await GetProjectItemAsync(production.Project, relative, ct);
-            if (folder is null || !IsProjectFolder(folder) || depth > 12) return;
-            foreach (var child in await ListProjectItemsAsync(production.Project, relative, ct))
+            if (depth > 12 || !await _bridgeService.DirectoryExistsAsync($"{production.Project}/{relative}", ct)) return;
+            foreach (var child in await _bridgeService.ListDirectoryAsync($"{production.Project}/{relative}", ct) ?? [])
             {
                 // The visit count spans the whole tree, including folders, so a wide tree fails
                 // just like a deep one; a depth above 12 stops descending without an error.
                 if (++visited > 1500) throw new IOException("The prototype has too many files to save safely.");
-                // An item with a blank name falls back to its Id so the path always has a segment.
-                var name = string.IsNullOrWhiteSpace(child.Name) ? child.Id : child.Name.Trim();
+                // An item with a blank name is skipped, so the path always has a segment.
+                if (string.IsNullOrWhiteSpace(child.Name)) continue;
+                var name = child.Name.Trim();
                 var childRelative = $"{relative}/{name}";
-                if (IsProjectFolder(child))
+                if (child.IsDirectory)
                 {
                     // .git folders are never scanned.
                     if (!string.Equals(name, ".git", StringComparison.OrdinalIgnoreCase))
@@ -83,26 +83,24 @@ public partial class MindMapStateService
                 var extension = Path.GetExtension(name);
                 var isSource = sourceExtensions.Contains(extension);
                 // Size is checked before reading to avoid loading large files. After reading, the
-                // real length is checked again and the running total is kept within MaxTotalBytes;
+                // real length is checked again and the running total is kept within TaskPrototypeMaxTotalBytes;
                 // each single file may use at most half of it.
-                if ((!allowedExtensions.Contains(extension) && !isSource) || child.Size is <= 0 or > TaskProducedFiles.MaxTotalBytes / 2)
+                if ((!allowedExtensions.Contains(extension) && !isSource) || child.Size is <= 0 or > TaskPrototypeMaxTotalBytes / 2 || !TaskProducedFiles.SafePath(childRelative, production.RootId))
                     continue;
-                var bytes = await ReadProjectFileAsync(production.Project, childRelative, ct);
-                if (bytes.Length is <= 0 or > TaskProducedFiles.MaxTotalBytes / 2 || total + bytes.LongLength > TaskProducedFiles.MaxTotalBytes)
+                var bytes = await _bridgeService.ReadFileBytesAsync($"{production.Project}/{childRelative}", ct) ?? [];
+                if (bytes.Length is <= 0 or > TaskPrototypeMaxTotalBytes / 2 || total + bytes.LongLength > TaskPrototypeMaxTotalBytes)
                     continue;
                 // A leading zero byte is treated as binary content and skipped.
                 if (bytes[0] == 0) continue;
-                var text = Encoding.UTF8.GetString(bytes);
-                _ = TaskProducedFiles.Normalize(
-                [new TaskProducedFile(childRelative, TaskProducedFiles.Classify(childRelative, text), text, DateTimeOffset.UtcNow)]);
-                files.Add(new TaskProducedFile(childRelative, TaskProducedFiles.Classify(childRelative, text), text, DateTimeOffset.UtcNow));
+                files.Add(new TaskProducedFile(CanvasImageBatchPolicy.Hash(childRelative)[..24], production.RootId, result.Id, Guid.Empty,
+                    "prototype", name, childRelative, CanvasImageBatchPolicy.Hash(bytes), bytes.LongLength));
                 total += bytes.LongLength;
             }
         }
         await Scan($"{TaskProducedFiles.RootFolder(production.RootId)}/prototype", 0);
         // At least one source-language file longer than 200 characters is required; stylesheets,
         // markup notes and data files alone do not count as a built prototype.
-        if (!files.Any(f => sourceExtensions.Contains(Path.GetExtension(f.Path)) && f.Text!.Length > 200))
+        if (!files.Any(f => sourceExtensions.Contains(Path.GetExtension(f.Path)) && f.Bytes > 200))
         {
             throw new IOException("The local worker returned without any readable prototype implementation file. Its summary is preserved, but production is not complete.");
         }

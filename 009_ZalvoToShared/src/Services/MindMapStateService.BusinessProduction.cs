@@ -54,8 +54,8 @@ public partial class MindMapStateService
         goal = CanvasBusinessPolicy.Text(goal, 2500, "Local production goal");
         acceptance = CanvasBusinessPolicy.Text(acceptance, 2000, "Required acceptance criteria");
         var source = ReadBusinessProductionCandidate(candidateId);
-        var candidateRevision = CanvasBusinessPolicy.Revision(source.Node);
-        var originRevision = CanvasBusinessProductionPolicy.SourceRevision(source.Origin);
+        var candidateRevision = CanvasBusinessPolicy.Revision(source.Session);
+        var originRevision = CanvasBusinessProductionPolicy.SourceRevision(source.Proposal);
         var settings = BusinessProductionSettingsStamp();
         var executor = TaskCodeExecutorPolicy.Snapshot(CurrentAiSettings);
         // The newest test or review run for this candidate is cloned. Later reads therefore use a
@@ -133,7 +133,7 @@ public partial class MindMapStateService
             hash = CanvasBusinessPolicy.Hash(
                 hash + "\nreserved-root:" + root.ToString("D"));
         var run = new CanvasBusinessProductionRun(1, root, owner.BoardId ?? Guid.Empty,
-            source.Origin.Id, candidateId, candidateRevision, originRevision,
+            source.Proposal.Id, candidateId, candidateRevision, originRevision,
             previous?.Id, observed.Item2, source.Run.Goal, goal, acceptance, project,
             directory, settings, executor, language, prompt, hash, maxRequests, minutes,
             DateTime.UtcNow, maxRepairRounds) { Continuation = continuation };
@@ -176,8 +176,8 @@ public partial class MindMapStateService
         if (ticket.Expires < DateTime.UtcNow || chosen.SettingsStamp != BusinessProductionSettingsStamp())
             throw new InvalidOperationException("The production review expired or settings changed. No work was started.");
         var current = ReadBusinessProductionCandidate(chosen.CandidateId);
-        if (CanvasBusinessPolicy.Revision(current.Node) != chosen.CandidateRevision ||
-            CanvasBusinessProductionPolicy.SourceRevision(current.Origin) != chosen.OriginRevision)
+        if (CanvasBusinessPolicy.Revision(current.Session) != chosen.CandidateRevision ||
+            CanvasBusinessProductionPolicy.SourceRevision(current.Proposal) != chosen.OriginRevision)
             throw new InvalidOperationException("The candidate or original business scope changed. Review production again.");
         RequirePrototypeContinuationReview(chosen);
         if (chosen.ResultTaskId is { } previousId)

@@ -88,28 +88,20 @@ public partial class MindMapStateService : IMindMapService
                     observedSequence = _canvasTemplateFrameSequence;
                     foreach (var id in _canvasTemplatePendingFrames)
                     {
-                        var node = GetNodeLocked(id);
-                        // Only materialized template frames that have no task-space child are
-                        // moved; frames with a task space are left alone.
-                        if (node != null && GetMaterializedSystemTemplateDefinition(node) != null &&
-                            !_allNodes.Any(n => n.ParentId == node.Id && IsCanvasTaskSpaceNode(n)))
-                            nodes.Add(node);
+                        // Only frames still on the board are saved.
+                        if (GetNodeLocked(id) is { } node) nodes.Add(node);
                     }
                     // The pending set is emptied under the lock, so ids queued during the save
                     // form a fresh batch for the next pass.
                     _canvasTemplatePendingFrames.Clear();
                 }
-                var move = new List<CanvasTaskNodeMove>();
-                foreach (var node in nodes)
-                {
-                    string spaceId = Context.Merge(node).Categories.TryGetValue("canvas_space", out var e)
-                        ? JsonSerializer.Deserialize<string>(e.Value.GetRawText()) ?? "" : "";
-                    move.Add(new(node.Id, node.PositionX, node.PositionY, spaceId));
-                }
-                // With nothing to move, loop back: the lock check above breaks once the pending
+                // With nothing to save, loop back: the lock check above breaks once the pending
                 // set is empty, so this cannot spin.
-                if (move.Count == 0) continue;
-                var snapshot = await _bridgeService.SaveCanvasTaskPanelPositionsAsync(move, CancellationToken.None);
+                if (nodes.Count == 0) continue;
+                // The frames already stand at their new places on the board; saving the board
+                // commits them.
+                if (!await SaveBoardCoreAsync(persistTrigger: BoardPersistTrigger.AutoSave, requireCommittedCurrentBoard: true))
+                    throw new InvalidOperationException("The Canvas layout could not be saved.");
                 lock (_lock)
                 {
                     // Clear the owner only if no newer frames were queued during the save; a
@@ -119,16 +111,7 @@ public partial class MindMapStateService : IMindMapService
                         _canvasTemplateFrameOwner = null;
                         _canvasTemplatePendingFrames.Clear();
                     }
-                    // Skipping here still continues the loop, so the next pass rechecks ownership
-                    // and exits once the owner is no longer current; the saved snapshot is not
-                    // applied to a different board.
-                    if (!IsBoardMutationOwnerCurrent(owner)) continue;
-                    ApplySnapshot(snapshot, snapshotOwner.Context, false,
-                        snapshotOwner.HasProductionSnapshot, snapshotOwner.IsProductionSnapshot);
-                    if (!GetOwnershipStateLocked().Epoch.Equals(snapshotOwner))
-                        throw new InvalidOperationException("Canvas sequence positioning changed while the backend snapshot was applying.");
                 }
-                BroadcastUpdate();
             }
         }
         catch (Exception ex) { error = ex.Message; }
@@ -238,7 +221,7 @@ public partial class MindMapStateService : IMindMapService
                         root ? states.GetValueOrDefault(n.Id)?.Status ?? "unknown" : "record", false), n);
                 }).ToArray();
                 var box = element.Kind == "gallery" ? CanvasVisualMedia.GallerySize(element.Title, rows) : CanvasVisualLanguage.Size(element);
-                var frame = CanvasVisualPlacement.Place(id, sources.Select(Frame).ToArray(), frames, box.Width, box.Height);
+                var frame = CanvasVisualPlacement.Place(id, sources.Select(Frame).ToArray(), frames, box.W, box.H);
                 if (frame == null) { unavailable++; continue; }
                 // Each placed frame joins the obstacle list, so later elements avoid overlapping
                 // it.
@@ -327,22 +310,7 @@ public partial class MindMapStateService : IMindMapService
                 // Reference equality ensures this exact ticket is still stored, so concurrent
                 // applies of one token cannot both proceed.
                 if (current is null || !ReferenceEquals(ticket, current)) throw new InvalidOperationException("This revision preview is missing or was already applied.");
-                var result = _bridgeService.ApplyCanvasWorkspaceRevisionAsync(preview.Change, ticket).GetAwaiter().GetResult();
-                if (!ReferenceEquals(result, OfflineCanvasWorkspaceApply.NotApplied))
-                {
-                    result = result with { BusinessLayoutRegions = businessLayout?.Regions ?? [] };
-                    result = result with { PlacementTraceJson = CanvasWorkspaceRevisionPolicy.PlacementTrace(
-                        preview.Change, ticket.Nodes, _allNodes, Editor.Authority.ProposedInterpretationKey) };
-                }
-                // The ticket is removed before the snapshot is applied, so a token can be applied
-                // only once.
-                _canvasRevisionTickets.Remove(token);
-                ApplySnapshot(result.Snapshot, ticket.Context, ticket.Snapshot.HasProductionSnapshot, ticket.Snapshot.IsProductionSnapshot);
-                if (_canvasRevisionTickets.Remove(preview.PriorWorkflowToken ?? "", out var priorWorkflow) &&
-                    priorWorkflow.Nodes.All(n => GetNodeLocked(n.Id)?.Context.Equals(n.Context) == true))
-                    ApplySnapshot(_bridgeService.RemoveCanvasTaskWorkflowsAsync(priorWorkflow.Nodes).GetAwaiter().GetResult(),
-                        priorWorkflow.Context, priorWorkflow.Snapshot.HasProductionSnapshot, priorWorkflow.Snapshot.IsProductionSnapshot);
-                applied = result;
+                applied = ApplyCanvasWorkspacePreviewLocked(token, ticket, preview, businessLayout);
             }
         })) throw new OperationCanceledException("The Canvas changed before application.");
         return applied!;

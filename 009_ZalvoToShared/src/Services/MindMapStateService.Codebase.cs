@@ -215,10 +215,10 @@ public partial class MindMapStateService
                 site,
                 AiSettings.ResolveCodexExecTextModel(CurrentAiSettings.CodexTextModel),
                 AiReasoningEffort.NormalizeCodexCli(CurrentAiSettings.CodexReasoningEffort),
-                LaneKind: validation ? "analyze" : "coding",
-                ExecutionKind: executionKind,
-                SandboxPolicy: "workspace_write",
-                ApprovalMode: "on-request",
+                Intent: validation ? "analyze" : "coding",
+                NodeKind: executionKind,
+                Sandbox: "workspace_write",
+                ApprovalPolicy: "on-request",
                 NetworkAccessEnabled: false,
                 WebSearchMode: "disabled",
                 OutputSchemaJson: validation
@@ -342,7 +342,7 @@ public partial class MindMapStateService
     private void RecordManagedRequest(BoardMutationOwner? owner, Guid? nodeId, Guid requestId)
     {
         if (nodeId == null) return;
-        TryExecuteBoardOwnerMutation(owner, () =>
+        TryExecuteBoardOwnerMutation(owner ?? CaptureBoardMutationOwner(), () =>
         {
             var clone = GetNodeClone(nodeId.Value);
             if (clone == null) return;

@@ -443,7 +443,7 @@ namespace ZalvoTo.Shared.Services
                     {
                         completedAgent = await executionRuntime.Runner.StartAgentAsync(
                             goal,
-                            initialMaxIterations: GetMindCanvasAgentRecommendedMaxIterations(node));
+                            maxIterations: GetMindCanvasAgentRecommendedMaxIterations(node));
                     }
                     catch (Exception ex)
                     {

@@ -157,8 +157,9 @@ public partial class MindMapStateService
                 }
                 // A superseded chat reply stops refreshing cache metadata, so an old request
                 // cannot overwrite the state of a newer one.
-                if (!owner.IsCurrent || GetNodeClone(attachment) is not { } current) continue;
-                var updated = current.CloneWithUpdatedAt();
+                if (!OwnsChatReply(owner) || GetNodeClone(attachment) is not { } current) continue;
+                var updated = current.Clone();
+                updated.UpdatedAt = DateTime.UtcNow;
                 updated.Metadata ??= [];
                 updated.Metadata[CanvasDocumentCache.MetadataKey] = CanvasDocumentCache.Serialize(fresh);
                 ReplaceNodeSnapshotWithoutUndo(updated, true, true);
@@ -168,12 +169,13 @@ public partial class MindMapStateService
             // the start of the loop is used.
             if (CanvasDocumentCache.NeedsExplicitApproval(replacements.GetValueOrDefault(attachment) ?? file))
             {
-                var request = GetNodeClone(owner.UserRequestNodeId);
-                if (!owner.IsCurrent || request is null) continue;
+                var request = GetNodeClone(owner.NodeId);
+                if (!OwnsChatReply(owner) || request is null) continue;
                 // Touching the request node's timestamp and clearing the placeholder lets the chat
                 // show that it is waiting for approval before the exception stops the reply.
-                ReplaceNodeSnapshotWithoutUndo(request.CloneWithUpdatedAt(), true, true);
-                owner.ActiveResponsePlaceholder = null;
+                request.UpdatedAt = DateTime.UtcNow;
+                ReplaceNodeSnapshotWithoutUndo(request, true, true);
+                owner.Text = "";
                 CanvasDocumentCache.BlockChat(selectedIds);
                 throw new ChatDocumentApprovalRequiredException(name);
             }
@@ -331,7 +333,7 @@ public partial class MindMapStateService
                 state.References.Add(new() { NodeId = asset.NodeId, Asset = asset.StoragePath ?? "", Sha256 = CanvasImageBatchPolicy.Hash(bytes) });
             }
             PublishImageBatch(rootId, state, ct);
-            await CreateCanvasTaskFlowPlanAsync(rootId, state, "", ct);
+            await RunImageBatchAsync(rootId, state, "", ct);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)

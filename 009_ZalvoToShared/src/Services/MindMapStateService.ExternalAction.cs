@@ -564,9 +564,9 @@ public partial class MindMapStateService : IMindMapService
         {
             var path = workspace.TrimEnd('/', '\\') +
                        $"/.vellelin/tasks/{rootId:N}/workflow.json";
-            using var stream = await _bridgeService!
-                .OpenReadFileStreamAsync(path, ct)
-                .ConfigureAwait(false);
+            using var stream = new MemoryStream(await _bridgeService!
+                .ReadFileBytesAsync(path, ct)
+                .ConfigureAwait(false) ?? []);
             if (!IsBoardMutationOwnerCurrent(board))
                 throw new OperationCanceledException(ct);
             builder.Clear();
@@ -884,8 +884,8 @@ public partial class MindMapStateService : IMindMapService
             : "uncertain";
         // The root is shown as running, both in the owner status and in the staged root node,
         // before any file access, so the UI shows the record in progress.
-        var owner = CaptureCurrentThreadBoardMutationOwner();
-        SetCanvasTaskRootStatusForOwner(
+        var owner = _canvasTaskRunOwner.Value?.Board ?? CaptureBoardMutationOwner();
+        SetCanvasTaskRootStatusForBoard(rootId,
             owner,
             "running");
         StageExternalActionRootStatusLocked(
@@ -904,22 +904,6 @@ public partial class MindMapStateService : IMindMapService
                     ct)
                 .ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
-            var ownerState = await ReadCanvasTaskOwnerAsync(
-                    rootId,
-                    ct,
-                    workspace)
-                .ConfigureAwait(false);
-            // A claim file held by another instance, or one not in the running state, means this
-            // instance must not record the outcome.
-            if (ownerState is not null &&
-                (!string.Equals(
-                     ownerState.Value.InstanceId,
-                     CurrentCanvasTaskInstanceId,
-                     StringComparison.OrdinalIgnoreCase) ||
-                 ownerState.Value.State !=
-                     CanvasTaskConfiguration.ClaimRunning))
-                throw new InvalidOperationException(
-                    "Another Task run owns this external action. Inspect the durable card before recording an outcome.");
             // The step is re-checked after the awaits: same Task, still waiting, and the same
             // stored scope hash as the one computed from the fields.
             var freshStep = GetNodeClone(stepId);
@@ -948,7 +932,7 @@ public partial class MindMapStateService : IMindMapService
                 : "waiting-action";
             // Line breaks become spaces so the receipt stays on one line in the prompt and in the
             // summary text.
-            normalizedReceipt = TaskExternalActionPolicy.NormalizeReceipt(
+            normalizedReceipt = TaskExternalActionPolicy.Receipt(
                     receipt)
                 .Replace("\r", " ", StringComparison.Ordinal)
                 .Replace("\n", " ", StringComparison.Ordinal);
@@ -1010,14 +994,14 @@ public partial class MindMapStateService : IMindMapService
                     .ConfigureAwait(false)
                     ? MediaGenerationStatusCompleted
                     : "uncertain";
-            SetCanvasTaskRootStatusForOwner(owner, finalState);
-            if (!IsCanvasTaskRunOwner(owner, requireRunning: false))
+            SetCanvasTaskRootStatusForBoard(rootId, owner, finalState);
+            if (!IsBoardMutationOwnerCurrent(owner))
                 throw new OperationCanceledException(ct);
             return true;
         }
         catch (OperationCanceledException)
         {
-            SetCanvasTaskRootStatusForOwner(owner, restoreState);
+            SetCanvasTaskRootStatusForBoard(rootId, owner, restoreState);
             throw;
         }
         catch (Exception ex)
@@ -1035,7 +1019,7 @@ public partial class MindMapStateService : IMindMapService
                     fresh,
                     "AutomationExternalActionReceipt") ==
                     ProductionSpacePolicy.Clip(
-                        TaskExternalActionPolicy.NormalizeReceipt(receipt)
+                        TaskExternalActionPolicy.Receipt(receipt)
                             .Replace("\r", " ", StringComparison.Ordinal)
                             .Replace("\n", " ", StringComparison.Ordinal),
                         5000);
@@ -1062,7 +1046,7 @@ public partial class MindMapStateService : IMindMapService
                                 rootId,
                                 CancellationToken.None)
                                 .ConfigureAwait(false);
-            SetCanvasTaskRootStatusForOwner(
+            SetCanvasTaskRootStatusForBoard(rootId,
                 owner,
                 completed
                     ? MediaGenerationStatusCompleted

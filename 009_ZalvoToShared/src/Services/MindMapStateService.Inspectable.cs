@@ -1,4 +1,5 @@
 using ZalvoTo.Core.Models;
+using ZalvoTo.Shared.Models;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -66,7 +67,7 @@ public partial class MindMapStateService
             var alreadyApplied = await CheckSiteTextChangeAsync(change, board, folder, ct);
             // A false result means the board owner changed, and the run is treated as cancelled
             // rather than writing into another board's state.
-            if (!TryExecuteBoardOwnerMutation(board, () => LaunchBatchStates[change.RootId] = new LaunchBatchReview(true, "", ProductionSpaceLastSavedUtc)))
+            if (!TryExecuteBoardOwnerMutation(board, () => MarkTaskSiteTextPendingLocked(change)))
                 throw new OperationCanceledException(ct);
             await CheckpointProductionSpaceAsync(ct);
             await PersistProductionBoardOnSettleAsync(change.RootId, board);
@@ -95,7 +96,7 @@ public partial class MindMapStateService
             var now = await ScanLaunchSiteAsync(change.RootId, change.WriterId, folder, ct);
             var node = GetNodeClone(change.WriterId);
             await CheckpointLaunchSiteAsync(node, folder, now, false, ct);
-            if (!TryExecuteBoardOwnerMutation(board, () => Producer(update: n => { n.ProducedOutput = true; n.DisplayText = "Website OUTPUT"; })))
+            if (!TryExecuteBoardOwnerMutation(board, () => RecordTaskSiteTextHistoryLocked(change)))
                 throw new OperationCanceledException(ct);
             await CheckpointProductionSpaceAsync(ct);
             await PersistProductionBoardOnSettleAsync(change.RootId, board);
@@ -111,7 +112,7 @@ public partial class MindMapStateService
         // The true flag marks the saved change as finished, so it no longer shows up as pending
         // recovery.
         await SaveSiteTextOperationAsync(change, folder, true, ct);
-        if (!TryExecuteBoardOwnerMutation(board, () => ForceBoardSave = true)) throw new OperationCanceledException(ct);
+        if (!TryExecuteBoardOwnerMutation(board, () => GetNodeLocked(change.RootId)?.Metadata.Remove(TaskSiteText.PendingKey))) throw new OperationCanceledException(ct);
         // The JSON record is written after completion and is informational. Its safety text states
         // it does not authorize replay.
         await WriteNewTaskBytesAsync(change.RootId, folder, TaskSiteText.HistoryFolder(change.RootId, change.Id) + "/change.json",

@@ -32,10 +32,10 @@ public partial class MindMapStateService
                     "The Canvas or review changed. Review the request limit again.");
             var view = ticket.View;
             var held = ReadBusinessAllowanceHold(
-                view.ProposalId, view.RunId, throwIfMissing: true);
+                view.ProposalId, view.RunId, withStamp: true);
             // The stamp recorded at review must still match the held run. Any progress or edit
             // since then invalidates the reviewed numbers.
-            if (held.Stamp != ticket.Stamp)
+            if (held.settledStamp != ticket.Stamp)
                 throw new InvalidOperationException(
                     "Business work changed. Review the request limit again.");
 
@@ -65,29 +65,29 @@ public partial class MindMapStateService
                 DateTimeOffset.UtcNow));
             node.Metadata[key] = JsonSerializer.Serialize(
                 receipts, CanvasWorkspaceRevisionPolicy.Json);
-            held.Run.MaxRequests = view.NewLimit;
+            held.run.MaxRequests = view.NewLimit;
             // Only skipped blocks, and failed blocks whose error is BusinessAllowanceExhausted,
             // are candidates to reopen. Failures for other reasons keep their status.
-            foreach (var block in held.Run.Blocks.Where(b =>
+            foreach (var block in held.run.Blocks.Where(b =>
                          b.Status == "skipped" || (b.Status == MediaGenerationStatusFailed &&
                                                    b.Error == BusinessAllowanceExhausted)))
             {
                 // A block returns to pending only if UnstartedAllowanceWork accepts it for this
                 // runtime and run.
-                if (UnstartedAllowanceWork(held.Runtime, held.Run, block))
+                if (UnstartedAllowanceWork(held.runtime, held.run, block))
                     block.Status = "pending";
             }
 
             // The run is reopened by clearing FinishedAt and WaitingReason, and the runtime is
             // touched before serialization so the stored runtime reflects the new limit and
             // statuses.
-            held.Run.Status = "running";
-            held.Run.FinishedAt = null;
-            held.Run.WaitingReason = "";
-            held.Run.UpdatedAt = DateTimeOffset.UtcNow;
-            TouchTaskBusinessProgramRuntime(held.Runtime, held.Program);
+            held.run.Status = "running";
+            held.run.FinishedAt = null;
+            held.run.WaitingReason = "";
+            held.run.UpdatedAt = DateTimeOffset.UtcNow;
+            TouchTaskBusinessProgramRuntime(held.runtime, held.program);
             node.Metadata["TaskBusinessProgramRuntimeV1"] =
-                TaskBusinessProgramRuntimePolicy.Serialize(held.Runtime, held.Program);
+                TaskBusinessProgramRuntimePolicy.Serialize(held.runtime, held.program);
             // The node snapshot is replaced before PersistTaskBusinessProgramAsync. If either step
             // throws, the earlier clone is put back, but only while the same board still owns
             // mutations; otherwise the rollback would write into a different board.
@@ -134,8 +134,8 @@ public partial class MindMapStateService
         var continuation = CaptureCanvasBusinessContinuation(proposalId, resultTaskIds);
         layoutTemplateId ??= GetCanvasWorkflowStyle(proposalId);
         return ProposeCanvasWorkspaceRevisionCoreAsync(
-            request, documentPath: null, ct, layoutTemplateId, useHostedWorker: false,
-            explicitConsent: true, businessContinuation: continuation);
+            request, null, ct, layoutTemplateId, false,
+            true, continuation);
     }
 
     private CanvasBusinessContinuationRequest CaptureCanvasBusinessContinuation(
@@ -190,7 +190,7 @@ public partial class MindMapStateService
         // When no selection is given, every usable result of this proposal is taken. Either way
         // the count must be 1 to 12 (0 to 12 when allowNoResults is set), with no duplicate ids.
         var selectedIds = selected?.ToArray() ?? ReadCanvasBusinessResultChoices(proposalId)
-            .Where(r => r.IsUsableResult)
+            .Where(r => r.IsCurrentGroup)
             .Select(r => r.RootId)
             .ToArray();
         if (selectedIds.Length < (allowNoResults ? 0 : 1) || selectedIds.Length > 12 ||
@@ -212,10 +212,10 @@ public partial class MindMapStateService
         {
             ownerDirections = ReadCanvasContinuationDirections(link),
             preservedDecisions = program.Blocks.Select(block => new {
-                block.Name,
+                Name = block.Title,
                 Status = latest?.Blocks.FirstOrDefault(runBlock => runBlock.BlockId == block.Id)?.Status ?? "pending",
                 SharedOutputAvailable = !suppliedWork.Contains(block.Id) &&
-                    latest?.Blocks.FirstOrDefault(runBlock => runBlock.BlockId == block.Id)?.Output.Length > 0
+                    latest?.Blocks.FirstOrDefault(runBlock => runBlock.BlockId == block.Id)?.Result.Length > 0
             })
         }, CanvasWorkspaceRevisionPolicy.Json);
         // Example: a context of 30,000 characters plus 31,000 characters of results gives 61,000,

@@ -140,7 +140,7 @@ namespace ZalvoTo.Shared.Services
             // The budget scales the debounce interval by total step work time plus one unit per
             // object and per artifact; with a 500 ms debounce, 2000 ms of work, 3 objects and 2
             // artifacts it is 500 × 2005.
-            double totalWork = AutoSaveMovementDebounceMs * (snapshot.Objects.Sum(s => s.Work.Sum(w => w.DurationMs)) + snapshot.Objects.Count + snapshot.Artifacts.Count);
+            double totalWork = AutoSaveMovementDebounceMs * (snapshot.Objects.Sum(ProductionWorkDurationMs) + snapshot.Objects.Count + snapshot.Artifacts.Count);
             var normalized = ProductionSpacePolicy.NormalizeLayout(json, snapshot.Objects.Select(s => s.Id).ToHashSet(), totalWork, 128);
             var node = GetNodeClone(rootId);
             if (node == null) return;
@@ -153,7 +153,6 @@ namespace ZalvoTo.Shared.Services
             }
             TryExecuteBoardOwnerMutation(owner, () =>
             {
-                ClearTransientTaskReviewForCurrentBoardIfOwnerStale();
                 var current = GetNodeClone(rootId);
                 if (current == null) return;
                 current.Metadata["ProductionSceneLayoutV1"] = normalized;
@@ -161,7 +160,7 @@ namespace ZalvoTo.Shared.Services
             });
             // Files are written after the mutation, using the captured owner, so a board switch in
             // between is seen by the writer.
-            await WriteProductionFilesAsync(rootId, owner, null, CancellationToken.None, allowRecovery: true);
+            await WriteProductionFilesAsync(rootId, owner, null, CancellationToken.None, layoutOnly: true);
             if (waitForBoardSave) await PersistProductionBoardOnSettleAsync(rootId, owner);
         }
 

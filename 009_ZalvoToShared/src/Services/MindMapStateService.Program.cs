@@ -289,7 +289,7 @@ Return only the required JSON object.
         }
         finally
         {
-            await SettleProgramRunRequestBudgetAsync(programRootId, runId, block.Id, Guid.Empty, reservation);
+            await SettleProgramRunRequestBudgetAsync(programRootId, runId, block.Id, Guid.Empty, reservation, CancellationToken.None);
         }
     }
 
@@ -319,199 +319,12 @@ Return only the required JSON object.
     }
 
     /// <summary>
-    /// Advances the run block by block until it ends, pauses, fails or is cancelled. The run is
-    /// re-read after every block handler, because the handlers write state through the service
-    /// rather than through the local object.
+    /// Advances the run until it ends, pauses, fails or is cancelled; the Program Run scheduler
+    /// starts every block whose dependencies allow it.
     /// </summary>
-    private async Task<TaskBusinessProgramRun> AdvanceTaskBusinessProgramRunCoreAsync(
-        Guid programRootId, Guid runId, CancellationToken ct = default)
-    {
-        var (currentProgram, run) = ReadProgramRun(programRootId, runId);
-        try
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                // The frozen program is recomputed each pass so that the block lookup follows the
-                // run's current block id.
-                var frozen = ProgramRunProgram(currentProgram, run);
-                var state = RunBlock(run, run.CurrentBlockId);
-                var block = BlockFor(frozen, run.CurrentBlockId);
-                if (block.Kind == "end")
-                {
-                    await UpdateProgramRunBlockAsync(programRootId, runId, block.Id,
-                        item => item.Status = MediaGenerationStatusCompleted, ct);
-                    await SetProgramRunStatusAsync(programRootId, runId,
-                        MediaGenerationStatusCompleted, false, ct: ct);
-                    return ReadProgramRun(programRootId, runId).Item2.Clone();
-                }
-                if (block.Kind == "decision")
-                {
-                    await ExecuteProgramRunAiDecisionAsync(programRootId, currentProgram,
-                        frozen, run, block, ct);
-                    run = ReadProgramRun(programRootId, runId).Item2;
-                    state = RunBlock(run, run.CurrentBlockId);
-                    // A decision or execution block that did not complete leaves the run where it
-                    // is for a person or a later retry. Completed blocks have already moved the
-                    // current block themselves.
-                    if (state.Status != MediaGenerationStatusCompleted)
-                        break;
-                    continue;
-                }
-                if (block.Kind == "execution")
-                {
-                    await TaskBusinessProgramExecutionRuntime.RunAsync(this, programRootId, currentProgram,
-                        frozen, run, block, ct);
-                    run = ReadProgramRun(programRootId, runId).Item2;
-                    state = RunBlock(run, run.CurrentBlockId);
-                    if (state.Status != MediaGenerationStatusCompleted)
-                        break;
-                    continue;
-                }
-                if (block.Kind == "repeat")
-                {
-                    await RunProgramRunRepeatCyclesAsync(programRootId, currentProgram,
-                        frozen, runId, block, run.Input, ct);
-                    run = ReadProgramRun(programRootId, runId).Item2;
-                    state = RunBlock(run, run.CurrentBlockId);
-                    // These statuses stop advancing. Anything else, including a "failed" status
-                    // copied from an occurrence, moves on to the single output below.
-                    if (state.Status is "interrupted" or "waiting-confirmation"
-                        or "waiting-input" or "waiting-work-order" or "waiting-decision" or "budget-exhausted")
-                        break;
-                    var next = RequireOneOutput(frozen, block.Id, false).TargetBlockId;
-                    await SetProgramRunStatusAsync(programRootId, runId,
-                        MediaGenerationStatusCompleted, blockId: next, ct: ct);
-                    continue;
-                }
-                // Processor blocks whose recorded result asks for a pause stop the run before
-                // their output is required.
-                if (ProgramRunProcessorPauses(block.Kind, state.Result))
-                    break;
-                var output = RequireOneOutput(frozen, block.Id, false);
-                if (TaskBusinessProgramBlock.EvidenceModes.Contains(block.Kind))
-                {
-                    var interruption = await ProgramRunStoppedForReviewAsync(programRootId,
-                        runId, block.Id, ct);
-                    if (interruption.Status == "interrupted")
-                    {
-                        await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, item =>
-                        {
-                            item.Status = "interrupted";
-                            item.Error = interruption.Reason;
-                        }, ct);
-                        break;
-                    }
-                    if (block.Kind == "eval")
-                    {
-                        (string Result, string Error, Guid SubmissionId) selected;
-                        try
-                        {
-                            // An InvalidOperationException from best-of selection fails both the
-                            // block and the run. Only a message with the known review wording
-                            // offers the "__review__" option; any other message is recorded as a
-                            // blocker instead.
-                            selected = await SelectTaskBusinessProgramBestOfAsync(
-                                programRootId, runId, block.Id, ct);
-                        }
-                        catch (InvalidOperationException ex)
-                        {
-                            var withheld = "Best-of cannot safely compare any child result";
-                            var message = ex.Message.StartsWith(withheld, StringComparison.Ordinal)
-                                && ex.Message.Contains("requires your review before selecting", StringComparison.Ordinal)
-                                ? ex.Message : "";
-                            await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, item =>
-                            {
-                                item.Status = "failed";
-                                item.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 4000);
-                                if (message.Length != 0)
-                                    item.DecisionOptionIds = new() { "__review__" };
-                                else
-                                    item.Blockers = new() { TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 500) };
-                            }, ct);
-                            await SetProgramRunStatusAsync(programRootId, runId, "failed", false, ct: ct);
-                            break;
-                        }
-                        await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, item =>
-                        {
-                            item.Result = selected.Result;
-                            item.Error = selected.Error;
-                            item.SelectedSubmissionId = selected.SubmissionId;
-                            // The chosen next step is the block's single output, recorded as the
-                            // decision option.
-                            item.DecisionOptionIds = new() { output.TargetBlockId };
-                        }, ct);
-                    }
-                }
-                var outcome = await EvaluateLocalProgramRunOutcomeAsync(
-                    programRootId, currentProgram, frozen, runId, block, state, ct);
-                if (outcome.Status == "interrupted")
-                {
-                    await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, item =>
-                    {
-                        item.Status = "interrupted";
-                        item.Error = outcome.Error;
-                    }, ct);
-                    await SetProgramRunStatusAsync(programRootId, runId, "interrupted", false, ct: ct);
-                    break;
-                }
-                // Any outcome other than completed or interrupted pauses for a manual decision
-                // instead of failing.
-                if (outcome.Status != MediaGenerationStatusCompleted)
-                {
-                    await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, item =>
-                        item.Status = "waiting-decision", ct);
-                    break;
-                }
-                await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, item =>
-                    item.Status = MediaGenerationStatusCompleted, ct);
-                await SetProgramRunStatusAsync(programRootId, runId, MediaGenerationStatusCompleted,
-                    blockId: output.TargetBlockId, ct: ct);
-            }
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            // On an unexpected failure, the state is read fresh so the best-of choice reflects
-            // what was saved before the exception. If best-of yields nothing, the latest state
-            // entry for the active block keeps its selected submission, but only when that
-            // submission has exactly one accepted canvas HTML execution.
-            var latest = ReadProgramRun(programRootId, runId).Item2;
-            var (chosenSubmissionId, _, _) = TaskBusinessProgramRuntimePolicy.EvaluateBestOfChildren(
-                latest,
-                ProgramRunProgram(ReadProgramRun(programRootId, runId).Item1, latest),
-                latest.CurrentBlockId);
-            if (chosenSubmissionId == Guid.Empty)
-            {
-                var active = latest.CurrentBlockId;
-                for (var index = latest.Blocks.Count - 1; index >= 0; index--)
-                {
-                    if (latest.Blocks[index].BlockId != active) continue;
-                    var candidate = latest.Blocks[index].SelectedSubmissionId;
-                    if (candidate != Guid.Empty
-                        && TaskBusinessProgramRuntimePolicy.AcceptedCanvasHtmlExecutions(
-                            latest, candidate).Count == 1)
-                        chosenSubmissionId = candidate;
-                    break;
-                }
-            }
-            // The failure is written against the current block id captured when this call started,
-            // using CancellationToken.None so it is persisted even on a cancelled token.
-            await UpdateProgramRunBlockAsync(programRootId, runId, run.CurrentBlockId, item =>
-            {
-                item.Status = "failed";
-                item.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 4000);
-                item.SelectedSubmissionId = chosenSubmissionId;
-            }, CancellationToken.None);
-            await SetProgramRunStatusAsync(programRootId, runId, "failed", false, ct: CancellationToken.None);
-        }
-        finally
-        {
-            // The cancellation source entry for this run is removed on every exit, including
-            // rethrown cancellation.
-            _programRunCancellationSources.TryRemove(runId, out _);
-        }
-        return ReadProgramRun(programRootId, runId).Item2.Clone();
-    }
+    private Task<TaskBusinessProgramRun> AdvanceTaskBusinessProgramRunCoreAsync(
+        Guid programRootId, Guid runId, CancellationToken ct = default) =>
+        AdvanceProgramRunCoreAsync(programRootId, runId, ct);
 
     /// <summary>
     /// Picks one saved choice, either through Jev or through a Codex judgment. Missing
@@ -536,7 +349,7 @@ Return only the required JSON object.
             await UpdateProgramRunBlockAsync(programRootId, run.Id, block.Id, item =>
             {
                 item.Status = "waiting-decision";
-                item.Blockers = new() { "Submitted work and your saved criteria are ready, but autonomous judgment is unavailable. Review the evidence and choose the next step." };
+                item.Error = "Submitted work and your saved criteria are ready, but autonomous judgment is unavailable. Review the evidence and choose the next step.";
             }, ct);
             return;
         }
@@ -547,7 +360,7 @@ Return only the required JSON object.
             // characters, at most 24 entries in stored order.
             var evidence = string.Join("\n", run.Blocks
                 .Where(item => item.Status == MediaGenerationStatusCompleted && !string.IsNullOrWhiteSpace(item.Result))
-                .Select(item => "- " + BlockFor(frozen, item.BlockId).Title + ": "
+                .Select(item => "- " + frozen.Blocks.Single(b => b.Id == item.BlockId).Title + ": "
                     + TaskBusinessProgramRuntimePolicy.Clip(item.Result, 500)).Take(24));
             if (string.IsNullOrWhiteSpace(evidence)) evidence = "- No completed upstream evidence was recorded.";
             string choiceId;
@@ -697,14 +510,14 @@ Return only the required JSON object.
             await UpdateProgramRunBlockAsync(programRootId, run.Id, block.Id, item =>
             {
                 item.OccurrenceIds.Add(occurrence.Id);
-                item.DecisionOptionIds.Add(choiceId);
+                item.ChoiceId = choiceId;
                 item.Result = reason;
                 item.Status = MediaGenerationStatusCompleted;
             }, ct);
         }
         finally
         {
-            await SettleProgramRunRequestBudgetAsync(programRootId, run.Id, block.Id, Guid.Empty, reservation);
+            await SettleProgramRunRequestBudgetAsync(programRootId, run.Id, block.Id, Guid.Empty, reservation, CancellationToken.None);
         }
     }
 }

@@ -36,8 +36,7 @@ public partial class MindMapStateService
                 failedReportId,
                 gate.Inputs.Directory,
                 ct,
-                acceptFreshRecheckApproval: false,
-                useReviewedNativeSeal: true);
+                failedForRepair: true);
         }
         catch
         {
@@ -119,10 +118,10 @@ Verified failed browser observations (DATA):
                 gate.View.MaxRequests,
                 gate.View.Minutes,
                 ct,
-                continuationSource: gate.View.SourceRootId,
-                targetRoot: gate.View.TargetRootId);
+                sourcePrototypeId: gate.View.SourceRootId,
+                reservedRootId: gate.View.TargetRootId);
             // Guid.Empty here means no Task was started, and it is handled below as "not-started".
-            repairRoot = await StartCanvasBusinessProductionAsync(repair.Token, ct, allowMissingInci: true);
+            repairRoot = await StartCanvasBusinessProductionAsync(repair.Token, ct);
         }
         catch
         {
@@ -322,7 +321,7 @@ Verified failed browser observations (DATA):
         if (saved is null) return null;
         var production = CanvasBusinessProductionPolicy.Read(source);
         var verified = await ReadVerifiedBrowserEvidenceAsync(
-            source.Id, saved.StepId, saved.Id, production.Directory, ct, acceptFreshRecheckApproval: false, useReviewedNativeSeal: true);
+            source.Id, saved.StepId, saved.Id, production.Directory, ct, anyObservedStatus: true);
         // Only the latest reviewed report is used, bounded to 12000 characters with its limits
         // stated beside the data.
         var bounded = CanvasBusinessPolicy.Text(CanvasBusinessPolicy.Serialize(new
@@ -372,7 +371,7 @@ Verified failed browser observations (DATA):
     private string PrototypeContinuationStamp(NodeModel root) => CanvasBusinessPolicy.Hash(
         OutputRevisionGraphStamp(root.Id) + "\n" +
         root.Metadata.GetValueOrDefault("CanvasBusinessProductionV1") + "\n" +
-        ReadBusinessResultSnapshot(root).Stamp);
+        ReadBusinessResultSnapshot(root).ResultHash);
 
     public bool CanContinueBusinessPrototype(Guid rootId, Guid candidateId)
     {

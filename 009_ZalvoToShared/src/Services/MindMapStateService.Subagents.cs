@@ -32,16 +32,13 @@ public partial class MindMapStateService
         var root = TaskRootFor(node);
         var board = owner.Board;
         var workspace = owner.ProductionWorkspace!;
-        // The hash covers instruction, inputs, objective and context, but context files with the
-        // baseline-evidence prefix are left out, so changes to them alone do not discard a saved
-        // plan.
+        // The hash covers instruction, inputs, objective and context, so a change to any of them
+        // discards a saved plan.
         var inputHash = CanvasImageBatchPolicy.Hash(JsonSerializer.Serialize(new
         {
             instruction, source = inputs,
             objective = owner.Objective,
-            context = context.Where(source =>
-                !source.FileName.StartsWith(BaselineEvidence.Prefix, StringComparison.Ordinal))
-                       .ToArray()
+            context = context.ToArray()
         }, ProductionSpacePolicy.Json));
         var original = node.Clone();
         var referenceStamp = OutputRevisionReferenceStamp(root);
@@ -61,6 +58,10 @@ public partial class MindMapStateService
         // Serialises checkpoint saves from sub-agents that run at the same time; it is disposed in
         // the finally block.
         SemaphoreSlim saveGate = new(1, 1);
+        var session = new TaskSubagentSession { request = new() { service = this, node = node, instruction = instruction, prompt = prompt, ct = ct },
+            root = root, inputHash = inputHash, decisionContext = decisionContext, workspace = workspace, board = board, saveGate = saveGate };
+        session.run = new TaskSubagentRun { session = session, token = ct };
+        Task SaveSubagentCheckpointAsync(TaskSubagentState saved, CancellationToken t) { session.state = saved; return session.PersistAsync(t); }
 
         try
         {
@@ -69,7 +70,7 @@ public partial class MindMapStateService
                 // Further expansion is offered only while the root has fewer than two generated
                 // children directly under it, so nesting stays bounded.
                 var canExpand = GetCanvasTaskGeneratedChildNodes(root)
-                    .Count(child => IsBusinessAutomationGeneratedTaskChild(child) && child.Parent == root.Id) < 2;
+                    .Count(child => IsBusinessAutomationGeneratedTaskChild(child) && child.ParentId == root) < 2;
                 // A fresh scope per planning call ties the parsed plan to this request's
                 // directions.
                 var directionScope = Guid.NewGuid().ToString("N");
@@ -81,50 +82,15 @@ public partial class MindMapStateService
                 // step result and nothing is created.
                 if (!parsed.HasValue) return planResult;
 
-                // All graph nodes, staged runs and plan metadata are created in one board-owner
-                // mutation. If ownership is lost, the run is cancelled rather than leaving a
-                // half-built plan.
+                // The plan state is written to the step in one board-owner mutation, within the
+                // bounded team allocation. If ownership is lost, the run is cancelled rather than
+                // leaving a half-written plan.
                 if (!TryExecuteBoardOwnerMutation(board, () =>
-                {
-                    var plan = parsed.Value;
-                    var review = Guid.Parse(TaskGraphCreator.Create(root, plan.Agents.Select(agent => new CanvasTaskOption(
-                        string.IsNullOrWhiteSpace(agent.Title) ? TaskSubagents.Label(agent.Direction) : agent.Title,
-                        agent.Direction, "", agent.Kind == "media" ? DeliverableProfiles.VisualAudio : DeliverableProfiles.Text)), workspace,
-                        plan.Agents.Select(agent => (string?)agent.Id).ToArray(),
-                        plan.Agents.Select(agent => (string?)agent.Parent).ToArray(),
-                        TaskSubagents.TargetRoles(plan.Agents),
-                        revisionDependencies: plan.Agents.Select(agent => agent.Dependencies.Concat(
-                            plan.Agents.Where(other => other.JoinChild == agent.Id).Select(other => other.Id)).Distinct(StringComparer.Ordinal).ToArray()).ToArray(),
-                        liveParents: plan.Agents.Select(agent => agent.JoinParent).ToArray())[0]);
-                    var graph = Guid.Parse(TaskLineageStore.GraphFor(board, root.Id)!.Single().id);
-                    ApplyCanvasThemeToNodeAppearance(GetNodeModelUnsafe(graph), root.Appearance);
-                    var index = TaskLineageStore.Read<TaskScopedRecord>(board);
-                    foreach (var created in TaskLineageStore.GraphFor(board, root.Id)!
-                        .Where(entry => entry.nodeId != graph))
-                    {
-                        var child = GetNodeModelUnsafe(Guid.Parse(created.nodeId));
-                        var planned = plan.Agents.First(agent => agent.Id == created.nodeId);
-                        TaskStagedRun.Create(child, ResolvedJobScope(new(planned.Kind), workspace), board,
-                            new ProductionOutputContract("manual-unschemaed-description", 1, TaskProduction.ProducerFor(planned.Kind, "text"), "Description"),
-                            index, parser: "unschemaed-manual-description");
-                        SetCanvasTaskGeneratedChildState(created.nodeId, true, ChildState.Planned);
-                        var dependencies = planned.JoinChild == null ? planned.Dependencies :
-                            planned.Dependencies.Concat([planned.JoinChild]).Distinct(StringComparer.Ordinal).ToArray();
-                        var planStep = BusinessAutomationLoopIdentity.Create(
-                            BusinessAutomationStepControl.UnschemaedStepFingerprint, "mind-map-manual", "Manual planning step",
-                            "Planning owner", "Manual subtask plan", "custom", dependencies, "markdown",
-                            TaskLineageStore.GraphFor(board, root.Id)!.Single().graphToken);
-                        BusinessAutomationStepControl.SeparateSavedRun(child, planStep, workspace, plan.Summary);
-                    }
-                    UpsertNodeById(node.Id, child =>
-                    {
-                        child.Metadata["TaskPlanReview"] = "ready";
-                        child.Metadata[TaskSubagents.Key] = TaskSubagents.Create(owner.Objective, inputHash, plan).State;
-                    });
-                })) throw new OperationCanceledException(ct);
+                    new TaskSubagentPlanCommit { canExpand = canExpand, plan = parsed, run = session.run }.Apply()))
+                    throw new OperationCanceledException(ct);
                 // The state is re-read from node metadata, so the first checkpoint matches exactly
                 // what was stored on the canvas.
-                await SaveSubagentCheckpointAsync(state = TaskSubagents.Read(GetNodeClone(node.Id)?.Metadata.GetValueOrDefault(TaskSubagents.Key), root, node.Id)!, ct);
+                await SaveSubagentCheckpointAsync(state = TaskSubagents.Read(GetNodeClone(node.Id)?.Metadata.GetValueOrDefault(TaskSubagents.StateKey), root, node.Id)!, ct);
             }
             else
             {
@@ -172,11 +138,10 @@ public partial class MindMapStateService
             ReplaceNodeSnapshotWithoutUndo(approved, false, true, true);
             using var owned = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var token = owned.Token;
+            session.owned = owned; session.run.token = token;
 
             // Only top-level agents are passed in; nested agents are expected to run beneath them.
-            await ExecuteTaskAgentsAsync(state.Agents.Where(a => a.Parent.Length == 0).ToArray(),
-                async agent => await ExecuteSubagentAsync(state!, agent, workspace, token, saveGate),
-                workspace);
+            await session.pumpAsync(state.Agents.Where(a => a.Parent.Length == 0).ToArray());
 
             // The coordinator runs only when every agent has completed; otherwise the failed phase
             // is saved and completed files stay available.
@@ -189,13 +154,10 @@ public partial class MindMapStateService
             state.Phase = "combining"; await SaveSubagentCheckpointAsync(state, token);
             // The coordinator reuses the node's own id and receives each top-level agent's title
             // and result after the goal.
-            var result = await ExecuteSubagentAsync(state, new TaskSubagent
-            {
-                Id = node.Id.ToString("N"), Title = "Coordinator", TargetNodeId = node.Id,
-                OutputPath = "", Prompt = node.Prompt ?? "Combine outputs",
-                Direction = "Deliver the parent's full requested result from these actual specialist outputs. Do not invent checks or external work.\nGoal:\n" +
-                    instruction + "\n" + string.Join("\n\n", state.Agents.Where(a => a.Parent.Length == 0).Select(a => a.Title + "\n" + a.Result))
-            }, workspace, token, saveGate);
+            var result = await session.runSubagentAsync(node.Id, "Coordinator", node.Prompt ?? "Combine outputs",
+                "Deliver the parent's full requested result from these actual specialist outputs. Do not invent checks or external work.\nGoal:\n" +
+                    instruction + "\n" + string.Join("\n\n", state.Agents.Where(a => a.Parent.Length == 0).Select(a => a.Title + "\n" + a.Result)),
+                "", false);
             var final2 = result;
             state.Result = final2; state.Phase = MediaGenerationStatusCompleted;
             await SaveSubagentCheckpointAsync(state, token);

@@ -98,16 +98,16 @@ public sealed partial class MindMapStateService
                     || source.Status != "completed")
                 {
                     throw new InvalidOperationException(
-                        $"A directed business Task cannot start before every upstream result is available: {source?.Title ?? edge.FromId.ToString("D")}.");
+                        $"A directed business Task cannot start before every upstream result is available: {(source is null ? null : definitions.GetValueOrDefault(source.BlockId)?.Title) ?? edge.FromId.ToString("D")}.");
                 }
                 // Take the newest completed occurrence of the upstream block from this run and the
                 // current program revision; older revisions or failed retries are never handed on.
                 TaskBusinessProgramOccurrence occurrence = runtime.Occurrences
-                    .Where(item => item.RunId == runId && item.BlockId == source.BlockId
+                    .Where(item => item.ProgramRunId == runId && item.BlockId == source.BlockId
                         && item.ProgramRevision == runtime.ProgramRevision && item.Status == "completed")
                     .OrderByDescending(item => item.Sequence)
                     .FirstOrDefault()
-                    ?? throw new InvalidOperationException($"A completed result is missing for upstream Task: {source.Title}.");
+                    ?? throw new InvalidOperationException($"A completed result is missing for upstream Task: {definitions.GetValueOrDefault(source.BlockId)?.Title}.");
                 sources.TryAdd(occurrence.Id, occurrence);
                 // Recurse so the handoff carries the whole upstream chain, not only direct
                 // parents; sources keyed by occurrence id drop duplicates.
@@ -125,7 +125,7 @@ public sealed partial class MindMapStateService
         {
             repeatRule = parentBlock.Repeat?.NextInput ?? "";
             if (runtime.Occurrences
-                .Where(item => item.RunId == runId && item.BlockId == parent.BlockId
+                .Where(item => item.ProgramRunId == runId && item.BlockId == parent.BlockId
                     && item.ProgramRevision == runtime.ProgramRevision && item.Status == "completed")
                 .OrderByDescending(item => item.Sequence)
                 .FirstOrDefault() is { } priorRepeat)

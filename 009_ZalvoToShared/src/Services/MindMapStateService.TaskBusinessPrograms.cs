@@ -67,19 +67,14 @@ public partial class MindMapStateService
             // occurrence pointing at its Canvas Task.
             occurrence = await UpdateTaskBusinessProgramOccurrenceAsync(programRootId, occurrence.Id, current =>
             {
-                current.CanvasTaskRootId = occurrenceRootId;
-                current.CanvasTaskSessionId = program.SessionId;
-                current.CanvasTaskBoardId = program.BoardId;
+                current.TaskRootId = occurrenceRootId;
                 return current;
             }, ct);
             var objective = occurrenceRoot.Response;
             var launch = await RunOwnedCanvasTaskAsync<CanvasTaskLaunchResult>(
                 occurrenceRootId,
                 ct,
-                runtimeCt => CanvasTaskRuntime.Run(new(
-                    occurrenceRootId, objective, RootNodeRole: "root",
-                    LeadMode: Core.Models.LeadMode.Auto, LeadTraits: Array.Empty<Guid>())),
-                traceLaunch: true);
+                runtimeCt => ConfigureAndRunCanvasTaskAsync(occurrenceRootId, objective, Array.Empty<Guid>(), runtimeCt, false, false, false));
             var snapshot = GetCanvasTaskPanelSnapshot(occurrenceRootId);
             // Known panel statuses pass through unchanged. Any other status, or a missing
             // snapshot, becomes "failed" only when the launch reports failed nodes, and otherwise
@@ -96,21 +91,22 @@ public partial class MindMapStateService
             var rootAfter = GetNodeClone(occurrenceRootId);
             // Uses CancellationToken.None so the final status is still written after the caller's
             // token fires.
-            occurrence = await UpdateTaskBusinessProgramOccurrenceAsync(programRootId, occurrence.Id, current => current.Complete(
-                finalStatus,
-                CanvasTaskRuntime.BuildCompletionMessage(
-                    launch?.ProcessedNodeCount ?? 0, launch?.FailedNodeCount ?? 0,
-                    launch?.CancelledNodeCount ?? 0, launch?.ProducedArtifactCount ?? 0,
-                    interruptedRemainingNodes: finalStatus == "cancelled"
-                        && launch?.Cancelled == true)
+            var rootError = rootAfter?.Metadata.GetValueOrDefault("AutomationLastRunError");
+            occurrence = await UpdateTaskBusinessProgramOccurrenceAsync(programRootId, occurrence.Id, current =>
+            {
+                current.Status = finalStatus;
+                current.Result = TaskBusinessProgramRuntimePolicy.Clip(
+                    $"{launch?.CompletedNodeCount ?? 0} of {launch?.GeneratedNodeCount ?? 0} steps completed."
+                    + (launch?.CancelledNodeCount > 0 ? $" {launch.CancelledNodeCount} step(s) stopped before completion." : "")
                     + (launch?.FailedNodeCount > 0 ? $" {launch.FailedNodeCount} node failed." : "")
-                    + (rootAfter is { IsError: true, LastError: { Length: > 0 } }
-                        ? $" Root failure: {TaskBusinessProgramRuntimePolicy.Clip(rootAfter.LastError, 2000)}"
-                        : ""),
-                (snapshot?.Status == "completed" || finalStatus == "completed")
+                    + (rootError is { Length: > 0 } ? $" Root failure: {TaskBusinessProgramRuntimePolicy.Clip(rootError, 2000)}" : ""), 12000);
+                current.Error = (snapshot?.Status == "completed" || finalStatus == "completed")
                     ? ""
-                    : $"{snapshot?.StatusText ?? rootAfter?.LastError ?? "The linked Canvas Task did not complete successfully."} "
-                      + $"Canvas Task {occurrenceRootId:D}"), CancellationToken.None);
+                    : TaskBusinessProgramRuntimePolicy.Clip($"{snapshot?.StatusLabel ?? rootError ?? "The linked Canvas Task did not complete successfully."} "
+                      + $"Canvas Task {occurrenceRootId:D}", 2000);
+                current.FinishedAt = DateTimeOffset.UtcNow;
+                return current;
+            }, CancellationToken.None);
             // Also uncancellable, so the saved completion reaches the shared board.
             await FlushTaskBusinessProgramAsync(programRootId, CancellationToken.None);
             return occurrence;

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text;
+using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Models;
@@ -48,7 +49,7 @@ Selected context:
 {{FormatBusinessAutomationContextSources(sources)}}
 """, _bridgeService,
 new CodexSdkTaskRunOptions(cwd, choice.Model, choice.Effort, null, "analyze", "staged-node-plan", "read_only", "never", false, "disabled",
-"""{"type":"object","properties":{"supported":{"type":"boolean"},"summary":{"type":"string"},"inputs":{"type":"array","items":{"type":"string"}},"outputs":{"type":"array","items":{"type":"string"}},"code":{"type":"string"}},"required":["supported","summary","inputs","outputs","code"],"additionalProperties":false}"""), ct, owner.ScopedBridge.RunAsync);
+"""{"type":"object","properties":{"supported":{"type":"boolean"},"summary":{"type":"string"},"inputs":{"type":"array","items":{"type":"string"}},"outputs":{"type":"array","items":{"type":"string"}},"code":{"type":"string"}},"required":["supported","summary","inputs","outputs","code"],"additionalProperties":false}"""), ct, owner.ScopedBridge.RunCodexThreadAsync);
         // Re-checked after every await, since the run may have been cancelled or replaced while
         // the model was working.
         EnsureCanvasTaskRunCurrent(ct);

@@ -11,6 +11,28 @@ public static class TaskAgentRevision
     public const string ApprovalPrefix = "agent-change-";
     public const int VersionLimit = 8;
 
+    /// <summary>
+    /// What a change to one specialist's document reaches: that specialist, every specialist that
+    /// runs after it (directly or through others) and each group above them, which recombines its
+    /// parts. RebuildInputs lists those groups.
+    /// </summary>
+    public static TaskAgentChangeImpact Impact(TaskSubagentState team, string key)
+    {
+        if (!team.Agents.Any(a => a.Key == key)) throw new InvalidOperationException("The specialist is not part of this team.");
+        var keys = new List<string> { key };
+        var groups = new List<string>();
+        for (var i = 0; i < keys.Count; i++)
+        {
+            var current = team.Agents.Single(a => a.Key == keys[i]);
+            foreach (var next in team.Agents.Where(a => a.After.Contains(current.Key) || a.Key == current.Parent).Where(a => !keys.Contains(a.Key)))
+            {
+                keys.Add(next.Key);
+                if (next.Key == current.Parent) groups.Add(next.Key);
+            }
+        }
+        return new TaskAgentChangeImpact(keys, groups);
+    }
+
     public static TaskProducedFile File(TaskSubagentState team, TaskSubagent agent)
     {
         return new(agent.Id.ToString("N"), team.RootId, team.StepId, Guid.Empty, "document",

@@ -46,7 +46,7 @@ public sealed class TaskCompletionState{
     public DateTimeOffset? Deadline{get;set;}
     public int Revision{get;set;}
 }
-public static class TaskCompletion{
+public static partial class TaskCompletion{
     public const string Key="TaskCompletionChecksV1", ConsentKey="TaskLocalRepairConsentV1", Checkpoint="completion-checks.json";
     // Repairs are bounded locally: 2 repair rounds can add at most 4 Codex calls.
     // This is a non-financial invocation and time bound, not a dollar-price guarantee.

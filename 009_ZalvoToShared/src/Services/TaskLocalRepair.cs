@@ -7,7 +7,7 @@ using ZalvoTo.Core.Interfaces;
 
 namespace ZalvoTo.Shared.Services;
 
-internal static class TaskLocalRepair
+internal static partial class TaskLocalRepair
 {
     public const string Key = "TaskLocalRepairV1";
     public const string StepKey = "TaskLocalRepairStepV1";

@@ -33,6 +33,13 @@ public static class TaskOutputRevision
     public static bool IsDocumentKind(string kind)
         => kind is "analyze" or "summarize" or "create" or "research" or "decision" or "output";
 
+    /// <summary>Execute, validate and revise steps change the Task's local website files.</summary>
+    public static bool IsSandboxedWebsiteStep(MindMapStateService.CanvasTaskPanelStep step)
+        => step.Kind is "execute" or "validate" or "revise";
+
+    public static TaskOutputRevisionStep ToSupportedStep(MindMapStateService.CanvasTaskPanelStep step)
+        => new(step.Id, step.Title, step.Kind, IsSandboxedWebsiteStep(step));
+
     /// <summary>The selected Task and every Task downstream of it.</summary>
     public static IReadOnlySet<Guid> Descendants(
         Guid start, IReadOnlyList<MindMapStateService.CanvasTaskPanelStep> steps)

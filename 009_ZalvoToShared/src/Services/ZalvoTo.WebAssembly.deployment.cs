@@ -402,8 +402,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             // raised as a cancellation rather than an error.
             if (!TryExecuteBoardOwnerMutation(board, () =>
             {
-                Nodes.Add(root);
-                CanvasController.AddNode(root);
+                if (GetNodeLocked(root.Id) is null) AddNodeLocked(root); else ReplaceNodeLocked(root);
             }))
             {
                     throw new OperationCanceledException(
@@ -414,37 +413,18 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             // node even if the run is interrupted.
             occurrence = await UpdateTaskBusinessProgramOccurrenceAsync(programRootId, occurrence.Id, current =>
             {
-                current.OutputId = occurrenceRootId;
+                current.TaskRootId = occurrenceRootId;
                 return current;
             }, ct);
             await FlushTaskBusinessProgramAsync(programRootId, ct);
             var launch = await RunOwnedCanvasTaskAsync(occurrenceRootId, ct, async cancellationToken =>
             {
-                if (dispatch is not null)
-                {
-                    var client = _serviceProvider.GetRequiredService<GatewayAIClient>();
-                    await client.AssignCanvasTaskAsync(
-                        root,
-                        dispatch.Objective,
-                        (value, token) => ResolveAITaskCompletionAsync(programRootId, programId, block, value, token),
-                        cancellationToken);
-                    // The completion callback may replace the node. Re-check the
-                    // node's generation before saving so a race fails closed.
-                    if (dispatch.OperationId != Guid.Empty)
-                    {
-                        var current = GetNodeClone(occurrenceRootId) ?? root;
-                        if (current.ExecutionGeneration != root.ExecutionGeneration)
-                        {
-                            throw new CanvasBusinessCommandFailureException(
-                                "The Canvas Operation is stale after its target changed.",
-                                TaskBusinessProgramCommandResult.Stale(
-                                    $"The Canvas Task changed from generation {root.ExecutionGeneration} to {current.ExecutionGeneration}."));
-                        }
-                    }
-                    return await SaveCanvasSubTaskAsync(occurrenceRootId);
-                }
-                return await RunCanvasTaskTreeAsync(occurrenceRootId, objective, ct: cancellationToken);
-            }, null, preserveTerminalHold: true);
+                // A Canvas business assignment runs with the sources of its reviewed seed.
+                if (dispatch is not null) ValidateCanvasBusinessDispatchInputs(dispatch);
+                return await ConfigureAndRunCanvasTaskAsync(occurrenceRootId, objective,
+                    dispatch?.Seed?.Sources.Select(source => source.Id).ToArray() ?? [], cancellationToken, false, false, false,
+                    new TaskRequestLimits(requestReservation, PrototypeAutoRepairMinutes));
+            }, null);
             var snapshot = GetCanvasTaskPanelSnapshot(occurrenceRootId);
             // Any snapshot status other than completed, partial or cancelled, including a missing
             // snapshot, becomes failed when the launch reports failed nodes and partial otherwise.
@@ -460,15 +440,15 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             // cancelled during the task.
             occurrence = await UpdateTaskBusinessProgramOccurrenceAsync(programRootId, occurrence.Id, current =>
             {
-                current.OutputId = occurrenceRootId;
+                current.TaskRootId = occurrenceRootId;
                 current.Result = after?.Response ?? "";
                 // Error prefers the failure detail, then the summary, then the node response when
                 // the node is in error.
-                current.Error = snapshot?.FailureDetail is { Length: > 0 } failure
+                current.Error = after?.Metadata.GetValueOrDefault("AutomationLastRunError") is { Length: > 0 } failure
                     ? failure
-                    : snapshot?.Summary is { Length: > 0 } summary
+                    : snapshot?.Result is { Length: > 0 } summary
                         ? summary
-                        : after?.IsError == true
+                        : after is not null && CanvasTaskOutcomePolicy.State(after) == MediaGenerationStatusFailed
                             ? after.Response
                             : "";
                 current.Status = status;
@@ -488,8 +468,8 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             {
                 await TryFinishTaskBusinessProgramOccurrenceAsync(
                     programRootId, occurrence.Id, "cancelled",
-                    error: "The business occurrence was stopped before completion.",
-                    cancellationToken: CancellationToken.None);
+                    result: "", error: "The business occurrence was stopped before completion.",
+                    ct: CancellationToken.None);
             }
             throw;
         }
@@ -499,8 +479,8 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             {
                 await TryFinishTaskBusinessProgramOccurrenceAsync(
                     programRootId, occurrence.Id, MediaGenerationStatusFailed,
-                    error: "The Program Run work occurrence did not complete.",
-                    cancellationToken: CancellationToken.None);
+                    result: "", error: "The Program Run work occurrence did not complete.",
+                    ct: CancellationToken.None);
             }
             throw;
         }

@@ -160,7 +160,7 @@ public sealed class AgentCommandPlannerService
         return plan;
     }
 
-    private static AgentRole ResolveRequestedRole(
+    internal static AgentRole ResolveRequestedRole(
         string objective,
         AgentCommandMode mode,
         AgentRole currentRole)
