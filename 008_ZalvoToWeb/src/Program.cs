@@ -13,6 +13,8 @@ using ZalvoTo.Shared.Services;
 using ZalvoTo.Web.Services;
 
 var builder = WebAssemblyHostBuilder.CreateDefault(args);
+builder.RootComponents.Add<ZalvoTo.Web.App>("#app");
+builder.RootComponents.Add<Microsoft.AspNetCore.Components.Web.HeadOutlet>("head::after");
 WebAppServices.Add(builder.Services, builder.Configuration, builder.HostEnvironment.BaseAddress);
 
 await builder.Build().RunAsync();
@@ -75,6 +77,7 @@ public static class WebAppServices
             services.AddScoped<IStorageService>(sp => sp.GetRequiredService<CloudStorageService>());
             services.AddScoped<IRemoteFleetRegistryService, SupabaseRemoteFleetRegistryService>();
         }
+        services.AddSingleton<IAppEnvironment, WebAppEnvironment>();
         services.AddScoped<IWorkspaceService, WebWorkspaceService>();
         services.AddScoped<IWindowService, WebWindowService>();
 
@@ -134,6 +137,13 @@ public static class WebAppServices
         services.AddScoped<ZalvoTo.Shared.Services.AgentCommands.AgentCommandService>();
         services.AddScoped<ZalvoTo.Shared.Services.AgentCommands.AgentCommandPlannerService>();
         services.AddScoped<PlanMasterStateService>();
+        services.AddScoped<MindMapStateService>();
+        services.AddScoped<ExecutionObservatory>();
+        services.AddScoped<AgentFleetService>();
+        services.AddScoped<ZalvoTo.Shared.Services.CompanyCore.CompanyNodeBindingService>();
+        services.AddScoped<IAgentPlugin>(sp => new ZalvoTo.Plugins.PlanMaster.PlanMasterAgentPlugin(
+            sp.GetRequiredService<MindMapStateService>(), sp.GetRequiredService<PlanMasterStateService>()));
+        services.AddScoped<IAgentPlugin, ZalvoTo.Shared.Services.AgentCommands.AgentCommandCanvasAgentPlugin>();
         services.AddScoped<TextChunkService>();
         services.AddScoped<SyncService>();
     }

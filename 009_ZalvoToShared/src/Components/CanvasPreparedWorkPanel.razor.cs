@@ -462,7 +462,7 @@ public class CanvasPreparedWorkPanel : ComponentBase, IDisposable
     /// always current while the component is alive.
     /// </summary>
     private bool ViewCurrent => !_disposed
-        && (Selection is null || Map.IsCanvasBusinessControlsCurrent(Selection));
+        && (Selection is null || Map.IsCanvasOperationViewCurrent(Selection));
 
     private Task OpenTask(Guid id) => ViewCurrent ? OnTaskSelected.InvokeAsync(id) : Task.CompletedTask;
     private Task ExpandBusiness(Guid id) => ViewCurrent ? OnExpandBusiness.InvokeAsync(id) : Task.CompletedTask;

@@ -72,7 +72,7 @@ public class CanvasWorkspaceTools : ComponentBase, IDisposable
             // Both checks run again inside the dispatched callback. The component may have been
             // disposed, or a newer selection may have replaced this one, between the event and the
             // callback.
-            if (_disposed || !Map.IsCanvasBusinessControlsCurrent(selection)) return;
+            if (_disposed || !Map.IsCanvasOperationViewCurrent(selection)) return;
             OpenPrepared();
             // This is set after OpenPrepared, because OpenPrepared clears _businessSelection.
             _businessSelection = selection;

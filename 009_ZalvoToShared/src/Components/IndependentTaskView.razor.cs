@@ -483,7 +483,7 @@ public class IndependentTaskView : ComponentBase, IDisposable
     {
         try
         {
-            _session = await Source.OpenIndependentTaskAsync(RootId, _life.Token);
+            _session = await Source.ResumeIndependentTaskAsync(RootId, _life.Token);
         }
         catch (OperationCanceledException) { }
         catch (Exception exception)

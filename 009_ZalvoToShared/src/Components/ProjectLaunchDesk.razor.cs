@@ -118,7 +118,7 @@ public partial class ProjectLaunchDesk : ComponentBase, IDisposable
     private Task PrepareAsync(string stage) => ActAsync(async () =>
     {
         _draft = null; _reusePaths.Clear();
-        var draft = await MapStateService.PrepareProjectLaunchTaskAsync(RootId, stage, _lifetime.Token);
+        var draft = await MapStateService.PrepareProjectLaunchAsync(RootId, stage, _lifetime.Token);
         // Reuse defaults to every offered file, and repair and request-limit choices reset, so a
         // new draft never inherits options ticked for an earlier stage.
         if (!_disposed) { _draft = draft; _prompt = draft.Prompt; _editing = null; _allowLocalRepairs = false; _limitRequests = false; _reusePaths.Clear(); if (draft.Carryover is not null) SelectAllInputs(draft.Carryover); }

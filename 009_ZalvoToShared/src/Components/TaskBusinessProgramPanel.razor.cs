@@ -1395,7 +1395,7 @@ public class TaskBusinessProgramPanel : ComponentBase
     /// <summary>
     /// Creating copies the current Task steps as design blocks; no run starts.
     /// </summary>
-    private Task CreateAsync() => Run(() => MapStateService.EnsureTaskBusinessProgramAsync(RootId));
+    private Task CreateAsync() => Run(() => MapStateService.EnsureTaskBusinessProgramAsync(RootId, default));
 
     /// <summary>
     /// The default parent is Guid.Empty, which puts the new block at the top level. The null

@@ -67,7 +67,7 @@ public partial class MainLayout
 
             if (nodeIds is not null)
             {
-                searchResults = MapStateService.GetNodeClonesByIds(ParseMindCanvasToolbarSearchIds(nodeIds));
+                searchResults = ParseMindCanvasToolbarSearchIds(nodeIds).Select(MapStateService.GetNodeClone).OfType<NodeModel>().ToList();
                 usedWebWorkerSearch = true;
             }
         }

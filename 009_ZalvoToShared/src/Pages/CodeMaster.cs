@@ -572,6 +572,7 @@ namespace ZalvoTo.Shared.Pages
             await FleetService.SubmitDirectInstructionAsync(
                 new[] { agentId },
                 nextStep.Instruction,
+                null,
                 queueMode: AgentDirectInstructionQueueMode.Next);
 
             lock (executionLock)

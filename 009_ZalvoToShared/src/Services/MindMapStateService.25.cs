@@ -20,6 +20,11 @@ namespace ZalvoTo.Shared.Services;
 
 public partial class MindMapStateService : IMindMapService
 {
+    // Another version of the launch preparation, kept out of the build: it reads an Advanced
+    // review from a task-result list that no piece holds and never registers its draft, so
+    // StartProjectLaunchTaskAsync could not accept it. PrepareProjectLaunchAsync (84.cs) is the
+    // copy that builds.
+#if ADVANCED_REVIEW_LAUNCH_PREPARATION
     public async Task<ProjectLaunchDraft> PrepareProjectLaunchTaskAsync(
         Guid rootId, string stageId, CancellationToken ct = default)
     {
@@ -69,6 +74,7 @@ public partial class MindMapStateService : IMindMapService
                 line.Summary : "Existing review");
         return ProjectLaunchPolicy.Prepare(rootId, review, before, localChanges ?? "", markers, stageId);
     }
+#endif
 
     public async Task<bool> StartProjectLaunchTaskAsync(
         string token, string reviewedPrompt, CancellationToken ct = default,
@@ -444,9 +450,9 @@ public partial class MindMapStateService : IMindMapService
             RecordTaskWorkTrace(node.Id, "start", TaskWorkText("작업 시작", "Job started"),
                 MediaGenerationStatusCompleted);
             RecordTaskWorkTrace(node.Id, "prepare", TaskWorkText("입력과 선행 결과 준비", "Preparing inputs and prerequisites"),
-                MediaGenerationStatusCompleted, ParentStageId: "start");
+                MediaGenerationStatusCompleted, parentId: "start");
             RecordTaskWorkTrace(node.Id, "provider", TaskWorkText("AI 요청 처리", "Processing the AI request"),
-                "running", ParentStageId: "prepare");
+                "running", parentId: "prepare");
         }
         try
         {
@@ -455,14 +461,14 @@ public partial class MindMapStateService : IMindMapService
                 codexNetworkAccessEnabled, codexWebSearchMode);
             if (node is not null)
                 RecordTaskWorkTrace(node.Id, "provider", TaskWorkText("AI 요청 처리", "Processing the AI request"),
-                    MediaGenerationStatusCompleted, ParentStageId: "prepare");
+                    MediaGenerationStatusCompleted, parentId: "prepare");
             return result;
         }
         catch
         {
             if (node is not null)
                 RecordTaskWorkTrace(node.Id, "provider", TaskWorkText("AI 요청 처리", "Processing the AI request"),
-                    MediaGenerationStatusFailed, ParentStageId: "prepare");
+                    MediaGenerationStatusFailed, parentId: "prepare");
             throw;
         }
     }

@@ -16,7 +16,7 @@ namespace ZalvoTo.Shared.Services
 {
     public partial class MindMapStateService : IMindMapService
     {
-        private async Task<IndependentTaskSession> ResumeIndependentTaskAsync(Guid rootId, CancellationToken ct)
+        internal async Task<IndependentTaskSession> ResumeIndependentTaskAsync(Guid rootId, CancellationToken ct)
         {
             // An already open session is returned as is, and none of the checks below are repeated
             // for it.

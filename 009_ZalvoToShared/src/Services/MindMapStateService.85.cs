@@ -32,17 +32,18 @@ public partial class MindMapStateService : IMindMapService
         // first effect. Unioning durable historical checks lets an impossible repair be blocked.
         var repaired = CanvasTaskOutcomePolicy.RepairedValidationIds(task.Steps);
         repaired.UnionWith(LocalRepairHistoricalChecks(rootId));
-        var steps = task.Steps.Where(s => s.Status is CanvasTaskOutcomePolicy.Failed or MediaGenerationStatusCanceled or MediaGenerationStatusNoProvider).ToArray();
-        var affected = steps.SelectMany(s => TaskRecoveryId.IsValidationCheck(s.Kind)
-            ? new[] { s.Id, TaskRecoveryId.RelatedOutput(s.Id) }
+        var steps = task.Steps.Where(s => s.Status is CanvasTaskOutcomePolicy.Failed or MediaGenerationStatusCanceled).ToArray();
+        // A check's related output is the output step that waits on it.
+        Guid RelatedOutput(Guid checkId) => task.Steps.FirstOrDefault(o => o.Kind == "output" && o.After.Contains(checkId))?.Id ?? Guid.Empty;
+        var affected = steps.SelectMany(s => s.Kind == "validate"
+            ? new[] { s.Id, RelatedOutput(s.Id) }
             : (IEnumerable<Guid>)[s.Id]).ToHashSet();
-        // Steps tied to a failed step stay in the retry: a check is pulled in only when approval
-        // is Validate and no correction is saved, and a human review only when no correction is
-        // saved. Either way its related output must be affected and its own status must be
+        // Steps tied to a failed step stay in the retry: a check or a human review is pulled in
+        // only when no correction is saved. Either way its related output must be affected and its own status must be
         // settled, not running.
-        var retryable = task.Steps.Where(s => affected.Contains(s.Id) || (s.Status is not MediaGenerationStatusCompleted and not CanvasTaskOutcomePolicy.Failed and not MediaGenerationStatusCanceled and not MediaGenerationStatusNoProvider and not MediaGenerationStatusRunning
-            && ((TaskRecoveryId.IsCheck(s.Kind) && correction is null && task.Request?.NormalizeApproval() == ProductionApproval.Validate && affected.Contains(TaskRecoveryId.RelatedOutput(s.Id)))
-                || (s.Kind == "human-review" && correction is null && affected.Contains(TaskRecoveryId.RelatedOutput(s.Id)))))).ToArray();
+        var retryable = task.Steps.Where(s => affected.Contains(s.Id) || (s.Status is not MediaGenerationStatusCompleted and not CanvasTaskOutcomePolicy.Failed and not MediaGenerationStatusCanceled and not MediaGenerationStatusRunning
+            && ((s.Kind == "validate" && correction is null && affected.Contains(RelatedOutput(s.Id)))
+                || (s.Kind == "human-review" && correction is null && affected.Contains(RelatedOutput(s.Id)))))).ToArray();
         if (correction is not null)
         {
             var correctionIds = new[] { correction.ReviseId, correction.RecheckId, correction.OutputId };
@@ -121,7 +122,7 @@ public partial class MindMapStateService : IMindMapService
                 CanvasImageBatchPolicy.Hash(task.Request), CanvasImageBatchPolicy.Hash(analysis.Result), CanvasImageBatchPolicy.Hash(check.Result), ResolveBusinessAutomationInstruction(GetNodeClone(check.Id)), output.After.ToArray(), "requested");
         }
         var preview = new TaskRecoveryPreview(Guid.NewGuid().ToString("N"), rootId, recoveryDirectory,
-            workspace, TaskNeedsWorkspace(rootId), needsLocalWork, task.Steps.Count(s => s.Status == MediaGenerationStatusCompleted), retryable.Select(s => new TaskOutputRevisionStep(s.Id, s.Name, s.Kind, TaskRecovery.AutomaticKind(s.Kind))).ToArray(), DateTimeOffset.UtcNow.AddMinutes(15), false, false);
+            workspace, TaskNeedsWorkspace(rootId), needsLocalWork, task.Steps.Count(s => s.Status == MediaGenerationStatusCompleted), retryable.Select(s => new TaskOutputRevisionStep(s.Id, s.Title, s.Kind, s.Kind is "execute" or "revise" or "validate")).ToArray(), DateTimeOffset.UtcNow.AddMinutes(15), false, false);
         // A correction proposal counts one more preserved step than the completed ones and
         // replaces the listed steps with its own revise, recheck and output.
         if (proposal is { } correctionProposal)

@@ -25,7 +25,7 @@ public partial class MindMapStateService : IMindMapService
     }
 
     /// <summary>An "ai-task" workflow node that is not itself a generated step of another Task.</summary>
-    private static bool IsBusinessAutomationRootAiTaskNode(NodeModel? node) =>
+    internal static bool IsBusinessAutomationRootAiTaskNode(NodeModel? node) =>
         IsBusinessAutomationNode(node)
         && NormalizeBusinessAutomationKind(node!.Metadata.GetValueOrDefault(BusinessAutomationNodeKeys.NodeKind)) == "ai-task"
         && !IsBusinessAutomationGeneratedTaskChild(node);

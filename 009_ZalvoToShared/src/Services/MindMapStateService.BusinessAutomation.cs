@@ -14,7 +14,7 @@ public partial class MindMapStateService
     /// Returns the task's business program, creating and saving one only when none exists yet;
     /// creation is refused if the active canvas changed or the root is not an AI Task.
     /// </summary>
-    private async Task<TaskBusinessProgram> EnsureTaskBusinessProgramAsync(Guid rootId, CancellationToken ct)
+    internal async Task<TaskBusinessProgram> EnsureTaskBusinessProgramAsync(Guid rootId, CancellationToken ct)
     {
         EnsureDesktopTaskAdmission();
         var existing = GetTaskBusinessProgram(rootId);

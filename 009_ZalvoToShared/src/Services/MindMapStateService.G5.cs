@@ -11,10 +11,10 @@ using ZalvoTo.Shared.Services.UndoRedo.Commands;
 namespace ZalvoTo.Shared.Services;
 
 /// <summary>
-/// Members that the storage, production-output, correction, independent-task, mind-canvas agent
-/// plan and tab-switch pieces call: plan steps and plan notes of agent cards, the local production
-/// scope check, verified production files, mixed image requests and the view state kept when a
-/// board is left.
+/// Members that the storage, production-output, correction, recovery, business-copy,
+/// independent-task, mind-canvas agent plan and tab-switch pieces call: reachability of generated
+/// steps, correction links, agent plan steps and plan notes, verified production files, batch
+/// image requests and reads, the business copy, and the view state kept when a board is left.
 /// </summary>
 public partial class MindMapStateService : IMindMapService
 {
@@ -53,6 +53,11 @@ public partial class MindMapStateService : IMindMapService
         if (CreateBusinessAutomationEdge(from, "result", to, "input", out var error) is null)
             throw new IOException(error);
     }
+
+    // ---- task recovery (85.cs) ----
+
+    /// <summary>The state of a step whose run was stopped.</summary>
+    private const string MediaGenerationStatusCanceled = "cancelled";
 
     // ---- business prototype sources (AutomationGoal.cs) ----
 
@@ -199,6 +204,13 @@ public partial class MindMapStateService : IMindMapService
 
     // ---- production outputs (24.cs) ----
 
+    /// <summary>
+    /// Writes the Task's production outputs (the copied results, workflow data, README and
+    /// manifest) into its output folder now, for the open board.
+    /// </summary>
+    public Task SaveTaskProductionOutputsAsync(Guid rootId, CancellationToken ct = default) =>
+        WriteProductionFilesAsync(rootId, CaptureBoardMutationOwner(), null, ct);
+
     /// <summary>Raised when the production files of a Task were written again.</summary>
     public event Action? MindMapGenerationChanged;
 
@@ -306,23 +318,24 @@ public partial class MindMapStateService : IMindMapService
     {
         try
         {
-            BoardModel board;
-            lock (_lock)
-            {
-                board = _mindBoard.Id == request.BoardId ? SnapshotBoardLocked() : new BoardModel { Id = request.BoardId, CreatedAt = DateTime.UtcNow };
-            }
-            board.Title = request.Title;
-            board.ThumbnailUrl = request.ThumbnailUrl ?? board.ThumbnailUrl;
-            board.Nodes = request.PersistableNodes.Select(n => n.Clone()).ToList();
-            board.LastCameraX = request.CameraX;
-            board.LastCameraY = request.CameraY;
-            board.LastCameraZ = request.CameraZ;
-            board.LastCursorX = request.CursorX;
-            board.LastCursorY = request.CursorY;
-            board.CameraBookmarks = request.CameraBookmarks;
-            board.UpdatedAt = DateTime.UtcNow;
             await EnqueueBoardPersistenceAsync(request.BoardId, async () =>
             {
+                // The board keeps everything else it holds (cycles, metadata, sync state): the open
+                // board's own snapshot, or the stored board once another board is open.
+                BoardModel? board;
+                lock (_lock) board = _mindBoard.Id == request.BoardId ? SnapshotBoardLocked() : null;
+                board ??= await LoadBoardFromStorageAsync(request.BoardId)
+                          ?? throw new IOException("The left board is no longer stored.");
+                board.Title = request.Title;
+                board.ThumbnailUrl = request.ThumbnailUrl ?? board.ThumbnailUrl;
+                board.Nodes = request.PersistableNodes.Select(n => n.Clone()).ToList();
+                board.LastCameraX = request.CameraX;
+                board.LastCameraY = request.CameraY;
+                board.LastCameraZ = request.CameraZ;
+                board.LastCursorX = request.CursorX;
+                board.LastCursorY = request.CursorY;
+                board.CameraBookmarks = request.CameraBookmarks;
+                board.UpdatedAt = DateTime.UtcNow;
                 await WriteBoardToStorageAsync(board, null);
                 return true;
             }, requireCurrentBoard: false);
@@ -406,7 +419,7 @@ public partial class MindMapStateService : IMindMapService
                     kind = "image",
                     model = "vellelin/image",
                     prompt,
-                    size,
+                    size = "auto",
                     images = references.Select(r => BuildImageDataUrl(r.ImageBytes, r.MimeType)).ToArray()
                 },
                 ManagedScope(rootId), "image", ct, attemptId: item.AttemptId,

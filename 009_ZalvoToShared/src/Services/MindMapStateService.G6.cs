@@ -52,7 +52,7 @@ public partial class MindMapStateService : IMindMapService
     }
 
     /// <summary>The prompt as typed and as sent to the model under the current preset.</summary>
-    private CreativeStudioRequest CaptureCreativeStudioRequest(string prompt) =>
+    internal CreativeStudioRequest CaptureCreativeStudioRequest(string prompt) =>
         CreativeStudioPolicy.Capture(CurrentCreativeStudioPurpose, prompt ?? string.Empty);
 
     // ---- chat prompt nodes ----
@@ -60,11 +60,12 @@ public partial class MindMapStateService : IMindMapService
 
     /// <summary>
     /// The context of a prompt: the given ids when the caller passed a selection (empty ids and
-    /// nodes no longer on the board dropped), else the selected node, else none.
+    /// nodes no longer on the board dropped), else the chat's chosen references, else the selected
+    /// node, else none.
     /// </summary>
     private List<Guid> ResolvePromptContextNodeIdsLocked(IEnumerable<Guid>? selectedContextNodeIds)
     {
-        var ids = selectedContextNodeIds ?? (_selectedNodeId is Guid selected ? new[] { selected } : Array.Empty<Guid>());
+        var ids = selectedContextNodeIds ?? (_promptContextNodeIds.Length > 0 ? _promptContextNodeIds : _selectedNodeId is Guid selected ? new[] { selected } : Array.Empty<Guid>());
         return ids.Where(id => id != Guid.Empty && GetNodeLocked(id) != null).Distinct().ToList();
     }
 
@@ -171,10 +172,6 @@ public partial class MindMapStateService : IMindMapService
         if (ProjectLaunchPolicy.WorkspaceToken(folder) != scope.WorkspaceToken)
             throw new InvalidOperationException("The reviewed local-production folder changed. Nothing was written.");
     }
-
-    /// <summary>The business work plans on the board: its flow roots, oldest first.</summary>
-    private NodeModel[] ReadCanvasBusinessWorkPlans() =>
-        AllNodes.Where(CanvasBusinessFlow.IsRoot).OrderBy(n => n.CreatedAt).ToArray();
 
     /// <summary>
     /// The session's record is saved as active before its first request, so a crash leaves a
