@@ -33,7 +33,10 @@ public partial class MindMapStateService : IMindMapService
     /// <summary>The bridge the service was built with; <c>_bridgeService</c> scopes it per canvas.</summary>
     private readonly IBridgeService _workspaceBridgeService;
     private readonly ZalvoTo.Shared.System.MemorySystem? _memorySystem;
-    private readonly ExecutionAgentRuntimeFactory? _executionAgentRuntimeFactory;
+    // Resolved on first use: the factory takes every IAgentPlugin, and the PlanMaster plug-in takes this service.
+    private readonly Func<ExecutionAgentRuntimeFactory?>? _executionAgentRuntimeFactorySource;
+    private ExecutionAgentRuntimeFactory? _executionAgentRuntimeFactoryValue;
+    private ExecutionAgentRuntimeFactory? _executionAgentRuntimeFactory => _executionAgentRuntimeFactoryValue ??= _executionAgentRuntimeFactorySource?.Invoke();
     // Read by the AI routing, allowance and media pieces.
     private readonly Microsoft.Extensions.Configuration.IConfiguration? _configuration;
     private readonly ModelCatalogService? _modelCatalog;
@@ -77,7 +80,7 @@ public partial class MindMapStateService : IMindMapService
         CalsaVexService? calsaVex = null,
         IBridgeService? bridgeService = null,
         ZalvoTo.Shared.System.MemorySystem? memorySystem = null,
-        ExecutionAgentRuntimeFactory? executionAgentRuntimeFactory = null,
+        Func<ExecutionAgentRuntimeFactory?>? executionAgentRuntimeFactory = null,
         Microsoft.Extensions.Configuration.IConfiguration? configuration = null,
         ModelCatalogService? modelCatalog = null,
         PricingService? pricing = null,
@@ -101,7 +104,8 @@ public partial class MindMapStateService : IMindMapService
         _calsaVex = calsaVex;
         _workspaceBridgeService = bridgeService!;
         _memorySystem = memorySystem;
-        _executionAgentRuntimeFactory = executionAgentRuntimeFactory;
+        _executionAgentRuntimeFactorySource = executionAgentRuntimeFactory
+            ?? (serviceProvider == null ? null : () => (ExecutionAgentRuntimeFactory?)serviceProvider.GetService(typeof(ExecutionAgentRuntimeFactory)));
         _configuration = configuration;
         _modelCatalog = modelCatalog;
         _pricing = pricing;
