@@ -269,11 +269,10 @@ public static class BridgeServer
             return new { success = true };
         });
 
+        // Codex runs go to the model server given with --llm, when one is given.
+        CodexRuns.Map(app, builder.Configuration["llm"], NotAvailable);
+
         // What this stand-in has no means for.
-        app.MapPost("/api/codex/run", (JsonElement _) => new
-        {
-            success = false, providerKind = "Unavailable", status = "unavailable", error = "Codex runs are " + NotAvailable
-        });
         app.MapGet("/api/codex/progress/{id}", (string id) => new { progressId = id, status = "unavailable", events = Array.Empty<object>() });
         app.MapPost("/api/codex/image", (JsonElement _) => new
         {

@@ -1,6 +1,7 @@
 using ZalvoTo.Core.Services.ConceptRuntime;
 using ZalvoTo.Kernel.Registry;
 using ZalvoTo.Plugins.Concept;
+using ZalvoTo.Shared.System;
 
 namespace ZalvoTo.Tests;
 
@@ -21,5 +22,26 @@ public class ConceptPluginTests
 
         Assert.Contains($"- {slot} = 42", result);
         Assert.Equal(ConceptId.ToHex64(ConceptKernel.Hash64("x")), await tools["Concept.Hash64"].ExecuteAsync(new() { ["signature"] = "x" }));
+    }
+
+    [Fact]
+    public async Task An_agent_run_hands_the_Concept_tools_to_the_model()
+    {
+        var tools = new ToolSystem(Path.GetTempPath());
+        var agent = new AgentSystem(new HttpClient(), tools, "http://127.0.0.1:9/unused", "");
+        var plugin = new ConceptAgentPlugin();
+        tools.RegisterPlugin(plugin);
+        agent.RegisterPlugin(plugin);
+        string? prompt = null;
+        agent.SetCustomLlmPromptHandler((p, _) =>
+        {
+            prompt ??= p;
+            return Task.FromResult("""{"thought":"done","tool":"FinalAnswer","arguments":{"answer":"ok"}}""");
+        });
+
+        await agent.StartAgentAsync("Add 40 and 2 with the kernel", 1);
+
+        Assert.Contains("- Concept.KernelHelp:", prompt);
+        Assert.Contains("- Concept.Execute:", prompt);
     }
 }

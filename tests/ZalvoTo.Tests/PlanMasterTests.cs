@@ -11,8 +11,8 @@ public class PlanMasterTests
         var plan = new PlanMasterStateService();
         var board = new[]
         {
-            new NodeModel { Prompt = "Ship the landing page", Response = "Deploy it", PositionY = 300 },
-            new NodeModel { Prompt = "Write the copy", PositionY = 0 }
+            new NodeModel { Prompt = "Ship the landing page", Response = "Deploy it", PositionY = 0 },
+            new NodeModel { Prompt = "Write the copy", PositionY = 300 }
         };
 
         await plan.SetGoalAndGeneratePlanFromMindMapAsync("Launch the product", "Launch", board, preserveCanvasMemory: false);
@@ -24,6 +24,8 @@ public class PlanMasterTests
         Assert.Equal(new[] { "Pending", "Done" }, steps.Select(s => s.Status));
         Assert.Equal("live", steps[1].Note);
         Assert.Contains(plan.AllNodes, n => n.Prompt == "Step 2: Ship the landing page" && n.Response.StartsWith("Status: Done"));
+        // The canvas's Y axis points up: each step stands below the one before it.
+        Assert.True(plan.AllNodes.Single(n => n.Prompt.StartsWith("Step 2")).PositionY < plan.AllNodes.Single(n => n.Prompt.StartsWith("Step 1")).PositionY);
     }
 
     [Fact]

@@ -137,6 +137,7 @@ public partial class CodeMaster
         // The code-agent script binds to #code-master-viewport on its first call; the execution
         // route keeps that viewport hidden.
         isJsReady = true;
+        await JS.InvokeVoidAsync("codeAgent.init", dotNetHelper);
         await JS.InvokeVoidAsync("codeAgent.setExecutionMode", isExecutionRoute);
         if (isExecutionRoute)
         {
@@ -187,6 +188,19 @@ public partial class CodeMaster
         if (isExecutionRoute) cachedExecutionRouteCameraState = camera;
         else cachedCodeRouteCameraState = camera;
         dotNetHelper?.Dispose();
+    }
+
+    /// <summary>Called by the code-agent script when a graph node is clicked: it becomes the project graph selection.</summary>
+    [JSInvokable]
+    public async Task SelectProjectGraphNodeFromJs(string nodeId)
+    {
+        var node = StateService.CurrentProjectGraphSnapshot.Nodes.FirstOrDefault(n => n.Id == nodeId);
+        if (isExecutionRoute || node is null)
+            return;
+
+        StateService.CurrentProjectGraphSelection = new ProjectGraphSelectionContext(
+            node.Id, node.FilePath, node.Label, node.Kind, node.Line, null, node.FileId);
+        await JS.InvokeAsync<bool>("codeAgent.focusGraphNode", node.Id);
     }
 
     private void OnCodeStateChanged()

@@ -147,6 +147,18 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
         }
     }
 
+    /// <summary>Ctrl+Z on the canvas: undoes the newest board step; false when there is none.</summary>
+    [JSInvokable]
+    public bool UndoFromJs() => StateService.Undo();
+
+    /// <summary>Ctrl+Y or Ctrl+Shift+Z on the canvas: redoes the newest undone step.</summary>
+    [JSInvokable]
+    public bool RedoFromJs() => StateService.Redo();
+
+    /// <summary>Text typed into a note, sent by the script after a pause; recorded for undo.</summary>
+    [JSInvokable]
+    public void UpdateNodeContentFromJs(string nodeId, string content) => StateService.UpdateNodeContent(nodeId, content);
+
     private List<object> ConvertNodesToJsObjects(IEnumerable<NodeModel> nodes)
         => nodes.Select(node => CreateJsAddNodePayload(node, ShouldUseLightweightNewNodePayload(node))).ToList();
 
@@ -172,8 +184,12 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
 
                 try
                 {
+                    // Local browser storage answers the stored path, not a URL; the blob URL the
+                    // node was loaded with is shown then. Anything else but a URL is not sent.
                     var url = await ResolveNodeAssetUrl(node.Id.ToString());
-                    if (string.IsNullOrWhiteSpace(url))
+                    if (!NodeAssetReferenceHelper.LooksLikeDirectUrl(url))
+                        url = StateService.GetNodeClone(node.Id)?.Response ?? string.Empty;
+                    if (!NodeAssetReferenceHelper.LooksLikeDirectUrl(url))
                         continue;
 
                     await InvokeAsync(() => JS.InvokeVoidAsync("mindMap.updateNodeContent", node.Id.ToString(), url).AsTask());

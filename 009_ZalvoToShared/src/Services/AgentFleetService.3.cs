@@ -342,6 +342,21 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                         finally
                         {
                             Environment.CurrentDirectory = previousWorkingDirectory;
+                            // A finished or failed run is over: its goal and mailbox are closed, so
+                            // the actor loop moves to the next pending goal instead of rerunning it.
+                            lock (_lock)
+                            {
+                                if (_agents.TryGetValue(agentId, out var ended)
+                                    && ended.State is AgentFleetState.Completed or AgentFleetState.Failed)
+                                {
+                                    if (ended.CurrentMailboxId.HasValue)
+                                        CompleteMailboxLocked(ended.CurrentMailboxId.Value, ended.State == AgentFleetState.Completed ? ended.LastResult : ended.LastError);
+                                    ended.ActiveGoal = null;
+                                    ended.CurrentMissionId = null;
+                                    ended.CurrentWorkItemId = null;
+                                    ended.CurrentMailboxId = null;
+                                }
+                            }
                         }
                     }, CancellationToken.None);
 

@@ -332,8 +332,8 @@ public partial class MindMapStateService : IMindMapService
     }
 
     /// <summary>
-    /// Opens the board: a load target is set (every earlier stamp turns stale), the board is read
-    /// (or taken from the caller), beforeModelCommit runs, and the board becomes
+    /// Opens the board: a load target is set while the board is read (every earlier stamp turns
+    /// stale either way; a board taken from the caller needs none), beforeModelCommit runs, and the board becomes
     /// current. A failed read or commit rolls back to the board that was open.
     /// </summary>
     private async Task SwitchToTabCoreAsync(
@@ -343,11 +343,13 @@ public partial class MindMapStateService : IMindMapService
         Action? beforeModelCommit = null,
         Action? rollbackBeforeConfirm = null)
     {
-        Interlocked.Increment(ref _canvasNavigationRequest);
+        // The Canvas creation command's own open (it passes beforeModelCommit) is not a move away from its request.
+        if (beforeModelCommit == null) Interlocked.Increment(ref _canvasNavigationRequest);
         long loadEpoch;
         lock (_lock)
         {
-            _boardLoadTargetId = boardId;
+            // A preloaded board opens without a wait, so the open board stays settled for beforeModelCommit.
+            _boardLoadTargetId = preloadedBoard == null ? boardId : null;
             AdvanceBoardOwnershipLocked();
             loadEpoch = _boardOwnershipEpoch;
         }

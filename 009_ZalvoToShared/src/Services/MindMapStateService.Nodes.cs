@@ -293,4 +293,11 @@ public partial class MindMapStateService : IMindMapService
         }
         NotifyStateChanged(true, new[] { nodeId }, kind);
     }
+
+    /// <summary>
+    /// Adds a prompt node answered under a generator plug-in's system prompt, with its knowledge
+    /// base after it (SaaSBlueprintPlugin finds this method by name).
+    /// </summary>
+    public Task<CanvasChatSubmission> AddNodeWithGeneratorAsync(string prompt, string data, string systemPrompt) =>
+        AddPromptNodeAsync($"{systemPrompt}\n{data}\n\n{prompt}");
 }

@@ -83,16 +83,17 @@ public sealed class PlanMasterStateService
 
     /// <summary>
     /// Makes a new plan for the goal: one step per text node of the board, in reading order (top to
-    /// bottom, then left to right); with no such node, one step per sentence of the goal. The goal
-    /// and its steps are laid out as a column of nodes on the canvas; without canvas memory the
-    /// earlier plan's nodes are removed first. The plan column stands left of the agent's steps.
+    /// bottom, then left to right; both canvases' Y axis points up); with no such node, one step per
+    /// sentence of the goal. The goal and its steps are laid out as a column of nodes on the canvas;
+    /// without canvas memory the earlier plan's nodes are removed first. The plan column stands left
+    /// of the agent's steps.
     /// </summary>
     public Task SetGoalAndGeneratePlanFromMindMapAsync(string goal, string? boardTitle, IEnumerable<NodeModel>? boardNodes, bool preserveCanvasMemory)
     {
         goal = (goal ?? string.Empty).Trim();
         var steps = (boardNodes ?? Enumerable.Empty<NodeModel>())
             .Where(n => n != null && (!string.IsNullOrWhiteSpace(n.Prompt) || !string.IsNullOrWhiteSpace(n.Response)))
-            .OrderBy(n => n.PositionY).ThenBy(n => n.PositionX)
+            .OrderByDescending(n => n.PositionY).ThenBy(n => n.PositionX)
             .Take(MaxPlanSteps)
             .Select(n => new PlanMasterStep
             {
@@ -119,9 +120,9 @@ public sealed class PlanMasterStateService
                 _nodes.RemoveAll(n => n.Metadata.ContainsKey(PlanNodeKey));
             }
 
-            // A new plan goes below every plan node still on the canvas.
+            // A new plan goes below every plan node still on the canvas (the canvas's Y axis points up).
             var planNodes = _nodes.Where(n => n.Metadata.ContainsKey(PlanNodeKey)).ToList();
-            var y = planNodes.Count == 0 ? 0 : planNodes.Max(n => n.PositionY + n.Height) + 60;
+            var y = planNodes.Count == 0 ? 0 : planNodes.Min(n => n.PositionY - n.Height) - 60;
 
             var goalNode = CreatePlanNode(string.IsNullOrWhiteSpace(boardTitle) ? "Goal" : $"Goal · {boardTitle.Trim()}", goal, "goal", y);
             _nodes.Add(goalNode);
@@ -131,7 +132,7 @@ public sealed class PlanMasterStateService
             _stepNodeIds.Clear();
             foreach (var step in steps)
             {
-                y += 220;
+                y -= 220;
                 var stepNode = CreatePlanNode($"Step {step.StepNumber}: {step.Title}", BuildStepResponse(step), "step", y);
                 stepNode.Metadata["PlanStepNumber"] = step.StepNumber.ToString();
                 _nodes.Add(stepNode);

@@ -560,9 +560,10 @@ public partial class PromptDebugPopup
         return flags.Count == 0 ? "-" : string.Join(", ", flags);
     }
 
-    private static string FormatPoints(int points) => points.ToString("N0", CultureInfo.InvariantCulture) + "P";
+    /// <summary>The number alone: the markup writes the "P" after it.</summary>
+    private static string FormatPoints(int points) => points.ToString("N0", CultureInfo.InvariantCulture);
 
-    private static string FormatSignedPoints(int points) => (points > 0 ? "+" : "") + FormatPoints(points);
+    private static string FormatSignedPoints(int points) => (points > 0 ? "+" : "") + FormatPoints(points) + "P";
 
     private static string FormatUsd(decimal amount) => "$" + amount.ToString("0.####", CultureInfo.InvariantCulture);
 

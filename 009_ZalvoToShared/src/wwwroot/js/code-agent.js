@@ -2,13 +2,14 @@
 // #code-master-viewport. Top-level graph nodes (files, classes) are boxes laid out in one column
 // per group (the layout hint's group order first), child nodes (members) are listed inside their
 // parent's box while method expansion is on, and edges are lines between boxes, inheritance and
-// import edges each shown only while their option is on. Drag pans, the wheel zooms.
+// import edges each shown only while their option is on. Drag pans, the wheel zooms, and a click on
+// a box or member line (without a drag) asks the page to select that node.
 // window.codeMaster: the memo notes CodeMasterStateService updates by id ("node-<id>").
 (function () {
     const ColumnWidth = 280, ColumnGap = 80, RowGap = 24, LineHeight = 18, BoxPadding = 40;
     let snapshot = null, executionMode = false, lens = "all-class-map", recent = new Set();
     let options = { showInheritanceEdges: true, showImportEdges: true, showMethodExpansion: false };
-    let view = { x: 40, y: 40, s: 1 }, boxes = new Map(), host = null, plane = null, gridType = "dot";
+    let view = { x: 40, y: 40, s: 1 }, boxes = new Map(), host = null, plane = null, gridType = "dot", page = null;
 
     function viewport() {
         const el = document.getElementById("code-master-viewport");
@@ -24,7 +25,8 @@
         let pan = null;
         el.addEventListener("pointerdown", e => {
             if (e.button !== 0) return;
-            pan = { x: e.clientX, y: e.clientY, vx: view.x, vy: view.y };
+            const hit = e.target.closest && e.target.closest("[data-node-id]");
+            pan = { x: e.clientX, y: e.clientY, vx: view.x, vy: view.y, id: hit ? hit.dataset.nodeId : null };
             el.setPointerCapture(e.pointerId);
         });
         el.addEventListener("pointermove", e => {
@@ -33,7 +35,11 @@
             view.y = pan.vy + e.clientY - pan.y;
             applyView();
         });
-        el.addEventListener("pointerup", () => { pan = null; });
+        el.addEventListener("pointerup", e => {
+            const click = pan && pan.id && Math.abs(e.clientX - pan.x) + Math.abs(e.clientY - pan.y) < 5;
+            if (click && page) page.invokeMethodAsync("SelectProjectGraphNodeFromJs", pan.id);
+            pan = null;
+        });
         el.addEventListener("wheel", e => {
             e.preventDefault();
             const r = el.getBoundingClientRect(), px = e.clientX - r.left, py = e.clientY - r.top;
@@ -151,6 +157,7 @@
     }
 
     window.codeAgent = {
+        init(dotNetRef) { page = dotNetRef || null; },
         renderProjectGraph(graph) { snapshot = graph || null; render(); },
         hasProjectGraphSnapshot: () => !!snapshot && !!viewport() && !!plane,
         setExecutionMode(enabled) {

@@ -121,6 +121,10 @@
         } else {
             body.textContent = data.isLoading && !data.response ? "…" : data.response;
         }
+        // Once typed in, a note's text area no longer follows its markup, so text that .NET sets
+        // (undo, redo, replies) is put into it here, unless the user is typing in it.
+        const field = document.getElementById("node-textarea-" + data.id);
+        if (field && field !== document.activeElement && field.value !== data.response) field.value = data.response;
     }
 
     function upsert(raw) {
@@ -179,6 +183,9 @@
         const inCanvas = viewport.contains(e.target) || (upper && upper.contains(e.target));
         if (!inCanvas) return;
         if (isEditable(e.target) || e.target.closest(".node-menu-wrapper")) return;
+        // The press is not let through to the page (no focus change), so a note's text area or
+        // the prompt box gives up the focus here; Delete and the shortcuts then reach the canvas.
+        if (isEditable(document.activeElement)) document.activeElement.blur();
         const id = nodeIdAt(e.target);
         const handle = e.target.closest(".resize-handle");
         if (handle) {
@@ -359,8 +366,38 @@
         placeViews();
     }
 
+    // Copied nodes travel in the clipboard under their own type (and as plain text for other
+    // programs); pasting them gives MindMap copies placed from the cursor.
+    const NodesType = "application/x-mindcanvas-nodes";
+    const asText = v => typeof v === "string" ? v : JSON.stringify(v);
+
+    function onCopy(e) {
+        if (!ready || hidden() || isEditable(document.activeElement) || !selected.size || !e.clipboardData) return;
+        const list = [...selected].filter(id => nodes.has(id)).map(id => nodes.get(id).data);
+        if (!list.length) return;
+        e.preventDefault();
+        e.clipboardData.setData(NodesType, JSON.stringify(list.map(d => ({
+            contentType: d.contentType, prompt: d.prompt, response: d.response, width: d.width, height: d.height,
+            positionX: d.x, positionY: d.y,
+            metadata: Object.fromEntries(Object.entries(d.metadata || {}).filter(([, v]) => v != null).map(([k, v]) => [k, asText(v)]))
+        }))));
+        e.clipboardData.setData("text/plain", list.map(d => [d.prompt, d.response].filter(Boolean).join("\n")).join("\n\n"));
+    }
+
     function onPaste(e) {
         if (!ready || hidden() || isEditable(document.activeElement)) return;
+        const copied = e.clipboardData?.getData(NodesType);
+        if (copied) {
+            e.preventDefault();
+            const list = JSON.parse(copied);
+            const left = Math.min(...list.map(d => d.positionX)), top = Math.max(...list.map(d => d.positionY));
+            for (const d of list) {
+                d.positionX += camera.cursorX - left;
+                d.positionY += camera.cursorY - top;
+            }
+            call("PasteNodesFromJs", list);
+            return;
+        }
         const files = [...(e.clipboardData?.files || [])];
         if (files.length) {
             e.preventDefault();
@@ -392,6 +429,7 @@
         document.addEventListener("keydown", onKeyDown);
         document.addEventListener("input", onInput);
         document.addEventListener("paste", onPaste);
+        document.addEventListener("copy", onCopy);
         document.addEventListener("dragover", e => { if (viewport && viewport.contains(e.target)) e.preventDefault(); });
         document.addEventListener("drop", onDrop);
         document.addEventListener("wheel", onWheel, { passive: false });

@@ -65,6 +65,30 @@
         return !!enabled;
     };
 
+    // ---- registerMainLayout: MainLayout's callbacks for tab visibility changes and the canvas
+    // shortcuts (Alt+Shift+D placement direction, Alt+Shift+W swap wheel zoom). The latest
+    // registered layout is called. ----
+    let mainLayout = null;
+    const callLayout = (method, ...args) => mainLayout
+        && mainLayout.invokeMethodAsync(method, ...args).catch(e => console.warn(`[MainLayout] ${method} failed:`, e));
+    window.registerMainLayout = ref => {
+        const first = !mainLayout;
+        mainLayout = ref;
+        if (!first) return;
+        document.addEventListener("visibilitychange", () =>
+            callLayout("HandleBrowserDocumentVisibilityChanged", document.visibilityState === "visible", new Date().toISOString()));
+        document.addEventListener("keydown", e => {
+            if (!e.altKey || !e.shiftKey || e.ctrlKey || e.metaKey) return;
+            const a = document.activeElement;
+            if (a && (a.isContentEditable || /^(INPUT|TEXTAREA|SELECT)$/.test(a.tagName))) return;
+            const method = e.code === "KeyD" ? "InvokeToggleCursorDirectionShortcut"
+                : e.code === "KeyW" ? "InvokeToggleSwapWheelZoomControlsShortcut" : null;
+            if (!method) return;
+            e.preventDefault();
+            callLayout(method);
+        });
+    };
+
     // ---- outside-click closing: a pointer press outside the element (and outside the optional
     // toggle and surface selectors) calls CloseFromOutsidePointer on the component ----
     const outside = new Map(); // element -> listener
@@ -146,6 +170,14 @@
             this.events.push({ ...payload, at: new Date().toISOString() });
             console.debug("[marketing]", payload);
         }
+    };
+
+    // ---- ZalvoToWebCapture: public web page observation for canvas tasks needs a capture
+    // endpoint, which a browser page has none of: the status says not ready and observe fails ----
+    window.ZalvoToWebCapture = window.ZalvoToWebCapture || {
+        status: () => ({ ready: false, endpointConfigured: false, signedIn: false,
+            message: "No web capture endpoint is configured for this page." }),
+        observe() { throw new Error("No web capture endpoint is configured for this page."); }
     };
 
     // ---- velleLinDesktop.production: only the desktop app runs local checks and staged code ----

@@ -1,0 +1,84 @@
+// Stand-in for the bridge's Codex runs (the bridge is another product, and Codex with it, and
+// neither can be had here). Started with --llm <OpenAI-compatible base URL> (for example the LLM
+// stand-in at http://127.0.0.1:5199/v1), a text run is one chat completion there: the run's
+// prompt as the user message, its output schema as the response format, the answer as the run's
+// final response. Nothing is run in the workspace, so a run reports no files, commands or
+// approvals. Without --llm, runs answer that Codex is not available here.
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Bridge;
+
+public static class CodexRuns
+{
+    public static void Map(WebApplication app, string? llmBaseUrl, string notAvailable)
+    {
+        if (string.IsNullOrWhiteSpace(llmBaseUrl))
+        {
+            app.MapPost("/api/codex/run", (JsonElement _) => new
+            {
+                success = false, providerKind = "Unavailable", status = "unavailable", error = "Codex runs are " + notAvailable
+            });
+            return;
+        }
+
+        var http = new HttpClient { BaseAddress = new Uri(llmBaseUrl.TrimEnd('/') + "/"), Timeout = TimeSpan.FromMinutes(5) };
+        app.MapPost("/api/codex/run", async (JsonElement body, CancellationToken ct) =>
+        {
+            var started = DateTimeOffset.UtcNow;
+            var prompt = Str(body, "prompt") ?? "";
+            var schema = Str(body, "outputSchemaJson");
+            var request = new Dictionary<string, object?>
+            {
+                ["model"] = Str(body, "model") ?? "stand-in",
+                ["messages"] = new[] { new { role = "user", content = prompt } }
+            };
+            if (!string.IsNullOrWhiteSpace(schema))
+            {
+                using var parsed = JsonDocument.Parse(schema);
+                request["response_format"] = new { type = "json_schema", json_schema = new { name = "output", schema = parsed.RootElement.Clone() } };
+            }
+
+            string? answer = null, error = null;
+            long? inputTokens = null, outputTokens = null;
+            try
+            {
+                using var response = await http.PostAsJsonAsync("chat/completions", request, ct);
+                var reply = await response.Content.ReadFromJsonAsync<JsonElement>(ct);
+                if (!response.IsSuccessStatusCode)
+                    error = $"The model server refused the run ({(int)response.StatusCode}).";
+                else if (reply.TryGetProperty("choices", out var choices) && choices.GetArrayLength() > 0)
+                    answer = choices[0].GetProperty("message").GetProperty("content").GetString();
+                if (reply.TryGetProperty("usage", out var usage))
+                {
+                    inputTokens = usage.TryGetProperty("prompt_tokens", out var p) ? p.GetInt64() : null;
+                    outputTokens = usage.TryGetProperty("completion_tokens", out var c) ? c.GetInt64() : null;
+                }
+            }
+            catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException or InvalidOperationException or KeyNotFoundException)
+            {
+                error = "The model server did not answer: " + ex.Message;
+            }
+
+            var success = error is null && !string.IsNullOrWhiteSpace(answer);
+            return new
+            {
+                success,
+                providerKind = "TypeScriptSdk",
+                status = success ? "completed" : "failed",
+                threadId = Str(body, "threadId") is { Length: > 0 } thread ? thread : "thread-" + Guid.NewGuid().ToString("N"),
+                turnId = "turn-" + Guid.NewGuid().ToString("N"),
+                finalResponse = answer ?? "",
+                error = success ? "" : error ?? "The model server gave no answer.",
+                startedAtUtc = started.ToString("O"),
+                completedAtUtc = DateTimeOffset.UtcNow.ToString("O"),
+                inputTokens,
+                outputTokens,
+                sandboxMode = Str(body, "sandbox") ?? ""
+            };
+        });
+    }
+
+    private static string? Str(JsonElement element, string name) =>
+        element.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+}

@@ -1,0 +1,68 @@
+using Bridge;
+using Llm;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
+using ZalvoTo.Shared.Services;
+using ZalvoTo.Web.Services;
+
+namespace ZalvoTo.Tests;
+
+public class AiAndBridgeJobTests
+{
+    [Fact]
+    public async Task A_prompt_sent_from_the_canvas_gets_its_answer_through_the_bridges_Codex_run()
+    {
+        var workspace = Directory.CreateTempSubdirectory("ai-note-").FullName;
+        await using var llm = LlmServer.Create(["--urls", "http://127.0.0.1:0"]);
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await llm.StartAsync(deadline.Token);
+        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace, "--llm", llm.Urls.First() + "/v1"]);
+        await bridge.StartAsync(deadline.Token);
+        try
+        {
+            var services = new ServiceCollection();
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridge.Urls.First() }).Build();
+            services.AddSingleton<IConfiguration>(config);
+            services.AddSingleton<IJSRuntime, OptedInPage>();
+            services.AddSingleton<NavigationManager, TestNavigation>();
+            services.AddLogging();
+            WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
+            await using var provider = services.BuildServiceProvider();
+            await using var scope = provider.CreateAsyncScope();
+            var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
+
+            // As the global AI input's Send does; this release runs text through Codex on the bridge.
+            var sent = await map.AddPromptNodeAsync("Why do ferns like morning sunlight?").WaitAsync(deadline.Token);
+
+            Assert.Equal("completed", sent.Status);
+            var note = map.GetNodeClone(sent.NodeId)!;
+            Assert.False(note.IsLoading);
+            Assert.Contains("ferns", note.Response, StringComparison.OrdinalIgnoreCase);
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+            await llm.StopAsync(CancellationToken.None);
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on; other calls answer nothing.</summary>
+    private sealed class OptedInPage : IJSInProcessRuntime
+    {
+        public TResult Invoke<TResult>(string identifier, params object?[]? args) => default!;
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
+            InvokeAsync<TValue>(identifier, CancellationToken.None, args);
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) =>
+            ValueTask.FromResult(identifier == "VelleLinLocalBridge.isHostedAccessEnabled" ? (TValue)(object)true : default!);
+    }
+
+    private sealed class TestNavigation : NavigationManager
+    {
+        public TestNavigation() => Initialize("http://127.0.0.1:5116/", "http://127.0.0.1:5116/");
+    }
+}

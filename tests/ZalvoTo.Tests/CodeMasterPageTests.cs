@@ -1,0 +1,57 @@
+using Bridge;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ZalvoTo.Core.Interfaces;
+using ZalvoTo.Shared.Pages;
+using ZalvoTo.Shared.Services;
+
+namespace ZalvoTo.Tests;
+
+public class CodeMasterPageTests
+{
+    [Fact]
+    public async Task CodeMasterOpensTheTypedProjectFolderDrawsItsClassAndShowsTheClickedNodeAsGraphContext()
+    {
+        var project = Directory.CreateTempSubdirectory("codemaster-page-").FullName;
+        File.WriteAllText(Path.Combine(project, "Greeter.cs"), "public class Greeter\n{\n    public string Hello(string name) => name;\n}\n");
+        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", project]);
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await bridge.StartAsync(deadline.Token);
+        try
+        {
+            await using (var ctx = new BunitContext())
+            {
+                ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+                ctx.JSInterop.Setup<bool>("VelleLinLocalBridge.isHostedAccessEnabled").SetResult(true);
+                var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridge.Urls.First() }).Build();
+                ctx.Services.AddSingleton<IConfiguration>(config);
+                WebAppServices.Add(ctx.Services, config, "http://localhost/");
+                ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(project, "missionops.db")}"));
+                ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/code");
+
+                var cut = ctx.Render<CodeMaster>();
+                cut.Find(".overview-project-controls input").Input(project);
+                cut.Find(".overview-project-controls button").Click();
+
+                ProjectGraphNode? greeter = null;
+                cut.WaitForAssertion(() => greeter = ctx.JSInterop.Invocations["codeAgent.renderProjectGraph"]
+                    .Select(call => call.Arguments[0]).OfType<ProjectGraphSnapshot>()
+                    .SelectMany(graph => graph.Nodes).Single(node => node.Kind == "class" && node.SymbolName == "Greeter"), TimeSpan.FromSeconds(30));
+
+                // The script reports a click on the class box; the panels then show it as graph context.
+                await cut.InvokeAsync(() => cut.Instance.SelectProjectGraphNodeFromJs(greeter!.Id)).WaitAsync(deadline.Token);
+                Assert.Contains("Greeter.cs", cut.Find(".code-note-context-chip").TextContent);
+            }
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(project, recursive: true);
+        }
+    }
+}
