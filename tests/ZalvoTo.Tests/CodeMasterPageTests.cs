@@ -54,4 +54,39 @@ public class CodeMasterPageTests
             Directory.Delete(project, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task AnAgentWhoseRunFailsEndsThatGoalInsteadOfRunningItAgain()
+    {
+        var folder = Directory.CreateTempSubdirectory("fleet-failed-run-").FullName;
+        try
+        {
+            await using (var ctx = new BunitContext())
+            {
+                // The page has not opted into the local bridge, so every run fails.
+                ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+                var config = new ConfigurationBuilder().Build();
+                ctx.Services.AddSingleton<IConfiguration>(config);
+                WebAppServices.Add(ctx.Services, config, "http://localhost/");
+                ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
+                var fleet = ctx.Services.GetRequiredService<AgentFleetService>();
+
+                await fleet.SubmitMissionAsync(new MissionRequest("Summarize the open questions")).WaitAsync(TimeSpan.FromSeconds(30));
+                var deadline = DateTime.UtcNow.AddSeconds(30);
+                while (fleet.GetSnapshot().Agents.All(agent => agent.State != AgentFleetState.Failed) && DateTime.UtcNow < deadline)
+                    await Task.Delay(50);
+                await Task.Delay(500);
+
+                var failed = Assert.Single(fleet.GetSnapshot().Agents);
+                Assert.Equal(AgentFleetState.Failed, failed.State);
+                Assert.Null(failed.ActiveGoal);
+                Assert.Single(failed.Timeline, entry => entry.Category == "run");
+            }
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

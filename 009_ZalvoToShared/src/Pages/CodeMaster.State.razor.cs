@@ -713,9 +713,13 @@ public partial class CodeMaster
     private void ApplySelectionFromExecutionViewState()
     {
         var ids = ExecutionViewState.GetSelectedAgentIds();
-        if (ids.Count == 0) return;
         lock (executionLock)
         {
+            // With no selection kept anywhere, the lowest-Sequence live agent is selected, as a
+            // restored state without a valid selection does.
+            if (ids.Count == 0 && selectedExecutionAgentIds.Count == 0)
+                ids = executionAgents.Values.Where(agent => !agent.IsArchived).OrderBy(agent => agent.Sequence).Select(agent => agent.Id).Take(1).ToList();
+            if (ids.Count == 0) return;
             SetExecutionSelectionLocked(ids, preferredPrimaryId: ExecutionViewState.GetPrimarySelectedAgentId(), updateStatusMessage: false);
         }
     }

@@ -184,11 +184,13 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
 
                 try
                 {
-                    // Local browser storage answers the stored path, not a URL; the blob URL the
-                    // node was loaded with is shown then. Anything else but a URL is not sent.
-                    var url = await ResolveNodeAssetUrl(node.Id.ToString());
-                    if (!NodeAssetReferenceHelper.LooksLikeDirectUrl(url))
-                        url = StateService.GetNodeClone(node.Id)?.Response ?? string.Empty;
+                    // A blob URL is the asset this page loaded from browser storage, shown as it
+                    // is: resolving it would put back the stored path, which local browser storage
+                    // cannot turn into a URL. Anything else but a URL is not sent.
+                    var loadedUrl = StateService.GetNodeClone(node.Id)?.Response ?? string.Empty;
+                    var url = loadedUrl.StartsWith("blob:", StringComparison.OrdinalIgnoreCase)
+                        ? loadedUrl
+                        : await ResolveNodeAssetUrl(node.Id.ToString());
                     if (!NodeAssetReferenceHelper.LooksLikeDirectUrl(url))
                         continue;
 

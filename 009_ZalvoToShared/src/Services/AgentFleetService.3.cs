@@ -283,7 +283,10 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                             if (!string.IsNullOrWhiteSpace(developmentWorkspace?.DevelopmentRoot))
                             {
                                 await runtime.Runner.EnsureDirectoriesAsync(developmentWorkspace.GetAllDirectories(), runCt);
-                                Environment.CurrentDirectory = developmentWorkspace.DevelopmentRoot!;
+                                // The root is a bridge path; it is a folder of this process only
+                                // where the bridge works on this machine's own file system.
+                                if (Directory.Exists(developmentWorkspace.DevelopmentRoot))
+                                    Environment.CurrentDirectory = developmentWorkspace.DevelopmentRoot!;
                             }
 
                             if (!string.IsNullOrWhiteSpace(seededNodeMemoryJson)

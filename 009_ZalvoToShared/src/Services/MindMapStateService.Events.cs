@@ -67,6 +67,7 @@ public partial class MindMapStateService : IMindMapService
             {
                 if (dirtyKind == DirtyChangeKind.Layout) _hasLayoutChanges = true;
                 else _hasContentChanges = true;
+                ScheduleAutoSave();
             }
             if (_batchUpdateDepth > 0)
             {

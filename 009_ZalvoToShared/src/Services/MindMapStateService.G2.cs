@@ -375,10 +375,39 @@ public partial class MindMapStateService : IMindMapService
         return Task.CompletedTask;
     }
 
-    /// <summary>Marks the open board as changed so the next auto-save writes it, with no undo entry or redraw.</summary>
+    /// <summary>Marks the open board as changed and restarts the auto-save timer, with no undo entry or redraw.</summary>
     private void TriggerAutoSaveTimer()
     {
         lock (_lock) MarkBoardMutatedLocked(DirtyChangeKind.Layout);
+        ScheduleAutoSave();
+    }
+
+    private CancellationTokenSource? _autoSaveCts;
+
+    /// <summary>
+    /// Saves the open board once its changes have rested for AutoSaveMovementDebounceMs and the
+    /// canvas has been idle for AutoSaveIdleGraceWindow; a newer change restarts the wait.
+    /// </summary>
+    private void ScheduleAutoSave()
+    {
+        if (_independentTextRunner) return;
+        var cts = new CancellationTokenSource();
+        Interlocked.Exchange(ref _autoSaveCts, cts)?.Cancel();
+        _ = AutoSaveWhenIdleAsync(cts.Token);
+    }
+
+    private async Task AutoSaveWhenIdleAsync(CancellationToken ct)
+    {
+        try
+        {
+            do await Task.Delay(AutoSaveMovementDebounceMs, ct);
+            while (_isDragging || DateTime.UtcNow - _lastTransientInteractionUtc < AutoSaveIdleGraceWindow);
+            bool changed;
+            lock (_lock) changed = CurrentBoardIdLocked() != null && (_hasContentChanges || _hasLayoutChanges);
+            if (changed) await SaveBoardCoreAsync(persistTrigger: BoardPersistTrigger.AutoSave, requireCommittedCurrentBoard: true);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { Console.WriteLine("[AutoSave] " + ex.Message); }
     }
 
     /// <summary>

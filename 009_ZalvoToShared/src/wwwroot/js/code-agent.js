@@ -1,9 +1,10 @@
 // window.codeAgent: the /code project graph that CodeMaster drives, drawn into its
 // #code-master-viewport. Top-level graph nodes (files, classes) are boxes laid out in one column
-// per group (the layout hint's group order first), child nodes (members) are listed inside their
-// parent's box while method expansion is on, and edges are lines between boxes, inheritance and
-// import edges each shown only while their option is on. Drag pans, the wheel zooms, and a click on
-// a box or member line (without a drag) asks the page to select that node.
+// per group (the layout hint's group order first), descendant nodes (classes, their members) are
+// listed indented inside their top-level box while method expansion is on, and edges are lines
+// between boxes, inheritance and import edges each shown only while their option is on. Drag pans,
+// the wheel zooms, and a click on a box or member line (without a drag) asks the page to select
+// that node.
 // window.codeMaster: the memo notes CodeMasterStateService updates by id ("node-<id>").
 (function () {
     const ColumnWidth = 280, ColumnGap = 80, RowGap = 24, LineHeight = 18, BoxPadding = 40;
@@ -102,7 +103,15 @@
             let y = 0;
             for (const n of column) {
                 const id = field(n, "id");
-                const kids = options.showMethodExpansion ? (children.get(id) || []) : [];
+                // Expanded, a box lists its whole subtree (a file's classes, their methods), indented by depth.
+                const kids = [];
+                const addKids = (parentId, depth) => {
+                    for (const kid of children.get(parentId) || []) {
+                        kids.push({ kid, depth });
+                        addKids(field(kid, "id"), depth + 1);
+                    }
+                };
+                if (options.showMethodExpansion) addKids(id, 0);
                 const box = document.createElement("div");
                 box.className = "code-graph-node";
                 box.dataset.nodeId = id;
@@ -116,17 +125,18 @@
                 label.className = "code-graph-label";
                 label.textContent = field(n, "label") || field(n, "symbolName") || id;
                 box.appendChild(label);
-                for (const kid of kids) {
+                for (const { kid, depth } of kids) {
                     const line = document.createElement("div");
                     line.className = "code-graph-member";
                     line.dataset.nodeId = field(kid, "id");
+                    line.style.paddingLeft = depth * 12 + "px";
                     line.textContent = field(kid, "label") || field(kid, "symbolName") || "";
                     box.appendChild(line);
                 }
                 plane.appendChild(box);
                 const height = BoxPadding + kids.length * LineHeight;
                 boxes.set(id, { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: n });
-                for (const kid of kids) boxes.set(field(kid, "id"), { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: kid });
+                for (const { kid } of kids) boxes.set(field(kid, "id"), { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: kid });
                 y += height + RowGap;
             }
         });

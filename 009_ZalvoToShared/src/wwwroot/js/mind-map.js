@@ -25,6 +25,7 @@
     const isEditable = el => !!el && (el.isContentEditable || /^(INPUT|TEXTAREA|SELECT|BUTTON|A|OPTION)$/.test(el.tagName));
     const isImage = t => /^(image|imagestack)$/i.test(t || "");
     const isVideo = t => /^video$/i.test(t || "");
+    const loadable = url => /^(blob:|data:|https?:)/i.test(url || "");
 
     function applyCamera() {
         if (!plane) return;
@@ -103,15 +104,14 @@
         title.textContent = data.prompt || "";
         const body = el.querySelector(".mm-node-body");
         body.replaceChildren();
-        const loadable = /^(blob:|data:|https?:)/i.test(data.response || "");
-        if (isImage(data.contentType) && loadable) {
+        if (isImage(data.contentType) && loadable(data.response)) {
             const img = document.createElement("img");
             img.src = data.response;
             img.alt = data.prompt || "";
             img.draggable = false;
             img.onerror = () => call("ReportMissingNodeAsset", data.id, data.response);
             body.appendChild(img);
-        } else if (isVideo(data.contentType) && loadable) {
+        } else if (isVideo(data.contentType) && loadable(data.response)) {
             const video = document.createElement("video");
             video.src = data.response;
             video.controls = true;
@@ -140,6 +140,9 @@
             node = { data, el };
             nodes.set(data.id, node);
         } else {
+            // A stored asset path cannot be drawn: an image or video keeps the URL it shows.
+            if ((isImage(data.contentType) || isVideo(data.contentType)) && !loadable(data.response) && loadable(node.data.response))
+                data.response = node.data.response;
             node.data = data;
         }
         renderBody(node);
