@@ -30,9 +30,13 @@ public partial class DesktopSignInCallback : ComponentBase
         try
         {
             var coordinator = Services.GetService<SupabaseSessionCoordinator>();
-            // A missing coordinator, a false result or an exception all end as failed.
+            var client = Services.GetService<Supabase.Client>();
+            // Without a coordinator (a plain-HTTP backend) the client takes the session from the
+            // address itself, as SupabaseAuthBootstrap does. No client, a false result or an
+            // exception all end as failed.
             _done = coordinator != null
-                && await coordinator.CaptureSessionFromUrlAsync(new Uri(Navigation.Uri), true);
+                ? await coordinator.CaptureSessionFromUrlAsync(new Uri(Navigation.Uri), true)
+                : client != null && await client.Auth.GetSessionFromUrl(new Uri(Navigation.Uri), true) != null;
             _failed = !_done;
         }
         catch

@@ -27,7 +27,7 @@ public class Client : ISupabaseClient
 
         BackendUrl = supabaseUrl.TrimEnd('/');
         _backend = HostedBackend.For(BackendUrl);
-        _auth = new GotrueClient(_backend.Auth, options?.SessionHandler);
+        _auth = new GotrueClient(_backend.Auth, options?.SessionHandler, BackendUrl);
         Realtime = new RealtimeClient(_backend);
     }
 

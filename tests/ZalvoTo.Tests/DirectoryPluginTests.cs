@@ -1,7 +1,12 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Plugins.Directory;
+using ZalvoTo.Shared.Pages;
+using ZalvoTo.Shared.Services;
 
 namespace ZalvoTo.Tests;
 
@@ -31,6 +36,34 @@ public class DirectoryPluginTests
         await new DirectoryNodePlugin(new RecordingJsRuntime(), events).GetToolbarItem()!.OnClicked();
 
         Assert.Equal(new[] { "directory" }, events.Raised);
+    }
+
+    [Fact]
+    public async Task DoubleClickOnADirectoryNodeReachesTheDirectoryScriptWithTheNodesFilters()
+    {
+        var js = new RecordingJsRuntime();
+        var config = new ConfigurationBuilder().Build();
+        var services = new ServiceCollection().AddSingleton<IConfiguration>(config).AddSingleton<IJSRuntime>(js)
+            .AddSingleton<NavigationManager, Navigation>().AddLogging();
+        WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
+        await using var provider = services.BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var state = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
+        var node = new NodeModel { ContentType = "directory" };
+        node.Metadata["Include"] = ".md";
+        state.AddNodesSyncWithUndo([node], "Add directory");
+        var page = new MindMap { StateService = state, PluginManager = scope.ServiceProvider.GetRequiredService<PluginManager>() };
+
+        await page.NodeDoubleClickedFromJs(node.Id.ToString());
+
+        var call = Assert.Single(js.Calls, c => c.Identifier == "MindMapPlugins.Directory.handleDoubleClick");
+        Assert.Equal(node.Id, call.Args[0]);
+        Assert.Equal(".md", ((Dictionary<string, string>)call.Args[1]!)["Include"]);
+    }
+
+    private sealed class Navigation : NavigationManager
+    {
+        public Navigation() => Initialize("http://127.0.0.1:5116/", "http://127.0.0.1:5116/");
     }
 
     private sealed class ButtonEvents : IPluginEventHandler

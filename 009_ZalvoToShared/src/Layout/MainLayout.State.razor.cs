@@ -378,6 +378,25 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         await MapStateService.PersistOpenTabs();
     }
 
+    /// <summary>Runs a generator plug-in on the global input's text; the plug-in adds its node through the state service.</summary>
+    private async Task RunGeneratorAsync(IGeneratorPlugin generator)
+    {
+        var text = await TakeTextInputQueryAsync();
+        if (text is null)
+            return;
+
+        _globalSubmitActiveCount++;
+        try
+        {
+            await generator.ExecuteAsync(text, MapStateService);
+        }
+        finally
+        {
+            _globalSubmitActiveCount--;
+            await InvokeAsync(StateHasChanged);
+        }
+    }
+
     private async Task SubmitGlobalInputAsync()
     {
         var text = await TakeTextInputQueryAsync();

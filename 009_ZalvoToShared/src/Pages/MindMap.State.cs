@@ -159,6 +159,16 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
     [JSInvokable]
     public void UpdateNodeContentFromJs(string nodeId, string content) => StateService.UpdateNodeContent(nodeId, content);
 
+    /// <summary>A double-click on a node hands it to the plug-in of its content type, if there is one.</summary>
+    [JSInvokable]
+    public async Task NodeDoubleClickedFromJs(string nodeId)
+    {
+        var node = FindNodeById(nodeId);
+        var plugin = node is null ? null : PluginManager.GetPlugin(node.ContentType);
+        if (plugin is not null)
+            await plugin.OnNodeDoubleClickedAsync(node!);
+    }
+
     private List<object> ConvertNodesToJsObjects(IEnumerable<NodeModel> nodes)
         => nodes.Select(node => CreateJsAddNodePayload(node, ShouldUseLightweightNewNodePayload(node))).ToList();
 

@@ -1,3 +1,4 @@
+using Microsoft.JSInterop;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
@@ -229,10 +230,19 @@ public partial class MindMapStateService : IMindMapService
         bool requireCommittedCurrentBoard = false,
         ProjectStorageMode? pinnedMode = null)
     {
+        // The page holds the camera; the saved board keeps where the user was looking.
+        var cameraBoardId = CurrentBoardId;
+        CameraStateDto? camera = null;
+        try { camera = await _jsRuntime.InvokeAsync<CameraStateDto?>("mindMap.getCameraState"); } catch { }
         BoardMutationOwner owner;
         lock (_lock)
         {
             if (_boardLoadTargetId != null) return false;
+            if (camera != null && _mindBoard.Id == cameraBoardId)
+            {
+                (_mindBoard.LastCameraX, _mindBoard.LastCameraY, _mindBoard.LastCameraZ) = (camera.x, camera.y, camera.z);
+                (_mindBoard.LastCursorX, _mindBoard.LastCursorY) = (camera.cursorX, camera.cursorY);
+            }
             if (overrideBoardId is Guid expected && (!_hasActiveBoard || _mindBoard.Id != expected)) return false;
             if (!string.IsNullOrWhiteSpace(explicitTitle) && _mindBoard.Title != explicitTitle)
             {

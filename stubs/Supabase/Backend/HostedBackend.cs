@@ -1,7 +1,8 @@
 // Stand-in for the Supabase client library and its hosted backend (the client packages are not
 // served here): one in-memory backend per project URL, shared by every Client made with that URL.
 // It holds the auth store, the tables (rows as JSON objects keyed by column name) and the
-// realtime channels that hear of row changes.
+// realtime channels that hear of row changes. In a browser it keeps its accounts and tables in
+// the page origin's storage (BrowserStore), so they outlive a page load as a hosted backend's do.
 using Newtonsoft.Json.Linq;
 using Supabase.Postgrest.Exceptions;
 using Supabase.Realtime;
@@ -16,7 +17,33 @@ internal sealed class HostedBackend
     private readonly Dictionary<string, List<JObject>> _tables = new(StringComparer.Ordinal);
     private readonly List<RealtimeChannel> _joinedChannels = new();
 
+    private readonly string _storeKey;
+
+    private HostedBackend(string url)
+    {
+        _storeKey = "supabase-stand-in:" + url;
+        if (BrowserStore.Get(_storeKey) is { } saved)
+        {
+            var state = JObject.Parse(saved);
+            Auth.Import((JObject)state["auth"]!);
+            foreach (var (table, rows) in (JObject)state["tables"]!)
+                _tables[table] = rows!.Children<JObject>().Select(row => (JObject)row.DeepClone()).ToList();
+        }
+
+        Auth.Changed = Save;
+    }
+
     public AuthStore Auth { get; } = new();
+
+    private void Save()
+    {
+        var state = new JObject { ["auth"] = Auth.Export(), ["tables"] = new JObject() };
+        lock (_gate)
+        {
+            foreach (var (table, rows) in _tables) state["tables"]![table] = new JArray(rows.Select(row => row.DeepClone()));
+            BrowserStore.Set(_storeKey, state.ToString(Newtonsoft.Json.Formatting.None));
+        }
+    }
 
     public static HostedBackend For(string url)
     {
@@ -25,7 +52,7 @@ internal sealed class HostedBackend
             var key = url.TrimEnd('/');
             if (!Backends.TryGetValue(key, out var backend))
             {
-                backend = new HostedBackend();
+                backend = new HostedBackend(key);
                 Backends[key] = backend;
             }
 
@@ -82,6 +109,8 @@ internal sealed class HostedBackend
             changed = work(rows).Select(row => (JObject)row.DeepClone()).ToList();
             listeners = _joinedChannels.ToList();
         }
+
+        Save();
 
         foreach (var channel in listeners)
         {

@@ -1,6 +1,7 @@
 // Stand-in for the Supabase client library and its hosted backend (the client packages are not
 // served here): the auth side of the client. It keeps the current session, persists it through
-// the session handler, and tells its listeners of every change.
+// the session handler, and tells its listeners of every change. The verifier of a provider sign-in
+// it started is kept in browser storage too, since the sign-in comes back on a new page load.
 using Supabase.Backend;
 using Supabase.Gotrue.Constants;
 using Supabase.Gotrue.Exceptions;
@@ -8,10 +9,17 @@ using Supabase.Gotrue.Interfaces;
 
 namespace Supabase.Gotrue;
 
-internal sealed class GotrueClient(AuthStore store, IGotrueSessionPersistence<Session>? persistence) : IGotrueClient<User, Session>
+internal sealed class GotrueClient(AuthStore store, IGotrueSessionPersistence<Session>? persistence, string backendUrl) : IGotrueClient<User, Session>
 {
     private readonly List<Action<IGotrueClient<User, Session>, AuthState>> _listeners = new();
-    private string? _pendingVerifier;
+    private readonly string _verifierKey = "supabase-stand-in:" + backendUrl + ":pkce-verifier";
+    private string? _verifier;
+
+    private string? PendingVerifier
+    {
+        get => _verifier ?? BrowserStore.Get(_verifierKey);
+        set => BrowserStore.Set(_verifierKey, _verifier = value);
+    }
 
     public Session? CurrentSession { get; private set; }
 
@@ -57,7 +65,7 @@ internal sealed class GotrueClient(AuthStore store, IGotrueSessionPersistence<Se
 
         var verifier = Pkce.NewVerifier();
         var code = store.Authorize(provider, Pkce.Challenge(verifier));
-        _pendingVerifier = verifier;
+        PendingVerifier = verifier;
         var callback = new UriBuilder(redirect);
         var query = callback.Query.TrimStart('?');
         callback.Query = (query.Length == 0 ? "" : query + "&") + "code=" + Uri.EscapeDataString(code);
@@ -98,7 +106,7 @@ internal sealed class GotrueClient(AuthStore store, IGotrueSessionPersistence<Se
     public Task<Session?> ExchangeCodeForSession(string codeVerifier, string authCode) => HostedBackend.Completed<Session?>(() =>
     {
         var session = store.ExchangeCode(authCode, codeVerifier);
-        _pendingVerifier = null;
+        PendingVerifier = null;
         return Begin(session, save: true);
     });
 
@@ -123,9 +131,9 @@ internal sealed class GotrueClient(AuthStore store, IGotrueSessionPersistence<Se
         Session session;
         if (parameters.TryGetValue("code", out var code))
         {
-            var verifier = _pendingVerifier ?? throw new GotrueException("No sign-in was started here for this code.");
+            var verifier = PendingVerifier ?? throw new GotrueException("No sign-in was started here for this code.");
             session = store.ExchangeCode(code, verifier);
-            _pendingVerifier = null;
+            PendingVerifier = null;
         }
         else if (parameters.TryGetValue("access_token", out var access) && parameters.TryGetValue("refresh_token", out var refresh))
         {

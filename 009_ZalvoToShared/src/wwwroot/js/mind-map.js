@@ -271,6 +271,13 @@
         if (updates.length) call("UpdateMultipleNodesPositionFromJs", updates);
     }
 
+    // A double-click on a node goes to MindMap, which hands it to the node's plug-in.
+    function onDoubleClick(e) {
+        if (!ready || hidden() || isEditable(e.target)) return;
+        const id = nodeIdAt(e.target);
+        if (id && nodes.has(id)) call("NodeDoubleClickedFromJs", id);
+    }
+
     function onWheel(e) {
         if (!ready || !viewport.contains(e.target) && !(upper && upper.contains(e.target))) return;
         if (e.target.closest && e.target.closest("textarea") && !e.ctrlKey) return;
@@ -429,6 +436,7 @@
         document.addEventListener("pointerdown", onPointerDown);
         document.addEventListener("pointermove", onPointerMove);
         document.addEventListener("pointerup", onPointerUp);
+        document.addEventListener("dblclick", onDoubleClick);
         document.addEventListener("keydown", onKeyDown);
         document.addEventListener("input", onInput);
         document.addEventListener("paste", onPaste);
