@@ -49,8 +49,29 @@ public class AiAndBridgeJobTests
         }
     }
 
-    /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on; other calls answer nothing.</summary>
-    private sealed class OptedInPage : IJSInProcessRuntime
+    [Fact]
+    public async Task A_prompt_sent_with_no_bridge_running_says_why_it_failed()
+    {
+        var services = new ServiceCollection();
+        // Hosted local bridge access is off, so no bridge is ever called.
+        var config = new ConfigurationBuilder().Build();
+        services.AddSingleton<IConfiguration>(config);
+        services.AddSingleton<IJSRuntime>(new OptedInPage(false));
+        services.AddSingleton<NavigationManager, TestNavigation>();
+        services.AddLogging();
+        WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
+        await using var provider = services.BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
+
+        var sent = await map.AddPromptNodeAsync("Why do ferns like morning sunlight?").WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal("failed", sent.Status);
+        Assert.Contains("Codex needs the local bridge", map.GetNodeClone(sent.NodeId)!.Response);
+    }
+
+    /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on (unless told off); other calls answer nothing.</summary>
+    private sealed class OptedInPage(bool optedIn = true) : IJSInProcessRuntime
     {
         public TResult Invoke<TResult>(string identifier, params object?[]? args) => default!;
 
@@ -58,7 +79,7 @@ public class AiAndBridgeJobTests
             InvokeAsync<TValue>(identifier, CancellationToken.None, args);
 
         public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) =>
-            ValueTask.FromResult(identifier == "VelleLinLocalBridge.isHostedAccessEnabled" ? (TValue)(object)true : default!);
+            ValueTask.FromResult(identifier == "VelleLinLocalBridge.isHostedAccessEnabled" ? (TValue)(object)optedIn : default!);
     }
 
     private sealed class TestNavigation : NavigationManager

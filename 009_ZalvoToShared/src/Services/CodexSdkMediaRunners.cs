@@ -145,6 +145,9 @@ internal static class CodexSdkTaskRunner
             ? bridgeService.RunCodexThreadAsync(request, cancellationToken)
             : dispatch(request, cancellationToken))
             .ConfigureAwait(false);
+        // No reply at all means no bridge answered (it is not running, or hosted access is off).
+        if (result is null)
+            return Failure("Codex needs the local bridge. Start the bridge or choose another provider.");
 
         return new CodexRunResult(
             result.Success,
