@@ -57,13 +57,20 @@ public static class WebAppServices
         {
             // Cloud mode: accounts, cloud boards and assets through the Supabase client.
             services.AddScoped<BlazorSupabaseSessionHandler>();
-            services.AddScoped(sp => new Supabase.Client(supabaseUrl, supabaseKey, new Supabase.SupabaseOptions
-            {
-                SessionHandler = sp.GetRequiredService<BlazorSupabaseSessionHandler>()
-            }));
             // The session probe refuses non-HTTPS backends, so the coordinated restore is left out for a
-            // plain-HTTP one (the Supabase stand-in); the services then use the client's own session.
-            if (supabaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            // plain-HTTP one (the Supabase stand-in); the services then use the client's own session,
+            // which the client takes back from the handler as soon as it is made, before any page asks.
+            var coordinated = supabaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+            services.AddScoped(sp =>
+            {
+                var client = new Supabase.Client(supabaseUrl, supabaseKey, new Supabase.SupabaseOptions
+                {
+                    SessionHandler = sp.GetRequiredService<BlazorSupabaseSessionHandler>()
+                });
+                if (!coordinated) _ = client.InitializeAsync();
+                return client;
+            });
+            if (coordinated)
             {
                 services.AddScoped<AuthRecoveryTiming>();
                 services.AddScoped<IAuthSessionProbe>(sp => new AuthSessionProbe(sp.GetRequiredService<HttpClient>(), supabaseUrl, supabaseKey ?? string.Empty));

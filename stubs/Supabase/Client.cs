@@ -46,13 +46,11 @@ public class Client : ISupabaseClient
     public IPostgrestTable<T> From<T>() where T : BaseModel, new()
         => new PostgrestTable<T>(_backend, () => _auth.CurrentSession?.AccessToken);
 
-    /// <summary>
-    /// The backend's SQL functions are not part of this project, so a call that the backend lets
-    /// through answers an empty body, which callers read as no rows.
-    /// </summary>
+    /// <summary>Runs one of the backend's SQL functions (BoardFunctions) once the token passes.</summary>
     public Task<BaseResponse> Rpc(string procedureName, object? parameters) => HostedBackend.Completed(() =>
     {
-        _backend.Authorize(_auth.CurrentSession?.AccessToken);
-        return new BaseResponse { Content = string.Empty };
+        var accessToken = _auth.CurrentSession?.AccessToken;
+        _backend.Authorize(accessToken);
+        return new BaseResponse { Content = BoardFunctions.Call(_backend, procedureName, parameters, accessToken) };
     });
 }

@@ -89,4 +89,37 @@ public class CodeMasterPageTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task MovingFromCodeToAgentInsideTheAppHandsTheFleetsAgentsToTheExecutionScript()
+    {
+        var folder = Directory.CreateTempSubdirectory("codemaster-agent-view-").FullName;
+        try
+        {
+            await using (var ctx = new BunitContext())
+            {
+                ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+                var config = new ConfigurationBuilder().Build();
+                ctx.Services.AddSingleton<IConfiguration>(config);
+                WebAppServices.Add(ctx.Services, config, "http://localhost/");
+                ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
+                var agentId = ctx.Services.GetRequiredService<AgentFleetService>().CreateAgent(name: "Reviewer 7");
+                var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+                navigation.NavigateTo("/code");
+
+                // /code and /agent are one component: the move keeps the instance.
+                var cut = ctx.Render<CodeMaster>();
+                navigation.NavigateTo("/agent");
+
+                cut.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations["codeAgent.renderExecutionAgents"],
+                    call => System.Text.Json.JsonSerializer.Serialize(call.Arguments[0]).Contains(agentId.ToString("D"))), TimeSpan.FromSeconds(10));
+                cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".execution-role-quickbar")));
+            }
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

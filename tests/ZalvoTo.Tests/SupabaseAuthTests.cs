@@ -1,4 +1,9 @@
+using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ZalvoTo.Core.Interfaces;
+using ZalvoTo.Web;
 using ZalvoTo.Web.Services;
 
 namespace ZalvoTo.Tests;
@@ -39,5 +44,27 @@ public class SupabaseAuthTests
         var signIn = await auth.SignInWithPasswordAsync("ada@example.com", "wrong");
 
         Assert.False(signIn.Success);
+    }
+}
+
+public class DesktopSignInCallbackTests
+{
+    [Fact]
+    public async Task A_Google_sign_in_returning_to_the_loopback_canvas_signs_in_against_a_plain_http_backend()
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var config = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Supabase:Url"] = $"http://supabase-{Guid.NewGuid():N}.test" })
+            .Build();
+        WebAppServices.Add(ctx.Services, config, "http://localhost/");
+        var auth = ctx.Services.GetRequiredService<IAuthService>();
+
+        var start = await auth.SignInWithOAuthAsync("Google");
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(start.OAuthRedirectUrl!);
+        var page = ctx.Render<DesktopSignInCallback>();
+
+        page.WaitForAssertion(() => Assert.Contains("Signed in to VelleLin", page.Markup));
+        Assert.True((await auth.GetCurrentUserAsync()).Success);
     }
 }

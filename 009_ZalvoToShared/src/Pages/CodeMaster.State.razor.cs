@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
@@ -107,8 +108,38 @@ public partial class CodeMaster
         StateService.OnChange += OnCodeStateChanged;
         FleetService.OnChanged += OnFleetChanged;
         ExecutionViewState.OnSelectionChanged += OnExecutionViewSelectionChanged;
+        NavManager.LocationChanged += OnLocationChanged;
         SyncCodeNoteEditorFromSelection(force: true);
         SyncAgentCommandEditorFromSelection(force: true);
+    }
+
+    /// <summary>
+    /// /code and /agent share this component and it takes no parameters, so moving between them
+    /// inside the app keeps the same instance without a new render: the route is read again here
+    /// and the script and fleet follow it. Leaving for another page changes nothing.
+    /// </summary>
+    private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        var path = new Uri(e.Location).AbsolutePath;
+        var executionRoute = IsExecutionRoutePath(path);
+        if ((!executionRoute && !IsCodeWorkspaceRoutePath(path)) || executionRoute == isExecutionRoute)
+            return;
+
+        _ = InvokeAsync(async () =>
+        {
+            isExecutionRoute = executionRoute;
+            if (isJsReady)
+            {
+                await JS.InvokeVoidAsync("codeAgent.setExecutionMode", isExecutionRoute);
+                if (isExecutionRoute)
+                    await RestoreExecutionStateAsync();
+                else
+                    await EnsureProjectGraphLoadedAsync(force: true);
+            }
+
+            SyncExecutionFleetSnapshot();
+            StateHasChanged();
+        });
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
@@ -119,6 +150,14 @@ public partial class CodeMaster
             {
                 hasPendingGraphRender = false;
                 await RenderProjectGraphAsync();
+            }
+
+            // A fleet change marks the agents dirty; they are read afresh from the fleet and
+            // handed to the script once per render.
+            if (isExecutionRoute && isJsReady && executionAgentsJsDirty)
+            {
+                SyncExecutionFleetSnapshot();
+                await RenderExecutionAgentsAsync();
             }
 
             return;
@@ -161,6 +200,7 @@ public partial class CodeMaster
         StateService.OnChange -= OnCodeStateChanged;
         FleetService.OnChanged -= OnFleetChanged;
         ExecutionViewState.OnSelectionChanged -= OnExecutionViewSelectionChanged;
+        NavManager.LocationChanged -= OnLocationChanged;
         executionSessionCts?.Cancel();
         executionSessionCts?.Dispose();
         lock (executionUiRefreshSync)
@@ -188,6 +228,85 @@ public partial class CodeMaster
         if (isExecutionRoute) cachedExecutionRouteCameraState = camera;
         else cachedCodeRouteCameraState = camera;
         dotNetHelper?.Dispose();
+    }
+
+    /// <summary>
+    /// Hands the fleet's live agents to the execution canvas script, one entry per agent with its
+    /// place, state and whether it is selected; the dirty flag is cleared before the call, so a
+    /// change during the call marks it again.
+    /// </summary>
+    private async Task RenderExecutionAgentsAsync()
+    {
+        executionAgentsJsDirty = false;
+        List<object> agents;
+        lock (executionLock)
+        {
+            agents = executionAgents.Values
+                .Where(agent => !agent.IsArchived)
+                .OrderBy(agent => agent.Sequence)
+                .Select(agent => (object)new
+                {
+                    id = agent.Id.ToString("D"),
+                    name = agent.Name,
+                    role = agent.RoleLabel,
+                    state = GetExecutionAgentStateClass(agent.State),
+                    stateText = agent.StateText,
+                    activity = agent.ActivityLine,
+                    x = agent.XOffset,
+                    y = agent.Y,
+                    selected = selectedExecutionAgentIds.Contains(agent.Id),
+                    autoContinue = executionAutoContinueAgentIds.Contains(agent.Id)
+                })
+                .ToList();
+        }
+
+        try
+        {
+            await JS.InvokeVoidAsync("codeAgent.renderExecutionAgents", agents);
+        }
+        catch (JSException)
+        {
+            executionAgentsJsDirty = true;
+        }
+    }
+
+    /// <summary>
+    /// The state class the execution node styles know: running, queued, planning, waiting,
+    /// paused, completed, failed, stopped, or idle.
+    /// </summary>
+    private static string GetExecutionAgentStateClass(AgentFleetState state) => state switch
+    {
+        AgentFleetState.Running or AgentFleetState.Acting or AgentFleetState.Executing or AgentFleetState.RunningTool => "running",
+        AgentFleetState.Queued or AgentFleetState.Scheduled => "queued",
+        AgentFleetState.Planning or AgentFleetState.Deciding or AgentFleetState.Learning => "planning",
+        AgentFleetState.WaitingTool or AgentFleetState.Waiting or AgentFleetState.AwaitingApproval => "waiting",
+        AgentFleetState.Paused => "paused",
+        AgentFleetState.Completed => "completed",
+        AgentFleetState.Failed or AgentFleetState.Error => "failed",
+        AgentFleetState.Stopped => "stopped",
+        _ => "idle"
+    };
+
+    /// <summary>
+    /// Called by the execution canvas script when an agent is clicked: it becomes the selection,
+    /// or joins it when additive (shift or ctrl held), and the inspector follows.
+    /// </summary>
+    [JSInvokable]
+    public async Task SelectExecutionAgentFromJs(string agentId, bool additive)
+    {
+        if (!isExecutionRoute || !Guid.TryParse(agentId, out var parsedId))
+            return;
+
+        lock (executionLock)
+        {
+            var ids = additive ? selectedExecutionAgentIds.Append(parsedId).ToList() : new List<Guid> { parsedId };
+            SetExecutionSelectionLocked(ids, preferredPrimaryId: parsedId);
+        }
+
+        PublishExecutionSelection();
+        MarkExecutionAgentsJsDirty();
+        StateHasChanged();
+        await RefreshExecutionInspectorAsync(force: true, showLoading: true);
     }
 
     /// <summary>Called by the code-agent script when a graph node is clicked: it becomes the project graph selection.</summary>

@@ -5,12 +5,16 @@
 // between boxes, inheritance and import edges each shown only while their option is on. Drag pans,
 // the wheel zooms, and a click on a box or member line (without a drag) asks the page to select
 // that node.
+// On /agent (execution mode) the same viewport shows the fleet's agents instead: one box per agent
+// with its name and state at the agent's world place, centred on the world origin; a click selects
+// the agent (shift or ctrl adds it), a drag moves it and tells the page the new place.
 // window.codeMaster: the memo notes CodeMasterStateService updates by id ("node-<id>").
 (function () {
     const ColumnWidth = 280, ColumnGap = 80, RowGap = 24, LineHeight = 18, BoxPadding = 40;
     let snapshot = null, executionMode = false, lens = "all-class-map", recent = new Set();
     let options = { showInheritanceEdges: true, showImportEdges: true, showMethodExpansion: false };
     let view = { x: 40, y: 40, s: 1 }, boxes = new Map(), host = null, plane = null, gridType = "dot", page = null;
+    let agents = [], agentView = { x: 0, y: 0 };
 
     function viewport() {
         const el = document.getElementById("code-master-viewport");
@@ -26,23 +30,43 @@
         let pan = null;
         el.addEventListener("pointerdown", e => {
             if (e.button !== 0) return;
-            const hit = e.target.closest && e.target.closest("[data-node-id]");
-            pan = { x: e.clientX, y: e.clientY, vx: view.x, vy: view.y, id: hit ? hit.dataset.nodeId : null };
+            const hit = e.target.closest && e.target.closest(executionMode ? "[data-agent-id]" : "[data-node-id]");
+            const v = executionMode ? agentView : view;
+            pan = { x: e.clientX, y: e.clientY, vx: v.x, vy: v.y, id: hit ? (executionMode ? hit.dataset.agentId : hit.dataset.nodeId) : null, box: hit };
+            if (executionMode && hit) Object.assign(pan, { left: parseFloat(hit.style.left), top: parseFloat(hit.style.top) });
             el.setPointerCapture(e.pointerId);
         });
         el.addEventListener("pointermove", e => {
             if (!pan) return;
-            view.x = pan.vx + e.clientX - pan.x;
-            view.y = pan.vy + e.clientY - pan.y;
-            applyView();
+            const dx = e.clientX - pan.x, dy = e.clientY - pan.y;
+            if (executionMode && pan.box) {
+                pan.box.style.left = pan.left + dx + "px";
+                pan.box.style.top = pan.top + dy + "px";
+                return;
+            }
+            const v = executionMode ? agentView : view;
+            v.x = pan.vx + dx;
+            v.y = pan.vy + dy;
+            executionMode ? applyAgentView() : applyView();
         });
         el.addEventListener("pointerup", e => {
-            const click = pan && pan.id && Math.abs(e.clientX - pan.x) + Math.abs(e.clientY - pan.y) < 5;
-            if (click && page) page.invokeMethodAsync("SelectProjectGraphNodeFromJs", pan.id);
+            const moved = pan && Math.abs(e.clientX - pan.x) + Math.abs(e.clientY - pan.y) >= 5;
+            if (pan && pan.id && page) {
+                if (executionMode && moved && pan.box) {
+                    const a = agents.find(x => x.id === pan.id);
+                    if (a) { a.x += e.clientX - pan.x; a.y += e.clientY - pan.y; }
+                    if (a) page.invokeMethodAsync("UpdateExecutionAgentPosition", a.id, a.x, a.y);
+                } else if (executionMode && !moved) {
+                    page.invokeMethodAsync("SelectExecutionAgentFromJs", pan.id, e.shiftKey || e.ctrlKey || e.metaKey);
+                } else if (!moved) {
+                    page.invokeMethodAsync("SelectProjectGraphNodeFromJs", pan.id);
+                }
+            }
             pan = null;
         });
         el.addEventListener("wheel", e => {
             e.preventDefault();
+            if (executionMode) return;
             const r = el.getBoundingClientRect(), px = e.clientX - r.left, py = e.clientY - r.top;
             const s = Math.min(3, Math.max(0.1, view.s * Math.exp(-e.deltaY * 0.0015)));
             view.x = px - (px - view.x) * s / view.s;
@@ -54,6 +78,53 @@
 
     function applyView() {
         if (plane) plane.style.transform = `translate(${view.x}px, ${view.y}px) scale(${view.s})`;
+    }
+
+    function applyAgentView() {
+        const el = viewport(), layer = el && el.querySelector(".execution-agent-layer > div");
+        if (layer) layer.style.transform = `translate(${el.clientWidth / 2 + agentView.x}px, ${el.clientHeight / 2 + agentView.y}px)`;
+    }
+
+    // The agents as boxes in a layer whose origin is the viewport centre; each box is centred on
+    // its agent's world place.
+    function renderAgents() {
+        const el = viewport();
+        if (!el) return;
+        el.style.display = "block";
+        el.replaceChildren();
+        boxes.clear();
+        plane = null;
+        const layer = document.createElement("div");
+        layer.className = "execution-agent-layer";
+        const world = document.createElement("div");
+        world.style.position = "absolute";
+        layer.appendChild(world);
+        el.appendChild(layer);
+        for (const a of agents) {
+            const box = document.createElement("button");
+            box.type = "button";
+            box.className = `execution-agent-node ${a.state || "idle"}` + (a.selected ? " selected" : "");
+            box.dataset.agentId = a.id;
+            box.style.position = "absolute";
+            box.style.left = (a.x || 0) - 100 + "px";
+            box.style.top = (a.y || 0) - 100 + "px";
+            const ring = document.createElement("span");
+            ring.className = "execution-agent-activity-ring";
+            box.appendChild(ring);
+            const text = document.createElement("div");
+            text.className = "execution-agent-core-text";
+            const parts = [["execution-agent-role", a.role], ["execution-agent-title", a.name], ["execution-agent-state", a.stateText], ["execution-agent-activity", a.activity]];
+            for (const [cls, value] of parts) {
+                if (!value) continue;
+                const line = document.createElement("div");
+                line.className = cls;
+                line.textContent = value;
+                text.appendChild(line);
+            }
+            box.appendChild(text);
+            world.appendChild(box);
+        }
+        applyAgentView();
     }
 
     const field = (o, name) => o ? (o[name] ?? o[name[0].toUpperCase() + name.slice(1)]) : undefined;
@@ -68,6 +139,7 @@
     function render() {
         const el = viewport();
         if (!el) return;
+        if (executionMode) return renderAgents();
         el.style.display = executionMode ? "none" : "block";
         el.dataset.lens = lens;
         el.dataset.grid = gridType;
@@ -171,10 +243,13 @@
         renderProjectGraph(graph) { snapshot = graph || null; render(); },
         hasProjectGraphSnapshot: () => !!snapshot && !!viewport() && !!plane,
         setExecutionMode(enabled) {
+            const changed = executionMode !== !!enabled;
             executionMode = !!enabled;
             const el = viewport();
-            if (el) el.style.display = executionMode ? "none" : "block";
+            if (el && changed) render();
+            else if (el) el.style.display = "block";
         },
+        renderExecutionAgents(list) { agents = Array.isArray(list) ? list : []; if (executionMode) renderAgents(); },
         setLensView(value) { lens = value || "all-class-map"; const el = viewport(); if (el) el.dataset.lens = lens; },
         applyGraphViewOptions(value) { options = { ...options, ...(value || {}) }; render(); },
         applyRecentlyChangedIds(ids) {
