@@ -70,6 +70,30 @@ public class AiAndBridgeJobTests
         Assert.Contains("Codex needs the local bridge", map.GetNodeClone(sent.NodeId)!.Response);
     }
 
+    [Fact]
+    public async Task The_SaaS_generator_puts_its_prompt_and_strategies_on_the_canvas()
+    {
+        var services = new ServiceCollection();
+        var config = new ConfigurationBuilder().Build();
+        services.AddSingleton<IConfiguration>(config);
+        services.AddSingleton<IJSRuntime>(new OptedInPage(false));
+        services.AddSingleton<NavigationManager, TestNavigation>();
+        services.AddLogging();
+        WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
+        await using var provider = services.BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
+
+        // As the skills menu runs a generator plug-in on the global input's text.
+        var generator = scope.ServiceProvider.GetRequiredService<PluginManager>().GetGeneratorPlugins().Single();
+        await generator.ExecuteAsync("Invoices for plumbers", map).WaitAsync(TimeSpan.FromSeconds(60));
+
+        var note = Assert.Single(map.AllNodes);
+        Assert.Contains("[SUCCESS_DATABASE]", note.Prompt);
+        Assert.Contains("\"strategies\"", note.Prompt);
+        Assert.EndsWith("Invoices for plumbers", note.Prompt);
+    }
+
     /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on (unless told off); other calls answer nothing.</summary>
     private sealed class OptedInPage(bool optedIn = true) : IJSInProcessRuntime
     {

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Skills;
 using ZalvoTo.Plugins.Business;
@@ -29,29 +28,6 @@ public class BusinessPluginTests
             Assert.Equal(estimate.EstimatedNodeCount, result.CanvasNodes.Count);
             Assert.Equal("ko", result.Metadata["locale"]);
             Assert.All(result.CanvasNodes, node => Assert.Contains("Acme", node.Body));
-        }
-    }
-
-    [Fact]
-    public async Task SaaSBlueprintHandsTheEmbeddedStrategiesToTheStateService()
-    {
-        var state = new GeneratorState();
-
-        await new SaaSBlueprintPlugin().ExecuteAsync("Invoices for plumbers", state);
-
-        Assert.Equal("Invoices for plumbers", state.Prompt);
-        using var strategies = JsonDocument.Parse(state.Data!);
-        Assert.NotEmpty(strategies.RootElement.GetProperty("strategies").EnumerateArray());
-    }
-
-    public sealed class GeneratorState
-    {
-        public string? Prompt, Data, SystemPrompt;
-
-        public Task AddNodeWithGeneratorAsync(string prompt, string data, string systemPrompt)
-        {
-            (Prompt, Data, SystemPrompt) = (prompt, data, systemPrompt);
-            return Task.CompletedTask;
         }
     }
 }
