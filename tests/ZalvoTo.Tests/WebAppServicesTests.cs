@@ -4,6 +4,10 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 
+// The program's state that is process-wide (the concept kernel's registry, which WebAppServices.Add
+// fills, and an agent run's working folder) is shared by every test, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalvoTo.Tests;
 
 public class WebAppServicesTests
