@@ -1,5 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvoTo.Shared.Layout;
@@ -19,6 +20,8 @@ public class MainLayoutTests
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
         ctx.Services.AddSingleton<IConfiguration>(config);
         WebAppServices.Add(ctx.Services, config, "http://localhost/");
+        // A database of its own, so boards other tests saved do not open here.
+        ctx.Services.AddDbContextFactory<ZalvoTo.Web.Services.LocalDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(Path.GetTempPath(), $"layout-{Guid.NewGuid():N}.db")}"));
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(route);
         var layout = ctx.Render<MainLayout>(p => p.Add(l => l.Body, (RenderFragment)(b => b.AddMarkupContent(0, "<p id='page'>page</p>"))));
         return (ctx, layout);
@@ -49,5 +52,28 @@ public class MainLayoutTests
         await layout.Find("#project-popup-button").ClickAsync(new()).WaitAsync(TimeSpan.FromSeconds(10));
 
         layout.WaitForAssertion(() => Assert.Single(layout.FindAll("[data-project-gallery-panel]")), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task A_launcher_creates_its_board_in_a_new_tab_and_closing_that_tab_returns_to_the_first()
+    {
+        var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false");
+        await using var _ = ctx;
+        var state = ctx.Services.GetRequiredService<ZalvoTo.Shared.Services.MindMapStateService>();
+        await ctx.Services.GetRequiredService<ZalvoTo.Web.Services.LocalDatabaseService>().InitializeAsync();
+        var first = (await layout.InvokeAsync(() => state.CreateEmptyBoardAsync("First"))).Id;
+
+        await layout.FindAll(".canvas-launchers button").Single(b => b.TextContent.Trim() == "Business").ClickAsync(new());
+        await layout.Find(".template-launcher-panel textarea, .template-launcher-panel input").InputAsync(new() { Value = "Bakery app" });
+        await layout.Find(".template-launcher-panel__primary").ClickAsync(new()).WaitAsync(TimeSpan.FromSeconds(10));
+
+        layout.WaitForAssertion(() => Assert.Equal(2, state.OpenTabs.Count), TimeSpan.FromSeconds(10));
+        Assert.Equal("Bakery app", state.CurrentBoardTitle);
+        Assert.NotEmpty(state.AllNodes);
+        Assert.Empty(layout.FindAll(".template-launcher-panel"));
+
+        await layout.Find(".canvas-tab.active .close-btn").ClickAsync(new()).WaitAsync(TimeSpan.FromSeconds(10));
+        layout.WaitForAssertion(() => Assert.Single(state.OpenTabs), TimeSpan.FromSeconds(10));
+        Assert.Equal(first, state.CurrentBoardId);
     }
 }

@@ -5,6 +5,7 @@ using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Core.Skills;
+using ZalvoTo.Shared.Components;
 using ZalvoTo.Shared.Models;
 using ZalvoTo.Shared.Services;
 
@@ -31,6 +32,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private ExecutionViewStateService ExecutionViewState { get; set; } = default!;
     [Inject] private PointSimulationService PointSimulation { get; set; } = default!;
     [Inject] private CanvasTemplateVariableResolver CanvasTemplateVariableResolver { get; set; } = default!;
+    [Inject] private CanvasTemplateCatalogService CanvasTemplateCatalog { get; set; } = default!;
+    [Inject] private CanvasTemplateInstantiationService CanvasTemplateInstantiation { get; set; } = default!;
     [Inject] private IServiceProvider Services { get; set; } = default!;
 
     [Inject] private AppProductProfileService ProductProfileService { get; set; } = default!;
@@ -57,6 +60,13 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     private string? _lastInputCatalogSignature;
     private CanvasTemplateStudioDraft _templateStudioDraft = new();
     private readonly Dictionary<string, string> _templateStudioTestInputValues = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _canvasLauncherInputValues = new(StringComparer.OrdinalIgnoreCase);
+    private string? _canvasLauncherValidationMessage;
+    private bool _isCanvasLauncherCreating;
+    private bool _imagePersonal;
+    private string _imageSessionKey = string.Empty;
+    private OpenAiImageOptions _imageCodexOptions = new();
+    private OpenAiImageOptions _imagePersonalOptions = new("gpt-image-2.6-sunburst");
     private bool _isDisposed;
     private bool _inputCatalogLoadRequested;
 
@@ -221,6 +231,78 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         _selectedCanvasLauncherOptionId = null;
     }
 
+    /// <summary>One button per launcher the product profile shows.</summary>
+    private IEnumerable<CanvasLauncherButton> CanvasLauncherButtons =>
+        ProductProfileService.FilterLaunchers(CanvasTemplateCatalog.GetLaunchers())
+            .Select(l => new CanvasLauncherButton(l, l.Label, l.Description, "fa-solid fa-plus"));
+
+    private IReadOnlyList<CanvasTemplateInputManifest> CanvasLauncherInputs =>
+        CanvasTemplateCatalog.GetTemplateManifest(_activeCanvasLauncher, _selectedCanvasLauncherOptionId)?.Inputs
+        ?? (IReadOnlyList<CanvasTemplateInputManifest>)Array.Empty<CanvasTemplateInputManifest>();
+
+    private void OpenCanvasLauncher(CanvasLauncherButton button)
+    {
+        isProjectPopupOpen = false;
+        ClearSidebarHoverCard();
+        _activeCanvasLauncher = button.Launcher;
+        SelectCanvasLauncherOption(button.OptionId);
+    }
+
+    /// <summary>Choosing an option starts its template's inputs from their defaults.</summary>
+    private void SelectCanvasLauncherOption(string? optionId)
+    {
+        _selectedCanvasLauncherOptionId = optionId;
+        _canvasLauncherValidationMessage = null;
+        _canvasLauncherInputValues.Clear();
+        foreach (var input in CanvasLauncherInputs)
+            _canvasLauncherInputValues[input.Key] = CanvasTemplateVariableResolver.GetDefaultInputValue(input);
+        StateHasChanged();
+    }
+
+    private void SetCanvasLauncherInput(string key, string? value) => _canvasLauncherInputValues[key] = value ?? string.Empty;
+
+    /// <summary>Saves the open board, then creates a new board from the launcher's template and opens it.</summary>
+    private async Task CreateCanvasFromLauncherAsync()
+    {
+        if (_activeCanvasLauncher is not { } launcher || _isCanvasLauncherCreating)
+            return;
+        var (title, nodes, validation) = CanvasTemplateInstantiation.Instantiate(launcher, _selectedCanvasLauncherOptionId, _canvasLauncherInputValues);
+        if (!validation.IsValid)
+        {
+            _canvasLauncherValidationMessage = string.Join(" ", validation.Issues.Select(i => i.Message));
+            return;
+        }
+
+        _isCanvasLauncherCreating = true;
+        try
+        {
+            if (MapStateService.CurrentBoardId != null && !await MapStateService.SaveCurrentBoardAsync())
+            {
+                _canvasLauncherValidationMessage = "The open board could not be saved, so no new board was created.";
+                return;
+            }
+            await MapStateService.CreateEmptyBoardAsync(title);
+            MapStateService.AddNodesSyncWithUndo(nodes, "Create from template");
+            await MapStateService.SaveCurrentBoardAsync();
+            await MapStateService.PersistOpenTabs();
+            CloseCanvasLauncherPanel();
+        }
+        finally
+        {
+            _isCanvasLauncherCreating = false;
+        }
+    }
+
+    /// <summary>Keeps the image settings the user applied; a forgotten key is dropped.</summary>
+    private void ApplyImageSettings(ImageGenerationSettings.Change change)
+    {
+        _imagePersonal = change.Personal;
+        if (change.Personal) _imagePersonalOptions = change.Options;
+        else MapStateService.SetCodexImageOptions(_imageCodexOptions = change.Options);
+        if (change.ForgetKey) _imageSessionKey = string.Empty;
+        else if (change.ReadSessionKey().Length > 0) _imageSessionKey = change.ReadSessionKey();
+    }
+
     private void OpenDebugPopup()
     {
         _isMindCanvasToolsMenuOpen = false;
@@ -372,8 +454,25 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             await MapStateService.SwitchToTab(boardId);
     }
 
+    /// <summary>Closing the open board's tab first opens its neighbour (the last tab stays open).</summary>
     private async Task CloseTabAsync(Guid boardId)
     {
+        if (MapStateService.CurrentBoardId == boardId)
+        {
+            var tabs = OpenTabItems;
+            var index = tabs.FindIndex(t => t.BoardId == boardId);
+            if (tabs.Count < 2)
+                return;
+            try
+            {
+                await MapStateService.SwitchToTab(tabs[index > 0 ? index - 1 : 1].BoardId);
+            }
+            catch (IOException ex)
+            {
+                SetMindCanvasToolbarHint("Notice", ex.Message, null);
+                return;
+            }
+        }
         MapStateService.DiscardUnopenedTab(boardId);
         await MapStateService.PersistOpenTabs();
     }

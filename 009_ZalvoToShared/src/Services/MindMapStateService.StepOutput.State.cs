@@ -133,6 +133,9 @@ public partial class MindMapStateService : IMindMapService
     /// <summary>Image options for Codex image work; a blank model lets Codex use its own image model.</summary>
     private OpenAiImageOptions _codexImageOptions = new();
 
+    /// <summary>The image settings applied in the layout's ImageGenerationSettings for Codex image work.</summary>
+    public void SetCodexImageOptions(OpenAiImageOptions options) => _codexImageOptions = options;
+
     private string ResolveCodexImageGenerationModel() => _codexImageOptions.ImageModel.Trim();
 
     private string ResolveCodexImageQuality() =>
