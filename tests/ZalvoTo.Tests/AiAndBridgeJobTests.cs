@@ -22,14 +22,7 @@ public class AiAndBridgeJobTests
         await bridge.StartAsync(deadline.Token);
         try
         {
-            var services = new ServiceCollection();
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridge.Urls.First() }).Build();
-            services.AddSingleton<IConfiguration>(config);
-            services.AddSingleton<IJSRuntime, OptedInPage>();
-            services.AddSingleton<NavigationManager, TestNavigation>();
-            services.AddLogging();
-            WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
-            await using var provider = services.BuildServiceProvider();
+            await using var provider = Services(new OptedInPage(), bridge.Urls.First());
             await using var scope = provider.CreateAsyncScope();
             var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
 
@@ -52,15 +45,8 @@ public class AiAndBridgeJobTests
     [Fact]
     public async Task A_prompt_sent_with_no_bridge_running_says_why_it_failed()
     {
-        var services = new ServiceCollection();
         // Hosted local bridge access is off, so no bridge is ever called.
-        var config = new ConfigurationBuilder().Build();
-        services.AddSingleton<IConfiguration>(config);
-        services.AddSingleton<IJSRuntime>(new OptedInPage(false));
-        services.AddSingleton<NavigationManager, TestNavigation>();
-        services.AddLogging();
-        WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
-        await using var provider = services.BuildServiceProvider();
+        await using var provider = Services(new OptedInPage(false));
         await using var scope = provider.CreateAsyncScope();
         var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
 
@@ -73,14 +59,7 @@ public class AiAndBridgeJobTests
     [Fact]
     public async Task The_SaaS_generator_puts_its_prompt_and_strategies_on_the_canvas()
     {
-        var services = new ServiceCollection();
-        var config = new ConfigurationBuilder().Build();
-        services.AddSingleton<IConfiguration>(config);
-        services.AddSingleton<IJSRuntime>(new OptedInPage(false));
-        services.AddSingleton<NavigationManager, TestNavigation>();
-        services.AddLogging();
-        WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
-        await using var provider = services.BuildServiceProvider();
+        await using var provider = Services(new OptedInPage(false));
         await using var scope = provider.CreateAsyncScope();
         var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
 
@@ -92,6 +71,19 @@ public class AiAndBridgeJobTests
         Assert.Contains("[SUCCESS_DATABASE]", note.Prompt);
         Assert.Contains("\"strategies\"", note.Prompt);
         Assert.EndsWith("Invoices for plumbers", note.Prompt);
+    }
+
+    /// <summary>The services as Program registers them in local mode, on the given page, with the bridge at bridgeUrl.</summary>
+    private static ServiceProvider Services(IJSRuntime page, string? bridgeUrl = null)
+    {
+        var services = new ServiceCollection();
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
+        services.AddSingleton<IConfiguration>(config);
+        services.AddSingleton(page);
+        services.AddSingleton<NavigationManager, TestNavigation>();
+        services.AddLogging();
+        WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
+        return services.BuildServiceProvider();
     }
 
     /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on (unless told off); other calls answer nothing.</summary>

@@ -61,14 +61,9 @@ public class CodeMasterPageTests
         var folder = Directory.CreateTempSubdirectory("fleet-failed-run-").FullName;
         try
         {
-            await using (var ctx = new BunitContext())
+            // The page has not opted into the local bridge, so every run fails.
+            await using (var ctx = FleetPage(folder))
             {
-                // The page has not opted into the local bridge, so every run fails.
-                ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-                var config = new ConfigurationBuilder().Build();
-                ctx.Services.AddSingleton<IConfiguration>(config);
-                WebAppServices.Add(ctx.Services, config, "http://localhost/");
-                ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
                 var fleet = ctx.Services.GetRequiredService<AgentFleetService>();
 
                 await fleet.SubmitMissionAsync(new MissionRequest("Summarize the open questions")).WaitAsync(TimeSpan.FromSeconds(30));
@@ -96,13 +91,8 @@ public class CodeMasterPageTests
         var folder = Directory.CreateTempSubdirectory("codemaster-agent-view-").FullName;
         try
         {
-            await using (var ctx = new BunitContext())
+            await using (var ctx = FleetPage(folder))
             {
-                ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-                var config = new ConfigurationBuilder().Build();
-                ctx.Services.AddSingleton<IConfiguration>(config);
-                WebAppServices.Add(ctx.Services, config, "http://localhost/");
-                ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
                 var agentId = ctx.Services.GetRequiredService<AgentFleetService>().CreateAgent(name: "Reviewer 7");
                 var navigation = ctx.Services.GetRequiredService<NavigationManager>();
                 navigation.NavigateTo("/code");
@@ -121,5 +111,17 @@ public class CodeMasterPageTests
             SqliteConnection.ClearAllPools();
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    /// <summary>A page with the services Program registers in local mode and mission control on a SQLite file in folder.</summary>
+    private static BunitContext FleetPage(string folder)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var config = new ConfigurationBuilder().Build();
+        ctx.Services.AddSingleton<IConfiguration>(config);
+        WebAppServices.Add(ctx.Services, config, "http://localhost/");
+        ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
+        return ctx;
     }
 }
