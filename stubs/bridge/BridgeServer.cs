@@ -291,6 +291,7 @@ public static class BridgeServer
             app.MapPost(route, () => Results.Json(new { success = false, error = NotAvailable }, statusCode: StatusCodes.Status503ServiceUnavailable));
 
         CompanyCoreRoutes.Map(app);
+        RemoteHub.Map(app, workspace);
 
         Console.WriteLine($"[bridge] workspace: {workspace.Root}");
         return app;

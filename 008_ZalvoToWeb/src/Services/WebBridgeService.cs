@@ -129,6 +129,12 @@ public sealed class WebBridgeService : IBridgeService
     public Task<BridgeCodexImageResult> RunCodexImageAsync(BridgeCodexImageRequest request, CancellationToken cancellationToken = default)
         => SendAsync<BridgeCodexImageResult>(HttpMethod.Post, "api/codex/image", request, cancellationToken);
 
+    public Task<BridgeRemoteHubStatus> GetRemoteHubStatusAsync(CancellationToken cancellationToken = default)
+        => SendAsync<BridgeRemoteHubStatus>(HttpMethod.Get, "api/remote/hub", null, cancellationToken);
+
+    public Task ReportRemoteAgentSyncAsync(BridgeRemoteAgentSyncReport report, CancellationToken cancellationToken = default)
+        => SendOkAsync(HttpMethod.Post, "api/remote/agent/sync-report", report, cancellationToken);
+
     private async Task<bool> SendOkAsync(HttpMethod method, string route, object? body, CancellationToken cancellationToken)
     {
         try

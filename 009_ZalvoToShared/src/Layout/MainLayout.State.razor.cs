@@ -92,6 +92,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         MapStateService.OnChange += HandleMapStateChanged;
         LanguageService.Changed += HandleMapStateChanged;
         await HydrateAuthStateSafely();
+        StartRemoteFleetRegistrySyncLoop();
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

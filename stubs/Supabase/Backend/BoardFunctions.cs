@@ -1,8 +1,9 @@
 // Stand-in for the Supabase client library and its hosted backend (the client packages are not
 // served here): the backend's SQL functions that the app calls through Rpc. Of the board snapshot
 // saves only the plain one is kept here; the cache-only and compressed forms answer as a backend
-// without them does (PGRST202), and the app then falls back to the plain one. Other functions are
-// not part of this project and answer an empty body, which callers read as no rows.
+// without them does (PGRST202), and the app then falls back to the plain one. The remote fleet
+// registry's functions stand in RemoteHostTargetFunctions. Other functions are not part of this
+// project and answer an empty body, which callers read as no rows.
 using System.Collections;
 using Newtonsoft.Json.Linq;
 using Supabase.Postgrest.Exceptions;
@@ -25,6 +26,9 @@ internal static class BoardFunctions
             case "save_board_snapshot":
                 SaveBoardSnapshot(backend, Arguments(parameters), accessToken);
                 return string.Empty;
+            case "set_remote_host_target":
+            case "clear_remote_host_target":
+                return RemoteHostTargetFunctions.Call(backend, name, Arguments(parameters), accessToken);
             default:
                 return string.Empty;
         }
@@ -62,7 +66,7 @@ internal static class BoardFunctions
     }
 
     /// <summary>The call's named arguments; values the app builds with System.Text.Json keep their JSON.</summary>
-    private static JObject Arguments(object? parameters)
+    internal static JObject Arguments(object? parameters)
     {
         var arguments = new JObject();
         if (parameters is not IDictionary dictionary) return parameters is null ? arguments : JObject.FromObject(parameters);
