@@ -93,7 +93,10 @@ public static class WebAppServices
         services.AddSingleton<PluginManager>();
         services.RegisterPluginsFromAssembly(typeof(ZalvoTo.Plugins.Business.SaaSBlueprintPlugin).Assembly);
         services.RegisterPluginsFromAssembly(typeof(ZalvoTo.Plugins.Directory.DirectoryNodePlugin).Assembly);
-        services.RegisterPluginsFromAssembly(typeof(ZalvoTo.Plugins.YouTube.YouTubeNodePlugin).Assembly);
+        // The host's own YouTube node plug-in; 005's copy is lazy-loaded with /youtube.
+        services.AddSingleton<YouTubeNodePlugin>();
+        services.AddSingleton<INodePlugin>(sp => sp.GetRequiredService<YouTubeNodePlugin>());
+        services.AddSingleton<IUrlEmbedNodeFactory>(sp => sp.GetRequiredService<YouTubeNodePlugin>());
         services.AddSingleton<SkillRegistry>();
         services.AddScoped<SkillRunner>();
         services.AddCanvasTemplateManifestSystem();

@@ -1,11 +1,17 @@
+using System.Text.RegularExpressions;
 using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 
 namespace ZalvoTo.Web.Services;
 
-public sealed class YouTubeNodePlugin : INodePlugin
+public sealed class YouTubeNodePlugin : INodePlugin, IUrlEmbedNodeFactory
 {
+    // watch?v=ID, /shorts/ID, /embed/ID and /live/ID on youtube.com (www., m., music.), and youtu.be/ID.
+    private static readonly Regex VideoUrl = new(
+        @"^https?://(?:(?:www\.|m\.|music\.)?youtube\.com/(?:watch\?(?:\S*&)?v=|shorts/|embed/|live/)|youtu\.be/)([A-Za-z0-9_-]{11})(?![A-Za-z0-9_-])\S*$",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
     private readonly IJSRuntime _js;
 
     public string SupportedContentType => "youtube.video";
@@ -52,6 +58,26 @@ public sealed class YouTubeNodePlugin : INodePlugin
             try { await _js.InvokeVoidAsync("open", url, "_blank", "noopener"); }
             catch { }
         }
+    }
+
+    /// <summary>A YouTube video address becomes a youtube.video node; any other text is left to the note path.</summary>
+    public NodeModel? TryCreateFromText(string text, double x, double y)
+    {
+        var url = (text ?? string.Empty).Trim();
+        var match = VideoUrl.Match(url);
+        if (!match.Success) return null;
+
+        return new NodeModel
+        {
+            ContentType = SupportedContentType,
+            Prompt = "YouTube video",
+            Response = url,
+            PositionX = x,
+            PositionY = y,
+            Width = 320,
+            Height = 200,
+            Metadata = new Dictionary<string, string> { ["url"] = url, ["videoId"] = match.Groups[1].Value }
+        };
     }
 
     public PluginToolbarItem? GetToolbarItem() => null;
