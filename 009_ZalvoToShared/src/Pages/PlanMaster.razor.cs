@@ -962,7 +962,7 @@ namespace ZalvoTo.Shared.Pages
             builder.CloseElement();
             builder.CloseElement();
 
-            if (!isAgentRunning)
+            if (!isAgentRunning && !agentCompleted)
             {
                 BuildAgentGoalForm(builder);
             }
