@@ -7,7 +7,8 @@
 // that node.
 // On /agent (execution mode) the same viewport shows the fleet's agents instead: one box per agent
 // with its name and state at the agent's world place, centred on the world origin; a click selects
-// the agent (shift or ctrl adds it), a drag moves it and tells the page the new place.
+// the agent (shift or ctrl adds it), a drag moves it and tells the page the new place, and a click
+// on its auto-continue control turns the agent's auto-continue on or off.
 // window.codeMaster: the memo notes CodeMasterStateService updates by id ("node-<id>").
 (function () {
     const ColumnWidth = 280, ColumnGap = 80, RowGap = 24, LineHeight = 18, BoxPadding = 40;
@@ -33,6 +34,7 @@
             const hit = e.target.closest && e.target.closest(executionMode ? "[data-agent-id]" : "[data-node-id]");
             const v = executionMode ? agentView : view;
             pan = { x: e.clientX, y: e.clientY, vx: v.x, vy: v.y, id: hit ? (executionMode ? hit.dataset.agentId : hit.dataset.nodeId) : null, box: hit };
+            pan.autoContinue = executionMode && !!e.target.closest?.(".execution-agent-auto-continue");
             if (executionMode && hit) Object.assign(pan, { left: parseFloat(hit.style.left), top: parseFloat(hit.style.top) });
             el.setPointerCapture(e.pointerId);
         });
@@ -56,6 +58,9 @@
                     const a = agents.find(x => x.id === pan.id);
                     if (a) { a.x += e.clientX - pan.x; a.y += e.clientY - pan.y; }
                     if (a) page.invokeMethodAsync("UpdateExecutionAgentPosition", a.id, a.x, a.y);
+                } else if (executionMode && !moved && pan.autoContinue) {
+                    const a = agents.find(x => x.id === pan.id);
+                    if (a) page.invokeMethodAsync("SetExecutionAgentAutoContinueFromJs", a.id, !a.autoContinue);
                 } else if (executionMode && !moved) {
                     page.invokeMethodAsync("SelectExecutionAgentFromJs", pan.id, e.shiftKey || e.ctrlKey || e.metaKey);
                 } else if (!moved) {
@@ -121,6 +126,12 @@
                 line.textContent = value;
                 text.appendChild(line);
             }
+            const auto = document.createElement("span");
+            auto.className = "execution-agent-auto-continue";
+            auto.setAttribute("role", "switch");
+            auto.setAttribute("aria-checked", String(!!a.autoContinue));
+            auto.textContent = a.autoContinue ? "Auto-continue: on" : "Auto-continue: off";
+            text.appendChild(auto);
             box.appendChild(text);
             world.appendChild(box);
         }
