@@ -113,12 +113,16 @@ public class CodeMasterPageTests
         }
     }
 
-    /// <summary>A page with the services Program registers in local mode and mission control on a SQLite file in folder.</summary>
-    private static BunitContext FleetPage(string folder)
+    /// <summary>
+    /// A page with the services Program registers in local mode and mission control on a SQLite file in
+    /// folder; with a bridge URL, the page has opted into the hosted local bridge there.
+    /// </summary>
+    internal static BunitContext FleetPage(string folder, string? bridgeUrl = null)
     {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var config = new ConfigurationBuilder().Build();
+        ctx.JSInterop.Setup<bool>("VelleLinLocalBridge.isHostedAccessEnabled").SetResult(bridgeUrl != null);
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
         ctx.Services.AddSingleton<IConfiguration>(config);
         WebAppServices.Add(ctx.Services, config, "http://localhost/");
         ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
