@@ -777,7 +777,10 @@ namespace ZalvoTo.Shared.Pages.Shared
         {
             if (string.IsNullOrWhiteSpace(NodeAssetReferenceHelper.GetPreferredDisplayReference(Node))) return;
 
-            string url = await NodeAssetReferenceHelper.ResolveDisplayUrlAsync(Node, StorageService);
+            // A blob URL is the file this page loaded from browser storage; its stored path is no URL.
+            string url = Node.Response?.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) == true
+                ? Node.Response
+                : await NodeAssetReferenceHelper.ResolveDisplayUrlAsync(Node, StorageService);
             if (!string.IsNullOrWhiteSpace(url))
             {
                 Node.Response = url;

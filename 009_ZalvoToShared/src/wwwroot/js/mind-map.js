@@ -116,7 +116,7 @@
             video.src = data.response;
             video.controls = true;
             body.appendChild(video);
-        } else if (isImage(data.contentType) || isVideo(data.contentType)) {
+        } else if (isImage(data.contentType) || isVideo(data.contentType) || /^pdf$/i.test(data.contentType)) {
             body.textContent = data.prompt ? "" : "…";
         } else {
             body.textContent = data.isLoading && !data.response ? "…" : data.response;
@@ -346,34 +346,60 @@
         });
     }
 
+    const isPdf = f => f.type === "application/pdf" || /\.pdf$/i.test(f.name);
+    const isText = f => f.type.startsWith("text/") || /\.(txt|md|json|csv|cs|js|ts|html|css|xml|ya?ml)$/i.test(f.name);
+    const streamOf = file => DotNet.createJSStreamReference(file);
+
+    // Dropped or pasted files become nodes through MindMap: an image or PDF is stored by it first
+    // (bridge or cloud; its answer gives the node's size), the nodes are recorded, and then the
+    // text files and videos are streamed to the nodes made for them.
     async function addFiles(files, wx, wy) {
-        const dtos = [];
+        const items = [];
         let offset = 0;
         for (const file of files) {
-            const image = file.type.startsWith("image/"), video = file.type.startsWith("video/");
-            const text = !image && !video && (file.type.startsWith("text/") || /\.(txt|md|json|csv|cs|js|ts|html|css|xml|ya?ml)$/i.test(file.name));
-            let response = "";
-            if (image) response = await readAsDataUrl(file);
-            else if (video) response = URL.createObjectURL(file);
-            else if (text) response = await file.text();
-            dtos.push({
-                tempId: "tmp-" + Math.random().toString(36).slice(2), fileName: file.name,
-                contentType: image ? "image" : video ? "video" : text ? "text" : "file",
-                response, isLoading: false, x: wx + offset, y: wy - offset, width: image || video ? 320 : 400,
-                height: image || video ? 240 : 300, isChunkedText: false, totalLineCount: 0, sourceFilePath: null,
+            const kind = file.type.startsWith("image/") ? "image" : file.type.startsWith("video/") ? "video"
+                : isPdf(file) ? "pdf" : isText(file) ? "text" : "file";
+            const dto = {
+                tempId: "tmp-" + Math.random().toString(36).slice(2), fileName: file.name, contentType: kind,
+                response: "", isLoading: false, x: wx + offset, y: wy - offset, width: 400, height: 300,
+                isChunkedText: false, totalLineCount: 0, sourceFilePath: null,
                 metadata: { originalFileName: file.name, mimeType: file.type || "" }
-            });
+            };
+            if (kind === "image" || kind === "pdf") {
+                const saved = await call("SaveImageAndGetInfo", streamOf(file), file.name) || {};
+                // A stored copy the page can load is the node's asset; otherwise the page keeps the
+                // file's own data, which the board's storage saves with it.
+                const stored = saved.success && loadable(saved.displayUrl);
+                dto.response = stored ? saved.displayUrl : saved.success || kind === "pdf" ? await readAsDataUrl(file) : "";
+                if (stored && saved.storagePath) dto.metadata.OriginalPath = saved.storagePath;
+                dto.width = saved.width || 470;
+                dto.height = kind === "pdf" ? 56 : saved.height || 352;
+                // An image MindMap could not store is streamed to its node instead.
+                dto.isLoading = kind === "image" && !saved.success;
+            } else if (kind === "video") {
+                dto.response = URL.createObjectURL(file);
+                dto.width = 470;
+                dto.height = 264;
+            }
+            items.push({ dto, file });
             offset += 40;
         }
-        if (!dtos.length) return;
+        if (!items.length) return;
         // MindMap records the nodes and answers their ids; the canvas draws them under those ids.
-        const idMap = await call("AddFileNodesFromJs", dtos) || {};
-        for (const dto of dtos) {
-            const id = idMap[dto.tempId];
-            if (id) upsert({ id, contentType: dto.contentType, prompt: dto.fileName, response: dto.response,
+        const idMap = await call("AddFileNodesFromJs", items.map(i => i.dto)) || {};
+        const placed = items.filter(i => idMap[i.dto.tempId]).map(i => ({ ...i, id: idMap[i.dto.tempId] }));
+        for (const { dto, id } of placed)
+            upsert({ id, contentType: dto.contentType, prompt: dto.fileName, response: dto.response, isLoading: dto.isLoading,
                 positionX: dto.x, positionY: dto.y, width: dto.width, height: dto.height });
-        }
         placeViews();
+        const texts = placed.filter(i => i.dto.contentType === "text");
+        if (texts.length === 1) call("IngestFileStreamDirectly", streamOf(texts[0].file), texts[0].id, texts[0].file.name);
+        else if (texts.length > 1)
+            call("IngestMultipleTextFilesDirectly", texts.map(i => ({ nodeId: i.id, fileName: i.file.name, streamRef: streamOf(i.file) })));
+        for (const { dto, file, id } of placed) {
+            if (dto.contentType === "video") call("SaveVideoStreamBackground", streamOf(file), id, file.name);
+            else if (dto.isLoading) call("IngestImageStream", streamOf(file), id, file.name, dto.width, dto.height);
+        }
     }
 
     // Copied nodes travel in the clipboard under their own type (and as plain text for other
@@ -417,8 +443,8 @@
         const text = e.clipboardData?.getData("text/plain");
         if (!text) return;
         e.preventDefault();
-        if (/^https?:\/\/\S+$/i.test(text.trim())) call("AddUrlNodeFromJs", text.trim(), camera.cursorX, camera.cursorY);
-        else call("PasteTextFromClipboard", text, camera.cursorX, camera.cursorY);
+        // MindMap tries its URL embed factories first and makes a note of anything they refuse.
+        call("PasteTextFromClipboard", text, camera.cursorX, camera.cursorY);
     }
 
     function onDrop(e) {
@@ -588,6 +614,8 @@
         // and shown from a blob, so private assets open too.
         openUrlWithAuth: async url => {
             if (!url) return false;
+            // A browser opens no data: URL in a tab; the same bytes open from a blob.
+            if (/^data:/i.test(url)) url = URL.createObjectURL(await (await fetch(url)).blob());
             if (!authToken || !/^https?:/i.test(url)) {
                 window.open(url, "_blank", "noopener");
                 return true;
