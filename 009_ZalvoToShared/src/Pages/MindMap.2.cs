@@ -123,7 +123,8 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
         // The call comes from script, outside the render context, so StateHasChanged has to be
         // marshalled through InvokeAsync.
         await InvokeAsync(StateHasChanged);
-        return BuildCompanyBindingJsState(node);
+        // The binding is written to the board's node, not to this copy, so it is read back anew.
+        return BuildCompanyBindingJsState(FindNodeById(nodeId) ?? node);
     }
 
     /// <summary>
@@ -144,7 +145,7 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
 
         await CompanyNodeBinding.SyncNodeCompanyGoalAsync(node, executionMode, enableSubAgents);
         await InvokeAsync(StateHasChanged);
-        return BuildCompanyBindingJsState(node);
+        return BuildCompanyBindingJsState(FindNodeById(nodeId) ?? node);
     }
 
     [JSInvokable]

@@ -289,6 +289,32 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
         }
     }
 
+    /// <summary>The directory node's settings button opens its filter dialog.</summary>
+    [JSInvokable]
+    public Task OpenDirectorySettingsFromJs(string nodeId) => InvokeAsync(() =>
+    {
+        var node = FindNodeById(nodeId);
+        if (node?.ContentType != "directory")
+            return;
+        _selectedDirectoryNode = node;
+        _isDirectorySettingsVisible = true;
+        StateHasChanged();
+    });
+
+    /// <summary>
+    /// The dialog writes the filters into its copy of the node; each changed one is recorded on the
+    /// board as an undoable step, and the next listing reads it.
+    /// </summary>
+    private void SaveDirectorySettings()
+    {
+        if (_selectedDirectoryNode is { } node)
+        {
+            foreach (var key in new[] { "Include", "Exclude" })
+                StateService.UpdateNodeMetadata(node.Id, key, node.Metadata.GetValueOrDefault(key), "Change directory settings");
+        }
+        CloseDirectorySettings();
+    }
+
     private void CloseDirectorySettings()
     {
         _isDirectorySettingsVisible = false;

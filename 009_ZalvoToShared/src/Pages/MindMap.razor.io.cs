@@ -64,7 +64,7 @@ namespace ZalvoTo.Shared.Pages
             {
                 bool queued = await JS.InvokeAsync<bool>(
                     retry ? "mindMap.retryInitialization" : "mindMap.queueInit",
-                    "mind-map-viewport", dotNetHelper);
+                    "mind-map-viewport", dotNetHelper, DotNetObjectReference.Create(StateService));
                 // The component may have been disposed while the JS call was pending; it returns
                 // without touching state.
                 if (_isDisposing) return false;

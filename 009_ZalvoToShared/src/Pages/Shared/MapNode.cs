@@ -69,6 +69,8 @@ namespace ZalvoTo.Shared.Pages.Shared
         private bool isHovered = false;
         private int previousWidth;
         private int previousHeight;
+        // The node's type and the flags its menu shows (NodeMenu redraws only when this view does).
+        private string previousKindState;
 
 		protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
 		{
@@ -378,6 +380,11 @@ namespace ZalvoTo.Shared.Pages.Shared
                     __builder.AddAttribute(161, "class", "map-node-bubble map-node-note");
                     __builder.AddAttribute(162, "style", "width: " + noteWidth.ToString() + "px; height: " + noteHeight.ToString() + "px; box-sizing: border-box; overflow: hidden; display: flex; flex-direction: column;");
                     __builder.AddAttribute(163, "data-node-id", (object)Node.Id);
+                    // The canvas script draws the note's company controls from its binding.
+                    var noteCompany = CompanyBindingMetadata.Read(Node);
+                    __builder.AddAttribute(239, "data-company-id", noteCompany.CompanyId);
+                    __builder.AddAttribute(240, "data-company-status", noteCompany.Status);
+                    __builder.AddAttribute(241, "data-company-message", noteCompany.LastMessage);
                     __builder.AddAttribute(164, "b-yfe2jwc13i");
 
                     // Check if the prompt is just a default title and we should hide it
@@ -702,7 +709,8 @@ namespace ZalvoTo.Shared.Pages.Shared
 				previousWidth != Node.Width || 
 				previousHeight != Node.Height ||
 				previousIsSelected != isSelected ||
-				previousIsHovered != isHovered)
+				previousIsHovered != isHovered ||
+				previousKindState != $"{Node.ContentType}|{Node.IsAiEnabled}|{Node.IsWordWrap}")
 			{
 				UpdatePreviousState();
 				return true;
@@ -727,6 +735,7 @@ namespace ZalvoTo.Shared.Pages.Shared
 			previousHeight = Node.Height;
 			previousIsSelected = isSelected;
 			previousIsHovered = isHovered;
+			previousKindState = $"{Node.ContentType}|{Node.IsAiEnabled}|{Node.IsWordWrap}";
 		}
 
         /// <summary>

@@ -9,7 +9,7 @@
     const DefaultZ = 1200, MinZ = 150, MaxZ = 12000;
     const nodes = new Map(); // id -> { data, el }
     const selected = new Set();
-    let dotNet = null, viewport = null, plane = null, edges = null, upper = null, observer = null;
+    let dotNet = null, stateRef = null, viewport = null, plane = null, edges = null, upper = null, observer = null;
     let camera = { x: 0, y: 0, z: DefaultZ, cursorX: 0, cursorY: 0 };
     let activeBoardId = null, authToken = "", ready = false, inputBound = false;
     let drag = null, capture = null, generation = 1;
@@ -72,6 +72,112 @@
             withView.add(node.data.id);
         }
         for (const [id, node] of nodes) node.el.classList.toggle("mm-has-view", withView.has(id));
+        showSelectionBar();
+        showCompanyBar();
+    }
+
+    // A selected note's CompanyCore controls, drawn from the binding MapNode puts on the note
+    // (data-company-*) or, until it does, from the state MindMap answered.
+    const companyStates = new Map();
+    const companyCalls = {
+        run: "RunNodeAsCompanyFromJs", sync: "SyncCompanyGoalFromJs", open: "OpenCompanyGraphFromJs",
+        refresh: "RefreshCompanyBindingFromJs", pause: "PauseCompanyFromJs", resume: "ResumeCompanyFromJs",
+        archive: "ArchiveCompanyFromJs", detach: "DetachCompanyFromJs", remove: "RemoveCompanyFromJs"
+    };
+    function showCompanyBar() {
+        if (!plane) return;
+        const layer = window.mindMap.canvas.layer("company");
+        const id = selected.size === 1 ? [...selected][0] : null;
+        const node = id && nodes.get(id);
+        const view = node && node.data.contentType === "note" && viewOf(id)?.querySelector(".map-node-note[data-node-id]");
+        if (!view) { layer.replaceChildren(); return; }
+        const answered = companyStates.get(id) || {};
+        const companyId = view.dataset.companyId || answered.companyId || "";
+        const status = view.dataset.companyStatus || answered.status || "";
+        const message = view.dataset.companyMessage || answered.lastMessage || "";
+        const actions = !companyId ? ["run"]
+            : /^archived$/i.test(status) ? ["refresh", "detach", "remove"]
+            : ["open", "sync", "refresh", /^paused$/i.test(status) ? "resume" : "pause", "archive", "detach", "remove"];
+        const key = [id, companyId, status, message, node.data.x, node.data.y, node.data.height].join("|");
+        if (layer.dataset.key === key) return;
+        layer.dataset.key = key;
+        const bar = document.createElement("div");
+        bar.className = "mm-company-bar";
+        bar.style.left = node.data.x + "px";
+        bar.style.top = (-node.data.y + node.data.height + 8) + "px";
+        const label = document.createElement("span");
+        label.textContent = companyId ? `Company · ${status || "linked"}` : "Company";
+        label.title = message;
+        bar.appendChild(label);
+        for (const action of actions) {
+            const button = document.createElement("button");
+            button.type = "button";
+            button.dataset.companyAction = action;
+            button.textContent = { run: "Run as company", open: "Open graph", sync: "Sync goal" }[action] || action[0].toUpperCase() + action.slice(1);
+            bar.appendChild(button);
+        }
+        if (message) {
+            const note = document.createElement("small");
+            note.textContent = message;
+            bar.appendChild(note);
+        }
+        bar.addEventListener("click", async e => {
+            const action = e.target.closest("button")?.dataset.companyAction;
+            if (!action) return;
+            bar.classList.add("mm-busy");
+            // Run and sync take the execution mode and sub-agent choice: MindMap's defaults.
+            const state = await call(companyCalls[action], id, ...(action === "run" ? [null, true] : action === "sync" ? [null, null] : []));
+            if (state && typeof state === "object") companyStates.set(id, state);
+            else if (action === "detach" || action === "remove") companyStates.delete(id);
+            layer.dataset.key = "";
+            showCompanyBar();
+        });
+        layer.replaceChildren(bar);
+    }
+
+    // With several nodes selected, a bar over the canvas offers MindMap's tidy layout, and, for
+    // images, stacking them into one node.
+    let selectionBar = null;
+    function showSelectionBar() {
+        if (!viewport || !viewport.parentElement) return;
+        const ids = [...selected].filter(id => nodes.has(id));
+        if (!selectionBar) {
+            selectionBar = document.createElement("div");
+            selectionBar.className = "mm-selection-bar";
+            selectionBar.innerHTML = '<span></span><button type="button" data-action="tidy">Tidy layout</button><button type="button" data-action="stack">Stack images</button>';
+            selectionBar.addEventListener("click", e => {
+                const action = e.target.closest("button")?.dataset.action;
+                if (action === "tidy") tidy([...selected]);
+                else if (action === "stack") mergeImages([...selected]);
+            });
+        }
+        if (selectionBar.parentElement !== viewport.parentElement) viewport.parentElement.appendChild(selectionBar);
+        selectionBar.hidden = ids.length < 2;
+        selectionBar.querySelector("span").textContent = `${ids.length} selected`;
+        selectionBar.querySelector('[data-action="stack"]').hidden = ids.filter(id => nodes.get(id).data.contentType === "image").length < 2;
+    }
+
+    function applyFrames(updates) {
+        for (const u of updates || []) {
+            const node = nodes.get(String(u.nodeId));
+            if (!node) continue;
+            Object.assign(node.data, { x: u.x, y: u.y, width: u.width || node.data.width, height: u.height || node.data.height });
+            renderBody(node);
+        }
+        placeViews();
+    }
+
+    async function tidy(ids) {
+        if (ids.length > 1) applyFrames(await call("ApplyTidyLayoutFromJs", { nodeIds: ids, options: null }));
+    }
+
+    // The first id is the stack that keeps its place; the others are folded into it.
+    async function mergeImages(ids) {
+        const images = ids.filter(id => nodes.get(id)?.data.contentType === "image");
+        if (images.length < 2) return false;
+        const result = await call("MergeImageStacksFromJs", { nodeIds: images });
+        (result?.removedNodeIds || []).forEach(removeNode);
+        return !!result;
     }
 
     function normalize(raw) {
@@ -87,6 +193,7 @@
             width: Number(d.width ?? d.Width ?? 0) || 400,
             height: Number(d.height ?? d.Height ?? 0) || 300,
             isLoading: !!(d.isLoading ?? d.IsLoading),
+            scrollOffset: Number(d.scrollOffset ?? d.ScrollOffset ?? 0),
             metadata: d.metadata ?? d.Metadata ?? {}
         };
     }
@@ -118,6 +225,13 @@
             body.appendChild(video);
         } else if (isImage(data.contentType) || isVideo(data.contentType) || /^pdf$/i.test(data.contentType)) {
             body.textContent = data.prompt ? "" : "…";
+            // A stored image path is no URL: MindMap resolves the preview to draw.
+            if (isImage(data.contentType) && data.response && node.previewFor !== data.response) {
+                node.previewFor = data.response;
+                call("ResolveNodePreviewAssetUrl", data.id).then(url => {
+                    if (loadable(url) && nodes.get(data.id) === node && !loadable(node.data.response)) { node.data.response = url; renderBody(node); }
+                });
+            }
         } else {
             body.textContent = data.isLoading && !data.response ? "…" : data.response;
         }
@@ -125,6 +239,7 @@
         // (undo, redo, replies) is put into it here, unless the user is typing in it.
         const field = document.getElementById("node-textarea-" + data.id);
         if (field && field !== document.activeElement && field.value !== data.response) field.value = data.response;
+        if (field && !node.scrolled && data.scrollOffset) { node.scrolled = true; field.scrollTop = data.scrollOffset; }
     }
 
     function upsert(raw) {
@@ -249,7 +364,7 @@
         }
     }
 
-    function onPointerUp() {
+    function onPointerUp(e) {
         const done = drag;
         drag = null;
         if (!done || !done.moved || done.kind === "pan") return;
@@ -263,6 +378,12 @@
                 renderBody(node);
             }
             placeViews();
+        }
+        if (done.kind === "nodes" && done.start.every(item => nodes.get(item.id)?.data.contentType === "image")) {
+            const [wx, wy] = screenToWorld(e.clientX, e.clientY);
+            const target = [...nodes.values()].find(n => n.data.contentType === "image" && !done.start.some(item => item.id === n.data.id) &&
+                wx >= n.data.x && wx <= n.data.x + n.data.width && wy <= n.data.y && wy >= n.data.y - n.data.height);
+            if (target) { mergeImages([target.data.id, ...done.start.map(item => item.id)]); return; }
         }
         const updates = moved.filter(item => nodes.has(item.id)).map(item => {
             const d = nodes.get(item.id).data;
@@ -320,7 +441,69 @@
         } else if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === "d" && selected.size === 1) {
             e.preventDefault();
             call("DuplicateNodeFromJs", [...selected][0]);
+        } else if (e.altKey && e.code === "KeyZ" && selected.size === 1) {
+            e.preventDefault();
+            call("ToggleNodeWordWrap", [...selected][0]);
+        } else if (e.key === "Enter" && selected.size === 1) {
+            e.preventDefault();
+            call("EnterEditMode", [...selected][0]);
+        } else if (e.key.length === 1 && !e.ctrlKey && !e.metaKey && !e.altKey && selected.size === 1) {
+            // Typing on an empty text node turns it into a note that takes the typed text.
+            const node = nodes.get([...selected][0]);
+            if (!node || node.data.contentType !== "text" || node.data.response) return;
+            e.preventDefault();
+            call("ConvertToNoteNode", node.data.id).then(() => typeInto(node.data.id, e.key));
         }
+    }
+
+    async function typeInto(id, text) {
+        for (let i = 0; i < 20; i++) {
+            const field = document.getElementById("node-textarea-" + id);
+            if (field) {
+                field.focus();
+                field.value += text;
+                field.dispatchEvent(new Event("input", { bubbles: true }));
+                return;
+            }
+            await new Promise(r => setTimeout(r, 50));
+        }
+    }
+
+    // The node menu's buttons (NodeMenu: js-btn-*) carry no handler of their own.
+    function onMenuClick(e) {
+        const button = e.target instanceof Element && e.target.closest(".node-menu-container .menu-btn");
+        const wrapper = button && button.closest(".map-node-instance-wrapper");
+        const id = wrapper && wrapper.querySelector(".map-node [data-node-id]")?.getAttribute("data-node-id");
+        if (!id) return;
+        const has = name => button.classList.contains(name);
+        if (has("js-btn-delete")) {
+            if (selected.has(id) && selected.size > 1) call("DeleteMultipleNodesFromJs", [...selected]);
+            else call("DeleteSingleNodeFromJs", id, snapshotOf(id).content);
+        } else if (has("js-btn-ai")) call("ToggleNodeAi", id);
+        else if (has("js-btn-wordwrap")) call("ToggleNodeWordWrap", id);
+        else if (has("js-btn-edit")) call("EnterEditMode", id);
+        else if (has("js-btn-settings")) call("OpenDirectorySettingsFromJs", id);
+        else if (has("js-btn-copy")) navigator.clipboard?.writeText(snapshotOf(id).content ?? nodes.get(id)?.data.response ?? "");
+    }
+
+    // Leaving a note's text area ends its edit mode.
+    function onFocusOut(e) {
+        const t = e.target;
+        if (t instanceof HTMLTextAreaElement && /^node-(textarea|response)-/.test(t.id))
+            call("RequestSwitchToWebGL", t.id.replace(/^node-(textarea|response)-/, ""));
+    }
+
+    // A node's scrolled text keeps its place with the board (saved, not undone).
+    const scrollTimers = new Map();
+    function onScroll(e) {
+        const t = e.target;
+        if (!stateRef || !(t instanceof Element) || !/^node-(textarea|response)-/.test(t.id)) return;
+        const id = t.id.replace(/^node-(textarea|response)-/, "");
+        clearTimeout(scrollTimers.get(id));
+        scrollTimers.set(id, setTimeout(() => {
+            scrollTimers.delete(id);
+            stateRef.invokeMethodAsync("UpdateNodeScroll", id, t.scrollTop).catch(err => console.warn("[mindMap] UpdateNodeScroll failed:", err));
+        }, 300));
     }
 
     // Typing in a note's text area commits the text to MindMap after a short pause.
@@ -463,6 +646,9 @@
         document.addEventListener("pointermove", onPointerMove);
         document.addEventListener("pointerup", onPointerUp);
         document.addEventListener("dblclick", onDoubleClick);
+        document.addEventListener("click", onMenuClick, true);
+        document.addEventListener("focusout", onFocusOut);
+        document.addEventListener("scroll", onScroll, true);
         document.addEventListener("keydown", onKeyDown);
         document.addEventListener("input", onInput);
         document.addEventListener("paste", onPaste);
@@ -473,10 +659,11 @@
         window.addEventListener("resize", applyCamera);
     }
 
-    function build(viewportId, helper) {
+    function build(viewportId, helper, stateHelper) {
         const host = document.getElementById(viewportId);
         if (!host) return false;
         dotNet = helper || dotNet;
+        stateRef = stateHelper || stateRef;
         viewport = host;
         viewport.replaceChildren();
         viewport.dataset.grid = settings.gridType || "none";
@@ -490,7 +677,7 @@
         if (observer) observer.disconnect();
         if (upper) {
             observer = new MutationObserver(placeViews);
-            observer.observe(upper, { childList: true, subtree: true });
+            observer.observe(upper, { childList: true, subtree: true, attributes: true, attributeFilter: ["data-company-id", "data-company-status", "data-company-message"] });
         }
         for (const node of nodes.values()) { plane.appendChild(node.el); renderBody(node); }
         bindInput();
@@ -500,9 +687,9 @@
         return true;
     }
 
-    async function init(viewportId, helper) {
+    async function init(viewportId, helper, stateHelper) {
         for (let i = 0; i < 50; i++) {
-            if (build(viewportId, helper)) return true;
+            if (build(viewportId, helper, stateHelper)) return true;
             await new Promise(r => setTimeout(r, 50));
         }
         return false;
@@ -529,7 +716,7 @@
 
     window.mindMap = {
         queueInit: init,
-        retryInitialization: (viewportId, helper) => { ready = false; return init(viewportId, helper); },
+        retryInitialization: (viewportId, helper, stateHelper) => { ready = false; return init(viewportId, helper, stateHelper); },
         isReady: () => ready,
         show: () => { if (viewport) viewport.style.display = ""; if (upper) upper.style.display = ""; applyCamera(); placeViews(); },
         hide: () => { if (viewport) viewport.style.display = "none"; if (upper) upper.style.display = "none"; drag = null; },
