@@ -298,6 +298,8 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
             return;
         _selectedDirectoryNode = node;
         _isDirectorySettingsVisible = true;
+        // The click that selected the node may have asked to skip the next render.
+        _suppressNextRender = false;
         StateHasChanged();
     });
 
