@@ -483,7 +483,7 @@
         else if (has("js-btn-wordwrap")) call("ToggleNodeWordWrap", id);
         else if (has("js-btn-edit")) call("EnterEditMode", id);
         else if (has("js-btn-settings")) call("OpenDirectorySettingsFromJs", id);
-        else if (has("js-btn-copy")) navigator.clipboard?.writeText(snapshotOf(id).content ?? nodes.get(id)?.data.response ?? "");
+        else if (has("js-btn-copy")) navigator.clipboard?.writeText(snapshotOf(id).content ?? nodes.get(id)?.data.response ?? "").catch(() => { });
     }
 
     // Leaving a note's text area ends its edit mode.
