@@ -379,17 +379,21 @@
             }
             placeViews();
         }
+        const send = () => {
+            const updates = moved.filter(item => nodes.has(item.id)).map(item => {
+                const d = nodes.get(item.id).data;
+                return { nodeId: d.id, x: d.x, y: d.y, width: d.width, height: d.height };
+            });
+            if (updates.length) call("UpdateMultipleNodesPositionFromJs", updates);
+        };
+        // Images dropped onto another image are stacked into it; a refused stack keeps the move.
         if (done.kind === "nodes" && done.start.every(item => nodes.get(item.id)?.data.contentType === "image")) {
             const [wx, wy] = screenToWorld(e.clientX, e.clientY);
             const target = [...nodes.values()].find(n => n.data.contentType === "image" && !done.start.some(item => item.id === n.data.id) &&
                 wx >= n.data.x && wx <= n.data.x + n.data.width && wy <= n.data.y && wy >= n.data.y - n.data.height);
-            if (target) { mergeImages([target.data.id, ...done.start.map(item => item.id)]); return; }
+            if (target) { mergeImages([target.data.id, ...done.start.map(item => item.id)]).then(stacked => { if (!stacked) send(); }); return; }
         }
-        const updates = moved.filter(item => nodes.has(item.id)).map(item => {
-            const d = nodes.get(item.id).data;
-            return { nodeId: d.id, x: d.x, y: d.y, width: d.width, height: d.height };
-        });
-        if (updates.length) call("UpdateMultipleNodesPositionFromJs", updates);
+        send();
     }
 
     // A double-click on a node goes to MindMap, which hands it to the node's plug-in.
