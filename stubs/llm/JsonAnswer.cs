@@ -2,7 +2,9 @@
 // request: a JSON Schema (from response_format, Ollama's format, or written into the prompt), else
 // an example object written into the prompt, else the "key": hint pairs of a loosely written
 // object. The values are filled from the prompt's own text; literals the prompt asks to echo
-// (ids, versions, hashes: values without spaces) are kept as given.
+// (ids, versions, hashes: values without spaces) are kept as given. A schema's constraints are kept
+// (pattern, enum, nullable types, item counts, lengths), and the structural rules that the prompt
+// states about the answer's records are applied afterwards (StatedRules.cs).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -20,9 +22,9 @@ public static partial class JsonAnswer
     /// </summary>
     public static string? Build(JsonElement? explicitSchema, string instructions, PromptText content)
     {
-        var filler = new Filler(content);
+        var filler = new Filler(content, instructions);
         if (explicitSchema is { ValueKind: JsonValueKind.Object } schema)
-            return filler.FromSchema(JsonNode.Parse(schema.GetRawText())!.AsObject(), null, "", 0)?.ToJsonString(Output);
+            return ApplyStatedRules(filler.FromSchema(JsonNode.Parse(schema.GetRawText())!.AsObject(), null, "", 0), instructions)?.ToJsonString(Output);
 
         // The object the instructions point at: one shortly after a word such as "JSON", "schema"
         // or "keys" (objects elsewhere are data, not the answer's shape); the last schema among
@@ -44,7 +46,7 @@ public static partial class JsonAnswer
         {
             if (JsonNode.Parse(block.Text) is JsonObject obj)
                 return Fenced(LooksLikeSchema(obj)
-                    ? filler.FromSchema(obj, obj, "", 0)?.ToJsonString(Output)
+                    ? ApplyStatedRules(filler.FromSchema(obj, obj, "", 0), instructions)?.ToJsonString(Output)
                     : filler.FromExample(obj, "", 0)?.ToJsonString(Output));
         }
         catch (JsonException)
@@ -96,8 +98,10 @@ public static partial class JsonAnswer
         (obj["type"] is JsonValue type && type.ToString() is "object" or "array") ||
         obj["$schema"] is not null || obj["anyOf"] is not null || obj["oneOf"] is not null;
 
-    private sealed class Filler(PromptText content)
+    private sealed class Filler(PromptText content, string instructions)
     {
+        private readonly List<string> _ids = Sources(instructions).Select(s => s.Id).ToList();
+
         private const int MaxDepth = 12;
 
         public JsonNode? FromSchema(JsonObject schema, JsonObject? root, string key, int index)
@@ -107,8 +111,10 @@ public static partial class JsonAnswer
                 return FromSchema(target, root, key, index);
             if (schema.ContainsKey("const"))
                 return schema["const"]?.DeepClone();
+            // An option the request names, else the first.
             if (schema["enum"] is JsonArray options && options.Count > 0)
-                return options[0]?.DeepClone();
+                return (options.FirstOrDefault(o => o is JsonValue v && v.ToString() is { Length: > 0 } word &&
+                           Regex.IsMatch(content.Text, $@"(?<![\w-]){Regex.Escape(word)}(?![\w-])", RegexOptions.IgnoreCase)) ?? options[0])?.DeepClone();
             foreach (var choice in new[] { "anyOf", "oneOf" })
             {
                 if (schema[choice] is JsonArray branches && branches.Count > 0)
@@ -127,6 +133,11 @@ public static partial class JsonAnswer
                 return FromSchema(merged, root, key, index);
             }
 
+            // A nullable value is null where the prompt writes it so ("attachment:null unless ...").
+            var name = key.Split('.').Last();
+            var nullable = schema["type"] is JsonArray kinds && kinds.Any(t => t?.ToString() == "null");
+            if (nullable && name.Length > 0 && Said(name, "null"))
+                return null;
             var type = schema["type"] switch
             {
                 JsonArray types => types.Select(t => t?.ToString()).FirstOrDefault(t => t != "null") ?? "null",
@@ -144,10 +155,10 @@ public static partial class JsonAnswer
                     if (schema["properties"] is JsonObject properties)
                     {
                         var i = 0;
-                        foreach (var (name, propertySchema) in properties)
+                        foreach (var (property, propertySchema) in properties)
                         {
                             if (propertySchema is JsonObject ps)
-                                result[name] = FromSchema(ps, root, Join(key, name), index + i++);
+                                result[property] = FromSchema(ps, root, Join(key, property), index + i++);
                         }
                     }
 
@@ -155,9 +166,12 @@ public static partial class JsonAnswer
                 }
                 case "array":
                 {
-                    var min = Int(schema["minItems"]) ?? 1;
+                    // One item a point of the request (up to three), within the schema's counts; none
+                    // where the prompt says to return the array empty ("codeProjects: [] when ...").
+                    var min = Int(schema["minItems"]) ?? 0;
                     var max = Int(schema["maxItems"]) ?? 3;
-                    var count = Math.Clamp(Math.Max(min, Math.Min(2, Math.Max(1, content.Sentences.Count))), min, Math.Max(min, max));
+                    var wanted = min == 0 && name.Length > 0 && Said(name, "[]") ? 0 : Math.Min(3, Math.Max(1, content.Sentences.Count));
+                    var count = Math.Clamp(wanted, min, Math.Max(min, max));
                     var items = new JsonArray();
                     var itemSchema = schema["items"] as JsonObject ?? new JsonObject { ["type"] = "string" };
                     for (var i = 0; i < count; i++)
@@ -184,13 +198,27 @@ public static partial class JsonAnswer
                     return null;
                 default:
                 {
-                    var text = Text(key, index, schema["format"]?.ToString() ?? schema["description"]?.ToString());
-                    if (Int(schema["maxLength"]) is { } maxLength && text.Length > maxLength)
+                    var description = schema["description"]?.ToString() ?? "";
+                    var minLength = Int(schema["minLength"]) ?? 0;
+                    var maxLength = Int(schema["maxLength"]) ?? int.MaxValue;
+                    var pattern = schema["pattern"]?.ToString();
+                    // An optional key "or empty" is left empty when the pattern allows it.
+                    if (minLength == 0 && description.Contains("or empty", StringComparison.OrdinalIgnoreCase) &&
+                        (pattern is null || PatternText.Conform(pattern, "", 0) == ""))
+                        return JsonValue.Create("");
+                    var text = Text(key, index, schema["format"]?.ToString() ?? description);
+                    if (pattern is not null)
+                    {
+                        // A key-like pattern is filled from one of the request's words, not a sentence.
+                        var seed = text.Contains(' ') && content.Keywords.Count > 0 ? content.Keywords[index % content.Keywords.Count].ToLowerInvariant() : text;
+                        return JsonValue.Create(PatternText.Conform(pattern, seed, maxLength) ?? "");
+                    }
+
+                    if (text.Length > maxLength)
                         text = PromptText.Clip(text, maxLength);
-                    if (Int(schema["minLength"]) is { } minLength)
-                        while (text.Length < minLength) text += (text.Length == 0 ? "" : " ") + (content.Keywords.FirstOrDefault() ?? "text");
-                    if (Int(schema["maxLength"]) is { } maxAgain && text.Length > maxAgain)
-                        text = text[..maxAgain];
+                    while (text.Length < minLength) text += (text.Length == 0 ? "" : " ") + (content.Keywords.FirstOrDefault() ?? "text");
+                    if (text.Length > maxLength)
+                        text = text[..maxLength];
                     return JsonValue.Create(text);
                 }
             }
@@ -272,8 +300,9 @@ public static partial class JsonAnswer
             if (h.Contains("date-time") || h.Contains("datetime") || h.Contains("iso-8601") ||
                 raw.EndsWith("At", StringComparison.Ordinal) || name.EndsWith("_at") || name.Contains("date") || name.Contains("timestamp"))
                 return DateTimeOffset.UtcNow.ToString("O");
+            // An id names a record the prompt supplies; with none supplied it stays empty.
             if (h is "uuid" || name is "id" || raw.EndsWith("Id", StringComparison.Ordinal) || name.EndsWith("_id"))
-                return Slug(content.Keywords.Count > 0 ? content.Keywords[index % content.Keywords.Count] : "item") + "-" + (index + 1);
+                return _ids.Count > 0 ? _ids[index % _ids.Count] : "";
             if (h is "uri" or "url" || name.Contains("url"))
                 return "";
             if (name.Contains("title") || name.Contains("name") || name.Contains("label") || name.Contains("heading"))
@@ -285,7 +314,9 @@ public static partial class JsonAnswer
             return content.Point(index);
         }
 
-        private static string Slug(string text) => Regex.Replace(text.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+        /// <summary>Whether the prompt writes the property with this value, as in `name: []` or `name:null`.</summary>
+        private bool Said(string name, string value) =>
+            Regex.IsMatch(instructions, $@"(?<![\w-]){Regex.Escape(name)}""?\s*:\s*{Regex.Escape(value)}");
 
         /// <summary>A string to echo: no spaces, not a placeholder such as "..." or "string".</summary>
         private static bool IsLiteral(JsonValue value) =>

@@ -200,7 +200,8 @@ public static class LlmServer
             var stripped = lastUser;
             foreach (var (start, text) in JsonAnswer.ObjectBlocks(lastUser).Reverse())
                 stripped = stripped.Remove(start, text.Length);
-            var content = new PromptText(stripped.Trim().Length > 0 ? stripped : lastUser);
+            // A prompt that labels the owner's request is answered from that request.
+            var content = new PromptText(PromptText.LabelledRequest(lastUser) ?? (stripped.Trim().Length > 0 ? stripped : lastUser));
 
             if (wantsJson || schema is not null || Regex.IsMatch(instructions, @"\bJSON\b", RegexOptions.IgnoreCase))
             {

@@ -100,6 +100,21 @@ public sealed partial class PromptText
         return answer.ToString().TrimEnd();
     }
 
+    /// <summary>
+    /// The request a longer prompt labels as the owner's or user's ("Owner request: ...", "User
+    /// goal:" followed by lines), up to the next blank line; null when the prompt labels none.
+    /// </summary>
+    public static string? LabelledRequest(string prompt)
+    {
+        var match = RequestLabel().Match(prompt ?? "");
+        if (!match.Success)
+            return null;
+        var rest = prompt![(match.Index + match.Length)..];
+        var end = BlankLine().Match(rest);
+        var text = (end.Success ? rest[..end.Index] : rest).Trim();
+        return text.Length > 0 ? text : null;
+    }
+
     public static string Clip(string text, int max)
     {
         var flat = Whitespace().Replace(text ?? "", " ").Trim();
@@ -126,4 +141,10 @@ public sealed partial class PromptText
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Whitespace();
+
+    [GeneratedRegex(@"^[^\S\n]*(?:owner|user)(?:'s)?[^\S\n]+(?:original[^\S\n]+)?(?:request|goal|input|instruction|requested change|change request)[^:\n]{0,60}:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
+    private static partial Regex RequestLabel();
+
+    [GeneratedRegex(@"\n[^\S\n]*\n")]
+    private static partial Regex BlankLine();
 }

@@ -12,35 +12,17 @@ namespace ZalvoTo.Tests;
 public class AiAndBridgeJobTests
 {
     [Fact]
-    public async Task A_prompt_sent_from_the_canvas_gets_its_answer_through_the_bridges_Codex_run()
-    {
-        var workspace = Directory.CreateTempSubdirectory("ai-note-").FullName;
-        await using var llm = LlmServer.Create(["--urls", "http://127.0.0.1:0"]);
-        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        await llm.StartAsync(deadline.Token);
-        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace, "--llm", llm.Urls.First() + "/v1"]);
-        await bridge.StartAsync(deadline.Token);
-        try
+    public Task A_prompt_sent_from_the_canvas_gets_its_answer_through_the_bridges_Codex_run() =>
+        WithStandInsAsync(async (map, ct) =>
         {
-            await using var provider = Services(new OptedInPage(), bridge.Urls.First());
-            await using var scope = provider.CreateAsyncScope();
-            var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
-
             // As the global AI input's Send does; this release runs text through Codex on the bridge.
-            var sent = await map.AddPromptNodeAsync("Why do ferns like morning sunlight?").WaitAsync(deadline.Token);
+            var sent = await map.AddPromptNodeAsync("Why do ferns like morning sunlight?").WaitAsync(ct);
 
             Assert.Equal("completed", sent.Status);
             var note = map.GetNodeClone(sent.NodeId)!;
             Assert.False(note.IsLoading);
             Assert.Contains("ferns", note.Response, StringComparison.OrdinalIgnoreCase);
-        }
-        finally
-        {
-            await bridge.StopAsync(CancellationToken.None);
-            await llm.StopAsync(CancellationToken.None);
-            Directory.Delete(workspace, recursive: true);
-        }
-    }
+        });
 
     [Fact]
     public async Task A_prompt_sent_with_no_bridge_running_says_why_it_failed()
@@ -71,6 +53,32 @@ public class AiAndBridgeJobTests
         Assert.Contains("[SUCCESS_DATABASE]", note.Prompt);
         Assert.Contains("\"strategies\"", note.Prompt);
         Assert.EndsWith("Invoices for plumbers", note.Prompt);
+    }
+
+    /// <summary>
+    /// Runs the job on the canvas state service as Program registers it, with the LLM stand-in and
+    /// the bridge stand-in (its Codex runs answered by that LLM) started in-process.
+    /// </summary>
+    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationToken, Task> job)
+    {
+        var workspace = Directory.CreateTempSubdirectory("ai-job-").FullName;
+        await using var llm = LlmServer.Create(["--urls", "http://127.0.0.1:0"]);
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+        await llm.StartAsync(deadline.Token);
+        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace, "--llm", llm.Urls.First() + "/v1"]);
+        await bridge.StartAsync(deadline.Token);
+        try
+        {
+            await using var provider = Services(new OptedInPage(), bridge.Urls.First());
+            await using var scope = provider.CreateAsyncScope();
+            await job(scope.ServiceProvider.GetRequiredService<MindMapStateService>(), deadline.Token);
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+            await llm.StopAsync(CancellationToken.None);
+            Directory.Delete(workspace, recursive: true);
+        }
     }
 
     /// <summary>The services as Program registers them in local mode, on the given page, with the bridge at bridgeUrl.</summary>
