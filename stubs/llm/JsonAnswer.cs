@@ -24,7 +24,7 @@ public static partial class JsonAnswer
     {
         var filler = new Filler(content, instructions);
         if (explicitSchema is { ValueKind: JsonValueKind.Object } schema)
-            return ApplyStatedRules(filler.FromSchema(JsonNode.Parse(schema.GetRawText())!.AsObject(), null, "", 0), instructions)?.ToJsonString(Output);
+            return ApplyStatedRules(filler.FromSchema(JsonNode.Parse(schema.GetRawText())!.AsObject(), null, "", 0), instructions, content)?.ToJsonString(Output);
 
         // The object the instructions point at: one shortly after a word such as "JSON", "schema"
         // or "keys" (objects elsewhere are data, not the answer's shape); the last schema among
@@ -46,7 +46,7 @@ public static partial class JsonAnswer
         {
             if (JsonNode.Parse(block.Text) is JsonObject obj)
                 return Fenced(LooksLikeSchema(obj)
-                    ? ApplyStatedRules(filler.FromSchema(obj, obj, "", 0), instructions)?.ToJsonString(Output)
+                    ? ApplyStatedRules(filler.FromSchema(obj, obj, "", 0), instructions, content)?.ToJsonString(Output)
                     : filler.FromExample(obj, "", 0)?.ToJsonString(Output));
         }
         catch (JsonException)
@@ -136,7 +136,7 @@ public static partial class JsonAnswer
             // A nullable value is null where the prompt writes it so ("attachment:null unless ...").
             var name = key.Split('.').Last();
             var nullable = schema["type"] is JsonArray kinds && kinds.Any(t => t?.ToString() == "null");
-            if (nullable && name.Length > 0 && Said(name, "null"))
+            if (nullable && name.Length > 0 && Said(name, "null") && !Said(name, "{"))
                 return null;
             var type = schema["type"] switch
             {

@@ -12,13 +12,17 @@ namespace Llm;
 
 public static partial class JsonAnswer
 {
-    /// <summary>A record the prompt supplies as data: an object with a UUID id (its kind and whether it is editable, when given).</summary>
-    private sealed record Source(string Id, string Kind, bool Editable);
+    /// <summary>
+    /// A record the prompt supplies as data: an object with a UUID id, its kind and whether it is
+    /// editable (when given), and whether the label of the list it stands in calls it selected
+    /// ("Selected source snapshots: [...]") or only supplies it ("Business outline: [...]").
+    /// </summary>
+    private sealed record Source(string Id, string Kind, bool Editable, bool Selected, string Title);
 
     private static List<Source> Sources(string instructions)
     {
         var found = new List<Source>();
-        foreach (var (_, text) in ObjectBlocks(instructions))
+        foreach (var (start, text) in ObjectBlocks(instructions))
         {
             JsonObject? record;
             try { record = JsonNode.Parse(text) as JsonObject; }
@@ -26,22 +30,44 @@ public static partial class JsonAnswer
             var id = record?.FirstOrDefault(p => p.Key.Equals("id", StringComparison.OrdinalIgnoreCase)).Value;
             if (id is JsonValue v && v.GetValueKind() == JsonValueKind.String && Guid.TryParse(v.ToString(), out _) &&
                 found.All(s => s.Id != v.ToString()))
-                found.Add(new Source(v.ToString(), Field(record!, "kind"), Field(record!, "editable") == "true"));
+                found.Add(new Source(v.ToString(), Field(record!, "kind"), Field(record!, "editable") == "true",
+                    ListLabel(instructions, start).Contains("selected", StringComparison.OrdinalIgnoreCase), Field(record!, "title")));
         }
 
         return found;
     }
 
+    /// <summary>The text before the list that holds the object at <paramref name="start"/>, on the list's line or the line above it.</summary>
+    private static string ListLabel(string text, int start)
+    {
+        var depth = 0;
+        var i = start - 1;
+        for (; i >= 0; i--)
+        {
+            if (text[i] == '}') depth++;
+            else if (text[i] == '{') depth--;
+            else if (depth == 0 && text[i] == '[') break;
+            else if (depth == 0 && !char.IsWhiteSpace(text[i]) && text[i] != ',') return "";
+        }
+
+        if (i < 0) return "";
+        var lineStart = text.LastIndexOf('\n', Math.Max(0, i - 1)) + 1;
+        var label = text[lineStart..i];
+        if (label.Trim().Length == 0 && lineStart > 1)
+            label = text[(text.LastIndexOf('\n', lineStart - 2) + 1)..lineStart];
+        return label;
+    }
+
     private static string Field(JsonObject record, string name) =>
         record.FirstOrDefault(p => p.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value?.ToString() ?? "";
 
-    private static JsonNode? ApplyStatedRules(JsonNode? filled, string instructions)
+    private static JsonNode? ApplyStatedRules(JsonNode? filled, string instructions, PromptText content)
     {
         if (filled is not JsonObject answer)
             return filled;
         bool Says(string phrase) => instructions.Contains(phrase, StringComparison.OrdinalIgnoreCase);
         var sources = Sources(instructions);
-        var references = sources.Where(s => !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).Take(24).ToList();
+        var references = sources.Where(s => s.Selected && !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).Take(24).ToList();
         var changes = Records(answer, "changes");
         var work = Records(answer, "work");
         var visuals = Records(answer, "visuals");
@@ -57,7 +83,7 @@ public static partial class JsonAnswer
 
         // "For update use the EXACT selected source UUID as nodeId, and only when editable is true.
         // For add use an empty nodeId"; "Sources may reference exact selected UUIDs or change keys".
-        var editable = Says("add operations only") ? [] : sources.Where(s => s.Editable && !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).ToList();
+        var editable = Says("add operations only") ? [] : sources.Where(s => s.Selected && s.Editable && !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).ToList();
         for (var i = 0; i < changes.Count; i++)
         {
             if (Str(changes[i], "operation") == "update" && i < editable.Count)
@@ -145,9 +171,21 @@ public static partial class JsonAnswer
             else brief["nextWork"] = Strings(work.Take(6).Select(w => Str(w, "key") ?? ""));
         }
 
-        // "Return attachment:null unless an existing business outline is explicitly supplied."
-        if (answer["attachment"] is JsonObject && references.Count == 0)
-            answer["attachment"] = null;
+        // "Return attachment:null unless an existing business outline is explicitly supplied";
+        // "Choose the MOST RELATED existing item and return attachment:{nodeId:<exact supplied
+        // UUID>,reason:...}": the supplied record whose title shares most words with the request.
+        if (answer["attachment"] is JsonObject attachment)
+        {
+            var words = Words(content.Text);
+            var related = sources.Where(s => !s.Selected).OrderByDescending(s => Words(s.Title).Count(words.Contains)).FirstOrDefault();
+            if (related is null) answer["attachment"] = null;
+            else
+            {
+                attachment["nodeId"] = related.Id;
+                if (attachment.ContainsKey("reason"))
+                    attachment["reason"] = PromptText.Clip($"{content.Summary()} extends {(related.Title.Length > 0 ? related.Title : "this item")}", 1000);
+            }
+        }
 
         // "declare_node: emit nodes FIRST ... Every declaration must have a matching complete
         // changes/work/visuals object": each declaration mirrors its record (key, title, sources,
@@ -184,6 +222,9 @@ public static partial class JsonAnswer
 
         return answer;
     }
+
+    private static HashSet<string> Words(string text) =>
+        Regex.Matches(text.ToLowerInvariant(), @"\p{L}{3,}").Select(m => m.Value).ToHashSet();
 
     private static List<JsonObject> Records(JsonObject answer, string name) =>
         answer[name] is JsonArray list ? list.OfType<JsonObject>().ToList() : [];
