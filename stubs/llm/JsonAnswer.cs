@@ -87,6 +87,24 @@ public static partial class JsonAnswer
         }
     }
 
+    /// <summary>The string values of a JSON text that read as sentences (two words or more), in order.</summary>
+    public static IEnumerable<string> Sentences(string json)
+    {
+        JsonNode? root;
+        try { root = JsonNode.Parse(json); }
+        catch (JsonException) { yield break; }
+        var pending = new Stack<JsonNode?>([root]);
+        while (pending.Count > 0)
+            switch (pending.Pop())
+            {
+                case JsonObject obj: foreach (var (_, v) in obj.Reverse()) pending.Push(v); break;
+                case JsonArray list: foreach (var v in list.Reverse()) pending.Push(v); break;
+                case JsonValue v when v.GetValueKind() == JsonValueKind.String && v.ToString().Trim().Contains(' '):
+                    yield return v.ToString().Trim();
+                    break;
+            }
+    }
+
     private static bool IsSchemaText(string text)
     {
         try { return JsonNode.Parse(text) is JsonObject obj && LooksLikeSchema(obj); }

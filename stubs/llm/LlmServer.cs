@@ -212,6 +212,14 @@ public static class LlmServer
                     return JsonSerializer.Serialize(new { summary = content.Summary(), keyPoints = content.RankedSentences.Skip(1).Take(4) });
             }
 
+            // A text answer is led by the message's last paragraph (the user's words after the
+            // instructions), its points drawn from the whole message and the data written in it.
+            if (PromptText.LabelledRequest(lastUser) is null && PromptText.LastParagraph(stripped) is { } last)
+            {
+                var data = string.Join("\n", JsonAnswer.ObjectBlocks(lastUser).SelectMany(b => JsonAnswer.Sentences(b.Text)));
+                return new PromptText(stripped).Compose(new PromptText(last), data.Length > 0 ? new PromptText(data) : null);
+            }
+
             return content.Compose();
         }
 

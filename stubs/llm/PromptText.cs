@@ -79,25 +79,44 @@ public sealed partial class PromptText
         return Capitalize(Clip(ranked[index % ranked.Count], 200));
     }
 
-    public string Compose()
+    /// <summary>
+    /// The text answer: a title and summary of the focus (the user's own words, by default the whole
+    /// text), then key points (the sentences of the data given with the message first, then those of
+    /// the text itself, each holding most of the focus's terms first), then the terms.
+    /// </summary>
+    public string Compose(PromptText? focus = null, PromptText? data = null)
     {
         if (Text.Length == 0)
             return "The message was empty, so there is nothing to answer yet.";
+        focus ??= this;
         var answer = new StringBuilder();
-        answer.Append("## ").AppendLine(Title()).AppendLine();
-        answer.AppendLine(Summary(400)).AppendLine();
-        var points = RankedSentences.Skip(1).Take(4).ToList();
+        answer.Append("## ").AppendLine(focus.Title()).AppendLine();
+        var summary = focus.Summary(400);
+        answer.AppendLine(summary).AppendLine();
+        IEnumerable<string> Ranked(PromptText text) => text.RankedSentences
+            .Select((s, i) => (s, i, Score: focus.Keywords.Count(k => s.Contains(k, StringComparison.OrdinalIgnoreCase))))
+            .OrderByDescending(x => x.Score).ThenBy(x => x.i).Select(x => Capitalize(Clip(x.s, 200)));
+        var points = (ReferenceEquals(focus, this) ? RankedSentences.Skip(1).Select(p => Capitalize(Clip(p, 200))) : (data is null ? [] : Ranked(data)).Concat(Ranked(this)))
+            .Where(p => p != summary).Distinct().Take(4).ToList();
         if (points.Count > 0)
         {
             answer.AppendLine("Key points:");
             foreach (var point in points)
-                answer.Append("- ").AppendLine(Capitalize(Clip(point, 200)));
+                answer.Append("- ").AppendLine(point);
             answer.AppendLine();
         }
 
-        if (Keywords.Count > 0)
-            answer.Append("Main terms: ").AppendLine(string.Join(", ", Keywords.Take(6)));
+        var terms = focus.Keywords.Concat(Keywords).DistinctBy(k => k.ToLowerInvariant()).Take(6).ToList();
+        if (terms.Count > 0)
+            answer.Append("Main terms: ").AppendLine(string.Join(", ", terms));
         return answer.ToString().TrimEnd();
+    }
+
+    /// <summary>The last paragraph of a text of several (where a prompt puts the user's words after its instructions); null for one paragraph.</summary>
+    public static string? LastParagraph(string text)
+    {
+        var paragraphs = BlankLine().Split(text ?? "").Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
+        return paragraphs.Count > 1 ? paragraphs[^1] : null;
     }
 
     /// <summary>

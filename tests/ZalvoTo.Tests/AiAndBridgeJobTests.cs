@@ -38,28 +38,14 @@ public class AiAndBridgeJobTests
         Assert.Contains("Codex needs the local bridge", map.GetNodeClone(sent.NodeId)!.Response);
     }
 
-    [Fact]
-    public async Task The_SaaS_generator_puts_its_prompt_and_strategies_on_the_canvas()
-    {
-        await using var provider = Services(new OptedInPage(false));
-        await using var scope = provider.CreateAsyncScope();
-        var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
-
-        // As the skills menu runs a generator plug-in on the global input's text.
-        var generator = scope.ServiceProvider.GetRequiredService<PluginManager>().GetGeneratorPlugins().Single();
-        await generator.ExecuteAsync("Invoices for plumbers", map).WaitAsync(TimeSpan.FromSeconds(60));
-
-        var note = Assert.Single(map.AllNodes);
-        Assert.Contains("[SUCCESS_DATABASE]", note.Prompt);
-        Assert.Contains("\"strategies\"", note.Prompt);
-        Assert.EndsWith("Invoices for plumbers", note.Prompt);
-    }
-
     /// <summary>
     /// Runs the job on the canvas state service as Program registers it, with the LLM stand-in and
     /// the bridge stand-in (its Codex runs answered by that LLM) started in-process.
     /// </summary>
-    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationToken, Task> job)
+    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationToken, Task> job) =>
+        await WithStandInsAsync((services, ct) => job(services.GetRequiredService<MindMapStateService>(), ct));
+
+    internal static async Task WithStandInsAsync(Func<IServiceProvider, CancellationToken, Task> job)
     {
         var workspace = Directory.CreateTempSubdirectory("ai-job-").FullName;
         await using var llm = LlmServer.Create(["--urls", "http://127.0.0.1:0"]);
@@ -71,7 +57,7 @@ public class AiAndBridgeJobTests
         {
             await using var provider = Services(new OptedInPage(), bridge.Urls.First());
             await using var scope = provider.CreateAsyncScope();
-            await job(scope.ServiceProvider.GetRequiredService<MindMapStateService>(), deadline.Token);
+            await job(scope.ServiceProvider, deadline.Token);
         }
         finally
         {

@@ -296,8 +296,13 @@ public partial class MindMapStateService : IMindMapService
 
     /// <summary>
     /// Adds a prompt node answered under a generator plug-in's system prompt, with its knowledge
-    /// base after it (SaaSBlueprintPlugin finds this method by name).
+    /// base after it (SaaSBlueprintPlugin finds this method by name). Once answered, the note keeps
+    /// the user's prompt as its own, so the answer is not left below pages of instructions.
     /// </summary>
-    public Task<CanvasChatSubmission> AddNodeWithGeneratorAsync(string prompt, string data, string systemPrompt) =>
-        AddPromptNodeAsync($"{systemPrompt}\n{data}\n\n{prompt}");
+    public async Task<CanvasChatSubmission> AddNodeWithGeneratorAsync(string prompt, string data, string systemPrompt)
+    {
+        var sent = await AddPromptNodeAsync($"{systemPrompt}\n{data}\n\n{prompt}");
+        MutateNodeInternal(sent.NodeId, DirtyChangeKind.Content, node => node.Prompt = prompt);
+        return sent;
+    }
 }
