@@ -120,8 +120,8 @@ public sealed partial class PromptText
     }
 
     /// <summary>
-    /// The request a longer prompt labels as the owner's or user's ("Owner request: ...", "User
-    /// goal:" followed by lines), up to the next blank line; null when the prompt labels none.
+    /// The request a longer prompt labels as the owner's or user's ("Owner request: ...", "Goal
+    /// (user data):" followed by lines), up to the next blank line; null when the prompt labels none.
     /// </summary>
     public static string? LabelledRequest(string prompt)
     {
@@ -161,7 +161,7 @@ public sealed partial class PromptText
     [GeneratedRegex(@"\s+")]
     private static partial Regex Whitespace();
 
-    [GeneratedRegex(@"^[^\S\n]*(?:owner|user)(?:'s)?[^\S\n]+(?:original[^\S\n]+)?(?:request|goal|input|instruction|requested change|change request)[^:\n]{0,60}:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
+    [GeneratedRegex(@"^[^\S\n]*(?:(?:owner|user)(?:'s)?[^\S\n]+)?(?:original[^\S\n]+)?(?:request|goal|input|instruction|requested change|change request)(?:[^\S\n]*\([^)\n]*\))?[^\S\n]*:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
     private static partial Regex RequestLabel();
 
     [GeneratedRegex(@"\n[^\S\n]*\n")]
