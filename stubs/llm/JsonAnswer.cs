@@ -325,6 +325,9 @@ public static partial class JsonAnswer
                 return "";
             if (name.Contains("title") || name.Contains("name") || name.Contains("label") || name.Contains("heading"))
                 return index == 0 ? content.Title() : PromptText.Clip(content.Point(index), 60);
+            // A body is a complete short text of the request, not one sentence of it.
+            if (name is "content" or "body" or "markdown")
+                return content.Compose();
             if (name.Contains("summary") || name.Contains("description") || name.Contains("overview") || name.Contains("answer") || name.Contains("narrative"))
                 return index == 0 ? content.Summary() : content.Point(index);
             if (name.Contains("keyword") || name.Contains("tag") || name.Contains("term"))

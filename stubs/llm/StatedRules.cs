@@ -73,12 +73,15 @@ public static partial class JsonAnswer
         var visuals = Records(answer, "visuals");
         var projects = Records(answer, "codeProjects");
 
-        // "Use unique short keys for changes/work", "A key is a short lowercase ASCII slug".
-        if (Says("unique short keys") || Says("short lowercase ASCII slug"))
+        // "Use unique short keys for changes/work", "A key is a short lowercase ASCII slug", "a
+        // unique lowercase ASCII key": each record's key a slug of its title or name, unique in the
+        // answer (declarations and teams take theirs from the records below).
+        if (UniqueKeys().IsMatch(instructions))
         {
             var taken = new HashSet<string>(sources.Select(s => s.Id), StringComparer.Ordinal);
-            foreach (var record in changes.Concat(work).Concat(visuals).Concat(projects))
-                record["key"] = ShortKey(Str(record, "title") ?? Str(record, "key") ?? "item", taken);
+            foreach (var (name, _) in answer.Where(p => p.Key is not ("nodes" or "teams")).ToList())
+                foreach (var record in Records(answer, name).Where(r => r.ContainsKey("key")))
+                    record["key"] = ShortKey(Str(record, "title") ?? Str(record, "name") ?? Str(record, "key") ?? "item", taken);
         }
 
         // "For update use the EXACT selected source UUID as nodeId, and only when editable is true.
@@ -245,6 +248,9 @@ public static partial class JsonAnswer
 
         return answer;
     }
+
+    [GeneratedRegex(@"unique (?:short |lowercase )*(?:ASCII )?keys?\b|short lowercase ASCII slug", RegexOptions.IgnoreCase)]
+    private static partial Regex UniqueKeys();
 
     // A listed step kind: "- ai-task: what it does. Inputs: input, context. Outputs: result."
     [GeneratedRegex(@"^- ([a-z][a-z0-9-]*): .*? Inputs: ([^.\n]+)\. Outputs: ([^.\n]+)\.$", RegexOptions.Multiline)]
