@@ -168,6 +168,8 @@ public static class PatternText
 
         public char? Peek => _at < text.Length ? text[_at] : null;
 
+        public int Position => _at;
+
         public void Next() => _at++;
 
         public bool Done => _at >= text.Length;
@@ -178,7 +180,8 @@ public static class PatternText
         for (var a = 0; a < atoms.Count; a++)
         {
             var atom = atoms[a];
-            var max = atom.Max;
+            // An open repetition goes on only while the seed lasts (and not without end).
+            var max = Math.Min(atom.Max, atom.Min + 64);
             var count = 0;
             while (count < max && output.Length < maxLength)
             {
@@ -222,8 +225,12 @@ public static class PatternText
                 return true;
             case Group group:
                 var before = output.Length;
+                var at = seed.Position;
                 Emit(group.Branches[0], seed, output, maxLength);
-                return required || output.Length > before;
+                if (required || seed.Position > at) return output.Length > before || required;
+                // An optional repetition that took nothing from the seed is not added.
+                output.Length = before;
+                return false;
             default:
                 return false;
         }
