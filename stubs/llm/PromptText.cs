@@ -82,7 +82,8 @@ public sealed partial class PromptText
     /// <summary>
     /// The text answer: a title and summary of the focus (the user's own words, by default the whole
     /// text), then key points (the sentences of the data given with the message first, then those of
-    /// the text itself, each holding most of the focus's terms first), then the terms.
+    /// the text itself that share the focus's terms, most shared first), then the terms of the focus
+    /// and the data.
     /// </summary>
     public string Compose(PromptText? focus = null, PromptText? data = null)
     {
@@ -93,10 +94,12 @@ public sealed partial class PromptText
         answer.Append("## ").AppendLine(focus.Title()).AppendLine();
         var summary = focus.Summary(400);
         answer.AppendLine(summary).AppendLine();
-        IEnumerable<string> Ranked(PromptText text) => text.RankedSentences
+        // Sentences of the text around the focus (instructions) count only where they share its terms.
+        IEnumerable<string> Ranked(PromptText text, bool all) => text.RankedSentences
             .Select((s, i) => (s, i, Score: focus.Keywords.Count(k => s.Contains(k, StringComparison.OrdinalIgnoreCase))))
+            .Where(x => all || x.Score > 0)
             .OrderByDescending(x => x.Score).ThenBy(x => x.i).Select(x => Capitalize(Clip(x.s, 200)));
-        var points = (ReferenceEquals(focus, this) ? RankedSentences.Skip(1).Select(p => Capitalize(Clip(p, 200))) : (data is null ? [] : Ranked(data)).Concat(Ranked(this)))
+        var points = (ReferenceEquals(focus, this) ? RankedSentences.Skip(1).Select(p => Capitalize(Clip(p, 200))) : (data is null ? [] : Ranked(data, true)).Concat(Ranked(this, false)))
             .Where(p => p != summary).Distinct().Take(4).ToList();
         if (points.Count > 0)
         {
@@ -106,7 +109,7 @@ public sealed partial class PromptText
             answer.AppendLine();
         }
 
-        var terms = focus.Keywords.Concat(Keywords).DistinctBy(k => k.ToLowerInvariant()).Take(6).ToList();
+        var terms = focus.Keywords.Concat(ReferenceEquals(focus, this) ? [] : data?.Keywords ?? []).DistinctBy(k => k.ToLowerInvariant()).Take(6).ToList();
         if (terms.Count > 0)
             answer.Append("Main terms: ").AppendLine(string.Join(", ", terms));
         return answer.ToString().TrimEnd();
