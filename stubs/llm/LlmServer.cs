@@ -200,7 +200,8 @@ public static class LlmServer
             var stripped = lastUser;
             foreach (var (start, text) in JsonAnswer.ObjectBlocks(lastUser).Reverse())
                 stripped = stripped.Remove(start, text.Length);
-            var content = new PromptText(stripped.Trim().Length > 0 ? stripped : lastUser);
+            // A prompt that labels the owner's request is answered from that request.
+            var content = new PromptText(PromptText.LabelledRequest(lastUser) ?? (stripped.Trim().Length > 0 ? stripped : lastUser));
 
             if (wantsJson || schema is not null || Regex.IsMatch(instructions, @"\bJSON\b", RegexOptions.IgnoreCase))
             {
@@ -209,6 +210,14 @@ public static class LlmServer
                     return json;
                 if (wantsJson)
                     return JsonSerializer.Serialize(new { summary = content.Summary(), keyPoints = content.RankedSentences.Skip(1).Take(4) });
+            }
+
+            // A text answer is led by the message's last paragraph (the user's words after the
+            // instructions), its points drawn from the whole message and the data written in it.
+            if (PromptText.LabelledRequest(lastUser) is null && PromptText.LastParagraph(stripped) is { } last)
+            {
+                var data = string.Join("\n", JsonAnswer.ObjectBlocks(lastUser).SelectMany(b => JsonAnswer.Sentences(b.Text)));
+                return new PromptText(stripped).Compose(new PromptText(last), data.Length > 0 ? new PromptText(data) : null);
             }
 
             return content.Compose();

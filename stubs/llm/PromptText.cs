@@ -79,25 +79,62 @@ public sealed partial class PromptText
         return Capitalize(Clip(ranked[index % ranked.Count], 200));
     }
 
-    public string Compose()
+    /// <summary>
+    /// The text answer: a title and summary of the focus (the user's own words, by default the whole
+    /// text), then key points (the sentences of the data given with the message first, then those of
+    /// the text itself that share the focus's terms, most shared first), then the terms of the focus
+    /// and the data.
+    /// </summary>
+    public string Compose(PromptText? focus = null, PromptText? data = null)
     {
         if (Text.Length == 0)
             return "The message was empty, so there is nothing to answer yet.";
+        focus ??= this;
         var answer = new StringBuilder();
-        answer.Append("## ").AppendLine(Title()).AppendLine();
-        answer.AppendLine(Summary(400)).AppendLine();
-        var points = RankedSentences.Skip(1).Take(4).ToList();
+        answer.Append("## ").AppendLine(focus.Title()).AppendLine();
+        var summary = focus.Summary(400);
+        answer.AppendLine(summary).AppendLine();
+        // Sentences of the text around the focus (instructions) count only where they share its terms.
+        IEnumerable<string> Ranked(PromptText text, bool all) => text.RankedSentences
+            .Select((s, i) => (s, i, Score: focus.Keywords.Count(k => s.Contains(k, StringComparison.OrdinalIgnoreCase))))
+            .Where(x => all || x.Score > 0)
+            .OrderByDescending(x => x.Score).ThenBy(x => x.i).Select(x => Capitalize(Clip(x.s, 200)));
+        var points = (ReferenceEquals(focus, this) ? RankedSentences.Skip(1).Select(p => Capitalize(Clip(p, 200))) : (data is null ? [] : Ranked(data, true)).Concat(Ranked(this, false)))
+            .Where(p => p != summary).Distinct().Take(4).ToList();
         if (points.Count > 0)
         {
             answer.AppendLine("Key points:");
             foreach (var point in points)
-                answer.Append("- ").AppendLine(Capitalize(Clip(point, 200)));
+                answer.Append("- ").AppendLine(point);
             answer.AppendLine();
         }
 
-        if (Keywords.Count > 0)
-            answer.Append("Main terms: ").AppendLine(string.Join(", ", Keywords.Take(6)));
+        var terms = focus.Keywords.Concat(ReferenceEquals(focus, this) ? [] : data?.Keywords ?? []).DistinctBy(k => k.ToLowerInvariant()).Take(6).ToList();
+        if (terms.Count > 0)
+            answer.Append("Main terms: ").AppendLine(string.Join(", ", terms));
         return answer.ToString().TrimEnd();
+    }
+
+    /// <summary>The last paragraph of a text of several (where a prompt puts the user's words after its instructions); null for one paragraph.</summary>
+    public static string? LastParagraph(string text)
+    {
+        var paragraphs = BlankLine().Split(text ?? "").Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
+        return paragraphs.Count > 1 ? paragraphs[^1] : null;
+    }
+
+    /// <summary>
+    /// The request a longer prompt labels as the owner's or user's ("Owner request: ...", "Goal
+    /// (user data):" followed by lines), up to the next blank line; null when the prompt labels none.
+    /// </summary>
+    public static string? LabelledRequest(string prompt)
+    {
+        var match = RequestLabel().Match(prompt ?? "");
+        if (!match.Success)
+            return null;
+        var rest = prompt![(match.Index + match.Length)..];
+        var end = BlankLine().Match(rest);
+        var text = (end.Success ? rest[..end.Index] : rest).Trim();
+        return text.Length > 0 ? text : null;
     }
 
     public static string Clip(string text, int max)
@@ -126,4 +163,10 @@ public sealed partial class PromptText
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Whitespace();
+
+    [GeneratedRegex(@"^[^\S\n]*(?:(?:owner|user)(?:'s)?[^\S\n]+)?(?:original[^\S\n]+)?(?:request|goal|input|instruction|requested change|change request)(?:[^\S\n]*\([^)\n]*\))?[^\S\n]*:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
+    private static partial Regex RequestLabel();
+
+    [GeneratedRegex(@"\n[^\S\n]*\n")]
+    private static partial Regex BlankLine();
 }
