@@ -10,7 +10,7 @@ namespace ZalvoTo.Tests;
 public class MainLayoutTests
 {
     /// <summary>The layout with the services Program registers in local mode, at the given route.</summary>
-    private static (BunitContext Ctx, IRenderedComponent<MainLayout> Layout) RenderAt(string route, string galleryAtStartup = "true")
+    internal static (BunitContext Ctx, IRenderedComponent<MainLayout> Layout) RenderAt(string route, string galleryAtStartup = "true")
     {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;

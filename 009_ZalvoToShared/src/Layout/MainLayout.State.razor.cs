@@ -496,6 +496,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         }
     }
 
+    private CanvasChatTaskSwitch? _canvasChatTaskSwitch;
+
     private async Task SubmitGlobalInputAsync()
     {
         var text = await TakeTextInputQueryAsync();
@@ -505,7 +507,9 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         _globalSubmitActiveCount++;
         try
         {
-            await MapStateService.AddPromptNodeAsync(text);
+            // In Task mode the canvas switch runs the submitted text as a Task; only Chat adds a note.
+            if (_canvasChatTaskSwitch?.IsTaskMode != true)
+                await MapStateService.AddPromptNodeAsync(text);
         }
         finally
         {

@@ -14,9 +14,10 @@ function report(textarea) {
     ref.invokeMethodAsync("OnGlobalCanvasAiSubmitObserved", prompt, mode, Date.now(), selection).catch(() => { });
 }
 
-// Captured before the Send button's own handler clears the text.
+// Captured before the Send button's own handler clears the text. Send is the prompt box's last
+// element; the Image settings button before it reports nothing.
 function onClick(e) {
-    const button = e.target.closest?.(".global-ai-input > button");
+    const button = e.target.closest?.(".global-ai-input > button:last-child");
     if (button && !button.disabled) report(button.parentElement.querySelector("textarea"));
 }
 
