@@ -252,7 +252,12 @@ public partial class MindMapStateService : IMindMapService
         var settled = false;
         using (cts)
         {
-            var run = new CanvasTaskRunOwner(rootId, Guid.NewGuid(), board, cts) { ProductionWorkspace = productionWorkspace!, Objective = ResolveBusinessAutomationInstruction(initial), BusinessRun = businessRun };
+            var run = new CanvasTaskRunOwner(rootId, Guid.NewGuid(), board, cts)
+            {
+                ProductionWorkspace = productionWorkspace!, Objective = ResolveBusinessAutomationInstruction(initial), BusinessRun = businessRun,
+                // The run keeps the provider and role models chosen when it started.
+                Provider = CurrentAiSettings.Provider, TextModels = ZalvoTo.Shared.Models.TaskAiRouting.Snapshot(CurrentAiSettings)
+            };
             lock (_lock)
             {
                 // Re-check after async suspension; concurrent resume/stop requests

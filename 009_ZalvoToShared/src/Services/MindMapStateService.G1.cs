@@ -77,7 +77,9 @@ public partial class MindMapStateService : IMindMapService
         var root = CreateBusinessAutomationNode(BusinessAutomationNodeCatalog.Resolve("ai-task"),
             BuildCanvasTaskRequestTitle(prompt), prompt, 0d, 0d, DateTime.UtcNow);
         root.Metadata["AutomationNodeRole"] = "root";
-        root.Metadata["AutomationInstruction"] = prompt;
+        // A creative Task keeps the user's request and runs the guarded instruction its scope check reads.
+        var goal = intent is null ? prompt : CreativeTaskPolicy.Prompt(intent);
+        root.Metadata["AutomationInstruction"] = goal;
         root.Metadata["CanvasTaskUserRequest"] = prompt;
         if (allowLocalRepairs) root.Metadata[TaskCompletion.ConsentKey] = "true";
         if (allowLocalFinish) root.Metadata["TaskIsolatedLaunchV1"] = "true";
@@ -92,7 +94,7 @@ public partial class MindMapStateService : IMindMapService
         return (await RunOwnedCanvasTaskAsync<CanvasTaskLaunchResult?>(root.Id, ct, async token =>
         {
             await InitializeCarriedInputsAsync(root.Id, carryover, token);
-            return await ConfigureAndRunCanvasTaskAsync(root.Id, prompt, sources, token,
+            return await ConfigureAndRunCanvasTaskAsync(root.Id, goal, sources, token,
                 createProductionRun: carryover is not null || allowLocalFinish,
                 sourceRelationshipsPreflightApproved: false, automaticTaskPreflightApproved: false,
                 requestLimits: requestLimits);

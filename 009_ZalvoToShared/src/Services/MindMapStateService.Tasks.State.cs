@@ -281,7 +281,7 @@ public partial class MindMapStateService : IMindMapService
         // The goal is the run's objective from here on, so the run stays current after the change.
         owner.Objective = objective;
         root.Metadata[BusinessAutomationNodeKeys.Instruction] = objective;
-        root.Metadata[BusinessAutomationNodeKeys.TaskRequest] = objective;
+        root.Metadata[BusinessAutomationNodeKeys.TaskRequest] = CreativeTaskPolicy.Read(root)?.UserRequest ?? objective;
         root.UpdatedAt = DateTime.UtcNow;
         ReplaceNodeSnapshotWithoutUndo(root, true, true);
         foreach (var source in sourceNodes.OfType<NodeModel>())
