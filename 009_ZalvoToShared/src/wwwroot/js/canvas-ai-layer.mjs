@@ -61,6 +61,7 @@ export function setReferences(id, shown) {
 
 export function openTask(id, nodeId) {
     canvas()?.focus([nodeId]);
+    window.dispatchEvent(new CustomEvent("mindmap:task-workflow", { detail: { rootId: nodeId } }));
 }
 
 export function overview(id, ids) {

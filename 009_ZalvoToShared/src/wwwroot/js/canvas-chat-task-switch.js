@@ -1,6 +1,8 @@
 // CanvasChatTaskSwitch's link to the canvas: canvas selection changes are reported
-// (OnCanvasSelectionChanged), and a press of the global prompt box's Send button is reported with the current
-// chat/task mode and selection (OnGlobalCanvasAiSubmitObserved).
+// (OnCanvasSelectionChanged), a press of the global prompt box's Send button is reported with the current
+// chat/task mode and selection (OnGlobalCanvasAiSubmitObserved), and a Task opened on the AI layer
+// ("mindmap:task-workflow") or a double-click on a canvas node asks for its Task workflow
+// (OnCanvasTaskWorkflowRequested; only a Task root opens it).
 let ref = null, mode = "chat", selection = [];
 
 function onSelection(e) {
@@ -21,11 +23,25 @@ function onClick(e) {
     if (button && !button.disabled) report(button.parentElement.querySelector("textarea"));
 }
 
+function requestWorkflow(rootId) {
+    if (ref && rootId) ref.invokeMethodAsync("OnCanvasTaskWorkflowRequested", rootId).catch(() => { });
+}
+
+const onTaskWorkflow = e => requestWorkflow(e.detail?.rootId);
+
+function onDoubleClick(e) {
+    const target = e.target instanceof Element ? e.target : null;
+    if (!target || target.closest("input, textarea, select, button, a, [contenteditable='true']")) return;
+    requestWorkflow(target.closest("[data-node-id]")?.getAttribute("data-node-id"));
+}
+
 export function attach(dotNetRef) {
     detach();
     ref = dotNetRef;
     window.addEventListener("mindmap:selection", onSelection);
     document.addEventListener("click", onClick, true);
+    document.addEventListener("dblclick", onDoubleClick);
+    window.addEventListener("mindmap:task-workflow", onTaskWorkflow);
 }
 
 export function setMode(value) {
@@ -36,5 +52,7 @@ export function setMode(value) {
 export function detach() {
     window.removeEventListener("mindmap:selection", onSelection);
     document.removeEventListener("click", onClick, true);
+    document.removeEventListener("dblclick", onDoubleClick);
+    window.removeEventListener("mindmap:task-workflow", onTaskWorkflow);
     ref = null;
 }
