@@ -1,8 +1,8 @@
 // CanvasProductionSpace's scene: the Task's steps as cards laid out by dependency (columns when
 // horizontal, rows when vertical), with status, optional detail text and output chips. Updates
 // arrive as sequenced deltas on one channel; a delta that does not follow the last one is refused.
-// Clicks select a step or an output; the orientation and focused step are the scene's layout,
-// saved through SaveProductionLayout.
+// Drawn in the panel's workflow area (.ps-world). Clicks select a step or an output; the
+// orientation and focused step are the scene's layout, saved through SaveProductionLayout.
 const scenes = new WeakMap(); // host -> scene
 
 function parseLayout(json) {
@@ -87,7 +87,10 @@ function render(host) {
             }
             scene.appendChild(outputs);
         }
-        host.replaceChildren(scene);
+        // The scene lives in the panel's workflow area; the rest of the panel is Blazor's markup.
+        const world = host.querySelector(".ps-world") ?? host;
+        world.querySelector(":scope > .production-scene")?.remove();
+        world.appendChild(scene);
         if (s.focused) host.querySelector(`[data-step-id="${CSS.escape(s.focused)}"]`)?.scrollIntoView({ block: "nearest", inline: "nearest" });
     } catch (e) {
         console.error("[production-space]", e);
@@ -223,5 +226,5 @@ export function beginExit(host) {
 
 export function close(host) {
     scenes.delete(host);
-    host?.replaceChildren();
+    host?.querySelector(".production-scene")?.remove();
 }
