@@ -71,7 +71,7 @@ namespace ZalvoTo.Shared.Services
                     // Ready jobs are those whose parents all allow dependents. Longer remaining
                     // chains start first, and ties keep the original job order, e.g. depths 3 and
                     // 1 start the depth-3 job first.
-                    Guid[] ready = CanvasTaskDependencies.Ready(waiting, parents, (_, p) => CanvasTaskOutcomePolicy.AllowsBusinessAutomationDependent(states[p]))
+                    Guid[] ready = CanvasTaskDependencies.Ready(waiting, parents, (p, _) => CanvasTaskOutcomePolicy.AllowsBusinessAutomationDependent(states[p]))
                         .OrderByDescending(id => depth[id]).ThenBy(id => order[id]).ToArray();
                     foreach (Guid candidate in ready)
                     {

@@ -185,7 +185,7 @@ public partial class MindMapStateService : IMindMapService
         var m = response.Metadata;
         response.Response = result.Summary;
         response.IsLoading = false;
-        m[BusinessAutomationNodeKeys.RunState] = result.Status;
+        m[BusinessAutomationNodeKeys.RunState] = CanvasTaskOutcomePolicy.ResultState(result.Status, result.IsPartial);
         m[BusinessAutomationNodeKeys.LastRunStatus] = result.Status;
         m[BusinessAutomationNodeKeys.LastRunStatusLabel] = result.StatusLabel;
         m[BusinessAutomationNodeKeys.LastOutput] = result.HandoffOutput;
