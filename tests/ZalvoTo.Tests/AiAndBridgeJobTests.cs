@@ -82,7 +82,7 @@ public class AiAndBridgeJobTests
     }
 
     /// <summary>The services as Program registers them in local mode, on the given page, with the bridge at bridgeUrl.</summary>
-    private static ServiceProvider Services(IJSRuntime page, string? bridgeUrl = null)
+    internal static ServiceProvider Services(IJSRuntime page, string? bridgeUrl = null)
     {
         var services = new ServiceCollection();
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
@@ -95,7 +95,7 @@ public class AiAndBridgeJobTests
     }
 
     /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on (unless told off); other calls answer nothing.</summary>
-    private sealed class OptedInPage(bool optedIn = true) : IJSInProcessRuntime
+    internal sealed class OptedInPage(bool optedIn = true) : IJSInProcessRuntime
     {
         public TResult Invoke<TResult>(string identifier, params object?[]? args) => default!;
 

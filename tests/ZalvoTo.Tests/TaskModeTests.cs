@@ -1,4 +1,6 @@
+using Bridge;
 using Bunit;
+using Llm;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvoTo.Shared.Services;
 
@@ -26,5 +28,63 @@ public class TaskModeTests
 
         await SendAsync("Chat", "Why do ferns like morning sunlight?");
         Assert.Equal("Why do ferns like morning sunlight?", Assert.Single(map.AllNodes).Prompt);
+    }
+
+    [Fact]
+    public async Task A_Task_sent_from_the_canvas_runs_every_step_of_its_plan()
+    {
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            // As Task + Send does, then Run on Canvas on the prepared Task.
+            await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers", [], deadline.Token);
+            var row = Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart);
+            var root = await map.StartCanvasWorkspaceTaskAsync(row.Id, deadline.Token);
+
+            var steps = map.GetCanvasTaskPanelSnapshot(root)!.Steps;
+            Assert.True(steps.Count > 1);
+            Assert.All(steps, step => Assert.Equal("completed", step.Status));
+        });
+    }
+
+    [Fact]
+    public async Task A_creative_Task_keeps_its_request_and_reaches_its_planner()
+    {
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            var failure = await Record.ExceptionAsync(() => map.StartCreativeStudioTaskAsync(
+                CreativeStudioPurpose.MarketingCopy, "Three launch posts for a bakery app").WaitAsync(deadline.Token));
+
+            // The run may stop at the plan the stand-in gives, never at its own scope check or a null model.
+            Assert.IsNotType<NullReferenceException>(failure);
+            Assert.DoesNotContain("saved creative request changed", failure?.Message ?? "");
+            var root = Assert.Single(map.AllNodes, n => n.Metadata.ContainsKey(CreativeTaskPolicy.Key));
+            Assert.Equal("Three launch posts for a bakery app", root.Metadata["CanvasTaskUserRequest"]);
+            Assert.Equal(CreativeTaskPolicy.Prompt(CreativeTaskPolicy.Read(root)!), root.Metadata["AutomationInstruction"]);
+        });
+    }
+
+    /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins.</summary>
+    private static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job)
+    {
+        var workspace = Directory.CreateTempSubdirectory("task-mode-").FullName;
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(120));
+        await using var llm = LlmServer.Create(["--urls", "http://127.0.0.1:0"]);
+        await llm.StartAsync(deadline.Token);
+        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace, "--llm", llm.Urls.First() + "/v1"]);
+        await bridge.StartAsync(deadline.Token);
+        try
+        {
+            await using var provider = AiAndBridgeJobTests.Services(new AiAndBridgeJobTests.OptedInPage(), bridge.Urls.First());
+            await using var scope = provider.CreateAsyncScope();
+            var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
+            await map.SaveBoardAsync("Task board", forceImmediate: true).WaitAsync(deadline.Token);
+            await job(map, deadline);
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+            await llm.StopAsync(CancellationToken.None);
+            Directory.Delete(workspace, recursive: true);
+        }
     }
 }
