@@ -24,7 +24,7 @@ public static partial class JsonAnswer
     {
         var filler = new Filler(content, instructions);
         if (explicitSchema is { ValueKind: JsonValueKind.Object } schema)
-            return ApplyStatedRules(filler.FromSchema(JsonNode.Parse(schema.GetRawText())!.AsObject(), null, "", 0), instructions)?.ToJsonString(Output);
+            return ApplyStatedRules(filler.FromSchema(JsonNode.Parse(schema.GetRawText())!.AsObject(), null, "", 0), instructions, content)?.ToJsonString(Output);
 
         // The object the instructions point at: one shortly after a word such as "JSON", "schema"
         // or "keys" (objects elsewhere are data, not the answer's shape); the last schema among
@@ -46,7 +46,7 @@ public static partial class JsonAnswer
         {
             if (JsonNode.Parse(block.Text) is JsonObject obj)
                 return Fenced(LooksLikeSchema(obj)
-                    ? ApplyStatedRules(filler.FromSchema(obj, obj, "", 0), instructions)?.ToJsonString(Output)
+                    ? ApplyStatedRules(filler.FromSchema(obj, obj, "", 0), instructions, content)?.ToJsonString(Output)
                     : filler.FromExample(obj, "", 0)?.ToJsonString(Output));
         }
         catch (JsonException)
@@ -85,6 +85,24 @@ public static partial class JsonAnswer
             else if (c == '{') { if (depth++ == 0) start = i; }
             else if (c == '}' && depth > 0 && --depth == 0) yield return (start, text[start..(i + 1)]);
         }
+    }
+
+    /// <summary>The string values of a JSON text that read as sentences (two words or more), in order.</summary>
+    public static IEnumerable<string> Sentences(string json)
+    {
+        JsonNode? root;
+        try { root = JsonNode.Parse(json); }
+        catch (JsonException) { yield break; }
+        var pending = new Stack<JsonNode?>([root]);
+        while (pending.Count > 0)
+            switch (pending.Pop())
+            {
+                case JsonObject obj: foreach (var (_, v) in obj.Reverse()) pending.Push(v); break;
+                case JsonArray list: foreach (var v in list.Reverse()) pending.Push(v); break;
+                case JsonValue v when v.GetValueKind() == JsonValueKind.String && v.ToString().Trim().Contains(' '):
+                    yield return v.ToString().Trim();
+                    break;
+            }
     }
 
     private static bool IsSchemaText(string text)
@@ -136,7 +154,7 @@ public static partial class JsonAnswer
             // A nullable value is null where the prompt writes it so ("attachment:null unless ...").
             var name = key.Split('.').Last();
             var nullable = schema["type"] is JsonArray kinds && kinds.Any(t => t?.ToString() == "null");
-            if (nullable && name.Length > 0 && Said(name, "null"))
+            if (nullable && name.Length > 0 && Said(name, "null") && !Said(name, "{"))
                 return null;
             var type = schema["type"] switch
             {
@@ -307,6 +325,9 @@ public static partial class JsonAnswer
                 return "";
             if (name.Contains("title") || name.Contains("name") || name.Contains("label") || name.Contains("heading"))
                 return index == 0 ? content.Title() : PromptText.Clip(content.Point(index), 60);
+            // A body is a complete short text of the request, not one sentence of it.
+            if (name is "content" or "body" or "markdown")
+                return content.Compose();
             if (name.Contains("summary") || name.Contains("description") || name.Contains("overview") || name.Contains("answer") || name.Contains("narrative"))
                 return index == 0 ? content.Summary() : content.Point(index);
             if (name.Contains("keyword") || name.Contains("tag") || name.Contains("term"))

@@ -12,13 +12,17 @@ namespace Llm;
 
 public static partial class JsonAnswer
 {
-    /// <summary>A record the prompt supplies as data: an object with a UUID id (its kind and whether it is editable, when given).</summary>
-    private sealed record Source(string Id, string Kind, bool Editable);
+    /// <summary>
+    /// A record the prompt supplies as data: an object with a UUID id, its kind and whether it is
+    /// editable (when given), and whether the label of the list it stands in calls it selected
+    /// ("Selected source snapshots: [...]") or only supplies it ("Business outline: [...]").
+    /// </summary>
+    private sealed record Source(string Id, string Kind, bool Editable, bool Selected, string Title);
 
     private static List<Source> Sources(string instructions)
     {
         var found = new List<Source>();
-        foreach (var (_, text) in ObjectBlocks(instructions))
+        foreach (var (start, text) in ObjectBlocks(instructions))
         {
             JsonObject? record;
             try { record = JsonNode.Parse(text) as JsonObject; }
@@ -26,38 +30,63 @@ public static partial class JsonAnswer
             var id = record?.FirstOrDefault(p => p.Key.Equals("id", StringComparison.OrdinalIgnoreCase)).Value;
             if (id is JsonValue v && v.GetValueKind() == JsonValueKind.String && Guid.TryParse(v.ToString(), out _) &&
                 found.All(s => s.Id != v.ToString()))
-                found.Add(new Source(v.ToString(), Field(record!, "kind"), Field(record!, "editable") == "true"));
+                found.Add(new Source(v.ToString(), Field(record!, "kind"), Field(record!, "editable") == "true",
+                    ListLabel(instructions, start).Contains("selected", StringComparison.OrdinalIgnoreCase), Field(record!, "title")));
         }
 
         return found;
     }
 
+    /// <summary>The text before the list that holds the object at <paramref name="start"/>, on the list's line or the line above it.</summary>
+    private static string ListLabel(string text, int start)
+    {
+        var depth = 0;
+        var i = start - 1;
+        for (; i >= 0; i--)
+        {
+            if (text[i] == '}') depth++;
+            else if (text[i] == '{') depth--;
+            else if (depth == 0 && text[i] == '[') break;
+            else if (depth == 0 && !char.IsWhiteSpace(text[i]) && text[i] != ',') return "";
+        }
+
+        if (i < 0) return "";
+        var lineStart = text.LastIndexOf('\n', Math.Max(0, i - 1)) + 1;
+        var label = text[lineStart..i];
+        if (label.Trim().Length == 0 && lineStart > 1)
+            label = text[(text.LastIndexOf('\n', lineStart - 2) + 1)..lineStart];
+        return label;
+    }
+
     private static string Field(JsonObject record, string name) =>
         record.FirstOrDefault(p => p.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value?.ToString() ?? "";
 
-    private static JsonNode? ApplyStatedRules(JsonNode? filled, string instructions)
+    private static JsonNode? ApplyStatedRules(JsonNode? filled, string instructions, PromptText content)
     {
         if (filled is not JsonObject answer)
             return filled;
         bool Says(string phrase) => instructions.Contains(phrase, StringComparison.OrdinalIgnoreCase);
         var sources = Sources(instructions);
-        var references = sources.Where(s => !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).Take(24).ToList();
+        var references = sources.Where(s => s.Selected && !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).Take(24).ToList();
         var changes = Records(answer, "changes");
         var work = Records(answer, "work");
         var visuals = Records(answer, "visuals");
         var projects = Records(answer, "codeProjects");
 
-        // "Use unique short keys for changes/work", "A key is a short lowercase ASCII slug".
-        if (Says("unique short keys") || Says("short lowercase ASCII slug"))
+        // "Use unique short keys for changes/work", "A key is a short lowercase ASCII slug", "a
+        // unique lowercase ASCII key": each record's key a slug of its title or name, unique in the
+        // answer (declarations and teams take theirs from the records below).
+        if (UniqueKeys().IsMatch(instructions))
         {
             var taken = new HashSet<string>(sources.Select(s => s.Id), StringComparer.Ordinal);
-            foreach (var record in changes.Concat(work).Concat(visuals).Concat(projects))
-                record["key"] = ShortKey(Str(record, "title") ?? Str(record, "key") ?? "item", taken);
+            foreach (var (name, _) in answer.Where(p => p.Key is not ("nodes" or "teams")).ToList())
+                foreach (var record in Records(answer, name).Where(r => r.ContainsKey("key")))
+                    record["key"] = ShortKey(Str(record, "title") ?? Str(record, "name") ?? Str(record, "key") ?? "item", taken);
         }
 
         // "For update use the EXACT selected source UUID as nodeId, and only when editable is true.
         // For add use an empty nodeId"; "Sources may reference exact selected UUIDs or change keys".
-        var editable = Says("add operations only") ? [] : sources.Where(s => s.Editable && !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).ToList();
+        var editable = Says("add operations only") ? [] : sources.Where(s => s.Selected && s.Editable && !s.Kind.StartsWith("media-", StringComparison.Ordinal)).Select(s => s.Id).ToList();
         for (var i = 0; i < changes.Count; i++)
         {
             if (Str(changes[i], "operation") == "update" && i < editable.Count)
@@ -145,9 +174,21 @@ public static partial class JsonAnswer
             else brief["nextWork"] = Strings(work.Take(6).Select(w => Str(w, "key") ?? ""));
         }
 
-        // "Return attachment:null unless an existing business outline is explicitly supplied."
-        if (answer["attachment"] is JsonObject && references.Count == 0)
-            answer["attachment"] = null;
+        // "Return attachment:null unless an existing business outline is explicitly supplied";
+        // "Choose the MOST RELATED existing item and return attachment:{nodeId:<exact supplied
+        // UUID>,reason:...}": the supplied record whose title shares most words with the request.
+        if (answer["attachment"] is JsonObject attachment)
+        {
+            var words = Words(content.Text);
+            var related = sources.Where(s => !s.Selected).OrderByDescending(s => Words(s.Title).Count(words.Contains)).FirstOrDefault();
+            if (related is null) answer["attachment"] = null;
+            else
+            {
+                attachment["nodeId"] = related.Id;
+                if (attachment.ContainsKey("reason"))
+                    attachment["reason"] = PromptText.Clip($"{content.Summary()} extends {(related.Title.Length > 0 ? related.Title : "this item")}", 1000);
+            }
+        }
 
         // "declare_node: emit nodes FIRST ... Every declaration must have a matching complete
         // changes/work/visuals object": each declaration mirrors its record (key, title, sources,
@@ -168,6 +209,29 @@ public static partial class JsonAnswer
             answer["nodes"] = nodes;
         }
 
+        // "nodes are numbered from 0 in list order. Each edge links a step's output pin ... to a
+        // later step's input pin ... one connected acyclic graph that ends in exactly one "output"
+        // step": the steps take the listed kinds (the last the final one), chained in order from
+        // each step's first output pin to the next step's first input pin.
+        if (Says("nodes are numbered from 0 in list order") && answer["nodes"] is JsonArray steps && answer["edges"] is JsonArray)
+        {
+            var kinds = StepKind().Matches(instructions).Select(m => (Key: m.Groups[1].Value, Inputs: m.Groups[2].Value.Split(", "), Outputs: m.Groups[3].Value.Split(", "))).ToList();
+            var last = kinds.FindLast(k => Says($"exactly one \"{k.Key}\""));
+            var working = kinds.Where(k => k.Key != last.Key).ToList();
+            var chosen = new List<(string Key, string[] Inputs, string[] Outputs)>();
+            for (var i = 0; i < steps.Count && kinds.Count > 0; i++)
+            {
+                var kind = i == steps.Count - 1 && last.Key is not null ? last : working.Count > 0 ? working[i % working.Count] : kinds[0];
+                chosen.Add(kind);
+                if (steps[i] is JsonObject step && step.ContainsKey("kind")) step["kind"] = kind.Key;
+            }
+
+            var edges = new JsonArray();
+            for (var i = 0; i + 1 < chosen.Count; i++)
+                edges.Add(new JsonObject { ["from"] = i, ["fromPin"] = chosen[i].Outputs[0], ["to"] = i + 1, ["toPin"] = chosen[i + 1].Inputs[0] });
+            answer["edges"] = edges;
+        }
+
         // "nodes first and the summary last".
         if (Says("summary last") && answer.ContainsKey("summary"))
         {
@@ -184,6 +248,16 @@ public static partial class JsonAnswer
 
         return answer;
     }
+
+    [GeneratedRegex(@"unique (?:short |lowercase )*(?:ASCII )?keys?\b|short lowercase ASCII slug", RegexOptions.IgnoreCase)]
+    private static partial Regex UniqueKeys();
+
+    // A listed step kind: "- ai-task: what it does. Inputs: input, context. Outputs: result."
+    [GeneratedRegex(@"^- ([a-z][a-z0-9-]*): .*? Inputs: ([^.\n]+)\. Outputs: ([^.\n]+)\.$", RegexOptions.Multiline)]
+    private static partial Regex StepKind();
+
+    private static HashSet<string> Words(string text) =>
+        Regex.Matches(text.ToLowerInvariant(), @"\p{L}{3,}").Select(m => m.Value).ToHashSet();
 
     private static List<JsonObject> Records(JsonObject answer, string name) =>
         answer[name] is JsonArray list ? list.OfType<JsonObject>().ToList() : [];
