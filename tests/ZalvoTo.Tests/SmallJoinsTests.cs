@@ -76,8 +76,14 @@ public class SmallJoinsTests
 
                 cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find(".agent-result .result-content").TextContent), TimeSpan.FromSeconds(60));
                 Assert.Empty(cut.FindAll(".agent-goal-input"));
-                cut.Find(".agent-result .new-agent-btn").Click();
-                Assert.Single(cut.FindAll(".agent-goal-input"));
+                // A step's canvas node may render after the result, and a click on the button it
+                // replaced is lost: the click is made again until the form is back.
+                cut.WaitForAssertion(() =>
+                {
+                    if (cut.FindAll(".agent-goal-input").Count == 0)
+                        cut.Find(".agent-result .new-agent-btn").Click();
+                    Assert.Single(cut.FindAll(".agent-goal-input"));
+                }, TimeSpan.FromSeconds(10));
             }
         }
         finally
