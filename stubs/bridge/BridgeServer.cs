@@ -271,13 +271,11 @@ public static class BridgeServer
 
         // Codex runs go to the model server given with --llm, when one is given.
         CodexRuns.Map(app, builder.Configuration["llm"], NotAvailable);
+        // Codex images are drawn by the stand-in itself.
+        ImageRuns.Map(app);
 
         // What this stand-in has no means for.
         app.MapGet("/api/codex/progress/{id}", (string id) => new { progressId = id, status = "unavailable", events = Array.Empty<object>() });
-        app.MapPost("/api/codex/image", (JsonElement _) => new
-        {
-            success = false, providerKind = "Unavailable", error = "Codex images are " + NotAvailable
-        });
         app.MapPost("/api/browser/act", (JsonElement body) => new
         {
             success = false,

@@ -307,6 +307,10 @@ public partial class MindMapStateService : IMindMapService
         EnsureCanvasTaskRunCurrent(ct);
 
         SetCanvasTaskRootStatus(rootId, "planning");
+        // An image batch request plans its own production, as ConfirmCanvasTaskAsync does.
+        if (plannedSteps is null && root.Metadata.GetValueOrDefault("TaskIsolatedLaunchV1") != "true" &&
+            root.Metadata.GetValueOrDefault("TaskPreviousFilesRequiredV1") != "true" && CanvasImageBatchPolicy.IsRequest(objective))
+            return await PlanCanvasImageBatchAsync(rootId, objective, sources, ct);
         var steps = plannedSteps ?? await GenerateBusinessAutomationGraphFromNodeAsync(rootId, ct);
         EnsureCanvasTaskRunCurrent(ct);
         if (steps.Count == 0)
