@@ -203,7 +203,10 @@ public partial class MindMapStateService : IMindMapService
         m[BusinessAutomationNodeKeys.LastRunAtUtc] = ranAt.ToString("O", global::System.Globalization.CultureInfo.InvariantCulture);
         m[BusinessAutomationNodeKeys.RunCount] = ((int.TryParse(m.GetValueOrDefault(BusinessAutomationNodeKeys.RunCount), out var runs) ? runs : 0) + 1)
             .ToString(global::System.Globalization.CultureInfo.InvariantCulture);
-        return ApplyCanvasTaskJobResult(board, node, response);
+        if (!ApplyCanvasTaskJobResult(board, node, response)) return false;
+        // A finished text step keeps its document as a Task file, which the output revision revises.
+        if (GetNodeClone(node.Id) is { } recorded) await SaveTaskTextArtifactAsync(recorded, ct);
+        return true;
     }
 
     /// <summary>
