@@ -270,7 +270,7 @@ public static class BridgeServer
         });
 
         // Codex runs go to the model server given with --llm, when one is given.
-        CodexRuns.Map(app, builder.Configuration["llm"], NotAvailable);
+        CodexRuns.Map(app, builder.Configuration["llm"], NotAvailable, workspace);
 
         // What this stand-in has no means for.
         app.MapGet("/api/codex/progress/{id}", (string id) => new { progressId = id, status = "unavailable", events = Array.Empty<object>() });

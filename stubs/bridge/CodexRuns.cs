@@ -2,8 +2,9 @@
 // neither can be had here). Started with --llm <OpenAI-compatible base URL> (for example the LLM
 // stand-in at http://127.0.0.1:5199/v1), a text run is one chat completion there: the run's
 // prompt as the user message, its output schema as the response format, the answer as the run's
-// final response. Nothing is run in the workspace, so a run reports no files, commands or
-// approvals. Without --llm, runs answer that Codex is not available here.
+// final response. A run that may write puts the files it asks for in its working folder from that
+// answer (CodexFiles) and reports them; it runs no commands and asks no approvals. Without --llm,
+// runs answer that Codex is not available here.
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -11,7 +12,7 @@ namespace Bridge;
 
 public static class CodexRuns
 {
-    public static void Map(WebApplication app, string? llmBaseUrl, string notAvailable)
+    public static void Map(WebApplication app, string? llmBaseUrl, string notAvailable, Workspace workspace)
     {
         if (string.IsNullOrWhiteSpace(llmBaseUrl))
         {
@@ -61,6 +62,7 @@ public static class CodexRuns
             }
 
             var success = error is null && !string.IsNullOrWhiteSpace(answer);
+            var changedFiles = success ? CodexFiles.Write(workspace, body, prompt, answer!, !string.IsNullOrWhiteSpace(schema)) : [];
             return new
             {
                 success,
@@ -74,7 +76,8 @@ public static class CodexRuns
                 completedAtUtc = DateTimeOffset.UtcNow.ToString("O"),
                 inputTokens,
                 outputTokens,
-                sandboxMode = Str(body, "sandbox") ?? ""
+                sandboxMode = Str(body, "sandbox") ?? "",
+                changedFiles
             };
         });
     }
