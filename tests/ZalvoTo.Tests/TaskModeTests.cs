@@ -64,7 +64,7 @@ public class TaskModeTests
     }
 
     /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins.</summary>
-    private static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job)
+    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job)
     {
         var workspace = Directory.CreateTempSubdirectory("task-mode-").FullName;
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(120));
