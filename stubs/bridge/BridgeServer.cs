@@ -270,7 +270,7 @@ public static class BridgeServer
         });
 
         // Codex runs go to the model server given with --llm, when one is given.
-        CodexRuns.Map(app, builder.Configuration["llm"], NotAvailable);
+        CodexRuns.Map(app, builder.Configuration["llm"], NotAvailable, workspace);
         // Codex images are drawn by the stand-in itself.
         ImageRuns.Map(app);
 
