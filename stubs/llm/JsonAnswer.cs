@@ -22,6 +22,8 @@ public static partial class JsonAnswer
     /// </summary>
     public static string? Build(JsonElement? explicitSchema, string instructions, PromptText content)
     {
+        // A prompt that states its request on an "Objective:" line is answered from that line.
+        content = ObjectiveContent(instructions) ?? content;
         var filler = new Filler(content, instructions);
         if (explicitSchema is { ValueKind: JsonValueKind.Object } schema)
             return ApplyStatedRules(filler.FromSchema(JsonNode.Parse(schema.GetRawText())!.AsObject(), null, "", 0), instructions, content)?.ToJsonString(Output);

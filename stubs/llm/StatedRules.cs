@@ -3,7 +3,8 @@
 // only where the prompt states it (the phrase quoted beside it), and works on the records the
 // answer itself holds and the sources the prompt supplies: unique short keys, an empty nodeId for
 // an add, sources that cite selected ids or change keys, node declarations that mirror the
-// changes, work and visuals, teams for the areas in use, and references only to what exists.
+// changes, work and visuals, teams for the areas in use, and references only to what exists
+// (a workflow plan's items and steps: WorkflowRules.cs).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -231,6 +232,9 @@ public static partial class JsonAnswer
                 edges.Add(new JsonObject { ["from"] = i, ["fromPin"] = chosen[i].Outputs[0], ["to"] = i + 1, ["toPin"] = chosen[i + 1].Inputs[0] });
             answer["edges"] = edges;
         }
+
+        // A workflow plan's items and steps (WorkflowRules.cs).
+        ApplyWorkflowRules(answer, instructions);
 
         // "nodes first and the summary last".
         if (Says("summary last") && answer.ContainsKey("summary"))

@@ -3,7 +3,7 @@ namespace ZalvoTo.Tests;
 public class TaskMediaTests
 {
     [Fact]
-    public async Task A_Task_asking_for_a_set_of_images_plans_an_image_production_in_the_project_folder()
+    public async Task A_Task_asking_for_a_set_of_images_plans_an_image_production_workflow_the_app_accepts()
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
@@ -16,6 +16,9 @@ public class TaskMediaTests
             Assert.NotNull(batch);
             Assert.StartsWith("Make 3 item icons", batch.Objective);
             Assert.False(string.IsNullOrWhiteSpace(batch.Workspace));
+            // The planned workflow passed the app's own check and waits for review before any image request.
+            Assert.Equal(("flow-review", ""), (batch.Stage, batch.Error));
+            Assert.NotEmpty(batch.Flow!.Steps);
         });
     }
 }

@@ -1,0 +1,90 @@
+// Stand-in for an LLM provider, which cannot be had here: the rules a workflow planning prompt
+// states about its items and steps, applied to the answer filled from the schema. The content is
+// the prompt's "Objective:" line; the items are the things it lists (after its colon), and the
+// steps use the tools the prompt lists: the generating one it names for every item, and the others
+// only where the objective asks for them, in the listed order, each after the one before.
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace Llm;
+
+public static partial class JsonAnswer
+{
+    /// <summary>The request a prompt states on its "Objective:" line, as the content of the answer; null when it has none.</summary>
+    private static PromptText? ObjectiveContent(string instructions) =>
+        ObjectiveLine().Match(instructions) is { Success: true } m ? new PromptText(m.Groups[1].Value.Trim()) : null;
+
+    private static void ApplyWorkflowRules(JsonObject answer, string instructions)
+    {
+        // "Every item must belong to exactly ONE image-generate step", with the tools listed under
+        // "Available tools ONLY:" and the request on the "Objective:" line.
+        var generator = OneGenerator().Match(instructions);
+        var objective = ObjectiveLine().Match(instructions).Groups[1].Value.Trim();
+        if (!generator.Success || objective.Length == 0 || Records(answer, "steps").FirstOrDefault() is not { } stepTemplate ||
+            Records(answer, "items").FirstOrDefault() is not { } itemTemplate)
+            return;
+        var toolsAt = instructions.IndexOf("Available tools ONLY:", StringComparison.Ordinal);
+        var tools = toolsAt < 0 ? [] : ListedTool().Matches(instructions[toolsAt..].Split("\n\n")[0])
+            .Select(m => (Tool: m.Groups[1].Value, What: m.Groups[2].Value.Trim())).ToList();
+        var generate = generator.Groups[1].Value;
+
+        // "List 1-48 distinct static PNG items with unique short lowercase ASCII keys": one item a
+        // thing the objective lists after its colon ("...: a red sword, a blue shield and a green
+        // potion"), else one item of the whole objective.
+        var colon = objective.LastIndexOf(':');
+        var names = colon < 0 ? [] : ListSplit().Split(objective[(colon + 1)..])
+            .Select(p => Article().Replace(p.Trim().TrimEnd('.', '!', '?'), "")).Where(p => p.Length > 0).Take(48).ToList();
+        if (names.Count == 0) names = [ObjectiveContent(instructions)!.Title()];
+        var keys = new HashSet<string>(StringComparer.Ordinal);
+        var items = new JsonArray();
+        foreach (var name in names)
+        {
+            var item = itemTemplate.DeepClone().AsObject();
+            item["key"] = ShortKey(name, keys);
+            item["name"] = PromptText.Clip(char.ToUpperInvariant(name[0]) + name[1..], 100);
+            item["prompt"] = PromptText.Clip($"{name}. {objective}", 3000);
+            items.Add(item);
+        }
+
+        // "1-24 steps with unique IDs. after contains prerequisite step IDs": the generating step,
+        // then the listed tools the objective names (export is listed last), each after the one
+        // before; review, validate and export list the images the earlier steps made, analysis none.
+        var itemKeys = items.Select(i => Str((JsonObject)i!, "key")!).ToList();
+        var ids = new HashSet<string>(StringComparer.Ordinal);
+        var steps = new JsonArray();
+        string? previous = null;
+        foreach (var (tool, what) in tools.Where(t => t.Tool == generate || t.Tool.Split('-').Any(part =>
+                     part.Length > 3 && Regex.IsMatch(objective, $@"\b{Regex.Escape(part[..Math.Min(5, part.Length)])}", RegexOptions.IgnoreCase))))
+        {
+            var step = stepTemplate.DeepClone().AsObject();
+            step["id"] = ShortKey(tool, ids);
+            step["kind"] = tool;
+            step["title"] = PromptText.Clip($"{char.ToUpperInvariant(tool[0])}{tool[1..].Replace('-', ' ')}: {string.Join(", ", names)}", 120);
+            step["instruction"] = PromptText.Clip($"{what} {objective}", 3000);
+            step["after"] = Strings(previous is null ? [] : [previous]);
+            step["items"] = Strings(tool == "analyze" ? [] : itemKeys);
+            step["referenceItems"] = new JsonArray();
+            steps.Add(step);
+            previous = Str(step, "id");
+        }
+
+        answer["items"] = items;
+        answer["steps"] = steps;
+    }
+
+    [GeneratedRegex(@"^Objective:[^\S\n]*(\S[^\n]*)$", RegexOptions.Multiline)]
+    private static partial Regex ObjectiveLine();
+
+    [GeneratedRegex(@"Every item must belong to exactly ONE ([a-z][a-z-]*) step", RegexOptions.IgnoreCase)]
+    private static partial Regex OneGenerator();
+
+    // A listed tool: "image-generate: generate exactly the distinct listed item keys. ..."
+    [GeneratedRegex(@"^([a-z][a-z-]*): ([^\n]+)$", RegexOptions.Multiline)]
+    private static partial Regex ListedTool();
+
+    [GeneratedRegex(@",\s*(?:and\s+)?|\s+and\s+|;\s*")]
+    private static partial Regex ListSplit();
+
+    [GeneratedRegex(@"^(?:an?|the)\s+", RegexOptions.IgnoreCase)]
+    private static partial Regex Article();
+}
