@@ -69,16 +69,7 @@ public class AiAndBridgeJobTests
 
     /// <summary>The services as Program registers them in local mode, on the given page, with the bridge at bridgeUrl.</summary>
     internal static ServiceProvider Services(IJSRuntime page, string? bridgeUrl = null)
-    {
-        var services = new ServiceCollection();
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
-        services.AddSingleton<IConfiguration>(config);
-        services.AddSingleton(page);
-        services.AddSingleton<NavigationManager, TestNavigation>();
-        services.AddLogging();
-        WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
-        return services.BuildServiceProvider();
-    }
+        => FleetAndCodeMasterTests.Services(page, bridgeUrl).BuildServiceProvider();
 
     /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on (unless told off); other calls answer nothing.</summary>
     internal sealed class OptedInPage(bool optedIn = true) : IJSInProcessRuntime

@@ -27,12 +27,7 @@ public class CanvasScriptHandlerTests
 
     private static (BunitContext Ctx, IRenderedComponent<MindMap> Map, MindMapStateService State) Canvas(string? bridgeUrl = null)
     {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.JSInterop.Setup<bool>("VelleLinLocalBridge.isHostedAccessEnabled").SetResult(bridgeUrl != null);
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
-        ctx.Services.AddSingleton<IConfiguration>(config);
-        WebAppServices.Add(ctx.Services, config, "http://localhost/");
+        var ctx = CodeMasterPageTests.LocalPage(bridgeUrl);
         return (ctx, ctx.Render<MindMap>(p => p.Add(m => m.IsVisible, true)), ctx.Services.GetRequiredService<MindMapStateService>());
     }
 

@@ -119,13 +119,20 @@ public class CodeMasterPageTests
     /// </summary>
     internal static BunitContext FleetPage(string folder, string? bridgeUrl = null)
     {
+        var ctx = LocalPage(bridgeUrl);
+        ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
+        return ctx;
+    }
+
+    /// <summary>A page with the services Program registers in local mode; with a bridge URL, opted into the hosted local bridge there.</summary>
+    internal static BunitContext LocalPage(string? bridgeUrl = null)
+    {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.JSInterop.Setup<bool>("VelleLinLocalBridge.isHostedAccessEnabled").SetResult(bridgeUrl != null);
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
         ctx.Services.AddSingleton<IConfiguration>(config);
         WebAppServices.Add(ctx.Services, config, "http://localhost/");
-        ctx.Services.AddDbContextFactory<MissionOpsDbContext>(options => options.UseSqlite($"Data Source={Path.Combine(folder, "missionops.db")}"));
         return ctx;
     }
 }

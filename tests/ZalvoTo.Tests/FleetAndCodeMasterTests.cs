@@ -85,7 +85,7 @@ public class FleetAndCodeMasterTests
     }
 
     /// <summary>The services as Program registers them in local mode, with the bridge at bridgeUrl.</summary>
-    private static ServiceCollection Services(IJSRuntime page, string? bridgeUrl)
+    internal static ServiceCollection Services(IJSRuntime page, string? bridgeUrl)
     {
         var services = new ServiceCollection();
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
