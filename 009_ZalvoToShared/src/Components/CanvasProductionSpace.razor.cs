@@ -211,7 +211,10 @@ namespace ZalvoTo.Shared.Components
             builder.CloseElement();
             builder.AddMarkupContent(81, "\n                <small data-production-detail-count=\"true\" title=\"Visible / recorded detail steps. Grouping never deletes history.\"></small>");
             builder.CloseElement();
-            if (_program || MapStateService.GetTaskBusinessProgram(RootId) != null)
+            // A Task root without a program offers it too: opening creates it (ToggleProgramAsync);
+            // an execution occurrence gets none.
+            if (_program || MapStateService.GetTaskBusinessProgram(RootId) != null
+                || !MindMapStateService.IsCanvasTaskPanelOnlyNode(MapStateService.GetNodeClone(RootId)))
             {
                 builder.OpenElement(82, "button");
                 builder.AddAttribute(83, "type", "button");

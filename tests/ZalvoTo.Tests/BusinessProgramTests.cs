@@ -1,0 +1,39 @@
+using Bunit;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ZalvoTo.Shared.Components;
+using ZalvoTo.Shared.Services;
+
+namespace ZalvoTo.Tests;
+
+public class BusinessProgramTests
+{
+    [Fact]
+    public async Task A_Task_from_Task_mode_opens_its_business_program_and_adds_a_block()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            // As Task + Send does; the prepared Task is the one "Details / resume" opens.
+            await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers", [], deadline.Token);
+            var task = Assert.Single(map.ReadCanvasPreparedWork()).Id;
+            Assert.Null(map.GetTaskBusinessProgram(task));
+
+            await using var ctx = new BunitContext();
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.JSInterop.SetupModule(_ => true);
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
+            ctx.Services.AddSingleton<IConfiguration>(config);
+            WebAppServices.Add(ctx.Services, config, "http://localhost/");
+            ctx.Services.AddSingleton(map);
+            var space = ctx.Render<CanvasProductionSpace>(p => p.Add(s => s.RootId, task));
+
+            // Opening the Program creates it from the Task; its first edit is saved on the Task.
+            await space.Find("[data-business-program-toggle]").ClickAsync(new()).WaitAsync(deadline.Token);
+            space.WaitForAssertion(() => Assert.NotNull(space.Find("[data-task-business-program] .ps-program-editor")), TimeSpan.FromSeconds(10));
+            await space.FindAll("[data-task-business-program] button").Single(b => b.TextContent.Trim() == "+ Work").ClickAsync(new()).WaitAsync(deadline.Token);
+
+            space.WaitForAssertion(() => Assert.Single(map.GetTaskBusinessProgram(task)!.Blocks), TimeSpan.FromSeconds(10));
+            Assert.Equal(2, map.GetTaskBusinessProgram(task)!.Revision);
+        });
+    }
+}
