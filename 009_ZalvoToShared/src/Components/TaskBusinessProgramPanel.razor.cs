@@ -224,7 +224,7 @@ public class TaskBusinessProgramPanel : ComponentBase
             builder.OpenElement(108, "div");
             builder.AddMarkupContent(109, "<strong>Program Run</strong>");
             builder.OpenElement(110, "small");
-            builder.AddMarkupContent(111, "definition r@activeRun.ProgramRevision · ");
+            builder.AddContent(111, $"definition r{activeRun.ProgramRevision} · ");
             builder.AddContent(112, activeRun.Status);
             builder.CloseElement();
             builder.CloseElement();
@@ -445,7 +445,7 @@ public class TaskBusinessProgramPanel : ComponentBase
                 builder.CloseElement();
                 builder.AddMarkupContent(243, "\n                            ");
                 builder.OpenElement(244, "small");
-                builder.AddMarkupContent(245, "r@run.ProgramRevision · ");
+                builder.AddContent(245, $"r{run.ProgramRevision} · ");
                 builder.AddContent(246, run.Blocks.Count(item => item.Status == "completed"));
                 builder.AddContent(247, "/");
                 builder.AddContent(248, run.Blocks.Count);
