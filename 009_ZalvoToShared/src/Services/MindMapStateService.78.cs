@@ -57,6 +57,8 @@ public partial class MindMapStateService : IMindMapService {
                 outboundCount, ranAtUtc, ct);
         }
 
+        if (executionKind == "video-generate")
+            return await ExecuteTaskVideoGateAsync(node, instruction, inboundSummaries, contextSources, ranAtUtc, ct);
         if (IsIsolatedLaunch(node)) {
             if (_canvasTaskRunOwner.Value?.CodeExecutor.IsClaude == true &&
                 executionKind is "execute" or "revise")
