@@ -57,6 +57,7 @@ public partial class MindMapStateService : IMindMapService {
                 outboundCount, ranAtUtc, ct);
         }
 
+        // A video step saves its brief and references for review; it sends no request itself.
         if (executionKind == "video-generate")
             return await ExecuteTaskVideoGateAsync(node, instruction, inboundSummaries, contextSources, ranAtUtc, ct);
         if (IsIsolatedLaunch(node)) {
