@@ -178,6 +178,11 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         {
             await LogToConsole("[BusinessAutomation] Run stopped.");
         }
+        catch (InvalidOperationException ex)
+        {
+            // A paused request allowance or a refused run stays on its Task; the page goes on.
+            await LogToConsole($"[BusinessAutomation] Run did not start: {ex.Message}");
+        }
         finally
         {
             if (ReferenceEquals(_businessAutomationGraphRunCts, cts))
