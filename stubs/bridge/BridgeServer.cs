@@ -88,7 +88,7 @@ public static class BridgeServer
             }
         });
 
-        const string NotAvailable = "not available here: this bridge is a stand-in without Codex, a browser or web access";
+        const string NotAvailable = "not available here: this bridge is a stand-in without Codex or a web search engine";
         string? projectRoot = null;
         var authStore = new ConcurrentDictionary<string, string>();
 
@@ -276,17 +276,8 @@ public static class BridgeServer
 
         // What this stand-in has no means for.
         app.MapGet("/api/codex/progress/{id}", (string id) => new { progressId = id, status = "unavailable", events = Array.Empty<object>() });
-        app.MapPost("/api/browser/act", (JsonElement body) => new
-        {
-            success = false,
-            sessionId = body.TryGetProperty("sessionId", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : "",
-            action = body.TryGetProperty("action", out var a) && a.ValueKind == JsonValueKind.String ? a.GetString() : "",
-            message = "Browser automation is " + NotAvailable,
-            retrievedAt = DateTimeOffset.UtcNow.ToString("O")
-        });
-        // The clients read a failure status of these as "not available".
-        foreach (var route in new[] { "/api/web/search", "/api/web/fetch", "/api/browser/open", "/api/browser/snapshot", "/api/browser/extract" })
-            app.MapPost(route, () => Results.Json(new { success = false, error = NotAvailable }, statusCode: StatusCodes.Status503ServiceUnavailable));
+        // Browser sessions and page fetches read pages without a browser engine; there is no web search.
+        BrowserSessions.Map(app, NotAvailable);
 
         CompanyCoreRoutes.Map(app);
         RemoteHub.Map(app, workspace);
