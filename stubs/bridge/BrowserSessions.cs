@@ -151,8 +151,11 @@ public static class BrowserSessions
 
         public int Count(string kind) => Refs.Count(r => r.Kind == kind);
 
-        public string Line(Ref r) => $"[{r.Id}] {r.Label}" + (r.Href is { } href ? " -> " + href : "") +
-                                     (Values.TryGetValue(r.Id, out var typed) ? $" = \"{typed}\"" : "");
+        // "[input-1] Email (email, text, you@example.com, value=...)": an input's name, type and placeholder
+        // in brackets, as the app's form filling reads them; a link's target after "->".
+        public string Line(Ref r) => $"[{r.Id}] {r.Label}" + (r.Href is { } href ? " -> " + href : "") + (r.Kind != "input" ? "" :
+            " (" + string.Join(", ", new[] { r.Element.GetAttribute("name"), r.Element.GetAttribute("type") ?? (r.Element.LocalName == "input" ? "text" : r.Element.LocalName), r.Element.GetAttribute("placeholder"),
+                Values.TryGetValue(r.Id, out var typed) ? "value=" + typed : null }.Where(t => !string.IsNullOrWhiteSpace(t))) + ")");
 
         public static async Task<Page> LoadAsync(HttpMethod method, string? url, HttpContent? content)
         {
@@ -184,8 +187,7 @@ public static class BrowserSessions
                 var kind = element.LocalName switch { "a" => "link", "button" => "button", "input" when element.GetAttribute("type") is "submit" or "button" => "button", "input" or "textarea" or "select" => "input", _ => "heading" };
                 var href = kind == "link" && Uri.TryCreate(final, element.GetAttribute("href"), out var link) && link.Scheme is "http" or "https" ? link.ToString() : null;
                 if (kind == "link" && href is null) continue;
-                var label = Squash(kind == "input"
-                    ? $"{element.GetAttribute("type") ?? (element.LocalName == "input" ? "text" : element.LocalName)} {element.GetAttribute("name")} {Labelled(element)}"
+                var label = Squash(kind == "input" ? Labelled(element) is { Length: > 0 } named ? named : "input"
                     : element.TextContent is { Length: > 0 } inner && inner.Trim().Length > 0 ? inner : element.GetAttribute("aria-label") ?? element.GetAttribute("value") ?? "");
                 page.Refs.Add(new Ref($"{kind}-{page.Count(kind) + 1}", kind, element, kind == "heading" ? element.LocalName.ToUpperInvariant() + " " + label : label, href));
                 if (kind == "input" && element.GetAttribute("value") is { Length: > 0 } value && element.GetAttribute("type") is not ("checkbox" or "radio"))
@@ -227,7 +229,7 @@ public static class BrowserSessions
 
         private static string Labelled(IElement element) =>
             (element.Id is { Length: > 0 } id ? element.Owner?.QuerySelector($"label[for='{id}']")?.TextContent : null)
-            ?? element.Closest("label")?.TextContent ?? element.GetAttribute("placeholder") ?? element.GetAttribute("aria-label") ?? "";
+            ?? element.Closest("label")?.TextContent ?? element.GetAttribute("aria-label") ?? "";
 
         private static string Squash(string text) => string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
     }

@@ -318,6 +318,8 @@ public partial class MindMapStateService : IMindMapService
             SetCanvasTaskRootFailure(rootId, "Planning did not create an executable workflow. The Task is kept for another try.");
             return null;
         }
+        // The completion checklist is built once planning has created steps, as ConfirmCanvasTaskAsync does.
+        await InitializeTaskCompletionAsync(rootId, steps, root.Metadata.GetValueOrDefault(TaskCompletion.ConsentKey) == "true", ct);
         SetCanvasTaskRootStatus(rootId, "running");
         var launch = await RunGeneratedBusinessAutomationGraphParallelAsync(rootId, steps, ct);
         EnsureCanvasTaskRunCurrent(ct);
