@@ -308,7 +308,7 @@ public partial class MindMapStateService : IMindMapService
     /// <summary>
     /// The AI business layer of the open board: one group per business (its flow root or plan
     /// with the AI-authored records and Tasks placed in its space), plus the planning drafts still
-    /// streaming. Unsettled boards give an empty, unsettled snapshot.
+    /// streaming, and the expanded workflows of its Tasks. Unsettled boards give an empty, unsettled snapshot.
     /// </summary>
     public CanvasTaskActivitySnapshot ReadCanvasAiLayer(bool korean)
     {
@@ -347,7 +347,11 @@ public partial class MindMapStateService : IMindMapService
             groups.Add(Group(group.Key, head.Title, head.Status, busy, false, items, nodes.Length) with { BusinessLayer = true });
         }
         var snapshot = new CanvasTaskActivitySnapshot(boardId, owner.Epoch, true, groups.Count == 0, korean, groups.ToArray(),
-            Math.Max(0, byGroup.Length - CanvasTaskActivityPolicy.MaxRoots), 0);
+            Math.Max(0, byGroup.Length - CanvasTaskActivityPolicy.MaxRoots), 0)
+        {
+            Workflows = ReadExpandedCanvasWorkflows(groups.Where(g => g.BusinessLayer).SelectMany(g => g.Items)
+                .Where(i => i.Kind == "task").Select(i => Guid.Parse(i.Id)))
+        };
         return IsBoardMutationOwnerCurrent(owner) ? snapshot : new(boardId, owner.Epoch, false, true, korean, [], 0, 0);
 
         static CanvasTaskActivityGroup Group(Guid rootId, string title, string status, bool busy, bool draft,

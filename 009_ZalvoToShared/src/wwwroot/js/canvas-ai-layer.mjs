@@ -1,8 +1,11 @@
 // CanvasAiLayer's view: the AI task groups and their work items drawn on the MindCanvas plane at
 // the positions the snapshot gives. Groups that are running or drafted always show; settled earlier
-// flows show only while the layer is made visible. Reports when the canvas finished loading a board.
+// flows show only while the layer is made visible. A shown Task's workflow objects are drawn below
+// its card; a click on one opens the production space focused on it ("mindmap:task-workflow-detail").
+// Reports when the canvas finished loading a board.
 import { syncDialog, disposeDialog as disposeInboxDialog } from "./canvas-result-inbox.mjs";
 import { canvas, newId, layer, box, text } from "./canvas-layer.mjs";
+import { parseLayout, depthOf } from "./production-space.mjs";
 
 const mounts = new Map(); // id -> { host, ref, sequence, snapshot, visible, references, onReady }
 
@@ -12,6 +15,7 @@ function render(id) {
     if (!m || !target) return;
     target.replaceChildren();
     target.dataset.references = m.references ? "shown" : "hidden";
+    const shown = new Map();
     for (const group of m.snapshot?.groups ?? []) {
         if (!(group.busy || group.draft || m.visible)) continue;
         const frame = box(target, "ai-layer-group", group.x, group.y, group.width, group.height);
@@ -24,7 +28,30 @@ function render(id) {
             card.dataset.kind = item.kind ?? "";
             text(card, "ai-layer-item-title", item.title);
             text(card, "ai-layer-item-text", item.text);
+            shown.set(item.id, item);
         }
+    }
+    for (const workflow of m.snapshot?.workflows ?? []) {
+        const root = shown.get(workflow.rootId);
+        if (root) drawWorkflow(target, m.snapshot, workflow, root);
+    }
+}
+
+// As the production space lays them out: one lane per dependency depth, lanes are columns when
+// horizontal and rows when vertical.
+function drawWorkflow(target, snapshot, workflow, root) {
+    const horizontal = parseLayout(workflow.layout).orientation === "horizontal";
+    const depth = depthOf(workflow.objects), counts = [];
+    for (const o of workflow.objects) {
+        const d = depth.get(o.id), i = counts[d] = (counts[d] ?? -1) + 1;
+        const [column, row] = horizontal ? [d, i] : [i, d];
+        const card = box(target, "ai-layer-item ai-layer-workflow-object", root.x + column * 260, root.y - root.height - 40 - row * 120, 220, 90);
+        card.dataset.status = o.status ?? "";
+        text(card, "ai-layer-item-title", o.title);
+        text(card, "ai-layer-item-text", [o.kind, o.status].filter(Boolean).join(" · "));
+        card.addEventListener("click", () => window.dispatchEvent(new CustomEvent("mindmap:task-workflow-detail", {
+            detail: { boardId: snapshot.boardId, epoch: snapshot.epoch, rootId: workflow.rootId, objectId: o.id, focusId: o.id }
+        })));
     }
 }
 

@@ -2,7 +2,8 @@
 // (OnCanvasSelectionChanged), a press of the global prompt box's Send button is reported with the current
 // chat/task mode and selection (OnGlobalCanvasAiSubmitObserved), and a Task opened on the AI layer
 // ("mindmap:task-workflow") or a double-click on a canvas node asks for its Task workflow
-// (OnCanvasTaskWorkflowRequested; only a Task root opens it).
+// (OnCanvasTaskWorkflowRequested; only a Task root opens it); a Task's workflow object opened on the
+// AI layer ("mindmap:task-workflow-detail") opens it focused there (OnCanvasTaskWorkflowDetailRequested).
 let ref = null, mode = "chat", selection = [];
 
 function onSelection(e) {
@@ -29,6 +30,11 @@ function requestWorkflow(rootId) {
 
 const onTaskWorkflow = e => requestWorkflow(e.detail?.rootId);
 
+function onTaskWorkflowDetail(e) {
+    const d = e.detail ?? {};
+    ref?.invokeMethodAsync("OnCanvasTaskWorkflowDetailRequested", d.boardId, d.epoch, d.rootId, d.objectId, d.focusId).catch(() => { });
+}
+
 function onDoubleClick(e) {
     const target = e.target instanceof Element ? e.target : null;
     if (!target || target.closest("input, textarea, select, button, a, [contenteditable='true']")) return;
@@ -42,6 +48,7 @@ export function attach(dotNetRef) {
     document.addEventListener("click", onClick, true);
     document.addEventListener("dblclick", onDoubleClick);
     window.addEventListener("mindmap:task-workflow", onTaskWorkflow);
+    window.addEventListener("mindmap:task-workflow-detail", onTaskWorkflowDetail);
 }
 
 export function setMode(value) {
@@ -54,5 +61,6 @@ export function detach() {
     document.removeEventListener("click", onClick, true);
     document.removeEventListener("dblclick", onDoubleClick);
     window.removeEventListener("mindmap:task-workflow", onTaskWorkflow);
+    window.removeEventListener("mindmap:task-workflow-detail", onTaskWorkflowDetail);
     ref = null;
 }

@@ -5,7 +5,7 @@
 // orientation and focused step are the scene's layout, saved through SaveProductionLayout.
 const scenes = new WeakMap(); // host -> scene
 
-function parseLayout(json) {
+export function parseLayout(json) {
     try { return JSON.parse(json || "{}") ?? {}; } catch { return {}; }
 }
 
@@ -13,7 +13,7 @@ function layoutJson(s) {
     return JSON.stringify({ version: 1, orientation: s.orientation, selected: s.focused });
 }
 
-function depthOf(objects) {
+export function depthOf(objects) {
     const byId = new Map(objects.map(o => [o.id, o]));
     const depth = new Map();
     const visit = (o, seen) => {
