@@ -1,3 +1,8 @@
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Sections;
+using Microsoft.Extensions.DependencyInjection;
+using ZalvoTo.Shared.Components;
 using ZalvoTo.Shared.Services;
 
 namespace ZalvoTo.Tests;
@@ -5,13 +10,14 @@ namespace ZalvoTo.Tests;
 public class TaskWorkflowDetailTests
 {
     [Fact]
-    public async Task All_steps_lists_a_run_Tasks_workflow_objects_on_the_AI_layer_and_each_opens_its_Task()
-    {
-        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+    public Task A_run_Tasks_workflow_object_on_the_AI_layer_opens_its_production_space_focused_on_it() =>
+        AiAndBridgeJobTests.WithStandInsAsync(async (IServiceProvider services, CancellationToken ct) =>
         {
             // As Task + Send, then Run on Canvas on the prepared Task.
-            await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers", [], deadline.Token);
-            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, deadline.Token);
+            var map = services.GetRequiredService<MindMapStateService>();
+            await map.SaveBoardAsync("Task board", forceImmediate: true).WaitAsync(ct);
+            await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers", [], ct);
+            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
 
             // A completed Task's steps stay folded until the canvas tools' "All steps".
             Assert.Empty(map.ReadCanvasAiLayer(false).Workflows);
@@ -19,9 +25,27 @@ public class TaskWorkflowDetailTests
             var layer = map.ReadCanvasAiLayer(false);
             var workflow = Assert.Single(layer.Workflows, w => w.RootId == root);
             Assert.Equal(map.GetCanvasTaskPanelSnapshot(root)!.Steps.Select(s => s.Id.ToString("D")), workflow.Objects.Select(o => o.Id));
-            // The canvas sends back the snapshot's board and epoch with the object the user opened.
-            Assert.Equal(root, map.ResolveExpandedCanvasTaskExecution(layer.BoardId, layer.Epoch, root, workflow.Objects[0].Id));
-            Assert.Equal(Guid.Empty, map.ResolveExpandedCanvasTaskExecution(layer.BoardId, layer.Epoch + 1, root, workflow.Objects[0].Id));
+
+            // The canvas script reports the clicked object with the snapshot's board and epoch.
+            await using var ctx = new BunitContext();
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.Services.AddFallbackServiceProvider(services);
+            ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/mindcanvas");
+            var cut = ctx.Render(b =>
+            {
+                b.OpenComponent<SectionOutlet>(0);
+                b.AddComponentParameter(1, nameof(SectionOutlet.SectionName), "vellelin-production");
+                b.CloseComponent();
+                b.OpenComponent<CanvasChatTaskSwitch>(2);
+                b.CloseComponent();
+            });
+            var canvasSwitch = cut.FindComponent<CanvasChatTaskSwitch>().Instance;
+            var focus = workflow.Objects[^1].Id;
+            await canvasSwitch.OnCanvasTaskWorkflowDetailRequested(layer.BoardId, layer.Epoch + 1, root.ToString("D"), focus, focus);
+            Assert.Empty(cut.FindComponents<CanvasProductionSpace>());
+            await canvasSwitch.OnCanvasTaskWorkflowDetailRequested(layer.BoardId, layer.Epoch, root.ToString("D"), focus, focus);
+
+            var space = cut.FindComponent<CanvasProductionSpace>().Instance;
+            Assert.Equal((root, focus, focus), (space.RootId, space.FocusSourceId, space.FocusObjectId));
         });
-    }
 }
