@@ -3,7 +3,8 @@
 // stand-in at http://127.0.0.1:5199/v1), a text run is one chat completion there: the run's
 // prompt as the user message, its output schema as the response format, the answer as the run's
 // final response. A run that may write puts the files it asks for in its working folder from that
-// answer (CodexFiles) and reports them; it runs no commands and asks no approvals. Without --llm,
+// answer (CodexFiles) and reports them; where the prompt asks for checks it runs the commands the
+// prompt names (CodexChecks) and reports them; it asks no approvals. Without --llm,
 // runs answer that Codex is not available here.
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -29,10 +30,12 @@ public static class CodexRuns
             var started = DateTimeOffset.UtcNow;
             var prompt = Str(body, "prompt") ?? "";
             var schema = Str(body, "outputSchemaJson");
+            // A run that answers data (a report) sees its checks' records; a writing run checks what it wrote.
+            var ran = string.IsNullOrWhiteSpace(schema) ? [] : await CodexChecks.RunNamedAsync(workspace, body, prompt, ct);
             var request = new Dictionary<string, object?>
             {
                 ["model"] = Str(body, "model") ?? "stand-in",
-                ["messages"] = new[] { new { role = "user", content = prompt } }
+                ["messages"] = new[] { new { role = "user", content = prompt + CodexChecks.Transcript(ran) } }
             };
             if (!string.IsNullOrWhiteSpace(schema))
             {
@@ -63,6 +66,7 @@ public static class CodexRuns
 
             var success = error is null && !string.IsNullOrWhiteSpace(answer);
             var changedFiles = success ? CodexFiles.Write(workspace, body, prompt, answer!, !string.IsNullOrWhiteSpace(schema)) : [];
+            if (success && string.IsNullOrWhiteSpace(schema)) ran = await CodexChecks.RunNamedAsync(workspace, body, prompt, ct);
             return new
             {
                 success,
@@ -77,7 +81,8 @@ public static class CodexRuns
                 inputTokens,
                 outputTokens,
                 sandboxMode = Str(body, "sandbox") ?? "",
-                changedFiles
+                changedFiles,
+                commandLogs = CodexChecks.Logs(ran)
             };
         });
     }

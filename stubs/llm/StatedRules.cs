@@ -210,31 +210,15 @@ public static partial class JsonAnswer
             answer["nodes"] = nodes;
         }
 
-        // "nodes are numbered from 0 in list order. Each edge links a step's output pin ... to a
-        // later step's input pin ... one connected acyclic graph that ends in exactly one "output"
-        // step": the steps take the listed kinds (the last the final one), chained in order from
-        // each step's first output pin to the next step's first input pin.
+        // A task graph of the listed step kinds the goal calls for (TaskGraphRules.cs).
         if (Says("nodes are numbered from 0 in list order") && answer["nodes"] is JsonArray steps && answer["edges"] is JsonArray)
-        {
-            var kinds = StepKind().Matches(instructions).Select(m => (Key: m.Groups[1].Value, Inputs: m.Groups[2].Value.Split(", "), Outputs: m.Groups[3].Value.Split(", "))).ToList();
-            var last = kinds.FindLast(k => Says($"exactly one \"{k.Key}\""));
-            var working = kinds.Where(k => k.Key != last.Key).ToList();
-            var chosen = new List<(string Key, string[] Inputs, string[] Outputs)>();
-            for (var i = 0; i < steps.Count && kinds.Count > 0; i++)
-            {
-                var kind = i == steps.Count - 1 && last.Key is not null ? last : working.Count > 0 ? working[i % working.Count] : kinds[0];
-                chosen.Add(kind);
-                if (steps[i] is JsonObject step && step.ContainsKey("kind")) step["kind"] = kind.Key;
-            }
-
-            var edges = new JsonArray();
-            for (var i = 0; i + 1 < chosen.Count; i++)
-                edges.Add(new JsonObject { ["from"] = i, ["fromPin"] = chosen[i].Outputs[0], ["to"] = i + 1, ["toPin"] = chosen[i + 1].Inputs[0] });
-            answer["edges"] = edges;
-        }
+            ApplyTaskGraphRules(answer, steps, instructions, content);
 
         // A workflow plan's items and steps (WorkflowRules.cs).
         ApplyWorkflowRules(answer, instructions);
+
+        // A check report's checks from the commands that ran (CheckRules.cs).
+        ApplyCheckRules(answer, instructions, content);
 
         // "nodes first and the summary last".
         if (Says("summary last") && answer.ContainsKey("summary"))
