@@ -368,6 +368,16 @@ public partial class MindMapStateService : IMindMapService
             throw new IOException("Another edit owns this site's pending state.");
         root.Metadata[TaskSiteText.PendingKey] = id;
         root.UpdatedAt = DateTime.UtcNow;
+        // The affected checks and delivery are queued, so FinishTaskSiteTextAsync runs them again
+        // on the edited page (as an output revision queues its affected steps).
+        foreach (var step in change.Affected.Select(GetNodeLocked).OfType<NodeModel>())
+        {
+            step.Metadata["AutomationRunState"] = MediaGenerationStatusQueued;
+            step.Metadata["AutomationLastRunStatus"] = "not-run";
+            step.Metadata["AutomationLastRunIsPartial"] = "false";
+            step.Metadata["AutomationLastRunError"] = "";
+            step.UpdatedAt = DateTime.UtcNow;
+        }
     }
 
     /// <summary>

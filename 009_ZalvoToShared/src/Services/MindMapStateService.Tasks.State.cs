@@ -318,6 +318,7 @@ public partial class MindMapStateService : IMindMapService
             SetCanvasTaskRootFailure(rootId, "Planning did not create an executable workflow. The Task is kept for another try.");
             return null;
         }
+        await InitializeTaskCompletionAsync(rootId, steps, root.Metadata.GetValueOrDefault(TaskCompletion.ConsentKey) == "true", ct);
         SetCanvasTaskRootStatus(rootId, "running");
         var launch = await RunGeneratedBusinessAutomationGraphParallelAsync(rootId, steps, ct);
         EnsureCanvasTaskRunCurrent(ct);
