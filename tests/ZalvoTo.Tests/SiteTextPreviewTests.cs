@@ -1,0 +1,34 @@
+using ZalvoTo.Shared.Services;
+
+namespace ZalvoTo.Tests;
+
+public class SiteTextPreviewTests
+{
+    [Fact]
+    public async Task A_launch_site_opens_for_wording_and_an_applied_edit_is_checked_again()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            // A website Task, then Project → Build launch package → Start this Task, repairs allowed.
+            await map.SubmitCanvasTaskFlowAsync("Build a one-page website for a neighbourhood bakery with opening hours", [], deadline.Token);
+            var task = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, deadline.Token);
+            var draft = await map.PrepareProjectLaunchAsync(task, "launch-kit", deadline.Token);
+            Assert.True(await map.StartProjectLaunchTaskAsync(draft.Token, draft.Prompt, deadline.Token, true, null,
+                draft.Carryover?.Files.Select(f => f.Source.Path).ToArray()));
+            var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true").Id;
+
+            // Edit wording: the page's text blocks, a proposal for a heading, and its approval.
+            var text = await map.GetTaskSiteTextAsync(site, deadline.Token);
+            var heading = text.Blocks.First(b => b.Tag.StartsWith('h'));
+            var proposal = await map.ProposeTaskSiteTextAsync(site, text.SourceHash, heading.Key, "Welcome visitors and name the opening hours", deadline.Token);
+            var applied = DateTimeOffset.UtcNow;
+            Assert.True(await map.ApplyTaskSiteTextAsync(proposal.Token, deadline.Token));
+
+            // The page is the approved one, and its checks ran again on it: every command observed, exit 0.
+            Assert.Equal(proposal.ProposedHtml, (await map.GetTaskSitePreviewAsync(site, deadline.Token)).Html);
+            var report = Assert.Single(map.GetTaskCompletion(site)!.Reports.Values);
+            Assert.True(report.Passed && report.CheckedAt >= applied);
+            Assert.All(report.Checks, check => Assert.True(check.Observed && check.ExitCode == 0));
+        });
+    }
+}
