@@ -62,9 +62,10 @@ namespace ZalvoTo.Shared.Services
                 await VerifyTaskFileAsync(preserved, folder, ct);
             var current = await ScanLaunchSiteAsync(
                 c.RootId, c.WriterId, folder, ct);
-            // A write that completed leaves every file as recorded but no longer flagged as being
-            // written, so the observed site may match either snapshot.
-            var afterWrite = c.SiteBefore.ToArray();
+            // A write that completed leaves every file as recorded except the page, which then holds
+            // the approved version, so the observed site may match either snapshot.
+            var entry = TaskProducedFiles.SiteFolder(c.RootId) + "/index.html";
+            var afterWrite = c.SiteBefore.Select(f => f.Path == entry ? f with { Sha256 = c.After.Sha256, Bytes = c.After.Bytes } : f).ToArray();
             if (!SameSiteFiles(c.SiteBefore, current) &&
                 !SameSiteFiles(afterWrite, current))
                 throw new IOException(
