@@ -1,7 +1,8 @@
 // Stand-in for an LLM provider, which cannot be had here: a task graph plan ("nodes are numbered from
 // 0 in list order ... ends in exactly one "output" step"). The steps are the listed kinds the goal
-// (without the paragraphs it labels as reference data) calls for, in the order work is done (gather, think, write, make media, build, check, fix), then
-// the final kind: a kind is called for when the goal asks for what it does (the cues below), and
+// (without the paragraphs it labels as reference data) calls for, among those it allows where it
+// lists them, in the order work is done (gather, think, write, make media, build, check, fix), then
+// the final kind. A kind is called for when the goal asks for what it does (the cues below), and
 // "execute" (its catalog line: work in the selected local project or file workspace) only when the
 // goal authorizes a local work folder. A revision is checked again. Where the goal names files, the
 // check step names the shell commands that check them and the properties the goal asks of them. With
@@ -43,7 +44,9 @@ public static partial class JsonAnswer
         var goal = goalMatch.Success
             ? string.Join("\n\n", goalMatch.Groups[1].Value.Split("\n\n").Where(p => !Regex.IsMatch(p.Split('\n')[0], @"\(reference[^)\n]*\):$", RegexOptions.IgnoreCase))).Trim()
             : content.Text;
-        var listed = kinds.Where(k => k.Key != last.Key).ToDictionary(k => k.Key);
+        // "Allowed task kinds: analyze, create, ...": only those are planned.
+        var allowed = Regex.Match(goal, @"Allowed task kinds: ([a-z, -]+)\.") is { Success: true } only ? only.Groups[1].Value.Split(", ") : null;
+        var listed = kinds.Where(k => k.Key != last.Key && (allowed is null || allowed.Contains(k.Key))).ToDictionary(k => k.Key);
 
         var chosen = KindCues.Where(c => listed.ContainsKey(c.Kind) && c.Cue.IsMatch(goal)).Select(c => c.Kind).ToList();
         if (chosen.Contains("revise") && listed.ContainsKey("validate")) chosen.Add("validate");
