@@ -165,6 +165,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
                 ? parentId
                 : nodeId;
 
+        var reportFailure = MapStateService.CaptureTaskFailureReporter(node?.Prompt ?? "", rootId);
         var cts = new CancellationTokenSource();
         _businessAutomationGraphRunCts = cts;
         _isBusinessAutomationGraphRunning = true;
@@ -180,8 +181,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         }
         catch (InvalidOperationException ex)
         {
-            // A paused request allowance or a refused run stays on its Task; the page goes on.
-            await LogToConsole($"[BusinessAutomation] Run did not start: {ex.Message}");
+            // A refused run (an empty request, a paused request allowance) is reported as the Task's failure.
+            reportFailure(ex is TaskRequestLimitException limit ? new InvalidOperationException(TaskRequestUsagePolicy.Message(limit.Code)) : ex);
         }
         finally
         {
