@@ -179,7 +179,9 @@ public partial class MindMapStateService : IMindMapService
         var outbound = flow.Count(e => string.Equals(e.SourceNodeId, self, StringComparison.OrdinalIgnoreCase));
         var kind = NormalizeBusinessAutomationKind(node.Metadata.GetValueOrDefault(BusinessAutomationNodeKeys.InferredKind));
         var ranAt = DateTime.UtcNow;
-        var result = await ExecuteBusinessAutomationStepAsync(node, kind, ResolveBusinessAutomationInstruction(node), inbound, context, workers, outbound, ranAt, ct);
+        // A Task's output step also reviews its result against the original request (goal review).
+        var (goalReview, reviewNonce) = TaskGoalReviewRequest(node, kind);
+        var result = await ExecuteBusinessAutomationStepAsync(node, kind, ResolveBusinessAutomationInstruction(node) + goalReview, inbound, context, workers, outbound, ranAt, ct);
         EnsureCanvasTaskRunCurrent(ct);
         var response = node.Clone();
         var m = response.Metadata;
@@ -206,6 +208,7 @@ public partial class MindMapStateService : IMindMapService
         if (!ApplyCanvasTaskJobResult(board, node, response)) return false;
         // A finished text step keeps its document as a Task file, which the output revision revises.
         if (GetNodeClone(node.Id) is { } recorded) await SaveTaskTextArtifactAsync(recorded, ct);
+        if (reviewNonce.Length > 0) await RecordTaskGoalReviewAsync(node, reviewNonce, ct);
         return true;
     }
 
