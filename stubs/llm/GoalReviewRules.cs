@@ -1,0 +1,53 @@
+// Stand-in for an LLM provider, which cannot be had here: the final goal review a prompt asks for
+// ("After the deliverable, add exactly one final line in this form: <!-- VelleLinGoalReviewV1:...").
+// The original request is split into its parts (at line ends, commas, semicolons, "and", "with",
+// "including"; a label line such as "Requested Canvas change:" is none);
+// a part is met when the answer holds each of its words of four letters or more (a form sharing its
+// first six letters), the request's leading verb aside. The review passes when every part is met,
+// quoting the answer's line that holds the most request words, and otherwise lists the unmet parts.
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace Llm;
+
+public static partial class GoalReviewRules
+{
+    /// <summary>The answer with the review line the prompt asks for; the answer itself when it asks for none or it has one.</summary>
+    public static string Review(string answer, string instructions)
+    {
+        var nonce = Nonce().Match(instructions);
+        var request = Request().Match(instructions);
+        if (!nonce.Success || !request.Success || answer.Contains("VelleLinGoalReviewV1", StringComparison.Ordinal))
+            return answer;
+        string Stem(string word) => word.Length > 6 ? word[..6] : word;
+        var words = Word().Matches(request.Groups[1].Value).Select(m => m.Value).Skip(1).Select(w => w.ToLowerInvariant()).ToHashSet();
+        bool Holds(string text, string word) => text.Contains(Stem(word), StringComparison.OrdinalIgnoreCase);
+        var parts = Parts().Split(request.Groups[1].Value).Select(p => p.Trim(' ', '.')).Where(p => !p.EndsWith(':')).Distinct()
+            .Select(p => (Part: p, Words: Word().Matches(p).Select(m => m.Value.ToLowerInvariant()).Where(words.Contains).ToList()))
+            .Where(p => p.Words.Count > 0).ToList();
+        var missing = parts.Where(p => !p.Words.All(w => Holds(answer, w))).Select(p => p.Part).ToList();
+        var evidence = answer.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0)
+            .OrderByDescending(l => words.Count(w => Holds(l, w))).FirstOrDefault() ?? "";
+        var status = parts.Count == 0 ? "unverified" : missing.Count == 0 ? "passed" : "missing";
+        var summary = status switch
+        {
+            "passed" => $"Each of the {parts.Count} part(s) of the request appears in the deliverable.",
+            "missing" => $"{missing.Count} of {parts.Count} part(s) of the request do not appear in the deliverable.",
+            _ => "The request names nothing the deliverable could be compared with."
+        };
+        var review = JsonSerializer.Serialize(new { nonce = nonce.Groups[1].Value, status, summary, evidence = evidence.Length > 300 ? evidence[..300] : evidence, missing });
+        return answer.TrimEnd() + "\n\n<!-- VelleLinGoalReviewV1:" + review + " -->";
+    }
+
+    [GeneratedRegex(@"<!-- VelleLinGoalReviewV1:\{""nonce"":""([A-Za-z0-9]+)""")]
+    private static partial Regex Nonce();
+
+    [GeneratedRegex(@"Original user request \(fixed before the plan was generated\):\n(.*?)\n\nAs the final reviewer", RegexOptions.Singleline)]
+    private static partial Regex Request();
+
+    [GeneratedRegex(@"[,;\n]|\b(?:and|with|including)\b", RegexOptions.IgnoreCase)]
+    private static partial Regex Parts();
+
+    [GeneratedRegex(@"\p{L}{4,}")]
+    private static partial Regex Word();
+}
