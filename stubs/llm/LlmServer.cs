@@ -217,10 +217,10 @@ public static class LlmServer
             if (PromptText.LabelledRequest(lastUser) is null && PromptText.LastParagraph(stripped) is { } last)
             {
                 var data = string.Join("\n", JsonAnswer.ObjectBlocks(lastUser).SelectMany(b => JsonAnswer.Sentences(b.Text)));
-                return new PromptText(stripped).Compose(new PromptText(last), data.Length > 0 ? new PromptText(data) : null);
+                return GoalReviewRules.Review(new PromptText(stripped).Compose(new PromptText(last), data.Length > 0 ? new PromptText(data) : null), instructions);
             }
 
-            return content.Compose();
+            return GoalReviewRules.Review(content.Compose(), instructions);
         }
 
         static List<Message> Messages(JsonElement body)

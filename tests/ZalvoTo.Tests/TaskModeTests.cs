@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using Bridge;
 using Bunit;
 using Llm;
@@ -43,6 +45,11 @@ public class TaskModeTests
             var steps = map.GetCanvasTaskPanelSnapshot(root)!.Steps;
             Assert.True(steps.Count > 1);
             Assert.All(steps, step => Assert.Equal("completed", step.Status));
+            // The output step's review of the original request is kept, bound to the output it judged.
+            var output = Assert.Single(steps, step => step.Kind == "output");
+            var review = map.GetTaskCompletion(root)!.GoalReview;
+            Assert.Equal(output.Id, review?.OutputStepId);
+            Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(map.GetNodeClone(output.Id)!.Metadata["AutomationLastOutput"]))), review!.OutputHash);
         });
     }
 
