@@ -61,6 +61,11 @@ public partial class MindMapStateService : IMindMapService {
         if (executionKind == "video-generate")
             return await ExecuteTaskVideoGateAsync(node, instruction, inboundSummaries, contextSources, ranAtUtc, ct);
         if (IsIsolatedLaunch(node)) {
+            // Only the steps that change the isolated site run there; its text steps stay text work.
+            if (executionKind is not ("execute" or "validate" or "revise"))
+                return await ExecuteCanvasTaskPortableQualityActionAsync(
+                    node, executionKind, instruction, inboundSummaries, contextSources,
+                    outboundCount, ranAtUtc, ct);
             if (_canvasTaskRunOwner.Value?.CodeExecutor.IsClaude == true &&
                 executionKind is "execute" or "revise")
                 throw new TaskWorkspaceInputReviewException(
