@@ -17,6 +17,12 @@ public class SiteTextPreviewTests
                 draft.Carryover?.Files.Select(f => f.Source.Path).ToArray()));
             var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true").Id;
 
+            // Execute and validate write and check the isolated site; the writing steps stay text work.
+            var modes = map.GetCanvasTaskPanelSnapshot(site)!.Steps.ToLookup(s => s.Kind,
+                s => map.AllNodes.Single(n => n.Id == s.Id).Metadata.GetValueOrDefault("AutomationLastRunSourceMode"));
+            Assert.All(modes["execute"].Concat(modes["validate"]), mode => Assert.Equal("isolated-local-site", mode));
+            Assert.All(modes["create"].Concat(modes["output"]), mode => Assert.Equal("content-revision", mode));
+
             // Edit wording: the page's text blocks, a proposal for a heading, and its approval.
             var text = await map.GetTaskSiteTextAsync(site, deadline.Token);
             var heading = text.Blocks.First(b => b.Tag.StartsWith('h'));
