@@ -4,7 +4,8 @@
 // answer itself holds and the sources the prompt supplies: unique short keys, an empty nodeId for
 // an add, sources that cite selected ids or change keys, node declarations that mirror the
 // changes, work and visuals, teams for the areas in use, and references only to what exists
-// (a workflow plan's items and steps: WorkflowRules.cs).
+// (a workflow plan's items and steps: WorkflowRules.cs; a browser checklist's selectors and
+// texts: BrowserCheckRules.cs).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -219,6 +220,9 @@ public static partial class JsonAnswer
 
         // A check report's checks from the commands that ran (CheckRules.cs).
         ApplyCheckRules(answer, instructions, content);
+
+        // A browser checklist of the elements the description names (BrowserCheckRules.cs).
+        ApplyBrowserCheckRules(answer, instructions);
 
         // "nodes first and the summary last".
         if (Says("summary last") && answer.ContainsKey("summary"))
