@@ -10,13 +10,7 @@ public class BrowserCheckProposalTests
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
-            // A website Task, then Project → Build launch package → Start this Task, repairs allowed.
-            await map.SubmitCanvasTaskFlowAsync("Build a one-page website for a neighbourhood bakery with opening hours", [], deadline.Token);
-            var task = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, deadline.Token);
-            var draft = await map.PrepareProjectLaunchAsync(task, "launch-kit", deadline.Token);
-            Assert.True(await map.StartProjectLaunchTaskAsync(draft.Token, draft.Prompt, deadline.Token, true, null,
-                draft.Carryover?.Files.Select(f => f.Source.Path).ToArray()));
-            var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true");
+            var site = await LaunchSiteAsync(map, deadline.Token);
             var workspace = await map.ResolveTaskWorkspaceAsync(site.Id, deadline.Token);
             var validate = map.GetCanvasTaskPanelSnapshot(site.Id)!.Steps.First(s => s.Kind == "validate");
 
@@ -33,5 +27,16 @@ public class BrowserCheckProposalTests
             Assert.Equal(steps, request.Steps.Length);
             await Assert.ThrowsAsync<InvalidOperationException>(() => map.PrepareProposedTaskBrowserCheckAsync(plan.Token, deadline.Token));
         });
+    }
+
+    /// <summary>A website Task, then Project → Build launch package → Start this Task, repairs allowed: the launch Task's root.</summary>
+    internal static async Task<ZalvoTo.Core.Models.NodeModel> LaunchSiteAsync(MindMapStateService map, CancellationToken ct)
+    {
+        await map.SubmitCanvasTaskFlowAsync("Build a one-page website for a neighbourhood bakery with opening hours", [], ct);
+        var task = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
+        var draft = await map.PrepareProjectLaunchAsync(task, "launch-kit", ct);
+        Assert.True(await map.StartProjectLaunchTaskAsync(draft.Token, draft.Prompt, ct, true, null,
+            draft.Carryover?.Files.Select(f => f.Source.Path).ToArray()));
+        return map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true");
     }
 }
