@@ -2,9 +2,9 @@
 // 6000ms total waits, CSS selectors 180 chars, expected text 250 chars"; the limits are read from
 // that sentence). Each clause of the user's description (else of the goal's first sentence) that
 // names a page element gets a check: the element of the supplied source (the approved snapshot's
-// HTML, or HTML in the findings) whose id, class or text holds the clause's words, as `#id`,
-// `tag.class` or `tag`, with a text check of that element's own text where it holds them; without
-// source, the plain tag the clause names (a heading is `h1`, a link `a`, a list item `li`). Text
+// HTML, or HTML in the saved results and findings) whose id, class or text holds the clause's
+// words, as `#id`, `tag.class` or `tag`, with a text check of that element's own text where it
+// holds them; without source, the plain tag the clause names (a heading is `h1`, a link `a`, a list item `li`). Text
 // quoted in a clause is checked on its element. What no check covers is listed as unverified. Only
 // visible and text checks are proposed: no input, click, key or wait.
 using System.Net;
@@ -62,7 +62,7 @@ public static partial class JsonAnswer
         var request = data?["request"]?.ToString() ?? "";
         var entry = data?["entry"]?.ToString() is { Length: > 0 } e ? e : "the page";
 
-        // The supplied markup: the approved snapshot's HTML texts, then HTML written in the findings.
+        // The supplied markup: the approved snapshot's HTML texts, then HTML written in the saved results and findings.
         var markup = (data?["sourceSnapshot"]?["texts"] as JsonArray ?? []).OfType<JsonObject>()
             .Where(t => Regex.IsMatch(t["path"]?.ToString() ?? "", @"\.(?:html?|svg)$", RegexOptions.IgnoreCase))
             .Select(t => t["text"]?.ToString() ?? "")
@@ -94,7 +94,7 @@ public static partial class JsonAnswer
             // The element holding most of the clause's words (those in its id or class count twice),
             // of the named tag before others, the one with the least text before larger containers.
             var found = elements.Select(el => (el, Score: words.Count(w => Holds(el, w)) * 2 + words.Count(w => Holds(el with { Text = "" }, w)) + (el.Tag == named ? 2 : 0)))
-                .Where(x => x.Score >= 2 || (x.Score == 1 && words.Count == 0)).OrderByDescending(x => x.Score).ThenBy(x => x.el.Text.Length).Select(x => x.el).FirstOrDefault();
+                .Where(x => x.Score >= 2).OrderByDescending(x => x.Score).ThenBy(x => x.el.Text.Length).Select(x => x.el).FirstOrDefault();
             // A tag the supplied source does not hold is a missing selector, not a guess.
             var selector = found?.Selector ?? (elements.Count > 0 && elements.All(el => el.Tag != named) ? null : named);
             var quoted = Regex.Matches(clause, "[\"“]([^\"”\\n]{1,400})[\"”]").Select(m => m.Groups[1].Value.Trim()).Where(q => q.Length > 0 && q.Length <= maxText).ToList();
