@@ -4,9 +4,9 @@
 // names a page element gets a check: the element of the supplied source (the approved snapshot's
 // HTML, or HTML in the saved results and findings) whose id, class or text holds the clause's
 // words, as `#id`, `tag.class` or `tag`, with a text check of that element's own text where it
-// holds them; without source, the plain tag the clause names (a heading is `h1`, a link `a`, a list item `li`). Text
-// quoted in a clause is checked on its element. What no check covers is listed as unverified. Only
-// visible and text checks are proposed: no input, click, key or wait.
+// holds them; without source, the plain tag the clause names (a heading is `h1`, a link `a`, a
+// list item `li`). Text quoted in a clause is checked on its element. What no check covers is
+// listed as unverified. Only visible and text checks are proposed: no input, click, key or wait.
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
