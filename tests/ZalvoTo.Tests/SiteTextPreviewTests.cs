@@ -9,13 +9,7 @@ public class SiteTextPreviewTests
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
-            // A website Task, then Project → Build launch package → Start this Task, repairs allowed.
-            await map.SubmitCanvasTaskFlowAsync("Build a one-page website for a neighbourhood bakery with opening hours", [], deadline.Token);
-            var task = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, deadline.Token);
-            var draft = await map.PrepareProjectLaunchAsync(task, "launch-kit", deadline.Token);
-            Assert.True(await map.StartProjectLaunchTaskAsync(draft.Token, draft.Prompt, deadline.Token, true, null,
-                draft.Carryover?.Files.Select(f => f.Source.Path).ToArray()));
-            var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true").Id;
+            var site = (await BrowserCheckProposalTests.LaunchSiteAsync(map, deadline.Token)).Id;
 
             // Execute and validate write and check the isolated site; the writing steps stay text work.
             var modes = map.GetCanvasTaskPanelSnapshot(site)!.Steps.ToLookup(s => s.Kind,
