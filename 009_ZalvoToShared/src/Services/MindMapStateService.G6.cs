@@ -401,8 +401,8 @@ public partial class MindMapStateService : IMindMapService
     }
 
     /// <summary>
-    /// A Task is approved as completed only when it has steps, every step completed, no original
-    /// goal review is still required and no recorded completion check failed.
+    /// A Task is approved as completed only when it has steps, every step completed, a required
+    /// review against the original goal passed and no recorded completion check failed.
     /// </summary>
     private Task<bool> ApproveCompletedTaskAsync(Guid rootId, CancellationToken ct)
     {
@@ -411,7 +411,7 @@ public partial class MindMapStateService : IMindMapService
         var completion = GetTaskCompletion(rootId);
         var approved = task is { Steps.Count: > 0 }
             && task.Steps.All(step => step.Status == MediaGenerationStatusCompleted)
-            && completion?.GoalReviewRequired != true
+            && (completion?.GoalReviewRequired != true || completion.GoalReview?.Status == "passed")
             && (completion is null || completion.Reports.Values.All(report => report is null || report.Passed));
         return Task.FromResult(approved);
     }
