@@ -3,8 +3,7 @@
 // working folder lies inside the workspace and is the one its prompt names ("Working folder: ...")
 // writes, and only a text answer is written (a run with an output schema answers data, not a file).
 // A run whose prompt asks for a site ("index.html") gets a plain index.html in that folder: the answer's headings, paragraphs and lists as the page,
-// the image files the prompt lists under "assets/" shown on it; a page already there is rewritten only by
-// an "Action: execute" or "revise" run (or a prompt naming no action). Other runs write nothing.
+// the image files the prompt lists under "assets/" shown on it. Other runs write nothing.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -32,10 +31,6 @@ public static class CodexFiles
         Directory.CreateDirectory(full);
         var path = Path.Combine(full, "index.html");
         var existed = File.Exists(path);
-        // A page already there is changed only by an action that changes code ("Action: execute" or
-        // "revise"); other actions (create, output, ...) leave it as it is.
-        var action = Regex.Match(prompt, "^Action: (\\S+)$", RegexOptions.Multiline).Groups[1].Value;
-        if (existed && action.Length > 0 && action is not ("execute" or "revise")) return changed;
         File.WriteAllText(path, Page(answer, prompt), new UTF8Encoding(false));
         changed.Add(new { path, changeType = existed ? "update" : "add" });
         return changed;
