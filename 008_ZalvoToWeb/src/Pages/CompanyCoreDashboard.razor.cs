@@ -1016,7 +1016,7 @@ public class CompanyCoreDashboard : ComponentBase
         }
 
         Snapshot = await CompanyCore.GetSnapshotAsync(SelectedCompanyId);
-        var approvals = await CompanyCore.GetApprovalsAsync(SelectedCompanyId, true);
+        var approvals = await CompanyCore.GetApprovalsAsync(SelectedCompanyId, false);
         Approvals = approvals.ToList();
         var artifacts = await CompanyCore.GetArtifactsAsync(SelectedCompanyId);
         // Sorted newest first, so the three cards in the action section and the first 30 in the
