@@ -90,7 +90,7 @@
         const id = selected.size === 1 ? [...selected][0] : null;
         const node = id && nodes.get(id);
         const view = node && node.data.contentType === "note" && viewOf(id)?.querySelector(".map-node-note[data-node-id]");
-        if (!view) { layer.replaceChildren(); return; }
+        if (!view) { layer.replaceChildren(); layer.dataset.key = ""; return; }
         const answered = companyStates.get(id) || {};
         const companyId = view.dataset.companyId || answered.companyId || "";
         const status = view.dataset.companyStatus || answered.status || "";
