@@ -357,10 +357,11 @@ public partial class MindMapStateService : IMindMapService
         static CanvasTaskActivityGroup Group(Guid rootId, string title, string status, bool busy, bool draft,
             CanvasTaskActivityItem[] items, int total)
         {
-            double left = items.Length == 0 ? 0 : items.Min(i => i.X), top = items.Length == 0 ? 0 : items.Min(i => i.Y);
-            double right = items.Length == 0 ? 0 : items.Max(i => i.X + i.Width), bottom = items.Length == 0 ? 0 : items.Max(i => i.Y + i.Height);
+            // The plane is Y-up with Y the top edge: the frame's top is the highest Y, its bottom the lowest Y - Height.
+            double left = items.Length == 0 ? 0 : items.Min(i => i.X), top = items.Length == 0 ? 0 : items.Max(i => i.Y);
+            double right = items.Length == 0 ? 0 : items.Max(i => i.X + i.Width), bottom = items.Length == 0 ? 0 : items.Min(i => i.Y - i.Height);
             return new CanvasTaskActivityGroup(rootId, title, status, busy, draft, left, top, left, top,
-                (int)Math.Ceiling(right - left), (int)Math.Ceiling(bottom - top), items, total, Math.Max(0, total - items.Length), "");
+                (int)Math.Ceiling(right - left), (int)Math.Ceiling(top - bottom), items, total, Math.Max(0, total - items.Length), "");
         }
     }
 

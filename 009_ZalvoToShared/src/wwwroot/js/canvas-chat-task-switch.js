@@ -1,7 +1,7 @@
 // CanvasChatTaskSwitch's link to the canvas: canvas selection changes are reported
 // (OnCanvasSelectionChanged), a press of the global prompt box's Send button is reported with the current
 // chat/task mode and selection (OnGlobalCanvasAiSubmitObserved), and a Task opened on the AI layer
-// ("mindmap:task-workflow") or a double-click on a canvas node asks for its Task workflow
+// ("mindmap:task-workflow") or a double-click on a canvas node or an AI layer card asks for its Task workflow
 // (OnCanvasTaskWorkflowRequested; only a Task root opens it); a Task's workflow object opened on the
 // AI layer ("mindmap:task-workflow-detail") opens it focused there (OnCanvasTaskWorkflowDetailRequested).
 let ref = null, mode = "chat", selection = [];
@@ -35,10 +35,13 @@ function onTaskWorkflowDetail(e) {
     ref?.invokeMethodAsync("OnCanvasTaskWorkflowDetailRequested", d.boardId, d.epoch, d.rootId, d.objectId, d.focusId).catch(() => { });
 }
 
+// A card on the AI layer (its button inside [data-ai-node]) stands for its node there; the card's
+// other controls do not.
 function onDoubleClick(e) {
     const target = e.target instanceof Element ? e.target : null;
-    if (!target || target.closest("input, textarea, select, button, a, [contenteditable='true']")) return;
-    requestWorkflow(target.closest("[data-node-id]")?.getAttribute("data-node-id"));
+    const card = target?.closest("[data-ai-node] > .ps-object")?.parentElement;
+    if (!target || !card && target.closest("input, textarea, select, button, a, [contenteditable='true']")) return;
+    requestWorkflow(card ? card.getAttribute("data-ai-node") : target.closest("[data-node-id]")?.getAttribute("data-node-id"));
 }
 
 export function attach(dotNetRef) {
