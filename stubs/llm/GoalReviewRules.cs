@@ -5,6 +5,7 @@
 // a part is met when the answer holds each of its words of four letters or more (a form sharing its
 // first six letters), the request's leading verb aside. The review passes when every part is met,
 // quoting the answer's line that holds the most request words, and otherwise lists the unmet parts.
+// An extension's "ORIGINAL BUSINESS GOAL:" block after the request is the business it extends, not a part.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -42,7 +43,7 @@ public static partial class GoalReviewRules
     [GeneratedRegex(@"<!-- VelleLinGoalReviewV1:\{""nonce"":""([A-Za-z0-9]+)""")]
     private static partial Regex Nonce();
 
-    [GeneratedRegex(@"Original user request \(fixed before the plan was generated\):\n(.*?)\n\nAs the final reviewer", RegexOptions.Singleline)]
+    [GeneratedRegex(@"Original user request \(fixed before the plan was generated\):\n(.*?)(?:\n\nORIGINAL BUSINESS GOAL:\n.*?)?\n\nAs the final reviewer", RegexOptions.Singleline)]
     private static partial Regex Request();
 
     [GeneratedRegex(@"[,;\n]|\b(?:and|with|including)\b", RegexOptions.IgnoreCase)]

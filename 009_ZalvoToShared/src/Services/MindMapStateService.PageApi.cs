@@ -338,8 +338,10 @@ public partial class MindMapStateService : IMindMapService
                 var task = IsBusinessAutomationRootAiTaskNode(n);
                 var status = plans.TryGetValue(n.Id, out var plan) ? plan.Status
                     : task ? CanvasTaskActivityPolicy.ObservedStatus(CanvasTaskOutcomePolicy.State(n), IsCanvasTaskBusy(n.Id)) : "recorded";
+                // A flow or revision root is described by its request: its body is the internal planning prompt.
+                var described = flowRoot || n.Metadata.ContainsKey("CanvasWorkspaceProposalV1");
                 return new CanvasTaskActivityItem(n.Id.ToString("D"), n.Prompt ?? "", flowRoot ? "flow-root" : task ? "task" : "record",
-                    status, CanvasTaskActivityPolicy.PreviewText(n.Response ?? "", CanvasTaskActivityPolicy.MaxBusinessTextLength), [],
+                    status, CanvasTaskActivityPolicy.PreviewText(described ? CanvasBusinessFlow.Description(n, status, korean) : n.Response ?? "", CanvasTaskActivityPolicy.MaxBusinessTextLength), [],
                     false, n.PositionX, n.PositionY, n.Width, n.Height);
             }).ToArray();
             var head = items.FirstOrDefault(i => i.Kind == "flow-root") ?? items[0];
