@@ -1,7 +1,8 @@
 // Stand-in for an LLM provider, which cannot be had here: the final goal review a prompt asks for
 // ("After the deliverable, add exactly one final line in this form: <!-- VelleLinGoalReviewV1:...").
-// The original request is split into its parts (at line ends, commas, semicolons, "and", "with",
-// "including"; a label line such as "Requested Canvas change:" is none);
+// The original request is split into its parts (at sentence and line ends, commas, semicolons, "and",
+// "with", "including"; a label line such as "Requested Canvas change:" is none, nor is a prohibition
+// such as "Do not ...", which asks for nothing to appear);
 // a part is met when the answer holds each of its words of four letters or more (a form sharing its
 // first six letters), the request's leading verb aside. The review passes when every part is met,
 // quoting the answer's line that holds the most request words, and otherwise lists the unmet parts.
@@ -22,7 +23,7 @@ public static partial class GoalReviewRules
         string Stem(string word) => word.Length > 6 ? word[..6] : word;
         var words = Word().Matches(request.Groups[1].Value).Select(m => m.Value).Skip(1).Select(w => w.ToLowerInvariant()).ToHashSet();
         bool Holds(string text, string word) => text.Contains(Stem(word), StringComparison.OrdinalIgnoreCase);
-        var parts = Parts().Split(request.Groups[1].Value).Select(p => p.Trim(' ', '.')).Where(p => !p.EndsWith(':')).Distinct()
+        var parts = Parts().Split(request.Groups[1].Value).Select(p => p.Trim(' ', '.')).Where(p => !p.EndsWith(':') && !Prohibition().IsMatch(p)).Distinct()
             .Select(p => (Part: p, Words: Word().Matches(p).Select(m => m.Value.ToLowerInvariant()).Where(words.Contains).ToList()))
             .Where(p => p.Words.Count > 0).ToList();
         var missing = parts.Where(p => !p.Words.All(w => Holds(answer, w))).Select(p => p.Part).ToList();
@@ -45,8 +46,11 @@ public static partial class GoalReviewRules
     [GeneratedRegex(@"Original user request \(fixed before the plan was generated\):\n(.*?)\n\nAs the final reviewer", RegexOptions.Singleline)]
     private static partial Regex Request();
 
-    [GeneratedRegex(@"[,;\n]|\b(?:and|with|including)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"[,;\n]|(?<=[.!?])\s+|\b(?:and|with|including)\b", RegexOptions.IgnoreCase)]
     private static partial Regex Parts();
+
+    [GeneratedRegex(@"^(?:do not|don't|never|no)\b|지\s*마(?:세요)?$", RegexOptions.IgnoreCase)]
+    private static partial Regex Prohibition();
 
     [GeneratedRegex(@"\p{L}{4,}")]
     private static partial Regex Word();

@@ -1,8 +1,9 @@
 // Stand-in for an LLM provider, which cannot be had here: a task graph plan ("nodes are numbered from
 // 0 in list order ... ends in exactly one "output" step"). The steps are the listed kinds the goal
 // (without the paragraphs it labels as reference data) calls for, among those it allows where it
-// lists them, in the order work is done (gather, think, write, make media, build, check, fix), then
-// the final kind. A kind is called for when the goal asks for what it does (the cues below), and
+// lists them and whose work the prompt's stated scope ("No tools, shell, browsing, ...") leaves in,
+// in the order work is done (gather, think, write, make media, build, check, fix), then the final
+// kind. A kind is called for when the goal asks for what it does (the cues below), and
 // "execute" (its catalog line: work in the selected local project or file workspace) only when the
 // goal authorizes a local work folder. A revision is checked again. Where the goal names files, the
 // check step names the shell commands that check them and the properties the goal asks of them. With
@@ -31,6 +32,19 @@ public static partial class JsonAnswer
         ("human-review", Cue(@"my review|my approval|approve it|ask me|내 검토|승인")),
     ];
 
+    /// <summary>
+    /// What a kind's work needs, in the words a prompt's stated scope rules out ("No tools, shell,
+    /// browsing, source edits, publication or account actions.").
+    /// </summary>
+    private static readonly Dictionary<string, Regex> KindNeeds = new()
+    {
+        ["ai-task"] = Cue(@"\btools\b"), // its catalog line: infers the tools the work needs
+        ["research"] = Cue(@"\bbrowsing\b"), ["web-search"] = Cue(@"\bbrowsing\b"), ["external-observe"] = Cue(@"\bbrowsing\b"),
+        ["image-generate"] = Cue(@"\btools\b"), ["video-generate"] = Cue(@"\btools\b"),
+        ["execute"] = Cue(@"\bshell\b|source edits"), ["revise"] = Cue(@"source edits"),
+        ["external-action"] = Cue(@"\bpublication\b|account actions"), ["wait-external"] = Cue(@"account actions"),
+    };
+
     private static Regex Cue(string pattern) => new($@"(?:{pattern})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static void ApplyTaskGraphRules(JsonObject answer, JsonArray steps, string instructions, PromptText content)
@@ -46,7 +60,10 @@ public static partial class JsonAnswer
             : content.Text;
         // "Allowed task kinds: analyze, create, ...": only those are planned.
         var allowed = Regex.Match(goal, @"Allowed task kinds: ([a-z, -]+)\.") is { Success: true } only ? only.Groups[1].Value.Split(", ") : null;
-        var listed = kinds.Where(k => k.Key != last.Key && (allowed is null || allowed.Contains(k.Key))).ToDictionary(k => k.Key);
+        // "No tools, shell, ...": the kinds whose work needs what the prompt rules out are not planned.
+        var scope = string.Join("\n", Regex.Matches(instructions, @"(?<=^|[.:]\s)No [^.\n]+\.", RegexOptions.Multiline).Select(m => m.Value));
+        var listed = kinds.Where(k => k.Key != last.Key && (allowed is null || allowed.Contains(k.Key))
+            && !(KindNeeds.TryGetValue(k.Key, out var needs) && needs.IsMatch(scope))).ToDictionary(k => k.Key);
 
         var chosen = KindCues.Where(c => listed.ContainsKey(c.Kind) && c.Cue.IsMatch(goal)).Select(c => c.Kind).ToList();
         if (chosen.Contains("revise") && listed.ContainsKey("validate")) chosen.Add("validate");
