@@ -371,71 +371,23 @@ public partial class MindMapStateService : IMindMapService
             : !plan.Nodes.All(node => ContainsKoreanText(node.Title) && ContainsKoreanText(node.Instruction));
     }
 
-    /// <summary>"planned" on a Task root once missing work was planned for it; it is planned at most once.</summary>
-    private const string TaskMissingWorkKey = "TaskMissingWorkV1";
-
     /// <summary>
-    /// When every step completed but the final delivery ended partial (it reported missing work),
-    /// asks the planner once for 1-3 steps that produce only the missing work, adds them between
-    /// the delivery's inputs and the delivery, requeues the delivery, and returns true so the
-    /// runner makes a fresh pass. False when there is nothing to add or the plan is unusable.
+    /// When the final delivery's goal review found requested results missing (the delivery is then
+    /// partial), ReviewOriginalGoalBeforeCompletionAsync makes its one automatic text-only plan change
+    /// before the delivery, or marks the Task for review; after a change the delivery is requeued and
+    /// true is returned so the runner makes a fresh pass.
     /// </summary>
     private async Task<bool> TryAppendMissingTaskWorkAsync(Guid rootId, CancellationToken ct)
     {
-        EnsureCanvasTaskRunCurrent(ct);
-        var root = GetNodeClone(rootId);
-        if (root is null || root.Metadata.ContainsKey(TaskMissingWorkKey)) return false;
-        var task = GetCanvasTaskPanelSnapshot(rootId);
-        var output = task?.Steps.LastOrDefault(step => step.Kind == "output");
-        if (task is null || output is null || output.Status != "partial"
-            || task.Steps.Any(step => step.Id != output.Id && step.Status != MediaGenerationStatusCompleted)) return false;
-        var stamp = OutputRevisionGraphStamp(rootId);
-        var done = string.Join("\n", task.Steps.Where(step => step.Id != output.Id)
-            .Select(step => "- " + step.Title + ": " + ProductionSpacePolicy.Clip(step.Result, 1_500)));
-        var prompt = "TASK_REMAINING_WORK_V1\nGoal (user data):\n" + task.Request +
-                     "\nCompleted steps:\n" + done +
-                     "\nThe final delivery reported missing work:\n" + ProductionSpacePolicy.Clip(FirstNonEmpty(output.Error, output.Result), 4_000) +
-                     "\nReturn 1-3 steps (kinds: analyze, summarize, create, research) that produce only the missing work, in the goal's language. " +
-                     "Return JSON only: {\"nodes\":[{\"kind\":\"...\",\"title\":\"...\",\"instruction\":\"...\"}]}";
-        var result = await ExecuteBusinessAutomationSelectedProviderAsync(null, "graph-planner", prompt, ct,
-            """{"type":"object","additionalProperties":false,"properties":{"nodes":{"type":"array","minItems":1,"maxItems":3,"items":{"type":"object","additionalProperties":false,"properties":{"kind":{"type":"string"},"title":{"type":"string"},"instruction":{"type":"string"}},"required":["kind","title","instruction"]}}},"required":["nodes"]}""",
-            "You plan the remaining work of one Task. Use only the supplied Task text. Return only the requested JSON. Do not browse, use tools or change files.",
-            "read_only", false, "disabled");
-        EnsureCanvasTaskRunCurrent(ct);
-        var planned = TryParseBusinessAutomationGraphPlan(result.Text);
-        if (planned is null || planned.Nodes.Count is < 1 or > 3
-            || planned.Nodes.Any(node => node.Kind is not ("analyze" or "summarize" or "create" or "research"))) return false;
-        var outputNode = GetNodeClone(output.Id) ?? throw new OperationCanceledException(ct);
-        var parents = output.After.ToArray();
-        var (added, _) = CreateBusinessAutomationGraphPlanNodes(new BusinessAutomationGraphPlan(planned.Nodes, []),
-            task.Request, ResolveBusinessAutomationVisibleObjective(task.Request),
-            NumberOrZero(outputNode.PositionX), NumberOrZero(outputNode.PositionY) + Math.Max(1, outputNode.Height) + 140,
-            DateTime.UtcNow, rootId);
-        if (OutputRevisionGraphStamp(rootId) != stamp) throw new OperationCanceledException(ct);
-        using (_undoRedo.BeginGroup("Add missing Task work"))
-        {
-            AddNodesSyncWithUndo(added, "Add missing Task work");
-            Guid[] previous = parents;
-            foreach (var work in added)
-            {
-                foreach (var source in previous)
-                    if (CreateBusinessAutomationEdge(source, "result", work.Id, "input", out var error) is null)
-                        throw new InvalidOperationException("Could not connect the new Task work: " + error);
-                previous = [work.Id];
-            }
-            if (CreateBusinessAutomationEdge(added[^1].Id, "result", output.Id, "input", out var lastError) is null)
-                throw new InvalidOperationException("Could not connect the final Task result: " + lastError);
-        }
-        var requeued = GetNodeClone(output.Id) ?? throw new OperationCanceledException(ct);
+        if (!await ReviewOriginalGoalBeforeCompletionAsync(rootId, ct)) return false;
+        var requeued = GetNodeClone(GetCanvasTaskPanelSnapshot(rootId)?.Steps.Single(step => step.Kind == "output").Id ?? Guid.Empty)
+            ?? throw new OperationCanceledException(ct);
         requeued.Metadata[BusinessAutomationNodeKeys.RunState] = MediaGenerationStatusQueued;
         requeued.Metadata[BusinessAutomationNodeKeys.LastRunStatus] = "not-run";
         requeued.Metadata[BusinessAutomationNodeKeys.LastRunStatusLabel] = "Queued";
         requeued.Metadata[BusinessAutomationNodeKeys.LastRunIsPartial] = "false";
         requeued.Metadata[BusinessAutomationNodeKeys.LastRunError] = "";
         ReplaceNodeSnapshotWithoutUndo(requeued, true, true, true);
-        var marked = GetNodeClone(rootId) ?? throw new OperationCanceledException(ct);
-        marked.Metadata[TaskMissingWorkKey] = "planned";
-        ReplaceNodeSnapshotWithoutUndo(marked, true, true);
         return true;
     }
 }
