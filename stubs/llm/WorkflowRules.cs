@@ -16,6 +16,8 @@ public static partial class JsonAnswer
 
     private static void ApplyWorkflowRules(JsonObject answer, string instructions)
     {
+        // A Task's image job plans its items only (ImagePlanRules.cs).
+        ApplyImagePlanRules(answer, instructions);
         // "Every item must belong to exactly ONE image-generate step", with the tools listed under
         // "Available tools ONLY:" and the request on the "Objective:" line.
         var generator = OneGenerator().Match(instructions);

@@ -60,6 +60,9 @@ public partial class MindMapStateService : IMindMapService {
         // A video step saves its brief and references for review; it sends no request itself.
         if (executionKind == "video-generate")
             return await ExecuteTaskVideoGateAsync(node, instruction, inboundSummaries, contextSources, ranAtUtc, ct);
+        // An image step makes its planned PNGs into the Task's files.
+        if (executionKind == "image-generate")
+            return await ExecuteCanvasTaskImageGenerationAsync(node, instruction, inboundSummaries, contextSources, ranAtUtc, ct);
         if (IsIsolatedLaunch(node)) {
             // Only the steps that change the isolated site run there; its text steps stay text work.
             if (executionKind is not ("execute" or "validate" or "revise"))
