@@ -270,6 +270,10 @@ namespace ZalvoTo.Shared.Services
                     if(item.Status!="ready")break;
                 }
                 catch(OperationCanceledException){throw;}
+                // The allowance refused the request before it was sent: the item waits, uncounted,
+                // for the user's review of the allowance.
+                catch(TaskRequestLimitException){item.Status="pending";item.Attempts--;state.UsedRequests--;
+                    await CheckpointMixedImagesAsync(node,state,ct);throw;}
                 catch(Exception error)
                 {
                     // An exception while still requesting means the image may have been produced,

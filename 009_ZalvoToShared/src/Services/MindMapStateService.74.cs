@@ -48,8 +48,11 @@ namespace ZalvoTo.Shared.Services
             // Checked a second time because the awaited verifications above can let the board
             // change; the last check happens immediately before the owned run starts.
             EnsureRecoveryViewCurrent();
-            // The retry resumes the Task's saved graph as one owned run; a duplicate or a Task
-            // with nothing to resume reports false.
+            // The steps the user agreed to retry are queued again (resume keeps a failed step's
+            // outcome), then the retry resumes the Task's saved graph as one owned run; a
+            // duplicate or a Task with nothing to resume reports false.
+            foreach (var step in p.Steps)
+                await ApplyBusinessAutomationRunStatePatchAsync(step.Id, MediaGenerationStatusQueued, "not-run", "Queued", "", ct);
             return await ResumeCanvasTaskAsync(p.RootId, ct) is { GeneratedNodeCount: > 0 };
 
             void EnsureRecoveryViewCurrent()

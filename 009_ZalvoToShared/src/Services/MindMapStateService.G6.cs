@@ -497,7 +497,8 @@ public partial class MindMapStateService : IMindMapService
     /// reviews still approved for their inputs): image steps generate their pending images within
     /// the authorized requests, analyze steps make one text request, validate steps re-read every
     /// listed image against its recorded hash, export writes the pack. A human review stops the
-    /// run until it is answered; a failed image stops it for review. Every step is checkpointed.
+    /// run until it is answered; a failed image stops it for review, and one the request allowance
+    /// refused leaves its step pending until the next Run. Every step is checkpointed.
     /// </summary>
     private async Task<bool> RunCanvasTaskFlowAsync(Guid rootId, CanvasImageBatch state, CancellationToken ct)
     {
@@ -528,7 +529,7 @@ public partial class MindMapStateService : IMindMapService
                     foreach (var item in state.Items.Where(i => step.Items.Contains(i.Key) && i.Status is "pending" or "stale").ToArray())
                     {
                         if (await GenerateImageBatchItemAsync(rootId, state, item, ct)) continue;
-                        step.Status = MediaGenerationStatusFailed;
+                        step.Status = item.Status == "pending" ? "pending" : MediaGenerationStatusFailed;
                         step.Error = item.Error;
                         state.Stage = "flow-paused";
                         PublishImageBatch(rootId, state, ct, false, false);

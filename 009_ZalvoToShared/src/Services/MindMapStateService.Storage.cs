@@ -510,6 +510,14 @@ public partial class MindMapStateService
             {
                 throw;
             }
+            catch (TaskRequestLimitException limit)
+            {
+                // The allowance refused the request before it was sent: the item waits, uncounted,
+                // for the user's review of the allowance.
+                item.Status = "pending"; item.Attempts--; state.UsedRequests--;
+                item.Error = TaskRequestUsagePolicy.Message(limit.Code);
+                return false;
+            }
             catch (Exception exception)
             {
                 // Any non-cancellation failure marks only this item as failed. Returning false
