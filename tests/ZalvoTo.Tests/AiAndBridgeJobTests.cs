@@ -71,8 +71,12 @@ public class AiAndBridgeJobTests
     internal static ServiceProvider Services(IJSRuntime page, string? bridgeUrl = null)
         => FleetAndCodeMasterTests.Services(page, bridgeUrl).BuildServiceProvider();
 
-    /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on (unless told off); other calls answer nothing.</summary>
-    internal sealed class OptedInPage(bool optedIn = true) : IJSInProcessRuntime
+    /// <summary>
+    /// A WebAssembly page (in-process) on which hosted local bridge access is on (unless told off) and whose
+    /// image preparation module (canvas-image-batch-media.js) takes a generated PNG as drawn, at the asked
+    /// size; other calls answer nothing.
+    /// </summary>
+    internal sealed class OptedInPage(bool optedIn = true) : IJSInProcessRuntime, IJSObjectReference
     {
         public TResult Invoke<TResult>(string identifier, params object?[]? args) => default!;
 
@@ -80,7 +84,17 @@ public class AiAndBridgeJobTests
             InvokeAsync<TValue>(identifier, CancellationToken.None, args);
 
         public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) =>
-            ValueTask.FromResult(identifier == "VelleLinLocalBridge.isHostedAccessEnabled" ? (TValue)(object)optedIn : default!);
+            ValueTask.FromResult(identifier switch
+            {
+                "VelleLinLocalBridge.isHostedAccessEnabled" => (TValue)(object)optedIn,
+                "import" when args?[0] is string path && path.Contains("canvas-image-batch-media") => (TValue)(object)this,
+                "prepare" => System.Text.Json.JsonSerializer.Deserialize<TValue>(System.Text.Json.JsonSerializer.Serialize(new
+                    { base64 = args![0], width = args[2], height = args[3], hasContent = true, hasTransparency = args[5] }),
+                    System.Text.Json.JsonSerializerOptions.Web)!,
+                _ => default!
+            });
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     private sealed class TestNavigation : NavigationManager

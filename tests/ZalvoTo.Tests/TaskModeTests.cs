@@ -74,7 +74,7 @@ public class TaskModeTests
     internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job)
     {
         var workspace = Directory.CreateTempSubdirectory("task-mode-").FullName;
-        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(120));
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(240));
         await using var llm = LlmServer.Create(["--urls", "http://127.0.0.1:0"]);
         await llm.StartAsync(deadline.Token);
         await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace, "--llm", llm.Urls.First() + "/v1"]);

@@ -1,0 +1,65 @@
+using ZalvoTo.Shared.Services;
+
+namespace ZalvoTo.Tests;
+
+public class TaskImageStepTests
+{
+    [Fact]
+    public async Task A_launch_package_site_shows_the_PNG_its_image_step_made_once_the_allowance_is_reviewed()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            // A website Task, then Project → Build launch package with repairs and a request limit → Start this Task.
+            var ct = deadline.Token;
+            await map.SubmitCanvasTaskFlowAsync("Build a one-page website for a neighbourhood bakery with opening hours", [], ct);
+            var task = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
+            var draft = await map.PrepareProjectLaunchAsync(task, "launch-kit", ct);
+            await map.StartProjectLaunchTaskAsync(draft.Token, draft.Prompt, ct, true, new TaskRequestLimits(40, 60),
+                draft.Carryover?.Files.Select(f => f.Source.Path).ToArray());
+            var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true").Id;
+            var image = Assert.Single(map.GetCanvasTaskPanelSnapshot(site)!.Steps, s => s.Kind == "image-generate");
+            var png = Assert.Single(map.GetMixedTaskImages(site, image.Id).Items).File!;
+
+            // The image settled as unconfirmed, so the site's code request waits for the user's review.
+            Assert.Equal("unconfirmed_request", map.GetTaskRequestUsage(site)!.PauseReason);
+            Assert.DoesNotContain(map.GetTaskProducedFiles(site), f => f.Path.EndsWith("/index.html"));
+            await ReviewAllowanceAsync(map, site, ct);
+            var retry = await map.PrepareTaskRecoveryAsync(site, null, ct);
+            Assert.True(await map.ApplyTaskRecoveryAsync(retry.Token, ct));
+
+            Assert.Contains($"src=\"assets/{png.Sha256}.png\"", (await map.GetTaskSitePreviewAsync(site, ct)).Html);
+            Assert.All(map.GetCanvasTaskPanelSnapshot(site)!.Steps, s => Assert.Equal("completed", s.Status));
+        });
+    }
+
+    [Fact]
+    public async Task The_image_batch_makes_its_next_image_once_the_allowance_is_reviewed()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            var ct = deadline.Token;
+            await map.SubmitCanvasTaskFlowAsync("Make 3 item icons for a fantasy game: a red sword, a blue shield and a green potion", [], ct);
+            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
+            string Items() => string.Join(",", map.GetCanvasImageBatch(root)!.Items.Select(i => i.Status));
+            Task<bool> RunAsync() => map.RunCanvasImageBatchActionAsync(root, map.GetCanvasImageBatch(root)!.Revision, "flow-run", ct: ct);
+
+            Assert.True(await RunAsync());
+            Assert.Equal("ready,pending,pending", Items());
+            // Without a review the next image stays unsent and pending, not failed; after it, Run makes it.
+            Assert.True(await RunAsync());
+            Assert.Equal("ready,pending,pending", Items());
+            await ReviewAllowanceAsync(map, root, ct);
+            Assert.True(await RunAsync());
+            Assert.Equal("ready,ready,pending", Items());
+            Assert.Equal(2, map.GetTaskRequestUsage(root)!.Attempts.Count(a => a.Mode == "image"));
+        });
+    }
+
+    /// <summary>As the request usage panel does: Review allowance, tick the unconfirmed request, Approve.</summary>
+    private static async Task ReviewAllowanceAsync(MindMapStateService map, Guid root, CancellationToken ct)
+    {
+        var extension = await map.PrepareRequestAllowanceExtensionAsync(root, new(10, 20), ct);
+        Assert.Equal(1, extension.Unconfirmed);
+        Assert.True(await map.ApproveRequestAllowanceExtensionAsync(extension.Token, true, ct));
+    }
+}
