@@ -19,4 +19,19 @@ public class GoalReviewPlanChangeTests
             Assert.Equal("completed", Assert.Single(steps, step => step.Kind == "output").Status);
         });
     }
+
+    [Fact]
+    public async Task The_review_marker_stays_out_of_results_so_a_launch_quoting_one_is_reviewed()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            // A website Task, then its launch package, whose request quotes the website's result.
+            var site = (await BrowserCheckProposalTests.LaunchSiteAsync(map, deadline.Token)).Id;
+            var output = Assert.Single(map.GetCanvasTaskPanelSnapshot(site)!.Steps, step => step.Kind == "output");
+            var completion = map.GetTaskCompletion(site)!;
+            Assert.DoesNotContain(TaskGoalReview.Marker, completion.Goal);
+            Assert.DoesNotContain(TaskGoalReview.Marker, output.Result);
+            Assert.Equal(output.Id, completion.GoalReview?.OutputStepId);
+        });
+    }
 }

@@ -179,19 +179,20 @@ public partial class MindMapStateService : IMindMapService
         var outbound = flow.Count(e => string.Equals(e.SourceNodeId, self, StringComparison.OrdinalIgnoreCase));
         var kind = NormalizeBusinessAutomationKind(node.Metadata.GetValueOrDefault(BusinessAutomationNodeKeys.InferredKind));
         var ranAt = DateTime.UtcNow;
-        // A Task's output step also reviews its result against the original request (goal review).
+        // A Task's output step also reviews its result against the original request (goal review);
+        // the review's marker line is recorded apart, so what is shown and handed on is the result alone.
         var (goalReview, reviewNonce) = TaskGoalReviewRequest(node, kind);
         var result = await ExecuteBusinessAutomationStepAsync(node, kind, ResolveBusinessAutomationInstruction(node) + goalReview, inbound, context, workers, outbound, ranAt, ct);
         EnsureCanvasTaskRunCurrent(ct);
         var response = node.Clone();
         var m = response.Metadata;
-        response.Response = result.Summary;
+        response.Response = WithoutGoalReviewLine(result.Summary);
         response.IsLoading = false;
         m[BusinessAutomationNodeKeys.RunState] = CanvasTaskOutcomePolicy.ResultState(result.Status, result.IsPartial);
         m[BusinessAutomationNodeKeys.LastRunStatus] = result.Status;
         m[BusinessAutomationNodeKeys.LastRunStatusLabel] = result.StatusLabel;
-        m[BusinessAutomationNodeKeys.LastOutput] = result.HandoffOutput;
-        m[BusinessAutomationNodeKeys.LastRunSummary] = result.Summary;
+        m[BusinessAutomationNodeKeys.LastOutput] = WithoutGoalReviewLine(result.HandoffOutput);
+        m[BusinessAutomationNodeKeys.LastRunSummary] = response.Response;
         m[BusinessAutomationNodeKeys.LastRunError] = result.ErrorMessage;
         m[BusinessAutomationNodeKeys.LastRunSourceMode] = result.SourceMode;
         m[BusinessAutomationNodeKeys.LastRunEvidenceCount] = result.EvidenceCount.ToString(global::System.Globalization.CultureInfo.InvariantCulture);
@@ -208,7 +209,7 @@ public partial class MindMapStateService : IMindMapService
         if (!ApplyCanvasTaskJobResult(board, node, response)) return false;
         // A finished text step keeps its document as a Task file, which the output revision revises.
         if (GetNodeClone(node.Id) is { } recorded) await SaveTaskTextArtifactAsync(recorded, ct);
-        if (reviewNonce.Length > 0) await RecordTaskGoalReviewAsync(node, reviewNonce, ct);
+        if (reviewNonce.Length > 0) await RecordTaskGoalReviewAsync(node, result.HandoffOutput, reviewNonce, ct);
         return true;
     }
 

@@ -19,13 +19,13 @@ public partial class MindMapStateService
     }
 
     /// <summary>
-    /// Keeps the review on the recorded output's last marker line that carries this nonce as the
-    /// Task's goal review, bound to that output; an output without one stays unreviewed.
+    /// Keeps the review on the answer's last marker line that carries this nonce as the Task's goal
+    /// review, bound to the output recorded from that answer; an answer without one stays unreviewed.
     /// </summary>
-    private async Task RecordTaskGoalReviewAsync(NodeModel output, string nonce, CancellationToken ct)
+    private async Task RecordTaskGoalReviewAsync(NodeModel output, string answer, string nonce, CancellationToken ct)
     {
         var text = GetNodeClone(output.Id)?.Metadata.GetValueOrDefault(BusinessAutomationNodeKeys.LastOutput) ?? "";
-        var line = text.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.StartsWith(TaskGoalReview.Marker, StringComparison.Ordinal) && l.EndsWith("-->", StringComparison.Ordinal));
+        var line = answer.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.StartsWith(TaskGoalReview.Marker, StringComparison.Ordinal) && l.EndsWith("-->", StringComparison.Ordinal));
         JsonElement review;
         try { review = JsonSerializer.Deserialize<JsonElement>(line is null ? "null" : line[TaskGoalReview.Marker.Length..^3]); }
         catch (JsonException) { return; }
@@ -43,4 +43,10 @@ public partial class MindMapStateService
         try { await SaveTaskCompletionAsync(completion, ct); }
         catch (InvalidOperationException ex) { await LogToConsole("[CanvasTask] The goal review was not recorded: " + ex.Message); }
     }
+
+    /// <summary>A step's answer without goal review marker lines: the result as shown and handed on.</summary>
+    private static string WithoutGoalReviewLine(string text) =>
+        text.Contains(TaskGoalReview.Marker, StringComparison.Ordinal)
+            ? string.Join('\n', text.Split('\n').Where(l => !l.TrimStart().StartsWith(TaskGoalReview.Marker, StringComparison.Ordinal))).TrimEnd()
+            : text;
 }
