@@ -6,7 +6,8 @@
 // kind. A kind is called for when the goal asks for what it does (the cues below), and
 // "execute" (its catalog line: work in the selected local project or file workspace) only when the
 // goal authorizes a local work folder. A revision is checked again. Where the goal names files, the
-// check step names the shell commands that check them and the properties the goal asks of them. With
+// check step names the shell commands that check them and the properties the goal asks of them; the
+// image step carries the goal's first sentence that asks for images, with its count. With
 // fewer kinds than the schema's least, the first listed kinds not yet planned lead. Each step is
 // chained from its first output pin to the next step's first input pin.
 using System.Text.Json.Nodes;
@@ -95,6 +96,10 @@ public static partial class JsonAnswer
                 step["instruction"] = PromptText.Clip(commands.Count > 0
                     ? $"Check the actual files in the working folder against the goal: run {string.Join(", ", commands.Select(c => $"`{c}`"))}, each on its own, and report each exit code. Goal: {first}"
                     : $"Check the result against the goal and quote what was checked. Goal: {first}", 3000);
+            // "Preserve any supplied exact file contracts and counts": an image step carries the goal's
+            // first sentence that asks for images, with the count it gives.
+            else if (kind == "image-generate" && new PromptText(goal).Sentences.FirstOrDefault(KindCues.First(c => c.Kind == kind).Cue.IsMatch) is { } asked)
+                step["instruction"] = PromptText.Clip(asked, 3000);
             nodes.Add(step);
         }
 

@@ -5,7 +5,7 @@ namespace ZalvoTo.Tests;
 public class TaskImageStepTests
 {
     [Fact]
-    public async Task A_launch_package_site_shows_the_PNG_its_image_step_made_once_the_allowance_is_reviewed()
+    public async Task A_launch_package_site_shows_the_PNGs_its_image_step_made_each_once_the_allowance_is_reviewed()
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
@@ -18,16 +18,27 @@ public class TaskImageStepTests
                 draft.Carryover?.Files.Select(f => f.Source.Path).ToArray());
             var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true").Id;
             var image = Assert.Single(map.GetCanvasTaskPanelSnapshot(site)!.Steps, s => s.Kind == "image-generate");
-            var png = Assert.Single(map.GetMixedTaskImages(site, image.Id).Items).File!;
+            string Items() => string.Join(",", map.GetMixedTaskImages(site, image.Id).Items.Select(i => i.Status));
 
-            // The image settled as unconfirmed, so the site's code request waits for the user's review.
-            Assert.Equal("unconfirmed_request", map.GetTaskRequestUsage(site)!.PauseReason);
-            Assert.DoesNotContain(map.GetTaskProducedFiles(site), f => f.Path.EndsWith("/index.html"));
-            await ReviewAllowanceAsync(map, site, ct);
-            var retry = await map.PrepareTaskRecoveryAsync(site, null, ct);
-            Assert.True(await map.ApplyTaskRecoveryAsync(retry.Token, ct));
+            // The launch asks for 6 images; each settles as unconfirmed, so the next request waits for
+            // the user's review: an image then through its own retry, which goes on to the site's code
+            // once the last is made, and that code through the Task's retry.
+            for (var made = 1; made <= 6; made++)
+            {
+                while (map.IsCanvasTaskBusy(site) || made == 6 && map.GetCanvasTaskPanelSnapshot(site)!.Steps.Single(s => s.Kind == "execute").Status == "blocked")
+                    await Task.Delay(50, ct);
+                Assert.Equal(string.Join(",", Enumerable.Range(0, 6).Select(i => i < made ? "ready" : i == made ? "failed" : "pending")), Items());
+                Assert.Equal("unconfirmed_request", map.GetTaskRequestUsage(site)!.PauseReason);
+                Assert.DoesNotContain(map.GetTaskProducedFiles(site), f => f.Path.EndsWith("/index.html"));
+                await ReviewAllowanceAsync(map, site, ct);
+                if (made < 6)
+                    await map.RetryMixedTaskImageAsync(site, image.Id, map.GetMixedTaskImages(site, image.Id).Items[made].Spec.Key, "", false, ct);
+                else
+                    Assert.True(await map.ApplyTaskRecoveryAsync((await map.PrepareTaskRecoveryAsync(site, null, ct)).Token, ct));
+            }
 
-            Assert.Contains($"src=\"assets/{png.Sha256}.png\"", (await map.GetTaskSitePreviewAsync(site, ct)).Html);
+            var html = (await map.GetTaskSitePreviewAsync(site, ct)).Html;
+            Assert.All(map.GetMixedTaskImages(site, image.Id).Items, i => Assert.Contains($"src=\"assets/{i.File!.Sha256}.png\"", html));
             Assert.All(map.GetCanvasTaskPanelSnapshot(site)!.Steps, s => Assert.Equal("completed", s.Status));
         });
     }

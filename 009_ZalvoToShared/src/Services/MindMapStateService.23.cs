@@ -47,12 +47,15 @@ namespace ZalvoTo.Shared.Services
                 // confirmation.
                 if(item.Status=="uncertain"&&!uncertainAcknowledged)
                     throw new InvalidOperationException("Confirm that no duplicate image was saved.");
+                item.Status="pending";item.Feedback=feedback;item.Error="";
                 // Save the current state before running the step again, so the run starts from a
                 // verified checkpoint.
                 await CheckpointMixedImagesAsync(GetNodeClone(stepId)??
                     throw new InvalidOperationException("The image job was removed."),state,t);
                 await RunBoundedTaskJobAsync((GetNodeClone(stepId)?? throw new InvalidOperationException(
                     "The image job was removed.")).Id,t);
+                // Once the run settles, the steps waiting on this image continue.
+                WakeTaskAfterGate(rootId);
                 return true;
             },false,true);
         }
@@ -270,10 +273,10 @@ namespace ZalvoTo.Shared.Services
                     if(item.Status!="ready")break;
                 }
                 catch(OperationCanceledException){throw;}
-                // The allowance refused the request before it was sent: the item waits, uncounted,
-                // for the user's review of the allowance.
-                catch(TaskRequestLimitException){item.Status="pending";item.Attempts--;state.UsedRequests--;
-                    await CheckpointMixedImagesAsync(node,state,ct);throw;}
+                // The allowance refused the request before it was sent: the item, uncounted, waits
+                // for the user's review of the allowance and its retry.
+                catch(TaskRequestLimitException limit){item.Status=MediaGenerationStatusFailed;item.Error=TaskRequestUsagePolicy.Message(limit.Code);
+                    item.Attempts--;state.UsedRequests--;await CheckpointMixedImagesAsync(node,state,ct);break;}
                 catch(Exception error)
                 {
                     // An exception while still requesting means the image may have been produced,

@@ -23,9 +23,9 @@ public partial class MindMapStateService : IMindMapService
     private static readonly Regex CanvasTaskKoreanOutputImageCountRegex =
         new(@"(?:이미지|그림|사진|일러스트|스프라이트)\s*(\d{1,2})\s*(?:장|개|점)", RegexOptions.CultureInvariant);
 
-    /// <summary>"3 images", "generate 4 pictures" style counts stated for the output.</summary>
+    /// <summary>"3 images", "6 distinct promotional PNG images" style counts stated for the output (up to three describing words between).</summary>
     private static readonly Regex CanvasTaskEnglishOutputImageCountRegex =
-        new(@"\b(\d{1,2})\s+(?:distinct\s+|different\s+|separate\s+|static\s+|png\s+)*(?:images|pictures|illustrations|sprites|icons|pngs)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        new(@"\b(\d{1,2})\s+(?:(?!(?:and|or|with|for|of|in|on|per|to|from)\s)[a-z-]+\s+){0,3}(?:images|pictures|illustrations|sprites|icons|pngs)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>Any number next to an image word, in either order.</summary>
     private static readonly Regex CanvasTaskImageCountRegex =
