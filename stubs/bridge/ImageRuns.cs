@@ -3,7 +3,7 @@
 // answered with a plain PNG this file draws from the request itself: the asked size ("WxH"), a
 // background and a disc in colours named in the prompt (or, when it names none, taken from the
 // prompt's hash), transparent where the prompt asks for a genuine alpha background, and the
-// prompt's "Item:" line (else its first sentence) as a caption. Reference images are not drawn in.
+// prompt's "Item:" (else its first sentence) as a caption. Reference images are not drawn in.
 using System.IO.Compression;
 using System.IO.Hashing;
 using System.Security.Cryptography;
@@ -96,12 +96,13 @@ public static class ImageRuns
         return Png(width, height, rgba);
     }
 
-    /// <summary>The prompt's "Item:" line, else its first line that is not a marker, in the glyphs above.</summary>
+    /// <summary>The prompt's "Item:" (to the end of its line or sentence), else its first line that is not a marker, in the glyphs above.</summary>
     private static string CaptionOf(string prompt)
     {
         var lines = prompt.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var line = lines.FirstOrDefault(l => l.StartsWith("Item:", StringComparison.Ordinal))?["Item:".Length..]
-                   ?? lines.FirstOrDefault(l => !Regex.IsMatch(l, "^[A-Z0-9_]+$")) ?? prompt;
+        // "Item: sword — Red sword (item)" on its own line, or "... Item: sword. Purpose: ..." within one.
+        var item = Regex.Match(prompt, @"(?<=(?:^|\s)Item: )[^\n]+?(?=\.\s|\n|$)", RegexOptions.Multiline);
+        var line = item.Success ? item.Value : lines.FirstOrDefault(l => !Regex.IsMatch(l, "^[A-Z0-9_]+$")) ?? prompt;
         var text = Regex.Replace(line.ToUpperInvariant(), "[^A-Z0-9-]+", " ").Trim();
         return text.Length > 28 ? text[..28].TrimEnd() : text;
     }
