@@ -52,7 +52,8 @@ public class FleetAndCodeMasterTests
         finally
         {
             SqliteConnection.ClearAllPools();
-            Directory.Delete(folder, recursive: true);
+            // The fleet's background save may still be closing the store; a leftover temp folder is harmless.
+            try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
         }
     }
 
