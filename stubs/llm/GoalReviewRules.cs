@@ -2,11 +2,12 @@
 // ("After the deliverable, add exactly one final line in this form: <!-- VelleLinGoalReviewV1:...").
 // The original request is split into its parts (at sentence and line ends, commas, semicolons, "and",
 // "with", "including"; a label line such as "Requested Canvas change:" is none, nor is a prohibition
-// such as "Do not ...", which asks for nothing to appear);
+// such as "Do not ..." or "No ..., ... or ...", which asks for nothing to appear);
 // a part is met when the answer holds each of its words of four letters or more (a form sharing its
 // first six letters), the request's leading verb aside. The review passes when every part is met,
 // quoting the answer's line that holds the most request words, and otherwise lists the unmet parts.
-// An extension's "ORIGINAL BUSINESS GOAL:" block after the request is the business it extends, not a part.
+// What the app appends to the request as reference data (a block labelled "(reference ...)" or
+// "(data ...)" and all after it, or an extension's "ORIGINAL BUSINESS GOAL:") is no part.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -18,15 +19,12 @@ public static partial class GoalReviewRules
     public static string Review(string answer, string instructions)
     {
         var nonce = Nonce().Match(instructions);
-        var request = Request().Match(instructions);
-        if (!nonce.Success || !request.Success || answer.Contains("VelleLinGoalReviewV1", StringComparison.Ordinal))
+        if (!nonce.Success || OriginalRequest(instructions) is not (string request, _) || answer.Contains("VelleLinGoalReviewV1", StringComparison.Ordinal))
             return answer;
         string Stem(string word) => word.Length > 6 ? word[..6] : word;
-        var words = Word().Matches(request.Groups[1].Value).Select(m => m.Value).Skip(1).Select(w => w.ToLowerInvariant()).ToHashSet();
+        var words = Word().Matches(request).Select(m => m.Value).Skip(1).Select(w => w.ToLowerInvariant()).ToHashSet();
         bool Holds(string text, string word) => text.Contains(Stem(word), StringComparison.OrdinalIgnoreCase);
-        var parts = Parts().Split(request.Groups[1].Value).Select(p => p.Trim(' ', '.')).Where(p => !p.EndsWith(':') && !Prohibition().IsMatch(p)).Distinct()
-            .Select(p => (Part: p, Words: Word().Matches(p).Select(m => m.Value.ToLowerInvariant()).Where(words.Contains).ToList()))
-            .Where(p => p.Words.Count > 0).ToList();
+        var parts = Parts(request);
         var missing = parts.Where(p => !p.Words.All(w => Holds(answer, w))).Select(p => p.Part).ToList();
         var evidence = answer.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0)
             .OrderByDescending(l => words.Count(w => Holds(l, w))).FirstOrDefault() ?? "";
@@ -41,14 +39,42 @@ public static partial class GoalReviewRules
         return answer.TrimEnd() + "\n\n<!-- VelleLinGoalReviewV1:" + review + " -->";
     }
 
+    /// <summary>
+    /// The original request a prompt asks the final review against, without the reference data the
+    /// app appends to it (given apart as data); null when the prompt asks for no review.
+    /// </summary>
+    public static (string Request, string Reference)? OriginalRequest(string instructions)
+    {
+        if (Request().Match(instructions) is not { Success: true } match) return null;
+        var text = match.Groups[1].Value;
+        var reference = ReferenceLabel().Match(text);
+        return reference.Success ? (text[..reference.Index].Trim(), text[reference.Index..].Trim()) : (text.Trim(), "");
+    }
+
+    /// <summary>The parts of a request, in order, each with its words that count (the request's leading verb aside).</summary>
+    public static List<(string Part, List<string> Words)> Parts(string request)
+    {
+        var words = Word().Matches(request).Select(m => m.Value).Skip(1).Select(w => w.ToLowerInvariant()).ToHashSet();
+        return Sentences().Split(request).Where(s => !Prohibition().IsMatch(s.Trim(' ', '.')))
+            .SelectMany(s => Items().Split(s)).Select(p => p.Trim(' ', '.', '…')).Where(p => !p.EndsWith(':') && !Prohibition().IsMatch(p)).Distinct()
+            .Select(p => (Part: p, Words: Word().Matches(p).Select(m => m.Value.ToLowerInvariant()).Where(words.Contains).ToList()))
+            .Where(p => p.Words.Count > 0).ToList();
+    }
+
     [GeneratedRegex(@"<!-- VelleLinGoalReviewV1:\{""nonce"":""([A-Za-z0-9]+)""")]
     private static partial Regex Nonce();
 
     [GeneratedRegex(@"Original user request \(fixed before the plan was generated\):\n(.*?)(?:\n\nORIGINAL BUSINESS GOAL:\n.*?)?\n\nAs the final reviewer", RegexOptions.Singleline)]
     private static partial Regex Request();
 
-    [GeneratedRegex(@"[,;\n]|(?<=[.!?])\s+|\b(?:and|with|including)\b", RegexOptions.IgnoreCase)]
-    private static partial Regex Parts();
+    [GeneratedRegex(@"\n|(?<=[.!?])\s+")]
+    private static partial Regex Sentences();
+
+    [GeneratedRegex(@"[,;]|\b(?:and|with|including)\b", RegexOptions.IgnoreCase)]
+    private static partial Regex Items();
+
+    [GeneratedRegex(@"(?:^|\n\n)[^\n]*\([^)\n]*\b(?:reference|data)\b[^)\n]*\):", RegexOptions.IgnoreCase)]
+    private static partial Regex ReferenceLabel();
 
     [GeneratedRegex(@"^(?:do not|don't|never|no)\b|지\s*마(?:세요)?$", RegexOptions.IgnoreCase)]
     private static partial Regex Prohibition();

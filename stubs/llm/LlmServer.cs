@@ -200,8 +200,8 @@ public static class LlmServer
             var stripped = lastUser;
             foreach (var (start, text) in JsonAnswer.ObjectBlocks(lastUser).Reverse())
                 stripped = stripped.Remove(start, text.Length);
-            // A prompt that labels the owner's request is answered from that request.
-            var content = new PromptText(PromptText.LabelledRequest(lastUser) ?? (stripped.Trim().Length > 0 ? stripped : lastUser));
+            // A prompt that asks about a list it labels, or labels the owner's request, is answered from that.
+            var content = new PromptText(PromptText.NamedList(lastUser) ?? PromptText.LabelledRequest(lastUser) ?? (stripped.Trim().Length > 0 ? stripped : lastUser));
 
             if (wantsJson || schema is not null || Regex.IsMatch(instructions, @"\bJSON\b", RegexOptions.IgnoreCase))
             {
@@ -210,6 +210,15 @@ public static class LlmServer
                     return json;
                 if (wantsJson)
                     return JsonSerializer.Serialize(new { summary = content.Summary(), keyPoints = content.RankedSentences.Skip(1).Take(4) });
+            }
+
+            // A final deliverable asked for a goal review is written from the original request, with the
+            // upstream results the message gives ("Input 1:" ... up to its context) and the request's reference data.
+            if (GoalReviewRules.OriginalRequest(instructions) is (string request, string reference))
+            {
+                var inputs = Regex.Match(lastUser, @"^Input 1:\n(.*?)(?=\n\n[^\n]*context:\n|\z)", RegexOptions.Singleline | RegexOptions.Multiline);
+                var data = Regex.Replace(inputs.Groups[1].Value, @"^Input \d+:$", "", RegexOptions.Multiline) + "\n\n" + reference;
+                return GoalReviewRules.Review(PromptText.Deliver(request, GoalReviewRules.Parts(request).Select(p => p.Part), data), instructions);
             }
 
             // A text answer is led by the message's last paragraph (the user's words after the

@@ -1,8 +1,10 @@
 // Stand-in for an LLM provider, which cannot be had here: the plain-text answer. It is composed
 // from the words of the prompt itself: the sentences of the last user message are ranked by how
 // many of its most frequent content words they hold, and the answer is a summary of the best, an
-// outline of the key points and the terms that came up most. The same prompt always gives the same
-// answer.
+// outline of the key points and the terms that came up most. A final deliverable (asked for with a
+// goal review) is written from the original request instead: a line for each requested part, in
+// order, with the sentence of the data given with the message that bears on it; at most ten parts, as
+// a model's output limit cuts a longer answer. The same prompt always gives the same answer.
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -115,6 +117,35 @@ public sealed partial class PromptText
         return answer.ToString().TrimEnd();
     }
 
+    /// <summary>The most requested parts one deliverable carries (the stand-in's output limit).</summary>
+    public const int MaxDeliveredParts = 10;
+
+    /// <summary>
+    /// A deliverable for a request whose parts are given: a title, then a line for each part (at most
+    /// <see cref="MaxDeliveredParts"/>), each with the sentence of <paramref name="data"/>, not used
+    /// for an earlier part, that holds most of the part's words (then of the request's terms), where one does.
+    /// </summary>
+    public static string Deliver(string request, IEnumerable<string> parts, string data)
+    {
+        var focus = new PromptText(request);
+        var source = new PromptText(data);
+        var answer = new StringBuilder("## ").AppendLine(focus.Title()).AppendLine();
+        int Shared(string sentence, IEnumerable<string> words) => words.Count(w => sentence.Contains(w, StringComparison.OrdinalIgnoreCase));
+        var unused = source.Sentences.Distinct().ToList();
+        foreach (var part in parts.Take(MaxDeliveredParts))
+        {
+            var words = WordPattern().Matches(part).Select(m => m.Value).Where(w => w.Length > 3 && !StopWords.Contains(w)).ToList();
+            var best = unused.Where(s => Shared(s, words) > 0)
+                .OrderByDescending(s => Shared(s, words)).ThenByDescending(s => Shared(s, focus.Keywords)).FirstOrDefault();
+            answer.Append("- **").Append(Capitalize(part)).Append("**");
+            if (best is not null && unused.Remove(best))
+                answer.Append(": ").Append(Capitalize(Clip(best, 160)));
+            answer.AppendLine();
+        }
+
+        return answer.ToString().TrimEnd();
+    }
+
     /// <summary>The last paragraph of a text of several (where a prompt puts the user's words after its instructions); null for one paragraph.</summary>
     public static string? LastParagraph(string text)
     {
@@ -136,6 +167,10 @@ public sealed partial class PromptText
         var text = (end.Success ? rest[..end.Index] : rest).Trim();
         return text.Length > 0 ? text : null;
     }
+
+    /// <summary>A list the prompt labels ("Missing results:" then "- " lines) and asks about by that name ("the missing results"); null when it has none.</summary>
+    public static string? NamedList(string prompt) => LabelledList().Matches(prompt ?? "")
+        .FirstOrDefault(m => prompt!.Contains("the " + m.Groups[1].Value, StringComparison.OrdinalIgnoreCase))?.Groups[2].Value.Trim();
 
     public static string Clip(string text, int max)
     {
@@ -166,6 +201,9 @@ public sealed partial class PromptText
 
     [GeneratedRegex(@"^[^\S\n]*(?:(?:owner|user)(?:'s)?[^\S\n]+)?(?:original[^\S\n]+)?(?:request|goal|input|instruction|requested change|change request)(?:[^\S\n]*\([^)\n]*\))?[^\S\n]*:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
     private static partial Regex RequestLabel();
+
+    [GeneratedRegex(@"^(\p{L}[\p{L} ]{2,40}):\n((?:- [^\n]*(?:\n|$))+)", RegexOptions.Multiline)]
+    private static partial Regex LabelledList();
 
     [GeneratedRegex(@"\n[^\S\n]*\n")]
     private static partial Regex BlankLine();

@@ -34,4 +34,22 @@ public class GoalReviewPlanChangeTests
             Assert.Equal(output.Id, completion.GoalReview?.OutputStepId);
         });
     }
+
+    [Fact]
+    public async Task A_goal_review_that_finds_a_part_missing_gets_one_automatic_plan_change_then_review()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            // The stand-in's deliverable carries at most ten requested parts, so the last ones of this request are really absent.
+            await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers that welcomes them to the Sunrise Bakery loyalty club, explains how stamps are collected on each visit, lists the opening hours for weekdays and weekends, mentions the gluten-free shelf near the entrance, invites them to the Saturday bread tasting at ten, and closes with a note about the allergy information card kept at the counter, plus a Portuguese translation of the whole email, a subject line, an inbox preview text, a signature from the head baker and a postscript about the summer cake menu", [], deadline.Token);
+            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, deadline.Token);
+            var steps = map.GetCanvasTaskPanelSnapshot(root)!.Steps;
+            var added = steps.Where(step => map.GetNodeClone(step.Id)!.Metadata.GetValueOrDefault("TaskPlanAdditionalTextOnlyV1") == "true").ToList();
+            var output = Assert.Single(steps, step => step.Kind == "output");
+            Assert.InRange(added.Count, 1, 3);
+            Assert.Contains(output.After, id => added.Any(step => step.Id == id));
+            Assert.Equal("2", map.GetNodeClone(output.Id)!.Metadata["AutomationRunCount"]);
+            Assert.StartsWith("The original goal", map.GetNodeClone(root)!.Metadata["AutomationLastRunError"]);
+        });
+    }
 }

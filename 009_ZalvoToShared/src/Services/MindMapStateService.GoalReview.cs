@@ -41,7 +41,14 @@ public partial class MindMapStateService
         };
         // A review the record refuses (a pass without evidence, missing results without items) is not kept.
         try { await SaveTaskCompletionAsync(completion, ct); }
-        catch (InvalidOperationException ex) { await LogToConsole("[CanvasTask] The goal review was not recorded: " + ex.Message); }
+        catch (InvalidOperationException ex) { await LogToConsole("[CanvasTask] The goal review was not recorded: " + ex.Message); return; }
+        // An output that misses requested results is partly finished: the partial step the
+        // completion path's goal review (ReviewOriginalGoalBeforeCompletionAsync) acts on.
+        if (completion.GoalReview.Status == "missing" && GetNodeClone(output.Id) is { } partial)
+        {
+            partial.Metadata[BusinessAutomationNodeKeys.LastRunIsPartial] = "true";
+            ReplaceNodeSnapshotWithoutUndo(partial, true, true, true);
+        }
     }
 
     /// <summary>A step's answer without goal review marker lines: the result as shown and handed on.</summary>
