@@ -76,4 +76,20 @@ public class MainLayoutTests
         layout.WaitForAssertion(() => Assert.Single(state.OpenTabs), TimeSpan.FromSeconds(10));
         Assert.Equal(first, state.CurrentBoardId);
     }
+
+    [Fact]
+    public async Task The_debug_popups_developer_dock_opens_code_in_the_app()
+    {
+        var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false");
+        await using var _ = ctx;
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+
+        await layout.FindAll(".canvas-sidebar button").Single(b => b.TextContent.Trim() == "Tools").ClickAsync(new());
+        await layout.FindAll(".tools-menu button").Single(b => b.TextContent.Trim() == "Debug").ClickAsync(new());
+        await layout.FindAll("button").Single(b => b.TextContent.Trim() == "Dev").ClickAsync(new());
+        await layout.Find("button[aria-label='Code']").ClickAsync(new());
+        await layout.FindAll("button").Single(b => b.TextContent.Trim() == "Open").ClickAsync(new());
+
+        Assert.EndsWith("/code", nav.Uri);
+    }
 }
