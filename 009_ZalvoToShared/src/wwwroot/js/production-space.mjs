@@ -1,6 +1,7 @@
 // CanvasProductionSpace's scene: the Task's steps as cards laid out by dependency (columns when
 // horizontal, rows when vertical), with status, optional detail text and output chips. Updates
-// arrive as sequenced deltas on one channel; a delta that does not follow the last one is refused.
+// arrive as sequenced deltas on one channel; a delta that does not follow the last one is refused,
+// and so is a partial one for another Task (a full one replaces the scene).
 // Drawn in the panel's workflow area (.ps-world). Clicks select a step or an output; the
 // orientation and focused step are the scene's layout, saved through SaveProductionLayout.
 const scenes = new WeakMap(); // host -> scene
@@ -119,7 +120,14 @@ export function updateChanges(host, delta) {
     if (!s || !delta) return false;
     if (s.channel !== null && delta.channel !== s.channel) return false;
     if (delta.baseSequence !== s.sequence) return false;
-    if (s.header && delta.rootId !== s.header.rootId) return false;
+    if (s.header && delta.rootId !== s.header.rootId) {
+        // Another Task: only a full frame replaces the scene, which takes that Task's saved layout.
+        if (!delta.full) return false;
+        const layout = parseLayout(delta.state?.layout);
+        s.orientation = layout.orientation === "horizontal" ? "horizontal" : "vertical";
+        s.focused = typeof layout.selected === "string" ? layout.selected : "";
+        s.highlighted = new Set();
+    }
     s.channel = delta.channel;
     s.sequence = delta.sequence;
     if (delta.state) s.header = delta.state;
