@@ -62,7 +62,16 @@ public partial class MindMapStateService : IMindMapService
 
     public IReadOnlyList<TabItem> OpenTabs
     {
-        get { lock (_lock) return _openTabs.ToList(); }
+        get
+        {
+            lock (_lock)
+            {
+                // The open board's tab is dirty while it has changes no save has covered yet.
+                foreach (var tab in _openTabs)
+                    tab.IsDirty = tab.BoardId == CurrentBoardIdLocked() && (_hasContentChanges || _hasLayoutChanges);
+                return _openTabs.ToList();
+            }
+        }
     }
 
     /// <summary>Adds a tab for the board, or renames the tab it already has.</summary>
