@@ -50,7 +50,7 @@ public static class WebAppServices
             // Local mode: no Supabase URL set, so the user is always signed in and boards stay in the browser.
             services.AddScoped<IAuthService, LocalAuthService>();
             services.AddScoped<IDatabaseService>(sp => sp.GetRequiredService<BrowserLocalDatabaseService>());
-            services.AddScoped<IStorageService, NullStorageService>();
+            services.AddScoped<IStorageService>(sp => new NullStorageService(sp.GetRequiredService<IBridgeService>(), sp.GetRequiredService<BridgeStorageService>()));
             services.AddScoped<AuthenticationStateProvider, LocalAuthenticationStateProvider>();
         }
         else

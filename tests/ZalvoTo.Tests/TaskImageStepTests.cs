@@ -66,6 +66,24 @@ public class TaskImageStepTests
         });
     }
 
+    [Fact]
+    public async Task The_image_batch_shows_its_saved_image_from_the_bridge()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            var ct = deadline.Token;
+            await map.SubmitCanvasTaskFlowAsync("Make 3 item icons for a fantasy game: a red sword, a blue shield and a green potion", [], ct);
+            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
+            Assert.True(await map.RunCanvasImageBatchActionAsync(root, map.GetCanvasImageBatch(root)!.Revision, "flow-run", ct: ct));
+
+            // The panel's thumbnail (and Outputs) load the PNG saved in the project's assets from the bridge.
+            var item = map.GetCanvasImageBatch(root)!.Items[0];
+            using var page = new HttpClient();
+            var png = await page.GetByteArrayAsync(map.GetCanvasImageBatchPreview(item.OutputNodeId), ct);
+            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
+        });
+    }
+
     /// <summary>As the request usage panel does: Review allowance, tick the unconfirmed request, Approve.</summary>
     private static async Task ReviewAllowanceAsync(MindMapStateService map, Guid root, CancellationToken ct)
     {

@@ -2,7 +2,13 @@ using ZalvoTo.Core.Interfaces;
 
 namespace ZalvoTo.Web.Services;
 
-public class NullStorageService : IStorageService, IAsyncStorageUrlResolver, IAsyncStorageUrlBatchResolver
+/// <summary>
+/// Local mode's storage: an upload stays where the page keeps it. A stored asset path
+/// ("assets/…", saved through the bridge) resolves to the bridge's URL while the page is connected
+/// to its bridge.
+/// </summary>
+public class NullStorageService(IBridgeService? bridge = null, BridgeStorageService? bridgeStorage = null)
+    : IStorageService, IAsyncStorageUrlResolver, IAsyncStorageUrlBatchResolver
 {
     public Task<StorageUploadResult> UploadFileAsync(Stream stream, string fileName, string contentType)
     {
@@ -12,7 +18,8 @@ public class NullStorageService : IStorageService, IAsyncStorageUrlResolver, IAs
             ThumbnailUrl: null));
     }
 
-    public string GetFileUrl(string fileName) => fileName;
+    public string GetFileUrl(string fileName) =>
+        bridge?.IsConnected == true && bridgeStorage != null ? bridgeStorage.GetFileUrl(fileName) : fileName;
 
     public Task<string> GetFileUrlAsync(string fileName) => Task.FromResult(GetFileUrl(fileName));
 
@@ -24,6 +31,6 @@ public class NullStorageService : IStorageService, IAsyncStorageUrlResolver, IAs
         return Task.FromResult((IReadOnlyDictionary<string, string>)(fileNames ?? Enumerable.Empty<string>())
             .Where(fileName => !string.IsNullOrWhiteSpace(fileName))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(fileName => fileName, fileName => fileName, StringComparer.OrdinalIgnoreCase));
+            .ToDictionary(fileName => fileName, GetFileUrl, StringComparer.OrdinalIgnoreCase));
     }
 }

@@ -210,9 +210,10 @@ public partial class MindMapStateService
         var node = GetNodeClone(nodeId);
         if (node is null) return "";
         var media = BuildSelectedMediaContext([nodeId]).SelectedImages.FirstOrDefault()?.DisplayUrl;
-        // Falls back from the resolved display URL to the original URL, then to the response, and
-        // finally to an empty string.
-        return media ?? node.Metadata.GetValueOrDefault("OriginalUrl") ?? node.Response ?? "";
+        // Falls back from the display URL to the original URL, then to the response, and finally to
+        // an empty string. A stored asset path ("assets/…") is resolved to a URL through storage.
+        var preview = media ?? node.Metadata.GetValueOrDefault("OriginalUrl") ?? node.Response ?? "";
+        return NodeAssetReferenceHelper.LooksLikeDirectUrl(preview) ? preview : _storageService?.GetFileUrl(preview) ?? preview;
     }
 
     private void EnsureImageBatch(Guid rootId, CanvasImageBatch state, CancellationToken ct)
