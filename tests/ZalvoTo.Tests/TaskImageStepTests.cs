@@ -44,7 +44,7 @@ public class TaskImageStepTests
     }
 
     [Fact]
-    public async Task The_image_batch_makes_its_next_image_once_the_allowance_is_reviewed()
+    public async Task The_image_batch_shows_its_saved_image_and_makes_the_next_once_the_allowance_is_reviewed()
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
@@ -56,6 +56,10 @@ public class TaskImageStepTests
 
             Assert.True(await RunAsync());
             Assert.Equal("ready,pending,pending", Items());
+            // The panel's thumbnail (and Outputs) load the PNG saved in the project's assets from the bridge.
+            using var page = new HttpClient();
+            var png = await page.GetByteArrayAsync(map.GetCanvasImageBatchPreview(map.GetCanvasImageBatch(root)!.Items[0].OutputNodeId), ct);
+            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
             // Without a review the next image stays unsent and pending, not failed; after it, Run makes it.
             Assert.True(await RunAsync());
             Assert.Equal("ready,pending,pending", Items());
@@ -63,24 +67,6 @@ public class TaskImageStepTests
             Assert.True(await RunAsync());
             Assert.Equal("ready,ready,pending", Items());
             Assert.Equal(2, map.GetTaskRequestUsage(root)!.Attempts.Count(a => a.Mode == "image"));
-        });
-    }
-
-    [Fact]
-    public async Task The_image_batch_shows_its_saved_image_from_the_bridge()
-    {
-        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
-        {
-            var ct = deadline.Token;
-            await map.SubmitCanvasTaskFlowAsync("Make 3 item icons for a fantasy game: a red sword, a blue shield and a green potion", [], ct);
-            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
-            Assert.True(await map.RunCanvasImageBatchActionAsync(root, map.GetCanvasImageBatch(root)!.Revision, "flow-run", ct: ct));
-
-            // The panel's thumbnail (and Outputs) load the PNG saved in the project's assets from the bridge.
-            var item = map.GetCanvasImageBatch(root)!.Items[0];
-            using var page = new HttpClient();
-            var png = await page.GetByteArrayAsync(map.GetCanvasImageBatchPreview(item.OutputNodeId), ct);
-            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
         });
     }
 
