@@ -1,9 +1,10 @@
 // Stand-in for the bridge's Codex image runs (POST /api/codex/image): the image model behind the
 // bridge is an outside service and cannot be had here, and no renderer is rebuilt. Each request is
 // answered with a plain PNG this file draws from the request itself: the asked size ("WxH"), a
-// background and a disc in colours named in the prompt (or, when it names none, taken from the
-// prompt's hash), transparent where the prompt asks for a genuine alpha background, and the
-// prompt's "Item:" (else its first sentence) as a caption. Reference images are not drawn in.
+// disc and a background in the colours the item's own text names (its "Item:", instruction and
+// revision lines, else the whole prompt; where it names none, taken from that text's hash),
+// transparent where the prompt asks for a genuine alpha background, and the prompt's "Item:" (else
+// its first sentence) as a caption. Reference images are not drawn in.
 using System.IO.Compression;
 using System.IO.Hashing;
 using System.Security.Cryptography;
@@ -51,13 +52,18 @@ public static class ImageRuns
 
     public static byte[] Draw(string prompt, int width, int height)
     {
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(prompt));
-        var colours = Regex.Matches(prompt.ToLowerInvariant(), @"\b[a-z]+\b").Select(m => m.Value)
+        // A batch item's prompt quotes the whole objective too; the item is drawn from its own lines.
+        var own = string.Join("\n", Regex.Matches(prompt, @"(?<=^|\s)Item(?: instruction)?: [^\n]*|^(?:Instruction|Revision|User revision for this item only): [^\n]*",
+            RegexOptions.Multiline).Select(m => m.Value));
+        if (own.Length == 0) own = prompt;
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(own));
+        var colours = Regex.Matches(own.ToLowerInvariant(), @"\b[a-z]+\b").Select(m => m.Value)
             .Where(Named.ContainsKey).Distinct().Select(w => Named[w]).ToList();
         uint Pick(int i) => i < colours.Count ? colours[i] : (uint)(hash[3 * i] << 16 | hash[3 * i + 1] << 8 | hash[3 * i + 2]);
         var transparent = Regex.IsMatch(prompt, @"transparent alpha|transparent=true", RegexOptions.IgnoreCase);
-        // On a transparent image the first colour goes to the disc, and the caption is drawn dark.
-        uint top = Pick(0), accent = Pick(transparent ? 0 : 1), bottom = Mix(top, 0x000000, 0.45);
+        // The first colour goes to the disc (the item), the next to the background; on a transparent
+        // image the caption is drawn dark.
+        uint accent = Pick(0), top = Pick(1), bottom = Mix(top, 0x000000, 0.45);
         var ink = transparent ? Mix(accent, 0x000000, 0.6) : 0xFFFFFF;
         var caption = CaptionOf(prompt);
 
