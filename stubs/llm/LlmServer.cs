@@ -221,6 +221,16 @@ public static class LlmServer
                 return GoalReviewRules.Review(PromptText.Deliver(request, GoalReviewRules.Parts(request).Select(p => p.Part), data), instructions);
             }
 
+            // A prompt that labels the product it works for (a launch site's) is answered about that
+            // product: headed with what it is for, its points the message's sentences that share two of its terms.
+            if (PromptText.ProductRequest(lastUser) is { } product)
+            {
+                var focus = new PromptText(product);
+                var about = new PromptText(stripped).Sentences
+                    .Where(s => focus.Keywords.Count(k => s.Contains(k, StringComparison.OrdinalIgnoreCase)) >= Math.Min(2, focus.Keywords.Count));
+                return GoalReviewRules.Review(new PromptText(string.Join("\n", about)).Compose(focus, null, PromptText.Subject(product)), instructions);
+            }
+
             // A text answer is led by the message's last paragraph (the user's words after the
             // instructions), its points drawn from the whole message and the data written in it.
             if (PromptText.LabelledRequest(lastUser) is null && PromptText.LastParagraph(stripped) is { } last)

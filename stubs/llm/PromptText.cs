@@ -4,7 +4,9 @@
 // outline of the key points and the terms that came up most. A final deliverable (asked for with a
 // goal review) is written from the original request instead: a line for each requested part, in
 // order, with the sentence of the data given with the message that bears on it; at most ten parts, as
-// a model's output limit cuts a longer answer. The same prompt always gives the same answer.
+// a model's output limit cuts a longer answer. A prompt that labels the product it works for is
+// answered about that product, headed with what the product's request is for. The same prompt
+// always gives the same answer.
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -28,11 +30,11 @@ public sealed partial class PromptText
     {
         Text = (text ?? string.Empty).Trim();
         var all = SentenceSplit().Split(Text)
-            .Select(s => LeadingLabel().Replace(s.Trim(' ', '\t', '-', '*', '#', '>'), ""))
+            .Select(s => LeadingLabel().Replace(s.Trim(' ', '\t', '-', '*', '#', '>').Replace("**", ""), ""))
             .Where(s => s.Length > 0)
             .ToList();
-        // Code fences, labels such as "Goal (DATA):" and directions about the JSON to return are
-        // no content; they stay only when nothing else is left.
+        // Bold marks are dropped. Code fences, labels such as "Goal (DATA):" and directions about the
+        // JSON to return are no content; they stay only when nothing else is left.
         var content = all.Where(s => !s.StartsWith("```", StringComparison.Ordinal) && !s.EndsWith(':') &&
                                      !JsonWord().IsMatch(s) && WordPattern().Matches(s).Count >= 2).ToList();
         Sentences = content.Count > 0 ? content : all;
@@ -87,13 +89,13 @@ public sealed partial class PromptText
     /// the text itself that share the focus's terms, most shared first), then the terms of the focus
     /// and the data.
     /// </summary>
-    public string Compose(PromptText? focus = null, PromptText? data = null)
+    public string Compose(PromptText? focus = null, PromptText? data = null, string? title = null)
     {
         if (Text.Length == 0)
             return "The message was empty, so there is nothing to answer yet.";
         focus ??= this;
         var answer = new StringBuilder();
-        answer.Append("## ").AppendLine(focus.Title()).AppendLine();
+        answer.Append("## ").AppendLine(title ?? focus.Title()).AppendLine();
         var summary = focus.Summary(400);
         answer.AppendLine(summary).AppendLine();
         // Sentences of the text around the focus (instructions) count only where they share its terms.
@@ -168,6 +170,20 @@ public sealed partial class PromptText
         return text.Length > 0 ? text : null;
     }
 
+    /// <summary>
+    /// The product a prompt works for: the text under its last "Product objective/request/brief ...:"
+    /// label (a launch Task's request quotes its product's request last), up to the next blank line;
+    /// null when it labels none.
+    /// </summary>
+    public static string? ProductRequest(string prompt) => ProductLabel().Matches(prompt ?? "")
+        .Select(m => prompt![(m.Index + m.Length)..])
+        .Select(rest => (BlankLine().Match(rest) is { Success: true } end ? rest[..end.Index] : rest).Trim())
+        .LastOrDefault(text => text.Length > 0);
+
+    /// <summary>What a request is for, as a headline: the words after its first "for" to the end of that clause (the article dropped), else its title.</summary>
+    public static string Subject(string request) => RequestFor().Match(request) is { Success: true } m
+        ? Capitalize(Clip(m.Groups[1].Value, 80)) : new PromptText(request).Title();
+
     /// <summary>A list the prompt labels ("Missing results:" then "- " lines) and asks about by that name ("the missing results"); null when it has none.</summary>
     public static string? NamedList(string prompt) => LabelledList().Matches(prompt ?? "")
         .FirstOrDefault(m => prompt!.Contains("the " + m.Groups[1].Value, StringComparison.OrdinalIgnoreCase))?.Groups[2].Value.Trim();
@@ -201,6 +217,12 @@ public sealed partial class PromptText
 
     [GeneratedRegex(@"^[^\S\n]*(?:(?:owner|user)(?:'s)?[^\S\n]+)?(?:original[^\S\n]+)?(?:request|goal|input|instruction|requested change|change request)(?:[^\S\n]*\([^)\n]*\))?[^\S\n]*:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
     private static partial Regex RequestLabel();
+
+    [GeneratedRegex(@"^[^\S\n]*product[^\S\n]+(?:objective|request|brief)(?:[^\S\n]*\([^)\n]*\))?[^\S\n]*:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
+    private static partial Regex ProductLabel();
+
+    [GeneratedRegex(@"\bfor[^\S\n]+(?:(?:a|an|the|my|our)[^\S\n]+)?([^.,;:!?\n]+)", RegexOptions.IgnoreCase)]
+    private static partial Regex RequestFor();
 
     [GeneratedRegex(@"^(\p{L}[\p{L} ]{2,40}):\n((?:- [^\n]*(?:\n|$))+)", RegexOptions.Multiline)]
     private static partial Regex LabelledList();

@@ -7,7 +7,8 @@
 // "execute" (its catalog line: work in the selected local project or file workspace) only when the
 // goal authorizes a local work folder. A revision is checked again. Where the goal names files, the
 // check step names the shell commands that check them and the properties the goal asks of them; the
-// image step carries the goal's first sentence that asks for images, with its count. With
+// image step carries the goal's first sentence that asks for images, with its count, and the
+// product request the prompt labels ("Product objective ...:"). With
 // fewer kinds than the schema's least, the first listed kinds not yet planned lead. Each step is
 // chained from its first output pin to the next step's first input pin.
 using System.Text.Json.Nodes;
@@ -97,9 +98,9 @@ public static partial class JsonAnswer
                     ? $"Check the actual files in the working folder against the goal: run {string.Join(", ", commands.Select(c => $"`{c}`"))}, each on its own, and report each exit code. Goal: {first}"
                     : $"Check the result against the goal and quote what was checked. Goal: {first}", 3000);
             // "Preserve any supplied exact file contracts and counts": an image step carries the goal's
-            // first sentence that asks for images, with the count it gives.
+            // first sentence that asks for images, with the count it gives, and the product it is for.
             else if (kind == "image-generate" && new PromptText(goal).Sentences.FirstOrDefault(KindCues.First(c => c.Kind == kind).Cue.IsMatch) is { } asked)
-                step["instruction"] = PromptText.Clip(asked, 3000);
+                step["instruction"] = PromptText.Clip(PromptText.ProductRequest(instructions) is { } product ? $"{asked} Product: {product}" : asked, 3000);
             nodes.Add(step);
         }
 
