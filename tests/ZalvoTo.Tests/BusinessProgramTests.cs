@@ -9,56 +9,38 @@ namespace ZalvoTo.Tests;
 public class BusinessProgramTests
 {
     [Fact]
-    public async Task A_Task_from_Task_mode_opens_its_business_program_and_adds_a_block()
+    public async Task A_Task_from_Task_mode_opens_its_business_program_adds_a_block_and_Run_Program_completes_every_block()
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
             // As Task + Send does; the prepared Task is the one "Details / resume" opens.
-            await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers", [], deadline.Token);
+            await map.SubmitCanvasTaskFlowAsync("Write a welcome flyer for a neighbourhood flower shop with opening hours Tue-Sun 9-18", [], deadline.Token);
             var task = Assert.Single(map.ReadCanvasPreparedWork()).Id;
             Assert.Null(map.GetTaskBusinessProgram(task));
 
             await using var ctx = new BunitContext();
-            var space = await OpenProgramAddWorkAsync(ctx, map, task, deadline.Token);
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.JSInterop.SetupModule(_ => true);
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
+            ctx.Services.AddSingleton<IConfiguration>(config);
+            WebAppServices.Add(ctx.Services, config, "http://localhost/");
+            ctx.Services.AddSingleton(map);
+            var space = ctx.Render<CanvasProductionSpace>(p => p.Add(s => s.RootId, task));
+
+            // Opening the Program creates it from the Task; its first edit is saved on the Task.
+            await space.Find("[data-business-program-toggle]").ClickAsync(new()).WaitAsync(deadline.Token);
+            space.WaitForAssertion(() => Assert.NotNull(space.Find("[data-task-business-program] .ps-program-editor")), TimeSpan.FromSeconds(10));
+            await space.FindAll("[data-task-business-program] button").Single(b => b.TextContent.Trim() == "+ Work").ClickAsync(new()).WaitAsync(deadline.Token);
             space.WaitForAssertion(() => Assert.Single(map.GetTaskBusinessProgram(task)!.Blocks), TimeSpan.FromSeconds(10));
             Assert.Equal(2, map.GetTaskBusinessProgram(task)!.Revision);
-        });
-    }
 
-    [Fact]
-    public async Task Run_Program_completes_a_Task_program_whose_work_blocks_are_reviewed_against_their_goal()
-    {
-        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
-        {
-            // Each block's child Task reviews its output against a request that ends with the app's own occurrence instructions.
-            await map.SubmitCanvasTaskFlowAsync("Write a welcome flyer for a neighbourhood flower shop with opening hours Tue-Sun 9-18", [], deadline.Token);
-            var task = Assert.Single(map.ReadCanvasPreparedWork()).Id;
-            await using var ctx = new BunitContext();
-            var space = await OpenProgramAddWorkAsync(ctx, map, task, deadline.Token);
+            // Run Program: each block's child Task reviews its output against a request that ends with
+            // the app's own occurrence instructions, and completes.
             space.WaitForAssertion(() => Assert.NotEmpty(space.FindAll("[data-program-run-all]")), TimeSpan.FromSeconds(10));
             await space.Find("[data-program-run-all]").ClickAsync(new()).WaitAsync(deadline.Token);
-
             var run = Assert.Single(map.GetTaskBusinessProgramRuntime(task).Runs);
             Assert.Equal("completed", run.Status);
             Assert.All(run.Blocks, block => Assert.Equal("completed", block.Status));
         });
-    }
-
-    /// <summary>The Task's production space, its Program opened (created from the Task) and one work block added.</summary>
-    static async Task<IRenderedComponent<CanvasProductionSpace>> OpenProgramAddWorkAsync(BunitContext ctx, MindMapStateService map, Guid task, CancellationToken ct)
-    {
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.JSInterop.SetupModule(_ => true);
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
-        ctx.Services.AddSingleton<IConfiguration>(config);
-        WebAppServices.Add(ctx.Services, config, "http://localhost/");
-        ctx.Services.AddSingleton(map);
-        var space = ctx.Render<CanvasProductionSpace>(p => p.Add(s => s.RootId, task));
-
-        // Opening the Program creates it from the Task; its first edit is saved on the Task.
-        await space.Find("[data-business-program-toggle]").ClickAsync(new()).WaitAsync(ct);
-        space.WaitForAssertion(() => Assert.NotNull(space.Find("[data-task-business-program] .ps-program-editor")), TimeSpan.FromSeconds(10));
-        await space.FindAll("[data-task-business-program] button").Single(b => b.TextContent.Trim() == "+ Work").ClickAsync(new()).WaitAsync(ct);
-        return space;
     }
 }
