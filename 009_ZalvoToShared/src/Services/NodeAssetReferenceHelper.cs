@@ -42,6 +42,9 @@ public static class NodeAssetReferenceHelper
     public static string GetPreferredRenderResponse(NodeModel node)
     {
         if (!IsAssetBacked(node.ContentType)) return node.Response ?? string.Empty;
+        // A blob URL is the asset this page loaded from browser storage, drawn as it is: its stored
+        // path is no URL there.
+        if (node.Response?.StartsWith("blob:", StringComparison.OrdinalIgnoreCase) == true) return node.Response;
         if (string.Equals(node.ContentType, "image", StringComparison.OrdinalIgnoreCase))
         {
             var thumbnail = ReadMetadata(node, "ThumbnailUrl", "thumbnailUrl");
