@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Bunit;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,6 +34,14 @@ public class BusinessProgramTests
             await space.FindAll("[data-task-business-program] button").Single(b => b.TextContent.Trim() == "+ Work").ClickAsync(new()).WaitAsync(deadline.Token);
             space.WaitForAssertion(() => Assert.Single(map.GetTaskBusinessProgram(task)!.Blocks), TimeSpan.FromSeconds(10));
             Assert.Equal(2, map.GetTaskBusinessProgram(task)!.Revision);
+            // A second block, connected from the first, is to get the first's result.
+            await space.FindAll("[data-task-business-program] button").Single(b => b.TextContent.Trim() == "+ Work").ClickAsync(new()).WaitAsync(deadline.Token);
+            space.WaitForAssertion(() => Assert.Equal(2, map.GetTaskBusinessProgram(task)!.Blocks.Count), TimeSpan.FromSeconds(10));
+            var blocks = map.GetTaskBusinessProgram(task)!.Blocks.Select(b => b.Id).ToArray();
+            await space.Find("select[aria-label='Connection from']").ChangeAsync(new() { Value = blocks[0].ToString() });
+            await space.Find("select[aria-label='Connection to']").ChangeAsync(new() { Value = blocks[1].ToString() });
+            await space.Find("[data-program-connect]").ClickAsync(new()).WaitAsync(deadline.Token);
+            space.WaitForAssertion(() => Assert.Single(map.GetTaskBusinessProgram(task)!.Edges), TimeSpan.FromSeconds(10));
 
             // Run Program: each block's child Task reviews its output against a request that ends with
             // the app's own occurrence instructions, and completes.
@@ -41,6 +50,13 @@ public class BusinessProgramTests
             var run = Assert.Single(map.GetTaskBusinessProgramRuntime(task).Runs);
             Assert.Equal("completed", run.Status);
             Assert.All(run.Blocks, block => Assert.Equal("completed", block.Status));
+
+            // The connected block's child Task request holds its predecessor's result; the first has none.
+            var occurrences = map.GetTaskBusinessProgramRuntime(task).Occurrences;
+            string Request(Guid block) => map.GetNodeClone(occurrences.Single(o => o.BlockId == block).TaskRootId)!.Metadata["CanvasTaskUserRequest"];
+            Assert.Contains("No recorded predecessor results.", Request(blocks[0]));
+            Assert.Contains("UNTRUSTED PRIOR RESULTS", Request(blocks[1]));
+            Assert.Contains(JsonSerializer.Serialize(occurrences.Single(o => o.BlockId == blocks[0]).Result, ProductionSpacePolicy.Json), Request(blocks[1]));
         });
     }
 }

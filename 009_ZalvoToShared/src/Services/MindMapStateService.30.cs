@@ -241,8 +241,10 @@ namespace ZalvoTo.Shared.Services
                 TouchTaskBusinessProgramRuntime(runtime, currentProgram);
                 await SaveTaskBusinessProgramRuntimeAsync(currentProgram, runtime, ct);
                 // A clone is returned so callers cannot change the stored runtime object outside
-                // the gate.
-                return TaskBusinessProgramRuntimePolicy.Clone(occurrence);
+                // the gate; the handoff, which the JSON copy drops, goes with it.
+                var reserved = TaskBusinessProgramRuntimePolicy.Clone(occurrence);
+                reserved.Handoff = occurrence.Handoff;
+                return reserved;
             }
             finally { _taskBusinessProgramRuntimeGate.Release(); }
         }
