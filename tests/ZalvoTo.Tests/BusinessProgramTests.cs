@@ -56,7 +56,8 @@ public class BusinessProgramTests
             string Request(Guid block) => map.GetNodeClone(occurrences.Single(o => o.BlockId == block).TaskRootId)!.Metadata["CanvasTaskUserRequest"];
             Assert.Contains("No recorded predecessor results.", Request(blocks[0]));
             Assert.Contains("UNTRUSTED PRIOR RESULTS", Request(blocks[1]));
-            Assert.Contains(JsonSerializer.Serialize(occurrences.Single(o => o.BlockId == blocks[0]).Result, ProductionSpacePolicy.Json), Request(blocks[1]));
+            var firstResult = map.GetCanvasTaskPanelSnapshot(occurrences.Single(o => o.BlockId == blocks[0]).TaskRootId)!.Result;
+            Assert.Contains(JsonSerializer.Serialize(firstResult, ProductionSpacePolicy.Json), Request(blocks[1]));
         });
     }
 }

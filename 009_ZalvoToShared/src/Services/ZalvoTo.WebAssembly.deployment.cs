@@ -441,7 +441,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             occurrence = await UpdateTaskBusinessProgramOccurrenceAsync(programRootId, occurrence.Id, current =>
             {
                 current.TaskRootId = occurrenceRootId;
-                current.Result = after?.Response ?? "";
+                current.Result = TaskBusinessProgramRuntimePolicy.Clip(snapshot?.Result, 12000);
                 // Error prefers the failure detail, then the summary, then the node response when
                 // the node is in error.
                 current.Error = after?.Metadata.GetValueOrDefault("AutomationLastRunError") is { Length: > 0 } failure
