@@ -430,7 +430,19 @@
     }
 
     function onKeyDown(e) {
-        if (!ready || hidden() || isEditable(document.activeElement)) return;
+        if (!ready || hidden()) return;
+        // Ctrl+S saves the board also while text is edited; a note's text waiting for its pause is sent first.
+        if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === "s") {
+            e.preventDefault();
+            const pending = [...textTimers.keys()].map(snapshotOf).filter(s => s.content !== null).map(s => {
+                clearTimeout(textTimers.get(s.nodeId));
+                textTimers.delete(s.nodeId);
+                return call("UpdateNodeContentFromJs", s.nodeId, s.content);
+            });
+            Promise.all(pending).then(() => call("TriggerBoardSave"));
+            return;
+        }
+        if (isEditable(document.activeElement)) return;
         if ((e.key === "Delete" || e.key === "Backspace") && selected.size) {
             e.preventDefault();
             const ids = [...selected];
@@ -439,9 +451,6 @@
         } else if ((e.ctrlKey || e.metaKey) && (e.key.toLowerCase() === "z" || e.key.toLowerCase() === "y")) {
             e.preventDefault();
             call(e.key.toLowerCase() === "y" || e.shiftKey ? "RedoFromJs" : "UndoFromJs");
-        } else if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === "s") {
-            e.preventDefault();
-            call("TriggerBoardSave");
         } else if ((e.ctrlKey || e.metaKey) && e.key.toLowerCase() === "d" && selected.size === 1) {
             e.preventDefault();
             call("DuplicateNodeFromJs", [...selected][0]);
