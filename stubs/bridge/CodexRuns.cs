@@ -4,10 +4,13 @@
 // prompt as the user message, its output schema as the response format, the answer as the run's
 // final response. A run that may write puts the files it asks for in its working folder from that
 // answer (CodexFiles) and reports them; where the prompt asks for checks it runs the commands the
-// prompt names (CodexChecks) and reports them; it asks no approvals. Without --llm,
+// prompt names (CodexChecks) and reports them; a folder the prompt names ("the src folder") is read
+// as the agent reads it, its files shown to the model after the prompt; it asks no approvals. Without --llm,
 // runs answer that Codex is not available here.
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Bridge;
 
@@ -35,7 +38,7 @@ public static class CodexRuns
             var request = new Dictionary<string, object?>
             {
                 ["model"] = Str(body, "model") ?? "stand-in",
-                ["messages"] = new[] { new { role = "user", content = prompt + CodexChecks.Transcript(ran) } }
+                ["messages"] = new[] { new { role = "user", content = prompt + FolderReads(workspace, Str(body, "workingDir") ?? Str(body, "workingDirectory"), prompt) + CodexChecks.Transcript(ran) } }
             };
             if (!string.IsNullOrWhiteSpace(schema))
             {
@@ -85,6 +88,30 @@ public static class CodexRuns
                 commandLogs = CodexChecks.Logs(ran)
             };
         });
+    }
+
+    /// <summary>
+    /// The files (up to eight, each up to 8000 characters) of each folder the prompt names ("the src
+    /// folder") that the working folder, else the workspace, holds, as the agent's file reads; empty when there are none.
+    /// </summary>
+    private static string FolderReads(Workspace workspace, string? workingDir, string prompt)
+    {
+        var reads = new StringBuilder();
+        foreach (var name in Regex.Matches(prompt, @"\bthe ([\w./-]+) folder\b", RegexOptions.IgnoreCase).Select(m => m.Groups[1].Value).Distinct())
+        {
+            var folder = new[] { workingDir ?? "", "" }.Select(root =>
+            {
+                try { return workspace.Resolve(Path.Combine(root, name)); }
+                catch (UnauthorizedAccessException) { return null; }
+            }).FirstOrDefault(Directory.Exists);
+            foreach (var file in folder is null ? [] : Directory.EnumerateFiles(folder).Order().Take(8))
+            {
+                var text = File.ReadAllText(file);
+                reads.Append($"\nFile: {name}/{Path.GetFileName(file)}\n```\n{(text.Length > 8000 ? text[..8000] : text).TrimEnd()}\n```\n");
+            }
+        }
+
+        return reads.Length == 0 ? "" : "\n\nFiles read in the workspace:\n" + reads;
     }
 
     private static string? Str(JsonElement element, string name) =>

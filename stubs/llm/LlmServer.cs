@@ -231,6 +231,12 @@ public static class LlmServer
                 return GoalReviewRules.Review(new PromptText(string.Join("\n", about)).Compose(focus, null, PromptText.Subject(product)), instructions);
             }
 
+            // An agent's prompt that states its mission ("Mission:" in its working state) is answered about
+            // that mission, its points what the prompt supplies for it (the types of the code it carries),
+            // not the workspace paths listed around it.
+            if (PromptText.Mission(lastUser) is { } mission)
+                return GoalReviewRules.Review(new PromptText(mission).Compose(new PromptText(mission), CodeRules.Types(lastUser) is { } code ? new PromptText(code) : null), instructions);
+
             // A text answer is led by the message's last paragraph (the user's words after the
             // instructions), its points drawn from the whole message and the data written in it.
             if (PromptText.LabelledRequest(lastUser) is null && PromptText.LastParagraph(stripped) is { } last)
@@ -239,6 +245,9 @@ public static class LlmServer
                 return GoalReviewRules.Review(new PromptText(stripped).Compose(new PromptText(last), data.Length > 0 ? new PromptText(data) : null), instructions);
             }
 
+            // A request written as a JSON string is answered as the message it encodes.
+            if (PromptText.EncodedRequest(lastUser) is { } encoded)
+                return Answer([.. messages.Where(m => m.Role is "system" or "developer"), new Message("user", encoded)], null, null);
             return GoalReviewRules.Review(content.Compose(), instructions);
         }
 

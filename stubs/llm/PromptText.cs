@@ -5,9 +5,11 @@
 // goal review) is written from the original request instead: a line for each requested part, in
 // order, with the sentence of the data given with the message that bears on it; at most ten parts, as
 // a model's output limit cuts a longer answer. A prompt that labels the product it works for is
-// answered about that product, headed with what the product's request is for. The same prompt
-// always gives the same answer.
+// answered about that product, headed with what the product's request is for; an agent's prompt,
+// about the mission it states. A request written as a JSON string is read as the text it encodes.
+// The same prompt always gives the same answer.
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Llm;
@@ -158,16 +160,25 @@ public sealed partial class PromptText
     /// <summary>
     /// The request a longer prompt labels as the owner's or user's ("Owner request: ...", "Goal
     /// (user data):" followed by lines), up to the next blank line; null when the prompt labels none.
+    /// A request written as a JSON string ("User request (JSON string; ...):" then "\"...\"") is read as the text it encodes.
     /// </summary>
-    public static string? LabelledRequest(string prompt)
+    public static string? LabelledRequest(string prompt) => Labelled(prompt).Text;
+
+    /// <summary>The labelled request when the prompt writes it as a JSON string, decoded; null otherwise.</summary>
+    public static string? EncodedRequest(string prompt) => Labelled(prompt) is { Encoded: true } request ? request.Text : null;
+
+    private static (string? Text, bool Encoded) Labelled(string prompt)
     {
         var match = RequestLabel().Match(prompt ?? "");
         if (!match.Success)
-            return null;
+            return (null, false);
         var rest = prompt![(match.Index + match.Length)..];
         var end = BlankLine().Match(rest);
         var text = (end.Success ? rest[..end.Index] : rest).Trim();
-        return text.Length > 0 ? text : null;
+        var encoded = JsonString().Match(text);
+        if (encoded.Success)
+            text = (JsonSerializer.Deserialize<string>(encoded.Value) + text[encoded.Length..]).Trim();
+        return (text.Length > 0 ? text : null, encoded.Success);
     }
 
     /// <summary>
@@ -179,6 +190,9 @@ public sealed partial class PromptText
         .Select(m => prompt![(m.Index + m.Length)..])
         .Select(rest => (BlankLine().Match(rest) is { Success: true } end ? rest[..end.Index] : rest).Trim())
         .LastOrDefault(text => text.Length > 0);
+
+    /// <summary>The mission an agent's prompt states on a "Mission:" line (its working state, "- Mission: ..."); null when it states none.</summary>
+    public static string? Mission(string prompt) => MissionLine().Match(prompt ?? "") is { Success: true } m ? m.Groups[1].Value.Trim() : null;
 
     /// <summary>What a request is for, as a headline: the words after its first "for" to the end of that clause (the article dropped), else its title.</summary>
     public static string Subject(string request) => RequestFor().Match(request) is { Success: true } m
@@ -221,6 +235,9 @@ public sealed partial class PromptText
     [GeneratedRegex(@"^[^\S\n]*product[^\S\n]+(?:objective|request|brief)(?:[^\S\n]*\([^)\n]*\))?[^\S\n]*:[^\S\n]*", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
     private static partial Regex ProductLabel();
 
+    [GeneratedRegex(@"^[^\S\n]*(?:-[^\S\n]+)?Mission:[^\S\n]*(\S[^\n]*)$", RegexOptions.Multiline)]
+    private static partial Regex MissionLine();
+
     [GeneratedRegex(@"\bfor[^\S\n]+(?:(?:a|an|the|my|our)[^\S\n]+)?([^.,;:!?\n]+)", RegexOptions.IgnoreCase)]
     private static partial Regex RequestFor();
 
@@ -229,4 +246,8 @@ public sealed partial class PromptText
 
     [GeneratedRegex(@"\n[^\S\n]*\n")]
     private static partial Regex BlankLine();
+
+    // A JSON string literal opening the text: characters and escapes between quotes, on one line.
+    [GeneratedRegex(@"^""(?:[^""\\\n]|\\(?:[""\\/bfnrt]|u[0-9A-Fa-f]{4}))*""")]
+    private static partial Regex JsonString();
 }
