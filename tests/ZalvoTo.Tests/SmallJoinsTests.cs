@@ -71,8 +71,9 @@ public class SmallJoinsTests
                 var cut = ctx.Render<PlanMaster>();
 
                 cut.Find(".agent-toggle-btn").Click();
-                cut.Find(".agent-goal-input textarea").Input("List three steps to open a bakery");
-                cut.Find(".agent-start-btn").Click();
+                // The page may render again between a find and its event under load: both run on its dispatcher.
+                await cut.InvokeAsync(() => cut.Find(".agent-goal-input textarea").Input("List three steps to open a bakery"));
+                await cut.InvokeAsync(() => cut.Find(".agent-start-btn").Click());
 
                 cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find(".agent-result .result-content").TextContent), TimeSpan.FromSeconds(60));
                 Assert.Empty(cut.FindAll(".agent-goal-input"));
