@@ -421,6 +421,8 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             {
                 // A Canvas business assignment runs with the sources of its reviewed seed.
                 if (dispatch is not null) ValidateCanvasBusinessDispatchInputs(dispatch);
+                // A run stopped before this Task's launch starts no further Task.
+                RequireProgramRunWorkAdmission(programRootId, runId);
                 return await ConfigureAndRunCanvasTaskAsync(occurrenceRootId, objective,
                     dispatch?.Seed?.Sources.Select(source => source.Id).ToArray() ?? [], cancellationToken, false, false, false,
                     new TaskRequestLimits(requestReservation, PrototypeAutoRepairMinutes));
