@@ -38,7 +38,7 @@ namespace ZalvoTo.Shared.Services
             string input,
             CancellationToken ct)
         {
-            var children = frozen.Blocks.Where(block => block.Kind != "connector").ToArray();
+            var children = frozen.Blocks.Where(block => block.ParentId == repeatBlock.Id).ToArray();
             if (children.Length == 0) throw new InvalidOperationException("Program Run Repeat requires one or more child blocks.");
             if (children.Any(block => block.Kind is not ("work" or "decision")))
             {
