@@ -299,6 +299,7 @@ public partial class MindMapStateService
         await UpdateProgramRunBlockAsync(programRootId, runId, blockId, blockState =>
         {
             blockState.Status = "completed";
+            blockState.ChoiceId = choice.Id;
             blockState.Result = occurrence.Result;
             blockState.OccurrenceIds.Add(occurrence.Id);
         }, ct);
