@@ -58,6 +58,51 @@ public class BusinessProgramTests
             Assert.Contains("UNTRUSTED PRIOR RESULTS", Request(blocks[1]));
             var firstResult = map.GetCanvasTaskPanelSnapshot(occurrences.Single(o => o.BlockId == blocks[0]).TaskRootId)!.Result;
             Assert.Contains(JsonSerializer.Serialize(firstResult, ProductionSpacePolicy.Json), Request(blocks[1]));
+
+            // A Repeat holding one work, and a manual Decision whose choices lead to two works.
+            Guid Added() => map.GetTaskBusinessProgram(task)!.Blocks[^1].Id;
+            Task Click(string selector) => space.Find(selector).ClickAsync(new()).WaitAsync(deadline.Token);
+            await Click("[data-program-add='repeat']");
+            var repeat = Added();
+            await Click($"[data-program-add-child='{repeat}']");
+            var inside = Added();
+            await Click("[data-program-add='decision']");
+            var decision = Added();
+            foreach (var choice in new[] { "continue", "stop" })
+            {
+                await Click("[data-program-add='work']");
+                await space.Find("select[aria-label='Connection from']").ChangeAsync(new() { Value = decision.ToString() });
+                await space.Find("select[aria-label='Connection to']").ChangeAsync(new() { Value = Added().ToString() });
+                await space.Find("select[aria-label='Decision choice']").ChangeAsync(new() { Value = choice });
+                await Click("[data-program-connect]");
+            }
+            var (chosen, other) = (map.GetTaskBusinessProgram(task)!.Blocks[^2].Id, Added());
+
+            // Run Program runs the Repeat's own work; choosing "Continue" runs only its branch.
+            await Click("[data-program-run-all]");
+            await Click("[data-run-choice='continue']");
+            await Click("[data-run-repeat='stop']");
+            var second = map.GetTaskBusinessProgramRuntime(task).Runs.Single(r => r.Id != run.Id);
+            string Status(Guid block) => second.Blocks.Single(b => b.BlockId == block).Status;
+            Assert.Equal(["completed", "completed", "completed", "skipped"], new[] { repeat, decision, chosen, other }.Select(Status));
+            Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == inside).Status);
+        });
+    }
+
+    [Fact]
+    public async Task Stop_this_business_work_leaves_its_unstarted_Tasks_unstarted()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            var flow = await map.SubmitCanvasTaskFlowAsync("Write a welcome flyer for a neighbourhood flower shop with opening hours Tue-Sun 9-18", [], deadline.Token);
+            var business = map.StartCanvasBusinessWorkAsync(flow.ProposalId, 96, deadline.Token);
+            // Stop once the first Task is assigned, before the Tasks launch.
+            TaskBusinessProgramOccurrence? first;
+            while ((first = map.GetTaskBusinessProgramRuntime(flow.ProposalId)?.Occurrences.FirstOrDefault(o => o.TaskRootId != Guid.Empty)) is null)
+                await Task.Delay(1, deadline.Token);
+            await map.StopTaskBusinessProgramRunAsync(flow.ProposalId, first.ProgramRunId, null, deadline.Token);
+            await Record.ExceptionAsync(() => business);
+            Assert.DoesNotContain(map.GetTaskBusinessProgramRuntime(flow.ProposalId).Occurrences, o => o.Status == "completed");
         });
     }
 }
