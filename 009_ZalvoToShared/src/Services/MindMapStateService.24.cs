@@ -106,6 +106,7 @@ public partial class MindMapStateService : IMindMapService
                     await WriteVerifiedProductionFileAsync(latestPath, clean);
                     await WriteVerifiedProductionFileAsync(outputNamePath, clean);
                 }
+                files.Add(new { id, path = $"{safe}-{short12}.md", sha256 = hash });
             }
 
             await CopyAsync("request", "Original request", task.Request);
