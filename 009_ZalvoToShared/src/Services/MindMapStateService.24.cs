@@ -180,7 +180,18 @@ public partial class MindMapStateService : IMindMapService
             // already written.
             await WriteVerifiedProductionFileAsync(outputFolder + "/manifest.json", manifest);
             EnsureCanvasTaskRunCurrent(ct);
-            TryExecuteBoardOwnerMutation(owner, () => MindMapGenerationChanged?.Invoke());
+            // The output folder is published only after the manifest is written, as the desktop export does.
+            TryExecuteBoardOwnerMutation(owner, () =>
+            {
+                var current = GetNodeClone(rootId);
+                if (current != null)
+                {
+                    current.Metadata["ProductionOutputFolder"] = outputFolder;
+                    current.Metadata["ProductionSaveNotice"] = "";
+                    ReplaceNodeSnapshotWithoutUndo(current, true);
+                }
+                MindMapGenerationChanged?.Invoke();
+            });
         }
         catch (OperationCanceledException) when (!IsBoardMutationOwnerCurrent(owner) || ct.IsCancellationRequested)
         {
