@@ -297,6 +297,8 @@ public partial class MindMapStateService : IMindMapService
 
         if (createProductionRun)
             owner.ProductionWorkspace = await RequireTaskFilesWorkspaceAsync(rootId, ct, owner.ProductionWorkspace);
+        // The project memory saved for future Tasks is captured once the workspace is bound, so every request carries it.
+        await CaptureTaskProjectMemoryAsync(rootId, ct);
         if (!automaticTaskPreflightApproved && LooksLikeCoding(objective))
         {
             var readiness = await GetTaskPlanningReadinessAsync(objective, ct);
