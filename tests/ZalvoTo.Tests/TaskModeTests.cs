@@ -37,7 +37,9 @@ public class TaskModeTests
     {
         await WithStandInsAsync(async (map, deadline) =>
         {
-            // As Task + Send does, then Run on Canvas on the prepared Task.
+            // Project memory saved and switched on ("Save for future Tasks"); then, as Task + Send does, Run on Canvas on the prepared Task.
+            var memory = await map.OpenProjectMemoryAsync(deadline.Token);
+            await map.SaveProjectMemoryAsync(memory.Token, new("Win back lapsed regulars", "", ""), true, deadline.Token);
             await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers", [], deadline.Token);
             var row = Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart);
             var root = await map.StartCanvasWorkspaceTaskAsync(row.Id, deadline.Token);
@@ -50,6 +52,13 @@ public class TaskModeTests
             var review = map.GetTaskCompletion(root)!.GoalReview;
             Assert.Equal(output.Id, review?.OutputStepId);
             Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(map.GetNodeClone(output.Id)!.Metadata["AutomationLastOutput"]))), review!.OutputHash);
+            // The Task's requests carried that memory ("Project memory used").
+            Assert.Equal("Win back lapsed regulars", map.GetTaskProjectMemory(root)?.Content.Goal);
+            // Request usage → Save usage report to project says where; Project → Check saved files counts the saved documents.
+            await map.SaveTaskProductionOutputsAsync(root);
+            Assert.NotEmpty(map.GetProductionSpaceSnapshot(root)!.OutputFolder);
+            var check = await map.CheckProjectLaunchDocumentsAsync(await map.GetProjectLaunchSnapshotAsync(root, deadline.Token), deadline.Token);
+            Assert.True(check.VerifiedDocuments > 1, check.Notice);
         });
     }
 
