@@ -58,6 +58,9 @@ public sealed partial class PromptText
     /// <summary>The most frequent content words, most frequent first (ties in order of appearance).</summary>
     public IReadOnlyList<string> Keywords { get; }
 
+    /// <summary>Whether the word carries no content of its own ("the", "for", "when").</summary>
+    public static bool IsStopWord(string word) => StopWords.Contains(word);
+
     /// <summary>Sentences holding the most keywords first; ties keep their order in the text.</summary>
     public IReadOnlyList<string> RankedSentences => Sentences
         .Select((s, i) => (s, i, Score: Keywords.Count(k => s.Contains(k, StringComparison.OrdinalIgnoreCase))))

@@ -5,7 +5,7 @@
 // an add, sources that cite selected ids or change keys, node declarations that mirror the
 // changes, work and visuals, teams for the areas in use, and references only to what exists
 // (a workflow plan's items and steps: WorkflowRules.cs; a browser checklist's selectors and
-// texts: BrowserCheckRules.cs).
+// texts: BrowserCheckRules.cs; a Program decision's choice: DecisionRules.cs).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -223,6 +223,9 @@ public static partial class JsonAnswer
 
         // A browser checklist of the elements the description names (BrowserCheckRules.cs).
         ApplyBrowserCheckRules(answer, instructions);
+
+        // A Program decision's choice among its saved options (DecisionRules.cs).
+        ApplyDecisionRules(answer, instructions);
 
         // "nodes first and the summary last".
         if (Says("summary last") && answer.ContainsKey("summary"))
