@@ -1,8 +1,9 @@
 // Stand-in for an LLM provider, which cannot be had here: the rules a workflow planning prompt
 // states about its items and steps, applied to the answer filled from the schema. The content is
-// the prompt's "Objective:" line; the items are the things it lists (after its colon), and the
-// steps use the tools the prompt lists: the generating one it names for every item, and the others
-// only where the objective asks for them, in the listed order, each after the one before.
+// the prompt's "Objective:" line; the items are the things it lists (after its colon), as the
+// "User's change request" (a revision) adds, removes or changes them, and the steps use the tools
+// the prompt lists: the generating one it names for every item, and the others only where the
+// objective or the change request asks for them, in the listed order, each after the one before.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -37,14 +38,17 @@ public static partial class JsonAnswer
         var names = colon < 0 ? [] : ListSplit().Split(objective[(colon + 1)..])
             .Select(p => Article().Replace(p.Trim().TrimEnd('.', '!', '?'), "")).Where(p => p.Length > 0).Take(48).ToList();
         if (names.Count == 0) names = [ObjectiveContent(instructions)!.Title()];
+        // "User's change request: ..." (a revision of an existing workflow) adds, removes or changes those items.
+        var change = ChangeRequest().Match(instructions).Groups[1].Value.Trim();
+        var revised = Revise(names, change);
         var keys = new HashSet<string>(StringComparer.Ordinal);
         var items = new JsonArray();
-        foreach (var name in names)
+        foreach (var (name, clause) in revised)
         {
             var item = itemTemplate.DeepClone().AsObject();
             item["key"] = ShortKey(name, keys);
             item["name"] = PromptText.Clip(char.ToUpperInvariant(name[0]) + name[1..], 100);
-            item["prompt"] = PromptText.Clip($"{name}. {objective}", 3000);
+            item["prompt"] = PromptText.Clip(clause.Length > 0 ? $"{name}. {clause}. {objective}" : $"{name}. {objective}", 3000);
             items.Add(item);
         }
 
@@ -56,13 +60,13 @@ public static partial class JsonAnswer
         var steps = new JsonArray();
         string? previous = null;
         foreach (var (tool, what) in tools.Where(t => t.Tool == generate || t.Tool.Split('-').Any(part =>
-                     part.Length > 3 && Regex.IsMatch(objective, $@"\b{Regex.Escape(part[..Math.Min(5, part.Length)])}", RegexOptions.IgnoreCase))))
+                     part.Length > 3 && Regex.IsMatch(objective + "\n" + change, $@"\b{Regex.Escape(part[..Math.Min(5, part.Length)])}", RegexOptions.IgnoreCase))))
         {
             var step = stepTemplate.DeepClone().AsObject();
             step["id"] = ShortKey(tool, ids);
             step["kind"] = tool;
-            step["title"] = PromptText.Clip($"{char.ToUpperInvariant(tool[0])}{tool[1..].Replace('-', ' ')}: {string.Join(", ", names)}", 120);
-            step["instruction"] = PromptText.Clip($"{what} {objective}", 3000);
+            step["title"] = PromptText.Clip($"{char.ToUpperInvariant(tool[0])}{tool[1..].Replace('-', ' ')}: {string.Join(", ", revised.Select(r => r.Name))}", 120);
+            step["instruction"] = PromptText.Clip(change.Length > 0 ? $"{what} {objective} Change: {change}" : $"{what} {objective}", 3000);
             step["after"] = Strings(previous is null ? [] : [previous]);
             step["items"] = Strings(tool == "analyze" ? [] : itemKeys);
             step["referenceItems"] = new JsonArray();
@@ -73,6 +77,72 @@ public static partial class JsonAnswer
         answer["items"] = items;
         answer["steps"] = steps;
     }
+
+    /// <summary>
+    /// The items after the change request, each with the clause that changed or added it (empty when
+    /// unchanged): "add ...: a yellow ring" adds the things it lists, "remove the potion" drops the
+    /// item whose words it holds, and another clause renames that item: "make the shield golden
+    /// instead of blue" puts "golden" for "blue" in its name, "make the shield golden" makes it "golden shield".
+    /// </summary>
+    private static List<(string Name, string Clause)> Revise(List<string> names, string change)
+    {
+        var items = names.Select(n => (Name: n, Clause: "")).ToList();
+        static List<string> Terms(string text) => new PromptText(text).Keywords.Select(k => k.ToLowerInvariant()).ToList();
+        foreach (var clause in ChangeClause().Split(change).Select(c => c.Trim().TrimEnd('.', '!', '?').Trim()).Where(c => c.Length > 0))
+        {
+            var verb = ChangeVerb().Match(clause);
+            if (verb.Success && verb.Groups[1].Value.ToLowerInvariant() is "add" or "include")
+            {
+                var listed = verb.Groups[2].Value;
+                items.AddRange(ListSplit().Split(listed[(listed.LastIndexOf(':') + 1)..])
+                    .Select(p => Article().Replace(p.Trim(), "")).Where(p => p.Length > 0).Select(p => (p, clause)));
+                continue;
+            }
+
+            var terms = Terms(clause);
+            var at = items.Select((item, i) => (i, Shared: Terms(item.Name).Count(terms.Contains))).Where(x => x.Shared > 0)
+                .OrderByDescending(x => x.Shared).Select(x => (int?)x.i).FirstOrDefault();
+            if (at is not int index) continue;
+            if (verb.Success)
+            {
+                items.RemoveAt(index);
+                continue;
+            }
+
+            var name = items[index].Name;
+            if (Instead().Match(clause) is { Success: true } instead)
+            {
+                var (now, was) = (instead.Groups[1].Value, instead.Groups[2].Value);
+                name = Regex.IsMatch(name, $@"\b{Regex.Escape(was)}\b", RegexOptions.IgnoreCase)
+                    ? Regex.Replace(name, $@"\b{Regex.Escape(was)}\b", now, RegexOptions.IgnoreCase) : $"{now} {name}";
+            }
+            else
+            {
+                var noun = Terms(name).Last(terms.Contains);
+                var rest = Regex.Match(clause, $@"\b{Regex.Escape(noun)}\w*\s+(?:(?:in)?to\s+)?(?:an?\s+|the\s+)?(.+)$", RegexOptions.IgnoreCase);
+                if (!rest.Success) continue;
+                name = rest.Groups[1].Value.Contains(noun, StringComparison.OrdinalIgnoreCase) ? rest.Groups[1].Value : $"{rest.Groups[1].Value} {noun}";
+            }
+
+            items[index] = (name, clause);
+        }
+
+        return items.Where(i => i.Name.Length > 0).Take(48).ToList();
+    }
+
+    [GeneratedRegex(@"^User's change request:[^\S\n]*([\s\S]*)\z", RegexOptions.Multiline)]
+    private static partial Regex ChangeRequest();
+
+    // Clauses of a change request: its sentences, and the parts each verb or "then" starts ("..., and add ...").
+    [GeneratedRegex(@"(?<=[.;!?])\s+|,?\s+then\s+|,?\s+and\s+(?=(?:also\s+)?(?:add|include|remove|drop|delete|make|change|turn)\b)|,\s*(?=(?:also\s+)?(?:add|include|remove|drop|delete|make|change|turn)\b)", RegexOptions.IgnoreCase)]
+    private static partial Regex ChangeClause();
+
+    [GeneratedRegex(@"^(?:please\s+)?(?:also\s+)?(add|include|remove|drop|delete)\b\s*(.*)$", RegexOptions.IgnoreCase)]
+    private static partial Regex ChangeVerb();
+
+    // "golden instead of blue", "golden instead of the blue"
+    [GeneratedRegex(@"(\S+)\s+instead\s+of\s+(?:an?\s+|the\s+)?([^\s,.;]+)", RegexOptions.IgnoreCase)]
+    private static partial Regex Instead();
 
     [GeneratedRegex(@"^Objective:[^\S\n]*(\S[^\n]*)$", RegexOptions.Multiline)]
     private static partial Regex ObjectiveLine();
