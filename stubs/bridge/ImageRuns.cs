@@ -1,8 +1,9 @@
 // Stand-in for the bridge's Codex image runs (POST /api/codex/image): the image model behind the
 // bridge is an outside service and cannot be had here, and no renderer is rebuilt. Each request is
 // answered with a plain PNG this file draws from the request itself: the asked size ("WxH"), a
-// disc and a background in the colours the item's own text names (its "Item:", instruction and
-// revision lines, else the whole prompt; where it names none, taken from that text's hash),
+// disc and a background in the colours the item's own text names (its revision line first where
+// one is given, then its "Item:" and instruction lines, else the whole prompt; where it names none,
+// taken from that text's hash),
 // transparent where the prompt asks for a genuine alpha background, and the prompt's "Item:" (else
 // its first sentence) as a caption. Reference images are not drawn in.
 using System.IO.Compression;
@@ -33,7 +34,7 @@ public static class ImageRuns
     {
         ["red"] = 0xD64545, ["orange"] = 0xF08A24, ["yellow"] = 0xF2D13A, ["green"] = 0x3FA34D, ["teal"] = 0x2A9D8F,
         ["blue"] = 0x3A6FD8, ["purple"] = 0x8250C4, ["pink"] = 0xE86FA8, ["brown"] = 0x8B5A2B, ["black"] = 0x1E1E1E,
-        ["white"] = 0xF5F5F5, ["gray"] = 0x8A8F98, ["grey"] = 0x8A8F98, ["gold"] = 0xD4AF37, ["silver"] = 0xC0C4CC
+        ["white"] = 0xF5F5F5, ["gray"] = 0x8A8F98, ["grey"] = 0x8A8F98, ["gold"] = 0xD4AF37, ["golden"] = 0xD4AF37, ["silver"] = 0xC0C4CC
     };
 
     // 3x5 glyphs, one row of three bits per line, top row first.
@@ -57,8 +58,10 @@ public static class ImageRuns
             RegexOptions.Multiline).Select(m => m.Value));
         if (own.Length == 0) own = prompt;
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(own));
-        var colours = Regex.Matches(own.ToLowerInvariant(), @"\b[a-z]+\b").Select(m => m.Value)
-            .Where(Named.ContainsKey).Distinct().Select(w => Named[w]).ToList();
+        // A revision given for the item is drawn first: its colours come before those of the item's other lines.
+        var revision = string.Join("\n", Regex.Matches(prompt, @"^(?:Revision|User revision for this item only): ([^\n]*)", RegexOptions.Multiline).Select(m => m.Groups[1].Value));
+        var colours = Regex.Matches((revision + "\n" + own).ToLowerInvariant(), @"\b[a-z]+\b").Select(m => m.Value)
+            .Where(Named.ContainsKey).Select(w => Named[w]).Distinct().ToList();
         uint Pick(int i) => i < colours.Count ? colours[i] : (uint)(hash[3 * i] << 16 | hash[3 * i + 1] << 8 | hash[3 * i + 2]);
         var transparent = Regex.IsMatch(prompt, @"transparent alpha|transparent=true", RegexOptions.IgnoreCase);
         // The first colour goes to the disc (the item), the next to the background; on a transparent
