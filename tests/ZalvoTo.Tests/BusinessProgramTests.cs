@@ -85,6 +85,7 @@ public class BusinessProgramTests
             var second = map.GetTaskBusinessProgramRuntime(task).Runs.Single(r => r.Id != run.Id);
             string Status(Guid block) => second.Blocks.Single(b => b.BlockId == block).Status;
             Assert.Equal(["completed", "completed", "completed", "skipped"], new[] { repeat, decision, chosen, other }.Select(Status));
+            Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Runs.Single(r => r.Id == second.Id).Status);
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == inside).Status);
         });
     }

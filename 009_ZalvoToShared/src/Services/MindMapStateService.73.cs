@@ -146,9 +146,10 @@ public partial class MindMapStateService : IMindMapService
                     // The normalization pass may have changed group or skip states that make new
                     // blocks ready. The run is replanned before any final status is chosen.
                     if (normalized) continue;
-                    // Completed only when every supported block has a completed state. Blocks the
-                    // run engine does not support are ignored by this check.
-                    if (frozen.Blocks.Where(block => SupportsProgramRunBlock(frozen, block)).ToArray().All(block => run.Blocks.Any(state => state.BlockId == block.Id && state.Status == MediaGenerationStatusCompleted)))
+                    // Completed only when every supported block has a completed state or lies on a
+                    // choice's unselected branch. Blocks the run engine does not support are ignored
+                    // by this check.
+                    if (frozen.Blocks.Where(block => SupportsProgramRunBlock(frozen, block)).ToArray().All(block => run.Blocks.Any(state => state.BlockId == block.Id && state.Status == MediaGenerationStatusCompleted) || ProgramRunSkippedByUnselectedChoice(block.Id, frozen, run)))
                     {
                         await SetProgramRunStatusAsync(programRootId, runId, MediaGenerationStatusCompleted, "", ct, finish: true);
                         return GetRequiredProgramRun(programRootId, runId);
