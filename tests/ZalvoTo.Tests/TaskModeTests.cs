@@ -70,6 +70,21 @@ public class TaskModeTests
         });
     }
 
+    [Fact]
+    public async Task An_independent_text_Task_runs_to_completed_under_its_request_allowance()
+    {
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            // As Task mode's Canvas tools → Independent, work kind "Text only", Send does.
+            var root = await map.StartIndependentTextTaskAsync("Compare two refillable sunscreen sticks and write a 200-word product description of the better one", [], deadline.Token);
+            var session = map.GetIndependentTask(root)!;
+            await session.Completion.WaitAsync(deadline.Token);
+
+            Assert.Equal("completed", session.Runtime.GetCanvasTaskPanelSnapshot(root)!.Status);
+            Assert.Equal(12, Assert.Single(session.Runtime.GetTaskRequestUsage(root)!.Grants).RequestLimit);
+        });
+    }
+
     /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins.</summary>
     internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job)
     {

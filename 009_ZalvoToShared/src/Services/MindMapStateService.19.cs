@@ -276,6 +276,9 @@ public partial class MindMapStateService : IMindMapService
                 // The async-local owner lets EnsureCanvasTaskRunCurrent and
                 // SaveTaskCompletionAsync find this run from nested calls.
                 _canvasTaskRunOwner.Value = run;
+                // The root's saved project memory (an independent Task's seed) is the baseline its
+                // requests compare against.
+                LoadTaskProjectMemoryForRun(run);
                 NotifyStateChanged();
                 await InitializeTaskCompletionAsync(rootId, CollectSubtreeOrdered(rootId),
                     true, cts.Token);

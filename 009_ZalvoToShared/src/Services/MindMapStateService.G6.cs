@@ -186,7 +186,8 @@ public partial class MindMapStateService : IMindMapService
     /// <summary>
     /// Plans and runs the independent Task inside its own worker: the seed's goal (after a
     /// scheduled run's boundary, with a production scope's rules), its text references as sources,
-    /// the worker's own model choice. A production claim gives the run its files workspace.
+    /// the worker's own model choice. A production claim gives the run its files workspace. The
+    /// limits allow the 12 requests the independent instructions name.
     /// </summary>
     private async Task RequestCanvasTaskPlanAsync(NodeModel seed, List<NodeModel> sources, TaskAiRunModels models,
         CancellationToken ct, IndependentProductionScope? claim)
@@ -200,7 +201,7 @@ public partial class MindMapStateService : IMindMapService
         if (claim is not null) goal += "\n\n" + IndependentProductionPolicy.Instructions(claim);
         var sourceIds = sources.Select(n => n.Id).ToArray();
         await worker.RunOwnedCanvasTaskAsync(seed.Id, ct,
-            runCt => worker.ConfigureAndRunCanvasTaskAsync(seed.Id, goal, sourceIds, runCt, claim is not null, true, true));
+            runCt => worker.ConfigureAndRunCanvasTaskAsync(seed.Id, goal, sourceIds, runCt, claim is not null, true, true, new TaskRequestLimits(12, PrototypeAutoRepairMinutes)));
     }
 
     /// <summary>
