@@ -307,6 +307,7 @@ public partial class MindMapStateService : IMindMapService
                 }
 
                 _canvasTaskRunOwner.Value = null;
+                NotifyStateChanged();
                 // Waiters on the run (a missed review wake) learn whether it ended normally.
                 run.Settled.TrySetResult(settled);
             }
