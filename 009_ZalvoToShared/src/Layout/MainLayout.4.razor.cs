@@ -342,6 +342,9 @@ namespace ZalvoTo.Shared.Layout
                 _mindCanvasBootstrapped = true;
                 await LogToConsole("[MainLayout] MindCanvas bootstrap completed.");
                 await InvokeAsync(StateHasChanged);
+                // The stored general settings (wheel swap, grid, snap) reach the canvas at its start,
+                // not only from the dialog and the shortcuts.
+                await ApplyGeneralSettingsToCanvasAsync(MapStateService.CurrentGeneralSettings);
             }
             finally
             {
