@@ -53,9 +53,13 @@ public class TaskImageStepTests
             var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
             string Items() => string.Join(",", map.GetCanvasImageBatch(root)!.Items.Select(i => i.Status));
             Task<bool> RunAsync() => map.RunCanvasImageBatchActionAsync(root, map.GetCanvasImageBatch(root)!.Revision, "flow-run", ct: ct);
+            var busyAtLastChange = true;
+            map.OnChange += () => busyAtLastChange = map.IsCanvasImageBatchBusy(root);
 
             Assert.True(await RunAsync());
             Assert.Equal("ready,pending,pending", Items());
+            // The flow panel reads its busy state on change events: it hears the run end and offers Run again.
+            Assert.False(busyAtLastChange);
             // The panel's thumbnail (and Outputs) load the PNG saved in the project's assets from the bridge.
             using var page = new HttpClient();
             var png = await page.GetByteArrayAsync(map.GetCanvasImageBatchPreview(map.GetCanvasImageBatch(root)!.Items[0].OutputNodeId), ct);
