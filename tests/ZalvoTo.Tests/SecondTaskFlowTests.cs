@@ -24,6 +24,8 @@ public class SecondTaskFlowTests
             await map.StartCanvasBusinessWorkAsync(second.ProposalId, 96, deadline.Token);
             Assert.All(map.ReadCanvasBusinessWorkPlans(), plan => Assert.Equal("completed", plan.Status));
             Assert.All(map.ReadCanvasPreparedWork(), row => Assert.True(row.Steps > 0 && row.CompletedSteps == row.Steps));
+            // "Plan next work from results" offers both flows' completed results.
+            Assert.Equal(map.ReadCanvasPreparedWork().Select(r => r.Id).Order(), map.ReadCanvasBusinessResultChoices(second.ProposalId).Select(c => c.RootId).Order());
         });
     }
 }

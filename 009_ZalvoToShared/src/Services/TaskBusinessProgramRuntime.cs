@@ -157,10 +157,9 @@ public sealed class TaskBusinessProgramOccurrence
     public int EventExpiresAfterHours { get; set; }
     public DateTimeOffset? EventDueAtUtc { get; set; }
     /// <summary>
-    /// ResultSha256 and Handoff are never serialized with the occurrence, so they exist only in
-    /// memory and are empty after a round trip through JSON.
+    /// ResultSha256 is saved with the occurrence. Handoff is never serialized, so it exists only in
+    /// memory and is empty after a round trip through JSON.
     /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
     public string? ResultSha256 { get; set; }
     [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
     public TaskBusinessProgramHandoff? Handoff { get; set; }
@@ -179,9 +178,8 @@ public sealed class TaskBusinessProgramRun
     public Guid Id { get; set; }
     public int ProgramRevision { get; set; }
     /// <summary>
-    /// CanvasOperation is likewise never serialized and does not survive persistence.
+    /// CanvasOperation is saved with the run, so an operating cycle stays one after persistence.
     /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
     public CanvasOperationRun? CanvasOperation { get; set; }
     public string DefinitionJson { get; set; } = "";
     public string Input { get; set; } = "";

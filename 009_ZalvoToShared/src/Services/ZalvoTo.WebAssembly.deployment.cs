@@ -442,6 +442,9 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             {
                 current.TaskRootId = occurrenceRootId;
                 current.Result = TaskBusinessProgramRuntimePolicy.Clip(snapshot?.Result, 12000);
+                // The hash is set only for a completed snapshot, so a hash stays tied to a
+                // completed result.
+                current.ResultSha256 = snapshot?.Status == MediaGenerationStatusCompleted ? CanvasImageBatchPolicy.Hash(snapshot.Result ?? "") : null;
                 // Error prefers the failure detail, then the summary, then the node response when
                 // the node is in error.
                 current.Error = after?.Metadata.GetValueOrDefault("AutomationLastRunError") is { Length: > 0 } failure
