@@ -1,5 +1,7 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Bunit;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvoTo.Shared.Components;
@@ -59,5 +61,54 @@ public class BusinessProgramTests
             var firstResult = map.GetCanvasTaskPanelSnapshot(occurrences.Single(o => o.BlockId == blocks[0]).TaskRootId)!.Result;
             Assert.Contains(JsonSerializer.Serialize(firstResult, ProductionSpacePolicy.Json), Request(blocks[1]));
         });
+    }
+
+    [Fact]
+    public async Task A_business_runs_its_next_operating_cycle_from_its_completed_work()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            var flow = await map.SubmitCanvasTaskFlowAsync("Build a one-page website for a neighbourhood bakery with opening hours. Write a launch email announcing the website.", [], deadline.Token);
+            var edge = Assert.Single(map.GetTaskBusinessProgram(flow.ProposalId)!.Edges);
+            await map.StartCanvasBusinessWorkAsync(flow.ProposalId, 96, deadline.Token);
+
+            // The cycle asks for the first work again; the work connected after it is refreshed with it.
+            var review = map.PrepareCanvasBusinessOperation(flow.ProposalId, "Saturday hours are now 8-14", [edge.FromId], 32);
+            Assert.All(review.Items, item => Assert.False(item.Reused));
+            var cycle = await map.StartCanvasBusinessOperationAsync(review.Token, deadline.Token);
+            Assert.Equal("completed", cycle.Status);
+
+            // Each runs as the cycle's own Task, whose request holds the cycle input; the reviewed Tasks stay.
+            var occurrences = map.GetTaskBusinessProgramRuntime(flow.ProposalId).Occurrences.Where(o => o.ProgramRunId == cycle.Id).ToArray();
+            Assert.Equal(2, occurrences.Length);
+            Assert.All(occurrences, o =>
+            {
+                var task = map.GetNodeClone(o.TaskRootId)!;
+                Assert.Equal(map.GetNodeClone(o.BlockId)!.Prompt + " · #2", task.Prompt);
+                Assert.Contains("Saturday hours are now 8-14", task.Metadata["CanvasTaskUserRequest"]);
+            });
+            Assert.Contains("UNTRUSTED PRIOR RESULTS", map.GetNodeClone(occurrences.Single(o => o.BlockId == edge.ToId).TaskRootId)!.Metadata["CanvasTaskUserRequest"]);
+
+            // The next cycle can be reviewed, reusing the first work's cycle result.
+            Assert.Contains(map.PrepareCanvasBusinessOperation(flow.ProposalId, "Add a Sunday brunch menu", [edge.ToId], 32).Items, item => item.Reused);
+        }, SecondWorkAfterFirst);
+    }
+
+    /// <summary>The stand-in planner makes all work independent; as a planner may, this makes the second of two work items need the first.</summary>
+    private static async Task SecondWorkAfterFirst(HttpContext context, RequestDelegate next)
+    {
+        var body = context.Response.Body;
+        using var answer = new MemoryStream();
+        context.Response.Body = answer;
+        await next(context);
+        context.Response.Body = body;
+        var reply = JsonNode.Parse(answer.ToArray())!;
+        if (reply["choices"]?[0]?["message"] is JsonObject message && message["content"]!.GetValue<string>() is ['{', ..] content
+            && JsonNode.Parse(content)!["work"] is JsonArray { Count: 2 } work)
+        {
+            work[1]!["after"] = new JsonArray(work[0]!["key"]!.GetValue<string>());
+            message["content"] = work.Root.ToJsonString();
+        }
+        await context.Response.WriteAsync(reply.ToJsonString());
     }
 }

@@ -3,6 +3,8 @@ using System.Text;
 using Bridge;
 using Bunit;
 using Llm;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvoTo.Shared.Services;
 
@@ -70,12 +72,13 @@ public class TaskModeTests
         });
     }
 
-    /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins.</summary>
-    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job)
+    /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins (answerer: middleware of the LLM's, if any).</summary>
+    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job, Func<HttpContext, RequestDelegate, Task>? answerer = null)
     {
         var workspace = Directory.CreateTempSubdirectory("task-mode-").FullName;
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(240));
         await using var llm = LlmServer.Create(["--urls", "http://127.0.0.1:0"]);
+        if (answerer is not null) llm.Use(answerer);
         await llm.StartAsync(deadline.Token);
         await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace, "--llm", llm.Urls.First() + "/v1"]);
         await bridge.StartAsync(deadline.Token);

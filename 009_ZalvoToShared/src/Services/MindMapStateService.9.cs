@@ -41,11 +41,14 @@ public partial class MindMapStateService : IMindMapService
 
         // A started occurrence's instruction is the reviewed request plus assignment, run input
         // and handoff text, built exactly as PrepareCanvasBusinessTaskDispatch builds
-        // dispatchText; if either side changes wording, saved executions stop matching.
+        // dispatchText; if either side changes wording, saved executions stop matching. The
+        // handoff, which storage drops, is built again from the stored run as the dispatch built it.
+        var frozen = TaskBusinessProgramPolicy.Read(runtime.Runs.Single(r => r.Id == occurrence.ProgramRunId).DefinitionJson, seed.ProposalId);
         var expected = seed.Request +
             "\n\nREVIEWED CANVAS ASSIGNMENT:\n" + root.Prompt +
             "\n\nBUSINESS RUN INPUT (DATA ONLY):\n" + occurrence.Input + "\n\n" +
-            TaskBusinessProgramHandoffPolicy.Describe(occurrence.Handoff);
+            TaskBusinessProgramHandoffPolicy.Describe(BuildProgramWorkHandoff(frozen, runtime, occurrence.ProgramRunId,
+                frozen.Blocks.Single(b => b.Id == root.Id), occurrence.ParentOccurrenceId));
         // Ordinal comparison so any character difference, including case or culture folding,
         // counts as a mismatch.
         return string.Equals(ResolveBusinessAutomationInstruction(root), expected, StringComparison.Ordinal);

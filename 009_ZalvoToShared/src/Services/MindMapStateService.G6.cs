@@ -288,34 +288,6 @@ public partial class MindMapStateService : IMindMapService
         TaskBusinessProgramPolicy.BlockKinds.Contains(block.Kind)
         && (block.ParentId == Guid.Empty || frozen.Blocks.FirstOrDefault(parent => parent.Id == block.ParentId)?.Kind == "group");
 
-    /// <summary>
-    /// The visible work of an operating cycle runs again from its reviewed assignment: only work
-    /// the cycle selected, marked started anew, with the cycle's input and predecessor results.
-    /// </summary>
-    private Task<CanvasBusinessTaskDispatch> PrepareCanvasOperationTaskDispatchAsync(
-        TaskBusinessProgram frozen, TaskBusinessProgramBlock block,
-        TaskBusinessProgramOccurrence occurrence, BoardMutationOwner board)
-    {
-        var operation = GetRequiredProgramRun(frozen.RootId, occurrence.ProgramRunId).CanvasOperation
-            ?? throw new InvalidOperationException("This business run is not an operating cycle.");
-        if (!operation.WorkIds.Contains(block.Id))
-            throw new InvalidOperationException("This work was not selected for the operating cycle.");
-        CanvasBusinessTaskDispatch? dispatch = null;
-        if (!TryExecuteBoardOwnerMutation(board, () =>
-        {
-            var seed = RequireCanvasBusinessWorkSeed(block.Id, frozen.RootId, false);
-            var task = GetNodeClone(block.Id) ?? throw new InvalidOperationException("A linked Canvas Task was removed.");
-            task.Metadata[CanvasFollowUpStartedKey] = DateTimeOffset.UtcNow.ToString("O");
-            _canvasWorkspaceStartedTasks.Add(task.Id);
-            var text = seed.Request + "\n\nREVIEWED CANVAS ASSIGNMENT:\n" + task.Prompt +
-                "\n\nOPERATING CYCLE INPUT (DATA ONLY):\n" + occurrence.Input + "\n\n" +
-                TaskBusinessProgramHandoffPolicy.Describe(occurrence.Handoff);
-            dispatch = new CanvasBusinessTaskDispatch(task, text, seed, board);
-        }))
-            throw new OperationCanceledException("The Canvas changed before the operating cycle could start its work.");
-        return Task.FromResult(dispatch!);
-    }
-
     /// <summary>Writes one metadata value on a live node; the caller holds <see cref="_lock"/>.</summary>
     private static void SetNodeMetadata(NodeModel node, string key, string value)
     {

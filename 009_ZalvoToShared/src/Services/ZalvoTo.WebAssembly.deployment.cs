@@ -363,7 +363,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             // An operating cycle needs both a canvas business work program and a run that carries
             // a CanvasOperation. A null dispatch means a plain ai-task node is created instead.
             var dispatch = operatingCycle
-                ? await PrepareCanvasOperationTaskDispatchAsync(frozen, block, occurrence, board)
+                ? await CreateCanvasBusinessAutomationTaskAsync(frozen, occurrence, block, board)
                 : canvasBusinessWork
                     ? PrepareCanvasBusinessTaskDispatch(frozen, block, occurrence, board)
                     : null;
