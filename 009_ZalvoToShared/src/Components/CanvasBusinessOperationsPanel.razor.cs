@@ -70,6 +70,31 @@ public class CanvasBusinessOperationsPanel : ComponentBase, IDisposable
     private CanvasWorkLifecycle Lifecycle(CanvasPreparedWorkRow r) => Map.ReadCanvasWorkLifecycle(r.Id);
 
     /// <summary>
+    /// Each time the parent passes parameters, the view is captured and every row's rule read. Another
+    /// proposal drops the previous one's review, input, requests and history; open history is read
+    /// again when the run or its status changes.
+    /// </summary>
+    protected override void OnParametersSet()
+    {
+        if (_previous != ProposalId)
+        {
+            Invalidate();
+            _previous = ProposalId; _input = ""; _requested.Clear(); _history.Clear();
+        }
+        _scope = Map.CaptureCanvasOperationView(ProposalId)!;
+        _rules = new();
+        foreach (var row in Rows)
+        {
+            try { _rules[row.Id] = Lifecycle(row); }
+            catch (Exception ex) when (ex is InvalidOperationException or global::System.Text.Json.JsonException) { _error = TaskFailureAlertPolicy.SafeDetail(ex.Message); }
+        }
+        var version = $"{CurrentRunId}:{Status}";
+        if (_historyVersion == version) return;
+        _historyVersion = version;
+        foreach (var id in _history.Keys.ToArray()) { _history.Remove(id); ToggleHistory(id); }
+    }
+
+    /// <summary>
     /// The sequence numbers are fixed per call site and must stay unique and stable across renders
     /// so the diff can match elements. The error block uses 144–147 so it follows the preview's
     /// 119–143.
