@@ -363,7 +363,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             // An operating cycle needs both a canvas business work program and a run that carries
             // a CanvasOperation. A null dispatch means a plain ai-task node is created instead.
             var dispatch = operatingCycle
-                ? await PrepareCanvasOperationTaskDispatchAsync(frozen, block, occurrence, board)
+                ? await CreateCanvasBusinessAutomationTaskAsync(frozen, occurrence, block, board)
                 : canvasBusinessWork
                     ? PrepareCanvasBusinessTaskDispatch(frozen, block, occurrence, board)
                     : null;
@@ -444,6 +444,9 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             {
                 current.TaskRootId = occurrenceRootId;
                 current.Result = TaskBusinessProgramRuntimePolicy.Clip(snapshot?.Result, 12000);
+                // The hash is set only for a completed snapshot, so a hash stays tied to a
+                // completed result.
+                current.ResultSha256 = snapshot?.Status == MediaGenerationStatusCompleted ? CanvasImageBatchPolicy.Hash(snapshot.Result ?? "") : null;
                 // Error prefers the failure detail, then the summary, then the node response when
                 // the node is in error.
                 current.Error = after?.Metadata.GetValueOrDefault("AutomationLastRunError") is { Length: > 0 } failure
