@@ -185,11 +185,8 @@ public partial class MindMapStateService : IMindMapService
             return prompt;
         string? current = GetNodeClone(run.RootId)?.Metadata
             .GetValueOrDefault("TaskProjectMemoryV1");
-        // A run that did not capture the memory at its start (a retry or resume of the Task) takes
-        // the Task's captured memory as its baseline at its first request.
-        run.ProjectMemoryJson ??= current;
-        // The stored memory must match, by ordinal comparison, what was loaded when the run began,
-        // so memory edited mid-run blocks further requests.
+        // The stored memory must match, by ordinal comparison, what was loaded when the run began.
+        // This includes both being null, so memory edited mid-run blocks further requests.
         if (!string.Equals(current, run.ProjectMemoryJson, StringComparison.Ordinal))
             throw new global::System.IO.IOException(
                 "The Task's captured project memory changed. Review this Task before sending another request.");
