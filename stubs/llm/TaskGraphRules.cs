@@ -61,7 +61,7 @@ public static partial class JsonAnswer
             ? string.Join("\n\n", goalMatch.Groups[1].Value.Split("\n\n").Where(p => !Regex.IsMatch(p.Split('\n')[0], @"\(reference[^)\n]*\):$", RegexOptions.IgnoreCase))).Trim()
             : content.Text;
         // "Allowed task kinds: analyze, create, ...": only those are planned.
-        var allowed = Regex.Match(goal, @"Allowed task kinds: ([a-z, -]+)\.") is { Success: true } only ? only.Groups[1].Value.Split(", ") : null;
+        var allowed = Regex.Match(instructions, @"Allowed (?:task|job) kinds: ([a-z, -]+?)(?: only)?\.") is { Success: true } only ? only.Groups[1].Value.Split(", ") : null;
         // "No tools, shell, ...": the kinds whose work needs what the prompt rules out are not planned.
         var scope = string.Join("\n", Regex.Matches(instructions, @"(?<=^|[.:]\s)No [^.\n]+\.", RegexOptions.Multiline).Select(m => m.Value));
         var listed = kinds.Where(k => k.Key != last.Key && (allowed is null || allowed.Contains(k.Key))
