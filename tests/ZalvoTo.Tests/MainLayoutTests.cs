@@ -10,13 +10,14 @@ namespace ZalvoTo.Tests;
 public class MainLayoutTests
 {
     /// <summary>The layout with the services Program registers in local mode, at the given route.</summary>
-    internal static (BunitContext Ctx, IRenderedComponent<MainLayout> Layout) RenderAt(string route, string galleryAtStartup = "true")
+    internal static (BunitContext Ctx, IRenderedComponent<MainLayout> Layout) RenderAt(string route, string galleryAtStartup = "true", bool opfs = false)
     {
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         // Page modules mount and answer the id the browser script would.
         ctx.JSInterop.SetupModule(_ => true).Setup<string>("mount", _ => true).SetResult("view-1");
         ctx.JSInterop.Setup<string>("localStorage.getItem", i => i.Arguments[0] is string key && key.Contains("Gallery", StringComparison.OrdinalIgnoreCase)).SetResult(galleryAtStartup);
+        if (opfs) ctx.JSInterop.Setup<bool>("fileSystemHelper.isOpfsAvailable").SetResult(true);
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
         ctx.Services.AddSingleton<IConfiguration>(config);
         WebAppServices.Add(ctx.Services, config, "http://localhost/");
@@ -45,9 +46,11 @@ public class MainLayoutTests
     [Fact]
     public async Task The_projects_button_opens_the_project_popup()
     {
-        var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false");
+        var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false", opfs: true);
         await using var _ = ctx;
         Assert.Empty(layout.FindAll("[data-project-gallery-panel]"));
+        // The stored general settings (the wheel swap among them) reach the canvas at its start.
+        layout.WaitForAssertion(() => Assert.NotEmpty(ctx.JSInterop.Invocations["mindCanvas.applySettings"]), TimeSpan.FromSeconds(10));
 
         await layout.Find("#project-popup-button").ClickAsync(new()).WaitAsync(TimeSpan.FromSeconds(10));
 
