@@ -297,6 +297,8 @@ public partial class MindMapStateService : IMindMapService
             catch (Exception ex)
             {
                 UpdateCanvasTaskState(rootId, "error", ex.Message);
+                // The settled run's notice stands for this error, so it is not announced again.
+                run.NotificationFailure = ex;
                 throw;
             }
             finally
@@ -308,6 +310,7 @@ public partial class MindMapStateService : IMindMapService
 
                 _canvasTaskRunOwner.Value = null;
                 NotifyStateChanged();
+                PublishTaskRunFailure(run);
                 // Waiters on the run (a missed review wake) learn whether it ended normally.
                 run.Settled.TrySetResult(settled);
             }

@@ -118,6 +118,7 @@ namespace ZalvoTo.Shared.Services
                         catch (OperationCanceledException) { throw; }
                         catch (Exception ex)
                         {
+                            RememberTaskFailureDetail(finished.Key, ex.Message);
                             await ApplyBusinessAutomationRunStatePatchAsync(
                                 finished.Key, MediaGenerationStatusFailed, MediaGenerationStatusFailed, "Failed",
                                 "This step could not finish. Already completed work is kept.", running);

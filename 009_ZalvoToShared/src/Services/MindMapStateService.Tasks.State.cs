@@ -282,6 +282,7 @@ public partial class MindMapStateService : IMindMapService
         owner.Objective = objective;
         root.Metadata[BusinessAutomationNodeKeys.Instruction] = objective;
         root.Metadata[BusinessAutomationNodeKeys.TaskRequest] = CreativeTaskPolicy.Read(root)?.UserRequest ?? objective;
+        CaptureCanvasInformationForTask(root);
         root.UpdatedAt = DateTime.UtcNow;
         ReplaceNodeSnapshotWithoutUndo(root, true, true);
         foreach (var source in sourceNodes.OfType<NodeModel>())
@@ -299,6 +300,8 @@ public partial class MindMapStateService : IMindMapService
             owner.ProductionWorkspace = await RequireTaskFilesWorkspaceAsync(rootId, ct, owner.ProductionWorkspace);
         // The project memory saved for future Tasks is captured once the workspace is bound, so every request carries it.
         await CaptureTaskProjectMemoryAsync(rootId, ct);
+        // A reviewed code project's folder is prepared for the whole run, which holds its lease.
+        using var codeProjectLease = await PrepareCanvasCodeProjectAsync(owner, ct);
         if (!automaticTaskPreflightApproved && LooksLikeCoding(objective))
         {
             var readiness = await GetTaskPlanningReadinessAsync(objective, ct);
