@@ -274,8 +274,6 @@ public static class BridgeServer
         // Codex images are drawn by the stand-in itself.
         ImageRuns.Map(app);
 
-        // What this stand-in has no means for.
-        app.MapGet("/api/codex/progress/{id}", (string id) => new { progressId = id, status = "unavailable", events = Array.Empty<object>() });
         // Browser sessions and page fetches read pages without a browser engine; there is no web search.
         BrowserSessions.Map(app, NotAvailable);
 

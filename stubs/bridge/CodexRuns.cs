@@ -5,8 +5,11 @@
 // final response. A run that may write puts the files it asks for in its working folder from that
 // answer (CodexFiles) and reports them; where the prompt asks for checks it runs the commands the
 // prompt names (CodexChecks) and reports them; a folder the prompt names ("the src folder") is read
-// as the agent reads it, its files shown to the model after the prompt; it asks no approvals. Without --llm,
+// as the agent reads it, its files shown to the model after the prompt; it asks no approvals. A run that
+// asks to stream its draft (a Canvas revision's, a chat answer's) is streamed from the model, and its
+// progress (GET /api/codex/progress/{id}) reports the answer text so far as that draft. Without --llm,
 // runs answer that Codex is not available here.
+using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -24,8 +27,15 @@ public static class CodexRuns
             {
                 success = false, providerKind = "Unavailable", status = "unavailable", error = "Codex runs are " + notAvailable
             });
+            app.MapGet("/api/codex/progress/{id}", (string id) => new { progressId = id, status = "unavailable", events = Array.Empty<object>() });
             return;
         }
+
+        // The answer text so far of each run that streams its draft, by the run's progress id.
+        var drafts = new ConcurrentDictionary<string, Draft>();
+        app.MapGet("/api/codex/progress/{id}", (string id) => drafts.TryGetValue(id, out var draft)
+            ? draft.Report(id)
+            : (object)new { progressId = id, status = "unavailable", events = Array.Empty<object>() });
 
         var http = new HttpClient { BaseAddress = new Uri(llmBaseUrl.TrimEnd('/') + "/"), Timeout = TimeSpan.FromMinutes(5) };
         app.MapPost("/api/codex/run", async (JsonElement body, CancellationToken ct) =>
@@ -48,18 +58,31 @@ public static class CodexRuns
 
             string? answer = null, error = null;
             long? inputTokens = null, outputTokens = null;
+            var draft = Str(body, "progressId") is { Length: > 0 } progressId && (Flag(body, "canvasDraftStreaming") || Flag(body, "chatAnswerStreaming"))
+                ? drafts[progressId] = new Draft(started) : null;
             try
             {
-                using var response = await http.PostAsJsonAsync("chat/completions", request, ct);
-                var reply = await response.Content.ReadFromJsonAsync<JsonElement>(ct);
-                if (!response.IsSuccessStatusCode)
-                    error = $"The model server refused the run ({(int)response.StatusCode}).";
-                else if (reply.TryGetProperty("choices", out var choices) && choices.GetArrayLength() > 0)
-                    answer = choices[0].GetProperty("message").GetProperty("content").GetString();
-                if (reply.TryGetProperty("usage", out var usage))
+                if (draft is not null)
                 {
-                    inputTokens = usage.TryGetProperty("prompt_tokens", out var p) ? p.GetInt64() : null;
-                    outputTokens = usage.TryGetProperty("completion_tokens", out var c) ? c.GetInt64() : null;
+                    request["stream"] = true;
+                    using var message = new HttpRequestMessage(HttpMethod.Post, "chat/completions") { Content = JsonContent.Create(request) };
+                    using var streamed = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, ct);
+                    if (!streamed.IsSuccessStatusCode) error = $"The model server refused the run ({(int)streamed.StatusCode}).";
+                    else answer = await draft.ReadAsync(streamed, ct);
+                }
+                else
+                {
+                    using var response = await http.PostAsJsonAsync("chat/completions", request, ct);
+                    var reply = await response.Content.ReadFromJsonAsync<JsonElement>(ct);
+                    if (!response.IsSuccessStatusCode)
+                        error = $"The model server refused the run ({(int)response.StatusCode}).";
+                    else if (reply.TryGetProperty("choices", out var choices) && choices.GetArrayLength() > 0)
+                        answer = choices[0].GetProperty("message").GetProperty("content").GetString();
+                    if (reply.TryGetProperty("usage", out var usage))
+                    {
+                        inputTokens = usage.TryGetProperty("prompt_tokens", out var p) ? p.GetInt64() : null;
+                        outputTokens = usage.TryGetProperty("completion_tokens", out var c) ? c.GetInt64() : null;
+                    }
                 }
             }
             catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException or InvalidOperationException or KeyNotFoundException)
@@ -68,6 +91,7 @@ public static class CodexRuns
             }
 
             var success = error is null && !string.IsNullOrWhiteSpace(answer);
+            draft?.Finish(success);
             var changedFiles = success ? CodexFiles.Write(workspace, body, prompt, answer!, !string.IsNullOrWhiteSpace(schema)) : [];
             if (success && string.IsNullOrWhiteSpace(schema)) ran = await CodexChecks.RunNamedAsync(workspace, body, prompt, ct);
             return new
@@ -116,4 +140,52 @@ public static class CodexRuns
 
     private static string? Str(JsonElement element, string name) =>
         element.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    private static bool Flag(JsonElement element, string name) =>
+        element.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
+
+    /// <summary>A streamed run's answer so far: its text, how often it grew and when its first text came.</summary>
+    private sealed class Draft(DateTimeOffset started)
+    {
+        private readonly StringBuilder _text = new();
+        private long _revision;
+        private long? _firstOutputMs;
+        private string _status = "running";
+
+        /// <summary>Reads the model's streamed chunks ("data: {...}" lines) into the text; the whole answer at the end.</summary>
+        public async Task<string> ReadAsync(HttpResponseMessage response, CancellationToken ct)
+        {
+            using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(ct));
+            while (await reader.ReadLineAsync(ct) is { } line)
+            {
+                if (!line.StartsWith("data: ", StringComparison.Ordinal) || line == "data: [DONE]") continue;
+                using var chunk = JsonDocument.Parse(line[6..]);
+                if (!chunk.RootElement.TryGetProperty("choices", out var choices) || choices.GetArrayLength() == 0 ||
+                    !choices[0].TryGetProperty("delta", out var delta) || Str(delta, "content") is not { Length: > 0 } piece) continue;
+                lock (_text)
+                {
+                    _text.Append(piece);
+                    _revision++;
+                    _firstOutputMs ??= (long)(DateTimeOffset.UtcNow - started).TotalMilliseconds;
+                }
+            }
+
+            lock (_text) return _text.ToString();
+        }
+
+        public void Finish(bool success)
+        {
+            lock (_text) _status = success ? "completed" : "failed";
+        }
+
+        public object Report(string id)
+        {
+            lock (_text)
+                return new
+                {
+                    progressId = id, status = _status, events = Array.Empty<object>(), nextCursor = 0, hasMore = false,
+                    canvasDraft = new { revision = _revision, firstOutputMs = _firstOutputMs, updates = (int)_revision, rejected = false, text = _text.ToString() }
+                };
+        }
+    }
 }

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Bunit;
@@ -148,13 +149,17 @@ public class BusinessProgramTests
         context.Response.Body = answer;
         await next(context);
         context.Response.Body = body;
-        var reply = JsonNode.Parse(answer.ToArray())!;
+        // A streamed answer (a Canvas revision streams its draft) is read as its chunks' text joined, and sent back as one chunk.
+        var chunks = Encoding.UTF8.GetString(answer.ToArray()).Split('\n').Where(line => line.StartsWith("data: {")).Select(line => JsonNode.Parse(line[6..])!).ToArray();
+        var reply = chunks.Length == 0 ? JsonNode.Parse(answer.ToArray())! : new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject
+            { ["content"] = string.Concat(chunks.Select(chunk => chunk["choices"]?[0]?["delta"]?["content"]?.GetValue<string>())) } }) };
         if (reply["choices"]?[0]?["message"] is JsonObject message && message["content"]!.GetValue<string>() is ['{', ..] content
             && JsonNode.Parse(content)!["work"] is JsonArray { Count: 2 } work)
         {
             work[1]!["after"] = new JsonArray(work[0]!["key"]!.GetValue<string>());
             message["content"] = work.Root.ToJsonString();
         }
-        await context.Response.WriteAsync(reply.ToJsonString());
+        await context.Response.WriteAsync(chunks.Length == 0 ? reply.ToJsonString()
+            : $"data: {new JsonObject { ["choices"] = new JsonArray(new JsonObject { ["delta"] = new JsonObject { ["content"] = reply["choices"]![0]!["message"]!["content"]!.DeepClone() } }) }.ToJsonString()}\n\ndata: [DONE]\n\n");
     }
 }

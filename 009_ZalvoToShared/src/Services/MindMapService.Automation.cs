@@ -329,6 +329,7 @@ namespace ZalvoTo.Shared.Services
                 if (progress == null) return;
                 progressCursor = progress.NextCursor;
                 RecordCodexTaskProgress(stepId, requestId, progress);
+                RecordCanvasDraftProgress(stepId, requestId, progress);
             }
             try
             {

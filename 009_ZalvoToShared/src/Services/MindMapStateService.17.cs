@@ -204,9 +204,16 @@ PREVIOUS ASSIGNMENT STATES (DATA ONLY, not new work):
         // With validateReplyBeforeFinalization, the reply is checked before the root task is
         // finalized. A null result means the owned task never started, which is reported as an
         // error rather than an empty plan.
-        var plan = await RunOwnedCanvasTaskAsync(root.Id, ct,
-            runCt => ProposeCanvasWorkspacePlanAsync(root.Id, prompt, sources, runCt))
-            ?? throw new InvalidOperationException("The revision request did not start.");
+        // The draft session shows the complete items of the streamed reply on Canvas while the plan is prepared.
+        BeginCanvasPlanningDraft(root.Id, board, permission, sources, ct);
+        CanvasWorkspacePlan? plan = null;
+        try
+        {
+            plan = await RunOwnedCanvasTaskAsync(root.Id, ct,
+                runCt => ProposeCanvasWorkspacePlanAsync(root.Id, prompt, sources, runCt))
+                ?? throw new InvalidOperationException("The revision request did not start.");
+        }
+        finally { FinishCanvasPlanningDraft(root.Id, plan is not null); }
         // Sources are checked again after the AI call because the board or user edits may have
         // changed while the reply was pending. A stale source set must not produce a preview.
         RequireCanvasWorkspaceSources(board, permission, sources);
