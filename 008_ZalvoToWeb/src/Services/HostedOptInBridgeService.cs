@@ -348,6 +348,12 @@ public sealed class HostedOptInBridgeService : IBridgeService
         return await bridge.RunCodexThreadAsync(request, cancellationToken);
     }
 
+    public async Task<BridgeCodexProgress?> GetCodexProgressPageAsync(string progressId, long after, CancellationToken cancellationToken = default)
+    {
+        var bridge = await ResolveBridgeAsync(cancellationToken);
+        return await bridge.GetCodexProgressPageAsync(progressId, after, cancellationToken);
+    }
+
     public async Task<BridgeCodexImageResult?> RunCodexImageAsync(BridgeCodexImageRequest request, CancellationToken cancellationToken = default)
     {
         var bridge = await ResolveBridgeAsync(cancellationToken);

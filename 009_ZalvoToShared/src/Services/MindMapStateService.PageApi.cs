@@ -331,6 +331,8 @@ public partial class MindMapStateService : IMindMapService
             .OrderBy(g => g.Min(n => n.CreatedAt)).ToArray();
         foreach (var group in byGroup.Take(CanvasTaskActivityPolicy.MaxRoots))
         {
+            // A flow root still being planned is shown as its planning draft above.
+            if (groups.Any(g => g.RootId == group.Key)) continue;
             var nodes = group.OrderBy(n => n.CreatedAt).ThenBy(n => n.Id).ToArray();
             var items = nodes.Take(CanvasTaskActivityPolicy.MaxItemsPerRoot).Select(n =>
             {
