@@ -96,6 +96,35 @@ public class TaskModeTests
         });
     }
 
+    [Fact]
+    public async Task A_step_waiting_for_its_work_folder_continues_in_the_folder_the_user_chose()
+    {
+        var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            var ct = deadline.Token;
+            await map.SubmitCanvasTaskFlowAsync("In my project work folder, write a README.md that describes the classes in A.cs and B.cs, and check it", [], ct);
+            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
+            var execute = Assert.Single(map.GetCanvasTaskPanelSnapshot(root)!.Steps, s => s.Kind == "execute");
+            Assert.True(map.TaskNeedsWorkspace(root));
+            var folder = Directory.CreateDirectory(Path.Combine((await map.PrepareTaskRecoveryAsync(root, null, ct)).Project, "project")).FullName;
+            File.WriteAllText(Path.Combine(folder, "A.cs"), "class A { }");
+            File.WriteAllText(Path.Combine(folder, "B.cs"), "class B { }");
+
+            // Choose the work folder to continue → Review retry → Use this folder & continue unfinished work.
+            var preview = await map.PrepareTaskRecoveryAsync(root, folder, ct);
+            Assert.True(await map.ApplyTaskRecoveryAsync(preview.Token, ct));
+            Assert.Equal("completed", map.GetCanvasTaskPanelSnapshot(root)!.Steps.Single(s => s.Id == execute.Id).Status);
+            Assert.Contains(requests, r => r.Contains("Workspace: " + folder + "\\nAction: execute"));
+        }, async (http, next) =>
+        {
+            http.Request.EnableBuffering();
+            requests.Enqueue(await new StreamReader(http.Request.Body).ReadToEndAsync());
+            http.Request.Body.Position = 0;
+            await next(http);
+        });
+    }
+
     /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins (answerer: middleware of the LLM's, if any).</summary>
     internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job, Func<HttpContext, RequestDelegate, Task>? answerer = null)
     {

@@ -48,12 +48,11 @@ namespace ZalvoTo.Shared.Services
             // Checked a second time because the awaited verifications above can let the board
             // change; the last check happens immediately before the owned run starts.
             EnsureRecoveryViewCurrent();
-            // The steps the user agreed to retry are queued again (resume keeps a failed step's
-            // outcome), then the retry resumes the Task's saved graph as one owned run; a
-            // duplicate or a Task with nothing to resume reports false.
-            foreach (var step in p.Steps)
-                await ApplyBusinessAutomationRunStatePatchAsync(step.Id, MediaGenerationStatusQueued, "not-run", "Queued", "", ct);
-            return await ResumeCanvasTaskAsync(p.RootId, ct) is { GeneratedNodeCount: > 0 };
+            // The reviewed retry runs as one owned run: it checks the consent again, records the
+            // reviewed folder, queues the steps the user agreed to retry and runs the Task's graph;
+            // a duplicate run reports false.
+            return await RunOwnedCanvasTaskAsync(p.RootId, ct, runCt =>
+                RunCanvasTaskAsync(p, consent, isolated, () => EnsureRecoveryConsentCurrent(p, consent, ct), runCt), false, true);
 
             void EnsureRecoveryViewCurrent()
             {

@@ -32,7 +32,9 @@ public partial class MindMapStateService : IMindMapService
         // first effect. Unioning durable historical checks lets an impossible repair be blocked.
         var repaired = CanvasTaskOutcomePolicy.RepairedValidationIds(task.Steps);
         repaired.UnionWith(LocalRepairHistoricalChecks(rootId));
-        var steps = task.Steps.Where(s => s.Status is CanvasTaskOutcomePolicy.Failed or MediaGenerationStatusCanceled).ToArray();
+        // A step waiting for its work folder is retried too, in the folder chosen for it.
+        var steps = task.Steps.Where(s => s.Status is CanvasTaskOutcomePolicy.Failed or MediaGenerationStatusCanceled || WaitsForFolder(s.Id, s.Status)).ToArray();
+        bool WaitsForFolder(Guid id, string status) => status != MediaGenerationStatusCompleted && TaskRecovery.MissingWorkspace(GetNodeClone(id));
         // A check's related output is the output step that waits on it.
         Guid RelatedOutput(Guid checkId) => task.Steps.FirstOrDefault(o => o.Kind == "output" && o.After.Contains(checkId))?.Id ?? Guid.Empty;
         var affected = steps.SelectMany(s => s.Kind == "validate"
@@ -76,7 +78,7 @@ public partial class MindMapStateService : IMindMapService
         // kind stops the whole retry.
         if (retryable.Any(s => !TaskRecovery.SafeRetryKind(s.Kind) && s.Kind != "human-review"))
             throw new InvalidOperationException("This retry also affects image/video production. Review and retry that media using its own controls first.");
-        var needsLocalWork = retryable.Any(s => s.Kind.StartsWith("producer:") || s.Kind is "visual-dependencies" or "business-core-files");
+        var needsLocalWork = retryable.Any(s => s.Kind.StartsWith("producer:") || s.Kind is "visual-dependencies" or "business-core-files" || WaitsForFolder(s.Id, s.Status));
         if (needsLocalWork && CurrentAiSettings.Provider != AiProvider.OpenAiCodex)
             throw new InvalidOperationException("These local implementation/check steps require Codex. Select Codex before continuing.");
         var workspace = await RequireLaunchWorkspaceAsync(rootId, captured, null, ct);
