@@ -130,11 +130,13 @@ public static partial class JsonAnswer
         return items.Where(i => i.Name.Length > 0).Take(48).ToList();
     }
 
-    [GeneratedRegex(@"^User's change request:[^\S\n]*([\s\S]*)\z", RegexOptions.Multiline)]
+    // The request's own text: up to the blank line before what the prompt appends (project memory).
+    [GeneratedRegex(@"^User's change request:[^\S\n]*([\s\S]*?)(?=\n[^\S\n]*\n|\z)", RegexOptions.Multiline)]
     private static partial Regex ChangeRequest();
 
-    // Clauses of a change request: its sentences, and the parts each verb or "then" starts ("..., and add ...").
-    [GeneratedRegex(@"(?<=[.;!?])\s+|,?\s+then\s+|,?\s+and\s+(?=(?:also\s+)?(?:add|include|remove|drop|delete|make|change|turn)\b)|,\s*(?=(?:also\s+)?(?:add|include|remove|drop|delete|make|change|turn)\b)", RegexOptions.IgnoreCase)]
+    // Clauses of a change request: its sentences, the parts each verb or "then" starts ("..., and add ..."),
+    // and a second change a change names ("make the sword red and the shield golden").
+    [GeneratedRegex(@"(?<=[.;!?])\s+|,?\s+then\s+|(?<=\b(?:make|change|turn)\b[^,.;!?]*)\s+and\s+(?=the\s)|,?\s+and\s+(?=(?:also\s+)?(?:add|include|remove|drop|delete|make|change|turn)\b)|,\s*(?=(?:also\s+)?(?:add|include|remove|drop|delete|make|change|turn)\b)", RegexOptions.IgnoreCase)]
     private static partial Regex ChangeClause();
 
     [GeneratedRegex(@"^(?:please\s+)?(?:also\s+)?(add|include|remove|drop|delete)\b\s*(.*)$", RegexOptions.IgnoreCase)]
