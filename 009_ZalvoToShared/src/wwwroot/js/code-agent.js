@@ -1,8 +1,12 @@
 // window.codeAgent: the /code project graph that CodeMaster drives, drawn into its
-// #code-master-viewport. Top-level graph nodes (files, classes) are boxes laid out in one column
-// per group (the layout hint's group order first), descendant nodes (classes, their members) are
-// listed indented inside their top-level box while method expansion is on, and edges are lines
-// between boxes, inheritance and import edges each shown only while their option is on. Drag pans,
+// #code-master-viewport. The lens picks the nodes drawn as boxes: Feature Map one box per group
+// (feature) holding its files, All Class Map one per type or function a file declares, Annotated
+// Code Flow one per member (a node declaring nothing) in source order, annotated with its
+// signature, doc comment and place. Boxes are laid out in one column per group (the layout hint's
+// group order first; per file in the code flow), descendant nodes are listed indented inside their
+// box while method expansion is on, and edges are lines between the boxes holding their ends (a
+// node without a box stands for its parent's, else its first child's), inheritance and import
+// edges each shown only while their option is on. Drag pans,
 // the wheel zooms, and a click on a box or member line (without a drag) asks the page to select
 // that node.
 // On /agent (execution mode) the same viewport shows the fleet's agents instead: one box per agent
@@ -15,7 +19,7 @@
     let snapshot = null, executionMode = false, lens = "all-class-map", recent = new Set();
     let options = { showInheritanceEdges: true, showImportEdges: true, showMethodExpansion: false };
     let view = { x: 40, y: 40, s: 1 }, boxes = new Map(), host = null, plane = null, gridType = "dot", page = null;
-    let agents = [], agentView = { x: 0, y: 0 };
+    let agents = [], agentView = { x: 0, y: 0 }, parentOf = new Map(), children = new Map();
 
     function viewport() {
         const el = document.getElementById("code-master-viewport");
@@ -166,21 +170,35 @@
         if (!snapshot) return;
 
         const all = field(snapshot, "nodes") || [];
-        const ids = new Set(all.map(n => field(n, "id")));
-        const children = new Map();
+        const byId = new Map(all.map(n => [field(n, "id"), n]));
+        parentOf = new Map();
+        children = new Map();
         const top = [];
         for (const n of all) {
             const parent = field(n, "parentId");
-            if (parent && ids.has(parent)) {
+            if (parent && byId.has(parent)) {
+                parentOf.set(field(n, "id"), parent);
                 if (!children.has(parent)) children.set(parent, []);
                 children.get(parent).push(n);
             } else {
                 top.push(n);
             }
         }
-        const order = [...(field(field(snapshot, "layoutHint"), "groups") || [])];
-        for (const n of top) if (!order.includes(field(n, "group") || "")) order.push(field(n, "group") || "");
-        const columns = order.map(g => top.filter(n => (field(n, "group") || "") === g)).filter(c => c.length);
+        const isFile = n => field(n, "kind") === "file", flow = lens === "annotated-code-flow";
+        let shown = top;
+        if (lens === "feature-map") {
+            shown = [...new Set(top.map(n => field(n, "group") || ""))].map(g => ({ id: "group:" + g, label: g || "(root)", group: g, kind: "feature" }));
+            for (const g of shown) children.set(g.id, top.filter(n => (field(n, "group") || "") === g.group));
+        } else if (flow) {
+            shown = all.filter(n => !isFile(n) && !children.has(field(n, "id")))
+                .sort((a, b) => String(field(a, "filePath") || "").localeCompare(String(field(b, "filePath") || "")) || (field(a, "line") || 0) - (field(b, "line") || 0));
+        } else {
+            shown = all.filter(n => !isFile(n) && (!parentOf.has(field(n, "id")) || isFile(byId.get(parentOf.get(field(n, "id"))))));
+        }
+        const columnOf = n => String(field(n, flow ? "filePath" : "group") || "");
+        const order = flow ? [] : [...(field(field(snapshot, "layoutHint"), "groups") || [])];
+        for (const n of shown) if (!order.includes(columnOf(n))) order.push(columnOf(n));
+        const columns = order.map(g => shown.filter(n => columnOf(n) === g)).filter(c => c.length);
 
         columns.forEach((column, ci) => {
             let y = 0;
@@ -195,8 +213,10 @@
                     }
                 };
                 if (options.showMethodExpansion) addKids(id, 0);
+                const parent = byId.get(parentOf.get(id));
+                const notes = flow ? [field(n, "signature"), field(n, "docComment"), `${field(n, "filePath") || ""}:${field(n, "line") || 0}`].filter(Boolean) : [];
                 const box = document.createElement("div");
-                box.className = "code-graph-node";
+                box.className = `code-graph-node graph-view-${lens}`;
                 box.dataset.nodeId = id;
                 box.dataset.kind = field(n, "kind") || "";
                 box.classList.toggle("recent", recent.has(id));
@@ -206,8 +226,14 @@
                 box.title = field(n, "filePath") || "";
                 const label = document.createElement("div");
                 label.className = "code-graph-label";
-                label.textContent = field(n, "label") || field(n, "symbolName") || id;
+                label.textContent = (flow && parent && !isFile(parent) ? (field(parent, "label") || "") + "." : "") + (field(n, "label") || field(n, "symbolName") || id);
                 box.appendChild(label);
+                for (const note of notes) {
+                    const line = document.createElement("div");
+                    line.className = "code-graph-member graph-lens-flow-note";
+                    line.textContent = note;
+                    box.appendChild(line);
+                }
                 for (const { kid, depth } of kids) {
                     const line = document.createElement("div");
                     line.className = "code-graph-member";
@@ -217,7 +243,7 @@
                     box.appendChild(line);
                 }
                 plane.appendChild(box);
-                const height = BoxPadding + kids.length * LineHeight;
+                const height = BoxPadding + (kids.length + notes.length) * LineHeight;
                 boxes.set(id, { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: n });
                 for (const { kid } of kids) boxes.set(field(kid, "id"), { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: kid });
                 y += height + RowGap;
@@ -226,7 +252,7 @@
 
         for (const e of field(snapshot, "edges") || []) {
             if (!edgeShown(field(e, "type"))) continue;
-            const a = boxes.get(field(e, "from")), b = boxes.get(field(e, "to"));
+            const a = boxOf(field(e, "from")), b = boxOf(field(e, "to"));
             if (!a || !b || a.box === b.box) continue;
             const line = document.createElementNS("http://www.w3.org/2000/svg", "line");
             line.setAttribute("x1", a.x + ColumnWidth / 2);
@@ -236,6 +262,13 @@
             line.setAttribute("data-type", field(e, "type") || "");
             svg.appendChild(line);
         }
+    }
+
+    // The box showing a node: its own, else its nearest boxed ancestor's, else its first child's.
+    function boxOf(id) {
+        for (let at = id; at; at = parentOf.get(at)) if (boxes.has(at)) return boxes.get(at);
+        const kid = (children.get(id) || [])[0];
+        return kid ? boxOf(field(kid, "id")) : undefined;
     }
 
     function focus(entry) {
@@ -261,13 +294,13 @@
             else if (el) el.style.display = "block";
         },
         renderExecutionAgents(list) { agents = Array.isArray(list) ? list : []; if (executionMode) renderAgents(); },
-        setLensView(value) { lens = value || "all-class-map"; const el = viewport(); if (el) el.dataset.lens = lens; },
+        setLensView(value) { lens = value || "all-class-map"; if (!executionMode) render(); },
         applyGraphViewOptions(value) { options = { ...options, ...(value || {}) }; render(); },
         applyRecentlyChangedIds(ids) {
             recent = new Set(ids || []);
             boxes.forEach((b, id) => { if (b.box.dataset.nodeId === id) b.box.classList.toggle("recent", recent.has(id)); });
         },
-        focusGraphNode: id => focus(boxes.get(id)),
+        focusGraphNode: id => focus(boxOf(id)),
         focusEvidenceFile(path, startLine, endLine) {
             const wanted = String(path || "").replace(/\\/g, "/").toLowerCase();
             let best = null;
