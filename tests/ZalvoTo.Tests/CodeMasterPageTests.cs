@@ -113,6 +113,20 @@ public class CodeMasterPageTests
         }
     }
 
+    [Fact]
+    public async Task PlanFromGoalSelectsAPlannedNoteThatApproveSelectedApproves()
+    {
+        await using var ctx = LocalPage();
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/code");
+        var cut = ctx.Render<CodeMaster>();
+        // The second note panel is Code Notes (the first is the agents').
+        cut.FindAll(".code-note-panel")[1].QuerySelector("input")!.Input("Add a Subtract method to B and call it from A");
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Plan From Goal").Click();
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Approve Selected").Click();
+
+        Assert.Contains("Approved: 1", cut.FindAll(".code-note-panel")[1].TextContent);
+    }
+
     /// <summary>
     /// A page with the services Program registers in local mode and mission control on a SQLite file in
     /// folder; with a bridge URL, the page has opted into the hosted local bridge there.

@@ -105,6 +105,12 @@ public sealed class CodeNotePlannerService
                 "Promote planned code note");
         }
 
+        // The first planned note is selected, as a single new note is (CodeNoteService.AddCodeNote).
+        if (createdIds.Count > 0)
+        {
+            _codeMaster.SelectNode(createdIds[0]);
+        }
+
         return Task.FromResult(createdIds);
     }
 
