@@ -127,6 +127,18 @@ public class CodeMasterPageTests
         Assert.Contains("Approved: 1", cut.FindAll(".code-note-panel")[1].TextContent);
     }
 
+    [Fact]
+    public async Task TheKindSelectShowsTheSelectedNotesOwnKind()
+    {
+        await using var ctx = LocalPage();
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/code");
+        var cut = ctx.Render<CodeMaster>();
+        // New Code Note makes a Feature note; the select's default is Source.
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "New Code Note").Click();
+
+        Assert.Equal("Feature", cut.Find(".code-note-select").GetAttribute("value"));
+    }
+
     /// <summary>
     /// A page with the services Program registers in local mode and mission control on a SQLite file in
     /// folder; with a bridge URL, the page has opted into the hosted local bridge there.

@@ -666,6 +666,7 @@ public partial class CodeMaster
         codeNoteEditorTitle = node.Prompt ?? "";
         codeNoteEditorBody = node.Response ?? "";
         codeNoteEditorWhy = node.Metadata?.GetValueOrDefault(CodeNoteKeys.Why) ?? "";
+        codeNoteEditorKind = Enum.TryParse<CodeNoteKind>(node.Metadata?.GetValueOrDefault(CodeNoteKeys.CodeNoteKind), out var kind) ? kind : CodeNoteKind.Source;
         codeNoteEditorRelatedFiles = string.Join("\n", CodeNoteService.GetRelatedFiles(node));
         codeNoteEditorRelatedNamespaces = string.Join("\n", CodeNoteService.GetRelatedNamespaces(node));
         codeNoteEditorRelatedSymbols = string.Join("\n", CodeNoteService.GetRelatedSymbols(node));
