@@ -139,6 +139,35 @@ public class CodeMasterPageTests
         Assert.Equal("Feature", cut.Find(".code-note-select").GetAttribute("value"));
     }
 
+    [Fact]
+    public async Task CodeOpenedDirectlyRestoresTheStoredAgentsAndAgentDrawsThem()
+    {
+        var folder = Directory.CreateTempSubdirectory("codemaster-stored-agents-").FullName;
+        try
+        {
+            await using (var ctx = FleetPage(folder))
+            {
+                var stored = ctx.Services.GetRequiredService<ZalvoTo.Shared.Services.AgentCommands.AgentCommandService>().BuildAgentCommandNode(
+                    new("Review A", "Review class A", null, ZalvoTo.Shared.Services.AgentCommands.AgentCommandMode.Next, AgentRole.Agent));
+                ctx.JSInterop.Setup<string?>("localStorage.getItem", "CodeMaster.ExecutionState.v1")
+                    .SetResult(System.Text.Json.JsonSerializer.Serialize(new { AgentCommandNodes = new[] { stored } }));
+                var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+                navigation.NavigateTo("/code");
+
+                var cut = ctx.Render<CodeMaster>();
+                cut.WaitForAssertion(() => Assert.Contains("Total: 1", cut.FindAll(".code-note-panel")[0].TextContent), TimeSpan.FromSeconds(10));
+                navigation.NavigateTo("/agent");
+                cut.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations["codeAgent.renderExecutionAgents"],
+                    call => System.Text.Json.JsonSerializer.Serialize(call.Arguments[0]).Contains(stored.Id.ToString("D"))), TimeSpan.FromSeconds(10));
+            }
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>
     /// A page with the services Program registers in local mode and mission control on a SQLite file in
     /// folder; with a bridge URL, the page has opted into the hosted local bridge there.

@@ -178,9 +178,10 @@ public partial class CodeMaster
         isJsReady = true;
         await JS.InvokeVoidAsync("codeAgent.init", dotNetHelper);
         await JS.InvokeVoidAsync("codeAgent.setExecutionMode", isExecutionRoute);
+        // Both routes restore the saved fleet and agent commands the page persists.
+        await RestoreExecutionStateAsync();
         if (isExecutionRoute)
         {
-            await RestoreExecutionStateAsync();
             executionSessionCts = new CancellationTokenSource();
             _ = MarkExecutionAgentsLoadedWhenSessionReadyAsync(ExecutionInspectorAutoRefreshIntervalMs, executionSessionCts.Token);
         }
@@ -231,9 +232,9 @@ public partial class CodeMaster
     }
 
     /// <summary>
-    /// Hands the fleet's live agents to the execution canvas script, one entry per agent with its
-    /// place, state and whether it is selected; the dirty flag is cleared before the call, so a
-    /// change during the call marks it again.
+    /// Hands the fleet's live agents and the agent commands to the execution canvas script, one
+    /// entry per agent with its place, state and whether it is selected; the dirty flag is cleared
+    /// before the call, so a change during the call marks it again.
     /// </summary>
     private async Task RenderExecutionAgentsAsync()
     {
@@ -259,6 +260,19 @@ public partial class CodeMaster
                 })
                 .ToList();
         }
+
+        // The agent commands (New Agent, the quickbar) are drawn in a row below the workers.
+        var commands = AgentCommandService.GetAgentCommands();
+        agents.AddRange(commands.Select((node, index) => (object)new
+        {
+            id = node.Id.ToString("D"),
+            name = node.Prompt,
+            role = "Agent",
+            state = "idle",
+            stateText = AgentCommandService.GetStatus(node).ToString(),
+            x = (index - (commands.Count - 1) / 2.0) * 240,
+            y = 240.0
+        }));
 
         try
         {
@@ -548,6 +562,7 @@ public partial class CodeMaster
             StateService.SelectNode(nodeId);
             agentCommandGoalInput = "";
             agentCommandStatusMessage = "Agent를 생성했습니다.";
+            if (isExecutionRoute) executionStatusMessage = agentCommandStatusMessage;
             SyncAgentCommandEditorFromSelection(force: true);
             ScheduleExecutionStatePersist(ExecutionStatePersistDelayMs, persistImmediatelyIfPending: true);
         }
