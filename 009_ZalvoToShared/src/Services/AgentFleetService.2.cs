@@ -343,7 +343,8 @@ public sealed partial class AgentFleetService : IAsyncDisposable
             runtime.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }
 
-        NotifyChanged();
+        // Subscribers are told, but the state just read is not saved back.
+        OnChanged?.Invoke();
     }
 
     public async ValueTask DisposeAsync()
