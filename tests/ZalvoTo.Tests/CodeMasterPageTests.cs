@@ -123,8 +123,12 @@ public class CodeMasterPageTests
         cut.FindAll(".code-note-panel")[1].QuerySelector("input")!.Input("Add a Subtract method to B and call it from A");
         cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Plan From Goal").Click();
         cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Approve Selected").Click();
-
         Assert.Contains("Approved: 1", cut.FindAll(".code-note-panel")[1].TextContent);
+
+        // A click on another planned note's view (code-agent.js) selects it for Approve Selected.
+        await cut.InvokeAsync(() => cut.Instance.SelectCanvasNodeFromJs(cut.FindAll(".map-node-code-note")[2].GetAttribute("data-node-id")!));
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Approve Selected").Click();
+        Assert.Contains("Approved: 2", cut.FindAll(".code-note-panel")[1].TextContent);
     }
 
     [Fact]

@@ -336,6 +336,17 @@ public partial class CodeMaster
         await JS.InvokeAsync<bool>("codeAgent.focusGraphNode", node.Id);
     }
 
+    /// <summary>Called by the code-agent script when a memo note is clicked: it becomes the selected node.</summary>
+    [JSInvokable]
+    public async Task SelectCanvasNodeFromJs(string nodeId)
+    {
+        if (!Guid.TryParse(nodeId, out var id))
+            return;
+
+        await SelectCanvasNode(id);
+        StateHasChanged();
+    }
+
     private void OnCodeStateChanged()
     {
         _ = InvokeAsync(() =>

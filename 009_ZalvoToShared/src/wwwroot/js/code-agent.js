@@ -13,13 +13,15 @@
 // with its name and state at the agent's world place, centred on the world origin; a click selects
 // the agent (shift or ctrl adds it), a drag moves it and tells the page the new place, and a click
 // on its auto-continue control turns the agent's auto-continue on or off.
+// The page's memo notes (its display:none list of "node-<id>" views, just before its style block)
+// are shown in a row below the graph, moving with it; a click on one asks the page to select it.
 // window.codeMaster: the memo notes CodeMasterStateService updates by id ("node-<id>").
 (function () {
     const ColumnWidth = 280, ColumnGap = 80, RowGap = 24, LineHeight = 18, BoxPadding = 40;
     let snapshot = null, executionMode = false, lens = "all-class-map", recent = new Set();
     let options = { showInheritanceEdges: true, showImportEdges: true, showMethodExpansion: false };
     let view = { x: 40, y: 40, s: 1 }, boxes = new Map(), host = null, plane = null, gridType = "dot", page = null;
-    let agents = [], agentView = { x: 0, y: 0 }, parentOf = new Map(), children = new Map();
+    let agents = [], agentView = { x: 0, y: 0 }, parentOf = new Map(), children = new Map(), notes = null, notesTop = 0;
 
     function viewport() {
         const el = document.getElementById("code-master-viewport");
@@ -87,6 +89,21 @@
 
     function applyView() {
         if (plane) plane.style.transform = `translate(${view.x}px, ${view.y}px) scale(${view.s})`;
+        if (notes) notes.style.transform = `translate(${view.x}px, ${view.y + notesTop * view.s}px) scale(${view.s})`;
+    }
+
+    function notesLayer() {
+        let el = viewport();
+        while (el && el.tagName !== "STYLE") el = el.nextElementSibling;
+        if (el && el.previousElementSibling !== notes) {
+            notes = el.previousElementSibling;
+            notes.style.cssText = "position: fixed; left: 0; top: 0; display: flex; gap: 20px; align-items: flex-start; transform-origin: 0 0;";
+            notes.addEventListener("click", e => {
+                const hit = e.target.closest && e.target.closest("[data-node-id]");
+                if (hit && page) page.invokeMethodAsync("SelectCanvasNodeFromJs", hit.dataset.nodeId);
+            });
+        }
+        return notes;
     }
 
     function applyAgentView() {
@@ -154,12 +171,14 @@
     function render() {
         const el = viewport();
         if (!el) return;
+        if (notesLayer()) notes.style.display = executionMode ? "none" : "flex";
         if (executionMode) return renderAgents();
         el.style.display = executionMode ? "none" : "block";
         el.dataset.lens = lens;
         el.dataset.grid = gridType;
         el.replaceChildren();
         boxes.clear();
+        notesTop = 0;
         plane = document.createElement("div");
         plane.className = "code-graph-plane";
         const svg = document.createElementNS("http://www.w3.org/2000/svg", "svg");
@@ -248,7 +267,9 @@
                 for (const { kid } of kids) boxes.set(field(kid, "id"), { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: kid });
                 y += height + RowGap;
             }
+            notesTop = Math.max(notesTop, y + ColumnGap);
         });
+        applyView();
 
         for (const e of field(snapshot, "edges") || []) {
             if (!edgeShown(field(e, "type"))) continue;
@@ -330,8 +351,11 @@
             if (field && document.activeElement !== field) field.value = content ?? "";
         },
         updateNodeSelection(oldId, newId) {
-            if (oldId) document.getElementById("node-" + oldId)?.classList.remove("selected");
-            if (newId) document.getElementById("node-" + newId)?.classList.add("selected");
+            // A new note's view is rendered after this call, so the marks wait for it.
+            setTimeout(() => {
+                for (const [id, on] of [[oldId, false], [newId, true]])
+                    if (id) document.querySelectorAll(`#node-${id}, #node-${id} .map-node-bubble`).forEach(el => el.classList.toggle("selected", on));
+            });
         }
     };
 })();
