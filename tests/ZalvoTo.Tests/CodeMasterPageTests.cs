@@ -113,6 +113,68 @@ public class CodeMasterPageTests
         }
     }
 
+    [Fact]
+    public async Task PlanFromGoalSelectsAPlannedNoteThatApproveSelectedApproves()
+    {
+        await using var ctx = LocalPage();
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/code");
+        var cut = ctx.Render<CodeMaster>();
+        // The second note panel is Code Notes (the first is the agents').
+        cut.FindAll(".code-note-panel")[1].QuerySelector("input")!.Input("Add a Subtract method to B and call it from A");
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Plan From Goal").Click();
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Approve Selected").Click();
+        Assert.Contains("Approved: 1", cut.FindAll(".code-note-panel")[1].TextContent);
+
+        // A click on another planned note's view (code-agent.js) selects it for Approve Selected.
+        await cut.InvokeAsync(() => cut.Instance.SelectCanvasNodeFromJs(cut.FindAll(".map-node-code-note")[2].GetAttribute("data-node-id")!));
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "Approve Selected").Click();
+        Assert.Contains("Approved: 2", cut.FindAll(".code-note-panel")[1].TextContent);
+    }
+
+    [Fact]
+    public async Task TheKindSelectShowsTheSelectedNotesOwnKind()
+    {
+        await using var ctx = LocalPage();
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/code");
+        var cut = ctx.Render<CodeMaster>();
+        // New Code Note makes a Feature note; the select's default is Source.
+        cut.FindAll(".code-note-panel button").Single(b => b.TextContent == "New Code Note").Click();
+
+        Assert.Equal("Feature", cut.Find(".code-note-select").GetAttribute("value"));
+    }
+
+    [Fact]
+    public async Task CodeOpenedDirectlyRestoresTheStoredAgentsAndAgentDrawsThem()
+    {
+        var folder = Directory.CreateTempSubdirectory("codemaster-stored-agents-").FullName;
+        try
+        {
+            await using (var ctx = FleetPage(folder))
+            {
+                var stored = ctx.Services.GetRequiredService<ZalvoTo.Shared.Services.AgentCommands.AgentCommandService>().BuildAgentCommandNode(
+                    new("Review A", "Review class A", null, ZalvoTo.Shared.Services.AgentCommands.AgentCommandMode.Next, AgentRole.Agent));
+                ctx.JSInterop.Setup<string?>("localStorage.getItem", "CodeMaster.ExecutionState.v1")
+                    .SetResult(System.Text.Json.JsonSerializer.Serialize(new { AgentCommandNodes = new[] { stored } }));
+                var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+                navigation.NavigateTo("/code");
+
+                var cut = ctx.Render<CodeMaster>();
+                cut.WaitForAssertion(() => Assert.Contains("Total: 1", cut.FindAll(".code-note-panel")[0].TextContent), TimeSpan.FromSeconds(10));
+                // The restore does not save back what it read (the fleet's save waits 1.5 s).
+                await Task.Delay(2500);
+                Assert.False(File.Exists(Path.Combine(folder, "missionops.db")));
+                navigation.NavigateTo("/agent");
+                cut.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations["codeAgent.renderExecutionAgents"],
+                    call => System.Text.Json.JsonSerializer.Serialize(call.Arguments[0]).Contains(stored.Id.ToString("D"))), TimeSpan.FromSeconds(10));
+            }
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>
     /// A page with the services Program registers in local mode and mission control on a SQLite file in
     /// folder; with a bridge URL, the page has opted into the hosted local bridge there.

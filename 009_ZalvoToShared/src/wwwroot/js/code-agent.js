@@ -1,21 +1,27 @@
 // window.codeAgent: the /code project graph that CodeMaster drives, drawn into its
-// #code-master-viewport. Top-level graph nodes (files, classes) are boxes laid out in one column
-// per group (the layout hint's group order first), descendant nodes (classes, their members) are
-// listed indented inside their top-level box while method expansion is on, and edges are lines
-// between boxes, inheritance and import edges each shown only while their option is on. Drag pans,
+// #code-master-viewport. The lens picks the nodes drawn as boxes: Feature Map one box per group
+// (feature) holding its files, All Class Map one per type or function a file declares, Annotated
+// Code Flow one per member (a node declaring nothing) in source order, annotated with its
+// signature, doc comment and place. Boxes are laid out in one column per group (the layout hint's
+// group order first; per file in the code flow), descendant nodes are listed indented inside their
+// box while method expansion is on, and edges are lines between the boxes holding their ends (a
+// node without a box stands for its parent's, else its first child's), inheritance and import
+// edges each shown only while their option is on. Drag pans,
 // the wheel zooms, and a click on a box or member line (without a drag) asks the page to select
 // that node.
 // On /agent (execution mode) the same viewport shows the fleet's agents instead: one box per agent
 // with its name and state at the agent's world place, centred on the world origin; a click selects
 // the agent (shift or ctrl adds it), a drag moves it and tells the page the new place, and a click
 // on its auto-continue control turns the agent's auto-continue on or off.
+// The page's memo notes (its display:none list of "node-<id>" views, just before its style block)
+// are shown in a row below the graph, moving with it; a click on one asks the page to select it.
 // window.codeMaster: the memo notes CodeMasterStateService updates by id ("node-<id>").
 (function () {
     const ColumnWidth = 280, ColumnGap = 80, RowGap = 24, LineHeight = 18, BoxPadding = 40;
     let snapshot = null, executionMode = false, lens = "all-class-map", recent = new Set();
     let options = { showInheritanceEdges: true, showImportEdges: true, showMethodExpansion: false };
     let view = { x: 40, y: 40, s: 1 }, boxes = new Map(), host = null, plane = null, gridType = "dot", page = null;
-    let agents = [], agentView = { x: 0, y: 0 };
+    let agents = [], agentView = { x: 0, y: 0 }, parentOf = new Map(), children = new Map(), notes = null, notesTop = 0;
 
     function viewport() {
         const el = document.getElementById("code-master-viewport");
@@ -83,6 +89,21 @@
 
     function applyView() {
         if (plane) plane.style.transform = `translate(${view.x}px, ${view.y}px) scale(${view.s})`;
+        if (notes) notes.style.transform = `translate(${view.x}px, ${view.y + notesTop * view.s}px) scale(${view.s})`;
+    }
+
+    function notesLayer() {
+        let el = viewport();
+        while (el && el.tagName !== "STYLE") el = el.nextElementSibling;
+        if (el && el.previousElementSibling !== notes) {
+            notes = el.previousElementSibling;
+            notes.style.cssText = "position: fixed; left: 0; top: 0; display: flex; gap: 20px; align-items: flex-start; transform-origin: 0 0;";
+            notes.addEventListener("click", e => {
+                const hit = e.target.closest && e.target.closest("[data-node-id]");
+                if (hit && page) page.invokeMethodAsync("SelectCanvasNodeFromJs", hit.dataset.nodeId);
+            });
+        }
+        return notes;
     }
 
     function applyAgentView() {
@@ -150,12 +171,14 @@
     function render() {
         const el = viewport();
         if (!el) return;
+        if (notesLayer()) notes.style.display = executionMode ? "none" : "flex";
         if (executionMode) return renderAgents();
         el.style.display = executionMode ? "none" : "block";
         el.dataset.lens = lens;
         el.dataset.grid = gridType;
         el.replaceChildren();
         boxes.clear();
+        notesTop = 0;
         plane = document.createElement("div");
         plane.className = "code-graph-plane";
         const svg = document.createElementNS("http://www.w3.org/2000/svg", "svg");
@@ -166,21 +189,35 @@
         if (!snapshot) return;
 
         const all = field(snapshot, "nodes") || [];
-        const ids = new Set(all.map(n => field(n, "id")));
-        const children = new Map();
+        const byId = new Map(all.map(n => [field(n, "id"), n]));
+        parentOf = new Map();
+        children = new Map();
         const top = [];
         for (const n of all) {
             const parent = field(n, "parentId");
-            if (parent && ids.has(parent)) {
+            if (parent && byId.has(parent)) {
+                parentOf.set(field(n, "id"), parent);
                 if (!children.has(parent)) children.set(parent, []);
                 children.get(parent).push(n);
             } else {
                 top.push(n);
             }
         }
-        const order = [...(field(field(snapshot, "layoutHint"), "groups") || [])];
-        for (const n of top) if (!order.includes(field(n, "group") || "")) order.push(field(n, "group") || "");
-        const columns = order.map(g => top.filter(n => (field(n, "group") || "") === g)).filter(c => c.length);
+        const isFile = n => field(n, "kind") === "file", flow = lens === "annotated-code-flow";
+        let shown = top;
+        if (lens === "feature-map") {
+            shown = [...new Set(top.map(n => field(n, "group") || ""))].map(g => ({ id: "group:" + g, label: g || "(root)", group: g, kind: "feature" }));
+            for (const g of shown) children.set(g.id, top.filter(n => (field(n, "group") || "") === g.group));
+        } else if (flow) {
+            shown = all.filter(n => !isFile(n) && !children.has(field(n, "id")))
+                .sort((a, b) => String(field(a, "filePath") || "").localeCompare(String(field(b, "filePath") || "")) || (field(a, "line") || 0) - (field(b, "line") || 0));
+        } else {
+            shown = all.filter(n => !isFile(n) && (!parentOf.has(field(n, "id")) || isFile(byId.get(parentOf.get(field(n, "id"))))));
+        }
+        const columnOf = n => String(field(n, flow ? "filePath" : "group") || "");
+        const order = flow ? [] : [...(field(field(snapshot, "layoutHint"), "groups") || [])];
+        for (const n of shown) if (!order.includes(columnOf(n))) order.push(columnOf(n));
+        const columns = order.map(g => shown.filter(n => columnOf(n) === g)).filter(c => c.length);
 
         columns.forEach((column, ci) => {
             let y = 0;
@@ -195,8 +232,10 @@
                     }
                 };
                 if (options.showMethodExpansion) addKids(id, 0);
+                const parent = byId.get(parentOf.get(id));
+                const notes = flow ? [field(n, "signature"), field(n, "docComment"), `${field(n, "filePath") || ""}:${field(n, "line") || 0}`].filter(Boolean) : [];
                 const box = document.createElement("div");
-                box.className = "code-graph-node";
+                box.className = `code-graph-node graph-view-${lens}`;
                 box.dataset.nodeId = id;
                 box.dataset.kind = field(n, "kind") || "";
                 box.classList.toggle("recent", recent.has(id));
@@ -206,8 +245,14 @@
                 box.title = field(n, "filePath") || "";
                 const label = document.createElement("div");
                 label.className = "code-graph-label";
-                label.textContent = field(n, "label") || field(n, "symbolName") || id;
+                label.textContent = (flow && parent && !isFile(parent) ? (field(parent, "label") || "") + "." : "") + (field(n, "label") || field(n, "symbolName") || id);
                 box.appendChild(label);
+                for (const note of notes) {
+                    const line = document.createElement("div");
+                    line.className = "code-graph-member graph-lens-flow-note";
+                    line.textContent = note;
+                    box.appendChild(line);
+                }
                 for (const { kid, depth } of kids) {
                     const line = document.createElement("div");
                     line.className = "code-graph-member";
@@ -217,16 +262,18 @@
                     box.appendChild(line);
                 }
                 plane.appendChild(box);
-                const height = BoxPadding + kids.length * LineHeight;
+                const height = BoxPadding + (kids.length + notes.length) * LineHeight;
                 boxes.set(id, { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: n });
                 for (const { kid } of kids) boxes.set(field(kid, "id"), { box, x: ci * (ColumnWidth + ColumnGap), y, h: height, node: kid });
                 y += height + RowGap;
             }
+            notesTop = Math.max(notesTop, y + ColumnGap);
         });
+        applyView();
 
         for (const e of field(snapshot, "edges") || []) {
             if (!edgeShown(field(e, "type"))) continue;
-            const a = boxes.get(field(e, "from")), b = boxes.get(field(e, "to"));
+            const a = boxOf(field(e, "from")), b = boxOf(field(e, "to"));
             if (!a || !b || a.box === b.box) continue;
             const line = document.createElementNS("http://www.w3.org/2000/svg", "line");
             line.setAttribute("x1", a.x + ColumnWidth / 2);
@@ -236,6 +283,13 @@
             line.setAttribute("data-type", field(e, "type") || "");
             svg.appendChild(line);
         }
+    }
+
+    // The box showing a node: its own, else its nearest boxed ancestor's, else its first child's.
+    function boxOf(id) {
+        for (let at = id; at; at = parentOf.get(at)) if (boxes.has(at)) return boxes.get(at);
+        const kid = (children.get(id) || [])[0];
+        return kid ? boxOf(field(kid, "id")) : undefined;
     }
 
     function focus(entry) {
@@ -261,13 +315,13 @@
             else if (el) el.style.display = "block";
         },
         renderExecutionAgents(list) { agents = Array.isArray(list) ? list : []; if (executionMode) renderAgents(); },
-        setLensView(value) { lens = value || "all-class-map"; const el = viewport(); if (el) el.dataset.lens = lens; },
+        setLensView(value) { lens = value || "all-class-map"; if (!executionMode) render(); },
         applyGraphViewOptions(value) { options = { ...options, ...(value || {}) }; render(); },
         applyRecentlyChangedIds(ids) {
             recent = new Set(ids || []);
             boxes.forEach((b, id) => { if (b.box.dataset.nodeId === id) b.box.classList.toggle("recent", recent.has(id)); });
         },
-        focusGraphNode: id => focus(boxes.get(id)),
+        focusGraphNode: id => focus(boxOf(id)),
         focusEvidenceFile(path, startLine, endLine) {
             const wanted = String(path || "").replace(/\\/g, "/").toLowerCase();
             let best = null;
@@ -297,8 +351,11 @@
             if (field && document.activeElement !== field) field.value = content ?? "";
         },
         updateNodeSelection(oldId, newId) {
-            if (oldId) document.getElementById("node-" + oldId)?.classList.remove("selected");
-            if (newId) document.getElementById("node-" + newId)?.classList.add("selected");
+            // A new note's view is rendered after this call, so the marks wait for it.
+            setTimeout(() => {
+                for (const [id, on] of [[oldId, false], [newId, true]])
+                    if (id) document.querySelectorAll(`#node-${id}, #node-${id} .map-node-bubble`).forEach(el => el.classList.toggle("selected", on));
+            });
         }
     };
 })();
