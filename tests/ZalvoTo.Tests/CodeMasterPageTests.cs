@@ -160,9 +160,6 @@ public class CodeMasterPageTests
 
                 var cut = ctx.Render<CodeMaster>();
                 cut.WaitForAssertion(() => Assert.Contains("Total: 1", cut.FindAll(".code-note-panel")[0].TextContent), TimeSpan.FromSeconds(10));
-                // The restore does not save back what it read (the fleet's save waits 1.5 s).
-                await Task.Delay(2500);
-                Assert.False(File.Exists(Path.Combine(folder, "missionops.db")));
                 navigation.NavigateTo("/agent");
                 cut.WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations["codeAgent.renderExecutionAgents"],
                     call => System.Text.Json.JsonSerializer.Serialize(call.Arguments[0]).Contains(stored.Id.ToString("D"))), TimeSpan.FromSeconds(10));

@@ -343,8 +343,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
             runtime.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }
 
-        // Subscribers are told, but the state just read is not saved back.
-        OnChanged?.Invoke();
+        NotifyChanged();
     }
 
     public async ValueTask DisposeAsync()
