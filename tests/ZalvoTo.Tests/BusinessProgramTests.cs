@@ -21,13 +21,7 @@ public class BusinessProgramTests
             var task = Assert.Single(map.ReadCanvasPreparedWork()).Id;
             Assert.Null(map.GetTaskBusinessProgram(task));
 
-            await using var ctx = new BunitContext();
-            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-            ctx.JSInterop.SetupModule(_ => true);
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
-            ctx.Services.AddSingleton<IConfiguration>(config);
-            WebAppServices.Add(ctx.Services, config, "http://localhost/");
-            ctx.Services.AddSingleton(map);
+            await using var ctx = Pages(map);
             var space = ctx.Render<CanvasProductionSpace>(p => p.Add(s => s.RootId, task));
 
             // Opening the Program creates it from the Task; its first edit is saved on the Task.
@@ -61,13 +55,42 @@ public class BusinessProgramTests
             var firstResult = map.GetCanvasTaskPanelSnapshot(occurrences.Single(o => o.BlockId == blocks[0]).TaskRootId)!.Result;
             Assert.Contains(JsonSerializer.Serialize(firstResult, ProductionSpacePolicy.Json), Request(blocks[1]));
 
+            // Run Program again and "Stop program work" while the first block's Task runs: the footer counts
+            // that Task, which stops, and the run starts no further work.
+            var stopping = space.Find("[data-program-run-all]").ClickAsync(new());
+            space.WaitForAssertion(() => Assert.Contains("1 task(s) running", space.Find(".ps-progress-summary").TextContent), TimeSpan.FromSeconds(30));
+            var stopped = map.GetTaskBusinessProgramRuns(task)[0].Id;
+            var working = map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == stopped).TaskRootId;
+            (Guid Node, string Key, string? Value)[] saved = [.. new[] { (task, "TaskBusinessProgramRuntimeV1"), (working, "AutomationRunState"), (working, "AutomationLastRunStatus") }
+                .Select(item => (item.Item1, item.Item2, map.GetNodeClone(item.Item1)!.Metadata.GetValueOrDefault(item.Item2)))];
+            await space.FindAll("button").Single(b => b.TextContent == "Stop program work").ClickAsync(new());
+            await stopping.WaitAsync(deadline.Token);
+            Assert.Equal("cancelled", Assert.Single(map.GetTaskBusinessProgramRuntime(task).Occurrences, o => o.ProgramRunId == stopped).Status);
+
+            // The board as it was saved while that work ran (what a reload reads): opening its Program parks the
+            // work, which has no live owner, for recovery, and retrying it completes the run.
+            foreach (var (node, key, value) in saved) map.UpdateNodeMetadata(node, key, value);
+            await Click("[data-business-program-toggle]");
+            await Click("[data-business-program-toggle]");
+            space.WaitForAssertion(() => Assert.Contains("Stop this Program Run", space.Markup), TimeSpan.FromSeconds(10));
+            await Click("[data-run-recovery='retry-work']");
+            Assert.Equal("completed", map.GetTaskBusinessProgramRuns(task)[0].Status);
+
             // A Repeat holding one work, and a manual Decision whose choices lead to two works.
             Guid Added() => map.GetTaskBusinessProgram(task)!.Blocks[^1].Id;
             Task Click(string selector) => space.Find(selector).ClickAsync(new()).WaitAsync(deadline.Token);
             await Click("[data-program-add='repeat']");
             var repeat = Added();
+            // Run with the Repeat still empty: the run ends failed with the Repeat's message.
+            await Click("[data-program-run-all]");
+            Assert.Equal("failed", map.GetTaskBusinessProgramRuns(task)[0].Status);
+            Assert.Contains("Program Run Repeat requires one or more child blocks.", space.Markup);
             await Click($"[data-program-add-child='{repeat}']");
             var inside = Added();
+            // "+ AI decision inside repeat" adds an AI-mode decision, which the run executes.
+            await Click($"[data-program-add-decision-child='{repeat}']");
+            var judged = Added();
+            Assert.Equal("ai", map.GetTaskBusinessProgram(task)!.Blocks[^1].Decision!.Mode);
             await Click("[data-program-add='decision']");
             var decision = Added();
             foreach (var choice in new[] { "continue", "stop" })
@@ -84,11 +107,36 @@ public class BusinessProgramTests
             await Click("[data-program-run-all]");
             await Click("[data-run-choice='continue']");
             await Click("[data-run-repeat='stop']");
-            var second = map.GetTaskBusinessProgramRuntime(task).Runs.Single(r => r.Id != run.Id);
+            var second = map.GetTaskBusinessProgramRuns(task)[0];
             string Status(Guid block) => second.Blocks.Single(b => b.BlockId == block).Status;
             Assert.Equal(["completed", "completed", "completed", "skipped"], new[] { repeat, decision, chosen, other }.Select(Status));
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Runs.Single(r => r.Id == second.Id).Status);
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == inside).Status);
+            Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == judged).Status);
+        });
+    }
+
+    [Fact]
+    public async Task A_Timer_wait_is_observed_at_its_due_time_with_the_page_open()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            await map.SubmitCanvasTaskFlowAsync("Write a welcome flyer for a neighbourhood flower shop with opening hours Tue-Sun 9-18", [], deadline.Token);
+            var task = Assert.Single(map.ReadCanvasPreparedWork()).Id;
+            await using var ctx = Pages(map);
+            var space = ctx.Render<CanvasProductionSpace>(p => p.Add(s => s.RootId, task));
+            Task Click(string selector) => space.Find(selector).ClickAsync(new()).WaitAsync(deadline.Token);
+            await Click("[data-business-program-toggle]");
+            space.WaitForAssertion(() => Assert.NotEmpty(space.FindAll("[data-program-add='event-wait']")), TimeSpan.FromSeconds(10));
+
+            // An Event wait on a Timer due three seconds ahead (the input takes local time), then Run Program.
+            await Click("[data-program-add='event-wait']");
+            var wait = map.GetTaskBusinessProgram(task)!.Blocks[^1].Id;
+            await space.Find($"[data-program-event-source='{wait}']").ChangeAsync(new() { Value = "timer" });
+            await space.Find($"[data-program-timer-due='{wait}']").ChangeAsync(new() { Value = DateTime.Now.AddSeconds(3).ToString("yyyy-MM-ddTHH:mm:ss") });
+            await Click("[data-program-run-all]");
+            // The timer is observed at its due time, and the run goes on to completed.
+            while (map.GetTaskBusinessProgramRuns(task)[0].Status != "completed") await Task.Delay(50, deadline.Token);
         });
     }
 
@@ -138,6 +186,19 @@ public class BusinessProgramTests
             // The next cycle can be reviewed, reusing the first work's cycle result.
             Assert.Contains(map.PrepareCanvasBusinessOperation(flow.ProposalId, "Add a Sunday brunch menu", [edge.ToId], 32).Items, item => item.Reused);
         }, SecondWorkAfterFirst);
+    }
+
+    /// <summary>The pages' services, with this canvas state service.</summary>
+    private static BunitContext Pages(MindMapStateService map)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.JSInterop.SetupModule(_ => true);
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
+        ctx.Services.AddSingleton<IConfiguration>(config);
+        WebAppServices.Add(ctx.Services, config, "http://localhost/");
+        ctx.Services.AddSingleton(map);
+        return ctx;
     }
 
     /// <summary>The stand-in planner makes all work independent; as a planner may, this makes the second of two work items need the first.</summary>

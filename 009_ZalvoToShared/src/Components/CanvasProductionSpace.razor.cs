@@ -1162,7 +1162,7 @@ namespace ZalvoTo.Shared.Components
             {
                 if (MapStateService.GetTaskBusinessProgram(RootId) == null)
                     await MapStateService.EnsureTaskBusinessProgramAsync(RootId, _lifetime.Token);
-                await MapStateService.ReconcileTaskBusinessProgramRunsAsync(RootId, _lifetime.Token);
+                await MapStateService.RefreshTaskBusinessProgramRunsAsync(RootId, _lifetime.Token);
             }
             _program = opening;
             Refresh();

@@ -1416,7 +1416,14 @@ public class TaskBusinessProgramPanel : ComponentBase
     private Task AddEventWait() => AddAsync("event-wait");
     private Task AddOwnerDecision() => AddAsync("human-review");
     private Task AddWorkInside(Guid parentId) => AddAsync("work", parentId);
-    private Task AddDecisionInside(Guid parentId) => AddAsync("decision", parentId);
+    /// <summary>A Repeat runs AI-mode decisions only, so the added decision is set to AI mode.</summary>
+    private Task AddDecisionInside(Guid parentId) => _program is null ? Task.CompletedTask : Run(async () =>
+    {
+        var added = await MapStateService.AddTaskBusinessProgramBlockAsync(RootId, _program.Revision, "decision", null, parentId);
+        var decision = added.Blocks[^1];
+        decision.Decision.Mode = "ai";
+        return await MapStateService.UpdateTaskBusinessProgramBlockAsync(RootId, added.Revision, decision);
+    });
 
     /// <summary>
     /// The block object has already been changed in place by the caller. If the save fails, Run

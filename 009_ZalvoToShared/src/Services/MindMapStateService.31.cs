@@ -109,7 +109,7 @@ public partial class MindMapStateService : IMindMapService
                 if (!_taskBusinessProgramTimerWakes.TryGetValue(programRootId, out var current) || !ReferenceEquals(current, wake)) return;
                 _taskBusinessProgramTimerWakes.Remove(programRootId);
             }
-            await ReconcileTaskBusinessProgramRunsAsync(programRootId, wake.Cancellation.Token);
+            await RefreshTaskBusinessProgramRunsAsync(programRootId, wake.Cancellation.Token);
         }
         catch (OperationCanceledException) when (wake.Cancellation.IsCancellationRequested) { }
         catch (Exception ex) { try { await LogToConsole($"[BusinessProgramTimer] Wake failed for {programRootId:D}: {ex.Message}"); } catch { } }

@@ -86,7 +86,19 @@ public partial class MindMapStateService : IMindMapService
                             }, ct);
                             break;
                         case "repeat":
-                            await RunProgramRunRepeatCyclesAsync(programRootId, program, frozen, runId, block, run.Input, ct);
+                            try { await RunProgramRunRepeatCyclesAsync(programRootId, program, frozen, runId, block, run.Input, ct); }
+                            catch (Exception ex) when (ex is not OperationCanceledException)
+                            {
+                                // A Repeat that cannot run fails with its message, and so does its run; the
+                                // message still reaches the caller.
+                                await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, state =>
+                                {
+                                    state.Status = MediaGenerationStatusFailed;
+                                    state.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 4000);
+                                }, CancellationToken.None);
+                                await SetProgramRunStatusAsync(programRootId, runId, MediaGenerationStatusFailed, ex.Message, CancellationToken.None, finish: true);
+                                throw;
+                            }
                             break;
                         default:
                             await UpdateProgramRunBlockAsync(programRootId, runId, block.Id, state =>

@@ -430,6 +430,7 @@ public partial class MindMapStateService : IMindMapService
         await EnsureSettingsLoadedAsync();
         await PersistLastActiveBoardAsync(boardId);
         RaiseBoardLoaded(loaded);
+        RefreshTaskBusinessProgramTimerWakesForCurrentBoard();
         NotifyStateChanged();
     }
 

@@ -417,6 +417,9 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
                 return current;
             }, ct);
             await FlushTaskBusinessProgramAsync(programRootId, ct);
+            // While it runs, the Task is recorded under its Program's root, where the Program's
+            // stop and running count find it.
+            lock (_lock) _canvasTaskRunSerializationOwner[occurrenceRootId] = programRootId;
             var launch = await RunOwnedCanvasTaskAsync(occurrenceRootId, ct, async cancellationToken =>
             {
                 // A Canvas business assignment runs with the sources of its reviewed seed.
@@ -491,6 +494,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         }
         finally
         {
+            lock (_lock) _canvasTaskRunSerializationOwner.Remove(occurrenceRootId);
             // Settlement uses CancellationToken.None so the budget reservation is released even on
             // cancellation or failure.
             if (requestReservation > 0)
