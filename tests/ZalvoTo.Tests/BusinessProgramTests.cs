@@ -60,12 +60,15 @@ public class BusinessProgramTests
             var stopping = space.Find("[data-program-run-all]").ClickAsync(new());
             space.WaitForAssertion(() => Assert.Contains("1 task(s) running", space.Find(".ps-progress-summary").TextContent), TimeSpan.FromSeconds(30));
             var stopped = map.GetTaskBusinessProgramRuns(task)[0].Id;
-            var working = map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == stopped).TaskRootId;
+            TaskBusinessProgramOccurrence[] Started() => [.. map.GetTaskBusinessProgramRuntime(task).Occurrences.Where(o => o.ProgramRunId == stopped)];
+            var working = Started().Single(o => map.IsCanvasTaskBusy(o.TaskRootId)).TaskRootId;
             (Guid Node, string Key, string? Value)[] saved = [.. new[] { (task, "TaskBusinessProgramRuntimeV1"), (working, "AutomationRunState"), (working, "AutomationLastRunStatus") }
                 .Select(item => (item.Item1, item.Item2, map.GetNodeClone(item.Item1)!.Metadata.GetValueOrDefault(item.Item2)))];
+            var before = Started().Length;
             await space.FindAll("button").Single(b => b.TextContent == "Stop program work").ClickAsync(new());
             await stopping.WaitAsync(deadline.Token);
-            Assert.Equal("cancelled", Assert.Single(map.GetTaskBusinessProgramRuntime(task).Occurrences, o => o.ProgramRunId == stopped).Status);
+            Assert.Equal("cancelled", Started().Single(o => o.TaskRootId == working).Status);
+            Assert.Equal(before, Started().Length);
 
             // The board as it was saved while that work ran (what a reload reads): opening its Program parks the
             // work, which has no live owner, for recovery, and retrying it completes the run.
