@@ -70,9 +70,9 @@ public partial class MindMapStateService : IMindMapService
     }
 
     /// <summary>
-    /// Places the new response node beside its context: to the right of the last context node.
-    /// Without context it stays where it was created. With an explicit selection the response
-    /// joins it as the selected node.
+    /// Places the new response node beside its context: to the right of the last context node,
+    /// or below it when the placement direction is vertical. Without context it stays where it was
+    /// created. With an explicit selection the response joins it as the selected node.
     /// </summary>
     private Task PromotePromptResponseIntoSelectionAsync(Guid nodeId, IReadOnlyList<Guid> contextNodeIds, bool explicitSelection)
     {
@@ -81,8 +81,9 @@ public partial class MindMapStateService : IMindMapService
         {
             var anchor = contextNodeIds.Count > 0 ? GetNodeLocked(contextNodeIds[^1]) : null;
             if (anchor is null || GetNodeLocked(nodeId) is null) return Task.CompletedTask;
-            x = anchor.PositionX + anchor.Width + 40;
-            y = anchor.PositionY;
+            var vertical = CurrentGeneralSettings.CursorDirection == "vertical";
+            x = vertical ? anchor.PositionX : anchor.PositionX + anchor.Width + 40;
+            y = vertical ? anchor.PositionY - anchor.Height - 40 : anchor.PositionY;
         }
         UpdateNodePosition(nodeId, x, y);
         if (explicitSelection) SelectNode(nodeId);
