@@ -1,3 +1,4 @@
+using Microsoft.JSInterop;
 using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Services.UndoRedo.Commands;
@@ -129,8 +130,9 @@ public partial class MindMapStateService : IMindMapService
     }
 
     /// <summary>
-    /// Selects the node (null or a missing node clears the selection). clearAiPreview also stops a
-    /// chat reply still painting into the node that loses the selection.
+    /// Selects the node (null or a missing node clears the selection); centerOnNode also centres the
+    /// view on it. clearAiPreview also stops a chat reply still painting into the node that loses
+    /// the selection.
     /// </summary>
     public void SelectNode(Guid? nodeId, bool centerOnNode = false, bool clearAiPreview = false)
     {
@@ -149,6 +151,8 @@ public partial class MindMapStateService : IMindMapService
         if (nodeId is Guid n && n != previous) changed.Add(n);
         if (centerOnNode && changed.Count > 0)
             OnNodeStatesImmediateSyncRequested?.Invoke(changed);
+        if (centerOnNode && nodeId is Guid target)
+            _ = _jsRuntime.InvokeVoidAsync("mindMap.canvas.focus", new List<string> { target.ToString() });
         NotifyStateChanged(false, centerOnNode ? null : changed);
     }
 
