@@ -53,8 +53,10 @@ async function listFiles(handle, metadata) {
     const walk = async (dir, prefix) => {
         for await (const [name, entry] of dir.entries()) {
             if (files.length >= MaxFiles) return;
+            // An excluded name (folder or file) or path below the folder is skipped with all it holds.
+            if (exclude.has(name.toLowerCase()) || exclude.has((prefix + name).toLowerCase())) continue;
             if (entry.kind === "directory") {
-                if (!exclude.has(name.toLowerCase())) await walk(entry, prefix + name + "/");
+                await walk(entry, prefix + name + "/");
             } else if (include.length === 0 || include.some(ext => name.toLowerCase().endsWith(ext))) {
                 files.push(prefix + name);
             }
