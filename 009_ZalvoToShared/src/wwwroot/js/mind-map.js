@@ -14,6 +14,15 @@
     let activeBoardId = null, authToken = "", ready = false, inputBound = false;
     let drag = null, capture = null, generation = 1;
     let settings = { gridSnap: false, gridType: "dot", swapWheelZoomControls: false };
+    // The debug popup's render switches (PromptDebugPopup), kept as set. Of the paths they name,
+    // this DOM renderer has the MapNode views (DOM overlay), the company and selection bars (menu
+    // and multi-select overlay UI) and the node boxes (node frame debug).
+    const renderFlags = { enableFramePerfProbe: false, enableDomOverlay: true, enableMenuOverlayUi: true,
+        enableMultiSelectOverlayUi: true, enableNodeFrameDebug: false };
+    const flagOn = key => renderFlags[key] !== false;
+    // Frame readings: recent frame gaps, this frame's canvas work by section, the probe's last and
+    // peak frame profiles; the loop runs while the probe, a capture or the popup's polling wants them.
+    const perf = { gaps: [], last: 0, work: {}, profile: null, peak: null, pollUntil: 0, running: false, wheelAt: 0 };
     const GridSize = 20;
     const textTimers = new Map();
 
@@ -87,7 +96,7 @@
     function showCompanyBar() {
         if (!plane) return;
         const layer = window.mindMap.canvas.layer("company");
-        const id = selected.size === 1 ? [...selected][0] : null;
+        const id = selected.size === 1 && flagOn("enableMenuOverlayUi") ? [...selected][0] : null;
         const node = id && nodes.get(id);
         const view = node && node.data.contentType === "note" && viewOf(id)?.querySelector(".map-node-note[data-node-id]");
         if (!view) { layer.replaceChildren(); layer.dataset.key = ""; return; }
@@ -152,7 +161,7 @@
             });
         }
         if (selectionBar.parentElement !== viewport.parentElement) viewport.parentElement.appendChild(selectionBar);
-        selectionBar.hidden = ids.length < 2;
+        selectionBar.hidden = ids.length < 2 || !flagOn("enableMultiSelectOverlayUi");
         selectionBar.querySelector("span").textContent = `${ids.length} selected`;
         selectionBar.querySelector('[data-action="stack"]').hidden = ids.filter(id => nodes.get(id).data.contentType === "image").length < 2;
     }
@@ -207,6 +216,7 @@
         el.dataset.contentType = data.contentType;
         el.classList.toggle("mm-loading", data.isLoading);
         el.classList.toggle("selected", selected.has(data.id));
+        el.style.outline = renderFlags.enableNodeFrameDebug ? "1px dashed #e11d48" : "";
         const title = el.querySelector(".mm-node-title");
         title.textContent = data.prompt || "";
         const body = el.querySelector(".mm-node-body");
@@ -415,6 +425,7 @@
             applyCamera();
             return;
         }
+        perf.wheelAt = performance.now();
         const [wx, wy] = screenToWorld(e.clientX, e.clientY);
         camera.z = Math.min(MaxZ, Math.max(MinZ, camera.z * Math.exp(e.deltaY * 0.0015)));
         const [nx, ny] = screenToWorld(e.clientX, e.clientY);
@@ -708,9 +719,103 @@
         return false;
     }
 
+    // The canvas work of each frame is timed by section while the probe or a capture runs.
+    function timed(section, fn) {
+        return function (...args) {
+            if (!renderFlags.enableFramePerfProbe && !(capture && !capture.done)) return fn.apply(this, args);
+            const t = performance.now();
+            try { return fn.apply(this, args); }
+            finally { perf.work[section] = (perf.work[section] || 0) + performance.now() - t; }
+        };
+    }
+    applyCamera = timed("camera", applyCamera);
+    renderBody = timed("state", renderBody);
+    placeViews = timed("textOverlaySync", placeViews);
+
+    function visibleNodeCount() {
+        if (!viewport) return 0;
+        const r = viewport.getBoundingClientRect();
+        const [left, top] = screenToWorld(r.left, r.top), [right, bottom] = screenToWorld(r.right, r.bottom);
+        let count = 0;
+        for (const { data } of nodes.values())
+            if (data.x < right && data.x + data.width > left && data.y > bottom && data.y - data.height < top) count++;
+        return count;
+    }
+
+    function perfTick(now) {
+        const gap = perf.last ? now - perf.last : null;
+        perf.last = now;
+        const sections = perf.work;
+        perf.work = {};
+        const duration = Object.values(sections).reduce((a, b) => a + b, 0);
+        if (gap !== null) {
+            perf.gaps.push(gap);
+            if (perf.gaps.length > 120) perf.gaps.shift();
+            if (capture && !capture.done) {
+                capture.frames.push(gap);
+                capture.work.push(duration);
+                if (capture.frames.reduce((a, b) => a + b, 0) >= capture.duration) capture.done = true;
+            }
+        }
+        if (renderFlags.enableFramePerfProbe) {
+            const moving = { isPanning: drag?.kind === "pan", isZooming: now - perf.wheelAt < 200 };
+            perf.profile = { durationMs: duration, update: duration > 0, cameraZ: camera.z, ...moving,
+                isCameraMoving: moving.isPanning || moving.isZooming, visibleNodes: visibleNodeCount(), sections };
+            const peak = perf.peak || (perf.peak = { durationMs: 0, cameraZ: camera.z, sections: {} });
+            peak.durationMs = Math.max(peak.durationMs, duration);
+            for (const [key, ms] of Object.entries(sections)) peak.sections[key] = Math.max(peak.sections[key] || 0, ms);
+        }
+        if (renderFlags.enableFramePerfProbe || (capture && !capture.done) || now < perf.pollUntil) requestAnimationFrame(perfTick);
+        else { perf.running = false; perf.last = 0; }
+    }
+
+    function ensurePerfLoop() {
+        if (perf.running) return;
+        perf.running = true;
+        requestAnimationFrame(perfTick);
+    }
+
+    function applyRenderFlags() {
+        if (upper) upper.style.visibility = flagOn("enableDomOverlay") ? "" : "hidden";
+        for (const node of nodes.values()) renderBody(node);
+        placeViews();
+        if (renderFlags.enableFramePerfProbe) ensurePerfLoop();
+    }
+
+    // The selected node's box (the source) against the MapNode view laid over it (the overlay).
+    function overlaySnapshot() {
+        const id = [...selected].pop() || "";
+        const node = id && nodes.get(id);
+        if (!node) return { available: false, reason: "No node is selected.", selectedNodeId: id };
+        const source = node.el.querySelector(".mm-node-body"), view = viewOf(id);
+        const overlay = view && (view.querySelector(`[data-node-id="${CSS.escape(id)}"]`) || view);
+        const field = view && view.querySelector("textarea");
+        const sourceText = source ? source.textContent : "", overlayText = field ? field.value : overlay ? overlay.textContent : "";
+        const sourceHtml = source ? source.innerHTML : "", overlayHtml = overlay ? overlay.innerHTML : "";
+        const cut = text => text.slice(0, 200);
+        return {
+            available: true, reason: "", selectedNodeId: id, nodeId: id, contentType: node.data.contentType,
+            sourceExists: !!source, overlayExists: !!overlay, sourceSuspended: node.el.classList.contains("mm-has-view"),
+            overlaySuppressed: !flagOn("enableDomOverlay"),
+            htmlMatches: !!overlay && sourceHtml === overlayHtml, textMatches: !!overlay && sourceText.trim() === overlayText.trim(),
+            sourceHtmlLength: sourceHtml.length, overlayHtmlLength: overlayHtml.length,
+            sourceTextLength: sourceText.length, overlayTextLength: overlayText.length,
+            sourceChildCount: source ? source.childElementCount : 0, overlayChildCount: overlay ? overlay.childElementCount : 0,
+            sourceScrollHeight: source ? source.scrollHeight : 0, overlayScrollHeight: field ? field.scrollHeight : overlay ? overlay.scrollHeight : 0,
+            sourceClientHeight: source ? source.clientHeight : 0, overlayClientHeight: field ? field.clientHeight : overlay ? overlay.clientHeight : 0,
+            overlayCardKey: view ? id : "", overlayCardKind: overlay ? overlay.className : "", overlayContentKey: field ? field.id : "",
+            overlaySourceEpoch: String(generation), sourceRootClass: node.el.className, overlayRootClass: view ? view.className : "",
+            sourceResponseClass: source ? source.className : "", overlayResponseClass: field ? field.className : "",
+            sourceHtmlSnippet: cut(sourceHtml), overlayHtmlSnippet: cut(overlayHtml),
+            sourceTextSnippet: cut(sourceText), overlayTextSnippet: cut(overlayText)
+        };
+    }
+
+    const p95 = list => [...list].sort((a, b) => a - b)[Math.min(list.length - 1, Math.floor(list.length * 0.95))];
+
     function frameReport(status, reason) {
-        const frames = capture ? capture.frames : [];
-        const avg = frames.length ? frames.reduce((a, b) => a + b, 0) / frames.length : 0;
+        const frames = capture ? capture.frames : [], work = capture ? capture.work : [];
+        const sampled = frames.reduce((a, b) => a + b, 0);
         return {
             schemaVersion: 1, status, reason: reason || "",
             metadata: {
@@ -718,12 +823,16 @@
                 theme: document.documentElement.dataset.theme || "light", runtime: "dom", userAgent: navigator.userAgent,
                 viewportWidth: viewport ? viewport.clientWidth : 0, viewportHeight: viewport ? viewport.clientHeight : 0,
                 devicePixelRatio: window.devicePixelRatio, renderPixelRatio: window.devicePixelRatio, cameraZ: camera.z,
-                gpu: "", renderFlags: {}
+                gpu: "", renderFlags: { ...renderFlags }
             },
             requestedDurationMs: capture ? capture.duration : 0, settleMs: 0, unobservedTailMs: 0,
             cameraZMin: camera.z, cameraZMax: camera.z,
             renderPixelRatioMin: window.devicePixelRatio, renderPixelRatioMax: window.devicePixelRatio,
-            rows: frames.length ? [{ mode: "dom", frames: frames.length, averageFrameMs: avg, maxFrameMs: Math.max(...frames) }] : []
+            rows: frames.length ? [{
+                mode: "all", frames: frames.length, sampledMs: sampled, fps: frames.length * 1000 / sampled,
+                gapP95Ms: p95(frames), gapMaxMs: Math.max(...frames),
+                workMeanMs: work.reduce((a, b) => a + b, 0) / work.length, workP95Ms: p95(work), workMaxMs: Math.max(...work)
+            }] : []
         };
     }
 
@@ -834,19 +943,39 @@
         // One DOM renderer: both modes select the node; the CSS3D switch also puts the caret in its text.
         switchToWebGL: id => { if (id && nodes.has(String(id))) select([String(id)], false); },
         switchToCss3D: id => window.mindMap.editNode(id),
+        // A 10-second capture of the frames; the probe's own timing would weigh on it, so it
+        // starts only while the probe is off.
         startFrameCapture: () => {
-            capture = { frames: [], duration: 5000, last: performance.now(), done: false };
-            const started = capture;
-            const tick = now => {
-                if (capture !== started || started.done) return;
-                started.frames.push(now - started.last);
-                started.last = now;
-                if (started.frames.reduce((a, b) => a + b, 0) >= started.duration) started.done = true;
-                else requestAnimationFrame(tick);
-            };
-            requestAnimationFrame(tick);
+            if (renderFlags.enableFramePerfProbe) return frameReport("interrupted", "profiler-enabled");
+            capture = { frames: [], work: [], duration: 10000, done: false };
+            ensurePerfLoop();
             return frameReport("running");
         },
+        getRenderDebugFlags: () => ({ ...renderFlags }),
+        setRenderDebugFlags: flags => {
+            for (const [key, value] of Object.entries(flags || {})) renderFlags[key] = !!value;
+            applyRenderFlags();
+        },
+        resetFramePerfPeaks: () => { perf.peak = null; },
+        getRenderDebugMetrics: () => {
+            perf.pollUntil = performance.now() + 2000;
+            ensurePerfLoop();
+            const gaps = perf.gaps, avg = gaps.length ? gaps.reduce((a, b) => a + b, 0) / gaps.length : 0;
+            const views = upper ? [...upper.children].filter(w => w.style.display !== "none") : [];
+            const viewId = w => w.querySelector("[data-node-id]")?.getAttribute("data-node-id");
+            return {
+                fps: avg ? 1000 / avg : 0, avgFrameMs: avg, lastFrameDeltaMs: gaps.length ? gaps[gaps.length - 1] : 0,
+                lastFrameDurationMs: perf.profile ? perf.profile.durationMs : 0, updatedAt: Date.now(),
+                visibleNodes: visibleNodeCount(), currentLodBand: "dom", isPanning: drag?.kind === "pan",
+                isZooming: performance.now() - perf.wheelAt < 200, isInLodMode: false,
+                lastFramePerfProfile: perf.profile, lastFramePerfPeakProfile: perf.peak,
+                overlayCardCount: upper ? upper.children.length : 0, overlayVisibleCardCount: views.length,
+                overlaySelectionVisibleCardCount: views.filter(w => selected.has(viewId(w))).length,
+                overlayEditingVisibleCardCount: views.filter(w => w.contains(document.activeElement)).length,
+                overlaySuppressed: !flagOn("enableDomOverlay")
+            };
+        },
+        getOverlayDebugSnapshot: overlaySnapshot,
         // For the canvas modules (overlays, layout sync): board, render generation, world layers,
         // node frames and camera focus.
         canvas: {
