@@ -124,6 +124,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             _templateStudioTestInputValues[input.Key] = CanvasTemplateVariableResolver.GetDefaultInputValue(input);
         }
 
+        // The test launcher opens like a launcher: its form, then Create makes the test board.
+        OpenCanvasLauncher(new CanvasLauncherButton(_templateStudioTestLauncher, _templateStudioTestLauncher.Label, _templateStudioTestLauncher.Description, "fa-solid fa-flask"));
         await InvokeAsync(StateHasChanged);
     }
 

@@ -237,8 +237,13 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         ProductProfileService.FilterLaunchers(CanvasTemplateCatalog.GetLaunchers())
             .Select(l => new CanvasLauncherButton(l, l.Label, l.Description, "fa-solid fa-plus"));
 
+    /// <summary>The open launcher's template: Template Studio's compiled one for its test launcher.</summary>
+    private CanvasTemplateManifest? ActiveCanvasLauncherTemplate =>
+        _activeCanvasLauncher is not null && _activeCanvasLauncher == _templateStudioTestLauncher ? _templateStudioCompiledTemplate
+        : CanvasTemplateCatalog.GetTemplateManifest(_activeCanvasLauncher, _selectedCanvasLauncherOptionId);
+
     private IReadOnlyList<CanvasTemplateInputManifest> CanvasLauncherInputs =>
-        CanvasTemplateCatalog.GetTemplateManifest(_activeCanvasLauncher, _selectedCanvasLauncherOptionId)?.Inputs
+        ActiveCanvasLauncherTemplate?.Inputs
         ?? (IReadOnlyList<CanvasTemplateInputManifest>)Array.Empty<CanvasTemplateInputManifest>();
 
     private void OpenCanvasLauncher(CanvasLauncherButton button)
@@ -267,7 +272,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     {
         if (_activeCanvasLauncher is not { } launcher || _isCanvasLauncherCreating)
             return;
-        var (title, nodes, validation) = CanvasTemplateInstantiation.Instantiate(launcher, _selectedCanvasLauncherOptionId, _canvasLauncherInputValues);
+        var (title, nodes, validation) = CanvasTemplateInstantiation.Instantiate(launcher, _selectedCanvasLauncherOptionId, _canvasLauncherInputValues, template: ActiveCanvasLauncherTemplate);
         if (!validation.IsValid)
         {
             _canvasLauncherValidationMessage = string.Join(" ", validation.Issues.Select(i => i.Message));

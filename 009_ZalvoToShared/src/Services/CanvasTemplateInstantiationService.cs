@@ -26,17 +26,19 @@ public sealed class CanvasTemplateInstantiationService
 
     /// <summary>
     /// Nodes are placed relative to the origin. A launcher with no template gives no nodes and a
-    /// validation issue; a required input left empty is reported, not filled in.
+    /// validation issue; a required input left empty is reported, not filled in. A given template
+    /// (Template Studio's test) stands for the catalog's.
     /// </summary>
     public (string BoardTitle, List<NodeModel> Nodes, CanvasTemplateValidationResult Validation) Instantiate(
         CanvasLauncherManifest launcher,
         string? optionId,
         IReadOnlyDictionary<string, string>? inputValues,
         double originX = 0,
-        double originY = 0)
+        double originY = 0,
+        CanvasTemplateManifest? template = null)
     {
         var option = _catalog.GetLauncherOption(launcher, optionId);
-        var template = _catalog.GetTemplateManifest(launcher, optionId);
+        template ??= _catalog.GetTemplateManifest(launcher, optionId);
         if (template == null)
         {
             var missing = new CanvasTemplateValidationResult();
