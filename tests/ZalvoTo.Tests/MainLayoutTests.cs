@@ -81,6 +81,24 @@ public class MainLayoutTests
     }
 
     [Fact]
+    public async Task Reset_all_data_leaves_no_tab_of_a_deleted_board()
+    {
+        var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false");
+        await using var _ = ctx;
+        var state = ctx.Services.GetRequiredService<ZalvoTo.Shared.Services.MindMapStateService>();
+        await ctx.Services.GetRequiredService<ZalvoTo.Web.Services.LocalDatabaseService>().InitializeAsync();
+        var first = (await layout.InvokeAsync(() => state.CreateEmptyBoardAsync("First"))).Id;
+        var second = (await layout.InvokeAsync(() => state.CreateEmptyBoardAsync("Second"))).Id;
+
+        await layout.Find(".profile-button").ClickAsync(new());
+        await layout.FindAll(".profile-menu button").Single(b => b.TextContent.Trim() == "Reset all data").ClickAsync(new());
+        await layout.FindAll(".confirm-dialog button").Single(b => b.TextContent.Trim() == "Reset all data").ClickAsync(new()).WaitAsync(TimeSpan.FromSeconds(10));
+
+        layout.WaitForAssertion(() => Assert.DoesNotContain(state.OpenTabs, t => t.BoardId == first || t.BoardId == second), TimeSpan.FromSeconds(10));
+        Assert.Equal(state.CurrentBoardId, Assert.Single(state.OpenTabs).BoardId);
+    }
+
+    [Fact]
     public async Task The_debug_popups_developer_dock_opens_code_in_the_app()
     {
         var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false");

@@ -359,7 +359,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             isResetAllDataConfirmOpen = false;
     }
 
-    /// <summary>Deletes every project of the current storage, then starts the canvas afresh.</summary>
+    /// <summary>Deletes every project of the current storage, then starts the canvas afresh with only its own tab.</summary>
     private async Task ConfirmResetAllDataAsync()
     {
         if (isResetAllDataInProgress)
@@ -374,6 +374,9 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             _mindCanvasBootstrapped = false;
             isResetAllDataConfirmOpen = false;
             await EnsureMindCanvasBootstrapAsync();
+            foreach (var tab in OpenTabItems)
+                MapStateService.DiscardUnopenedTab(tab.BoardId);
+            await MapStateService.PersistOpenTabs();
         }
         catch (Exception ex)
         {
@@ -454,10 +457,19 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
     private List<TabItem> OpenTabItems => MapStateService.OpenTabs.ToList();
 
+    /// <summary>A board that cannot be opened (or the open one saved) leaves the open board and says why.</summary>
     private async Task SelectTabAsync(Guid boardId)
     {
-        if (MapStateService.CurrentBoardId != boardId)
+        if (MapStateService.CurrentBoardId == boardId)
+            return;
+        try
+        {
             await MapStateService.SwitchToTab(boardId);
+        }
+        catch (IOException ex)
+        {
+            SetMindCanvasToolbarHint("Notice", ex.Message, null);
+        }
     }
 
     /// <summary>Closing the open board's tab first opens its neighbour (the last tab stays open).</summary>
