@@ -26,8 +26,8 @@ function renderNode(element) {
     if (!handle) return;
     const count = fileCounts.get(nodeId);
     const text = count == null ? handle.name : `${handle.name} · ${count} files`;
-    if (status.dataset.directoryText === text) return;
-    status.dataset.directoryText = text;
+    // The canvas redraws the node's lock icon over the text, so the text is put back while it differs.
+    if (status.textContent === text) return;
     status.innerHTML = "";
     const icon = document.createElement("i");
     icon.className = "fa-solid fa-lock-open text-green-600 text-xs";
