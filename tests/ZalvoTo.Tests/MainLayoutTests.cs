@@ -81,6 +81,25 @@ public class MainLayoutTests
     }
 
     [Fact]
+    public async Task Template_Studio_Test_Create_makes_the_test_board()
+    {
+        var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false");
+        await using var _ = ctx;
+        var state = ctx.Services.GetRequiredService<ZalvoTo.Shared.Services.MindMapStateService>();
+        await ctx.Services.GetRequiredService<ZalvoTo.Web.Services.LocalDatabaseService>().InitializeAsync();
+        await layout.InvokeAsync(() => state.CreateEmptyBoardAsync("Studio"));
+        await layout.InvokeAsync(() => state.AddNodesSyncWithUndo(new[] { new ZalvoTo.Core.Models.NodeModel { ContentType = "note", Prompt = "Idea", Response = "A bakery", Width = 300, Height = 200 } }, "seed"));
+
+        await layout.FindAll(".canvas-sidebar button").Single(b => b.TextContent.Trim() == "Tools").ClickAsync(new());
+        await layout.FindAll(".tools-menu button").Single(b => b.TextContent.Trim() == "Template Studio").ClickAsync(new());
+        await layout.FindAll(".template-studio button").Single(b => b.TextContent.Trim() == "Test Create").ClickAsync(new());
+        await layout.Find(".template-launcher-panel__primary").ClickAsync(new()).WaitAsync(TimeSpan.FromSeconds(10));
+
+        layout.WaitForAssertion(() => Assert.Equal(2, state.OpenTabs.Count), TimeSpan.FromSeconds(10));
+        Assert.Equal("A bakery", Assert.Single(state.AllNodes).Response);
+    }
+
+    [Fact]
     public async Task Reset_all_data_leaves_no_tab_of_a_deleted_board()
     {
         var (ctx, layout) = RenderAt("/mindcanvas", galleryAtStartup: "false");
