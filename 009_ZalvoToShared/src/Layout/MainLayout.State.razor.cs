@@ -237,8 +237,13 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         ProductProfileService.FilterLaunchers(CanvasTemplateCatalog.GetLaunchers())
             .Select(l => new CanvasLauncherButton(l, l.Label, l.Description, "fa-solid fa-plus"));
 
+    /// <summary>The open launcher's template: Template Studio's compiled one for its test launcher.</summary>
+    private CanvasTemplateManifest? ActiveCanvasLauncherTemplate =>
+        _activeCanvasLauncher is not null && _activeCanvasLauncher == _templateStudioTestLauncher ? _templateStudioCompiledTemplate
+        : CanvasTemplateCatalog.GetTemplateManifest(_activeCanvasLauncher, _selectedCanvasLauncherOptionId);
+
     private IReadOnlyList<CanvasTemplateInputManifest> CanvasLauncherInputs =>
-        CanvasTemplateCatalog.GetTemplateManifest(_activeCanvasLauncher, _selectedCanvasLauncherOptionId)?.Inputs
+        ActiveCanvasLauncherTemplate?.Inputs
         ?? (IReadOnlyList<CanvasTemplateInputManifest>)Array.Empty<CanvasTemplateInputManifest>();
 
     private void OpenCanvasLauncher(CanvasLauncherButton button)
@@ -267,7 +272,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     {
         if (_activeCanvasLauncher is not { } launcher || _isCanvasLauncherCreating)
             return;
-        var (title, nodes, validation) = CanvasTemplateInstantiation.Instantiate(launcher, _selectedCanvasLauncherOptionId, _canvasLauncherInputValues);
+        var (title, nodes, validation) = CanvasTemplateInstantiation.Instantiate(launcher, _selectedCanvasLauncherOptionId, _canvasLauncherInputValues, template: ActiveCanvasLauncherTemplate);
         if (!validation.IsValid)
         {
             _canvasLauncherValidationMessage = string.Join(" ", validation.Issues.Select(i => i.Message));
@@ -354,7 +359,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             isResetAllDataConfirmOpen = false;
     }
 
-    /// <summary>Deletes every project of the current storage, then starts the canvas afresh.</summary>
+    /// <summary>Deletes every project of the current storage, then starts the canvas afresh with only its own tab.</summary>
     private async Task ConfirmResetAllDataAsync()
     {
         if (isResetAllDataInProgress)
@@ -369,6 +374,9 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             _mindCanvasBootstrapped = false;
             isResetAllDataConfirmOpen = false;
             await EnsureMindCanvasBootstrapAsync();
+            foreach (var tab in OpenTabItems)
+                MapStateService.DiscardUnopenedTab(tab.BoardId);
+            await MapStateService.PersistOpenTabs();
         }
         catch (Exception ex)
         {
@@ -449,10 +457,19 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
     private List<TabItem> OpenTabItems => MapStateService.OpenTabs.ToList();
 
+    /// <summary>A board that cannot be opened (or the open one saved) leaves the open board and says why.</summary>
     private async Task SelectTabAsync(Guid boardId)
     {
-        if (MapStateService.CurrentBoardId != boardId)
+        if (MapStateService.CurrentBoardId == boardId)
+            return;
+        try
+        {
             await MapStateService.SwitchToTab(boardId);
+        }
+        catch (IOException ex)
+        {
+            SetMindCanvasToolbarHint("Notice", ex.Message, null);
+        }
     }
 
     /// <summary>Closing the open board's tab first opens its neighbour (the last tab stays open).</summary>
