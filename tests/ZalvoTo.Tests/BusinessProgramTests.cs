@@ -15,6 +15,7 @@ public class BusinessProgramTests
     [Fact]
     public async Task A_Task_from_Task_mode_opens_its_business_program_adds_a_block_and_Run_Program_completes_every_block()
     {
+        var answers = Task.CompletedTask;
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
             // As Task + Send does; the prepared Task is the one "Details / resume" opens.
@@ -57,7 +58,9 @@ public class BusinessProgramTests
             Assert.Contains(JsonSerializer.Serialize(firstResult, ProductionSpacePolicy.Json), Request(blocks[1]));
 
             // Run Program again and "Stop program work" while the first block's Task runs: the footer counts
-            // that Task, which stops, and the run starts no further work.
+            // that Task, which stops, and the run starts no further work. The model holds its answers meanwhile.
+            var held = new TaskCompletionSource();
+            answers = held.Task;
             var stopping = space.Find("[data-program-run-all]").ClickAsync(new());
             space.WaitForAssertion(() => Assert.Contains("1 task(s) running", space.Find(".ps-progress-summary").TextContent), TimeSpan.FromSeconds(30));
             var stopped = map.GetTaskBusinessProgramRuns(task)[0].Id;
@@ -67,6 +70,7 @@ public class BusinessProgramTests
                 .Select(item => (item.Item1, item.Item2, map.GetNodeClone(item.Item1)!.Metadata.GetValueOrDefault(item.Item2)))];
             var before = Started().Length;
             await space.FindAll("button").Single(b => b.TextContent == "Stop program work").ClickAsync(new());
+            held.SetResult();
             await stopping.WaitAsync(deadline.Token);
             Assert.Equal("cancelled", Started().Single(o => o.TaskRootId == working).Status);
             Assert.Equal(before, Started().Length);
@@ -117,7 +121,7 @@ public class BusinessProgramTests
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Runs.Single(r => r.Id == second.Id).Status);
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == inside).Status);
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == judged).Status);
-        });
+        }, async (http, next) => { await answers; await next(http); });
     }
 
     [Fact]
