@@ -74,6 +74,23 @@ public class TaskImageStepTests
         });
     }
 
+    [Fact]
+    public async Task Stop_Task_during_an_image_request_pauses_the_flow_with_that_image_uncertain()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            var ct = deadline.Token;
+            await map.SubmitCanvasTaskFlowAsync("Make 3 item icons for a fantasy game: a red sword, a blue shield and a green potion", [], ct);
+            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
+            // "Stop Task" once the sword's request is on its way.
+            map.OnChange += () => { if (map.GetCanvasImageBatch(root)?.Items[0].Status == "generating") map.StopCanvasTask(root); };
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => map.RunCanvasImageBatchActionAsync(root, map.GetCanvasImageBatch(root)!.Revision, "flow-run", ct: ct));
+            var batch = map.GetCanvasImageBatch(root)!;
+            Assert.Equal(("flow-paused", "uncertain,pending,pending"), (batch.Stage, string.Join(",", batch.Items.Select(i => i.Status))));
+        });
+    }
+
     /// <summary>As the request usage panel does: Review allowance, tick the unconfirmed request, Approve.</summary>
     private static async Task ReviewAllowanceAsync(MindMapStateService map, Guid root, CancellationToken ct)
     {

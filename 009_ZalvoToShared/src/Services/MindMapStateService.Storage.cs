@@ -148,8 +148,9 @@ public partial class MindMapStateService
             }
             catch (OperationCanceledException)
             {
-                // Cancellation propagates unchanged. Only other failures are turned into a paused
-                // state.
+                // A stopped action pauses the batch as a reload does (its in-flight item becomes
+                // "uncertain"), and the cancellation propagates.
+                InterruptCanvasImageBatch(rootId);
                 throw;
             }
             catch (Exception exception)
