@@ -96,6 +96,23 @@ public class TaskModeTests
         });
     }
 
+    [Fact]
+    public async Task A_board_loaded_with_a_Task_left_running_offers_Resume_Task()
+    {
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            // A Task and its step saved mid-step, as a page reloaded during the step's request leaves them.
+            var root = new ZalvoTo.Core.Models.NodeModel { Prompt = "Bakery email", Metadata = { ["AutomationNodeKind"] = "ai-task", ["AutomationRunState"] = "running", ["CanvasTaskUserRequest"] = "Write a bakery email" } };
+            var step = new ZalvoTo.Core.Models.NodeModel { Prompt = "Draft", Metadata = { ["AutomationNodeKind"] = "create", ["AutomationRunState"] = "running", ["AutomationParentTaskNodeId"] = root.Id.ToString("D") } };
+            map.AddNodesSyncWithUndo([root, step], "Paste nodes");
+            Assert.True(await map.SaveCurrentBoardAsync());
+
+            await map.LoadBoardAsync(map.CurrentBoardId!.Value).WaitAsync(deadline.Token);
+            Assert.Equal("Interrupted — resume when ready", map.GetNodeClone(step.Id)!.Metadata.GetValueOrDefault("AutomationLastRunStatusLabel"));
+            Assert.Equal("Resume Task", map.GetTaskRetryAction(root.Id)?.Label);
+        });
+    }
+
     /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins (answerer: middleware of the LLM's, if any).</summary>
     internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job, Func<HttpContext, RequestDelegate, Task>? answerer = null)
     {

@@ -425,6 +425,10 @@ public partial class MindMapStateService : IMindMapService
             LastLoadedCursorY = board.LastCursorY;
             if (!_openTabs.Exists(t => t.BoardId == boardId))
                 _openTabs.Add(new TabItem { BoardId = boardId, Title = board.Title });
+            // No run survives a reload: Tasks left running or planning with no live run in this page
+            // are recovered on clones and written back without undo, as an independent Task's are.
+            var transient = _allNodes.Where(n => !_canvasTaskRuns.ContainsKey(n.Id)).Select(n => n.Clone()).ToArray();
+            if (RecoverInterruptedCanvasTasks(transient)) foreach (var node in transient) ReplaceNodeSnapshotWithoutUndo(node, false);
             loaded = SnapshotBoardLocked();
         }
         await EnsureSettingsLoadedAsync();
