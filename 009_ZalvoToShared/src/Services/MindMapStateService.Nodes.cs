@@ -83,6 +83,8 @@ public partial class MindMapStateService : IMindMapService
         }
         if (raiseChangeEvent)
             NotifyStateChanged(markBoardDirty, new[] { node.Id });
+        else if (markBoardDirty)
+            ScheduleAutoSave();
     }
 
     /// <summary>Adds a copy of the node as one undo step and selects it.</summary>
