@@ -1,9 +1,10 @@
 // Stand-in for the files a Codex agent writes in its run's working folder (Codex runs beside the
 // bridge, another product that cannot be had here). Only a run whose sandbox allows writes and whose
-// working folder lies inside the workspace and is the one its prompt names ("Working folder: ...")
+// working folder lies inside the workspace and is the one its prompt names ("Working folder: ..." or "Workspace: ...")
 // writes, and only a text answer is written (a run with an output schema answers data, not a file).
-// A run whose prompt asks for a site ("index.html") gets a plain index.html in that folder: the answer's headings, paragraphs and lists as the page,
-// the image files the prompt lists under "assets/" shown on it. Other runs write nothing.
+// A "Working folder" run whose prompt asks for a site ("index.html") gets a plain index.html in that folder: the answer's headings, paragraphs and lists as the page,
+// the image files the prompt lists under "assets/" shown on it. An execute or revise run whose prompt asks to write a
+// file by name ("write a README.md") gets the answer as that file. Other runs write nothing.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -21,17 +22,20 @@ public static class CodexFiles
         var changed = new List<object>();
         var sandbox = Str(body, "sandbox") ?? Str(body, "sandboxMode") ?? "";
         var folder = Str(body, "workingDir") ?? Str(body, "workingDirectory");
+        var named = Regex.Match(prompt, "^(Working folder|Workspace): (.+)$", RegexOptions.Multiline);
+        var site = named.Groups[1].Value == "Working folder" && prompt.Contains("index.html", StringComparison.Ordinal);
+        var asked = Regex.IsMatch(prompt, @"^Action: (?:execute|revise)\s*$", RegexOptions.Multiline)
+            ? Regex.Match(prompt, @"\b(?:write|create) (?:a |an |the )?([\w-]+\.[A-Za-z]+)\b", RegexOptions.IgnoreCase) : Match.Empty;
         if (structured || !Writable.Contains(sandbox) || string.IsNullOrWhiteSpace(folder) || string.IsNullOrWhiteSpace(answer)
-            || !prompt.Contains("index.html", StringComparison.Ordinal)) return changed;
+            || !site && !asked.Success) return changed;
         string full;
         try { full = workspace.Resolve(folder); }
         catch (UnauthorizedAccessException) { return changed; }
-        var named = Regex.Match(prompt, "^Working folder: (.+)$", RegexOptions.Multiline);
-        if (!named.Success || Path.TrimEndingDirectorySeparator(named.Groups[1].Value.Trim()) != Path.TrimEndingDirectorySeparator(folder.Trim())) return changed;
+        if (!named.Success || Path.TrimEndingDirectorySeparator(named.Groups[2].Value.Trim()) != Path.TrimEndingDirectorySeparator(folder.Trim())) return changed;
         Directory.CreateDirectory(full);
-        var path = Path.Combine(full, "index.html");
+        var path = Path.Combine(full, site ? "index.html" : asked.Groups[1].Value);
         var existed = File.Exists(path);
-        File.WriteAllText(path, Page(answer, prompt), new UTF8Encoding(false));
+        File.WriteAllText(path, site ? Page(answer, prompt) : answer.Trim() + "\n", new UTF8Encoding(false));
         changed.Add(new { path, changeType = existed ? "update" : "add" });
         return changed;
     }
