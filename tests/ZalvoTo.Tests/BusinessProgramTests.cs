@@ -74,6 +74,8 @@ public class BusinessProgramTests
             await stopping.WaitAsync(deadline.Token);
             Assert.Equal("cancelled", Started().Single(o => o.TaskRootId == working).Status);
             Assert.Equal(before, Started().Length);
+            // The stopped run settles at once, so "▶ Run Program" comes back without reopening the Program.
+            Assert.Equal("failed", map.GetTaskBusinessProgramRuns(task)[0].Status);
 
             // The board as it was saved while that work ran (what a reload reads): opening its Program parks the
             // work, which has no live owner, for recovery, and retrying it completes the run.

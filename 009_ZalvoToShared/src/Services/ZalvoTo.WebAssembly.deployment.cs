@@ -107,8 +107,9 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
             {
                 state.Status = "cancelled";
             }, CancellationToken.None);
-            // Cancellation is rethrown so the run loop stops, unlike other failures below.
-            throw;
+            // The run's own cancellation is rethrown so the run loop stops; a stop of this block's
+            // Task alone ("Stop program work") leaves the block cancelled and the run settles.
+            if (ct.IsCancellationRequested) throw;
         }
         catch (Exception ex)
         {
