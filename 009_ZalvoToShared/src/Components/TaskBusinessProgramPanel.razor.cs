@@ -10,7 +10,7 @@ namespace ZalvoTo.Shared.Components;
 /// with the program revision the panel last loaded, and the panel then shows whatever program the
 /// service returns or holds afterwards.
 /// </summary>
-public class TaskBusinessProgramPanel : ComponentBase
+public class TaskBusinessProgramPanel : ComponentBase, IDisposable
 {
     [Parameter] public Guid RootId { get; set; }
     [Parameter] public EventCallback OnClose { get; set; }
@@ -1150,6 +1150,14 @@ public class TaskBusinessProgramPanel : ComponentBase
         _program = MapStateService.GetTaskBusinessProgram(RootId);
         _error = "";
     }
+
+    /// <summary>
+    /// Runs also change in the background (a timer wake, a stopped Task), so the panel renders again
+    /// on the service's changes; events may arrive off the render context.
+    /// </summary>
+    protected override void OnInitialized() => MapStateService.OnChange += Changed;
+    private void Changed() => _ = InvokeAsync(StateHasChanged);
+    public void Dispose() => MapStateService.OnChange -= Changed;
 
     /// <summary>
     /// Wraps an edit that returns the updated program. On failure the program is reloaded from the
