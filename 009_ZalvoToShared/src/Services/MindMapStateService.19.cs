@@ -310,6 +310,7 @@ public partial class MindMapStateService : IMindMapService
 
                 _canvasTaskRunOwner.Value = null;
                 NotifyStateChanged();
+                CanvasTaskRunsChanged?.Invoke();
                 PublishTaskRunFailure(run);
                 // Waiters on the run (a missed review wake) learn whether it ended normally.
                 run.Settled.TrySetResult(settled);
