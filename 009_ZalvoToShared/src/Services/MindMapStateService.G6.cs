@@ -72,8 +72,8 @@ public partial class MindMapStateService : IMindMapService
     /// <summary>
     /// Places the new response node beside its context: to the right of the last context node,
     /// or below it when the placement direction is vertical. Without context it stays where it was
-    /// created. The response stays the selected node (it joins an explicit selection as such), and
-    /// the view, centred on it where it was made, follows it to its place.
+    /// created. With an explicit selection, or while it is still the selected node, the response is
+    /// selected again and the view, centred on it where it was made, follows it to its place.
     /// </summary>
     private Task PromotePromptResponseIntoSelectionAsync(Guid nodeId, IReadOnlyList<Guid> contextNodeIds, bool explicitSelection)
     {
@@ -87,7 +87,9 @@ public partial class MindMapStateService : IMindMapService
             y = vertical ? anchor.PositionY - anchor.Height - 40 : anchor.PositionY;
         }
         UpdateNodePosition(nodeId, x, y);
-        SelectNode(nodeId, centerOnNode: true);
+        bool stillSelected;
+        lock (_lock) stillSelected = _selectedNodeId == nodeId;
+        if (explicitSelection || stillSelected) SelectNode(nodeId, centerOnNode: true);
         return Task.CompletedTask;
     }
 
