@@ -510,11 +510,18 @@
         else if (has("js-btn-copy")) navigator.clipboard?.writeText(snapshotOf(id).content ?? nodes.get(id)?.data.response ?? "").catch(() => { });
     }
 
-    // Leaving a note's text area ends its edit mode.
+    // Leaving a note's text area ends its edit mode; its text waiting for the pause is sent first,
+    // before a deselect renders the note and puts MindMap's older text back into the field.
     function onFocusOut(e) {
         const t = e.target;
-        if (t instanceof HTMLTextAreaElement && /^node-(textarea|response)-/.test(t.id))
-            call("RequestSwitchToWebGL", t.id.replace(/^node-(textarea|response)-/, ""));
+        if (!(t instanceof HTMLTextAreaElement) || !/^node-(textarea|response)-/.test(t.id)) return;
+        const id = t.id.replace(/^node-(textarea|response)-/, "");
+        if (textTimers.has(id)) {
+            clearTimeout(textTimers.get(id));
+            textTimers.delete(id);
+            call("UpdateNodeContentFromJs", id, t.value);
+        }
+        call("RequestSwitchToWebGL", id);
     }
 
     // A node's scrolled text keeps its place with the board (saved, not undone).
@@ -530,7 +537,7 @@
         }, 300));
     }
 
-    // Typing in a note's text area commits the text to MindMap after a short pause.
+    // Typing in a note's text area commits the text to MindMap after a short pause (or when it is left).
     function onInput(e) {
         const t = e.target;
         if (!(t instanceof HTMLTextAreaElement) || !/^node-(textarea|response)-/.test(t.id)) return;
