@@ -5,7 +5,9 @@
 // one is given, then its "Item:" and instruction lines, else the whole prompt; where it names none,
 // taken from that text's hash),
 // transparent where the prompt asks for a genuine alpha background, and the prompt's "Item:" (else
-// its first sentence) as a caption. Reference images are not drawn in.
+// its first sentence) as a caption. Reference images are not drawn in. Each answer names the ChatGPT
+// subscription as its provider, the one whose answers the app settles as definite: a drawn image as
+// made, a refused prompt as failed.
 using System.IO.Compression;
 using System.IO.Hashing;
 using System.Security.Cryptography;
@@ -21,13 +23,13 @@ public static class ImageRuns
     {
         var prompt = body.TryGetProperty("prompt", out var p) && p.ValueKind == JsonValueKind.String ? p.GetString()!.Trim() : "";
         if (prompt.Length == 0)
-            return new { success = false, providerKind = "TypeScriptSdk", dataBase64 = (string?)null, mimeType = (string?)null, error = "The image prompt is empty." };
+            return new { success = false, providerKind = "ChatGptSubscription", dataBase64 = (string?)null, mimeType = (string?)null, error = "The image prompt is empty." };
         var size = body.TryGetProperty("size", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() : null;
         var match = Regex.Match(size ?? "", @"^(\d{2,4})x(\d{2,4})$");
         var (width, height) = match.Success
             ? (Math.Clamp(int.Parse(match.Groups[1].Value), 16, 2048), Math.Clamp(int.Parse(match.Groups[2].Value), 16, 2048))
             : (1024, 1024);
-        return new { success = true, providerKind = "TypeScriptSdk", dataBase64 = (string?)Convert.ToBase64String(Draw(prompt, width, height)), mimeType = (string?)"image/png", error = (string?)null };
+        return new { success = true, providerKind = "ChatGptSubscription", dataBase64 = (string?)Convert.ToBase64String(Draw(prompt, width, height)), mimeType = (string?)"image/png", error = (string?)null };
     });
 
     private static readonly Dictionary<string, uint> Named = new()
