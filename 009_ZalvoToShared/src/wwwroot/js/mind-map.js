@@ -286,7 +286,7 @@
         generation++;
         for (const node of nodes.values()) node.el.remove();
         nodes.clear();
-        selected.clear();
+        select([], false);
         if (edges) edges.replaceChildren();
     }
 
