@@ -16,6 +16,7 @@ public class BusinessProgramTests
     public async Task A_Task_from_Task_mode_opens_its_business_program_adds_a_block_and_Run_Program_completes_every_block()
     {
         var answers = Task.CompletedTask;
+        var asked = new TaskCompletionSource();
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
             // As Task + Send does; the prepared Task is the one "Details / resume" opens.
@@ -58,10 +59,12 @@ public class BusinessProgramTests
             Assert.Contains(JsonSerializer.Serialize(firstResult, ProductionSpacePolicy.Json), Request(blocks[1]));
 
             // Run Program again and "Stop program work" while the first block's Task runs: the footer counts
-            // that Task, which stops, and the run starts no further work. The model holds its answers meanwhile.
+            // that Task, which stops, and the run starts no further work. The model holds its answers meanwhile (the
+            // Task is read once its request is held).
             var held = new TaskCompletionSource();
-            answers = held.Task;
+            (answers, asked) = (held.Task, new());
             var stopping = space.Find("[data-program-run-all]").ClickAsync(new());
+            await asked.Task.WaitAsync(deadline.Token);
             space.WaitForAssertion(() => Assert.Contains("1 task(s) running", space.Find(".ps-progress-summary").TextContent), TimeSpan.FromSeconds(30));
             var stopped = map.GetTaskBusinessProgramRuns(task)[0].Id;
             TaskBusinessProgramOccurrence[] Started() => [.. map.GetTaskBusinessProgramRuntime(task).Occurrences.Where(o => o.ProgramRunId == stopped)];
@@ -77,9 +80,11 @@ public class BusinessProgramTests
             // The stopped run settles at once, so "▶ Run Program" comes back without reopening the Program.
             Assert.Equal("failed", map.GetTaskBusinessProgramRuns(task)[0].Status);
 
-            // The board as it was saved while that work ran (what a reload reads): opening its Program parks the
-            // work, which has no live owner, for recovery, and retrying it completes the run.
+            // The board as it was saved while that work ran, read back as a reload reads it: opening its Program
+            // parks the work, which has no live owner, for recovery, and retrying it completes the run.
             foreach (var (node, key, value) in saved) map.UpdateNodeMetadata(node, key, value);
+            Assert.True(await map.SaveCurrentBoardAsync());
+            await map.LoadBoardAsync(map.CurrentBoardId!.Value).WaitAsync(deadline.Token);
             await Click("[data-business-program-toggle]");
             await Click("[data-business-program-toggle]");
             space.WaitForAssertion(() => Assert.Contains("Stop this Program Run", space.Markup), TimeSpan.FromSeconds(10));
@@ -123,7 +128,7 @@ public class BusinessProgramTests
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Runs.Single(r => r.Id == second.Id).Status);
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == inside).Status);
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == judged).Status);
-        }, async (http, next) => { await answers; await next(http); });
+        }, async (http, next) => { asked.TrySetResult(); await answers; await next(http); });
     }
 
     [Fact]

@@ -427,7 +427,10 @@ public partial class MindMapStateService : IMindMapService
                 _openTabs.Add(new TabItem { BoardId = boardId, Title = board.Title });
             // No run survives a reload: Tasks left running or planning with no live run in this page
             // are recovered on clones and written back without undo, as an independent Task's are.
-            var transient = _allNodes.Where(n => !_canvasTaskRuns.ContainsKey(n.Id)).Select(n => n.Clone()).ToArray();
+            // A Program occurrence's Task (and so its steps) is left to its Program's sweep, which
+            // holds that work for recovery review.
+            var transient = _allNodes.Where(n => !_canvasTaskRuns.ContainsKey(n.Id)).Select(n => n.Clone())
+                .Where(n => !n.Metadata.ContainsKey(TaskBusinessProgramRuntimePolicy.OccurrenceIdKey)).ToArray();
             if (RecoverInterruptedCanvasTasks(transient)) foreach (var node in transient) ReplaceNodeSnapshotWithoutUndo(node, false);
             loaded = SnapshotBoardLocked();
         }
