@@ -89,6 +89,12 @@ public partial class MindMap : ComponentBase, IAsyncDisposable
                     Console.WriteLine($"[OnBoardLoadedHandler] JS resetBoard skipped stale board {targetBoardId}.");
                     return;
                 }
+
+                // The opened board's own saved view (the board left has saved its view before
+                // this load); a board without one (Z of zero) gets the canvas's default view.
+                await JS.InvokeVoidAsync("mindMap.setCameraState",
+                    StateService.LastLoadedCameraX, StateService.LastLoadedCameraY, StateService.LastLoadedCameraZ,
+                    StateService.LastLoadedCursorX, StateService.LastLoadedCursorY);
             }
             catch (Exception ex)
             {
