@@ -7,24 +7,41 @@ public class TaskImageStepTests
     [Fact]
     public async Task A_launch_package_site_shows_the_PNGs_its_image_step_made_within_its_request_allowance()
     {
+        var alerts = new System.Collections.Concurrent.ConcurrentQueue<TaskFailureAlert>();
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
         {
             // A website Task, then Project → Build launch package with repairs and a request limit → Start this Task.
             var ct = deadline.Token;
+            map.TaskFailureRaised += alerts.Enqueue;
             await map.SubmitCanvasTaskFlowAsync("Build a one-page website for a neighbourhood bakery with opening hours", [], ct);
             var task = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, ct);
             var draft = await map.PrepareProjectLaunchAsync(task, "launch-kit", ct);
-            await map.StartProjectLaunchTaskAsync(draft.Token, draft.Prompt, ct, true, new TaskRequestLimits(40, 60),
+            await map.StartProjectLaunchTaskAsync(draft.Token, draft.Prompt, ct, true, new TaskRequestLimits(4, 60),
                 draft.Carryover?.Files.Select(f => f.Source.Path).ToArray());
             var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true").Id;
             var image = Assert.Single(map.GetCanvasTaskPanelSnapshot(site)!.Steps, s => s.Kind == "image-generate");
+            async Task RetryAsync()
+            {
+                alerts.Clear();
+                await map.RetryMixedTaskImageAsync(site, image.Id, map.GetMixedTaskImages(site, image.Id).Items.First(i => i.Status != "ready").Spec.Key, "", false, ct);
+                // A made image queues the steps waiting on it, which run once the retry settles.
+                while (map.IsCanvasTaskBusy(site) || map.GetCanvasTaskPanelSnapshot(site)!.Status == "queued")
+                    await Task.Delay(50, ct);
+            }
 
             // The launch asks for 6 images; each settles as made and counts against the limit, so the
-            // Task goes on to the site's code with no review.
+            // Task pauses at its image step once the 4 attempts are used.
             while (map.IsCanvasTaskBusy(site))
                 await Task.Delay(50, ct);
+            Assert.Equal("ready,failed,pending,pending,pending,pending", string.Join(",", map.GetMixedTaskImages(site, image.Id).Items.Select(i => i.Status)));
+            // "Retry this image & continue" with the allowance unreviewed is refused again, and its notice says why.
+            await RetryAsync();
+            Assert.Contains("An image needs review", Assert.Single(alerts).Detail);
+            // Review allowance → Approve, then the retry makes the images and the woken steps finish the Task: no notice.
+            Assert.True(await map.ApproveRequestAllowanceExtensionAsync((await map.PrepareRequestAllowanceExtensionAsync(site, new(30, 20), ct)).Token, true, ct));
+            await RetryAsync();
+            Assert.Empty(alerts);
             Assert.Equal("ready,ready,ready,ready,ready,ready", string.Join(",", map.GetMixedTaskImages(site, image.Id).Items.Select(i => i.Status)));
-            Assert.Equal("", map.GetTaskRequestUsage(site)!.PauseReason);
 
             var html = (await map.GetTaskSitePreviewAsync(site, ct)).Html;
             Assert.All(map.GetMixedTaskImages(site, image.Id).Items, i => Assert.Contains($"src=\"assets/{i.File!.Sha256}.png\"", html));

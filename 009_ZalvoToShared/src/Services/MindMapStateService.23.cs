@@ -54,7 +54,10 @@ namespace ZalvoTo.Shared.Services
                     throw new InvalidOperationException("The image job was removed."),state,t);
                 await RunBoundedTaskJobAsync((GetNodeClone(stepId)?? throw new InvalidOperationException(
                     "The image job was removed.")).Id,t);
-                // Once the run settles, the steps waiting on this image continue.
+                // Once the run settles, the steps waiting on this image continue: a made image leaves
+                // the Task queued for them, no longer failed from its earlier pause.
+                if(CanvasTaskOutcomePolicy.State(GetNodeClone(stepId))==MediaGenerationStatusCompleted)
+                    SetCanvasTaskRootStatus(rootId,MediaGenerationStatusQueued);
                 WakeTaskAfterGate(rootId);
                 return true;
             },false,true);
