@@ -55,8 +55,9 @@ namespace ZalvoTo.Shared.Services
                 await RunBoundedTaskJobAsync((GetNodeClone(stepId)?? throw new InvalidOperationException(
                     "The image job was removed.")).Id,t);
                 // Once the run settles, the steps waiting on this image continue: a made image leaves
-                // the Task queued for them, no longer failed from its earlier pause.
-                if(CanvasTaskOutcomePolicy.State(GetNodeClone(stepId))==MediaGenerationStatusCompleted)
+                // a Task that its earlier pause left needing attention queued for them.
+                if(CanvasTaskOutcomePolicy.State(GetNodeClone(stepId))==MediaGenerationStatusCompleted&&
+                    TaskFailureAlertPolicy.NeedsAttention(CanvasTaskOutcomePolicy.State(GetNodeClone(rootId))))
                     SetCanvasTaskRootStatus(rootId,MediaGenerationStatusQueued);
                 WakeTaskAfterGate(rootId);
                 return true;
