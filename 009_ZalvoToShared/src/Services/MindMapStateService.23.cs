@@ -54,7 +54,11 @@ namespace ZalvoTo.Shared.Services
                     throw new InvalidOperationException("The image job was removed."),state,t);
                 await RunBoundedTaskJobAsync((GetNodeClone(stepId)?? throw new InvalidOperationException(
                     "The image job was removed.")).Id,t);
-                // Once the run settles, the steps waiting on this image continue.
+                // Once the run settles, the steps waiting on this image continue: a made image leaves
+                // a Task that its earlier pause left needing attention queued for them.
+                if(CanvasTaskOutcomePolicy.State(GetNodeClone(stepId))==MediaGenerationStatusCompleted&&
+                    TaskFailureAlertPolicy.NeedsAttention(CanvasTaskOutcomePolicy.State(GetNodeClone(rootId))))
+                    SetCanvasTaskRootStatus(rootId,MediaGenerationStatusQueued);
                 WakeTaskAfterGate(rootId);
                 return true;
             },false,true);
