@@ -1,9 +1,11 @@
 // Stand-in for an LLM provider, which cannot be had here: the rules a workflow planning prompt
 // states about its items and steps, applied to the answer filled from the schema. The content is
-// the prompt's "Objective:" line; the items are the things it lists (after its colon), as the
-// "User's change request" (a revision) adds, removes or changes them, and the steps use the tools
-// the prompt lists: the generating one it names for every item, and the others only where the
-// objective or the change request asks for them, in the listed order, each after the one before.
+// the prompt's "Objective:" line; the items are those of the "Existing workflow" the prompt gives
+// (a revision), else the things the objective lists (after its colon), as the "User's change
+// request" adds, removes or changes them (an existing item keeps its key, and its whole spec where
+// the request leaves it unchanged), and the steps use the tools the prompt lists: the generating
+// one it names for every item, and the others only where the objective or the change request asks
+// for them, in the listed order, each after the one before.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -34,21 +36,32 @@ public static partial class JsonAnswer
         // "List 1-48 distinct static PNG items with unique short lowercase ASCII keys": one item a
         // thing the objective lists after its colon ("...: a red sword, a blue shield and a green
         // potion"), else one item of the whole objective.
+        // A revision's "Existing workflow (retain unchanged work): {...}" gives its items instead.
+        var existing = ExistingItems(instructions);
         var colon = objective.LastIndexOf(':');
-        var names = colon < 0 ? [] : ListSplit().Split(objective[(colon + 1)..])
+        var names = existing.Count > 0 ? existing.Select(s => Str(s, "name") ?? "").ToList() : colon < 0 ? [] : ListSplit().Split(objective[(colon + 1)..])
             .Select(p => Article().Replace(p.Trim().TrimEnd('.', '!', '?'), "")).Where(p => p.Length > 0).Take(48).ToList();
         if (names.Count == 0) names = [ObjectiveContent(instructions)!.Title()];
         // "User's change request: ..." (a revision of an existing workflow) adds, removes or changes those items.
         var change = ChangeRequest().Match(instructions).Groups[1].Value.Trim();
         var revised = Revise(names, change);
-        var keys = new HashSet<string>(StringComparer.Ordinal);
+        // "Use the same key for a retained asset": an added item takes none of the existing keys.
+        var keys = new HashSet<string>(existing.Select(s => Str(s, "key") ?? ""), StringComparer.Ordinal);
         var items = new JsonArray();
-        foreach (var (name, clause) in revised)
+        foreach (var (name, clause, from) in revised)
         {
             var item = itemTemplate.DeepClone().AsObject();
-            item["key"] = ShortKey(name, keys);
-            item["name"] = PromptText.Clip(char.ToUpperInvariant(name[0]) + name[1..], 100);
-            item["prompt"] = PromptText.Clip(clause.Length > 0 ? $"{name}. {clause}. {objective}" : $"{name}. {objective}", 3000);
+            // An existing item keeps its spec (key, category, size, ...), a changed one with its new name and prompt.
+            var spec = existing.ElementAtOrDefault(from);
+            foreach (var (field, value) in spec?.Where(p => item.ContainsKey(p.Key)).ToList() ?? [])
+                item[field] = value?.DeepClone();
+            if (spec is null) item["key"] = ShortKey(name, keys);
+            if (spec is null || clause.Length > 0)
+            {
+                item["name"] = PromptText.Clip(char.ToUpperInvariant(name[0]) + name[1..], 100);
+                item["prompt"] = PromptText.Clip(clause.Length > 0 ? $"{name}. {clause}. {objective}" : $"{name}. {objective}", 3000);
+            }
+
             items.Add(item);
         }
 
@@ -65,7 +78,7 @@ public static partial class JsonAnswer
             var step = stepTemplate.DeepClone().AsObject();
             step["id"] = ShortKey(tool, ids);
             step["kind"] = tool;
-            step["title"] = PromptText.Clip($"{char.ToUpperInvariant(tool[0])}{tool[1..].Replace('-', ' ')}: {string.Join(", ", revised.Select(r => r.Name))}", 120);
+            step["title"] = PromptText.Clip($"{char.ToUpperInvariant(tool[0])}{tool[1..].Replace('-', ' ')}: {string.Join(", ", items.Select(i => Str((JsonObject)i!, "name")))}", 120);
             step["instruction"] = PromptText.Clip(change.Length > 0 ? $"{what} {objective} Change: {change}" : $"{what} {objective}", 3000);
             step["after"] = Strings(previous is null ? [] : [previous]);
             step["items"] = Strings(tool == "analyze" ? [] : itemKeys);
@@ -78,15 +91,21 @@ public static partial class JsonAnswer
         answer["steps"] = steps;
     }
 
+    /// <summary>The item specs (under each item's "key") of the workflow a revision's prompt gives; none for "None".</summary>
+    private static List<JsonObject> ExistingItems(string instructions) =>
+        ExistingWorkflow().Match(instructions) is { Success: true } m && JsonNode.Parse(m.Groups[1].Value) is JsonObject flow
+            ? Records(flow, "items").Select(i => Str(i, "key")).OfType<string>().Select(spec => JsonNode.Parse(spec)).OfType<JsonObject>().ToList() : [];
+
     /// <summary>
     /// The items after the change request, each with the clause that changed or added it (empty when
-    /// unchanged): "add ...: a yellow ring" adds the things it lists, "remove the potion" drops the
-    /// item whose words it holds, and another clause renames that item: "make the shield golden
-    /// instead of blue" puts "golden" for "blue" in its name, "make the shield golden" makes it "golden shield".
+    /// unchanged) and the index of the name it came from (-1 when added): "add ...: a yellow ring"
+    /// adds the things it lists, "remove the potion" drops the item whose words it holds, and another
+    /// clause renames that item: "make the shield golden instead of blue" puts "golden" for "blue" in
+    /// its name, "make the shield golden" makes it "golden shield".
     /// </summary>
-    private static List<(string Name, string Clause)> Revise(List<string> names, string change)
+    private static List<(string Name, string Clause, int From)> Revise(List<string> names, string change)
     {
-        var items = names.Select(n => (Name: n, Clause: "")).ToList();
+        var items = names.Select((n, i) => (Name: n, Clause: "", From: i)).ToList();
         static List<string> Terms(string text) => new PromptText(text).Keywords.Select(k => k.ToLowerInvariant()).ToList();
         foreach (var clause in ChangeClause().Split(change).Select(c => c.Trim().TrimEnd('.', '!', '?').Trim()).Where(c => c.Length > 0))
         {
@@ -95,7 +114,7 @@ public static partial class JsonAnswer
             {
                 var listed = verb.Groups[2].Value;
                 items.AddRange(ListSplit().Split(listed[(listed.LastIndexOf(':') + 1)..])
-                    .Select(p => Article().Replace(p.Trim(), "")).Where(p => p.Length > 0).Select(p => (p, clause)));
+                    .Select(p => Article().Replace(p.Trim(), "")).Where(p => p.Length > 0).Select(p => (p, clause, -1)));
                 continue;
             }
 
@@ -124,7 +143,7 @@ public static partial class JsonAnswer
                 name = rest.Groups[1].Value.Contains(noun, StringComparison.OrdinalIgnoreCase) ? rest.Groups[1].Value : $"{rest.Groups[1].Value} {noun}";
             }
 
-            items[index] = (name, clause);
+            items[index] = (name, clause, items[index].From);
         }
 
         return items.Where(i => i.Name.Length > 0).Take(48).ToList();
@@ -145,6 +164,9 @@ public static partial class JsonAnswer
     // "golden instead of blue", "golden instead of the blue"
     [GeneratedRegex(@"(\S+)\s+instead\s+of\s+(?:an?\s+|the\s+)?([^\s,.;]+)", RegexOptions.IgnoreCase)]
     private static partial Regex Instead();
+
+    [GeneratedRegex(@"^Existing workflow \(retain unchanged work\):[^\S\n]*(\{[^\n]*)$", RegexOptions.Multiline)]
+    private static partial Regex ExistingWorkflow();
 
     [GeneratedRegex(@"^Objective:[^\S\n]*(\S[^\n]*)$", RegexOptions.Multiline)]
     private static partial Regex ObjectiveLine();
