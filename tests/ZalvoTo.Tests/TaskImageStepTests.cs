@@ -20,13 +20,11 @@ public class TaskImageStepTests
                 draft.Carryover?.Files.Select(f => f.Source.Path).ToArray());
             var site = map.AllNodes.Single(n => n.Metadata.GetValueOrDefault(TaskProducedFiles.IsolatedKey) == "true").Id;
             var image = Assert.Single(map.GetCanvasTaskPanelSnapshot(site)!.Steps, s => s.Kind == "image-generate");
-            async Task RetryAsync()
+            async Task RetryAsync(string feedback = "")
             {
                 alerts.Clear();
-                await map.RetryMixedTaskImageAsync(site, image.Id, map.GetMixedTaskImages(site, image.Id).Items.First(i => i.Status != "ready").Spec.Key, "", false, ct);
-                // A made image queues the steps waiting on it, which run once the retry settles.
-                while (map.IsCanvasTaskBusy(site) || map.GetCanvasTaskPanelSnapshot(site)!.Status == "queued")
-                    await Task.Delay(50, ct);
+                // The retry (or change) runs the image step again with the steps that depend on it.
+                await map.RetryMixedTaskImageAsync(site, image.Id, map.GetMixedTaskImages(site, image.Id).Items.First(i => i.Status != "ready" || feedback != "").Spec.Key, feedback, false, ct);
             }
 
             // The launch asks for 6 images; each settles as made and counts against the limit, so the
@@ -42,6 +40,14 @@ public class TaskImageStepTests
             await RetryAsync();
             Assert.Empty(alerts);
             Assert.Equal("ready,ready,ready,ready,ready,ready", string.Join(",", map.GetMixedTaskImages(site, image.Id).Items.Select(i => i.Status)));
+
+            // "Change this image & update dependent work" on the finished Task makes one new image and
+            // the site shows it: the Task ends completed.
+            var used = map.GetMixedTaskImages(site, image.Id).UsedRequests;
+            await RetryAsync("make the background dark blue");
+            Assert.Empty(alerts);
+            Assert.Equal(used + 1, map.GetMixedTaskImages(site, image.Id).UsedRequests);
+            Assert.Equal("completed", map.GetCanvasTaskPanelSnapshot(site)!.Status);
 
             var html = (await map.GetTaskSitePreviewAsync(site, ct)).Html;
             Assert.All(map.GetMixedTaskImages(site, image.Id).Items, i => Assert.Contains($"src=\"assets/{i.File!.Sha256}.png\"", html));

@@ -47,20 +47,9 @@ namespace ZalvoTo.Shared.Services
                 // confirmation.
                 if(item.Status=="uncertain"&&!uncertainAcknowledged)
                     throw new InvalidOperationException("Confirm that no duplicate image was saved.");
-                item.Status="pending";item.Feedback=feedback;item.Error="";
-                // Save the current state before running the step again, so the run starts from a
-                // verified checkpoint.
-                await CheckpointMixedImagesAsync(GetNodeClone(stepId)??
-                    throw new InvalidOperationException("The image job was removed."),state,t);
-                await RunBoundedTaskJobAsync((GetNodeClone(stepId)?? throw new InvalidOperationException(
-                    "The image job was removed.")).Id,t);
-                // Once the run settles, the steps waiting on this image continue: a made image leaves
-                // a Task that its earlier pause left needing attention queued for them.
-                if(CanvasTaskOutcomePolicy.State(GetNodeClone(stepId))==MediaGenerationStatusCompleted&&
-                    TaskFailureAlertPolicy.NeedsAttention(CanvasTaskOutcomePolicy.State(GetNodeClone(rootId))))
-                    SetCanvasTaskRootStatus(rootId,MediaGenerationStatusQueued);
-                WakeTaskAfterGate(rootId);
-                return true;
+                // The image step raises its authorized requests by one, then runs again with the
+                // steps that depend on it, and the Task's result is written from that run.
+                return await RequestMixedImageAsync(rootId,stepId,key,feedback,uncertainAcknowledged,t);
             },false,true);
         }
 
