@@ -41,8 +41,13 @@ public class TaskImageStepTests
             Assert.Empty(alerts);
             Assert.Equal("ready,ready,ready,ready,ready,ready", string.Join(",", map.GetMixedTaskImages(site, image.Id).Items.Select(i => i.Status)));
 
-            // "Change this image & update dependent work" on the finished Task makes one new image and
-            // the site shows it: the Task ends completed.
+            // "Change this image & update dependent work" with no change described is refused, and the
+            // finished Task keeps its status.
+            var key = map.GetMixedTaskImages(site, image.Id).Items[0].Spec.Key;
+            Assert.Equal("Describe what should change in this image.", (await Assert.ThrowsAsync<InvalidOperationException>(() => map.RetryMixedTaskImageAsync(site, image.Id, key, " ", false, ct))).Message);
+            Assert.Equal("completed", map.GetCanvasTaskPanelSnapshot(site)!.Status);
+            // Described, the change on the finished Task makes one new image and the site shows it: the
+            // Task ends completed.
             var used = map.GetMixedTaskImages(site, image.Id).UsedRequests;
             await RetryAsync("make the background dark blue");
             Assert.Empty(alerts);

@@ -36,21 +36,23 @@ namespace ZalvoTo.Shared.Services
                 if(usage.Attempts.Count(attempt=>attempt.Mode=="image")>=_independentProduction.MaxImageRequests)
                     throw new TaskRequestLimitException("independent_image_limit");
             }
-            await RunOwnedCanvasTaskAsync(rootId,ct,async t=>
-            {
-                var state=GetMixedTaskImages(rootId,stepId)?? throw new InvalidOperationException(
-                    "That image result is no longer available.");
-                var item=state.Items.FirstOrDefault(i=>i.Spec.Key==key&&i.Status is "ready"
-                    or "failed"or "uncertain")?? throw new InvalidOperationException(
-                    "That image cannot be revised.");
-                // An uncertain item may have already produced an image, so a retry needs explicit
-                // confirmation.
-                if(item.Status=="uncertain"&&!uncertainAcknowledged)
-                    throw new InvalidOperationException("Confirm that no duplicate image was saved.");
-                // The image step raises its authorized requests by one, then runs again with the
-                // steps that depend on it, and the Task's result is written from that run.
-                return await RequestMixedImageAsync(rootId,stepId,key,feedback,uncertainAcknowledged,t);
-            },false,true);
+            // The image's own checks refuse before the run, so a refusal leaves the Task's status
+            // as it was.
+            var state=GetMixedTaskImages(rootId,stepId)?? throw new InvalidOperationException(
+                "That image result is no longer available.");
+            var item=state.Items.FirstOrDefault(i=>i.Spec.Key==key&&i.Status is "ready"
+                or "failed"or "uncertain")?? throw new InvalidOperationException(
+                "That image cannot be revised.");
+            // An uncertain item may have already produced an image, so a retry needs explicit
+            // confirmation.
+            if(item.Status=="uncertain"&&!uncertainAcknowledged)
+                throw new InvalidOperationException("Confirm that no duplicate image was saved.");
+            if(item.Status=="ready"&&string.IsNullOrWhiteSpace(feedback))
+                throw new InvalidOperationException("Describe what should change in this image.");
+            // The image step raises its authorized requests by one, then runs again with the
+            // steps that depend on it, and the Task's result is written from that run.
+            await RunOwnedCanvasTaskAsync(rootId,ct,t=>RequestMixedImageAsync(rootId,stepId,key,feedback,
+                uncertainAcknowledged,t),false,true);
         }
 
         public IReadOnlyList<TaskProducedFile> GetTaskProducedFiles(Guid rootId)
