@@ -3,9 +3,11 @@
 // the prompt's "Objective:" line; the items are those of the "Existing workflow" the prompt gives
 // (a revision), else the things the objective lists (after its colon), as the "User's change
 // request" adds, removes or changes them (an existing item keeps its key, and its whole spec where
-// the request leaves it unchanged), and the steps use the tools the prompt lists: the generating
-// one it names for every item, and the others only where the objective or the change request asks
-// for them, in the listed order, each after the one before.
+// the request leaves it unchanged). A revision keeps the existing workflow's steps as given: a
+// removed item leaves the steps that list it, the added ones form one new generating step, which a
+// validate or export step listing every image lists too, and export stays last. Otherwise the steps
+// use the tools the prompt lists: the generating one it names for every item, and the others only
+// where the objective or the change request asks for them, in the listed order, each after the one before.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -68,28 +70,126 @@ public static partial class JsonAnswer
         // "1-24 steps with unique IDs. after contains prerequisite step IDs": the generating step,
         // then the listed tools the objective names (export is listed last), each after the one
         // before; review, validate and export list the images the earlier steps made, analysis none.
+        // A revision keeps the steps of its existing workflow instead (ReviseSteps).
         var itemKeys = items.Select(i => Str((JsonObject)i!, "key")!).ToList();
+        answer["items"] = items;
+        var given = ExistingSteps(instructions);
+        if (given.Count > 0)
+        {
+            answer["steps"] = ReviseSteps(given, stepTemplate, existing.Select(s => Str(s, "key") ?? "").ToList(), items, tools.First(t => t.Tool == generate), tools, objective, change);
+            return;
+        }
+
         var ids = new HashSet<string>(StringComparer.Ordinal);
         var steps = new JsonArray();
         string? previous = null;
-        foreach (var (tool, what) in tools.Where(t => t.Tool == generate || t.Tool.Split('-').Any(part =>
-                     part.Length > 3 && Regex.IsMatch(objective + "\n" + change, $@"\b{Regex.Escape(part[..Math.Min(5, part.Length)])}", RegexOptions.IgnoreCase))))
+        foreach (var tool in tools.Where(t => t.Tool == generate || Names(t.Tool, objective + "\n" + change)))
         {
-            var step = stepTemplate.DeepClone().AsObject();
-            step["id"] = ShortKey(tool, ids);
-            step["kind"] = tool;
-            step["title"] = PromptText.Clip($"{char.ToUpperInvariant(tool[0])}{tool[1..].Replace('-', ' ')}: {string.Join(", ", items.Select(i => Str((JsonObject)i!, "name")))}", 120);
-            step["instruction"] = PromptText.Clip(change.Length > 0 ? $"{what} {objective} Change: {change}" : $"{what} {objective}", 3000);
-            step["after"] = Strings(previous is null ? [] : [previous]);
-            step["items"] = Strings(tool == "analyze" ? [] : itemKeys);
-            step["referenceItems"] = new JsonArray();
+            var step = NewStep(stepTemplate, ids, tool, items.Select(i => Str((JsonObject)i!, "name")), objective, change, previous is null ? [] : [previous], tool.Tool == "analyze" ? [] : itemKeys);
             steps.Add(step);
             previous = Str(step, "id");
         }
 
-        answer["items"] = items;
         answer["steps"] = steps;
     }
+
+    /// <summary>Whether the text names the tool: a word starting as one of its parts ("export", "validat...").</summary>
+    private static bool Names(string tool, string text) => tool.Split('-').Any(part =>
+        part.Length > 3 && Regex.IsMatch(text, $@"\b{Regex.Escape(part[..Math.Min(5, part.Length)])}", RegexOptions.IgnoreCase));
+
+    /// <summary>A step of the tool, titled with the names of its items, its instruction the tool's line, the objective and the change request.</summary>
+    private static JsonObject NewStep(JsonObject template, HashSet<string> ids, (string Tool, string What) tool, IEnumerable<string?> names, string objective, string change, List<string> after, List<string> items)
+    {
+        var step = template.DeepClone().AsObject();
+        step["id"] = ShortKey(tool.Tool, ids);
+        step["kind"] = tool.Tool;
+        step["title"] = PromptText.Clip($"{char.ToUpperInvariant(tool.Tool[0])}{tool.Tool[1..].Replace('-', ' ')}: {string.Join(", ", names)}", 120);
+        step["instruction"] = PromptText.Clip(change.Length > 0 ? $"{tool.What} {objective} Change: {change}" : $"{tool.What} {objective}", 3000);
+        step["after"] = Strings(after);
+        step["items"] = Strings(items);
+        step["referenceItems"] = new JsonArray();
+        return step;
+    }
+
+    /// <summary>
+    /// The steps of the existing workflow as the prompt gives them ("retain unchanged work"), changed
+    /// only where the items changed: a removed item leaves the steps that list it (a generating step
+    /// left with none goes, its followers taking its prerequisites); the added items form one new
+    /// generating step, which a validate or export step listing every image lists and follows too; a
+    /// listed tool the change request names that no step uses follows the last steps; export stays
+    /// last, after every other step.
+    /// </summary>
+    private static JsonArray ReviseSteps(List<JsonObject> given, JsonObject template, List<string> was, JsonArray items, (string Tool, string What) generate,
+        List<(string Tool, string What)> tools, string objective, string change)
+    {
+        static List<string> List(JsonObject step, string field) => step[field] is JsonArray list ? list.Select(v => v?.ToString() ?? "").ToList() : [];
+        var keys = items.Select(i => Str((JsonObject)i!, "key")!).ToList();
+        var steps = given.Select(s =>
+        {
+            var step = template.DeepClone().AsObject();
+            foreach (var (field, value) in s.Where(p => step.ContainsKey(p.Key)).ToList())
+                step[field] = value?.DeepClone();
+            step["items"] = Strings(List(step, "items").Where(keys.Contains));
+            step["referenceItems"] = Strings(List(step, "referenceItems").Where(keys.Contains));
+            return step;
+        }).ToList();
+        foreach (var empty in steps.Where(s => Str(s, "kind") == generate.Tool && List(s, "items").Count == 0).ToList())
+        {
+            steps.Remove(empty);
+            foreach (var step in steps)
+                step["after"] = Strings(List(step, "after").SelectMany(id => id == Str(empty, "id") ? List(empty, "after") : [id]).Distinct());
+        }
+
+        var ids = steps.Select(s => Str(s, "id") ?? "").ToHashSet(StringComparer.Ordinal);
+        HashSet<string> Ancestors(JsonObject step)
+        {
+            var found = new HashSet<string>(StringComparer.Ordinal);
+            var next = new Stack<JsonObject>([step]);
+            while (next.TryPop(out var at))
+                foreach (var before in steps.Where(s => List(at, "after").Contains(Str(s, "id")!) && found.Add(Str(s, "id")!)))
+                    next.Push(before);
+            return found;
+        }
+
+        void Follow(JsonObject step, JsonObject before)
+        {
+            if (!Ancestors(step).Contains(Str(before, "id")!)) step["after"] = Strings(List(step, "after").Append(Str(before, "id")!));
+        }
+
+        var added = keys.Except(was).ToList();
+        if (added.Count > 0)
+        {
+            var kept = keys.Except(added).ToHashSet();
+            var generating = NewStep(template, ids, generate, items.Where(i => added.Contains(Str((JsonObject)i!, "key")!)).Select(i => Str((JsonObject)i!, "name")), objective, change, [], added);
+            steps.Insert(steps.FindLastIndex(s => Str(s, "kind") == generate.Tool) + 1, generating);
+            foreach (var step in steps.Where(s => Str(s, "kind") is "validate" or "export" && List(s, "items").ToHashSet().SetEquals(kept)))
+            {
+                step["items"] = Strings(List(step, "items").Concat(added));
+                Follow(step, generating);
+            }
+        }
+
+        foreach (var tool in tools.Where(t => steps.All(s => Str(s, "kind") != t.Tool) && Names(t.Tool, change)))
+        {
+            var last = steps.Where(s => Str(s, "kind") != "export" && !steps.Any(o => Str(o, "kind") != "export" && List(o, "after").Contains(Str(s, "id")!))).Select(s => Str(s, "id")!).ToList();
+            steps.Insert(steps.FindIndex(s => Str(s, "kind") == "export") is var at and >= 0 ? at : steps.Count,
+                NewStep(template, ids, tool, items.Select(i => Str((JsonObject)i!, "name")), objective, change, last, tool.Tool == "analyze" ? [] : keys));
+        }
+
+        if (steps.FirstOrDefault(s => Str(s, "kind") == "export") is { } export)
+        {
+            steps.Remove(export);
+            foreach (var step in steps)
+                Follow(export, step);
+            steps.Add(export);
+        }
+
+        return new JsonArray(steps.ToArray<JsonNode?>());
+    }
+
+    /// <summary>The steps of the workflow a revision's prompt gives; none for "None".</summary>
+    private static List<JsonObject> ExistingSteps(string instructions) =>
+        ExistingWorkflow().Match(instructions) is { Success: true } m && JsonNode.Parse(m.Groups[1].Value) is JsonObject flow ? Records(flow, "flow") : [];
 
     /// <summary>The item specs (under each item's "key") of the workflow a revision's prompt gives; none for "None".</summary>
     private static List<JsonObject> ExistingItems(string instructions) =>
