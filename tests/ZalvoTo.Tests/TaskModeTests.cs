@@ -6,6 +6,8 @@ using Llm;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using ZalvoTo.Core.Interfaces;
+using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Services;
 
 namespace ZalvoTo.Tests;
@@ -142,8 +144,52 @@ public class TaskModeTests
         });
     }
 
-    /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins (answerer: middleware of the LLM's, if any).</summary>
-    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job, Func<HttpContext, RequestDelegate, Task>? answerer = null)
+    [Fact]
+    public async Task Stop_this_Task_as_its_Codex_request_starts_ends_the_run_with_its_work_kept()
+    {
+        var answer = new TaskCompletionSource<BridgeCodexRunResult>();
+        var sent = new TaskCompletionSource();
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            var root = await map.StartIndependentTextTaskAsync("Write a product description for a handmade wooden chess set", [], deadline.Token);
+            var session = map.GetIndependentTask(root)!;
+            // "Stop this Task" while its step's Codex request is unanswered: the run ends on the stop.
+            await sent.Task.WaitAsync(deadline.Token);
+            map.StopIndependentTask(root);
+            var ended = await Task.WhenAny(session.Completion, Task.Delay(TimeSpan.FromSeconds(30))) == session.Completion;
+            answer.TrySetResult(null!);
+            Assert.True(ended, "The stopped Task's request loop did not end.");
+            Assert.Equal("Stopped · saved work is kept", TaskPanelPresentation.Read(session.Runtime.GetCanvasTaskPanelSnapshot(root)!).LabelEn);
+        }, wrapBridge: inner => HeldCodexBridge.Create(inner, answer.Task, sent));
+    }
+
+    /// <summary>A bridge whose Codex runs with progress answer only when the test lets them (ignoring their token) and whose progress answers null; the rest is the stand-in's.</summary>
+    public class HeldCodexBridge : System.Reflection.DispatchProxy
+    {
+        private IBridgeService _inner = null!;
+        private Task<BridgeCodexRunResult> _answer = null!;
+        private TaskCompletionSource _sent = null!;
+
+        internal static IBridgeService Create(IBridgeService inner, Task<BridgeCodexRunResult> answer, TaskCompletionSource sent)
+        {
+            var bridge = Create<IBridgeService, HeldCodexBridge>();
+            ((HeldCodexBridge)(object)bridge)._inner = inner;
+            ((HeldCodexBridge)(object)bridge)._answer = answer;
+            ((HeldCodexBridge)(object)bridge)._sent = sent;
+            return bridge;
+        }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(IBridgeService.RunCodexThreadAsync) && !string.IsNullOrEmpty(((BridgeCodexRunRequest)args![0]!).ProgressId)) { _sent.TrySetResult(); return _answer; }
+            if (method.Name == nameof(IBridgeService.GetCodexProgressPageAsync)) return Task.FromResult<BridgeCodexProgress>(null!);
+            try { return method.Invoke(_inner, args); }
+            catch (System.Reflection.TargetInvocationException e) { throw e.InnerException!; }
+        }
+    }
+
+    /// <summary>The canvas state service as Program registers it in local mode, on an open board, with the bridge and LLM stand-ins (answerer: middleware of the LLM's, if any; wrapBridge: a wrapper of the app's bridge client, if any).</summary>
+    internal static async Task WithStandInsAsync(Func<MindMapStateService, CancellationTokenSource, Task> job, Func<HttpContext, RequestDelegate, Task>? answerer = null, Func<IBridgeService, IBridgeService>? wrapBridge = null)
     {
         var workspace = Directory.CreateTempSubdirectory("task-mode-").FullName;
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(240));
@@ -154,7 +200,10 @@ public class TaskModeTests
         await bridge.StartAsync(deadline.Token);
         try
         {
-            await using var provider = AiAndBridgeJobTests.Services(new AiAndBridgeJobTests.OptedInPage(), bridge.Urls.First());
+            var services = FleetAndCodeMasterTests.Services(new AiAndBridgeJobTests.OptedInPage(), bridge.Urls.First());
+            var client = services.Last(s => s.ServiceType == typeof(IBridgeService));
+            if (wrapBridge is not null) services.AddScoped(sp => wrapBridge((IBridgeService)client.ImplementationFactory!(sp)));
+            await using var provider = services.BuildServiceProvider();
             await using var scope = provider.CreateAsyncScope();
             var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
             await map.SaveBoardAsync("Task board", forceImmediate: true).WaitAsync(deadline.Token);

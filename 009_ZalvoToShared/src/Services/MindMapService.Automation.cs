@@ -337,9 +337,11 @@ namespace ZalvoTo.Shared.Services
                 {
                     await drainAsync();
                     if (runTask.IsCompleted) break;
-                    // Polls about every 650 ms, waking early when the run finishes. A cancelled
-                    // delay throws here and reaches the catch, which marks the trace failed.
+                    // Polls about every 650 ms, waking early when the run finishes. WhenAny returns
+                    // at once on a cancelled delay, so the stop is thrown here and reaches the catch,
+                    // which marks the trace failed.
                     await Task.WhenAny(runTask, Task.Delay(650, ct));
+                    ct.ThrowIfCancellationRequested();
                 }
                 var result = await runTask;
                 // One last drain after completion picks up progress emitted between the final poll

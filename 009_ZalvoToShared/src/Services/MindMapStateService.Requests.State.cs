@@ -41,6 +41,7 @@ public partial class MindMapStateService : IMindMapService
         while (!run.IsCompleted)
         {
             await Task.WhenAny(run, Task.Delay(400, ct));
+            ct.ThrowIfCancellationRequested();
             if (run.IsCompleted) break;
             var progress = await _bridgeService.GetCodexProgressPageAsync(request.ProgressId, cursor, ct);
             if (progress is null) continue;
