@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvoTo.Core.Interfaces;
-using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Services;
 
 namespace ZalvoTo.Tests;
