@@ -82,6 +82,57 @@ public class MindMapStateTests
     }
 
     [Fact]
+    public async Task Boards_open_in_tabs_come_back_at_the_next_start_and_a_closed_tab_stays_closed()
+    {
+        var workspace = Directory.CreateTempSubdirectory("mindmap-tabs-").FullName;
+        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace]);
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await bridge.StartAsync(deadline.Token);
+        var storage = new Dictionary<string, string?>();
+        // One page load on the same browser storage: its startup as MainLayout's (the last active board, then the saved tabs), then the job.
+        async Task SessionAsync(Func<MindMapStateService, Task> job)
+        {
+            await using var provider = Services(bridge.Urls.First(), storage).BuildServiceProvider();
+            await using var scope = provider.CreateAsyncScope();
+            var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
+            var selection = scope.ServiceProvider.GetRequiredService<IProjectStorageSelectionService>();
+            if (await scope.ServiceProvider.GetRequiredService<SessionStatePersistenceService>().LoadLastActiveBoardIdAsync() is Guid last)
+                await map.LoadBoardAsync(last).WaitAsync(deadline.Token);
+            else
+                await map.CreateEmptyBoardAsync("Untitled").WaitAsync(deadline.Token);
+            await map.RestoreOpenTabs(await selection.GetBoardsAsync(await selection.GetCurrentModeAsync()), loadWorkingFiles: false);
+            await job(map);
+        }
+        try
+        {
+            Guid[] boards = [];
+            await SessionAsync(async map =>
+            {
+                // New Mind Canvas twice, then back to the second board's tab.
+                Assert.True((await map.CreateCanvasAsync(ProjectStorageMode.Local, () => true).WaitAsync(deadline.Token)).Opened);
+                Assert.True((await map.CreateCanvasAsync(ProjectStorageMode.Local, () => true).WaitAsync(deadline.Token)).Opened);
+                boards = map.OpenTabs.Select(t => t.BoardId).ToArray();
+                await map.SwitchToTab(boards[1]).WaitAsync(deadline.Token);
+            });
+            Assert.Equal(3, boards.Length);
+            await SessionAsync(async map =>
+            {
+                Assert.Equal(boards, map.OpenTabs.Select(t => t.BoardId));
+                Assert.Equal(boards[1], map.CurrentBoardId);
+                // As a tab's close button does for a tab that is not open.
+                map.DiscardUnopenedTab(boards[2]);
+                await map.PersistOpenTabs();
+            });
+            await SessionAsync(map => { Assert.Equal(boards[..2], map.OpenTabs.Select(t => t.BoardId)); return Task.CompletedTask; });
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
     public void A_schedule_is_kept_only_within_its_window_and_with_its_start_by_time()
     {
         var now = new DateTimeOffset(2026, 12, 13, 9, 0, 0, TimeSpan.Zero);
@@ -105,20 +156,20 @@ public class MindMapStateTests
         (T)typeof(MindMapStateService).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(map, args)!;
 
     /// <summary>The services as Program registers them in local mode; the page opts into the bridge at bridgeUrl.</summary>
-    private static ServiceCollection Services(string? bridgeUrl)
+    private static ServiceCollection Services(string? bridgeUrl, Dictionary<string, string?>? storage = null)
     {
         var services = new ServiceCollection();
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridgeUrl }).Build();
         services.AddSingleton<IConfiguration>(config);
-        services.AddSingleton<IJSRuntime, OptedInPage>();
+        services.AddSingleton<IJSRuntime>(new OptedInPage(storage ?? []));
         services.AddSingleton<NavigationManager, TestNavigation>();
         services.AddLogging();
         WebAppServices.Add(services, config, "http://127.0.0.1:5116/");
         return services;
     }
 
-    /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on; other calls answer nothing.</summary>
-    private sealed class OptedInPage : IJSInProcessRuntime
+    /// <summary>A WebAssembly page (in-process) on which hosted local bridge access is on, with its localStorage; other calls answer nothing.</summary>
+    private sealed class OptedInPage(Dictionary<string, string?> storage) : IJSInProcessRuntime
     {
         public TResult Invoke<TResult>(string identifier, params object?[]? args) => default!;
 
@@ -126,7 +177,16 @@ public class MindMapStateTests
             InvokeAsync<TValue>(identifier, CancellationToken.None, args);
 
         public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) =>
-            ValueTask.FromResult(identifier == "VelleLinLocalBridge.isHostedAccessEnabled" ? (TValue)(object)true : default!);
+            ValueTask.FromResult(identifier switch
+            {
+                "VelleLinLocalBridge.isHostedAccessEnabled" => (TValue)(object)true,
+                "localStorage.getItem" => (TValue)(object?)storage.GetValueOrDefault((string)args![0]!)!,
+                "localStorage.setItem" => Store<TValue>((string)args![0]!, (string?)args[1]),
+                "localStorage.removeItem" => Store<TValue>((string)args![0]!, null),
+                _ => default!
+            });
+
+        private TValue Store<TValue>(string key, string? value) { storage[key] = value; return default!; }
     }
 
     private sealed class TestNavigation : NavigationManager

@@ -25,6 +25,8 @@ public partial class MindMapStateService : IMindMapService
     private int _creatingCanvas;
     private (ProjectStorageMode Mode, BoardMutationOwner SourceOwner, BoardModel Board)? _pendingCanvasCreation;
     private bool _skipNextTabSwitchSave;
+    /// <summary>Set once the last session's tabs were read, so an open or switch writes the tab row from then on.</summary>
+    private bool _openTabsRestored;
 
     /// <summary>The saves queued per board fit in this many changed nodes before a full write.</summary>
     private const int DeltaSaveMaxChangedNodes = 64;
@@ -142,6 +144,15 @@ public partial class MindMapStateService : IMindMapService
             }
             restored++;
         }
+        // The tab row keeps the saved order, the open board's tab among them.
+        lock (_lock)
+        {
+            var order = saved.Select(t => t.BoardId).ToList();
+            var sorted = _openTabs.OrderBy(t => order.IndexOf(t.BoardId) is var i && i < 0 ? int.MaxValue : i).ToList();
+            _openTabs.Clear();
+            _openTabs.AddRange(sorted);
+        }
+        _openTabsRestored = true;
         if (restored > 0) NotifyStateChanged();
         return restored;
     }
@@ -436,6 +447,7 @@ public partial class MindMapStateService : IMindMapService
         }
         await EnsureSettingsLoadedAsync();
         await PersistLastActiveBoardAsync(boardId);
+        if (_openTabsRestored) await PersistOpenTabs();
         RaiseBoardLoaded(loaded);
         RefreshTaskBusinessProgramTimerWakesForCurrentBoard();
         NotifyStateChanged();
