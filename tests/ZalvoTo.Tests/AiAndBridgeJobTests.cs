@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
+using ZalvoTo.Core.Interfaces;
 using ZalvoTo.Shared.Services;
 using ZalvoTo.Web.Services;
 
@@ -23,6 +24,75 @@ public class AiAndBridgeJobTests
             Assert.False(note.IsLoading);
             Assert.Contains("ferns", note.Response, StringComparison.OrdinalIgnoreCase);
         });
+
+    [Fact]
+    public async Task A_chat_answer_streams_its_draft_into_its_note_and_a_click_on_empty_canvas_stops_it()
+    {
+        var release = new TaskCompletionSource();
+        var requests = new List<BridgeCodexRunRequest>();
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            async Task<Guid> DraftShownAsync(string prompt)
+            {
+                ZalvoTo.Core.Models.NodeModel? note;
+                for (var waited = 0; (note = map.AllNodes.FirstOrDefault(n => n.Prompt == prompt && n.IsLoading && n.Response == "Crumb & Co")) is null; waited += 50)
+                {
+                    Assert.True(waited < 30_000, "No draft was painted into the note.");
+                    await Task.Delay(50, deadline.Token);
+                }
+                return note.Id;
+            }
+            // The note shows the newest draft while the request is out, then the final answer.
+            var sent = map.AddPromptNodeAsync("Suggest a name for a small bakery.");
+            await DraftShownAsync("Suggest a name for a small bakery.");
+            release.SetResult();
+            var answered = await sent.WaitAsync(deadline.Token);
+            Assert.Equal("completed", answered.Status);
+            Assert.True(Assert.Single(requests).ChatAnswerStreaming);
+            Assert.Contains("bakery", map.GetNodeClone(answered.NodeId)!.Response, StringComparison.OrdinalIgnoreCase);
+
+            // A click on empty canvas while a request is out (held, and deaf to its token) stops the answer.
+            release = new TaskCompletionSource();
+            var stopped = map.AddPromptNodeAsync("Suggest a name for a flower shop.");
+            var id = await DraftShownAsync("Suggest a name for a flower shop.");
+            map.SelectNode(null, clearAiPreview: true);
+            Assert.Equal("cancelled", (await stopped.WaitAsync(TimeSpan.FromSeconds(30))).Status);
+            Assert.Equal((false, "Crumb & Co"), (map.GetNodeClone(id)!.IsLoading, map.GetNodeClone(id)!.Response));
+            release.SetResult();
+        }, wrapBridge: inner => StreamingChatBridge.Create(inner, () => release.Task, requests));
+    }
+
+    /// <summary>A bridge whose streamed chat runs wait for the test's release, then go to the stand-in; their progress gives two draft revisions.</summary>
+    public class StreamingChatBridge : System.Reflection.DispatchProxy
+    {
+        private IBridgeService _inner = null!;
+        private Func<Task> _release = null!;
+        private List<BridgeCodexRunRequest> _requests = null!;
+        private int _polls;
+
+        internal static IBridgeService Create(IBridgeService inner, Func<Task> release, List<BridgeCodexRunRequest> requests)
+        {
+            var bridge = Create<IBridgeService, StreamingChatBridge>();
+            (((StreamingChatBridge)(object)bridge)._inner, ((StreamingChatBridge)(object)bridge)._release, ((StreamingChatBridge)(object)bridge)._requests) = (inner, release, requests);
+            return bridge;
+        }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(IBridgeService.RunCodexThreadAsync) && args![0] is BridgeCodexRunRequest { NodeKind: "canvas-answer" } request)
+            {
+                if (_requests.Count == 0) _requests.Add(request);
+                return _release().ContinueWith(_ => _inner.RunCodexThreadAsync(request)).Unwrap();
+            }
+            if (method.Name == nameof(IBridgeService.GetCodexProgressPageAsync))
+            {
+                var revision = Math.Min(Interlocked.Increment(ref _polls), 2);
+                return Task.FromResult(new BridgeCodexProgress { NextCursor = revision, CanvasDraft = new() { Revision = revision, Text = revision == 1 ? "Crumb" : "Crumb & Co" } });
+            }
+            try { return method.Invoke(_inner, args); }
+            catch (System.Reflection.TargetInvocationException e) { throw e.InnerException!; }
+        }
+    }
 
     [Fact]
     public async Task A_prompt_sent_with_no_bridge_running_says_why_it_failed()

@@ -49,7 +49,6 @@ public partial class MindMapStateService : IMindMapService
             var draft = progress.CanvasDraft;
             if (draft is null || draft.Rejected || draft.Revision <= revision || string.IsNullOrEmpty(draft.Text)) continue;
             revision = draft.Revision;
-            owner.Text = draft.Text;
             await PaintChatReplyAsync(owner, draft.Text, true);
         }
         return await run;
