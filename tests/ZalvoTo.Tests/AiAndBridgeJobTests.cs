@@ -73,7 +73,8 @@ public class AiAndBridgeJobTests
         internal static IBridgeService Create(IBridgeService inner, Func<Task> release, List<BridgeCodexRunRequest> requests)
         {
             var bridge = Create<IBridgeService, StreamingChatBridge>();
-            (((StreamingChatBridge)(object)bridge)._inner, ((StreamingChatBridge)(object)bridge)._release, ((StreamingChatBridge)(object)bridge)._requests) = (inner, release, requests);
+            var proxy = (StreamingChatBridge)(object)bridge;
+            (proxy._inner, proxy._release, proxy._requests) = (inner, release, requests);
             return bridge;
         }
 
