@@ -62,6 +62,31 @@ public class AiAndBridgeJobTests
         }, wrapBridge: inner => StreamingChatBridge.Create(inner, () => release.Task, requests));
     }
 
+    [Fact]
+    public async Task A_note_deleted_while_its_chat_answer_is_made_comes_back_with_undo_idle_with_its_draft()
+    {
+        var release = new TaskCompletionSource();
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            const string prompt = "Suggest four names for a neighbourhood bicycle repair shop.";
+            var sent = map.AddPromptNodeAsync(prompt);
+            ZalvoTo.Core.Models.NodeModel? note;
+            for (var waited = 0; (note = map.AllNodes.FirstOrDefault(n => n.Prompt == prompt && n.IsLoading && n.Response == "Crumb & Co")) is null; waited += 50)
+            {
+                Assert.True(waited < 30_000, "No draft was painted into the note.");
+                await Task.Delay(50, deadline.Token);
+            }
+            // As the Delete key does while the request is out (held, and deaf to its token).
+            map.DeleteNodes([note.Id]);
+            await sent.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.True(map.Undo());
+            Assert.Equal((false, "Crumb & Co"), (map.GetNodeClone(note.Id)!.IsLoading, map.GetNodeClone(note.Id)!.Response));
+            Assert.True(map.Redo() && map.Undo());
+            Assert.False(map.GetNodeClone(note.Id)!.IsLoading);
+            release.SetResult();
+        }, wrapBridge: inner => StreamingChatBridge.Create(inner, () => release.Task, []));
+    }
+
     /// <summary>A bridge whose streamed chat runs wait for the test's release, then go to the stand-in; their progress gives two draft revisions.</summary>
     public class StreamingChatBridge : System.Reflection.DispatchProxy
     {

@@ -54,7 +54,12 @@ public partial class MindMapStateService : IMindMapService
             snapshots = ids.Select(GetNodeLocked).OfType<NodeModel>().Select(n => n.Clone()).ToList();
         if (snapshots.Count == 0) return;
         foreach (var node in snapshots)
+        {
+            // The stop finds no node to settle once it is gone, so its undo copy is settled as a stop
+            // on the canvas leaves a chat answer: idle, with the text it had.
+            if (IsCanvasChatReplyRunning(node.Id)) (node.IsLoading, node.Metadata["ChatResponseStatus"]) = (false, "cancelled");
             CancelAiGenerationForNode(node.Id);
+        }
         _undoRedo.ExecuteCommand(new DeleteNodesCommand(this, snapshots));
     }
 
