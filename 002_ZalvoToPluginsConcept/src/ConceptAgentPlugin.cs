@@ -144,17 +144,23 @@ Example: calling Concept.Execute (note: ir is a JSON string, so quotes must be e
                     var sqlId = ConceptIdSql.ToSqlKey(id);
                     var nowUtc = DateTime.UtcNow.ToString("o");
 
+                    ConceptConcept? existing = null;
+                    if (store.TryGet(sqlId, out var got))
+                        existing = got;
+
                     await store.UpsertAsync(new ConceptConcept
                     {
                         Id = sqlId,
                         Signature = signature.Trim(),
                         Category = string.IsNullOrWhiteSpace(category) ? "Composite.Dynamic" : category,
                         ConceptType = conceptType,
-                        CreatedUtc = nowUtc,
+                        CreatedUtc = existing?.CreatedUtc ?? nowUtc,
                         UpdatedUtc = nowUtc,
                         Description = string.IsNullOrWhiteSpace(description) ? null : description,
                         Body = ir,
-                        Embedding = null
+                        Embedding = existing?.Embedding,
+                        EmbeddingModel = existing?.EmbeddingModel,
+                        EmbeddingUpdatedUtc = existing?.EmbeddingUpdatedUtc
                     }, cancellationToken);
 
                     msg += "\n" + $"OK: persisted to SQLite ({dbPath})";
