@@ -186,9 +186,9 @@ internal static class StringOps
             length = 0;
         }
 
-        // For very large lengths, start + length can overflow int to a negative number and skip
-        // this clamp.
-        if (start + length > s.Length)
+        // Comparing against the remaining length avoids int overflow for very large lengths, so
+        // they are clamped to the tail.
+        if (length > s.Length - start)
         {
             length = s.Length - start;
         }
