@@ -225,8 +225,8 @@ public class CompanyCoreDashboard : ComponentBase
         // The empty-valued first option matches an empty SelectedCompanyId, so "Select a company"
         // is displayed when nothing is chosen.
         builder.AddAttribute(109, "value", SelectedCompanyId);
-        // Changing the selection reloads every company panel directly, outside RunUiActionAsync. A
-        // bridge failure here is neither caught into Error nor blocked by IsBusy.
+        // Changing the selection reloads every company panel through RunUiActionAsync, so a bridge
+        // failure here is caught into Error. The select itself is not disabled by IsBusy.
         builder.AddAttribute(110, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnCompanyChangedAsync));
         builder.OpenElement(111, "option");
         builder.AddAttribute(112, "value");
@@ -990,7 +990,7 @@ public class CompanyCoreDashboard : ComponentBase
     private async Task OnCompanyChangedAsync(ChangeEventArgs args)
     {
         SelectedCompanyId = args.Value?.ToString() ?? "";
-        await LoadSelectedCompanyAsync();
+        await RunUiActionAsync(LoadSelectedCompanyAsync);
     }
 
     /// <summary>
