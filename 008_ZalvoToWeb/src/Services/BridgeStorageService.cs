@@ -85,6 +85,7 @@ namespace ZalvoTo.Web.Services
 
             foreach (var candidate in BuildBridgeUrlCandidates(_bridgeBaseUrl))
             {
+                var checkingAuthorization = false;
                 try
                 {
                     var statusUrl = BuildBridgeStatusUrl(candidate);
@@ -92,7 +93,9 @@ namespace ZalvoTo.Web.Services
                     BridgePageAuthentication.Authenticate(request, credentials);
                     AddLocalNetworkAccessOption(request, statusUrl);
                     using var response = await _httpClient.SendAsync(request);
+                    checkingAuthorization = true;
                     BridgePageAuthentication.RejectUnauthorized(response);
+                    checkingAuthorization = false;
                     if (response.IsSuccessStatusCode)
                     {
                         // The first candidate with a success status wins. Later links from
@@ -102,11 +105,11 @@ namespace ZalvoTo.Web.Services
                         return;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!checkingAuthorization)
                 {
-                    // Failures are swallowed so the next candidate is tried. Only the last
-                    // exception becomes the inner exception. A non-success reply without an
-                    // exception leaves it unchanged.
+                    // Failures other than an auth rejection are swallowed so the next candidate
+                    // is tried. Only the last exception becomes the inner exception. A non-success
+                    // reply without an exception leaves it unchanged.
                     lastException = ex;
                 }
             }
