@@ -69,11 +69,14 @@ namespace ZalvoTo.Web.Services
 
             // Deleted rows and rows with blank JSON are dropped before de-duplication, so they
             // never hide a usable row for the same node. Rows are ordered by CreatedAt, then
-            // UpdatedAt, so for each NodeId the earliest-created row is the one kept.
+            // UpdatedAt, and for each NodeId the most recently updated row is kept, in the place of
+            // the node's earliest-created row.
             foreach (var overlay in response.Models
                          .Where(x => !x.IsDeleted && !string.IsNullOrWhiteSpace(x.NodeJson))
                          .OrderBy(x => x.CreatedAt)
-                         .ThenBy(x => x.UpdatedAt))
+                         .ThenBy(x => x.UpdatedAt)
+                         .GroupBy(x => x.NodeId)
+                         .Select(group => group.OrderByDescending(x => x.UpdatedAt).First()))
             {
                 if (!seenNodeIds.Add(overlay.NodeId))
                 {
