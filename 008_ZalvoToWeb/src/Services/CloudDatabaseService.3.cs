@@ -427,6 +427,7 @@ namespace ZalvoTo.Web.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"[CloudDatabaseService] UpsertSettingAsync error: {ex.Message}");
+                throw;
             }
         }
 
