@@ -543,6 +543,9 @@ public class LocalDatabaseService : IDatabaseService
         // 4. Clear all physical files and index entirely
         await _fileService.ResetAllFilesAsync();
 
+        // 5. Replace the IndexedDB copy with the freshly created empty database
+        await PersistDatabaseAsync(context);
+
         Console.WriteLine($"[LocalDatabaseService] All data (DB + Files) has been nuked. 💣");
     }
 
