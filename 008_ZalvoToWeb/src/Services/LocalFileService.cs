@@ -411,7 +411,7 @@ public class LocalFileService
                 }
                 catch
                 {
-                    node.Response = "(Error Loading Text)";
+                    node.Response = relativePath;
                 }
                 return;
             }
