@@ -50,12 +50,12 @@ public sealed class SupabaseSessionCoordinator:IDisposable
  /// <summary>
  /// A rejected session asks for a new sign-in; network or timeout failures keep the saved sign-in.
  /// </summary>
- async Task<bool>RefreshAsync(long version,CancellationToken ct){await Task.Yield();var current=_client.Auth.CurrentSession;if(current==null||!Owns(version))return false;try{return await VerifyAndCommitAsync(current,true,version,ct);}catch(AuthSessionRejectedException){Settled(version,"Sign in again to reconnect this account.");return false;}catch(Exception ex) when(ex is OperationCanceledException or TimeoutException or HttpRequestException){Settled(version,"Account connection is delayed. Your saved sign-in has not been deleted.");return false;}}
+ async Task<bool>RefreshAsync(long version,CancellationToken ct){await Task.Yield();var current=_client.Auth.CurrentSession;if(current==null||!Owns(version))return false;try{return await CommitVerifiedAsync(current,true,version,ct);}catch(AuthSessionRejectedException){Settled(version,"Sign in again to reconnect this account.");return false;}catch(Exception ex) when(ex is OperationCanceledException or TimeoutException or HttpRequestException){Settled(version,"Account connection is delayed. Your saved sign-in has not been deleted.");return false;}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){return false;}}
  /// <summary>
  /// Order: first the saved session not already mirrored by this app, then the bridge, then each
  /// saved candidate with growing retry delays.
  /// </summary>
- async Task RecoverAsync(long version,CancellationToken ct){await Task.Yield();var saved=_sessionHandler.GetPersistedSessionCandidates().Where(s=>!string.IsNullOrWhiteSpace(s.AccessToken)&&!string.IsNullOrWhiteSpace(s.RefreshToken)).ToArray();var mirrored=saved.FirstOrDefault(s=>!string.Equals(_mirroredToken,s.AccessToken,StringComparison.Ordinal));if(mirrored!=null&&await VerifyAndCommitAsync(mirrored,false,version,ct))return;if(ct.IsCancellationRequested||saved.Length==0)return;try{using var bounded=CancellationTokenSource.CreateLinkedTokenSource(ct);bounded.CancelAfter(_timing.RequestTimeout);var bridged=await _sessionHandler.LoadSessionFromBridgeAsync(bounded.Token);if(bridged!=null&&await VerifyAndCommitAsync(bridged,true,version,ct))return;}catch(Exception ex) when(ex is HttpRequestException or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException)
+ async Task RecoverAsync(long version,CancellationToken ct){await Task.Yield();var saved=_sessionHandler.GetPersistedSessionCandidates().Where(s=>!string.IsNullOrWhiteSpace(s.AccessToken)&&!string.IsNullOrWhiteSpace(s.RefreshToken)).ToArray();var mirrored=saved.FirstOrDefault(s=>!string.Equals(_mirroredToken,s.AccessToken,StringComparison.Ordinal));if(mirrored!=null&&await VerifyAndCommitAsync(mirrored,false,version,ct))return;if(ct.IsCancellationRequested)return;try{using var bounded=CancellationTokenSource.CreateLinkedTokenSource(ct);bounded.CancelAfter(_timing.RequestTimeout);var bridged=await _sessionHandler.LoadSessionFromBridgeAsync(bounded.Token);if(bridged!=null&&await VerifyAndCommitAsync(bridged,true,version,ct))return;}catch(Exception ex) when(ex is HttpRequestException or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException)
  {
  }
  foreach(var (candidate,index)in saved.Select((s,i)=>((s,i))))
@@ -70,12 +70,14 @@ public sealed class SupabaseSessionCoordinator:IDisposable
  // The first saved session is written back unless the server rejected it, so a temporary failure
  // does not lose the sign-in.
  if(Owns(version)&&!ct.IsCancellationRequested&&saved.Length>0){if(!_probe.HasServerRejection)_sessionHandler.SaveSession(saved[0]);Settled(version,"Open ZalvoTo to reconnect this account.");}
+ else if(Owns(version)&&!ct.IsCancellationRequested)Settled(version);
  }
  /// <summary>
  /// Every failure is reported as false; the caller decides whether to try the next candidate.
  /// Results arriving after cancellation or a newer version are discarded.
  /// </summary>
- async Task<bool>VerifyAndCommitAsync(Session candidate,bool force,long version,CancellationToken ct){if(!Owns(version)||ct.IsCancellationRequested)return false;try{using var bounded=CancellationTokenSource.CreateLinkedTokenSource(ct);bounded.CancelAfter(_timing.RequestTimeout);var verified=await _probe.VerifyAsync(candidate,force,bounded.Token);if(verified==null||bounded.IsCancellationRequested||!Owns(version))return false;_client.Auth.ImportSession(verified);PersistSession(verified);_signedOut=false;Settled(version);return true;}catch(Exception ex) when(ex is HttpRequestException or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException or AuthSessionRejectedException){return false;}}
+ async Task<bool>VerifyAndCommitAsync(Session candidate,bool force,long version,CancellationToken ct){try{return await CommitVerifiedAsync(candidate,force,version,ct);}catch(Exception ex) when(ex is HttpRequestException or IOException or OperationCanceledException or TimeoutException or UnauthorizedAccessException or AuthSessionRejectedException){return false;}}
+ async Task<bool>CommitVerifiedAsync(Session candidate,bool force,long version,CancellationToken ct){if(!Owns(version)||ct.IsCancellationRequested)return false;using var bounded=CancellationTokenSource.CreateLinkedTokenSource(ct);bounded.CancelAfter(_timing.RequestTimeout);var verified=await _probe.VerifyAsync(candidate,force,bounded.Token);if(verified==null||bounded.IsCancellationRequested||!Owns(version))return false;_client.Auth.ImportSession(verified);PersistSession(verified);_signedOut=false;Settled(version);return true;}
  static async Task<bool>Delay(TimeSpan delay,CancellationToken ct){try{await Task.Delay(delay,ct);return true;}catch(OperationCanceledException){return false;}}
  /// <summary>
  /// The bridge tokens read before waiting act as a baseline, so the watcher only accepts a session
