@@ -324,6 +324,7 @@ public class CanvasResultInbox : ComponentBase, IAsyncDisposable
                 await _nodes.DisposeAsync();
             }
             catch (JSException) { }
+            catch (JSDisconnectedException) { }
         }
         if (_modal is not null)
         {
@@ -333,6 +334,7 @@ public class CanvasResultInbox : ComponentBase, IAsyncDisposable
                 await _modal.DisposeAsync();
             }
             catch (JSException) { }
+            catch (JSDisconnectedException) { }
         }
         // Released last so JS callbacks into this instance no longer resolve once teardown is
         // done.
