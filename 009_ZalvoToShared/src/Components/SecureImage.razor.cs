@@ -80,6 +80,8 @@ public class SecureImage : ComponentBase
         if (string.IsNullOrEmpty(FilePath))
         {
             _loading = false;
+            _imageDataUrl = null;
+            _errorMessage = null;
             return;
         }
 
@@ -157,7 +159,8 @@ public class SecureImage : ComponentBase
             return false;
 
         // Absolute URLs never get the header.
-        if (Uri.TryCreate(url, UriKind.Absolute, out _))
+        var rootRelative = url.StartsWith('/') && !url.StartsWith("//");
+        if (!rootRelative && Uri.TryCreate(url, UriKind.Absolute, out _))
             return false;
 
         return !url.Contains("X-Amz-", StringComparison.OrdinalIgnoreCase)
