@@ -231,7 +231,7 @@ public partial class TaskBrowserCheckPanel : ComponentBase, IAsyncDisposable
         {
             // Runs on success, on a throw and on cancellation alike. Any unused repair ticket and
             // any unsaved check are released.
-            if (autoToken.Length > 0) Map.DiscardTaskPrototypeAutoRepair(autoToken);
+            if (autoToken.Length > 0) { Map.DiscardTaskPrototypeAutoRepair(autoToken); _autoRepairPreview = null; }
             if (_active.Length > 0) Map.DiscardTaskBrowserCheck(_active);
             _active = "";
         }
