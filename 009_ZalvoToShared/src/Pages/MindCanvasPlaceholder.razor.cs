@@ -1,6 +1,7 @@
 using System;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
 using ZalvoTo.Shared.Services;
 
 namespace ZalvoTo.Shared.Pages;
@@ -12,13 +13,30 @@ namespace ZalvoTo.Shared.Pages;
 [Route("/")]
 [Route("/mindmap")]
 [Route("/mindcanvas")]
-public class MindCanvasPlaceholder : ComponentBase
+public class MindCanvasPlaceholder : ComponentBase, IDisposable
 {
+    private bool _checkRedirect;
     [Inject]
     private AppProductProfileService ProductProfileService { get; set; } = default!;
 
     [Inject]
     private NavigationManager Navigation { get; set; } = default!;
+
+    protected override void OnInitialized()
+    {
+        Navigation.LocationChanged += OnLocationChanged;
+    }
+
+    private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
+    {
+        _checkRedirect = true;
+        _ = InvokeAsync(StateHasChanged);
+    }
+
+    public void Dispose()
+    {
+        Navigation.LocationChanged -= OnLocationChanged;
+    }
 
     /// <summary>
     /// Marketing check runs first, so it wins over the platform home even at root.
@@ -46,12 +64,14 @@ public class MindCanvasPlaceholder : ComponentBase
 
     protected override void OnAfterRender(bool firstRender)
     {
-        if (!firstRender)
+        if (!firstRender && !_checkRedirect)
         {
             return;
         }
 
-        // Redirect waits until after first render and uses replace so Back does not return to the
+        _checkRedirect = false;
+
+        // Redirect waits until after render and uses replace so Back does not return to the
         // empty root.
         var absolutePath = new Uri(Navigation.Uri).AbsolutePath;
         var homeRoute = ProductProfileService.GetHomeRoute();
