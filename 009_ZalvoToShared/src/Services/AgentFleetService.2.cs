@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.Json;
 using ZalvoTo.Core;
 using ZalvoTo.Kernel;
@@ -51,8 +52,8 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                     CreateAgentIfNone = missionSnapshot.CreateAgentIfNone,
                     RootWorkItemId = missionSnapshot.RootWorkItemId,
                     LastOutcome = missionSnapshot.LastOutcome,
-                    UpdatedAtUtc = DateTime.TryParse(missionSnapshot.UpdatedAtUtc, out var updatedAt) ? updatedAt : DateTime.UtcNow,
-                    CompletedAtUtc = DateTime.TryParse(missionSnapshot.CompletedAtUtc, out var completedAt) ? completedAt : null
+                    UpdatedAtUtc = DateTime.TryParse(missionSnapshot.UpdatedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var updatedAt) ? updatedAt : DateTime.UtcNow,
+                    CompletedAtUtc = DateTime.TryParse(missionSnapshot.CompletedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var completedAt) ? completedAt : null
                 };
 
                 foreach (var context in missionSnapshot.ContextRefs ?? [])
