@@ -2,6 +2,7 @@ using System;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
@@ -311,10 +312,10 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                     Kind = item.Kind,
                     Summary = item.Summary ?? "",
                     Payload = item.Payload ?? "",
-                    CreatedAtUtc = DateTime.TryParse(item.CreatedAtUtc, out var createdAt) ? createdAt : DateTime.UtcNow,
-                    LeasedAtUtc = DateTime.TryParse(item.LeasedAtUtc, out var leasedAt) ? leasedAt : null,
+                    CreatedAtUtc = DateTime.TryParse(item.CreatedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var createdAt) ? createdAt : DateTime.UtcNow,
+                    LeasedAtUtc = DateTime.TryParse(item.LeasedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var leasedAt) ? leasedAt : null,
                     LeaseOwner = item.LeaseOwner,
-                    ProcessedAtUtc = DateTime.TryParse(item.ProcessedAtUtc, out var processedAt) ? processedAt : null,
+                    ProcessedAtUtc = DateTime.TryParse(item.ProcessedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var processedAt) ? processedAt : null,
                     Outcome = item.Outcome
                 };
 
