@@ -198,23 +198,32 @@ public sealed partial class AgentFleetService : IAsyncDisposable
             // inside a lock statement is not allowed and would block every other reader of fleet
             // state.
             _runtimes.TryGetValue(approval.AgentId, out runtime);
+            if (runtime != null)
+                _pendingApprovals.Remove(approvalId);
         }
 
         // An approval whose agent has no live runtime is left pending and reported as unresolved.
         if (approval == null || runtime == null)
             return false;
 
-        // The runtime is resumed before the approval is removed. If this call throws, the approval
-        // stays pending and can be resolved again.
-        await runtime.ApproveAndResumeAsync(approved);
+        // The approval is claimed before the runtime is resumed. If this call throws, the approval
+        // is put back as pending and can be resolved again.
+        try
+        {
+            await runtime.ApproveAndResumeAsync(approved);
+        }
+        catch
+        {
+            lock (_lock)
+                _pendingApprovals[approvalId] = approval;
+            throw;
+        }
 
         lock (_lock)
         {
-        // Another caller may have removed the same approval while the runtime was resuming. In
-        // that case the resume already happened, so the call still counts as handled and the
-        // mailbox and timeline are not touched twice.
-        if (!_pendingApprovals.Remove(approvalId, out var resolved))
-            return true;
+        // Only the caller that claimed the approval reaches this point, so the mailbox and
+        // timeline are updated once.
+        var resolved = approval;
 
             var reply = approved ? "Approved" : "Rejected";
             if (!string.IsNullOrWhiteSpace(note))
