@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ZalvoTo.Shared.System;
 
 namespace ZalvoTo.Shared.Services;
@@ -312,7 +313,7 @@ public static class StepDigestService
         return (text ?? string.Empty)
             .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Split('\n', StringSplitOptions.RemoveEmptyEntries)
-            .Select(line => line.Trim().TrimStart('-', '*', '•', '1', '2', '3', '4', '5', '6', '7', '8', '9', '.', ')', ' '))
+            .Select(line => Regex.Replace(line.Trim(), @"^(?:[-*•.)\s]|\d+[.)](?=\s|$))+", string.Empty))
             .Where(line => line.Length >= 8)
             .ToList();
     }
