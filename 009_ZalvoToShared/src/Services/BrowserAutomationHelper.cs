@@ -646,11 +646,11 @@ public static class BrowserAutomationHelper
     private static string ExtractReadableText(string html)
     {
         // The order matters. Script, style, noscript and svg bodies are dropped before tags are
-        // stripped, so their contents never reach the text. Closing block tags become line breaks
-        // before TagRegex erases all tags. Entities are decoded last so that an encoded
+        // stripped, so their contents never reach the text. Closing block tags become paragraph
+        // breaks and "<br>" becomes a line break before TagRegex erases all tags. Entities are decoded last so that an encoded
         // "&lt;b&gt;" stays as text and is not stripped as a tag.
         var value = ScriptStyleRegex.Replace(html ?? string.Empty, " ");
-        value = BlockBreakRegex.Replace(value, "\n");
+        value = BlockBreakRegex.Replace(value, match => match.Value.StartsWith("</", StringComparison.Ordinal) ? "\n\n" : "\n");
         value = TagRegex.Replace(value, " ");
         value = WebUtility.HtmlDecode(value);
         return NormalizeWhitespace(value);
