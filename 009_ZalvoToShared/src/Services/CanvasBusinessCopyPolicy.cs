@@ -69,7 +69,7 @@ public static class CanvasBusinessCopyPolicy
             // A bare assets/x path is moved under the target Canvas; 7 is the length of "assets/".
             if (value.StartsWith("assets/", StringComparison.OrdinalIgnoreCase))
                 return $"assets/canvas/{targetFolder.CanvasId:D}/{value[7..]}";
-            var oldRoot = sourceFolder.RootPath.TrimEnd('/') + "/";
+            var oldRoot = sourceFolder.RootPath.Replace('\\', '/').TrimEnd('/') + "/";
             var nativeValue = value.Replace('\\', '/');
             // Absolute file paths under the old workspace root are re-rooted; backslashes are
             // normalized only for this comparison.
@@ -112,7 +112,7 @@ public static class CanvasBusinessCopyPolicy
             // the copy would depend on an outside document.
             if (!string.IsNullOrWhiteSpace(copy.SourceFilePath) &&
                 !copy.SourceFilePath.Replace('\\', '/').StartsWith(
-                    targetFolder.RootPath + "/", StringComparison.OrdinalIgnoreCase) &&
+                    targetFolder.RootPath.Replace('\\', '/') + "/", StringComparison.OrdinalIgnoreCase) &&
                 !copy.SourceFilePath.StartsWith($"assets/canvas/{targetFolder.CanvasId:D}/",
                     StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Import the externally linked document into the original Canvas before copying it.");
