@@ -228,7 +228,7 @@ public partial class CodeMasterStateService
                     var list = new List<string>();
                     foreach (var message in messages.EnumerateArray())
                     {
-                        if (message.TryGetProperty(contentKey, out var messageContent) && messageContent.ValueKind == JsonValueKind.String)
+                        if (message.ValueKind == JsonValueKind.Object && message.TryGetProperty(contentKey, out var messageContent) && messageContent.ValueKind == JsonValueKind.String)
                         {
                             if (!string.IsNullOrWhiteSpace(messageContent.GetString()))
                             {
@@ -245,12 +245,12 @@ public partial class CodeMasterStateService
 
                 // Only the first choice is read. Its message content takes priority over its own
                 // text field.
-                if (root.TryGetProperty("choices", out var choices) && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0)
+                if (root.TryGetProperty("choices", out var choices) && choices.ValueKind == JsonValueKind.Array && choices.GetArrayLength() > 0 && choices[0].ValueKind == JsonValueKind.Object)
                 {
                     var first = choices[0];
                     if (first.TryGetProperty("message", out var message))
                     {
-                        if (message.TryGetProperty(contentKey, out var contentElement) && contentElement.ValueKind == JsonValueKind.String)
+                        if (message.ValueKind == JsonValueKind.Object && message.TryGetProperty(contentKey, out var contentElement) && contentElement.ValueKind == JsonValueKind.String)
                         {
                             var messageText = contentElement.GetString();
                             if (!string.IsNullOrWhiteSpace(messageText))
@@ -361,13 +361,13 @@ public partial class CodeMasterStateService
                     var score = 0;
                     foreach (var term in fallbackTerms)
                     {
-                        // Excerpt and Note are called without a null check, so null values reach
-                        // these Contains calls.
-                        if (item.Excerpt.Contains(term, StringComparison.OrdinalIgnoreCase))
+                        // A null Excerpt or Note is treated as empty for these Contains
+                        // calls.
+                        if ((item.Excerpt ?? string.Empty).Contains(term, StringComparison.OrdinalIgnoreCase))
                         {
                             score += 4;
                         }
-                        if (item.Note.Contains(term, StringComparison.OrdinalIgnoreCase))
+                        if ((item.Note ?? string.Empty).Contains(term, StringComparison.OrdinalIgnoreCase))
                         {
                             score += 1;
                         }
@@ -592,15 +592,13 @@ public partial class CodeMasterStateService
                 var ttype = ZalvoTo.Core.Constants.NodeTypes.Normalize(edge.Type);
 
                 // Each edge is counted against every cluster. The check is a substring match of
-                // another cluster's scope in the raw edge endpoint ids, not an exact lookup. An
-                // edge whose source matches another scope but whose target does not counts as
+                // the cluster's own scope in the raw edge endpoint ids, not an exact lookup. An
+                // edge whose source matches the scope but whose target does not counts as
                 // external, and one where both match counts as internal.
                 foreach (var cluster in accumulators.Values)
                 {
-                    var fromMatched = accumulators.Values
-                        .Any(item => !ReferenceEquals(item, cluster) && !string.IsNullOrWhiteSpace(item.Scope) && from.Contains(item.Scope!, StringComparison.OrdinalIgnoreCase));
-                    var toMatched = accumulators.Values
-                        .Any(item => !ReferenceEquals(item, cluster) && !string.IsNullOrWhiteSpace(item.Scope) && to.Contains(item.Scope!, StringComparison.OrdinalIgnoreCase));
+                    var fromMatched = !string.IsNullOrWhiteSpace(cluster.Scope) && from.Contains(cluster.Scope!, StringComparison.OrdinalIgnoreCase);
+                    var toMatched = !string.IsNullOrWhiteSpace(cluster.Scope) && to.Contains(cluster.Scope!, StringComparison.OrdinalIgnoreCase);
 
                     if (fromMatched && !toMatched)
                     {
@@ -718,9 +716,8 @@ public partial class CodeMasterStateService
                 continue;
             }
 
-            // A cluster is registered under the normalized scope. If that differs from scopeKey,
-            // later evidence with the same key will not find it and creates another entry.
-            if (!accumulators.TryGetValue(scopeKey, out var cluster))
+            // A cluster is looked up and registered under the normalized scope.
+            if (!accumulators.TryGetValue(NormalizeGraphPath(scopeKey) ?? scopeKey, out var cluster))
             {
                 var normalizedScope = NormalizeGraphPath(scopeKey) ?? scopeKey;
                 var inferredKind = ResolveClusterScopeKindLabel(string.Empty, normalizedScope);
