@@ -369,7 +369,7 @@ public partial class CodeMasterStateService
         {
             return "Media Pipeline";
         }
-        if (Has("imgui") || Has("/ui/") || Has("ui_") || Has("_ui") || Has("widget") || Has("panel") || Has("view"))
+        if (Has("imgui") || ("/" + normalized + "/").Contains("/ui/", StringComparison.OrdinalIgnoreCase) || Has("ui_") || Has("_ui") || Has("widget") || Has("panel") || Has("view"))
         {
             return "UI Layer";
         }
