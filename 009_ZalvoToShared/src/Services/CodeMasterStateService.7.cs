@@ -16,11 +16,12 @@ public partial class CodeMasterStateService
         ProjectGraphSnapshot graphSnapshot,
         List<ProjectAiAnnotation> annotations)
     {
-        // Each NodeId must appear only once among the non-blank annotations, because ToDictionary
-        // throws on a repeated key.
+        // Annotations are grouped by NodeId and the first one is kept, so a repeated NodeId
+        // does not throw here.
         var byNodeId = (annotations ?? new List<ProjectAiAnnotation>())
             .Where(item => item != null && !string.IsNullOrWhiteSpace(item.NodeId))
-            .ToDictionary(item => item.NodeId, item => item, StringComparer.Ordinal);
+            .GroupBy(item => item.NodeId, StringComparer.Ordinal)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
 
         // Domain keys are compared case-insensitively, so "UI" and "ui" share one bucket, and the
         // first spelling seen becomes the card title.
