@@ -19,15 +19,17 @@ namespace ZalvoTo.Shared.Services
             ProjectAiAnnotationSnapshot? previous,
             ProjectAiAnnotationSnapshot? next)
         {
-            // ToDictionary throws if two annotations share a NodeId under ordinal comparison.
+            // If two annotations share a NodeId under ordinal comparison, the last one is kept.
             // Blank ids are dropped first, so they are never compared or reported as removed.
             var previousAnnotations = (previous?.Annotations ?? [])
                 .Where(a => !string.IsNullOrWhiteSpace(a.NodeId))
-                .ToDictionary(a => a.NodeId, a => a, StringComparer.Ordinal);
+                .GroupBy(a => a.NodeId, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g.Last(), StringComparer.Ordinal);
 
             var nextAnnotations = (next?.Annotations ?? [])
                 .Where(a => !string.IsNullOrWhiteSpace(a.NodeId))
-                .ToDictionary(a => a.NodeId, a => a, StringComparer.Ordinal);
+                .GroupBy(a => a.NodeId, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g.Last(), StringComparer.Ordinal);
 
             var updatedAnnotations = new List<ProjectAiAnnotation>();
             foreach (var pair in nextAnnotations)
