@@ -320,6 +320,8 @@ public sealed class CodeNoteSyncService
         // This timestamp is what the drift check in AutoSyncFromFleetSnapshot compares UpdatedAt
         // against.
         DateTime lastAppliedAtUtc = ResolveLastAppliedAtUtc(completedAtUtc, artifacts);
+        DateTime nowUtc = DateTime.UtcNow;
+        lastAppliedAtUtc = lastAppliedAtUtc > nowUtc ? lastAppliedAtUtc : nowUtc;
 
         // Completion counts as synced when any output artifact exists, including ones already
         // stored on the note, or the agent reported a non-blank outcome; otherwise it needs
