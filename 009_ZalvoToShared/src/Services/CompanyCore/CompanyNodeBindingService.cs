@@ -229,9 +229,8 @@ public sealed class CompanyNodeBindingService
             return;
         }
 
-        // Resolved approvals are included, so the count below covers every approval returned, not
-        // only open ones.
-        var approvals = await _companyCore.GetApprovalsAsync(binding.CompanyId, includeResolved: true, cancellationToken);
+        // Resolved approvals are excluded, so the count below covers only open ones.
+        var approvals = await _companyCore.GetApprovalsAsync(binding.CompanyId, includeResolved: false, cancellationToken);
         var artifacts = await _companyCore.GetArtifactsAsync(binding.CompanyId, cancellationToken);
         CompanyCoreGrowthSummary? growthSummary = null;
         CompanyCoreRevenueSummary? revenueSummary = null;
@@ -278,6 +277,7 @@ public sealed class CompanyNodeBindingService
             }
 
             var approvals = await _companyCore.GetApprovalsAsync(binding.CompanyId, includeResolved: true, cancellationToken);
+            var pendingApprovals = await _companyCore.GetApprovalsAsync(binding.CompanyId, includeResolved: false, cancellationToken);
             var artifacts = await _companyCore.GetArtifactsAsync(binding.CompanyId, cancellationToken);
             CompanyCoreGrowthSummary? growthSummary = null;
             CompanyCoreRevenueSummary? revenueSummary = null;
@@ -298,7 +298,7 @@ public sealed class CompanyNodeBindingService
                 // Revenue summary is additive; the company graph should still open on older backends.
             }
 
-            ApplySnapshotMetadata(node.Id, binding, snapshot, approvals, artifacts, growthSummary, revenueSummary);
+            ApplySnapshotMetadata(node.Id, binding, snapshot, pendingApprovals, artifacts, growthSummary, revenueSummary);
             // Metadata is written before the overlay opens so the note and the graph show the same
             // snapshot.
             _overlay.Open(new CompanyGraphOverlayModel(node, snapshot, approvals, artifacts, growthSummary, revenueSummary, DateTimeOffset.UtcNow));
@@ -632,7 +632,7 @@ public sealed class CompanyNodeBindingService
             + (revenueSummary?.SocialSignals.Count ?? 0)
             + (revenueSummary?.ViralPatterns.Count ?? 0)
             + (revenueSummary?.ContentAssets.Count ?? 0);
-        // Any approval in the list, including resolved ones, shows the status as
+        // Any pending approval in the list shows the status as
         // WaitingForApproval instead of the snapshot status.
         var status = approvals.Count > 0 ? "WaitingForApproval" : snapshot.Status;
 
