@@ -14,7 +14,7 @@ public sealed class ExecutionProjectionMapper
     /// Only absolute paths ending in one of the listed extensions are accepted. The path cannot
     /// contain whitespace, ']' or ')'.
     /// </summary>
-    private static readonly Regex BareFilePathRegex = new(@"(?<![\w/])(?<path>(?:[A-Za-z]:\\|/)[^\s\]\)]+\.(?:md|txt|json|csv|html|pdf|png|jpg|jpeg|gif|webp|xml|yml|yaml|cs|js|ts|tsx|razor))", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly Regex BareFilePathRegex = new(@"(?<![\w/])(?<path>(?:[A-Za-z]:\\|/(?!/))[^\s\]\)]+\.(?:md|txt|json|csv|html|pdf|png|jpg|jpeg|gif|webp|xml|yml|yaml|cs|js|ts|tsx|razor))", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     public ExecutionAgentCanvasPayload BuildAgentCanvasPayload(
         AgentFleetSnapshot snapshot,
@@ -711,7 +711,7 @@ public sealed class ExecutionProjectionMapper
         {
             normalizedPath = directPath;
         }
-        else if (TryNormalizeDisplayPath(tooltip, out var tooltipPath))
+        else if (tooltip?.IndexOfAny(new[] { '\r', '\n' }) < 0 && TryNormalizeDisplayPath(tooltip, out var tooltipPath))
         {
             normalizedPath = tooltipPath;
         }
@@ -828,7 +828,7 @@ public sealed class ExecutionProjectionMapper
             score += 3;
         }
 
-        if (TryNormalizeDisplayPath(artifact.Path, out _))
+        if (score > 0 && TryNormalizeDisplayPath(artifact.Path, out _))
         {
             score += 4;
         }
@@ -1134,16 +1134,16 @@ public sealed class ExecutionProjectionMapper
             }
         }
 
-        // The first period in the text ends the step, even one inside a file name or version
-        // number. "Open a.md and edit" is cut to "Open a.".
-        var sentenceEnd = candidate.IndexOf('.');
+        // The first period after any leading item number ends the step, even one inside a file
+        // name or version number. "Open a.md and edit" is cut to "Open a.".
+        var sentenceEnd = candidate.IndexOf('.', Regex.Match(candidate, @"^\d+\.\s*").Length);
         if (sentenceEnd >= 0)
         {
             cutoff = Math.Min(cutoff, sentenceEnd + 1);
         }
 
         // The cutoff is the smallest of 320 characters, the earliest marker found past position 0,
-        // and the first '.' plus one. "Run the build. Then ship" therefore yields "Run the
+        // and that period plus one. "Run the build. Then ship" therefore yields "Run the
         // build.". A marker at index 0 is ignored, so text that opens with "1. " is not cut to
         // nothing.
         return candidate[..Math.Max(0, cutoff)].Trim();
