@@ -356,7 +356,7 @@ public partial class MindMapStateService : IMindMapService
                 board,
                 nodesToSave,
                 reuseFullMirror ? _lastFullMirrorNodes : null,
-                _mindBoard.MutationVersion,
+                boardMutationVersion,
                 snapshotResult.ExternalMutationScope,
                 saveOwner,
                 true);
@@ -822,7 +822,6 @@ public partial class MindMapStateService : IMindMapService
             // Clearing is skipped if the save failed, the owner changed, or the version moved on.
             if (committableCurrentOwner && _mindBoard.MutationVersion == boardMutationVersion)
             {
-                _lastProjectJsonMirrorVersion = boardMutationVersion;
                 _boardDirty = false;
             }
         }
