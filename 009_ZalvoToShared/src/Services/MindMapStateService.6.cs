@@ -133,9 +133,10 @@ public partial class MindMapStateService : IMindMapService
         NodeModel? result = null;
         if (phase == "review")
         {
-            // The review reads the newest production node on the whole board by creation time, not
-            // one tied to this candidate or session.
-            result = AllNodes.Where(n => n.Metadata.ContainsKey("CanvasBusinessProductionV1"))
+            // The review reads the newest production node by creation time among those recorded
+            // for this candidate.
+            result = AllNodes.Where(n => n.Metadata.ContainsKey("CanvasBusinessProductionV1") &&
+                    CanvasBusinessProductionPolicy.Read(n) is { } p && p.CandidateId == candidateId)
                 .OrderByDescending(n => n.CreatedAt).FirstOrDefault()?.Clone();
             // A result that is still busy or in planning, running or not-run has no actual outcome
             // to review yet, so the review waits for it to stop.
