@@ -325,11 +325,11 @@ public partial class MindMapStateService : IMindMapService
                         parent.Id, "repeat", parent.Id.ToString("D"), ct)
                     : await RunFrozenRepeatAiDecisionOccurrenceAsync(currentProgram, frozen, block, runId, parent.Id, input, ct);
                 // Shared dictionaries are written from children running in parallel under
-                // Task.WhenAll. Only the errors list is locked.
-                childStatuses[id] = child.Status; childChoices[id] = child.ChoiceId;
+                // Task.WhenAll, so their writes are locked as well as the errors list.
+                lock (childStatuses) { childStatuses[id] = child.Status; childChoices[id] = child.ChoiceId; }
             }
             catch (OperationCanceledException) { throw; }
-            catch (Exception ex) { childStatuses[id] = MediaGenerationStatusFailed; lock (errors) errors.Add(TaskBusinessProgramRuntimePolicy.Clip($"{block.Title}: {ex.Message}", 700)); }
+            catch (Exception ex) { lock (childStatuses) childStatuses[id] = MediaGenerationStatusFailed; lock (errors) errors.Add(TaskBusinessProgramRuntimePolicy.Clip($"{block.Title}: {ex.Message}", 700)); }
         }
 
         // The loop runs in rounds: each round first marks pending children whose inputs resolve to
@@ -391,7 +391,7 @@ public partial class MindMapStateService : IMindMapService
             if (occurrence is null) continue;
             foreach (var eventId in receipts.Where(item => item.OccurrenceId == occurrence.Id && item.BlockId == block.Id).Select(item => item.EventId).Distinct())
             {
-                var receipt = receipts.First(item => item.EventId == eventId);
+                var receipt = receipts.First(item => item.EventId == eventId && item.OccurrenceId == occurrence.Id && item.BlockId == block.Id);
                 occurrence.Status = MediaGenerationStatusCompleted;
                 occurrence.Result = TaskBusinessProgramRuntimePolicy.Clip(receipt.Confirmation, 12000);
                 await SaveProgramOccurrenceAsync(run.Id, occurrence);
@@ -471,10 +471,12 @@ public partial class MindMapStateService : IMindMapService
             .FirstOrDefault(e => e.SourceNodeId == s.Source.ToString("D") && e.TargetNodeId == s.Output.ToString("D"));
         var links = new[] { (s.Source, s.Failed), (s.Failed, s.Harness), (s.Model, s.Harness), (s.Harness, s.Output) };
         NodeModel? Node(Guid id) => added.FirstOrDefault(n => n.Id == id) ?? GetNodeClone(id);
+        var removed = false;
+        var addedLinks = new List<(Guid, Guid)>();
         try
         {
             ct.ThrowIfCancellationRequested();
-            if (replaced is not null) await _nodeService.RemoveAutomationEdgeAsync(replaced);
+            if (replaced is not null) { await _nodeService.RemoveAutomationEdgeAsync(replaced); removed = true; }
             foreach (var item in links)
             {
                 // Existing completed-output links are skipped, so running this again adds no
@@ -485,13 +487,17 @@ public partial class MindMapStateService : IMindMapService
                 // New edges copy the strategy of the Source→Output edge when one exists, so the
                 // output is fed in the same way as before.
                 await _nodeService.AddAutomationEdgeAsync(new(source.RootId, source, target, strategy: sourceEdge?.Strategy ?? AutomationParameterPolicy.OriginalOutputStrategy));
+                addedLinks.Add(item);
             }
         }
         catch (Exception)
         {
-            // On failure the removed edge is restored, and any nodes recorded as added are deleted
-            // if they still exist, before the exception is rethrown.
-            if (replaced is not null) await _nodeService.AddAutomationEdgeAsync(replaced);
+            // On failure the edges added here are removed, the removed edge is restored, and any
+            // nodes recorded as added are deleted if they still exist, before the exception is rethrown.
+            foreach (var link in addedLinks)
+                foreach (var newEdge in (await _nodeService.GetOutgoingAutomationEdgesAsync(link.Item1)).Where(e => e.ConditionGroup == BusinessAutomationEdge.CompletedOutputLink && e.TargetNodeId == link.Item2.ToString("D")).ToList())
+                    await _nodeService.RemoveAutomationEdgeAsync(newEdge);
+            if (removed && replaced is not null) await _nodeService.AddAutomationEdgeAsync(replaced);
             foreach (var node in added) if ((await GetNodeByIdAsync(node.Id)) is not null) await DeleteNodeWithHistoryAsync(node.Id);
             throw;
         }
