@@ -105,6 +105,7 @@ namespace ZalvoTo.Shared.Services
             await RequireTaskFilesWorkspaceAsync(p.RootId, ct, p.Project);
             await VerifyCarriedInputsAsync(p.RootId, ct);
             await VerifyRetryAllowanceAsync(p.RootId, consent.Board, ct);
+            EnsureRecoveryConsentCurrent(p, consent, reviewToken);
             // Confirmation only plans a task that has no workflow yet; a task with generated steps
             // or an image batch goes through the retry path.
             if (GetCanvasTaskGeneratedChildNodes(p.RootId).Count > 0 ||
