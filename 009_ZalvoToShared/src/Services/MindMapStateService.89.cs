@@ -112,10 +112,10 @@ namespace ZalvoTo.Shared.Services
                     foreach (KeyValuePair<Guid, Task<bool>> finished in active.Where(p => p.Value.IsCompleted).ToArray())
                     {
                         active.Remove(finished.Key);
-                        // Cancellation is rethrown. Any other fault marks only this job failed,
+                        // Cancellation of the run is rethrown. Any other fault marks only this job failed,
                         // and jobs already completed keep their results.
                         try { await finished.Value; }
-                        catch (OperationCanceledException) { throw; }
+                        catch (OperationCanceledException) when (running.IsCancellationRequested) { throw; }
                         catch (Exception ex)
                         {
                             RememberTaskFailureDetail(finished.Key, ex.Message);
