@@ -272,14 +272,26 @@ public partial class MindMapStateService : IMindMapService
             lock (_lock) _independentTasks.Remove(rootId);
             throw;
         }
-        await PersistProductionBoardOnSettleAsync(rootId, reviewedVisibleSource);
-        var currentRoot = GetNodeClone(rootId);
-        if (!IsBoardMutationOwnerCurrent(reviewedVisibleSource) ||
-            currentRoot?.Metadata.GetValueOrDefault(
-                "IndependentTaskExecutionV1") != executionId.ToString("D"))
+        try
         {
-            throw new OperationCanceledException(
-                "The source Task changed before independent execution started.", ct);
+            await PersistProductionBoardOnSettleAsync(rootId, reviewedVisibleSource);
+            var currentRoot = GetNodeClone(rootId);
+            if (!IsBoardMutationOwnerCurrent(reviewedVisibleSource) ||
+                currentRoot?.Metadata.GetValueOrDefault(
+                    "IndependentTaskExecutionV1") != executionId.ToString("D"))
+            {
+                throw new OperationCanceledException(
+                    "The source Task changed before independent execution started.", ct);
+            }
+        }
+        catch
+        {
+            const string settleFailure =
+                "The source board changed before independent execution started. No AI request was sent. Start a new independent Task.";
+            session.Notice = settleFailure;
+            session.Runtime.SetCanvasTaskRootFailure(rootId, settleFailure);
+            await SaveIndependentJournalAsync(session, CancellationToken.None);
+            throw;
         }
         // A Task that does not reach a clean saved board still keeps its journal entry, marked as
         // failed. No AI request goes out, and the error is thrown so the caller knows nothing
