@@ -205,6 +205,12 @@ namespace ZalvoTo.Shared.Services
                                     CanvasTaskActivityPolicy.NormalizeStatus(item.Status))))
                             {
                                 step.Status = CanvasTaskActivityPolicy.StatusCancelled;
+                                had = true;
+                            }
+                            if (had)
+                            {
+                                root.Metadata[TaskTranscriptMetadataKey] = global::System.Text.Json.JsonSerializer.Serialize(
+                                    trace, CanvasImageBatchPolicy.JsonOptions);
                             }
                         }
                     }
@@ -214,7 +220,7 @@ namespace ZalvoTo.Shared.Services
                     }
                 }
                 // The |= makes had true if any owned key was present, and the root is only marked
-                // cancelled and saved when something was actually removed.
+                // cancelled and saved when something was actually removed or a trace step was cancelled.
                 foreach (var key in TaskOwnedMetadataKeys) had |= root.Metadata.Remove(key);
                 if (had)
                 {
