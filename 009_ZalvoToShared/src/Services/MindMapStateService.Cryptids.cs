@@ -379,8 +379,20 @@ namespace ZalvoTo.Shared.Services
 
             // The scout brief is built after the node is marked Running and is folded into the
             // goal text.
-            var scoutBrief = await BuildMindCanvasAgentParallelScoutBriefAsync(nodeId, node, requestedRole, runtimeProfile, workspacePath, ct);
-            var goal = BuildMindCanvasAgentGoal(node, scoutBrief);
+            string goal;
+            try
+            {
+                var scoutBrief = await BuildMindCanvasAgentParallelScoutBriefAsync(nodeId, node, requestedRole, runtimeProfile, workspacePath, ct);
+                goal = BuildMindCanvasAgentGoal(node, scoutBrief);
+            }
+            catch (Exception ex)
+            {
+                OnMindCanvasAgentFailed(nodeId, ex.Message);
+                await LogToConsole($"[MindCanvasAgent] Scout brief failed for node {nodeId}: {ex.Message}");
+                return new MindCanvasAgentExecutionResult(false,
+                    GetMindCanvasAgentNodeClone(nodeId) ?? node,
+                    removedPlanNoteId);
+            }
             ExecutionAgentRuntimeHandle? executionRuntime = null;
             try
             {
