@@ -136,9 +136,10 @@ public partial class MindMapStateService
             if (file?.ContentType is not ("pdf" or "document")) continue;
             string name = Path.GetFileName(file.Response ?? file.Prompt ?? "");
             var replacements = new Dictionary<Guid, NodeModel>();
-            if (CanvasDocumentCache.IsAvailable(file))
+            // A record that cannot be read has no baseline to mark stale; it goes straight to the
+            // approval check below.
+            if (CanvasDocumentCache.IsAvailable(file) && CanvasDocumentCache.ParseAttachment(file) is { } baseline)
             {
-                var baseline = CanvasDocumentCache.ParseAttachment(file);
                 byte[] bytes = [];
                 CanvasDocumentRecord? fresh = null;
                 try
