@@ -554,10 +554,12 @@ public partial class MindMapStateService : IMindMapService
         var normalizedExpected = expectedStatus == "uncertain"
             ? "uncertain"
             : MediaGenerationStatusCompleted;
-        // Read in 4097-byte chunks with a running 240,000-character cap. Each chunk is decoded
-        // separately, so a multi-byte UTF-8 character split across two chunks decodes wrongly and
-        // fails the parse.
+        // Read in 4097-byte chunks with a running 240,000-character cap. One decoder carries its
+        // state across chunks, so a multi-byte UTF-8 character split across two chunks decodes
+        // correctly.
         var buffer = new byte[4097];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+        var decoder = Encoding.UTF8.GetDecoder();
         var builder = new StringBuilder();
         var completed = false;
         for (var attempt = 1; attempt <= 3 && !completed; attempt++)
@@ -570,6 +572,7 @@ public partial class MindMapStateService : IMindMapService
             if (!IsBoardMutationOwnerCurrent(board))
                 throw new OperationCanceledException(ct);
             builder.Clear();
+            decoder.Reset();
             while (true)
             {
                 var read = await stream.ReadAsync(buffer, 0, buffer.Length, ct)
@@ -578,7 +581,7 @@ public partial class MindMapStateService : IMindMapService
                 if (builder.Length + read > 240_000)
                     throw new IOException(
                         "The saved Task workflow is unexpectedly large.");
-                builder.Append(Encoding.UTF8.GetString(buffer, 0, read));
+                builder.Append(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
             }
             try
             {
@@ -627,6 +630,8 @@ public partial class MindMapStateService : IMindMapService
                     throw new IOException(
                         "The durable workflow does not contain the verified " +
                         "external action state.");
+                if (!completed)
+                    await Task.Delay(100, ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (
                 !completed &&
@@ -888,13 +893,17 @@ public partial class MindMapStateService : IMindMapService
         SetCanvasTaskRootStatusForBoard(rootId,
             owner,
             "running");
-        StageExternalActionRootStatusLocked(
-            rootId,
-            "running");
+        lock (_lock)
+        {
+            StageExternalActionRootStatusLocked(
+                rootId,
+                "running");
+        }
         // If the call is cancelled, the root goes back to this state. It becomes uncertain when
         // the step already carries an uncertain outcome.
         var restoreState = "waiting-action";
         string? normalizedReceipt;
+        var journalStarted = false;
         try
         {
             ct.ThrowIfCancellationRequested();
@@ -938,6 +947,7 @@ public partial class MindMapStateService : IMindMapService
                 .Replace("\n", " ", StringComparison.Ordinal);
             // The journal is written before the node changes, so a crash after this point still
             // leaves a durable receipt that reconciliation can restore.
+            journalStarted = true;
             var journal = await WriteExternalActionJournalAsync(
                     rootId,
                     stepId,
@@ -1006,6 +1016,11 @@ public partial class MindMapStateService : IMindMapService
         }
         catch (Exception ex)
         {
+            if (!journalStarted)
+            {
+                SetCanvasTaskRootStatusForBoard(rootId, owner, restoreState);
+                throw;
+            }
             // On other failures, the node is compared with what would have been stored. The
             // receipt is compared after clipping to 5000 characters, matching how the stored value
             // is taken to be clipped.
@@ -1031,11 +1046,13 @@ public partial class MindMapStateService : IMindMapService
                     rootId,
                     stepId,
                     scope,
+                    TaskExternalActionPolicy.Receipt(receipt)
+                        .Replace("\r", " ", StringComparison.Ordinal)
+                        .Replace("\n", " ", StringComparison.Ordinal),
+                    owner,
                     ProductionSpacePolicy.Clip(
                         $"The outcome was entered, but its durable workflow receipt could not be verified. {ex.GetType().Name}: {ex.Message}",
-                        1000),
-                    owner,
-                    ex.Message);
+                        1000));
                 return false;
             }
             // When the state was stored, approval still runs without the caller's token, so a late
