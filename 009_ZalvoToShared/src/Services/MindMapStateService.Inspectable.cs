@@ -269,7 +269,7 @@ public partial class MindMapStateService
                     // A child that no sibling lists in its after set is an end of the chain, and
                     // the combine node waits on those ends.
                     var combinedAfter = children.Where(a => !children.Any(b => b.After.Contains(a.Key))).Select(a => TaskSubagents.SceneId(team.StepId, a.Key)).ToArray();
-                    objects.Add(new(TaskSubagents.SceneId(team.StepId, agent.Key), ko ? agent.Title + " · 취합" : agent.Title + " · combined", "output", agent.Status == "completed" ? "completed" : agent.Status is "failed" ? "failed" : "pending", agent.Instruction,
+                    objects.Add(new(TaskSubagents.JoinId(agent.Id), ko ? agent.Title + " · 취합" : agent.Title + " · combined", "output", agent.Status == "completed" ? "completed" : agent.Status is "failed" ? "failed" : "pending", agent.Instruction,
                         agent.Result, agent.Error, combinedAfter, ["Transform", "SubagentJoin"], ko ? "결과 취합" : "Combiner", ActivityText("output", agent.Status, ko), owner, node, null));
                 }
                 var top = team.Agents.Where(a => a.Parent.Length == 0).ToArray();
