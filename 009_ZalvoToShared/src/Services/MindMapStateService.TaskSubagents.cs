@@ -50,15 +50,17 @@ public partial class MindMapStateService : IMindMapService
                 // Only top-level workers may split, and only while topology is unlocked and the
                 // state holds at most six agents, which keeps the tree two levels deep.
                 var allowSplit = !session.state.LockTopology && activity.Parent.Length == 0 && !(session.state.Agents.Count > 6);
+                TaskSubagent[] agents;
+                lock (session.state) agents = session.state.Agents.ToArray();
                 // A nested worker also sees its parent's prerequisites, not just its own After
                 // list.
                 var inherited = activity.Parent.Length > 0
-                    ? session.state.Agents.Single(p => p.Key == activity.Parent).After
+                    ? agents.Single(p => p.Key == activity.Parent).After
                     : new List<string>();
                 var request = "Parent goal:\n" + session.request.instruction
                     + "\nAssigned deliverable:\n" + activity.Instruction
                     + "\nParent reference material:\n" + ProductionSpacePolicy.Clip(session.request.prompt, 26000)
-                    + "\nCompleted prerequisites:\n" + string.Join("\n\n", session.state.Agents
+                    + "\nCompleted prerequisites:\n" + string.Join("\n\n", agents
                         .Where(p => activity.After.Contains(p.Key) || inherited.Contains(p.Key))
                         .Select(p => p.Title + "\n" + p.Result));
                 var answer = await ExecuteChildAsync(activity.Id, activity.Role, activity.Title, request, nonce, allowSplit, activity);
