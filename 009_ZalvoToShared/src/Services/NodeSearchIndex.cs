@@ -530,7 +530,7 @@ internal sealed class NodeSearchIndex
     }
 
     /// <summary>
-    /// Cuts by UTF-16 length, so a surrogate pair at the boundary can be split.
+    /// Cuts by UTF-16 length, stepping back one char so a surrogate pair at the boundary is not split.
     /// </summary>
     private static string Limit(string? value, int maxLength)
     {
@@ -541,7 +541,7 @@ internal sealed class NodeSearchIndex
 
         return value.Length <= maxLength
             ? value
-            : value[..maxLength];
+            : value[..(maxLength > 0 && char.IsHighSurrogate(value[maxLength - 1]) ? maxLength - 1 : maxLength)];
     }
 
     private static void AddPosting(
