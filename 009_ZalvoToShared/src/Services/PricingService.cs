@@ -7,6 +7,7 @@ using Microsoft.JSInterop;
 using Supabase;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -459,12 +460,12 @@ namespace ZalvoTo.Shared.Services
             }
             var freeCloudBoardLimit = int.TryParse(settings.GetValueOrDefault("free_cloud_board_limit", "2"), out var freeLimit) ? freeLimit : 2;
             var proMonthlyIncludedCredits = int.TryParse(settings.GetValueOrDefault("pro_monthly_included_credits", "10000"), out var monthlyCredits) ? monthlyCredits : 10000;
-            // decimal.TryParse uses the current culture, so a value like "1.7" may fail to parse
-            // under comma-decimal cultures and take the default.
-            var proMonthlyPriceUsd = decimal.TryParse(settings.GetValueOrDefault("pro_monthly_price_usd", "12"), out var monthlyPrice) ? monthlyPrice : 12m;
-            var proAnnualPriceUsd = decimal.TryParse(settings.GetValueOrDefault("pro_annual_price_usd", "96"), out var annualPrice) ? annualPrice : 96m;
-            var ltdPriceUsd = decimal.TryParse(settings.GetValueOrDefault("ltd_price_usd", "149"), out var ltdPrice) ? ltdPrice : 149m;
-            var managedAiMarkupMultiplier = decimal.TryParse(settings.GetValueOrDefault("managed_ai_markup_multiplier", "1.7"), out var markup) ? markup : 1.7m;
+            // Decimal values are parsed with the invariant culture, so a value like "1.7" reads
+            // the same under every culture.
+            var proMonthlyPriceUsd = decimal.TryParse(settings.GetValueOrDefault("pro_monthly_price_usd", "12"), NumberStyles.Number, CultureInfo.InvariantCulture, out var monthlyPrice) ? monthlyPrice : 12m;
+            var proAnnualPriceUsd = decimal.TryParse(settings.GetValueOrDefault("pro_annual_price_usd", "96"), NumberStyles.Number, CultureInfo.InvariantCulture, out var annualPrice) ? annualPrice : 96m;
+            var ltdPriceUsd = decimal.TryParse(settings.GetValueOrDefault("ltd_price_usd", "149"), NumberStyles.Number, CultureInfo.InvariantCulture, out var ltdPrice) ? ltdPrice : 149m;
+            var managedAiMarkupMultiplier = decimal.TryParse(settings.GetValueOrDefault("managed_ai_markup_multiplier", "1.7"), NumberStyles.Number, CultureInfo.InvariantCulture, out var markup) ? markup : 1.7m;
             var localModeFreeEnabled = bool.TryParse(settings.GetValueOrDefault("local_mode_free_enabled", "true"), out var localMode) && localMode;
             var byokFreeEnabled = bool.TryParse(settings.GetValueOrDefault("byok_free_enabled", "true"), out var byok) && byok;
 
