@@ -62,7 +62,7 @@ public static class ProductionSpacePolicy
     /// Missing, non-numeric or infinite values give the fallback unclamped, so the fallback must
     /// already sit inside the range.
     /// </summary>
-    internal static double Number(JsonElement item, string key, double fallback, double min, double max) => item.TryGetProperty(key, out var value) && value.TryGetDouble(out var number) && double.IsFinite(number) ? Math.Clamp(number, min, max) : fallback;
+    internal static double Number(JsonElement item, string key, double fallback, double min, double max) => item.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) && double.IsFinite(number) ? Math.Clamp(number, min, max) : fallback;
 
     /// <summary>Caps durable/display text to a fixed character budget.</summary>
     public static string Clip(string text, int maximum = 16000) => string.IsNullOrEmpty(text) ? "" : text.Length > maximum ? text[..maximum] + "…" : text;
