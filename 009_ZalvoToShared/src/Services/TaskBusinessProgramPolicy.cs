@@ -62,8 +62,8 @@ public static class TaskBusinessProgramPolicy
         if (steps is { Count: > 0 })
         {
             // Only the first MaxBlocks steps become blocks. Dependencies on dropped steps are
-            // filtered out by the id set below. Edges from the full list are still added, so a
-            // step past the limit can add edges that fail validation.
+            // filtered out by the id set below. Edges are added only for the kept steps, so a
+            // step past the limit adds no edges.
             foreach (var s in steps.Take(MaxBlocks))
                 p.Blocks.Add(new TaskBusinessProgramBlock { Id = s.Id, Kind = "work",
                     Title = Text(s.Title, 160, "Block title"),
@@ -71,7 +71,7 @@ public static class TaskBusinessProgramPolicy
             // Edges are added only when both ends are known blocks. An unknown "After" id is
             // skipped silently instead of failing validation.
             var ids = p.Blocks.Select(block => block.Id).ToHashSet();
-            foreach (var s in steps)
+            foreach (var s in steps.Take(MaxBlocks))
                 foreach (var prior in s.After.Where(ids.Contains))
                     p.Edges.Add(new TaskBusinessProgramEdge(prior, s.Id, "flow"));
         }
