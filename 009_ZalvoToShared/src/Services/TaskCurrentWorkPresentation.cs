@@ -37,14 +37,15 @@ public static class TaskCurrentWorkPresentation
         // Only the first line is kept, with leading markdown heading, bold and bullet markers
         // removed.
         var firstLine = value.Trim().Split(['\n', '\r'])[0].Trim().TrimStart('#', '*', ' ', '-', '•');
+        // Control and format characters are removed before the filter check, so hidden characters
+        // cannot split a blocked fragment while being checked and then rejoin once removed.
+        firstLine = global::System.Text.RegularExpressions.Regex.Replace(firstLine, @"[\p{Cc}\p{Cf}]", "", global::System.Text.RegularExpressions.RegexOptions.CultureInvariant, MatchTimeout);
         // Latest actionable assignment title is secondary UI. Do not expose
         // protocol, prompt, contract, identifier, path or credential fragments.
         if (global::System.Text.RegularExpressions.Regex.IsMatch(firstLine,
             @"VELLELIN_|VelleLinGoalReview|CanvasBusiness\w*V\d|Task\w*(?:V\d|Key)|```|<!--|[{}<>]|https?://|[A-Za-z]:[/\\]|\\\\|(?:^|\s)/\w+[/\\]|\b(?:sk-|Bearer\s|api[_-]?key\s*[:=])|\b[a-f0-9]{32,}\b|\b[a-f0-9]{8}-(?:[a-f0-9]{4}-){3}[a-f0-9]{12}\b",
             global::System.Text.RegularExpressions.RegexOptions.IgnoreCase | global::System.Text.RegularExpressions.RegexOptions.CultureInvariant,
             MatchTimeout)) return "";
-        // Control and format characters are removed after the filter check, so hidden characters
-        // cannot split a blocked fragment while being checked and then rejoin once removed.
         firstLine = global::System.Text.RegularExpressions.Regex.Replace(firstLine, @"[\p{Cc}\p{Cf}]", "", global::System.Text.RegularExpressions.RegexOptions.CultureInvariant, MatchTimeout)
             .Replace("**", "").Replace("`", "");
         firstLine = global::System.Text.RegularExpressions.Regex.Replace(firstLine, @"\s+", " ", global::System.Text.RegularExpressions.RegexOptions.CultureInvariant, MatchTimeout).Trim();
