@@ -125,9 +125,9 @@ public static class TaskSiteText
                             close = html.IndexOf("</" + tag, next, StringComparison.OrdinalIgnoreCase);
                         }
                         // These elements can nest their own tag, so the first matching close would
-                        // end too early. The last close in the page is used instead.
+                        // end too early. The close that balances nested opens of the same tag is used instead.
                         if (tag is "template" or "svg" or "math")
-                            close = html.LastIndexOf("</" + tag, StringComparison.OrdinalIgnoreCase);
+                            close = MatchingClose(html, tag, end + 1);
                         // This also catches a missing close (-1). Parsing stops rather than
                         // guessing where the raw content ends.
                         if (close < end) break;
@@ -153,6 +153,38 @@ public static class TaskSiteText
         // Blocks are added when their element closes, which happens inner first. Sorting by offset
         // restores page order.
         return blocks.OrderBy(b => b.Start).ToArray();
+    }
+
+    // Finds the close that matches an element which can nest its own tag, counting nested opens.
+    private static int MatchingClose(string html, string tag, int from)
+    {
+        int depth = 1;
+        while (true)
+        {
+            int close = FindTag(html, "</" + tag, from), open = FindTag(html, "<" + tag, from);
+            if (close < 0) return -1;
+            if (open >= 0 && open < close)
+            {
+                int gt = html.IndexOf('>', open);
+                if (gt < 0) return -1;
+                if (html[gt - 1] != '/') depth++;
+                from = gt + 1;
+                continue;
+            }
+            if (--depth == 0) return close;
+            from = close + tag.Length + 2;
+        }
+    }
+
+    private static int FindTag(string html, string token, int from)
+    {
+        for (int at = html.IndexOf(token, from, StringComparison.OrdinalIgnoreCase); at >= 0;
+            at = html.IndexOf(token, at + token.Length, StringComparison.OrdinalIgnoreCase))
+        {
+            int next = at + token.Length;
+            if (next < html.Length && (html[next] is '>' or '/' || char.IsWhiteSpace(html[next]))) return at;
+        }
+        return -1;
     }
 
     /// <summary>Exact user wording to place in exactly one original text node. Whitespace is trimmed and
