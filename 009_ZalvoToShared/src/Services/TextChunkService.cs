@@ -124,7 +124,7 @@ public class TextChunkService
         string cacheKey = $"{nodeId}:{startLine}";
         string[] lines;
         
-        if (!_chunkCache.TryGetValue(cacheKey, out string[]? cached))
+        if (!_chunkCache.TryGetValue(cacheKey, out string[]? cached) || cached.Length != actualCount)
         {
             // 从文件或缓存内容中读取
             if (info.CachedLines != null)
