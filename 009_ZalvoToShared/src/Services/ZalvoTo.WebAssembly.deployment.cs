@@ -215,7 +215,7 @@ public partial class MindMapStateService : ZalvoTo.Core.Interfaces.IMindMapServi
         // Only skipped blocks can be skipped by an unselected choice. Any other status returns
         // false.
         if (RunBlock(run, blockId).Status != "skipped") return false;
-        visiting ??= new HashSet<Guid>();
+        visiting = visiting == null ? new HashSet<Guid>() : new HashSet<Guid>(visiting);
         // A block already on the current path returns false, which breaks a skip cycle without
         // marking it unselected.
         if (!visiting.Add(blockId)) return false;
