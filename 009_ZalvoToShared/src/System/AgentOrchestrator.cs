@@ -100,22 +100,27 @@ public class AgentOrchestrator
         }
 
         log.Info(LOG_CAT, "Starting parallel execution", $"Goals={goals.Count}");
-        var tasks = new List<Task<AgentWorker>>();
+        var completedWorkers = new List<AgentWorker>();
 
-        // Only the first maxConcurrentAgents goals are started; for example, 5 goals with a limit
-        // of 3 run 3 and silently drop the other 2.
-        foreach (var goal in goals.Take(maxConcurrentAgents))
+        // Goals are started in batches of at most maxConcurrentAgents; each batch finishes before
+        // the next one starts, so every goal is run.
+        foreach (var batch in goals.Chunk(Math.Max(1, maxConcurrentAgents)))
         {
-            var agentSystem = agentSystemFactory();
-            var task = StartWorkerAsync(goal, agentSystem, cancellationToken);
-            tasks.Add(task);
+            var tasks = new List<Task<AgentWorker>>();
+            foreach (var goal in batch)
+            {
+                var agentSystem = agentSystemFactory();
+                var task = StartWorkerAsync(goal, agentSystem, cancellationToken);
+                tasks.Add(task);
+            }
+
+            // Workers that are already running elsewhere still count toward the limit, so
+            // StartWorkerAsync can throw here and WhenAll will rethrow that exception.
+            completedWorkers.AddRange(await Task.WhenAll(tasks));
         }
 
-        // Workers that are already running elsewhere still count toward the limit, so
-        // StartWorkerAsync can throw here and WhenAll will rethrow that exception.
-        var completedWorkers = await Task.WhenAll(tasks);
-        log.Info(LOG_CAT, "Parallel execution completed", $"Workers={completedWorkers.Length}");
-        return completedWorkers.ToList();
+        log.Info(LOG_CAT, "Parallel execution completed", $"Workers={completedWorkers.Count}");
+        return completedWorkers;
     }
 
     public List<AgentWorker> GetAllWorkers()
