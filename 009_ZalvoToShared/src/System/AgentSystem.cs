@@ -453,27 +453,29 @@ namespace ZalvoTo.Shared.System
                 return;
             }
 
+            var agent = CurrentAgent;
+            var token = _agentCts?.Token ?? CancellationToken.None;
             try
             {
                 // Errors in the approved tool are recorded on the step and the loop still resumes,
                 // so the model sees the "Error:" observation and can react to it.
-                var result = await _toolSystem.ExecuteAsync(toolName, lastStep.ToolArguments, _agentCts?.Token ?? CancellationToken.None);
+                var result = await _toolSystem.ExecuteAsync(toolName, lastStep.ToolArguments, token);
                 lastStep.Observation = result;
                 lastStep.ExecutionTime = DateTime.Now - stepStart;
                 log.Info(LOG_CAT, "Approved tool executed", $"Result=" + Truncate(result, 100));
-                OnStepCompleted?.Invoke(CurrentAgent, lastStep);
+                OnStepCompleted?.Invoke(agent, lastStep);
             }
             catch (Exception ex)
             {
                 lastStep.Error = ex.Message;
                 lastStep.Observation = $"Error: {ex.Message}";
                 log.Error(LOG_CAT, "Approved tool execution failed", ex, null);
-                OnStepCompleted?.Invoke(CurrentAgent, lastStep);
+                OnStepCompleted?.Invoke(agent, lastStep);
             }
 
             // Resumes the same loop with the same agent; CurrentIteration continues from where
             // approval paused, so the approval pause does not reset the iteration budget.
-            await RunReActLoopAsync(CurrentAgent, _agentCts?.Token ?? CancellationToken.None);
+            await RunReActLoopAsync(agent, token);
         }
 
         // === Helper Methods ===
