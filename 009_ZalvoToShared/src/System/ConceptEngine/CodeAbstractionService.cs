@@ -73,6 +73,11 @@ public class CodeAbstractionService
         // Generate the ID from the name and a count based on the knowledge base size
         ushort count = (ushort)(1 + (knowledgeBase.Count / 100));
         ulong id = ConceptIdBuilder.CreateIdFromSignature(name, domain, 16, count);
+        while (knowledgeBase.Contains(id) || sequence.Contains(id))
+        {
+            count++;
+            id = ConceptIdBuilder.CreateIdFromSignature(name, domain, 16, count);
+        }
 
         var composite = new CompositeConcept
         {
