@@ -40,8 +40,9 @@ internal sealed class RecordArtifactTool : IAgentTool
             await _backend.CreateDirectoryAsync(folder, cancellationToken);
 
             // The file name uses a second-resolution UTC timestamp plus the slugified title, with
-            // "artifact" as the slug fallback. The artifact id is not part of the file name.
-            var fileName = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{AdvancedWorkspaceToolHelpers.Slugify(title, "artifact")}.json";
+            // "artifact" as the slug fallback. The last 16 characters of the artifact id (its GUID
+            // hex digits) are appended so records written in the same second stay distinct.
+            var fileName = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{AdvancedWorkspaceToolHelpers.Slugify(title, "artifact")}-{artifactId[^16..]}.json";
             var resolvedPath = _backend.CombinePath(folder, fileName);
             var displayPath = _backend.ToDisplayPath(resolvedPath);
 
