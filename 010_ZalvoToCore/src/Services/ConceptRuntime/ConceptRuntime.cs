@@ -220,19 +220,29 @@ public sealed class ConceptRuntime
         var layer = new MindLayer(calleeMemory, CurrentMemory, callerDstSlot);
         _stack.Push(layer);
 
-        // Deterministic: preload literals into callee layer memory.
-        PreloadLiteralsIntoCurrentMemory(composite);
-
-        // Map params into callee memory at fixed param slot ids.
-        for (int i = 0; i < resolvedArgs.Count; i++)
+        try
         {
-            // Params are written after literals, so an arg overrides a literal at the same slot.
-            // Example: the third arg (i = 2) lands at 0x8000_0002.
-            ulong paramSlot = ParamBase + (ulong)i;
-            CurrentMemory.SetLocal(paramSlot, 0UL, resolvedArgs[i]);
-        }
+            // Deterministic: preload literals into callee layer memory.
+            PreloadLiteralsIntoCurrentMemory(composite);
 
-        ExecuteAtoms(composite.Atoms);
+            // Map params into callee memory at fixed param slot ids.
+            for (int i = 0; i < resolvedArgs.Count; i++)
+            {
+                // Params are written after literals, so an arg overrides a literal at the same slot.
+                // Example: the third arg (i = 2) lands at 0x8000_0002.
+                ulong paramSlot = ParamBase + (ulong)i;
+                CurrentMemory.SetLocal(paramSlot, 0UL, resolvedArgs[i]);
+            }
+
+            ExecuteAtoms(composite.Atoms);
+        }
+        catch
+        {
+            // Drop this callee layer so the caller resumes in its own memory.
+            if (_stack.Count > 1 && ReferenceEquals(_stack.Peek(), layer))
+                _stack.Pop();
+            throw;
+        }
 
         // If RETURN unwound past us (or we were popped), we're done.
         if (_stack.Count == 0)
