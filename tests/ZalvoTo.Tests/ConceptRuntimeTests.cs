@@ -37,6 +37,19 @@ public class ConceptRuntimeTests
     }
 
     [Fact]
+    public void ACompositeThatThrowsLeavesTheNextRunInRootMemory()
+    {
+        var registry = new InMemoryConceptRegistry();
+        registry.RegisterComposite(7, ConceptSequence.FromJson("""{"instructions":[{"op":"JUMP","jumpTo":5}]}"""));
+        var runtime = new ConceptRuntime(registry, new ConceptVerifier());
+
+        Assert.Throws<InvalidOperationException>(() => runtime.Execute(ConceptSequence.FromJson($$"""{"instructions":[{"op":"CALL","target":"{{S(7)}}"}]}""")));
+        runtime.Execute(ConceptSequence.FromJson($$"""{"literals":[{"id":"{{S(1)}}","type":"int","value":5}]}"""));
+
+        Assert.Equal(5L, runtime.RootMemory.Get(1)!.Value);
+    }
+
+    [Fact]
     public void SignatureTargetHashesToTheKernelId()
     {
         KernelRegistry.RegisterAll(ConceptKernel.Registry);
@@ -45,6 +58,16 @@ public class ConceptRuntimeTests
 
         Assert.True(ConceptKernel.Registry.TryGetNative(seq.Atoms[0].TargetId!.Value, out var native));
         Assert.Equal(native(new object?[] { signature }), ConceptId.ToHex64(seq.Atoms[0].TargetId!.Value));
+    }
+
+    [Fact]
+    public void SubstringWithAHugeLengthTakesTheRest()
+    {
+        KernelRegistry.RegisterAll(ConceptKernel.Registry);
+        var id = ConceptKernel.Hash64("ZalvoTo.Kernel.Substring(System.String,System.Int32,System.Int32)");
+
+        Assert.True(ConceptKernel.Registry.TryGetNative(id, out var substring));
+        Assert.Equal("llo", substring(new object?[] { "hello", 2, int.MaxValue }));
     }
 
     [Fact]
