@@ -1,5 +1,6 @@
 using ZalvoTo.Core.Services.ConceptRuntime;
 using ZalvoTo.Kernel.Registry;
+using ZalvoTo.Kernel.Store;
 using ZalvoTo.Plugins.Concept;
 using ZalvoTo.Shared.System;
 
@@ -22,6 +23,25 @@ public class ConceptPluginTests
 
         Assert.Contains($"- {slot} = 42", result);
         Assert.Equal(ConceptId.ToHex64(ConceptKernel.Hash64("x")), await tools["Concept.Hash64"].ExecuteAsync(new() { ["signature"] = "x" }));
+    }
+
+    [Fact]
+    public async Task Redefining_an_embedded_concept_keeps_its_stored_embedding()
+    {
+        var dbPath = Path.Combine(Path.GetTempPath(), $"concepts-{Guid.NewGuid():N}.db");
+        const string signature = "Demo.Twice()";
+        var id = ConceptKernel.Hash64(signature);
+        var store = new SQLiteConceptStore(dbPath);
+        await store.InitializeAsync();
+        await store.UpsertAsync(new ConceptConcept { Id = ConceptIdSql.ToSqlKey(id), Signature = signature, Embedding = new byte[] { 1, 2 }, EmbeddingModel = "m" });
+        var tools = new ConceptAgentPlugin().GetTools().ToDictionary(t => t.Name);
+
+        var result = await tools["Concept.DefineComposite"].ExecuteAsync(new() { ["id"] = ConceptId.ToHex64(id), ["ir"] = """{"instructions":[{"op":"RETURN"}]}""", ["signature"] = signature, ["dbPath"] = dbPath });
+
+        Assert.Contains("OK: persisted to SQLite", result);
+        Assert.True(store.TryGet(ConceptIdSql.ToSqlKey(id), out var row));
+        Assert.Equal(new byte[] { 1, 2 }, row.Embedding);
+        Assert.Equal("m", row.EmbeddingModel);
     }
 
     [Fact]
