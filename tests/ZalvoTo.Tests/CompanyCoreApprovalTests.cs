@@ -46,4 +46,41 @@ public class CompanyCoreApprovalTests
             Directory.Delete(workspace, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task Choosing_another_company_while_the_bridge_is_down_shows_the_failure()
+    {
+        var workspace = Directory.CreateTempSubdirectory("company-switch-").FullName;
+        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace]);
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await bridge.StartAsync(deadline.Token);
+        try
+        {
+            await using var ctx = new BunitContext();
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.JSInterop.Setup<bool>("VelleLinLocalBridge.isHostedAccessEnabled").SetResult(true);
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridge.Urls.First() }).Build();
+            ctx.Services.AddSingleton<IConfiguration>(config);
+            WebAppServices.Add(ctx.Services, config, "http://localhost/");
+            var client = ctx.Services.GetRequiredService<CompanyCoreBridgeClient>();
+            await client.CreateAndRunAsync("Newsletter", "Launch a newsletter about urban gardening", false, null, null, deadline.Token);
+            await client.CreateAndRunAsync("Bakery", "Open a neighbourhood bakery", false, null, null, deadline.Token);
+
+            var cut = ctx.Render<CompanyCoreDashboard>();
+            cut.FindAll("button").First(b => b.TextContent == "Connect / Refresh").Click();
+            cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll("select option").Count), TimeSpan.FromSeconds(30));
+            var select = cut.Find("select");
+            var other = cut.FindAll("select option").Last(o => o.GetAttribute("value") != select.GetAttribute("value")).GetAttribute("value");
+            await bridge.StopAsync(CancellationToken.None);
+
+            cut.Find("select").Change(other);
+
+            cut.WaitForAssertion(() => Assert.Single(cut.FindAll("div.bg-red-50")), TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
 }
