@@ -41,6 +41,18 @@ public static class SQLiteConceptImporter
             }
         }
 
+        // The archive carries no creation time or embedding, so a row already stored keeps its own.
+        var stored = new Dictionary<long, ConceptConcept>();
+        foreach (var c in await store.ListAllAsync(cancellationToken)) stored[c.Id] = c;
+        foreach (var row in rows)
+        {
+            if (!stored.TryGetValue(row.Id, out var old)) continue;
+            row.CreatedUtc = old.CreatedUtc;
+            row.Embedding = old.Embedding;
+            row.EmbeddingModel = old.EmbeddingModel;
+            row.EmbeddingUpdatedUtc = old.EmbeddingUpdatedUtc;
+        }
+
         await store.UpsertManyAsync(rows, cancellationToken);
     }
 
