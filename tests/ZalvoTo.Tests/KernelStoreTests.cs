@@ -20,4 +20,21 @@ public class KernelStoreTests
         Assert.Equal(new byte[] { 1, 2 }, row.Embedding);
         Assert.False(store.TryGet(id + 1, out _));
     }
+
+    [Fact]
+    public async Task ReseedingKeepsAStoredEmbedding()
+    {
+        var folder = Directory.CreateTempSubdirectory("concept-sources-").FullName;
+        File.WriteAllText(Path.Combine(folder, "concepts.json"), """[{"signature":"Demo.Sum()","category":"demo"},{"signature":"Demo.Twice()"}]""");
+        var store = new SQLiteConceptStore(Path.Combine(folder, "concepts.db"));
+        await store.InitializeAsync();
+        var id = ConceptIdSql.ToSqlKey(ZalvoTo.Core.Services.ConceptRuntime.ConceptHash.Hash64("Demo.Sum()"));
+        await store.UpsertAsync(new ConceptConcept { Id = id, Signature = "Demo.Sum()", Embedding = new byte[] { 1, 2 } });
+
+        await SQLiteConceptStoreSeeder.EnsureSeededAsync(store, folder);
+
+        Assert.True(store.TryGet(id, out var row));
+        Assert.Equal("demo", row.Category);
+        Assert.Equal(new byte[] { 1, 2 }, row.Embedding);
+    }
 }
