@@ -406,7 +406,9 @@ public class LocalFileService
                     }
                     else
                     {
-                        node.Response = "(Text Content Not Found)";
+                        // The script answers a failed read as missing too, so the path is kept for
+                        // the next save and load.
+                        node.Response = relativePath;
                     }
                 }
                 catch
