@@ -102,9 +102,9 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                     State = workItemSnapshot.State,
                     LastOutcome = workItemSnapshot.LastOutcome,
                     LeaseAcquiredAtUtc = null,
-                    LeaseHeartbeatAtUtc = DateTime.TryParse(workItemSnapshot.LeaseHeartbeatAtUtc, out var leaseHeartbeat) ? leaseHeartbeat : null,
-                    StartedAtUtc = DateTime.TryParse(workItemSnapshot.StartedAtUtc, out var startedAt) ? startedAt : null,
-                    CompletedAtUtc = DateTime.TryParse(workItemSnapshot.CompletedAtUtc, out var completedAt) ? completedAt : null
+                    LeaseHeartbeatAtUtc = DateTime.TryParse(workItemSnapshot.LeaseHeartbeatAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var leaseHeartbeat) ? leaseHeartbeat : null,
+                    StartedAtUtc = DateTime.TryParse(workItemSnapshot.StartedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var startedAt) ? startedAt : null,
+                    CompletedAtUtc = DateTime.TryParse(workItemSnapshot.CompletedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var completedAt) ? completedAt : null
                 };
 
                 foreach (var context in workItemSnapshot.ContextRefs ?? [])
@@ -138,10 +138,10 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                     Kind = mailboxSnapshot.Kind,
                     Summary = mailboxSnapshot.Summary ?? "",
                     Payload = mailboxSnapshot.Payload ?? "",
-                    CreatedAtUtc = DateTime.TryParse(mailboxSnapshot.CreatedAtUtc, out var createdAt) ? createdAt : DateTime.UtcNow,
-                    LeasedAtUtc = DateTime.TryParse(mailboxSnapshot.LeasedAtUtc, out var leasedAt) ? leasedAt : null,
+                    CreatedAtUtc = DateTime.TryParse(mailboxSnapshot.CreatedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var createdAt) ? createdAt : DateTime.UtcNow,
+                    LeasedAtUtc = DateTime.TryParse(mailboxSnapshot.LeasedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var leasedAt) ? leasedAt : null,
                     LeaseOwner = mailboxSnapshot.LeaseOwner,
-                    ProcessedAtUtc = DateTime.TryParse(mailboxSnapshot.ProcessedAtUtc, out var processedAt) ? processedAt : null,
+                    ProcessedAtUtc = DateTime.TryParse(mailboxSnapshot.ProcessedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var processedAt) ? processedAt : null,
                     Outcome = mailboxSnapshot.Outcome
                 };
                 _mailboxSequence = Math.Max(_mailboxSequence, mailbox.Sequence);
@@ -228,8 +228,8 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                     Budget = CloneBudgetSnapshot(agentSnapshot.Budget),
                     MindState = AgentMindState.FromSnapshot(agentSnapshot.MindState),
                     IsArchived = agentSnapshot.IsArchived,
-                    ArchivedAtUtc = DateTime.TryParse(agentSnapshot.ArchivedAtUtc, out var archivedAt) ? archivedAt : null,
-                    LastHeartbeatAtUtc = DateTime.TryParse(agentSnapshot.LastHeartbeatAtUtc, out var heartbeat) ? heartbeat : null
+                    ArchivedAtUtc = DateTime.TryParse(agentSnapshot.ArchivedAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var archivedAt) ? archivedAt : null,
+                    LastHeartbeatAtUtc = DateTime.TryParse(agentSnapshot.LastHeartbeatAtUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var heartbeat) ? heartbeat : null
                 };
                 if (ShouldResetNameOnRoleChange(agentSnapshot.Name, agentSnapshot.Role, agent.Sequence))
                 {
