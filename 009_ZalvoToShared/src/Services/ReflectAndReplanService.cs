@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using ZalvoTo.Shared.Services;
 
 namespace ZalvoTo.Shared.Services;
@@ -249,7 +250,7 @@ public static class ReflectAndReplanService
     {
         return (text ?? string.Empty)
             .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-            .Select(line => line.Trim().TrimStart('-', '*', '•', '1', '2', '3', '4', '5', '6', '7', '8', '9', '.', ')', ' '))
+            .Select(line => Regex.Replace(line.Trim(), @"^(?:[-*•.)\s]|\d+[.)](?=\s|$))+", string.Empty))
             .Where(line => line.Length >= 8)
             .ToList();
     }
