@@ -625,7 +625,7 @@ public class BusinessNavigationPanel : ComponentBase, IAsyncDisposable
         Map.KnowledgeReader.AuthStateChanged -= AuthChanged;
         // The JS calls may fail if the circuit is already gone. That failure is ignored so the
         // .NET reference below is still released.
-        if (_module is not null) { try { await _module.InvokeVoidAsync("disconnect"); await _module.DisposeAsync(); } catch (JSException) { } }
+        if (_module is not null) { try { await _module.InvokeVoidAsync("disconnect"); await _module.DisposeAsync(); } catch (JSException) { } catch (JSDisconnectedException) { } }
         _self?.Dispose();
     }
 }
