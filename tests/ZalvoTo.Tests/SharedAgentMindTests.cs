@@ -31,4 +31,17 @@ public class SharedAgentMindTests
         Assert.False(judge.IsComplete(blocked));
         Assert.True(judge.IsComplete(done));
     }
+
+    [Fact]
+    public void ReportedFactsKeepTheirLeadingNumbers()
+    {
+        var observation = "10 tests passed in the parser suite\n2. 12 files were written";
+
+        var digest = StepDigestService.BuildStepProgressReport(new AgentStepDigestInput { Step = new ZalvoTo.Shared.System.AgentStep { ToolName = "RunTests", Observation = observation } });
+        var reflection = ReflectAndReplanService.Reflect(new AgentMindState(), new AgentReflectionContext { LastResult = observation, Succeeded = true });
+
+        Assert.Contains("10 tests passed in the parser suite", digest.Content);
+        Assert.Contains("12 files were written", digest.Content);
+        Assert.Equal(["10 tests passed in the parser suite", "12 files were written"], reflection.Facts);
+    }
 }
