@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ZalvoTo.Core.Agents;
@@ -61,6 +62,25 @@ public class SharedPagesTests
             && card.QuerySelector("a")!.GetAttribute("href") == "https://md.example/");
         Assert.Contains(cards, card => card.QuerySelector("h3")!.TextContent == "Browser Notepad");
         Assert.DoesNotContain("Unlisted Tool", cut.Markup);
+    }
+
+    [Fact]
+    public void RootReachedFromAnotherCanvasRouteRedirectsToTheProfileHome()
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(new AppProductProfileService(Config(new()
+        {
+            ["ProductProfile:MarketingTool:Enabled"] = "true",
+            ["ProductProfile:MarketingTool:HomeRoute"] = "/mindcanvas"
+        })));
+        var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("/mindmap");
+        var cut = ctx.Render<MindCanvasPlaceholder>();
+
+        navigation.NavigateTo("/");
+
+        cut.WaitForAssertion(() => Assert.Equal("/mindcanvas", new Uri(navigation.Uri).AbsolutePath));
     }
 
     [Fact]
