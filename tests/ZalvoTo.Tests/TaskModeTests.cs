@@ -144,6 +144,25 @@ public class TaskModeTests
     }
 
     [Fact]
+    public async Task An_external_action_outcome_refused_before_its_receipt_is_saved_leaves_the_step_waiting()
+    {
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            // A Task whose external-action step waits for its receipt; the Task's saved workflow is not in the open project.
+            var root = new ZalvoTo.Core.Models.NodeModel { Prompt = "Bakery order", Metadata = { ["AutomationNodeKind"] = "ai-task", ["AutomationRunState"] = "waiting-action", ["CanvasTaskUserRequest"] = "Order flour" } };
+            var step = new ZalvoTo.Core.Models.NodeModel { Prompt = "Place the order", Metadata = { ["AutomationNodeKind"] = "external-action", ["AutomationParentTaskNodeId"] = root.Id.ToString("D"),
+                ["AutomationExternalActionTarget"] = "Mill shop", ["AutomationExternalActionVerb"] = "Order", ["AutomationExternalActionPayload"] = "10 kg flour", ["AutomationExternalActionAmount"] = "12 EUR", ["AutomationExternalActionEvidence"] = "Order number" } };
+            map.AddNodesSyncWithUndo([root, step], "Paste nodes");
+            // The gate opens as the Task's scheduler opens it.
+            await (Task)typeof(MindMapStateService).GetMethod("MarkCanvasTaskExternalActionWaitingAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(map, [step.Id, deadline.Token])!;
+            var view = map.GetTaskExternalAction(step.Id)!;
+            // Record completed: refused, and the step still waits for the real outcome.
+            await Assert.ThrowsAsync<IOException>(() => map.RecordCanvasTaskExternalActionCompletedAsync(step.Id, "Order 4711", view.ScopeHash, deadline.Token));
+            Assert.Equal("waiting-action", map.GetTaskExternalAction(step.Id)!.Status);
+        });
+    }
+
+    [Fact]
     public async Task Stop_this_Task_as_its_Codex_request_starts_ends_the_run_with_its_work_kept()
     {
         var answer = new TaskCompletionSource<BridgeCodexRunResult>();
