@@ -98,6 +98,22 @@ public class TaskModeTests
     }
 
     [Fact]
+    public async Task A_step_whose_request_times_out_fails_alone_and_the_Task_is_not_stopped()
+    {
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            // Every Codex request times out on its own (no one stops the Task): that step is marked failed.
+            var root = await map.StartIndependentTextTaskAsync("Write a product description for a handmade wooden chess set", [], deadline.Token);
+            var session = map.GetIndependentTask(root)!;
+            await session.Completion.WaitAsync(deadline.Token);
+
+            var task = session.Runtime.GetCanvasTaskPanelSnapshot(root)!;
+            Assert.Contains(task.Steps, step => step.Status == "failed");
+            Assert.NotEqual("Stopped · saved work is kept", TaskPanelPresentation.Read(task).LabelEn);
+        }, wrapBridge: inner => HeldCodexBridge.Create(inner, Task.FromException<BridgeCodexRunResult>(new TaskCanceledException("The request timed out.")), new()));
+    }
+
+    [Fact]
     public async Task A_step_waiting_for_its_work_folder_continues_in_the_folder_the_user_chose()
     {
         var requests = new System.Collections.Concurrent.ConcurrentQueue<string>();
