@@ -189,7 +189,7 @@ public sealed class ExternalToolBroker
         }
 
         var directory = BuildRelativeDirectory(request.RelativeDirectory, "evidence");
-        var fileName = $"{now:yyyyMMdd-HHmmss}-{Slugify(title, 56)}.json";
+        var fileName = $"{now:yyyyMMdd-HHmmss}-{Slugify(title, 56)}-{record.Id[^6..]}.json";
         var relativePath = CombineRelative(directory, fileName);
 
         var json = JsonSerializer.Serialize(record, JsonOptions);
