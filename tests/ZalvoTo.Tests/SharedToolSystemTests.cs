@@ -6,6 +6,26 @@ namespace ZalvoTo.Tests;
 public class SharedToolSystemTests
 {
     [Fact]
+    public async Task RecordArtifactKeepsBothOfTwoRecordsWithOneTitle()
+    {
+        var root = Directory.CreateTempSubdirectory("zalvoto-tools-").FullName;
+        try
+        {
+            var tools = new ToolSystem(root);
+            foreach (var content in new[] { "First draft", "Second draft" })
+                Assert.True(JsonDocument.Parse(await tools.ExecuteAsync("RecordArtifact", new() { ["content"] = content, ["title"] = "Launch brief" })).RootElement.GetProperty("ok").GetBoolean());
+
+            var records = Directory.GetFiles(Path.Combine(root, "artifacts", "records")).Select(File.ReadAllText).ToArray();
+            Assert.Equal(2, records.Length);
+            Assert.Contains(records, r => r.Contains("First draft"));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
     public async Task ToolSystemReadsAndListsAWorkspaceFolderAndRefusesADangerousCommand()
     {
         var root = Directory.CreateTempSubdirectory("zalvoto-tools-").FullName;
