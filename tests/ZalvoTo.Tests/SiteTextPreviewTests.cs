@@ -5,6 +5,13 @@ namespace ZalvoTo.Tests;
 public class SiteTextPreviewTests
 {
     [Fact]
+    public void Text_between_two_icons_on_a_page_is_offered_for_wording()
+    {
+        var blocks = TaskSiteText.Blocks("<html><body><svg viewBox=\"0 0 8 8\"><path d=\"M0 0h8\"/></svg><p>Open Tue-Sun 9-18</p><svg viewBox=\"0 0 8 8\"><path d=\"M0 8h8\"/></svg></body></html>");
+        Assert.Equal("Open Tue-Sun 9-18", Assert.Single(blocks).Text);
+    }
+
+    [Fact]
     public async Task A_launch_site_opens_for_wording_and_an_applied_edit_is_checked_again()
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
