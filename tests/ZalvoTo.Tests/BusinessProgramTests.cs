@@ -5,6 +5,7 @@ using Bunit;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Components;
 using ZalvoTo.Shared.Services;
 
@@ -129,6 +130,28 @@ public class BusinessProgramTests
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == inside).Status);
             Assert.Equal("completed", map.GetTaskBusinessProgramRuntime(task).Occurrences.Single(o => o.ProgramRunId == second.Id && o.BlockId == judged).Status);
         }, async (http, next) => { asked.TrySetResult(); await answers; await next(http); });
+    }
+
+    [Fact]
+    public async Task A_choice_skips_the_branch_it_did_not_take_where_that_branch_splits_and_joins_and_the_run_completes()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            // A Task whose Program's "Stop" choice leads to a work that splits into two works joined again by a fourth.
+            var root = new NodeModel { Prompt = "Flower shop week", Metadata = { ["AutomationNodeKind"] = "ai-task", ["CanvasTaskUserRequest"] = "Plan the flower shop week" } };
+            var program = TaskBusinessProgramPolicy.Create(root.Id, "Plan the flower shop week");
+            TaskBusinessProgramBlock[] blocks = [TaskBusinessProgramPolicy.NewBlock("decision"), .. Enumerable.Range(0, 4).Select(_ => TaskBusinessProgramPolicy.NewBlock("work"))];
+            var (decision, stop, left, right, join) = (blocks[0].Id, blocks[1].Id, blocks[2].Id, blocks[3].Id, blocks[4].Id);
+            program.Blocks.AddRange(blocks);
+            program.Edges.AddRange([new(decision, stop, "choice", "stop"), new(stop, left, "flow"), new(stop, right, "flow"), new(left, join, "flow"), new(right, join, "flow")]);
+            root.Metadata["TaskBusinessProgramV1"] = TaskBusinessProgramPolicy.Serialize(program);
+            map.AddNodesSyncWithUndo([root], "Paste nodes");
+
+            // Run Program and choose "Continue": the whole "Stop" branch is skipped and the run completes.
+            var run = await map.StartTaskBusinessProgramRunAsync(root.Id, program.Revision, ct: deadline.Token);
+            run = await map.ChooseTaskBusinessProgramRunDecisionAsync(root.Id, run.Id, decision, "continue", ct: deadline.Token);
+            Assert.Equal("completed", run.Status);
+        });
     }
 
     [Fact]
