@@ -37,6 +37,19 @@ public class MindMapStateTests
     }
 
     [Fact]
+    public async Task A_node_whose_long_prompt_is_cut_inside_an_emoji_is_still_found_by_search()
+    {
+        await using var provider = Services(bridgeUrl: null).BuildServiceProvider();
+        await using var scope = provider.CreateAsyncScope();
+        var map = scope.ServiceProvider.GetRequiredService<MindMapStateService>();
+        // Search keeps the first 2048 characters of a prompt; the emoji's two halves sit at 2047 and 2048.
+        var node = new NodeModel { Prompt = "Garden plan " + new string('x', 2035) + "\U0001F331 and more" };
+        map.AddNodesSyncWithUndo([node], "Paste nodes");
+
+        Assert.Equal(node.Id, Assert.Single(map.SearchNodeSnapshots("garden", 5)).Id);
+    }
+
+    [Fact]
     public async Task A_saved_board_reloads_from_storage_after_a_switch_and_a_stale_owner_is_refused()
     {
         var workspace = Directory.CreateTempSubdirectory("mindmap-boards-").FullName;
