@@ -2,6 +2,8 @@ using Bridge;
 using Bunit;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using ZalvoTo.Core.Models;
+using ZalvoTo.Shared.Services;
 using ZalvoTo.Shared.Services.CompanyCore;
 using ZalvoTo.Web.Pages;
 
@@ -76,6 +78,43 @@ public class CompanyCoreApprovalTests
             cut.Find("select").Change(other);
 
             cut.WaitForAssertion(() => Assert.Single(cut.FindAll("div.bg-red-50")), TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task A_company_note_refreshed_after_its_approval_is_approved_no_longer_waits_for_approval()
+    {
+        var workspace = Directory.CreateTempSubdirectory("company-approval-").FullName;
+        await using var bridge = BridgeServer.Create(["--urls", "http://127.0.0.1:0", "--workspace", workspace]);
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await bridge.StartAsync(deadline.Token);
+        try
+        {
+            await using var ctx = new BunitContext();
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.JSInterop.Setup<bool>("VelleLinLocalBridge.isHostedAccessEnabled").SetResult(true);
+            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Bridge:Url"] = bridge.Urls.First() }).Build();
+            ctx.Services.AddSingleton<IConfiguration>(config);
+            WebAppServices.Add(ctx.Services, config, "http://localhost/");
+            var client = ctx.Services.GetRequiredService<CompanyCoreBridgeClient>();
+            var run = await client.CreateAndRunAsync("Newsletter", "Launch a newsletter about urban gardening", false, null, null, deadline.Token);
+            var companyId = run!.Company!.Id;
+            while ((await client.GetSnapshotAsync(companyId, deadline.Token))!.WaitingApprovalCount == 0) { }
+            await client.ApproveAsync(Assert.Single(await client.GetApprovalsAsync(companyId, false, deadline.Token)).Id, deadline.Token);
+
+            var map = ctx.Services.GetRequiredService<MindMapStateService>();
+            var note = new NodeModel { Prompt = "Launch a newsletter about urban gardening", Metadata = { ["CompanyCore.CompanyId"] = companyId } };
+            map.AddNodesSyncWithUndo([note], "Paste nodes");
+            await ctx.Services.GetRequiredService<CompanyNodeBindingService>().RefreshNodeBindingAsync(map.GetNodeClone(note.Id)!, deadline.Token);
+
+            var metadata = map.GetNodeClone(note.Id)!.Metadata;
+            Assert.Equal("0", metadata["CompanyCore.PendingApprovalCount"]);
+            Assert.NotEqual("WaitingForApproval", metadata["CompanyCore.Status"]);
         }
         finally
         {
