@@ -1,3 +1,5 @@
+using ZalvoTo.Core.Interfaces;
+using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Services;
 using ZalvoTo.Shared.Services.Layout;
 
@@ -26,6 +28,18 @@ public class SharedCanvasTests
 
     static bool Overlap((double X, double Y, double W, double H) a, (double X, double Y, double W, double H) b)
         => a.X < b.X + b.W && a.X + a.W > b.X && a.Y - a.H < b.Y && a.Y > b.Y - b.H;
+
+    [Fact]
+    public void A_business_copy_of_a_Windows_workspace_moves_a_linked_file_into_the_copy()
+    {
+        var source = new BoardModel { Nodes = { new NodeModel { ContentType = "text", SourceFilePath = @"C:\Work\Garden\notes\plan.md" } } };
+        var sourceFolder = new CanvasWorkspaceInfo { CanvasId = source.Id, WorkspaceToken = "w", RootPath = @"C:\Work\Garden" };
+        var target = new CanvasWorkspaceInfo { CanvasId = Guid.NewGuid(), WorkspaceToken = "w", RootPath = @"C:\Work\Garden copy" };
+
+        var copy = CanvasBusinessCopyPolicy.Copy(source, sourceFolder, target, "Garden copy");
+
+        Assert.Equal(@"C:\Work\Garden copy/notes/plan.md", Assert.Single(copy.Nodes).SourceFilePath);
+    }
 
     [Fact]
     public void CompactOrganic_places_small_tree_without_overlaps()
