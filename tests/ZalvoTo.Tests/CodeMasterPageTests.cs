@@ -114,6 +114,23 @@ public class CodeMasterPageTests
     }
 
     [Fact]
+    public void AnAgentsResultListShowsItsOwnFileButNotAnotherAgentsFile()
+    {
+        var writer = new AgentFleetAgentSnapshot { Id = Guid.NewGuid(), Sequence = 1, Name = "Writer" };
+        var reviewer = new AgentFleetAgentSnapshot { Id = Guid.NewGuid(), Sequence = 2, Name = "Reviewer" };
+        var snapshot = new AgentFleetSnapshot
+        {
+            Agents = [writer, reviewer],
+            Artifacts = [new AgentFleetArtifactRecord { Id = Guid.NewGuid(), AgentId = writer.Id, Title = "Launch plan", Path = "/work/launch-plan.md" }]
+        };
+
+        var payload = new ExecutionProjectionMapper().BuildAgentCanvasPayload(snapshot, [], null);
+
+        Assert.Equal("/work/launch-plan.md", Assert.Single(payload.Agents.Single(a => a.Name == "Writer").ResultItems).Path);
+        Assert.Empty(payload.Agents.Single(a => a.Name == "Reviewer").ResultItems);
+    }
+
+    [Fact]
     public async Task PlanFromGoalSelectsAPlannedNoteThatApproveSelectedApproves()
     {
         await using var ctx = LocalPage();
