@@ -129,7 +129,7 @@ namespace ZalvoTo.Plugins.Admin.Pages
             }
         }
 
-#if DASHBOARD_OLDER_LOADER // Older version of LoadDashboardDataAsync (Dashboard.3.razor.cs); kept out.
+#if DASHBOARD_OLDER_LOADER // Older version of LoadDashboardDataAsync (Dashboard.DataLoading.razor.cs); kept out.
         private async Task LoadDashboardDataAsync()
         {
             try

@@ -5,7 +5,7 @@ namespace ZalvoTo.Shared.Services;
 
 /// <summary>
 /// The state objects that the reviewed code correction save and the program reservation release
-/// (MindMapStateService.90.cs) hand to their board mutation and lookups.
+/// (MindMapStateService.ProgramSaving.cs) hand to their board mutation and lookups.
 /// </summary>
 public partial class MindMapStateService : IMindMapService
 {

@@ -4,7 +4,7 @@ namespace ZalvoTo.Shared.Services;
 
 /// <summary>
 /// Website text edits: the checks that the page a proposal or change was made for is still the
-/// page on disk and on the board, under the names their callers use (the checks stand in 75.cs).
+/// page on disk and on the board, under the names their callers use (the checks stand in .BodyTextReplace.cs).
 /// </summary>
 public partial class MindMapStateService : IMindMapService
 {

@@ -22,7 +22,7 @@ public partial class MindMapStateService : IMindMapService
 {
     // Another version of the launch preparation, kept out of the build: it reads an Advanced
     // review from a task-result list that no piece holds and never registers its draft, so
-    // StartProjectLaunchTaskAsync could not accept it. PrepareProjectLaunchAsync (84.cs) is the
+    // StartProjectLaunchTaskAsync could not accept it. PrepareProjectLaunchAsync (.LaunchPreparation.cs) is the
     // copy that builds.
 #if ADVANCED_REVIEW_LAUNCH_PREPARATION
     public async Task<ProjectLaunchDraft> PrepareProjectLaunchTaskAsync(

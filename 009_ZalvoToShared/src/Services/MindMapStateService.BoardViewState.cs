@@ -18,7 +18,7 @@ namespace ZalvoTo.Shared.Services;
 /// </summary>
 public partial class MindMapStateService : IMindMapService
 {
-    // ---- independent local production (21.cs) ----
+    // ---- independent local production (.IndependentScope.cs) ----
 
     /// <summary>The normalized kind of a generated step ("execute", "validate", "output", ...).</summary>
     private static string ObjectiveStep(NodeModel node) =>
@@ -45,7 +45,7 @@ public partial class MindMapStateService : IMindMapService
         return false;
     }
 
-    // ---- validation correction (93.cs) ----
+    // ---- validation correction (.CorrectionCreation.cs) ----
 
     /// <summary>Links a step's result to the next step's input; a link that cannot be made stops the correction.</summary>
     private void AddProductionBusinessAutomationEdge(Guid from, Guid to)
@@ -54,7 +54,7 @@ public partial class MindMapStateService : IMindMapService
             throw new IOException(error);
     }
 
-    // ---- task recovery (85.cs) ----
+    // ---- task recovery (.RecoveryPreview.cs) ----
 
     /// <summary>The state of a step whose run was stopped.</summary>
     private const string MediaGenerationStatusCanceled = "cancelled";
@@ -67,7 +67,7 @@ public partial class MindMapStateService : IMindMapService
     /// </summary>
     private const int TaskPrototypeMaxTotalBytes = 40_000_000;
 
-    // ---- reviewed code correction (32.cs) ----
+    // ---- reviewed code correction (.CodeCorrection.cs) ----
 
     /// <summary>The revise step's instruction for a reviewed correction of failed local code work.</summary>
     private const string CodeCorrectionInstruction =
@@ -75,7 +75,7 @@ public partial class MindMapStateService : IMindMapService
         "Keep the original goal, the approved work and unrelated files. Edit the actual project files in the recorded work folder, " +
         "run the relevant local checks, and report the observed commands and every remaining defect. Do not weaken tests or criteria.";
 
-    // ---- mind-canvas agent plan (20.cs) ----
+    // ---- mind-canvas agent plan (.GraphGeneration.cs) ----
 
     /// <summary>
     /// The plan steps shown on the card: read the objective, take in the operator's feedback, the
@@ -178,7 +178,7 @@ public partial class MindMapStateService : IMindMapService
         return GetNodeClone(note.Id);
     }
 
-    // ---- business copy (8.cs) ----
+    // ---- business copy (.BusinessExpansion.cs) ----
 
     /// <summary>
     /// Copies a saved business Canvas into a new Canvas: the target folder is planned, the copied
@@ -202,7 +202,7 @@ public partial class MindMapStateService : IMindMapService
         return result;
     }
 
-    // ---- production outputs (24.cs) ----
+    // ---- production outputs (.LaunchRecords.cs) ----
 
     /// <summary>
     /// Writes the Task's production outputs (the copied results, workflow data, README and
@@ -242,7 +242,7 @@ public partial class MindMapStateService : IMindMapService
         _ = LogToConsole($"[Production] {title}: {message}");
     }
 
-    // ---- board view state kept when a board is left (23.cs) ----
+    // ---- board view state kept when a board is left (.MixedImages.cs) ----
 
     /// <summary>The camera and cursor as the canvas script reports them.</summary>
     private sealed class CameraStateDto

@@ -470,7 +470,7 @@ public partial class MindMapStateService : IMindMapService
     private static bool LooksLikeBusinessAutomationAnalyzeTask(string? text) => ContainsAnyTerm(text,
         "analyze", "analyse", "analysis", "evaluate", "assess", "review the", "breakdown", "분석", "평가", "진단", "검토");
 
-    // ---- delegated step team (TaskSubagents.cs, 67.cs) ----
+    // ---- delegated step team (TaskSubagents.cs, .SubagentSession.cs) ----
 
     /// <summary>What a delegated step was asked: the service, the step node, its instruction and full prompt, the caller's token.</summary>
     private sealed class TaskSubagentRequest
