@@ -66,11 +66,11 @@ public partial class MindMapStateService : IMindMapService
         /// Pairs the step's result text with the produced-files metadata of the current node; the
         /// files part is null when the node no longer exists.
         /// </summary>
-        internal ih<string, string> ProducedOutput(CanvasTaskPanelStep step)
+        internal ResultAndFiles<string, string> ProducedOutput(CanvasTaskPanelStep step)
         {
-            string? files = step.Result;
+            string? result = step.Result;
             NodeModel? current = service.GetNodeClone(step.Id);
-            return new ih<string, string>(files, current
+            return new ResultAndFiles<string, string>(result, current
                 ?.Metadata
                 .GetValueOrDefault("TaskProducedFilesV1"));
         }
@@ -190,7 +190,7 @@ public partial class MindMapStateService : IMindMapService
         /// differs, or its produced-files metadata differs; Single throws if the step is no longer
         /// in the live task.
         /// </summary>
-        internal bool OutputChanged(KeyValuePair<Guid, ih<string, string>> pair) =>
+        internal bool OutputChanged(KeyValuePair<Guid, ResultAndFiles<string, string>> pair) =>
             liveTask.Steps.Single(step => step.Id == pair.Key).Status != MediaGenerationStatusCompleted ||
             liveTask.Steps.Single(step => step.Id == pair.Key).Result != pair.Value.Result ||
             outputContext.run.service.GetNodeClone(pair.Key)?.Metadata.GetValueOrDefault("TaskProducedFilesV1") != pair.Value.Files;
@@ -205,7 +205,7 @@ public partial class MindMapStateService : IMindMapService
 
     private sealed class StepPairFilter
     {
-        public KeyValuePair<Guid, ih<string, string>> pair;
+        public KeyValuePair<Guid, ResultAndFiles<string, string>> pair;
 
         internal bool Matches(CanvasTaskPanelStep step) => step.Id == pair.Key;
         internal bool MatchesStep(CanvasTaskPanelStep step) => step.Id == pair.Key;
