@@ -12,20 +12,20 @@ using ZalvoTo.Core.Models;
 namespace ZalvoTo.Shared.Services;
 public partial class MindMapStateService : IMindMapService
 {
-sealed partial class ako
+sealed partial class TaskVideoRequestRecorder
 {
 internal async Task RecordVideoRequestAsync()
 {
-rub.rtz(); (rub.state,rub.previous)=await rub.rty.ReadVideoStateAsync(rub.p.RootId,rub.p.StepId,rub.consent.Workspace,token);
+videoApproval.EnsureCurrent(); (videoApproval.state,videoApproval.previous)=await videoApproval.service.ReadVideoStateAsync(videoApproval.p.RootId,videoApproval.p.StepId,videoApproval.consent.Workspace,token);
 // Refuse to send if the stored state no longer hashes to the value the user approved, or if five
 // requests are already on record for this step.
-if(CanvasImageBatchPolicy.Hash(rub.previous)!=rub.consent.StateHash || rub.state.RequestHistory.Count>=5) throw new IOException("The approved video state changed.");
-rub.state.RequestId=rub.consent.Quote.RequestId; rub.state.RequestHistory.Add(rub.state.RequestId); rub.state.UserId=rub.consent.Quote.UserId; rub.state.Points=rub.p.Points; rub.state.Size=rub.p.Size; rub.state.Seconds=rub.p.Seconds; rub.state.SelectedImage=rub.consent.ImageId; rub.state.Status="requesting"; rub.state.Notice="Video request is being sent. Closing this view does not repeat or cancel provider work.";
+if(CanvasImageBatchPolicy.Hash(videoApproval.previous)!=videoApproval.consent.StateHash || videoApproval.state.RequestHistory.Count>=5) throw new IOException("The approved video state changed.");
+videoApproval.state.RequestId=videoApproval.consent.Quote.RequestId; videoApproval.state.RequestHistory.Add(videoApproval.state.RequestId); videoApproval.state.UserId=videoApproval.consent.Quote.UserId; videoApproval.state.Points=videoApproval.p.Points; videoApproval.state.Size=videoApproval.p.Size; videoApproval.state.Seconds=videoApproval.p.Seconds; videoApproval.state.SelectedImage=videoApproval.consent.ImageId; videoApproval.state.Status="requesting"; videoApproval.state.Notice="Video request is being sent. Closing this view does not repeat or cancel provider work.";
 // Durably record the owned quote before starting the paid operation.
-await rub.rty.SaveVideoStateAsync(rub.state,rub.previous,rub.consent.Workspace,rub.consent.Board,token);
+await videoApproval.service.SaveVideoStateAsync(videoApproval.state,videoApproval.previous,videoApproval.consent.Workspace,videoApproval.consent.Board,token);
 // A step node that has gone missing is treated as cancellation, because the paid request must not
 // be tracked against a node that no longer exists.
-var requested=rub.rty.GetNodeClone(rub.p.StepId)??throw new OperationCanceledException(token); requested.Metadata["AutomationRunState"]="running"; requested.Metadata["AutomationLastRunStatus"]="running"; requested.Metadata["AutomationLastRunStatusLabel"]="Video request in progress"; requested.Metadata["AutomationLastOutput"]=rub.state.Notice; requested.Metadata["AutomationLastRunSummary"]=rub.state.Notice; rub.rty.ReplaceNodeSnapshotWithoutUndo(requested,true,true,true);
+var requested=videoApproval.service.GetNodeClone(videoApproval.p.StepId)??throw new OperationCanceledException(token); requested.Metadata["AutomationRunState"]="running"; requested.Metadata["AutomationLastRunStatus"]="running"; requested.Metadata["AutomationLastRunStatusLabel"]="Video request in progress"; requested.Metadata["AutomationLastOutput"]=videoApproval.state.Notice; requested.Metadata["AutomationLastRunSummary"]=videoApproval.state.Notice; videoApproval.service.ReplaceNodeSnapshotWithoutUndo(requested,true,true,true);
 }
 }
 sealed class TaskVideoRecovery
