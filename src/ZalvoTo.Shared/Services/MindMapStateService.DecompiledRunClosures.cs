@@ -158,7 +158,7 @@ internal void EnsureCurrent(){if(!IsCurrent()) throw new OperationCanceledExcept
 /// </summary>
 internal void CaptureRestoredNotice(){if(requestCurrent() && navigation==Interlocked.Read(ref service._canvasNavigationRequest)) restoredNotice=service.CaptureCanvasCreationViewGuard();}
 }
-sealed partial class amq
+sealed partial class NewCanvasStorageCommit
 {
 public Action commitStorage; public CanvasCreationGuard guard;
 }

@@ -19,19 +19,19 @@ namespace ZalvoTo.Shared.Services
 {
     public partial class MindMapStateService : IMindMapService
     {
-        private sealed partial class amq
+        private sealed partial class NewCanvasStorageCommit
         {
             /// <summary>
             /// Throws OperationCanceledException instead of returning a flag so callers unwind
             /// through their normal cancellation path.
             /// </summary>
-            internal void rxy()
+            internal void CommitIfCurrent()
             {
                 // Any one of these checks failing cancels the commit: the edit was already
                 // applied, the request is no longer current, the board changed, a newer canvas
                 // navigation was requested, or the board has unsaved content or layout changes.
-                if (rxx.edited || !rxx.requestCurrent() || rxx.rxs.CurrentBoardId != rxx.owner.BoardId || rxx.navigation != Interlocked.Read(ref rxx.rxs._canvasNavigationRequest)
-                                            || rxx.rxs.HasContentChanges(rxx.owner.BoardId!.Value) || rxx.rxs.HasLayoutChanges(rxx.owner.BoardId!.Value))
+                if (guard.edited || !guard.requestCurrent() || guard.service.CurrentBoardId != guard.owner.BoardId || guard.navigation != Interlocked.Read(ref guard.service._canvasNavigationRequest)
+                                            || guard.service.HasContentChanges(guard.owner.BoardId!.Value) || guard.service.HasLayoutChanges(guard.owner.BoardId!.Value))
                     throw new OperationCanceledException();
                 // Storage is committed only after every check passed, so a stale or superseded
                 // request never writes; when no commit action is set, passing the checks does
