@@ -40,22 +40,22 @@ namespace ZalvoTo.Shared.Services
             }
         }
 
-        private sealed class ams
+        private sealed class DirectorSourceNodeScope
         {
             public NodeModel sourceNode;
             public IReadOnlyDictionary<Guid, NodeModel> allNodesById;
             public HashSet<Guid> generatedChildNodeIds;
-            internal bool rya(NodeModel node) => IsBusinessAutomationGeneratedChildOf(node, sourceNode.Id);
-            internal string ryb(Guid nodeId) => BuildCanvasDirectorNodeRevision(allNodesById[nodeId]);
-            internal bool ryc(Guid nodeId) => nodeId != sourceNode.Id && !generatedChildNodeIds.Contains(nodeId);
+            internal bool IsGeneratedChild(NodeModel node) => IsBusinessAutomationGeneratedChildOf(node, sourceNode.Id);
+            internal string NodeRevision(Guid nodeId) => BuildCanvasDirectorNodeRevision(allNodesById[nodeId]);
+            internal bool IsNotSourceOrGenerated(Guid nodeId) => nodeId != sourceNode.Id && !generatedChildNodeIds.Contains(nodeId);
         }
 
-        private sealed class amt
+        private sealed class DirectorOwnerTokenScope
         {
             public CanvasDirectorOwnerToken ownerToken;
             public Dictionary<Guid, NodeModel> allNodesById;
-            internal bool ryd(NodeModel node) => IsBusinessAutomationGeneratedChildOf(node, ownerToken.SourceNodeId);
-            internal string rye(Guid nodeId) => BuildCanvasDirectorNodeRevision(allNodesById[nodeId]);
+            internal bool IsGeneratedChild(NodeModel node) => IsBusinessAutomationGeneratedChildOf(node, ownerToken.SourceNodeId);
+            internal string NodeRevision(Guid nodeId) => BuildCanvasDirectorNodeRevision(allNodesById[nodeId]);
         }
 
         private sealed class amv
