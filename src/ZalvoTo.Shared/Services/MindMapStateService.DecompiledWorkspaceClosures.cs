@@ -58,11 +58,11 @@ namespace ZalvoTo.Shared.Services
             internal string NodeRevision(Guid nodeId) => BuildCanvasDirectorNodeRevision(allNodesById[nodeId]);
         }
 
-        private sealed class amv
+        private sealed class PreviousRunBlockMatch
         {
             public TaskBusinessProgramRun previous;
             public Guid blockId;
-            internal bool ryg(TaskBusinessProgramOccurrence o) => o.ProgramRunId == previous.Id && o.BlockId == blockId;
+            internal bool IsPreviousOccurrence(TaskBusinessProgramOccurrence o) => o.ProgramRunId == previous.Id && o.BlockId == blockId;
         }
 
         private sealed class amy
