@@ -65,18 +65,18 @@ namespace ZalvoTo.Shared.Services
             internal bool IsPreviousOccurrence(TaskBusinessProgramOccurrence o) => o.ProgramRunId == previous.Id && o.BlockId == blockId;
         }
 
-        private sealed class amy
+        private sealed class InformationRecordLookup
         {
-            public MindMapStateService ryk;
+            public MindMapStateService service;
             public Guid reviewId;
             public Guid result;
-            internal void ryl()
+            internal void FindOrCreateRecord()
             {
-                lock (ryk._lock)
+                lock (service._lock)
                 {
                     // Works on a clone and writes it back through ReplaceNodeSnapshotWithoutUndo,
                     // so the review node is changed only at the end under the same lock.
-                    NodeModel review = ryk.GetNodeClone(reviewId)
+                    NodeModel review = service.GetNodeClone(reviewId)
                         ?? throw new InvalidOperationException("The information request was removed.");
                     CanvasInformationNeed? need = CanvasBusinessInformation.Need(review);
                     // A review without an information need is left untouched and result stays
@@ -85,12 +85,12 @@ namespace ZalvoTo.Shared.Services
                     // A stored link wins only while it still points to an information record; a
                     // link to a removed or changed node falls through to a fresh lookup.
                     if (Guid.TryParse(review.Metadata.GetValueOrDefault("CanvasInformationNodeV1"), out Guid linked)
-                        && CanvasBusinessInformation.IsRecord(ryk.GetNodeClone(linked)))
+                        && CanvasBusinessInformation.IsRecord(service.GetNodeClone(linked)))
                     { result = linked; return; }
                     // Reuses any record whose prompt matches the topic ignoring case and
                     // surrounding spaces, so two reviews asking about the same topic share one
                     // record instead of duplicating it.
-                    NodeModel? existing = ryk._allNodes.FirstOrDefault(n => CanvasBusinessInformation.IsRecord(n)
+                    NodeModel? existing = service._allNodes.FirstOrDefault(n => CanvasBusinessInformation.IsRecord(n)
                         && string.Equals(n.Prompt?.Trim(), need.Topic.Trim(), StringComparison.OrdinalIgnoreCase));
                     if (existing != null) { result = existing.Id; }
                     else
@@ -101,7 +101,7 @@ namespace ZalvoTo.Shared.Services
                             review.Metadata.GetValueOrDefault("AutomationParentTaskNodeId"), out Guid p)
                             ? p
                             : reviewId;
-                        NodeModel? anchor = ryk.GetNodeClone(parent);
+                        NodeModel? anchor = service.GetNodeClone(parent);
                         Guid[] ids = Array.Empty<Guid>();
                         try
                         {
@@ -116,7 +116,7 @@ namespace ZalvoTo.Shared.Services
                         // At most 12 sources are attached, taken in the order
                         // ReadCanvasInformationSources returns them, not the order of the stored
                         // ids.
-                        CanvasWorkspaceSource[] sources = ryk.ReadCanvasInformationSources()
+                        CanvasWorkspaceSource[] sources = service.ReadCanvasInformationSources()
                             .Where(s => ids.Contains(s.Id))
                             .Take(12)
                             .ToArray();
@@ -149,14 +149,14 @@ namespace ZalvoTo.Shared.Services
                         };
                         // Placement runs before the undoable add so the undo entry records the
                         // final position.
-                        ryk.PlaceBusinessNodes(new[] { record });
-                        ryk.AddNodesSyncWithUndo(new[] { record }, "Prepare business information on Canvas");
+                        service.PlaceBusinessNodes(new[] { record });
+                        service.AddNodesSyncWithUndo(new[] { record }, "Prepare business information on Canvas");
                         result = record.Id;
                     }
                     // The link is written back even when an existing record was reused, so the
                     // next call takes the fast path above.
                     review.Metadata["CanvasInformationNodeV1"] = result.ToString("D");
-                    ryk.ReplaceNodeSnapshotWithoutUndo(review, true, true, true);
+                    service.ReplaceNodeSnapshotWithoutUndo(review, true, true, true);
                 }
             }
         }
