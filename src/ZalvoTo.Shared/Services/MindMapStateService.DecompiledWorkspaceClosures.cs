@@ -161,17 +161,17 @@ namespace ZalvoTo.Shared.Services
             }
         }
 
-        private sealed class amz
+        private sealed class InformationTopicFilter
         {
             public CanvasInformationNeed need;
-            internal bool rym(NodeModel n) => CanvasBusinessInformation.IsRecord(n)
+            internal bool MatchesTopic(NodeModel n) => CanvasBusinessInformation.IsRecord(n)
                 && string.Equals(n.Prompt?.Trim(), need.Topic.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
-        private sealed class ana
+        private sealed class SourceIdFilter
         {
             public Guid[] ids;
-            internal bool ryn(CanvasWorkspaceSource s) => ids.Contains(s.Id);
+            internal bool Matches(CanvasWorkspaceSource s) => ids.Contains(s.Id);
         }
 
         private sealed class anz
