@@ -219,18 +219,18 @@ namespace ZalvoTo.Shared.Services
                     "read_only", false, "disabled");
         }
 
-        private sealed class aob
+        private sealed class TemplateFrameGuard
         {
-            public MindMapStateService sar;
+            public MindMapStateService service;
             public BoardMutationOwner owner;
             public long sequence;
             /// <summary>
             /// True only while the board owner is current and no newer template frame has started
             /// since this sequence was captured.
             /// </summary>
-            internal bool sas()
-                => sar.IsBoardMutationOwnerCurrent(owner) && sequence == sar._canvasTemplateFrameSequence;
-            internal bool sat(Guid id) => sar.GetNodeLocked(id) != null;
+            internal bool IsFrameCurrent()
+                => service.IsBoardMutationOwnerCurrent(owner) && sequence == service._canvasTemplateFrameSequence;
+            internal bool NodeExists(Guid id) => service.GetNodeLocked(id) != null;
         }
 
         private sealed partial class aoi
