@@ -233,17 +233,17 @@ namespace ZalvoTo.Shared.Services
             internal bool NodeExists(Guid id) => service.GetNodeLocked(id) != null;
         }
 
-        private sealed partial class aoi
+        private sealed partial class RevisionApplyScope
         {
-            public MindMapStateService sbj;
+            public MindMapStateService owner;
             public string token;
             public CanvasWorkspacePreview preview;
             public CanvasRevisionTicket ticket;
             public ZalvoTo.Shared.Services.Layout.CanvasBusinessWorkflowGeometry businessLayout;
             public CanvasWorkspaceApplied applied;
-            public Func<CanvasWorkspaceSource, NodeModel> sbk;
-            public Func<CanvasWorkspaceSource, string> sbl;
-            public Func<CanvasCompanyReassignment, string> sbm;
+            public Func<CanvasWorkspaceSource, NodeModel> SourceNode;
+            public Func<CanvasWorkspaceSource, string> SourceSpace;
+            public Func<CanvasCompanyReassignment, string> ReadOriginalTeam;
             public Func<Guid, bool> sbn;
         }
     }
