@@ -10,7 +10,7 @@ namespace ZalvoTo.Shared.Services
 {
     public sealed partial class AgentFleetService : IAsyncDisposable
     {
-        private sealed partial class ob
+        private sealed partial class AgentRunScope
         {
             internal async Task RunAgentAsync()
             {
@@ -37,16 +37,16 @@ namespace ZalvoTo.Shared.Services
                         var agent = await runtime.Runner.StartAgentAsync(runtimeGoal, null, maxIterations);
                         // Read before taking the lock because it awaits; the merge itself happens
                         // under the lock below.
-                        workspaceMemory = await kxf.TryReadWorkspaceNodeMemoryAsync(runtime.Runner, nodeMemoryPath, runCt);
+                        workspaceMemory = await service.TryReadWorkspaceNodeMemoryAsync(runtime.Runner, nodeMemoryPath, runCt);
                         // The charge is built with CancellationToken.None so budget accounting
                         // still happens for a run whose token was cancelled.
-                        var charge = await kxf.BuildRunBudgetChargeAsync(runtime.Runner.LastAiConfig, agent.TotalTokensUsed, agent.CurrentIteration, CancellationToken.None);
+                        var charge = await service.BuildRunBudgetChargeAsync(runtime.Runner.LastAiConfig, agent.TotalTokensUsed, agent.CurrentIteration, CancellationToken.None);
 
                         // All record, work item, mailbox and queue changes for one run end happen
                         // inside this single lock so other threads never see a half-updated agent.
-                        lock (kxf._lock)
+                        lock (service._lock)
                         {
-                            if (!kxf._agents.TryGetValue(agentId, out var record))
+                            if (!service._agents.TryGetValue(agentId, out var record))
                             {
                                 // The agent was removed while running; nothing is charged or
                                 // merged, but the finally block still clears the runtime handle
@@ -55,30 +55,30 @@ namespace ZalvoTo.Shared.Services
                             }
 
                             UpdateAgentAiConfigLocked(record, runtime.Runner.LastAiConfig);
-                            kxf.ApplyRunBudgetAccountingLocked(record, charge);
+                            service.ApplyRunBudgetAccountingLocked(record, charge);
                             if (workspaceMemory != null)
                             {
-                                kxf.MergeWorkspaceNodeMemory(record.MindState, workspaceMemory);
-                                kxf.EnsureMindStateConsistencyLocked(record);
+                                service.MergeWorkspaceNodeMemory(record.MindState, workspaceMemory);
+                                service.EnsureMindStateConsistencyLocked(record);
                             }
 
                             // Evaluated after the charge is applied, so a run that crosses the
                             // limit pauses the agent right away; the result is only acted on in
                             // the completed/failed branch, not after a stop or user pause.
-                            var shouldPause = kxf.ShouldPauseForBudgetLocked(record, out var budgetReason);
+                            var shouldPause = service.ShouldPauseForBudgetLocked(record, out var budgetReason);
                             // Stop wins over pause: the work item and mailbox are closed and every
                             // pending goal is discarded, so the agent will not be rescheduled.
                             if (record.StopRequested)
                             {
-                                kxf.SetAgentStateLocked(record, AgentFleetState.Stopped, "중지됨", "중지됨");
+                                service.SetAgentStateLocked(record, AgentFleetState.Stopped, "중지됨", "중지됨");
                                 if (record.CurrentWorkItemId.HasValue)
                                 {
-                                    kxf.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Stopped, record.Id, "Stopped by user");
+                                    service.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Stopped, record.Id, "Stopped by user");
                                 }
 
                                 if (record.CurrentMailboxId.HasValue)
                                 {
-                                    kxf.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Stopped by user");
+                                    service.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Stopped by user");
                                 }
 
                                 record.ActiveGoal = null;
@@ -91,28 +91,28 @@ namespace ZalvoTo.Shared.Services
                             }
                             else if (record.PauseRequested)
                             {
-                                kxf.SetAgentStateLocked(record, AgentFleetState.Paused, "일시중지됨", "일시중지됨");
+                                service.SetAgentStateLocked(record, AgentFleetState.Paused, "일시중지됨", "일시중지됨");
                                 if (record.CurrentWorkItemId.HasValue)
                                 {
-                                    kxf.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Paused, record.Id, "Paused by user");
+                                    service.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Paused, record.Id, "Paused by user");
                                 }
 
                                 if (record.CurrentMailboxId.HasValue)
                                 {
-                                    kxf.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Paused and requeued");
+                                    service.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Paused and requeued");
                                 }
 
                                 if (!string.IsNullOrWhiteSpace(record.ActiveGoal))
                                 {
                                     // Must run before ActiveGoal is cleared, since requeueing
                                     // reads it from the record.
-                                    kxf.RequeueActiveGoalLocked(record);
+                                    service.RequeueActiveGoalLocked(record);
                                 }
 
                                 record.ActiveGoal = null;
                                 // Logged before the mission and work item ids are cleared so the
                                 // timeline entry still references them.
-                                kxf.AddTimelineLocked(record, "pause", "실행이 일시중지되어 큐로 되돌렸습니다.", record.CurrentMissionId, record.CurrentWorkItemId, null);
+                                service.AddTimelineLocked(record, "pause", "실행이 일시중지되어 큐로 되돌렸습니다.", record.CurrentMissionId, record.CurrentWorkItemId, null);
                                 record.CurrentMissionId = null;
                                 record.CurrentWorkItemId = null;
                                 record.CurrentMailboxId = null;
@@ -122,7 +122,7 @@ namespace ZalvoTo.Shared.Services
                                 // Only a Completed agent state counts as success; any other end
                                 // state of a normally returning run is treated as a failure.
                                 var succeeded = agent.State == AgentState.Completed;
-                                kxf.SetAgentStateLocked(
+                                service.SetAgentStateLocked(
                                     record,
                                     succeeded ? AgentFleetState.Completed : AgentFleetState.Failed,
                                     succeeded ? "실행 완료" : "실행 실패",
@@ -139,37 +139,37 @@ namespace ZalvoTo.Shared.Services
                                     record.CompletedRunCount++;
                                     if (record.CurrentMailboxId.HasValue)
                                     {
-                                        kxf.CompleteMailboxLocked(record.CurrentMailboxId.Value, record.LastResult);
+                                        service.CompleteMailboxLocked(record.CurrentMailboxId.Value, record.LastResult);
                                     }
 
                                     if (record.CurrentWorkItemId.HasValue)
                                     {
-                                        kxf.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Completed, record.Id, record.LastResult);
+                                        service.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Completed, record.Id, record.LastResult);
                                     }
 
                                     // Logged before the ids are cleared below so the entry points
                                     // at the finished mission and work item.
-                                    kxf.AddTimelineLocked(record, "complete", "실행 완료", record.CurrentMissionId, record.CurrentWorkItemId, null);
+                                    service.AddTimelineLocked(record, "complete", "실행 완료", record.CurrentMissionId, record.CurrentWorkItemId, null);
                                 }
                                 else
                                 {
                                     record.FailedRunCount++;
                                     if (record.CurrentMailboxId.HasValue)
                                     {
-                                        kxf.CompleteMailboxLocked(record.CurrentMailboxId.Value, agent.LastError);
+                                        service.CompleteMailboxLocked(record.CurrentMailboxId.Value, agent.LastError);
                                     }
 
                                     if (record.CurrentWorkItemId.HasValue)
                                     {
-                                        kxf.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Failed, record.Id, NormalizeSingleLine(agent.LastError, 160));
+                                        service.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Failed, record.Id, NormalizeSingleLine(agent.LastError, 160));
                                     }
 
-                                    kxf.AddTimelineLocked(record, "error", "오류: " + NormalizeSingleLine(agent.LastError, 64), record.CurrentMissionId, record.CurrentWorkItemId, null);
+                                    service.AddTimelineLocked(record, "error", "오류: " + NormalizeSingleLine(agent.LastError, 64), record.CurrentMissionId, record.CurrentWorkItemId, null);
                                 }
 
                                 // Reflection sees the outcome while the mission and work item ids
                                 // are still set; the ids are cleared only afterwards.
-                                kxf.ApplyReflectionAndReplanLocked(record, succeeded, succeeded ? null : agent.LastError);
+                                service.ApplyReflectionAndReplanLocked(record, succeeded, succeeded ? null : agent.LastError);
                                 record.ActiveGoal = null;
                                 record.CurrentMissionId = null;
                                 record.CurrentWorkItemId = null;
@@ -181,27 +181,27 @@ namespace ZalvoTo.Shared.Services
                                 if (shouldPause)
                                 {
                                     record.PauseRequested = true;
-                                    kxf.SetAgentStateLocked(record, AgentFleetState.Paused, budgetReason, "예산 한도로 일시중지됨");
+                                    service.SetAgentStateLocked(record, AgentFleetState.Paused, budgetReason, "예산 한도로 일시중지됨");
                                 }
                                 else if (record.PendingGoals.Count > 0)
                                 {
-                                    kxf.SetAgentStateLocked(record, AgentFleetState.Queued, "다음 목표 대기", "다음 목표 대기 중");
-                                    kxf.EnqueueAgentLocked(record.Id);
+                                    service.SetAgentStateLocked(record, AgentFleetState.Queued, "다음 목표 대기", "다음 목표 대기 중");
+                                    service.EnqueueAgentLocked(record.Id);
                                 }
                             }
 
                             // Runs once more after the state changes because the branches above
                             // mutate the record after the earlier merge check.
-                            kxf.EnsureMindStateConsistencyLocked(record);
+                            service.EnsureMindStateConsistencyLocked(record);
                             if (!string.IsNullOrWhiteSpace(nodeMemoryPath))
                             {
                                 // Serialized inside the lock so the snapshot matches the committed
                                 // state; the file write itself waits until the finally block to
                                 // stay outside the lock.
-                                nodeMemoryJsonToWrite = kxf.SerializeWorkspaceNodeMemory(record.MindState);
+                                nodeMemoryJsonToWrite = service.SerializeWorkspaceNodeMemory(record.MindState);
                             }
 
-                            kxf._statusMessage = record.Name + ": " + GetStateText(record.State);
+                            service._statusMessage = record.Name + ": " + GetStateText(record.State);
                         }
                     }
                     catch (Exception ex)
@@ -209,45 +209,45 @@ namespace ZalvoTo.Shared.Services
                         // The agent may not exist if the failure happened before or during start;
                         // a missing agent is charged as 0 tokens and 0 iterations.
                         var currentAgent = runtime.Runner.GetCurrentAgent();
-                        var failureCharge = await kxf.BuildRunBudgetChargeAsync(runtime.Runner.LastAiConfig, currentAgent?.TotalTokensUsed ?? 0, currentAgent?.CurrentIteration ?? 0, CancellationToken.None);
+                        var failureCharge = await service.BuildRunBudgetChargeAsync(runtime.Runner.LastAiConfig, currentAgent?.TotalTokensUsed ?? 0, currentAgent?.CurrentIteration ?? 0, CancellationToken.None);
                         // Memory may already have been read if the failure happened after that
                         // step; it is not read twice.
                         if (workspaceMemory == null)
                         {
                             // Still uses runCt, so a cancelled run may skip reading the memory
                             // here and merge nothing.
-                            workspaceMemory = await kxf.TryReadWorkspaceNodeMemoryAsync(runtime.Runner, nodeMemoryPath, runCt);
+                            workspaceMemory = await service.TryReadWorkspaceNodeMemoryAsync(runtime.Runner, nodeMemoryPath, runCt);
                         }
 
                         // Mirrors the success path, except that the outcome is always a failure
                         // carrying the exception message.
-                        lock (kxf._lock)
+                        lock (service._lock)
                         {
-                            if (!kxf._agents.TryGetValue(agentId, out var record))
+                            if (!service._agents.TryGetValue(agentId, out var record))
                             {
                                 return;
                             }
 
                             UpdateAgentAiConfigLocked(record, runtime.Runner.LastAiConfig);
-                            kxf.ApplyRunBudgetAccountingLocked(record, failureCharge);
+                            service.ApplyRunBudgetAccountingLocked(record, failureCharge);
                             if (workspaceMemory != null)
                             {
-                                kxf.MergeWorkspaceNodeMemory(record.MindState, workspaceMemory);
-                                kxf.EnsureMindStateConsistencyLocked(record);
+                                service.MergeWorkspaceNodeMemory(record.MindState, workspaceMemory);
+                                service.EnsureMindStateConsistencyLocked(record);
                             }
 
-                            var shouldPause = kxf.ShouldPauseForBudgetLocked(record, out var budgetReason);
+                            var shouldPause = service.ShouldPauseForBudgetLocked(record, out var budgetReason);
                             if (record.StopRequested)
                             {
-                                kxf.SetAgentStateLocked(record, AgentFleetState.Stopped, "중지됨", "중지됨");
+                                service.SetAgentStateLocked(record, AgentFleetState.Stopped, "중지됨", "중지됨");
                                 if (record.CurrentWorkItemId.HasValue)
                                 {
-                                    kxf.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Stopped, record.Id, "Stopped by user");
+                                    service.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Stopped, record.Id, "Stopped by user");
                                 }
 
                                 if (record.CurrentMailboxId.HasValue)
                                 {
-                                    kxf.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Stopped by user");
+                                    service.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Stopped by user");
                                 }
 
                                 record.ActiveGoal = null;
@@ -258,46 +258,46 @@ namespace ZalvoTo.Shared.Services
                             }
                             else if (record.PauseRequested)
                             {
-                                kxf.SetAgentStateLocked(record, AgentFleetState.Paused, "일시중지됨", "일시중지됨");
+                                service.SetAgentStateLocked(record, AgentFleetState.Paused, "일시중지됨", "일시중지됨");
                                 if (record.CurrentWorkItemId.HasValue)
                                 {
-                                    kxf.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Paused, record.Id, "Paused by user");
+                                    service.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Paused, record.Id, "Paused by user");
                                 }
 
                                 if (record.CurrentMailboxId.HasValue)
                                 {
-                                    kxf.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Paused and requeued");
+                                    service.CompleteMailboxLocked(record.CurrentMailboxId.Value, "Paused and requeued");
                                 }
 
                                 if (!string.IsNullOrWhiteSpace(record.ActiveGoal))
                                 {
-                                    kxf.RequeueActiveGoalLocked(record);
+                                    service.RequeueActiveGoalLocked(record);
                                 }
 
                                 record.ActiveGoal = null;
                                 // Same requeue as the normal pause path; the timeline text marks
                                 // it as paused during execution.
-                                kxf.AddTimelineLocked(record, "pause", "실행 중 일시중지됨", record.CurrentMissionId, record.CurrentWorkItemId, null);
+                                service.AddTimelineLocked(record, "pause", "실행 중 일시중지됨", record.CurrentMissionId, record.CurrentWorkItemId, null);
                                 record.CurrentMissionId = null;
                                 record.CurrentWorkItemId = null;
                                 record.CurrentMailboxId = null;
                             }
                             else
                             {
-                                kxf.SetAgentStateLocked(record, AgentFleetState.Failed, "실행 실패", "오류: " + NormalizeSingleLine(ex.Message, 64));
+                                service.SetAgentStateLocked(record, AgentFleetState.Failed, "실행 실패", "오류: " + NormalizeSingleLine(ex.Message, 64));
                                 record.FailedRunCount++;
                                 if (record.CurrentMailboxId.HasValue)
                                 {
-                                    kxf.CompleteMailboxLocked(record.CurrentMailboxId.Value, ex.Message);
+                                    service.CompleteMailboxLocked(record.CurrentMailboxId.Value, ex.Message);
                                 }
 
                                 if (record.CurrentWorkItemId.HasValue)
                                 {
-                                    kxf.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Failed, record.Id, NormalizeSingleLine(ex.Message, 160));
+                                    service.SetWorkItemStateLocked(record.CurrentWorkItemId.Value, AgentFleetWorkItemState.Failed, record.Id, NormalizeSingleLine(ex.Message, 160));
                                 }
 
-                                kxf.AddTimelineLocked(record, "error", "오류: " + NormalizeSingleLine(ex.Message, 64), record.CurrentMissionId, record.CurrentWorkItemId, null);
-                                kxf.ApplyReflectionAndReplanLocked(record, false, ex.Message);
+                                service.AddTimelineLocked(record, "error", "오류: " + NormalizeSingleLine(ex.Message, 64), record.CurrentMissionId, record.CurrentWorkItemId, null);
+                                service.ApplyReflectionAndReplanLocked(record, false, ex.Message);
                                 record.ActiveGoal = null;
                                 record.CurrentMissionId = null;
                                 record.CurrentWorkItemId = null;
@@ -306,22 +306,22 @@ namespace ZalvoTo.Shared.Services
                                 if (shouldPause)
                                 {
                                     record.PauseRequested = true;
-                                    kxf.SetAgentStateLocked(record, AgentFleetState.Paused, budgetReason, "예산 한도로 일시중지됨");
+                                    service.SetAgentStateLocked(record, AgentFleetState.Paused, budgetReason, "예산 한도로 일시중지됨");
                                 }
                                 else if (record.PendingGoals.Count > 0)
                                 {
-                                    kxf.SetAgentStateLocked(record, AgentFleetState.Queued, "다음 목표 대기", "다음 목표 대기 중");
-                                    kxf.EnqueueAgentLocked(record.Id);
+                                    service.SetAgentStateLocked(record, AgentFleetState.Queued, "다음 목표 대기", "다음 목표 대기 중");
+                                    service.EnqueueAgentLocked(record.Id);
                                 }
                             }
 
-                            kxf.EnsureMindStateConsistencyLocked(record);
+                            service.EnsureMindStateConsistencyLocked(record);
                             if (!string.IsNullOrWhiteSpace(nodeMemoryPath))
                             {
-                                nodeMemoryJsonToWrite = kxf.SerializeWorkspaceNodeMemory(record.MindState);
+                                nodeMemoryJsonToWrite = service.SerializeWorkspaceNodeMemory(record.MindState);
                             }
 
-                            kxf._statusMessage = record.Name + ": " + GetStateText(record.State);
+                            service._statusMessage = record.Name + ": " + GetStateText(record.State);
                         }
                     }
                 }
@@ -338,9 +338,9 @@ namespace ZalvoTo.Shared.Services
 
                     // The handle is released under the same lock as the record updates so the
                     // scheduler never sees a finished run as still running.
-                    lock (kxf._lock)
+                    lock (service._lock)
                     {
-                        if (kxf._runtimes.TryGetValue(agentId, out var handle))
+                        if (service._runtimes.TryGetValue(agentId, out var handle))
                         {
                             handle.RunningTask = null;
                             handle.CompleteRun();
@@ -349,8 +349,8 @@ namespace ZalvoTo.Shared.Services
 
                     // Change notification and the scheduler trigger run last, after the handle is
                     // freed, so a newly enqueued agent can start at once.
-                    kxf.NotifyChanged();
-                    await kxf.TriggerSchedulerAsync(false, default);
+                    service.NotifyChanged();
+                    await service.TriggerSchedulerAsync(false, default);
                 }
             }
         }
