@@ -391,9 +391,9 @@ namespace ZalvoTo.Shared.Services
             internal bool IsMissionArtifact(AgentFleetArtifactRecord artifact)
             {
                 Guid?missionId = artifact.MissionId;
-                Guid valueOrDefault = this.mission.Id;
+                Guid reviewMissionId = this.mission.Id;
                 // An artifact with no mission id never matches.
-                return missionId.HasValue ? missionId.GetValueOrDefault() == valueOrDefault : false;
+                return missionId.HasValue ? missionId.GetValueOrDefault() == reviewMissionId : false;
             }
 
             internal bool IsTerminalSiblingArtifact(AgentFleetArtifactRecord artifact)
@@ -417,8 +417,8 @@ namespace ZalvoTo.Shared.Services
             {
                 // An evaluation with no mission id never matches.
                 Guid?missionId = evaluation.MissionId;
-                Guid valueOrDefault = this.mission.Id;
-                return missionId.HasValue ? missionId.GetValueOrDefault() == valueOrDefault : false;
+                Guid reviewMissionId = this.mission.Id;
+                return missionId.HasValue ? missionId.GetValueOrDefault() == reviewMissionId : false;
             }
 
             internal bool IsTerminalSiblingEvaluation(AgentFleetEvaluationRecord evaluation)
