@@ -266,7 +266,7 @@ public class CanvasBusinessOperationsPanel : ComponentBase, IDisposable
                 builder.AddAttribute(78, "disabled", entry.ExecutionId == Guid.Empty);
                 builder.AddAttribute(79, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { OpenHistory(row.Id, entry.Id); }));
                 builder.AddContent(80, "#");
-                builder.AddContent(81, (object)entry.Sequence);
+                builder.AddContent(81, entry.Sequence);
                 builder.AddMarkupContent(82, " · ");
                 builder.AddContent(83, entry.Reused ? T("Reused", "결과 재사용") : State(entry.Status));
                 builder.CloseElement();
@@ -358,11 +358,11 @@ public class CanvasBusinessOperationsPanel : ComponentBase, IDisposable
         builder.AddContent(130, T("Remaining requests", "남은 요청"));
         builder.AddContent(131, " ");
         // Shows what is left of the allowance next to what this cycle would consume.
-        builder.AddContent(132, (object)review.RequestsAvailable);
+        builder.AddContent(132, review.RequestsAvailable);
         builder.AddMarkupContent(133, " · ");
         builder.AddContent(134, T("This cycle", "이번 회차"));
         builder.AddContent(135, " ");
-        builder.AddContent(136, (object)review.RequestLimit);
+        builder.AddContent(136, review.RequestLimit);
         builder.CloseElement();
         builder.AddMarkupContent(137, "\n");
         builder.OpenElement(138, "button");

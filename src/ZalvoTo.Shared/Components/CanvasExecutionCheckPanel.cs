@@ -17,8 +17,7 @@ public class CanvasExecutionCheckPanel:ComponentBase,IDisposable
   builder.OpenElement(9,"header");builder.OpenElement(10,"div");builder.OpenElement(11,"small");builder.AddContent(12,Canvas.Title);builder.CloseElement();builder.OpenElement(13,"h2");builder.AddAttribute(14,"id","canvas-execution-check-title");builder.AddContent(15,T("Code execution environment","코드 실행 환경"));builder.CloseElement();builder.CloseElement();
   builder.OpenElement(16,"button");builder.AddAttribute(17,"type","button");builder.AddAttribute(18,"aria-label","Close execution check");builder.AddAttribute(19,"onclick",EventCallback.Factory.Create<MouseEventArgs>(this,Close));builder.AddMarkupContent(20,"×");builder.CloseElement();builder.CloseElement();
   builder.AddMarkupContent(21,"\n    ");builder.OpenElement(22,"div");builder.AddAttribute(23,"class","check-scroll");
-  // This cast throws while rendering if the supplied Canvas is not a BridgeWorkspaceInfo.
-  builder.OpenElement(24,"p");builder.AddAttribute(25,"class","folder");builder.AddContent(26,((BridgeWorkspaceInfo)Canvas).RootPath);builder.CloseElement();
+  builder.OpenElement(24,"p");builder.AddAttribute(25,"class","folder");builder.AddContent(26,Canvas.RootPath);builder.CloseElement();
   builder.AddMarkupContent(27,"\n        ");builder.OpenElement(28,"p");builder.AddContent(29,T("Ordinary code runs through Codex with your local account access. It can reach files outside this starting folder. Windows isolation setup is not required.","일반 코드 작업은 Codex를 통해 현재 로그인 계정의 권한으로 실행합니다. 시작 폴더 밖의 파일에도 접근할 수 있으며 Windows 격리 설정은 필요하지 않습니다."));builder.CloseElement();
   // The button stays disabled while busy; Check keeps its own guard for clicks that arrive before
   // the re-render.

@@ -111,7 +111,7 @@ namespace ZalvoTo.Shared.Components
             builder.OpenElement(0, "section");
             builder.AddAttribute(1, "class", "ps-root " + (_impactNodes.Count > 0 ? "ps-change-review" : "") + " " + (_renderError.Length > 0 ? "ps-render-fallback" : ""));
             builder.AddAttribute(2, "data-production-space", "true");
-            builder.AddAttribute(3, "data-task-id", (object)RootId);
+            builder.AddAttribute(3, "data-task-id", RootId);
             builder.AddAttribute(4, "data-scene-mode", task.SceneMode);
             builder.AddAttribute(5, "data-disable-mindcanvas-hotkeys", "true");
             builder.AddAttribute(6, "aria-label", "Task production space");
@@ -140,12 +140,12 @@ namespace ZalvoTo.Shared.Components
             builder.OpenElement(25, "select");
             builder.AddAttribute(26, "aria-label", "Active Task");
             builder.AddAttribute(27, "disabled", HasCostPrompt);
-            builder.AddAttribute(28, "value", (object)RootId);
+            builder.AddAttribute(28, "value", RootId);
             builder.AddAttribute(29, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChooseTask));
             foreach (var choice in task.Tasks)
             {
                 builder.OpenElement(30, "option");
-                builder.AddAttribute(31, "value", (object)choice.Id);
+                builder.AddAttribute(31, "value", choice.Id);
                 builder.AddContent(32, choice.Busy ? "● " : "");
                 builder.AddContent(33, choice.Title);
                 builder.CloseElement();

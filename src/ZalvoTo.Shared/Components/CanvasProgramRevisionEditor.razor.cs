@@ -208,7 +208,7 @@ public class CanvasProgramRevisionEditor : ComponentBase, IDisposable
             builder.OpenElement(89, "p");
             builder.AddContent(90, T("Unrelated blocks preserved", "무관한 업무 보존"));
             builder.AddMarkupContent(91, " · ");
-            builder.AddContent(92, (object)preview.PreservedBlocks);
+            builder.AddContent(92, preview.PreservedBlocks);
             builder.CloseElement();
             builder.AddMarkupContent(93, "\n            ");
 
@@ -243,7 +243,7 @@ public class CanvasProgramRevisionEditor : ComponentBase, IDisposable
             builder.OpenElement(110, "p");
             // The revision number is exposed as a data attribute so the applied state can be
             // located in the DOM.
-            builder.AddAttribute(111, "data-canvas-program-applied", (object)applied.Revision);
+            builder.AddAttribute(111, "data-canvas-program-applied", applied.Revision);
             builder.AddContent(112, T("Business definition updated for the next new run.", "다음 새 실행에 사용할 사업 설계를 수정했습니다."));
             builder.CloseElement();
             builder.AddMarkupContent(113, "\n            ");
@@ -251,15 +251,15 @@ public class CanvasProgramRevisionEditor : ComponentBase, IDisposable
             builder.OpenElement(114, "p");
             builder.AddContent(115, T("Revision", "설계 버전"));
             builder.AddContent(116, " ");
-            builder.AddContent(117, (object)applied.Revision);
+            builder.AddContent(117, applied.Revision);
             builder.AddMarkupContent(118, " · ");
             builder.AddContent(119, T("Changed work", "업무 수정"));
             builder.AddContent(120, " ");
-            builder.AddContent(121, (object)applied.ChangedBlocks);
+            builder.AddContent(121, applied.ChangedBlocks);
             builder.AddMarkupContent(122, " · ");
             builder.AddContent(123, T("Unrelated preserved", "무관한 업무 보존"));
             builder.AddContent(124, " ");
-            builder.AddContent(125, (object)applied.PreservedBlocks);
+            builder.AddContent(125, applied.PreservedBlocks);
             builder.CloseElement();
             builder.AddMarkupContent(126, "\n            ");
 

@@ -67,7 +67,7 @@ namespace ZalvoTo.Shared.Components
                     __builder.AddAttribute(26, "type", "button");
                     __builder.AddAttribute(27, "data-browser-repair-load-check", "true");
                     __builder.AddAttribute(28, "disabled", _busy);
-                    __builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)LoadRepairCheck));
+                    __builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadRepairCheck));
                     __builder.AddContent(30, "Use recorded recheck");
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -429,7 +429,7 @@ namespace ZalvoTo.Shared.Components
                     __builder.AddAttribute(230, "type", "button");
                     __builder.AddAttribute(231, "disabled", _busy);
                     // Cancelling the review only releases the preview ticket. No steps are added.
-                    __builder.AddAttribute(232, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)DiscardRepair));
+                    __builder.AddAttribute(232, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, DiscardRepair));
                     __builder.AddContent(233, "Cancel repair review");
                     __builder.CloseElement();
                     __builder.CloseElement();

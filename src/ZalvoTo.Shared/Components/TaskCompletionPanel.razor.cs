@@ -62,7 +62,7 @@ public class TaskCompletionPanel : ComponentBase, IDisposable
                 __builder.AddAttribute(16, "class", "tc-criterion");
                 __builder.AddAttribute(17, "open");
                 // The object cast makes the StepId render as an attribute value.
-                __builder.AddAttribute(18, "data-check-step", (object)criterion.StepId);
+                __builder.AddAttribute(18, "data-check-step", criterion.StepId);
                 __builder.OpenElement(19, "summary");
                 __builder.OpenElement(20, "strong"); __builder.AddContent(21, criterion.Title); __builder.CloseElement();
                 __builder.OpenElement(22, "small");
@@ -110,7 +110,7 @@ public class TaskCompletionPanel : ComponentBase, IDisposable
             __builder.AddAttribute(56, "class", "tc-budget");
             // The attribute carries only the used call count. The limits shown below are fixed in
             // this markup.
-            __builder.AddAttribute(57, "data-repair-budget", (object)state.UsedCalls);
+            __builder.AddAttribute(57, "data-repair-budget", state.UsedCalls);
             __builder.AddMarkupContent(58, "<strong>Local repair allowance</strong>\n            ");
             __builder.OpenElement(59, "p"); __builder.AddContent(60, state.RepairAllowed ? "Selected for the original launch run only." : "Automatic repairs were not selected."); __builder.CloseElement();
             __builder.AddMarkupContent(61, "\n            ");
@@ -131,7 +131,7 @@ public class TaskCompletionPanel : ComponentBase, IDisposable
             {
                 __builder.OpenElement(77, "details");
                 __builder.AddAttribute(78, "class", "tc-repair");
-                __builder.AddAttribute(79, "data-repair-id", (object)repair.Id);
+                __builder.AddAttribute(79, "data-repair-id", repair.Id);
                 // The round number comes from IndexOf(repair) + 1, so the first repair shows as
                 // "Repair 1". IndexOf finds the first equal item, so two equal records would show
                 // the same number.

@@ -97,7 +97,7 @@ public class TaskEssentialSummary : ComponentBase
                 foreach (var repair in repairs.Where(r => !r.Resolved))
                 {
                     __builder.OpenElement(36, "div");
-                    __builder.AddAttribute(37, "data-repair-case", (object)repair.InitialId);
+                    __builder.AddAttribute(37, "data-repair-case", repair.InitialId);
                     __builder.AddAttribute(38, "data-repair-resolved", "false");
                     // The key is the case's first Id, so later attempts update the same row
                     // instead of adding new ones.

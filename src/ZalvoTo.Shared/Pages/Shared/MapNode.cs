@@ -133,7 +133,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     __builder.OpenElement(13, "div");
                     __builder.AddAttribute(14, "class", "map-node-bubble map-node-note map-node-code-note");
                     __builder.AddAttribute(15, "style", "width: " + agentCommandWidth.ToString() + "px; height: " + agentCommandHeight.ToString() + "px; box-sizing: border-box; overflow: hidden; display: flex; flex-direction: column;");
-                    __builder.AddAttribute(16, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(16, "data-node-id", Node.Id);
                     __builder.AddAttribute(17, "b-yfe2jwc13i");
                     __builder.OpenElement(18, "div");
                     __builder.AddAttribute(19, "style", "padding: 12px 16px 0 16px;");
@@ -243,7 +243,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                         __builder.OpenElement(83, "button");
                         __builder.AddAttribute(84, "type", "button");
                         __builder.AddAttribute(85, "data-agent-command-action", "plan");
-                        __builder.AddAttribute(86, "data-node-id", (object)Node.Id);
+                        __builder.AddAttribute(86, "data-node-id", Node.Id);
                         __builder.AddAttribute(87, "style", "display: inline-flex; align-items: center; justify-content: center; height: 26px; padding: 0 10px; border-radius: 999px; border: 1px solid #cbd5e1; background: #ffffff; color: #334155; font-size: 10px; font-weight: 800; letter-spacing: 0.02em; cursor: pointer;");
                         Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 88, "onclick", true);
                         __builder.AddAttribute(89, "b-yfe2jwc13i");
@@ -253,7 +253,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                         __builder.OpenElement(92, "button");
                         __builder.AddAttribute(93, "type", "button");
                         __builder.AddAttribute(94, "data-agent-command-action", "execute");
-                        __builder.AddAttribute(95, "data-node-id", (object)Node.Id);
+                        __builder.AddAttribute(95, "data-node-id", Node.Id);
                         __builder.AddAttribute(96, "style", "display: inline-flex; align-items: center; justify-content: center; height: 26px; padding: 0 10px; border-radius: 999px; border: 1px solid #1d4ed8; background: #2563eb; color: #ffffff; font-size: 10px; font-weight: 800; letter-spacing: 0.02em; cursor: pointer;");
                         Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 97, "onclick", true);
                         __builder.AddAttribute(98, "b-yfe2jwc13i");
@@ -290,7 +290,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                             __builder.AddAttribute(113, "style", "display: inline-flex; align-items: center; height: 20px; padding: 0 8px; border-radius: 999px; background: #f1f5f9; color: #64748b; font-size: 10px; font-weight: 700;");
                             __builder.AddAttribute(114, "b-yfe2jwc13i");
                             __builder.AddContent(115, "+");
-                            __builder.AddContent(116, (object)hiddenCodeNoteArtifactCount);
+                            __builder.AddContent(116, hiddenCodeNoteArtifactCount);
                             __builder.CloseElement();
                         }
                         __builder.CloseElement();
@@ -299,7 +299,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     // stopped here so that a resize does not also start a node drag.
                     __builder.OpenElement(117, "div");
                     __builder.AddAttribute(118, "class", "resize-handle");
-                    __builder.AddAttribute(119, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(119, "data-node-id", Node.Id);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 120, "onpointerdown", true);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 121, "onmousedown", true);
                     __builder.AddAttribute(122, "b-yfe2jwc13i");
@@ -313,7 +313,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     // every level, because EnsureMarkdownCache runs regardless of LodLevel.
                     __builder.AddAttribute(124, "class", "map-node-bubble node-container " + (LodLevel == "high" ? "lod-high" : "lod-low"));
                     __builder.AddAttribute(125, "style", Node.Width > 0 ? $"width: {Node.Width}px;" : null);
-                    __builder.AddAttribute(126, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(126, "data-node-id", Node.Id);
                     __builder.AddAttribute(127, "b-yfe2jwc13i");
                     if (!string.IsNullOrEmpty(Node.Prompt))
                     {
@@ -364,7 +364,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     __builder.AddMarkupContent(153, "\n\n\t\t\t\t\t");
                     __builder.OpenElement(154, "div");
                     __builder.AddAttribute(155, "class", "resize-handle");
-                    __builder.AddAttribute(156, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(156, "data-node-id", Node.Id);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 157, "onpointerdown", true);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 158, "onmousedown", true);
                     __builder.AddAttribute(159, "b-yfe2jwc13i");
@@ -379,7 +379,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     __builder.OpenElement(160, "div");
                     __builder.AddAttribute(161, "class", "map-node-bubble map-node-note");
                     __builder.AddAttribute(162, "style", "width: " + noteWidth.ToString() + "px; height: " + noteHeight.ToString() + "px; box-sizing: border-box; overflow: hidden; display: flex; flex-direction: column;");
-                    __builder.AddAttribute(163, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(163, "data-node-id", Node.Id);
                     // The canvas script draws the note's company controls from its binding.
                     var noteCompany = CompanyBindingMetadata.Read(Node);
                     __builder.AddAttribute(239, "data-company-id", noteCompany.CompanyId);
@@ -434,7 +434,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     __builder.AddMarkupContent(187, "\n\t\t\t\t\t\n\t\t\t\t\t");
                     __builder.OpenElement(188, "div");
                     __builder.AddAttribute(189, "class", "resize-handle");
-                    __builder.AddAttribute(190, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(190, "data-node-id", Node.Id);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 191, "onpointerdown", true);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 192, "onmousedown", true);
                     __builder.AddAttribute(193, "b-yfe2jwc13i");
@@ -448,7 +448,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     // Only the dimensions that are positive are written. When neither is positive,
                     // the style is a single space, which sets nothing.
                     __builder.AddAttribute(196, "style", (Node.Width > 0 ? $"width: {Node.Width}px;" : null) + " " + (Node.Height > 0 ? $"height: {Node.Height}px;" : null));
-                    __builder.AddAttribute(197, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(197, "data-node-id", Node.Id);
                     __builder.AddAttribute(198, "b-yfe2jwc13i");
                     __builder.OpenElement(199, "button");
                     __builder.AddAttribute(200, "type", "button");
@@ -473,7 +473,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     __builder.OpenElement(211, "div");
                     __builder.AddAttribute(212, "class", "map-node-bubble map-node-directory flex flex-col items-center justify-center p-4 bg-white border-2 border-yellow-400 rounded-lg shadow-sm");
                     __builder.AddAttribute(213, "style", (Node.Width > 0 ? $"width: {Node.Width}px;" : null) + " " + (Node.Height > 0 ? $"height: {Node.Height}px;" : null));
-                    __builder.AddAttribute(214, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(214, "data-node-id", Node.Id);
                     __builder.AddAttribute(215, "b-yfe2jwc13i");
                     __builder.OpenElement(216, "div");
                     __builder.AddAttribute(217, "class", "directory-content flex flex-col items-center text-center overflow-hidden w-full");
@@ -490,7 +490,7 @@ namespace ZalvoTo.Shared.Pages.Shared
                     __builder.AddMarkupContent(226, "\n\t\t\t\t\t");
                     __builder.OpenElement(227, "div");
                     __builder.AddAttribute(228, "class", "resize-handle");
-                    __builder.AddAttribute(229, "data-node-id", (object)Node.Id);
+                    __builder.AddAttribute(229, "data-node-id", Node.Id);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 230, "onpointerdown", true);
                     Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 231, "onmousedown", true);
                     __builder.AddAttribute(232, "b-yfe2jwc13i");
