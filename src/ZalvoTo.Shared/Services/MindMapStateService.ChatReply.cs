@@ -148,7 +148,7 @@ namespace ZalvoTo.Shared.Services
                             {
                                 // A failed JS update of the node content is ignored, so the status
                                 // and notification still go ahead.
-                                await TryInvokeBoardOwnerJsMutationAsync(boardOwner, "mindMap.updateNodeContent", nodeId.ToString(), owner.Text, (string?)null, (string?)null, false);
+                                await TryInvokeBoardOwnerJsMutationAsync(boardOwner, "mindMap.updateNodeContent", nodeId.ToString(), owner.Text, null, null, false);
                             }
                             catch (JSException)
                             {

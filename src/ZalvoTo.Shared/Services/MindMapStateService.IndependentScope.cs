@@ -330,7 +330,7 @@ public partial class MindMapStateService : IMindMapService
                 return true;
             // A session with no active Tasks still counts until its completion task has finished.
             return IndependentTasks.Any(s =>
-                ((IReadOnlyCollection<NodeModel>)s.Runtime.ActiveCanvasTasks).Count > 0
+                s.Runtime.ActiveCanvasTasks.Count > 0
                 || !s.Completion.IsCompleted);
         }
     }

@@ -72,7 +72,7 @@ new CodexSdkTaskRunOptions(cwd, choice.Model, choice.Effort, null, "analyze", "s
         RecordTaskWorkTrace(node.Id, stepId, TaskWorkText("별도 작업공간에서 코드 실행", "Run code in a separate work copy"), "running", spec.Summary, "prepare", "event");
         // Cancelling the step also cancels AI generation for the node, so a pending native run or
         // review is not left waiting.
-        using var cancellation = ct.Register(() => ((IMindMapService)this).CancelAiGenerationForNode(node.Id));
+        using var cancellation = ct.Register(() => CancelAiGenerationForNode(node.Id));
         try
         {
             // Runs with the approval token only; the code and file lists were fixed when approval

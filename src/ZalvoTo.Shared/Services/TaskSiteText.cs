@@ -193,13 +193,13 @@ public static class TaskSiteText
     {
         var text = (value ?? "").Trim();
         const string markupStart = "\u003C", markupEnd = "\u003E";
-        int keyboardMarker = (int)'(', markerSeparator = (int)';', markerTerminator = (int)')';
+        int keyboardMarker = '(', markerSeparator = ';', markerTerminator = ')';
         // Wording is rejected if it starts with '(', ends with ')' and contains ';'. For example,
         // "(a;b)" fails, but "(a b)" and "x;(y)" pass.
         if (text.Length is < 1 or > 2_000 || ProjectLaunchPolicy.ContainsSecret(text)
             || text.Contains(markupStart) || text.Contains(markupEnd)
             || text.Any(c => char.IsControl(c) && c is not '\t' and not '\n' and not '\r')
-            || ((int)text[0] == keyboardMarker && (int)text[^1] == markerTerminator && text.Contains(((char)keyboardMarker).ToString())
+            || (text[0] == keyboardMarker && text[^1] == markerTerminator && text.Contains(((char)keyboardMarker).ToString())
                 && text.Contains(((char)markerSeparator).ToString())))
             throw new InvalidOperationException("Use plain wording of 1–2,000 characters, without access keys or control characters.");
         return text;

@@ -82,7 +82,7 @@ public static class CanvasTemplateLayoutService
             var topic=ordered.Skip(1).ToArray();
             var columns=Math.Max(center.Width,items.Max(n=>n.Width));
             Add(center,x+columns+Space,y);
-            for(var lane=0;lane<3;lane++)Grid(topic.Where(n=>(int)CanvasLayoutTemplates.Lane(n)==lane).ToArray(),1,x+lane*(columns+Space),y-center.Height-Space*2);
+            for(var lane=0;lane<3;lane++)Grid(topic.Where(n=>CanvasLayoutTemplates.Lane(n)==lane).ToArray(),1,x+lane*(columns+Space),y-center.Height-Space*2);
         } else if(template.Arrangement=="hub"){
             var center=ordered[0]; Add(center,x,y);
             // The radius clears the diagonal of the largest card. For example, 200x100 cards give

@@ -353,7 +353,7 @@ public sealed partial class CompactOrganicLayoutService
         unchecked
         {
             var value = (int)seed ^ first * (int)0x9E3779B9 ^ second * unchecked((int)0x85EBCA6B);
-            value = (value ^ (value >>> 16)) * unchecked((int)0x7FEB352D);
+            value = (value ^ (value >>> 16)) * 0x7FEB352D;
             return (uint)(value ^ (value >>> 15));
         }
     }

@@ -95,8 +95,8 @@ public class IntelligenceController
         ulong lit20 = ConceptIdBuilder.CreateIdFromSignature("LIT_20", 2, 1, 0);
         
         // Pre-seed memory with literals
-        Memory.SetVariable(lit10, 0, (object)10);
-        Memory.SetVariable(lit20, 0, (object)20);
+        Memory.SetVariable(lit10, 0, 10);
+        Memory.SetVariable(lit20, 0, 20);
 
         // Add to sequence
         sequence.Add(setId); sequence.Add(varA); sequence.Add(lit10);
@@ -117,7 +117,7 @@ public class IntelligenceController
     public void SetVariable(string name, object value)
     {
         ulong id = ConceptIdBuilder.CreateIdFromSignature(name, 2, 1, 0);
-        Memory.SetVariable(id, 0, (object)value);
+        Memory.SetVariable(id, 0, value);
         OnVariableChanged?.Invoke(id, value);
     }
 
