@@ -198,7 +198,7 @@ ON CONFLICT(id) DO UPDATE SET
             pId.Value = c.Id;
             // Same null handling as UpsertInternalAsync, so batch and single upserts store
             // identical rows.
-            pSig.Value = (object)(c.Signature ?? string.Empty);
+            pSig.Value = c.Signature ?? string.Empty;
             pBody.Value = (object?)c.Body ?? DBNull.Value;
             pCat.Value = (object?)c.Category ?? DBNull.Value;
             pType.Value = (object?)c.ConceptType ?? DBNull.Value;
