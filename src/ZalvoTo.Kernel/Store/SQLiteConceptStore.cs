@@ -52,8 +52,7 @@ public sealed class SQLiteConceptStore : IConceptStore
             Cache = SqliteCacheMode.Shared
         };
 
-        var conn = new SqliteConnection(csb.ToString());
-        return conn;
+        return new SqliteConnection(csb.ToString());
     }
 
     /// <summary>
