@@ -277,9 +277,8 @@ public partial class MindMapStateService : IMindMapService
             .Concat(new[] { isValidation ? "Codex.ContentValidate" : "Codex.ContentRevise" }), inboundSummaries, contextSources);
         var workerStamp = string.Empty;
         var workerCodex = llm.CodexMetadata;
-        var result = BuildBusinessAutomationExecutionResult(normalized, state, lastStatus, contextKind, referenceCount,
+        return BuildBusinessAutomationExecutionResult(normalized, state, lastStatus, contextKind, referenceCount,
             attemptedLive, globalBlocked, blocked, toolsUsed, workerStamp, text, workerCodex);
-        return result;
     }
     private static bool LooksLikeCanvasTaskWorkspaceInstruction(string? text)
     {

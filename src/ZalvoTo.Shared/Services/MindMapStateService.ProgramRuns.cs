@@ -310,8 +310,7 @@ namespace ZalvoTo.Shared.Services
                 item.Error = result.Error;
                 item.OccurrenceIds.Add(result.Id);
             }, ct);
-            var advanced = await AdvanceTaskBusinessProgramRunAsync(programRootId, runId, ct);
-            return advanced;
+            return await AdvanceTaskBusinessProgramRunAsync(programRootId, runId, ct);
         }
 
         /// <summary>Retry only unfinished children for the recorded cycle. Completed children keep their invocation identity.</summary>

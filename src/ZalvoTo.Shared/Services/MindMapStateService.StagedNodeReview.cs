@@ -111,8 +111,7 @@ new CodexSdkTaskRunOptions(cwd, choice.Model, choice.Effort, null, "analyze", "s
             // binary changes show a placeholder.
             var text = "Actual isolated Node process finished with exit 0; host-reviewed files applied to this Canvas only. This is not a deployment or a full compiler/toolchain test.\n\n" + string.Join("\n\n", execution.Review.Changes.Select(c => $"{c.Operation}: {c.Path}\nVerified resulting content (bounded excerpt):\n{c.AfterText ?? "[binary output]"}"));
             RecordTaskWorkTrace(node.Id, stepId, TaskWorkText("확인한 파일 반영 완료", "Reviewed files applied"), MediaGenerationStatusCompleted, string.Join(" · ", execution.Review.Changes.Select(c => c.Path)), "prepare", "event");
-            var result = BuildBusinessAutomationExecutionResult(NormalizeBusinessAutomationOutput(node, kind, text, ranAtUtc), "ai-generated", "Executed", "staged-node-offline", 0, false, false, "", ["Staged.NodeOffline", "Host.FileReview", "Host.FileApply"], "", text);
-            return result;
+            return BuildBusinessAutomationExecutionResult(NormalizeBusinessAutomationOutput(node, kind, text, ranAtUtc), "ai-generated", "Executed", "staged-node-offline", 0, false, false, "", ["Staged.NodeOffline", "Host.FileReview", "Host.FileApply"], "", text);
         }
         finally
         {

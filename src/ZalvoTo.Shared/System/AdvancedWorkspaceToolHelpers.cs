@@ -193,7 +193,7 @@ internal static class AdvancedWorkspaceToolHelpers
     /// </summary>
     public static List<string> ExtractDiagnosticLines(BridgeShellResult execution, int maxLines)
     {
-        var lines = NormalizeText(execution?.Stderr).Split('\n')
+        return NormalizeText(execution?.Stderr).Split('\n')
             .Concat(NormalizeText(execution?.Stdout).Split('\n'))
             .Select(line => line.Trim())
             .Where(line => line.Length > 0)
@@ -203,7 +203,6 @@ internal static class AdvancedWorkspaceToolHelpers
             .Distinct(StringComparer.Ordinal)
             .Take(Math.Max(0, maxLines))
             .ToList();
-        return lines;
     }
 
     public static string BuildCommandSummary(string label, BridgeShellResult execution, IReadOnlyCollection<string> diagnostics)
