@@ -107,7 +107,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
             // Keeps at most 512 artifacts and evicts the oldest insertions first. For example, the
             // 513th new Id removes whichever Id was added first, even if that record was
             // overwritten recently.
-            while (_owner._artifactOrder.Count > 512)
+            while (_owner._artifactOrder.Count > MaxObservableArtifacts)
             {
                 var oldest = _owner._artifactOrder[0];
                 _owner._artifactOrder.RemoveAt(0);
@@ -134,7 +134,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
 
             _owner._evaluations[evaluation.Id] = CloneEvaluationRecord(evaluation);
 
-            while (_owner._evaluationOrder.Count > 512)
+            while (_owner._evaluationOrder.Count > MaxObservableEvaluations)
             {
                 var oldest = _owner._evaluationOrder[0];
                 _owner._evaluationOrder.RemoveAt(0);
@@ -636,7 +636,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                     var running = GetRunningCountLocked();
                     // At most 8 agents run at once. For example, with 6 running, only 2 are
                     // dequeued even if more are waiting.
-                    while (running + toStart.Count < 8 && TryDequeueAgentLocked(out var agentId))
+                    while (running + toStart.Count < DefaultConcurrencyLimit && TryDequeueAgentLocked(out var agentId))
                     {
                         toStart.Add(agentId);
                     }

@@ -93,7 +93,7 @@ public sealed partial class AgentFleetService : IAsyncDisposable
         public string ActivityLine { get; set; } = "대기 중";
         public string LastMessage { get; set; } = "";
         public int CurrentIteration { get; set; }
-        public int MaxIterations { get; set; } = 12;
+        public int MaxIterations { get; set; } = DefaultMaxIterations;
         public double XOffset { get; set; }
         public double Y { get; set; }
         public bool PauseRequested { get; set; }
