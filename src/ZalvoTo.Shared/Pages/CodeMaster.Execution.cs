@@ -130,7 +130,7 @@ public partial class CodeMaster
         executionAgentsJsCleared = false;
     }
 
-    private void ScheduleExecutionStatePersist(int delayMs = 1800, bool markExecutionAgentsDirty = true)
+    private void ScheduleExecutionStatePersist(int delayMs = ExecutionStatePersistDelayMs, bool markExecutionAgentsDirty = true)
     {
         if (markExecutionAgentsDirty)
         {

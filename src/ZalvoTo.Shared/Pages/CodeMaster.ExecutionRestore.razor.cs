@@ -28,7 +28,7 @@ namespace ZalvoTo.Shared.Pages
                     StateHasChanged();
                     // The 900 ms minimum interval and force: false let this refresh be skipped if
                     // one ran recently.
-                    await RefreshExecutionInspectorAsync(showLoading: false, force: false, minimumInterval: TimeSpan.FromMilliseconds(900));
+                    await RefreshExecutionInspectorAsync(showLoading: false, force: false, minimumInterval: TimeSpan.FromMilliseconds(ExecutionInspectorAutoRefreshIntervalMs));
                 });
             }
             catch (OperationCanceledException)
