@@ -50,7 +50,7 @@ internal static class CanvasImageBatchPolicy
             }
             // Caps authorized requests at five per item of the largest batch, matching MaxAttempts
             // times MaxItems.
-            if (state.UsedRequests < 0 || state.AuthorizedRequests < state.UsedRequests || state.AuthorizedRequests > 5 * MaxItems) return null;
+            if (state.UsedRequests < 0 || state.AuthorizedRequests < state.UsedRequests || state.AuthorizedRequests > MaxAttempts * MaxItems) return null;
             return state;
         }
         catch { return null; }

@@ -92,7 +92,7 @@ public static partial class TaskCompletion{
         // Any bound outside these limits rejects the whole record instead of trimming it.
         // Duplicate criterion StepIds are refused because reports and repairs are matched to
         // criteria by StepId.
-        if(state.Version!=1||state.RootId!=root||state.AuthorizedRun==Guid.Empty||state.Goal is not{Length:<=10_000}||state.Criteria is not{Count:<=24}||state.Criteria.Any(c=>c is null||c.StepId==Guid.Empty||c.Title is not{Length:<=180}||c.Instruction is not{Length:<=6000})||state.Criteria.Select(c=>c.StepId).Distinct().Count()!=state.Criteria.Count||state.Reports is not{Count:<=24}|| state.Repairs is null || state.Repairs.Count>2 || state.UsedCalls is < 0 or>MaxExtraCalls || state.Notice is not{Length:<=2000} || state.Revision<0) throw new InvalidOperationException("Completion state has unsupported bounds.");
+        if(state.Version!=1||state.RootId!=root||state.AuthorizedRun==Guid.Empty||state.Goal is not{Length:<=10_000}||state.Criteria is not{Count:<=24}||state.Criteria.Any(c=>c is null||c.StepId==Guid.Empty||c.Title is not{Length:<=180}||c.Instruction is not{Length:<=6000})||state.Criteria.Select(c=>c.StepId).Distinct().Count()!=state.Criteria.Count||state.Reports is not{Count:<=24}|| state.Repairs is null || state.Repairs.Count>MaxRounds || state.UsedCalls is < 0 or>MaxExtraCalls || state.Notice is not{Length:<=2000} || state.Revision<0) throw new InvalidOperationException("Completion state has unsupported bounds.");
         var gr=state.GoalReview;
         // A "passed" review must list nothing missing and carry evidence; a "missing" review must
         // name at least one item. OutputHash follows the same 64-hex rule as report hashes.

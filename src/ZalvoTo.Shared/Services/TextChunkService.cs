@@ -168,11 +168,10 @@ public class TextChunkService
     }
     
     /// <summary>
-    /// Uses 100 directly, which equals CHUNK_LINE_COUNT, so the result matches the chunk cached at
-    /// registration.
+    /// Uses CHUNK_LINE_COUNT, so the result matches the chunk cached at registration.
     /// </summary>
     public async Task<string> GetFirstChunkAsync(string nodeId) => 
-        (await GetChunkAsync(nodeId, 0, 100)).Content;
+        (await GetChunkAsync(nodeId, 0, CHUNK_LINE_COUNT)).Content;
     
     public TextFileInfo? GetFileInfo(string nodeId) => 
         _fileInfos.TryGetValue(nodeId, out TextFileInfo? info) ? info : null;
