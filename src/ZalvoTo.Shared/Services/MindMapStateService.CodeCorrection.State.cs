@@ -9,10 +9,10 @@ namespace ZalvoTo.Shared.Services;
 /// </summary>
 public partial class MindMapStateService : IMindMapService
 {
-    /// <summary>A reviewed code correction being saved: once its file is verified, rii puts it on the Task root.</summary>
-    private sealed class afj
+    /// <summary>A reviewed code correction being saved: once its file is verified, PutOnTaskRoot puts it on the Task root.</summary>
+    private sealed class CodeCorrectionSave
     {
-        public MindMapStateService rih = null!;
+        public MindMapStateService service = null!;
         public CodeCorrection state = null!;
         public CancellationToken ct;
         public string previous = null!;
@@ -22,22 +22,22 @@ public partial class MindMapStateService : IMindMapService
         /// Runs as the board owner's mutation: the stored correction must still be the one the save
         /// started from, so two writers cannot both replace it.
         /// </summary>
-        internal void rii()
+        internal void PutOnTaskRoot()
         {
-            var target = rih.GetNodeClone(state.Root) ?? throw new OperationCanceledException(ct);
+            var target = service.GetNodeClone(state.Root) ?? throw new OperationCanceledException(ct);
             if (target.Metadata.GetValueOrDefault(CodeCorrectionKey) != previous)
                 throw new IOException("The saved correction changed. No new request was sent.");
             target.Metadata[CodeCorrectionKey] = json;
-            rih.ReplaceNodeSnapshotWithoutUndo(target, false, true, true);
+            service.ReplaceNodeSnapshotWithoutUndo(target, false, true, true);
         }
     }
 
     /// <summary>Finds the run and block whose reservation is released.</summary>
-    private sealed class aet
+    private sealed class RunBlockMatch
     {
         public Guid runId;
         public Guid blockId;
-        internal bool rhd(TaskBusinessProgramRun run) => run.Id == runId;
-        internal bool rhe(TaskBusinessProgramRunBlockState block) => block.BlockId == blockId;
+        internal bool IsRun(TaskBusinessProgramRun run) => run.Id == runId;
+        internal bool IsBlock(TaskBusinessProgramRunBlockState block) => block.BlockId == blockId;
     }
 }

@@ -16,8 +16,8 @@ namespace ZalvoTo.Shared.Services
     {
         private async Task SaveReviewedCodeCorrectionAsync(MindMapStateService.CodeCorrection state, string previous, CancellationToken ct)
         {
-            MindMapStateService.afj correction = new MindMapStateService.afj();
-            correction.rih = this;
+            MindMapStateService.CodeCorrectionSave correction = new MindMapStateService.CodeCorrectionSave();
+            correction.service = this;
             correction.state = state;
             correction.ct = ct;
             correction.previous = previous;
@@ -45,7 +45,7 @@ namespace ZalvoTo.Shared.Services
                 throw new IOException("Could not save the reviewed correction.");
             // If the board owner rejects the mutation, the canvas has moved on since this run
             // began, so the save ends as a cancellation, not as an I/O error.
-            if (!TryExecuteBoardOwnerMutation(owner.Board, new Action(correction.rii)))
+            if (!TryExecuteBoardOwnerMutation(owner.Board, new Action(correction.PutOnTaskRoot)))
                 throw new OperationCanceledException(ct);
             await CheckpointProductionSpaceAsync(ct);
             await CheckpointIndependentExecutionAsync(ct);
@@ -93,7 +93,7 @@ namespace ZalvoTo.Shared.Services
 
         private async Task ReleaseTaskBusinessProgramBlockReservationAsync(Guid programRootId, Guid runId, Guid blockId, int reserved, Guid childTaskRootId, CancellationToken ct)
         {
-            MindMapStateService.aet match = new MindMapStateService.aet();
+            MindMapStateService.RunBlockMatch match = new MindMapStateService.RunBlockMatch();
             match.runId = runId;
             match.blockId = blockId;
             // By default the whole reservation counts as used. A child task can only lower this to
@@ -121,8 +121,8 @@ namespace ZalvoTo.Shared.Services
                 if (taskBusinessProgram == null)
                     return;
                 TaskBusinessProgramRuntime rt = ReadOrCreateTaskBusinessProgramRuntime(taskBusinessProgram);
-                TaskBusinessProgramRun run = rt.Runs.SingleOrDefault<TaskBusinessProgramRun>(new Func<TaskBusinessProgramRun, bool>(match.rhd));
-                TaskBusinessProgramRunBlockState blockState = run?.Blocks.SingleOrDefault<TaskBusinessProgramRunBlockState>(new Func<TaskBusinessProgramRunBlockState, bool>(match.rhe));
+                TaskBusinessProgramRun run = rt.Runs.SingleOrDefault<TaskBusinessProgramRun>(new Func<TaskBusinessProgramRun, bool>(match.IsRun));
+                TaskBusinessProgramRunBlockState blockState = run?.Blocks.SingleOrDefault<TaskBusinessProgramRunBlockState>(new Func<TaskBusinessProgramRunBlockState, bool>(match.IsBlock));
                 // When the program, run or block is gone, there is nothing left to release and the
                 // call returns quietly.
                 if (run == null || blockState == null)
