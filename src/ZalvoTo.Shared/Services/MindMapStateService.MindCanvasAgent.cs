@@ -515,10 +515,10 @@ public partial class MindMapStateService : IMindMapService
         }
 
         private void EnsureSessionActive(CancellationToken ct) => ThrowIfStopped(ct);
-        internal Task PersistAsync(CancellationToken ct) => saveTaskSubagentsAsync(ct);
+        internal Task PersistAsync(CancellationToken ct) => SaveTaskSubagentsAsync(ct);
         private Task SaveSessionStateAsync(CancellationToken ct) => PersistAsync(ct);
         /// <summary>Re-checks every saved agent file against its recorded hash before the results are combined.</summary>
-        internal Task SyncAsync(CancellationToken ct) => written(ct);
+        internal Task SyncAsync(CancellationToken ct) => VerifyAgentFilesAsync(ct);
 
         /// <summary>A worker may start once every agent it waits for has completed.</summary>
         private bool IsReadyToStart(TaskSubagent agent)
@@ -567,13 +567,13 @@ public partial class MindMapStateService : IMindMapService
         public CancellationToken token;
 
         /// <summary>Runs the agents as their prerequisites complete; ones that can never start end blocked.</summary>
-        private Task RunSubagentsAsync(IReadOnlyList<TaskSubagent> agents) => session.pumpAsync(agents);
+        private Task RunSubagentsAsync(IReadOnlyList<TaskSubagent> agents) => session.RunAgentsAsReadyAsync(agents);
 
         /// <summary>A usable answer for the worker, with one bounded retry.</summary>
         private Task<string> ExecuteChildAsync(Guid workerId, string role, string title, string request, string nonce, bool allowSplit, TaskSubagent? activity)
-            => session.runSubagentAsync(workerId, role, title, request, nonce, allowSplit, activity!);
+            => session.RequestUsableTextAsync(workerId, role, title, request, nonce, allowSplit, activity!);
 
         /// <summary>Saves the worker's result file and marks it completed.</summary>
-        private Task CompleteSubagentAsync(TaskSubagent activity, string text) => session.persistResultAsync(activity, text);
+        private Task CompleteSubagentAsync(TaskSubagent activity, string text) => session.SaveAgentResultAsync(activity, text);
     }
 }

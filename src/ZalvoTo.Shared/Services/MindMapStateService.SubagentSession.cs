@@ -14,7 +14,7 @@ public partial class MindMapStateService : IMindMapService
 {
   private sealed partial class TaskSubagentSession
   {
-    private async Task saveTaskSubagentsAsync(CancellationToken cancellation)
+    private async Task SaveTaskSubagentsAsync(CancellationToken cancellation)
     {
         // saveGate serializes checkpoint saves, so two writers never interleave the file write and
         // the node update.
@@ -59,9 +59,9 @@ public partial class MindMapStateService : IMindMapService
     /// <summary>
     /// Only agents that recorded a file are re-checked; an empty File means no output yet.
     /// </summary>
-    private async Task written(CancellationToken cancellation)
+    private async Task VerifyAgentFilesAsync(CancellationToken cancellation)
     { foreach (TaskSubagent a in state.Agents.Where(a => a.File.Length > 0)) await VerifyTaskFileAsync(new TaskProducedFile(a.Id.ToString("N"), root, taskNode.Id, Guid.Empty, "document", a.Title, a.File, a.Hash, a.Bytes, 0, 0), workspace, cancellation); }
-    internal async Task<string> runSubagentAsync(Guid workerId, string role, string title, string request, string nonce, bool allowSplit, TaskSubagent activity = null)
+    internal async Task<string> RequestUsableTextAsync(Guid workerId, string role, string title, string request, string nonce, bool allowSplit, TaskSubagent activity = null)
     {
         for (int attempt = 1; attempt <= 2; attempt++)
         {
@@ -73,7 +73,7 @@ public partial class MindMapStateService : IMindMapService
         }
         throw new InvalidOperationException("No usable subagent result after two responses.");
     }
-    internal async Task persistResultAsync(TaskSubagent a, string text)
+    internal async Task SaveAgentResultAsync(TaskSubagent a, string text)
     {
         byte[] data = global::System.Text.Encoding.UTF8.GetBytes(text);
         // The file name includes the first 12 hash characters, so different text for the same
@@ -90,7 +90,7 @@ public partial class MindMapStateService : IMindMapService
         lock (state) { a.Result = text; a.File = relative; a.Hash = hash; a.Bytes = data.Length; a.Status = MediaGenerationStatusCompleted; a.Error = ""; a.WorkTrace = trace; }
         await SaveSessionStateAsync(token);
     }
-    internal async Task pumpAsync(IReadOnlyList<TaskSubagent> agents)
+    internal async Task RunAgentsAsReadyAsync(IReadOnlyList<TaskSubagent> agents)
     {
         List<TaskSubagent> pending = agents.Where(a => a.Id != Guid.Empty).ToList(); Dictionary<string, Task> active = new Dictionary<string, Task>();
         try

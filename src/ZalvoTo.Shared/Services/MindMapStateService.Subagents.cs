@@ -141,7 +141,7 @@ public partial class MindMapStateService
             session.owned = owned; session.run.token = token;
 
             // Only top-level agents are passed in; nested agents are expected to run beneath them.
-            await session.pumpAsync(state.Agents.Where(a => a.Parent.Length == 0).ToArray());
+            await session.RunAgentsAsReadyAsync(state.Agents.Where(a => a.Parent.Length == 0).ToArray());
 
             // The coordinator runs only when every agent has completed; otherwise the failed phase
             // is saved and completed files stay available.
@@ -154,7 +154,7 @@ public partial class MindMapStateService
             state.Phase = "combining"; await SaveSubagentCheckpointAsync(state, token);
             // The coordinator reuses the node's own id and receives each top-level agent's title
             // and result after the goal.
-            var result = await session.runSubagentAsync(node.Id, "Coordinator", node.Prompt ?? "Combine outputs",
+            var result = await session.RequestUsableTextAsync(node.Id, "Coordinator", node.Prompt ?? "Combine outputs",
                 "Deliver the parent's full requested result from these actual specialist outputs. Do not invent checks or external work.\nGoal:\n" +
                     instruction + "\n" + string.Join("\n\n", state.Agents.Where(a => a.Parent.Length == 0).Select(a => a.Title + "\n" + a.Result)),
                 "", false);
