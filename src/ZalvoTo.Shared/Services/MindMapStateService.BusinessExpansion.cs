@@ -66,22 +66,22 @@ namespace ZalvoTo.Shared.Services {
                 if (await _canvasBusinessCopyGate.WaitAsync(0)) {
                     try {
                         return await EnqueueBoardPersistenceAsync<CanvasBusinessCopyResult>(target.CanvasId, async delegate {
-                            CanvasBusinessCopyRecovery canvasBusinessCopyRecovery = await recovery.ReadCanvasBusinessCopyRecoveryAsync(target);
+                            CanvasBusinessCopyRecovery saved = await recovery.ReadCanvasBusinessCopyRecoveryAsync(target);
                             // The recovery record is validated against the requested target before
                             // any write; a record for another workspace stops here.
-                            CanvasCopyRecoveryPolicy.Validate(canvasBusinessCopyRecovery, target);
+                            CanvasCopyRecoveryPolicy.Validate(saved, target);
                             // Only the "awaiting-board" state needs work: the saved board snapshot
                             // is written, allowing overwrite, and the copy is then marked
                             // complete. Any other validated state is returned unchanged.
-                            if (canvasBusinessCopyRecovery.Folder.DuplicateStatus == "awaiting-board") {
-                                await _projectStorageSelectionService.SaveBoardAsync(ProjectStorageMode.LocalWorkspace, canvasBusinessCopyRecovery.Board);
-                                canvasBusinessCopyRecovery.Folder = await copier.CompleteCanvasBusinessCopyAsync(canvasBusinessCopyRecovery.Folder);
+                            if (saved.Folder.DuplicateStatus == "awaiting-board") {
+                                await _projectStorageSelectionService.SaveBoardAsync(ProjectStorageMode.LocalWorkspace, saved.Board);
+                                saved.Folder = await copier.CompleteCanvasBusinessCopyAsync(saved.Folder);
                             }
                             return new CanvasBusinessCopyResult {
-                                Folder = canvasBusinessCopyRecovery.Folder,
-                                CopiedFiles = canvasBusinessCopyRecovery.CopiedFiles,
-                                CopiedBytes = canvasBusinessCopyRecovery.CopiedBytes,
-                                Omitted = canvasBusinessCopyRecovery.Omitted
+                                Folder = saved.Folder,
+                                CopiedFiles = saved.CopiedFiles,
+                                CopiedBytes = saved.CopiedBytes,
+                                Omitted = saved.Omitted
                             };
                         }, false);
                     } finally {
@@ -117,70 +117,70 @@ namespace ZalvoTo.Shared.Services {
         /// is the same business. The sorted array gives a stable order for identical input.
         /// </summary>
         private Guid[] ReadCanvasBusinessExpansionGroupIds(Guid proposalId) {
-            Guid item = ReadCanvasBusinessResultGroup(proposalId).Item2;
-            HashSet<Guid> hashSet = new HashSet<Guid>();
-            hashSet.Add(item);
-            hashSet.Add(proposalId);
-            foreach (NodeModel item2 in from n in AllNodes
-                                        where n.Metadata.ContainsKey("CanvasBusinessWorkBindingV1") && n.Metadata.ContainsKey("CanvasWorkspaceAppliedV1") && n.Metadata.ContainsKey("CanvasBusinessContinuationV1")
-                                        select n) {
+            Guid businessId = ReadCanvasBusinessResultGroup(proposalId).Item2;
+            HashSet<Guid> groupIds = new HashSet<Guid>();
+            groupIds.Add(businessId);
+            groupIds.Add(proposalId);
+            foreach (NodeModel node in from n in AllNodes
+                                       where n.Metadata.ContainsKey("CanvasBusinessWorkBindingV1") && n.Metadata.ContainsKey("CanvasWorkspaceAppliedV1") && n.Metadata.ContainsKey("CanvasBusinessContinuationV1")
+                                       select n) {
                 // Reading each group result here throws on a broken member before it can join the
                 // set.
-                if (!(CanvasBusinessContinuationPolicy.Read(item2.Metadata["CanvasBusinessContinuationV1"]).RootProposalId != item)) {
-                    ReadCanvasBusinessResultGroup(item2.Id);
-                    hashSet.Add(item2.Id);
+                if (!(CanvasBusinessContinuationPolicy.Read(node.Metadata["CanvasBusinessContinuationV1"]).RootProposalId != businessId)) {
+                    ReadCanvasBusinessResultGroup(node.Id);
+                    groupIds.Add(node.Id);
                 }
             }
             // With a limit of 256 groups, a root, its proposal and 254 continuations still pass;
             // one more throws.
-            if (hashSet.Count > 256) {
+            if (groupIds.Count > 256) {
                 throw new InvalidOperationException("Choose a smaller business area for this expansion.");
             }
-            return hashSet.OrderBy((Guid id) => id).ToArray();
+            return groupIds.OrderBy((Guid id) => id).ToArray();
         }
         /// <summary>
         /// Captures the outline the AI may attach to: text items and follow-ups in the expansion
         /// groups, each with a revision hash that is checked again when the plan is applied.
         /// </summary>
         private CanvasBusinessExpansionContext CaptureCanvasBusinessExpansion(Guid proposalId) {
-            Guid item = ReadCanvasBusinessResultGroup(proposalId).Item2;
+            Guid businessId = ReadCanvasBusinessResultGroup(proposalId).Item2;
             HashSet<Guid> groupIds = new HashSet<Guid>(ReadCanvasBusinessExpansionGroupIds(proposalId));
-            List<CanvasBusinessExpansionTarget> list = new List<CanvasBusinessExpansionTarget>();
-            string area = null;
-            foreach (NodeModel allNode in AllNodes) {
-                Guid proposalId2;
-                if (allNode.Metadata.TryGetValue("CanvasWorkspaceFollowUpV1", out string value)) {
+            List<CanvasBusinessExpansionTarget> targets = new List<CanvasBusinessExpansionTarget>();
+            string space = null;
+            foreach (NodeModel node in AllNodes) {
+                Guid groupId;
+                if (node.Metadata.TryGetValue("CanvasWorkspaceFollowUpV1", out string followUp)) {
                     // Follow-up payloads over 120000 characters are skipped rather than parsed.
-                    if (value.Length > 120000) {
+                    if (followUp.Length > 120000) {
                         continue;
                     }
-                    CanvasFollowUpSeed canvasFollowUpSeed = JsonSerializer.Deserialize<CanvasFollowUpSeed>(value, CanvasWorkspaceRevisionPolicy.Json);
-                    if (canvasFollowUpSeed == null || !groupIds.Contains(canvasFollowUpSeed.ProposalId)) {
+                    CanvasFollowUpSeed seed = JsonSerializer.Deserialize<CanvasFollowUpSeed>(followUp, CanvasWorkspaceRevisionPolicy.Json);
+                    if (seed == null || !groupIds.Contains(seed.ProposalId)) {
                         continue;
                     }
-                    proposalId2 = canvasFollowUpSeed.ProposalId;
-                } else if (!Guid.TryParse(allNode.Metadata.GetValueOrDefault("CanvasWorkspaceChangeV1"), out proposalId2) || !groupIds.Contains(proposalId2) || !CanvasWorkspaceRevisionPolicy.IsText(allNode)) {
+                    groupId = seed.ProposalId;
+                } else if (!Guid.TryParse(node.Metadata.GetValueOrDefault("CanvasWorkspaceChangeV1"), out groupId) || !groupIds.Contains(groupId) || !CanvasWorkspaceRevisionPolicy.IsText(node)) {
                     continue;
                 }
-                string text = allNode.Metadata.GetValueOrDefault("CanvasBusinessSpaceV1") ?? "";
+                string nodeSpace = node.Metadata.GetValueOrDefault("CanvasBusinessSpaceV1") ?? "";
                 // Items without a business space are left out. All remaining items must share one
                 // space, and a second distinct space throws.
-                if (text.Length == 0) {
+                if (nodeSpace.Length == 0) {
                     continue;
                 }
-                if (area == null) {
-                    area = text;
+                if (space == null) {
+                    space = nodeSpace;
                 }
-                if (area != text) {
+                if (space != nodeSpace) {
                     throw new InvalidOperationException("This business contains conflicting Canvas areas. Review its structure first.");
                 }
-                string id = BusinessSpatialCatalog.Classify("business-auto", LayoutItem(allNode)).Id;
-                string text2 = allNode.Metadata.GetValueOrDefault("CanvasBusinessSubgroupV1") ?? "";
-                list.Add(new CanvasBusinessExpansionTarget(allNode.Id, proposalId2, allNode.Prompt ?? "", id, text2, CanvasExpansionTargetRevision(allNode)));
+                string area = BusinessSpatialCatalog.Classify("business-auto", LayoutItem(node)).Id;
+                string subgroup = node.Metadata.GetValueOrDefault("CanvasBusinessSubgroupV1") ?? "";
+                targets.Add(new CanvasBusinessExpansionTarget(node.Id, groupId, node.Prompt ?? "", area, subgroup, CanvasExpansionTargetRevision(node)));
             }
             // The outline must hold 1 to 512 targets and serialize to at most 120000 characters,
             // so the prompt stays bounded.
-            if (list.Count < 1 || list.Count > 512 || JsonSerializer.Serialize(list, CanvasWorkspaceRevisionPolicy.Json).Length > 120000) {
+            if (targets.Count < 1 || targets.Count > 512 || JsonSerializer.Serialize(targets, CanvasWorkspaceRevisionPolicy.Json).Length > 120000) {
                 throw new InvalidOperationException("The business outline is empty or too large for one focused expansion.");
             }
             // Briefs are ordered by creation time, with id breaking ties; null times sort first.
@@ -191,9 +191,9 @@ namespace ZalvoTo.Shared.Services {
                                                 select b).TakeLast(4).ToArray();
             // Targets are sorted by area using ordinal comparison, then by id, so the prompt text
             // is deterministic.
-            return new CanvasBusinessExpansionContext(item, area, list.OrderBy((CanvasBusinessExpansionTarget t) => t.Area, StringComparer.Ordinal).ThenBy((CanvasBusinessExpansionTarget t) => t.Id).ToArray()) {
+            return new CanvasBusinessExpansionContext(businessId, space, targets.OrderBy((CanvasBusinessExpansionTarget t) => t.Area, StringComparer.Ordinal).ThenBy((CanvasBusinessExpansionTarget t) => t.Id).ToArray()) {
                 Briefs = briefs,
-                Teams = ReadCanvasCompanyTeams(area)
+                Teams = ReadCanvasCompanyTeams(space)
             };
         }
         /// <summary>
@@ -236,39 +236,39 @@ namespace ZalvoTo.Shared.Services {
             if (plan.Attachment == null || !Guid.TryParseExact(plan.Attachment.NodeId, "D", out var id) || string.IsNullOrWhiteSpace(plan.Attachment.Reason) || plan.Attachment.Reason.Length > 1000) {
                 throw new InvalidOperationException("Choose a real related business item and explain the extension.");
             }
-            CanvasBusinessExpansionTarget canvasBusinessExpansionTarget = scope.Targets.SingleOrDefault((CanvasBusinessExpansionTarget t) => t.Id == id) ?? throw new InvalidOperationException("The proposed attachment was not part of this business outline.");
-            NodeModel nodeClone = GetNodeClone(id);
-            if (nodeClone == null || CanvasExpansionTargetRevision(nodeClone) != canvasBusinessExpansionTarget.Revision || nodeClone.Metadata.GetValueOrDefault("CanvasBusinessSpaceV1") != scope.Space) {
+            CanvasBusinessExpansionTarget target = scope.Targets.SingleOrDefault((CanvasBusinessExpansionTarget t) => t.Id == id) ?? throw new InvalidOperationException("The proposed attachment was not part of this business outline.");
+            NodeModel targetNode = GetNodeClone(id);
+            if (targetNode == null || CanvasExpansionTargetRevision(targetNode) != target.Revision || targetNode.Metadata.GetValueOrDefault("CanvasBusinessSpaceV1") != scope.Space) {
                 throw new InvalidOperationException("The related business item changed. Review the extension again.");
             }
-            var (program, businessId) = ReadCanvasBusinessResultGroup(canvasBusinessExpansionTarget.GroupId);
+            var (program, businessId) = ReadCanvasBusinessResultGroup(target.GroupId);
             // A follow-up target must still appear as a block in its group's program, and its
             // group must still belong to the same business.
-            if (businessId != scope.BusinessId || nodeClone.Metadata.ContainsKey("CanvasWorkspaceFollowUpV1") && program.Blocks.All((TaskBusinessProgramBlock block) => block.Id != id)) {
+            if (businessId != scope.BusinessId || targetNode.Metadata.ContainsKey("CanvasWorkspaceFollowUpV1") && program.Blocks.All((TaskBusinessProgramBlock block) => block.Id != id)) {
                 throw new InvalidOperationException("The related item is no longer part of the reviewed business work.");
             }
             // An expansion may only add changes; one update or delete rejects the whole plan.
             if (plan.Changes.Any((CanvasWorkspaceChange c) => c.Operation != "add")) {
                 throw new InvalidOperationException("This business extension adds work; it does not overwrite existing records.");
             }
-            return nodeClone;
+            return targetNode;
         }
         /// <summary>
         /// Tags the new nodes with their attachment and fills in a missing area or subgroup from
         /// the target, keeping any value the plan already set.
         /// </summary>
         private void AttachNewCanvasBusinessWork(CanvasWorkspacePreview preview, IReadOnlyList<NodeModel> nodes) {
-            NodeModel? nodeModel = RequireCanvasBusinessAttachment(preview.Expansion, preview.Plan);
-            if (nodeModel != null) {
-                CanvasBusinessExpansionTarget canvasBusinessExpansionTarget = preview.Expansion.Targets.Single((CanvasBusinessExpansionTarget t) => t.Id == nodeModel.Id);
+            NodeModel? attachment = RequireCanvasBusinessAttachment(preview.Expansion, preview.Plan);
+            if (attachment != null) {
+                CanvasBusinessExpansionTarget target = preview.Expansion.Targets.Single((CanvasBusinessExpansionTarget t) => t.Id == attachment.Id);
                 foreach (NodeModel node in nodes) {
                     if (string.IsNullOrEmpty(node.Metadata.GetValueOrDefault("CanvasBusinessAreaV1"))) {
-                        node.Metadata["CanvasBusinessAreaV1"] = canvasBusinessExpansionTarget.Area;
+                        node.Metadata["CanvasBusinessAreaV1"] = target.Area;
                     }
                     if (string.IsNullOrEmpty(node.Metadata.GetValueOrDefault("CanvasBusinessSubgroupV1"))) {
-                        node.Metadata["CanvasBusinessSubgroupV1"] = canvasBusinessExpansionTarget.Subgroup;
+                        node.Metadata["CanvasBusinessSubgroupV1"] = target.Subgroup;
                     }
-                    node.Metadata["CanvasBusinessAttachmentV1"] = nodeModel.Id.ToString("D");
+                    node.Metadata["CanvasBusinessAttachmentV1"] = attachment.Id.ToString("D");
                 }
             }
         }
@@ -287,53 +287,52 @@ namespace ZalvoTo.Shared.Services {
         /// when more than one business is present.
         /// </summary>
         public Guid ResolveCanvasBusinessExpansionTarget(IEnumerable<Guid>? references = null) {
-            Guid[] array = (references ?? Array.Empty<Guid>()).Distinct().ToArray();
-            HashSet<Guid> hashSet = new HashSet<Guid>();
-            Guid[] array2 = array;
-            foreach (Guid proposalId in array2) {
-                NodeModel nodeClone = GetNodeClone(proposalId);
-                if (nodeClone == null) {
+            Guid[] ids = (references ?? Array.Empty<Guid>()).Distinct().ToArray();
+            HashSet<Guid> candidates = new HashSet<Guid>();
+            foreach (Guid reference in ids) {
+                NodeModel node = GetNodeClone(reference);
+                if (node == null) {
                     return Guid.Empty;
                 }
-                if (nodeClone.Metadata.ContainsKey("CanvasBusinessWorkBindingV1")) {
-                    hashSet.Add(proposalId);
+                if (node.Metadata.ContainsKey("CanvasBusinessWorkBindingV1")) {
+                    candidates.Add(reference);
                     continue;
                 }
-                if (nodeClone.Metadata.TryGetValue("CanvasWorkspaceFollowUpV1", out string value)) {
+                if (node.Metadata.TryGetValue("CanvasWorkspaceFollowUpV1", out string followUp)) {
                     // An oversized follow-up payload on an explicitly referenced node throws here,
                     // whereas the outline capture only skips it.
-                    if (value.Length > 120000) {
+                    if (followUp.Length > 120000) {
                         throw new InvalidOperationException("Invalid reviewed work.");
                     }
-                    CanvasFollowUpSeed canvasFollowUpSeed = JsonSerializer.Deserialize<CanvasFollowUpSeed>(value, CanvasWorkspaceRevisionPolicy.Json);
-                    if (canvasFollowUpSeed == null) {
+                    CanvasFollowUpSeed seed = JsonSerializer.Deserialize<CanvasFollowUpSeed>(followUp, CanvasWorkspaceRevisionPolicy.Json);
+                    if (seed == null) {
                         return Guid.Empty;
                     }
-                    hashSet.Add(canvasFollowUpSeed.ProposalId);
+                    candidates.Add(seed.ProposalId);
                     continue;
                 }
-                if (Guid.TryParse(nodeClone.Metadata.GetValueOrDefault("CanvasWorkspaceChangeV1"), out Guid result)) {
-                    hashSet.Add(result);
+                if (Guid.TryParse(node.Metadata.GetValueOrDefault("CanvasWorkspaceChangeV1"), out Guid proposalId)) {
+                    candidates.Add(proposalId);
                     continue;
                 }
                 return Guid.Empty;
             }
             // With no references, every applied business work node is a candidate.
-            if (array.Length == 0) {
-                foreach (NodeModel item in from n in AllNodes
+            if (ids.Length == 0) {
+                foreach (NodeModel node in from n in AllNodes
                                            where n.Metadata.ContainsKey("CanvasBusinessWorkBindingV1") && n.Metadata.ContainsKey("CanvasWorkspaceAppliedV1")
                                            select n) {
-                    hashSet.Add(item.Id);
+                    candidates.Add(node.Id);
                 }
             }
-            if (hashSet.Count == 0) {
+            if (candidates.Count == 0) {
                 return Guid.Empty;
             }
-            if (hashSet.Select((Guid id) => ReadCanvasBusinessResultGroup(id).Item2).Distinct().ToArray().Length != 1) {
+            if (candidates.Select((Guid id) => ReadCanvasBusinessResultGroup(id).Item2).Distinct().ToArray().Length != 1) {
                 throw new InvalidOperationException("Select an item in the business you want to extend; more than one business is present.");
             }
             // The newest candidate by CreatedAt wins, with the lower id breaking a tie.
-            return hashSet.Select((Guid id) => GetNodeClone(id)).OrderByDescending((NodeModel n) => n.CreatedAt).ThenBy((NodeModel n) => n.Id)
+            return candidates.Select((Guid id) => GetNodeClone(id)).OrderByDescending((NodeModel n) => n.CreatedAt).ThenBy((NodeModel n) => n.Id)
                 .First().Id;
         }
         /// <summary>
@@ -341,24 +340,24 @@ namespace ZalvoTo.Shared.Services {
         /// completed, idle ideas run on this board that produced it.
         /// </summary>
         private (NodeModel Session, CanvasBusinessCandidate Candidate, NodeModel Proposal, CanvasBusinessRun Run) ReadBusinessProductionCandidate(Guid candidateId) {
-            NodeModel nodeClone = GetNodeClone(candidateId) ?? throw new InvalidOperationException("The business candidate is missing.");
-            CanvasBusinessCandidate canvasBusinessCandidate = CanvasBusinessPolicy.ReadCandidate(nodeClone) ?? throw new InvalidOperationException("Select a business candidate.");
+            NodeModel candidateNode = GetNodeClone(candidateId) ?? throw new InvalidOperationException("The business candidate is missing.");
+            CanvasBusinessCandidate candidate = CanvasBusinessPolicy.ReadCandidate(candidateNode) ?? throw new InvalidOperationException("Select a business candidate.");
             // The title must equal the idea title and the body hash must match the stored hash;
             // any manual edit fails here.
-            if (nodeClone.Prompt != canvasBusinessCandidate.Idea.Title || nodeClone.Metadata.GetValueOrDefault("CanvasBusinessBodyHashV1") != CanvasBusinessPolicy.Hash(nodeClone.Response ?? "")) {
+            if (candidateNode.Prompt != candidate.Idea.Title || candidateNode.Metadata.GetValueOrDefault("CanvasBusinessBodyHashV1") != CanvasBusinessPolicy.Hash(candidateNode.Response ?? "")) {
                 throw new InvalidOperationException("This candidate was edited. Adopt it through a new proposal before authorizing production.");
             }
-            NodeModel nodeClone2 = GetNodeClone(canvasBusinessCandidate.SessionId) ?? throw new InvalidOperationException("The original business proposal is missing.");
-            CanvasBusinessRun canvasBusinessRun = CanvasBusinessPolicy.ReadRun(nodeClone2) ?? throw new InvalidOperationException("The original business scope is missing.");
-            string text = nodeClone2.Metadata.GetValueOrDefault("AutomationLastOutput") ?? "";
-            CanvasBusinessIdeas canvasBusinessIdeas = CanvasBusinessPolicy.ParseIdeas(text, canvasBusinessRun);
+            NodeModel proposal = GetNodeClone(candidate.SessionId) ?? throw new InvalidOperationException("The original business proposal is missing.");
+            CanvasBusinessRun run = CanvasBusinessPolicy.ReadRun(proposal) ?? throw new InvalidOperationException("The original business scope is missing.");
+            string output = proposal.Metadata.GetValueOrDefault("AutomationLastOutput") ?? "";
+            CanvasBusinessIdeas ideas = CanvasBusinessPolicy.ParseIdeas(output, run);
             // The ideas output is re-parsed and the candidate at the stored index must serialize
             // identically. An index past the end, a changed output hash or a different board all
             // reject the candidate.
-            if (canvasBusinessRun.Phase != "ideas" || canvasBusinessRun.BoardId != (CurrentBoardId ?? Guid.Empty) || CanvasTaskOutcomePolicy.State(nodeClone2) != "completed" || IsCanvasTaskBusy(nodeClone2.Id) || canvasBusinessCandidate.OutputHash != CanvasBusinessPolicy.Hash(text) || canvasBusinessCandidate.Index >= canvasBusinessIdeas.Candidates.Length || CanvasBusinessPolicy.Serialize(canvasBusinessIdeas.Candidates[canvasBusinessCandidate.Index]) != CanvasBusinessPolicy.Serialize(canvasBusinessCandidate.Idea)) {
+            if (run.Phase != "ideas" || run.BoardId != (CurrentBoardId ?? Guid.Empty) || CanvasTaskOutcomePolicy.State(proposal) != "completed" || IsCanvasTaskBusy(proposal.Id) || candidate.OutputHash != CanvasBusinessPolicy.Hash(output) || candidate.Index >= ideas.Candidates.Length || CanvasBusinessPolicy.Serialize(ideas.Candidates[candidate.Index]) != CanvasBusinessPolicy.Serialize(candidate.Idea)) {
                 throw new InvalidOperationException("The original checked proposal changed. Review current evidence first.");
             }
-            return (Session: nodeClone, Candidate: canvasBusinessCandidate, Proposal: nodeClone2, Run: canvasBusinessRun);
+            return (Session: candidateNode, Candidate: candidate, Proposal: proposal, Run: run);
         }
         /// <summary>
         /// Combines the business settings with the executor snapshot of the AI settings, so
@@ -370,9 +369,9 @@ namespace ZalvoTo.Shared.Services {
         private async Task RequireBusinessProductionBackendAsync(TaskCodeExecutorChoice choice, CancellationToken ct) {
             // Only the Claude executor needs a ready worker; other choices pass without a check.
             if (choice.IsClaude) {
-                TaskCodeWorkerStatus taskCodeWorkerStatus = await GetTaskCodeWorkerStatusAsync(ct);
-                if (!taskCodeWorkerStatus.Ready) {
-                    throw new InvalidOperationException(taskCodeWorkerStatus.Message);
+                TaskCodeWorkerStatus status = await GetTaskCodeWorkerStatusAsync(ct);
+                if (!status.Ready) {
+                    throw new InvalidOperationException(status.Message);
                 }
             }
         }
