@@ -339,7 +339,7 @@ namespace ZalvoTo.Shared.Services {
         /// Production is allowed only for an unedited candidate whose idea still matches the
         /// completed, idle ideas run on this board that produced it.
         /// </summary>
-        private (NodeModel Session, CanvasBusinessCandidate Candidate, NodeModel Proposal, CanvasBusinessRun Run) ReadBusinessProductionCandidate(Guid candidateId) {
+        private (NodeModel CandidateNode, CanvasBusinessCandidate Candidate, NodeModel Proposal, CanvasBusinessRun Run) ReadBusinessProductionCandidate(Guid candidateId) {
             NodeModel candidateNode = GetNodeClone(candidateId) ?? throw new InvalidOperationException("The business candidate is missing.");
             CanvasBusinessCandidate candidate = CanvasBusinessPolicy.ReadCandidate(candidateNode) ?? throw new InvalidOperationException("Select a business candidate.");
             // The title must equal the idea title and the body hash must match the stored hash;
@@ -357,7 +357,7 @@ namespace ZalvoTo.Shared.Services {
             if (run.Phase != "ideas" || run.BoardId != (CurrentBoardId ?? Guid.Empty) || CanvasTaskOutcomePolicy.State(proposal) != "completed" || IsCanvasTaskBusy(proposal.Id) || candidate.OutputHash != CanvasBusinessPolicy.Hash(output) || candidate.Index >= ideas.Candidates.Length || CanvasBusinessPolicy.Serialize(ideas.Candidates[candidate.Index]) != CanvasBusinessPolicy.Serialize(candidate.Idea)) {
                 throw new InvalidOperationException("The original checked proposal changed. Review current evidence first.");
             }
-            return (Session: candidateNode, Candidate: candidate, Proposal: proposal, Run: run);
+            return (CandidateNode: candidateNode, Candidate: candidate, Proposal: proposal, Run: run);
         }
         /// <summary>
         /// Combines the business settings with the executor snapshot of the AI settings, so

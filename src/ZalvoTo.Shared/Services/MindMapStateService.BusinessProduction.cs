@@ -54,7 +54,7 @@ public partial class MindMapStateService
         goal = CanvasBusinessPolicy.Text(goal, 2500, "Local production goal");
         acceptance = CanvasBusinessPolicy.Text(acceptance, 2000, "Required acceptance criteria");
         var source = ReadBusinessProductionCandidate(candidateId);
-        var candidateRevision = CanvasBusinessPolicy.Revision(source.Session);
+        var candidateRevision = CanvasBusinessPolicy.Revision(source.CandidateNode);
         var originRevision = CanvasBusinessProductionPolicy.SourceRevision(source.Proposal);
         var settings = BusinessProductionSettingsStamp();
         var executor = TaskCodeExecutorPolicy.Snapshot(CurrentAiSettings);
@@ -176,7 +176,7 @@ public partial class MindMapStateService
         if (ticket.Expires < DateTime.UtcNow || chosen.SettingsStamp != BusinessProductionSettingsStamp())
             throw new InvalidOperationException("The production review expired or settings changed. No work was started.");
         var current = ReadBusinessProductionCandidate(chosen.CandidateId);
-        if (CanvasBusinessPolicy.Revision(current.Session) != chosen.CandidateRevision ||
+        if (CanvasBusinessPolicy.Revision(current.CandidateNode) != chosen.CandidateRevision ||
             CanvasBusinessProductionPolicy.SourceRevision(current.Proposal) != chosen.OriginRevision)
             throw new InvalidOperationException("The candidate or original business scope changed. Review production again.");
         RequirePrototypeContinuationReview(chosen);
