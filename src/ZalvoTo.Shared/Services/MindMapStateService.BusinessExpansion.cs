@@ -126,7 +126,7 @@ namespace ZalvoTo.Shared.Services {
                                        select n) {
                 // Reading each group result here throws on a broken member before it can join the
                 // set.
-                if (!(CanvasBusinessContinuationPolicy.Read(node.Metadata["CanvasBusinessContinuationV1"]).RootProposalId != businessId)) {
+                if (CanvasBusinessContinuationPolicy.Read(node.Metadata["CanvasBusinessContinuationV1"]).RootProposalId == businessId) {
                     ReadCanvasBusinessResultGroup(node.Id);
                     groupIds.Add(node.Id);
                 }
