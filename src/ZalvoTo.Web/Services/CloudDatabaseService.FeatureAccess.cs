@@ -107,8 +107,8 @@ namespace ZalvoTo.Web.Services
                 var denialReason = dto.CanCreateBoard
                     ? null
                     : dto.LockedBoards > 0
-                        ? $"Cloud board limit reached. {_FormatBoardLimit(dto.CloudBoardLimit)} boards are editable on the {dto.PlanKey.ToUpperInvariant()} plan."
-                        : $"Cloud board limit reached. {_FormatBoardLimit(dto.CloudBoardLimit)} boards are available on the {dto.PlanKey.ToUpperInvariant()} plan.";
+                        ? $"Cloud board limit reached. {FormatBoardLimit(dto.CloudBoardLimit)} boards are editable on the {dto.PlanKey.ToUpperInvariant()} plan."
+                        : $"Cloud board limit reached. {FormatBoardLimit(dto.CloudBoardLimit)} boards are available on the {dto.PlanKey.ToUpperInvariant()} plan.";
 
                 return new CloudFeatureAccessSnapshot
                 {
@@ -143,8 +143,8 @@ namespace ZalvoTo.Web.Services
             var denialReason = row.CanCreateBoard
                 ? null
                 : row.LockedBoardCount > 0
-                    ? $"Cloud board limit reached. {_FormatBoardLimit(row.CloudBoardLimit)} boards are editable on the {(row.PlanKey ?? "free").ToUpperInvariant()} plan."
-                    : $"Cloud board limit reached. {_FormatBoardLimit(row.CloudBoardLimit)} boards are available on the {(row.PlanKey ?? "free").ToUpperInvariant()} plan.";
+                    ? $"Cloud board limit reached. {FormatBoardLimit(row.CloudBoardLimit)} boards are editable on the {(row.PlanKey ?? "free").ToUpperInvariant()} plan."
+                    : $"Cloud board limit reached. {FormatBoardLimit(row.CloudBoardLimit)} boards are available on the {(row.PlanKey ?? "free").ToUpperInvariant()} plan.";
 
             return new CloudFeatureAccessSnapshot
             {
@@ -168,7 +168,7 @@ namespace ZalvoTo.Web.Services
         /// Limits at or above UnlimitedBoardLimit print as "Unlimited". Others use digit grouping,
         /// so 1500 becomes "1,500" under an English culture.
         /// </summary>
-        private static string _FormatBoardLimit(int limit) => limit >= UnlimitedBoardLimit ? "Unlimited" : limit.ToString("N0");
+        private static string FormatBoardLimit(int limit) => limit >= UnlimitedBoardLimit ? "Unlimited" : limit.ToString("N0");
 
         public async Task UpdateBoardTitleAsync(Guid boardId, string newTitle)
         {
