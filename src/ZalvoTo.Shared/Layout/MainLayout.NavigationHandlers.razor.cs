@@ -18,7 +18,7 @@ namespace ZalvoTo.Shared.Layout;
 
 public partial class MainLayout : LayoutComponentBase, IDisposable
 {
-    private async Task HandleLanguageHome()
+    private async Task NavigateToLogin()
     {
         isProfileMenuOpen = false;
         _isCreditMenuOpen = false;
@@ -53,7 +53,7 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         await InvokeAsync(StateHasChanged);
     }
 
-    private async Task HandleLanguageInfo()
+    private async Task OpenCreditMenu()
     {
         isProfileMenuOpen = false;
         _isCreditMenuOpen = true;
