@@ -56,30 +56,28 @@ namespace ZalvoTo.Shared.Services
             ct.ThrowIfCancellationRequested();
             if (!IsBoardMutationOwnerCurrent(board))
                 throw new InvalidOperationException("The active Canvas changed. Reopen the Task before editing its business program.");
-            Dictionary<string, string> dictionary = (GetNodeClone(program.RootId) ?? throw new InvalidOperationException("The Task no longer exists.")).Metadata;
-            string str = dictionary == null ? null : dictionary.GetValueOrDefault("TaskBusinessProgramV1");
+            Dictionary<string, string> metadata = (GetNodeClone(program.RootId) ?? throw new InvalidOperationException("The Task no longer exists.")).Metadata;
+            string storedJson = metadata == null ? null : metadata.GetValueOrDefault("TaskBusinessProgramV1");
             // A revision of 0 means the caller expects no program yet. Any existing non-blank
             // value means another edit created one first.
             if (expectedRevision == 0)
             {
-                if (!string.IsNullOrWhiteSpace(str))
+                if (!string.IsNullOrWhiteSpace(storedJson))
                     throw new InvalidOperationException("A business program was created by another edit. Reload it before continuing.");
             }
             else
             {
                 // A revision is expected, so a missing or unreadable stored program counts as a
                 // conflict, just like a revision mismatch.
-                TaskBusinessProgram taskBusinessProgram = string.IsNullOrWhiteSpace(str) ? null : TaskBusinessProgramPolicy.Read(str, program.RootId);
-                bool flag;
-                if (taskBusinessProgram != null)
+                TaskBusinessProgram stored = string.IsNullOrWhiteSpace(storedJson) ? null : TaskBusinessProgramPolicy.Read(storedJson, program.RootId);
+                bool conflict;
+                if (stored != null)
                 {
-                    int revision = taskBusinessProgram.Revision;
-                    int num = expectedRevision;
-                    flag = revision != num;
+                    conflict = stored.Revision != expectedRevision;
                 }
                 else
-                    flag = true;
-                if (flag)
+                    conflict = true;
+                if (conflict)
                     throw new InvalidOperationException("The business program changed. Reload the latest version before editing.");
             }
             string json = TaskBusinessProgramPolicy.Serialize(program);
@@ -117,29 +115,29 @@ namespace ZalvoTo.Shared.Services
             await _taskBusinessProgramRuntimeGate.WaitAsync(ct);
             try
             {
-                TaskBusinessProgram taskBusinessProgram = GetTaskBusinessProgram(programRootId);
-                if (taskBusinessProgram == null)
+                TaskBusinessProgram program = GetTaskBusinessProgram(programRootId);
+                if (program == null)
                     return;
-                TaskBusinessProgramRuntime rt = ReadOrCreateTaskBusinessProgramRuntime(taskBusinessProgram);
+                TaskBusinessProgramRuntime rt = ReadOrCreateTaskBusinessProgramRuntime(program);
                 TaskBusinessProgramRun run = rt.Runs.SingleOrDefault<TaskBusinessProgramRun>(new Func<TaskBusinessProgramRun, bool>(match.IsRun));
                 TaskBusinessProgramRunBlockState blockState = run?.Blocks.SingleOrDefault<TaskBusinessProgramRunBlockState>(new Func<TaskBusinessProgramRunBlockState, bool>(match.IsBlock));
                 // When the program, run or block is gone, there is nothing left to release and the
                 // call returns quietly.
                 if (run == null || blockState == null)
                     return;
-                int num1 = blockState.RequestReservation;
-                run.RequestsReserved = Math.Max(0, run.RequestsReserved - num1);
+                int reservation = blockState.RequestReservation;
+                run.RequestsReserved = Math.Max(0, run.RequestsReserved - reservation);
                 // Only the used share of this step's reservation counts, never more than was
                 // reserved and never below zero, and the run total is capped at MaxRequests.
                 // Example: reservation 5, used 3, RequestsUsed 8, MaxRequests 10 gives 11, capped
                 // to 10.
-                run.RequestsUsed = Math.Min(run.MaxRequests, run.RequestsUsed + Math.Min(num1, Math.Max(0, used)));
+                run.RequestsUsed = Math.Min(run.MaxRequests, run.RequestsUsed + Math.Min(reservation, Math.Max(0, used)));
                 // Zeroing the block's reservation means a second release for the same block
                 // subtracts and charges nothing.
                 blockState.RequestReservation = 0;
                 run.UpdatedAt = DateTimeOffset.UtcNow;
-                MindMapStateService.TouchTaskBusinessProgramRuntime(rt, taskBusinessProgram);
-                await SaveTaskBusinessProgramRuntimeAsync(taskBusinessProgram, rt, ct);
+                MindMapStateService.TouchTaskBusinessProgramRuntime(rt, program);
+                await SaveTaskBusinessProgramRuntimeAsync(program, rt, ct);
             }
             finally
             {
