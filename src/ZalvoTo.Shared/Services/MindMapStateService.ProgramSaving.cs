@@ -34,8 +34,8 @@ namespace ZalvoTo.Shared.Services
                 changed = await ReadTaskCheckpointAsync(state.Root, state.Project, CodeCorrectionFile, ct) != previous;
             if (changed)
                 throw new IOException("The saved correction changed. No new request was sent.");
-            correction.json = JsonSerializer.Serialize<MindMapStateService.CodeCorrection>(state, ProductionSpacePolicy.Json);
-            string taskFolder = state.Project.TrimEnd('/', '\\') + string.Format("/.vellelin/tasks/{0:N}", (object) state.Root);
+            correction.json = JsonSerializer.Serialize(state, ProductionSpacePolicy.Json);
+            string taskFolder = state.Project.TrimEnd('/', '\\') + string.Format("/.vellelin/tasks/{0:N}", state.Root);
             // The write is read back and compared, so a partial or altered file fails the save
             // instead of passing as success. The board is updated only after the file matches.
             bool failed = !await _bridgeService.CreateDirectoryAsync(taskFolder, ct)
@@ -45,7 +45,7 @@ namespace ZalvoTo.Shared.Services
                 throw new IOException("Could not save the reviewed correction.");
             // If the board owner rejects the mutation, the canvas has moved on since this run
             // began, so the save ends as a cancellation, not as an I/O error.
-            if (!TryExecuteBoardOwnerMutation(owner.Board, new Action(correction.PutOnTaskRoot)))
+            if (!TryExecuteBoardOwnerMutation(owner.Board, correction.PutOnTaskRoot))
                 throw new OperationCanceledException(ct);
             await CheckpointProductionSpaceAsync(ct);
             await CheckpointIndependentExecutionAsync(ct);
@@ -119,8 +119,8 @@ namespace ZalvoTo.Shared.Services
                 if (program == null)
                     return;
                 TaskBusinessProgramRuntime rt = ReadOrCreateTaskBusinessProgramRuntime(program);
-                TaskBusinessProgramRun run = rt.Runs.SingleOrDefault<TaskBusinessProgramRun>(new Func<TaskBusinessProgramRun, bool>(match.IsRun));
-                TaskBusinessProgramRunBlockState blockState = run?.Blocks.SingleOrDefault<TaskBusinessProgramRunBlockState>(new Func<TaskBusinessProgramRunBlockState, bool>(match.IsBlock));
+                TaskBusinessProgramRun run = rt.Runs.SingleOrDefault(match.IsRun);
+                TaskBusinessProgramRunBlockState blockState = run?.Blocks.SingleOrDefault(match.IsBlock);
                 // When the program, run or block is gone, there is nothing left to release and the
                 // call returns quietly.
                 if (run == null || blockState == null)
