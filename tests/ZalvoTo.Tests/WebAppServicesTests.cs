@@ -53,4 +53,20 @@ public class WebAppServicesTests
             }
         }
     }
+
+    [Fact]
+    public async Task A_private_link_that_could_not_be_signed_carries_no_session_token()
+    {
+        var client = new Supabase.Client($"http://supabase-{Guid.NewGuid():N}.test", "anon-key");
+        await client.Auth.SignUp("ada@example.com", "correct horse");
+        var config = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["CloudflareR2:ProxyUrl"] = "https://assets.example.test" })
+            .Build();
+        var storage = new ZalvoTo.Web.Services.CloudStorageService(client, new HttpClient(), config);
+        var project = Guid.NewGuid();
+
+        var url = await storage.GetFileUrlAsync($"assets/{project}/a.png");
+
+        Assert.Equal($"https://assets.example.test/{project}/a.png", url);
+    }
 }

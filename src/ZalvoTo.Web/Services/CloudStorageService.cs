@@ -197,7 +197,7 @@ public class CloudStorageService : IStorageService, IAsyncStorageUrlResolver, IA
             return cachedPrivateUrl;
         }
 
-        return BuildFallbackUrl(key, isPublicAsset);
+        return BuildFallbackUrl(key);
     }
 
     public async Task<string> GetFileUrlAsync(string fileName)
@@ -250,7 +250,7 @@ public class CloudStorageService : IStorageService, IAsyncStorageUrlResolver, IA
             {
                 resolved[requestedPath] = !string.IsNullOrWhiteSpace(_publicUrlBase)
                     ? BuildPublicUrl(_publicUrlBase, key)
-                    : BuildFallbackUrl(key, true);
+                    : BuildFallbackUrl(key);
                 continue;
             }
 
@@ -291,7 +291,7 @@ public class CloudStorageService : IStorageService, IAsyncStorageUrlResolver, IA
                 continue;
             }
 
-            resolved[request.RequestedPath] = BuildFallbackUrl(request.ObjectKey, false);
+            resolved[request.RequestedPath] = BuildFallbackUrl(request.ObjectKey);
         }
 
         return resolved;
@@ -696,7 +696,7 @@ public class CloudStorageService : IStorageService, IAsyncStorageUrlResolver, IA
         }
     }
 
-    private string BuildFallbackUrl(string key, bool isPublicAsset)
+    private string BuildFallbackUrl(string key)
     {
         // With no proxy configured, the fallback is a relative "assets/key" path rather than an
         // absolute URL.
@@ -705,21 +705,9 @@ public class CloudStorageService : IStorageService, IAsyncStorageUrlResolver, IA
             return $"assets/{key}";
         }
 
-        var url = BuildProxyUrl(key);
-        if (isPublicAsset)
-        {
-            return url;
-        }
-
-        var accessToken = _supabase.Auth.CurrentSession?.AccessToken;
-        if (string.IsNullOrWhiteSpace(accessToken))
-        {
-            return url;
-        }
-
-        // Private fallback links carry the session token in the query string, escaped, so the
-        // proxy can authorize a plain link with no header.
-        return $"{url}?token={Uri.EscapeDataString(accessToken)}";
+        // Public and private fallback links alike are the bare proxy URL: the session token is
+        // never put into a link, where logs, history and referrers would keep it.
+        return BuildProxyUrl(key);
     }
 
     private string BuildProxyUrl(string key)
