@@ -1,6 +1,7 @@
 using Microsoft.JSInterop;
 using ZalvoTo.Shared.Services;
 using ZalvoTo.Shared.Services.AgentCommands;
+using ZalvoTo.Shared.System;
 
 namespace ZalvoTo.Tests;
 
@@ -30,5 +31,21 @@ public class SharedAgentCommandTests
         Assert.Equal(AgentCommandStatus.Planned, commands.GetStatus(updated));
         Assert.Equal("three steps", commands.GetPlannerSummary(updated));
         Assert.False(commands.UpdateAgentCommand(id, new AgentCommandPatch(Status: AgentCommandStatus.Planned)));
+    }
+
+    [Fact]
+    public async Task CancellingAnOrchestratedWorkerStopsItsAgent()
+    {
+        var agentSystem = new AgentSystem(new HttpClient(), new ToolSystem(Path.GetTempPath()), "http://127.0.0.1:9/unused", "");
+        agentSystem.SetCustomLlmPromptHandler(async (_, ct) =>
+        {
+            await Task.Delay(TimeSpan.FromSeconds(3), ct);
+            return """{"thought":"done","tool":"FinalAnswer","arguments":{"answer":"ok"}}""";
+        });
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+
+        var worker = await new AgentOrchestrator().StartWorkerAsync("Write the weekly summary", agentSystem, cts.Token);
+
+        Assert.Equal(AgentState.Failed, worker.Agent!.State);
     }
 }

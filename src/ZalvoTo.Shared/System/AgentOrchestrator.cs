@@ -70,9 +70,11 @@ public class AgentOrchestrator
 
         try
         {
-            // The step count is fixed at 10 and the cancellation token is not passed on, so
-            // cancelling does not stop a running agent.
-            var result = await agentSystem.StartAgentAsync(goal, 10);
+            // The step count is fixed at 10. StartAgentAsync takes no token, so once the run has
+            // begun, cancelling the caller's token cancels it through CancelCurrentAgent.
+            var run = agentSystem.StartAgentAsync(goal, 10);
+            using var cancellation = cancellationToken.Register(() => agentSystem.CancelCurrentAgent());
+            var result = await run;
             worker.Agent = result;
             worker.Status = WorkerStatus.Completed;
             worker.CompletedAt = DateTime.Now;
