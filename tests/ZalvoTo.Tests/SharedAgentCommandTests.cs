@@ -48,4 +48,15 @@ public class SharedAgentCommandTests
 
         Assert.Equal(AgentState.Failed, worker.Agent!.State);
     }
+
+    [Fact]
+    public async Task AnOrchestratedWorkerWhoseAgentFailsIsMarkedFailed()
+    {
+        var agentSystem = new AgentSystem(new HttpClient(), new ToolSystem(Path.GetTempPath()), "http://127.0.0.1:9/unused", "");
+        agentSystem.SetCustomLlmPromptHandler((_, _) => Task.FromException<string>(new HttpRequestException("offline")));
+
+        var worker = await new AgentOrchestrator().StartWorkerAsync("Write the weekly summary", agentSystem);
+
+        Assert.Equal(WorkerStatus.Failed, worker.Status);
+    }
 }

@@ -76,6 +76,12 @@ public class AgentOrchestrator
             using var cancellation = cancellationToken.Register(() => agentSystem.CancelCurrentAgent());
             var result = await run;
             worker.Agent = result;
+            // StartAgentAsync reports a failed or cancelled run through the agent's state, not by
+            // throwing, so such a run is sent to the failure handling below.
+            if (result.State == AgentState.Failed)
+            {
+                throw new InvalidOperationException(result.LastError ?? "Agent failed");
+            }
             worker.Status = WorkerStatus.Completed;
             worker.CompletedAt = DateTime.Now;
             log.Info(LOG_CAT, $"Worker {worker.Id[..8]} completed", $"Elapsed={worker.ElapsedTime.TotalSeconds:F2}s");
