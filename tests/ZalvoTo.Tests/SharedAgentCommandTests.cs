@@ -1,6 +1,7 @@
 using Microsoft.JSInterop;
 using ZalvoTo.Shared.Services;
 using ZalvoTo.Shared.Services.AgentCommands;
+using ZalvoTo.Shared.Services.CodeNotes;
 using ZalvoTo.Shared.System;
 
 namespace ZalvoTo.Tests;
@@ -58,5 +59,22 @@ public class SharedAgentCommandTests
         var worker = await new AgentOrchestrator().StartWorkerAsync("Write the weekly summary", agentSystem);
 
         Assert.Equal(WorkerStatus.Failed, worker.Status);
+    }
+
+    [Theory]
+    [InlineData("Write a short prefix for the newsletter subject")]
+    [InlineData("Decide the price of the spring offer")]
+    public async Task PlannerKeepsAPlainObjectiveOutOfCodingAndOps(string objective)
+    {
+        var codeMaster = new CodeMasterStateService(new HttpClient(), new NoJs());
+        var commands = new AgentCommandService(codeMaster);
+        var codeNotes = new CodeNoteService(codeMaster);
+        var planner = new AgentCommandPlannerService(codeMaster, commands, new CodeNotePlannerService(codeMaster, codeNotes), codeNotes);
+        var id = commands.AddAgentCommand(new AgentCommandDraft("Newsletter", objective, null, AgentCommandMode.Idle, AgentRole.Ceo));
+
+        var plan = await planner.PlanAsync(id);
+
+        Assert.Equal(AgentCommandMode.Idle, plan!.Mode);
+        Assert.Equal(AgentRole.Ceo, plan.RequestedRole);
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using ZalvoTo.Core.Models;
 using ZalvoTo.Shared.Services.CodeNotes;
 
@@ -199,15 +200,15 @@ public sealed class AgentCommandPlannerService
     private static bool LooksLikeCoding(string objective)
     {
         var lowered = objective.ToLowerInvariant();
-        // Keywords are matched as plain substrings of the lower-cased text, so "fix" also matches
-        // words like "prefix" and "suffix". Any hit makes an Idle command a coding task.
+        // Keywords are matched as plain substrings of the lower-cased text, except "fix" and "bug",
+        // which must start a word ("fixes", "bugs", "hotfix" and "debug" count, "prefix" and
+        // "suffix" do not). Any hit makes an Idle command a coding task.
         return lowered.Contains("코드", StringComparison.Ordinal) ||
                lowered.Contains("구현", StringComparison.Ordinal) ||
                lowered.Contains("리팩터", StringComparison.Ordinal) ||
                lowered.Contains("refactor", StringComparison.Ordinal) ||
                lowered.Contains("implement", StringComparison.Ordinal) ||
-               lowered.Contains("fix", StringComparison.Ordinal) ||
-               lowered.Contains("bug", StringComparison.Ordinal) ||
+               Regex.IsMatch(lowered, "(?<![a-z])(fix|bug|hotfix|debug)") ||
                lowered.Contains("테스트", StringComparison.Ordinal);
     }
 
@@ -230,13 +231,12 @@ public sealed class AgentCommandPlannerService
     private static bool LooksLikeOps(string objective)
     {
         var lowered = objective.ToLowerInvariant();
-        // "ci" and "cd" are two-letter substrings, so words like "decide" or "specific" classify
-        // the objective as operations. Lower-casing happens first, so "CI" and "CD" match too.
+        // "ci" and "cd" count only as words of their own ("ci/cd" does, "decide" and "specific"
+        // do not). Lower-casing happens first, so "CI" and "CD" match too.
         return lowered.Contains("배포", StringComparison.Ordinal) ||
                lowered.Contains("운영", StringComparison.Ordinal) ||
                lowered.Contains("infra", StringComparison.Ordinal) ||
-               lowered.Contains("ci", StringComparison.Ordinal) ||
-               lowered.Contains("cd", StringComparison.Ordinal) ||
+               Regex.IsMatch(lowered, "(?<![a-z])(ci|cd)(?![a-z])") ||
                lowered.Contains("로그", StringComparison.Ordinal) ||
                lowered.Contains("브리지", StringComparison.Ordinal);
     }
