@@ -456,8 +456,6 @@ public sealed partial class AgentFleetService : IAsyncDisposable
         // matches the method above, minus queue length, which is always zero here.
         var donor = _agents.Values
             .Where(agent => !agent.IsArchived)
-            .Where(agent => !IsAgentRunningLocked(agent.Id))
-            .Where(agent => string.IsNullOrWhiteSpace(agent.ActiveGoal))
             .Where(agent => agent.PendingGoals.Count == 0)
             .OrderBy(agent => agent.Role == role ? 0 : agent.Role == AgentRole.Specialist ? 1 : 2)
             .ThenBy(agent => agent.State == AgentFleetState.Idle ? 0 : 1)
