@@ -274,10 +274,11 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                     // is observed through runCt inside the body.
                     runtime.RunningTask = Task.Run(async () =>
                     {
-                        // Environment.CurrentDirectory is process-wide, so concurrent runs that
-                        // change it can affect each other. The finally block restores the value
-                        // captured here.
-                        var previousWorkingDirectory = Environment.CurrentDirectory;
+                        // Environment.CurrentDirectory is process-wide, so a run that changes it
+                        // holds WorkingDirectoryGate until the finally block has restored the value
+                        // captured here; overlapping runs take turns instead of moving each
+                        // other's directory.
+                        string? previousWorkingDirectory = null;
                         try
                         {
                             if (!string.IsNullOrWhiteSpace(developmentWorkspace?.DevelopmentRoot))
@@ -286,7 +287,11 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                                 // The root is a bridge path; it is a folder of this process only
                                 // where the bridge works on this machine's own file system.
                                 if (Directory.Exists(developmentWorkspace.DevelopmentRoot))
+                                {
+                                    await WorkingDirectoryGate.WaitAsync(runCt);
+                                    previousWorkingDirectory = Environment.CurrentDirectory;
                                     Environment.CurrentDirectory = developmentWorkspace.DevelopmentRoot!;
+                                }
                             }
 
                             if (!string.IsNullOrWhiteSpace(seededNodeMemoryJson)
@@ -344,7 +349,11 @@ public sealed partial class AgentFleetService : IAsyncDisposable
                         }
                         finally
                         {
-                            Environment.CurrentDirectory = previousWorkingDirectory;
+                            if (previousWorkingDirectory is not null)
+                            {
+                                Environment.CurrentDirectory = previousWorkingDirectory;
+                                WorkingDirectoryGate.Release();
+                            }
                             // A finished or failed run is over: its goal and mailbox are closed, so
                             // the actor loop moves to the next pending goal instead of rerunning it.
                             lock (_lock)

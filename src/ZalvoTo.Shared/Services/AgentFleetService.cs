@@ -39,6 +39,8 @@ public sealed partial class AgentFleetService : IAsyncDisposable
     private readonly CancellationTokenSource _backgroundPumpCts = new();
     private readonly Task _backgroundPumpTask;
     private readonly SemaphoreSlim _schedulerGate = new(1, 1);
+    // Shared by every fleet, as the working directory it guards is the process's.
+    private static readonly SemaphoreSlim WorkingDirectoryGate = new(1, 1);
     private readonly KeyedAsyncQueue<Guid> _agentActorQueue = new();
     private readonly Dictionary<Guid, ManagedAgentRecord> _agents = new();
     private readonly Dictionary<Guid, MissionRecord> _missions = new();
