@@ -42,6 +42,20 @@ public class SharedCanvasTests
     }
 
     [Fact]
+    public void Copying_a_copied_note_with_an_unreadable_draft_leaves_a_notice()
+    {
+        var note = new NodeModel { ContentType = "text", Metadata = { [CanvasCopiedWorkflowPolicy.DraftKey] = "{not json" } };
+        var source = new BoardModel { Nodes = { note } };
+        var sourceFolder = new CanvasWorkspaceInfo { CanvasId = source.Id, WorkspaceToken = "w", RootPath = "/work/Garden" };
+        var target = new CanvasWorkspaceInfo { CanvasId = Guid.NewGuid(), WorkspaceToken = "w", RootPath = "/work/Garden copy" };
+
+        var copy = Assert.Single(CanvasBusinessCopyPolicy.Copy(source, sourceFolder, target, "Garden copy").Nodes);
+
+        Assert.True(copy.Metadata.ContainsKey(CanvasCopiedWorkflowPolicy.NoticeKey));
+        Assert.False(copy.Metadata.ContainsKey(CanvasCopiedWorkflowPolicy.DraftKey));
+    }
+
+    [Fact]
     public void CompactOrganic_places_small_tree_without_overlaps()
     {
         var items = Enumerable.Range(0, 7).Select(i => new CompactOrganicLayoutItem(i, 300, 180)).ToArray();

@@ -23,17 +23,17 @@ public static class CanvasCopiedWorkflowPolicy
     {
         var serialized = original.Metadata.GetValueOrDefault("TaskBusinessProgramV1");
         var notes = Array.Empty<string>();
-        // A copy of a copy has no live program, only a draft; its program and earlier review notes
-        // are carried forward.
-        if (string.IsNullOrWhiteSpace(serialized) && original.Metadata.ContainsKey(DraftKey))
-        {
-            var old = Read(original);
-            serialized = TaskBusinessProgramPolicy.Serialize(old.Program);
-            notes = old.ReviewNotes;
-        }
-        if (string.IsNullOrWhiteSpace(serialized)) return;
         try
         {
+            // A copy of a copy has no live program, only a draft; its program and earlier review
+            // notes are carried forward.
+            if (string.IsNullOrWhiteSpace(serialized) && original.Metadata.ContainsKey(DraftKey))
+            {
+                var old = Read(original);
+                serialized = TaskBusinessProgramPolicy.Serialize(old.Program);
+                notes = old.ReviewNotes;
+            }
+            if (string.IsNullOrWhiteSpace(serialized)) return;
             var source = TaskBusinessProgramPolicy.Read(serialized, original.Id);
             // Every block gets a fresh ID up front so parent and edge references can be remapped;
             // a reference to an ID outside the block list throws KeyNotFoundException, which the
