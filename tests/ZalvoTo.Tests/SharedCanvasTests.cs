@@ -73,6 +73,16 @@ public class SharedCanvasTests
     }
 
     [Fact]
+    public void CompactOrganic_finds_closed_tours_of_an_even_grid()
+    {
+        var tours = (IReadOnlyList<IReadOnlyList<(int Row, int Column)>>)typeof(CompactOrganicLayoutService)
+            .GetMethod("BuildHamiltonianCycleCellOrders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(null, [3, 4, 20_000, 32])!;
+        Assert.Equal(2, tours.Count);
+        Assert.All(tours, tour => Assert.Equal((1, 0), tour[^1]));
+    }
+
+    [Fact]
     public void Tidy_grid_has_no_overlaps()
     {
         var items = Enumerable.Range(0, 5).Select(i => new TidyNodeLayoutItem { NodeId = Guid.NewGuid(), X = i * 37, Y = -i * 53, Width = 100 + i * 20, Height = 80 + i * 10, SelectionIndex = i }).ToList();

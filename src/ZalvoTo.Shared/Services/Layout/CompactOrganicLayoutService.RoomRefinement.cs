@@ -111,10 +111,10 @@ public sealed partial class CompactOrganicLayoutService
                 return;
             }
 
-            // The cycle closes only when the last cell is directly left of the start, i.e. at
-            // column -1, which never exists, so this condition never holds as written.
+            // The cycle closes only when the last cell is directly below the start, the one
+            // neighbour of (0,0) that the fixed first step leaves free.
             if (path.Count == total
-                && current.Row == start.Row && current.Column + 1 == start.Column
+                && current.Row == start.Row + 1 && current.Column == start.Column
                 && results.Count < resultLimit)
             {
                 results.Add(path.ToArray());
