@@ -155,6 +155,33 @@ public class BusinessProgramTests
     }
 
     [Fact]
+    public async Task A_Work_or_Repeat_retry_that_cannot_start_leaves_it_waiting_for_recovery()
+    {
+        await TaskModeTests.WithStandInsAsync(async (map, deadline) =>
+        {
+            // A run whose Work and Repeat (holding a manual review) lost their owner after the whole allowance was counted as used, as a reload leaves them.
+            var root = new NodeModel { Prompt = "Flower shop week", Metadata = { ["AutomationNodeKind"] = "ai-task", ["CanvasTaskUserRequest"] = "Plan the flower shop week" } };
+            var program = TaskBusinessProgramPolicy.Create(root.Id, "Plan the flower shop week");
+            var (work, repeat) = (TaskBusinessProgramPolicy.NewBlock("work"), TaskBusinessProgramPolicy.NewBlock("repeat"));
+            program.Blocks.AddRange([work, repeat, TaskBusinessProgramPolicy.NewBlock("human-review", parentId: repeat.Id)]);
+            var run = new TaskBusinessProgramRun { Id = Guid.NewGuid(), ProgramRevision = program.Revision, DefinitionJson = TaskBusinessProgramPolicy.Serialize(program), Status = "waiting-recovery",
+                MaxRequests = 12, RequestsUsed = 12, StartedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow, Blocks = [new() { BlockId = work.Id, Status = "waiting-recovery" }, new() { BlockId = repeat.Id, Status = "waiting-recovery" }] };
+            var runtime = TaskBusinessProgramRuntimePolicy.Create(program);
+            runtime.Runs.Add(run);
+            root.Metadata["TaskBusinessProgramV1"] = TaskBusinessProgramPolicy.Serialize(program);
+            root.Metadata["TaskBusinessProgramRuntimeV1"] = TaskBusinessProgramRuntimePolicy.Serialize(runtime, program);
+            map.AddNodesSyncWithUndo([root], "Paste nodes");
+
+            // Retry work is refused for the spent allowance, Retry repeat for its manual review; each still offers its retry.
+            await Assert.ThrowsAsync<InvalidOperationException>(() => map.RetryTaskBusinessProgramRunWorkAsync(root.Id, run.Id, work.Id, deadline.Token));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => map.RetryTaskBusinessProgramRunRepeatAsync(root.Id, run.Id, repeat.Id, deadline.Token));
+            var after = Assert.Single(map.GetTaskBusinessProgramRuns(root.Id));
+            Assert.Equal("waiting-recovery", after.Status);
+            Assert.All(after.Blocks, block => Assert.Equal("waiting-recovery", block.Status));
+        });
+    }
+
+    [Fact]
     public async Task A_Timer_wait_is_observed_at_its_due_time_with_the_page_open()
     {
         await TaskModeTests.WithStandInsAsync(async (map, deadline) =>

@@ -300,9 +300,24 @@ namespace ZalvoTo.Shared.Services
                 item.Error = "";
             }, ct);
             // The retry runs as a top-level occurrence with trigger "recovery-retry", and its id
-            // is appended to the block's occurrence history.
-            var result = await RunFrozenProgramWorkOccurrenceAsync(
-                currentProgram, frozen, block, runId, run.Input, Guid.Empty, "recovery-retry", runId.ToString("D"), ct);
+            // is appended to the block's occurrence history. A retry that throws puts the block
+            // and the run back to waiting for recovery, so the Work can be retried or stopped again.
+            TaskBusinessProgramOccurrence result;
+            try
+            {
+                result = await RunFrozenProgramWorkOccurrenceAsync(
+                    currentProgram, frozen, block, runId, run.Input, Guid.Empty, "recovery-retry", runId.ToString("D"), ct);
+            }
+            catch (Exception ex)
+            {
+                await UpdateProgramRunBlockAsync(programRootId, runId, blockId, item =>
+                {
+                    item.Status = "waiting-recovery";
+                    item.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 2_000);
+                }, CancellationToken.None);
+                await SetProgramRunStatusAsync(programRootId, runId, run.Status, run.WaitingReason, CancellationToken.None);
+                throw;
+            }
             await UpdateProgramRunBlockAsync(programRootId, runId, blockId, item =>
             {
                 item.Status = result.Status;
@@ -320,7 +335,21 @@ namespace ZalvoTo.Shared.Services
             var (currentProgram, run, frozen, block, blockState) = ReadProgramRunContext(programRootId, runId, blockId);
             if (block.Kind != "repeat" || blockState.Status != "waiting-recovery")
                 throw new InvalidOperationException("This Program Run Repeat is not waiting for recovery.");
-            await RunProgramRunRepeatCyclesAsync(programRootId, currentProgram, frozen, runId, block, run.Input, ct);
+            // As with a Work retry, a Repeat retry that throws is put back to waiting for recovery.
+            try
+            {
+                await RunProgramRunRepeatCyclesAsync(programRootId, currentProgram, frozen, runId, block, run.Input, ct);
+            }
+            catch (Exception ex)
+            {
+                await UpdateProgramRunBlockAsync(programRootId, runId, blockId, item =>
+                {
+                    item.Status = "waiting-recovery";
+                    item.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 2_000);
+                }, CancellationToken.None);
+                await SetProgramRunStatusAsync(programRootId, runId, run.Status, run.WaitingReason, CancellationToken.None);
+                throw;
+            }
             return await AdvanceTaskBusinessProgramRunAsync(programRootId, runId, ct);
         }
 
