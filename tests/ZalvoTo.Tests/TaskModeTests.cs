@@ -143,6 +143,26 @@ public class TaskModeTests
     }
 
     [Fact]
+    public async Task A_retry_of_a_failed_output_leaves_out_the_check_a_repair_already_answered()
+    {
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            // Draft → check (failed) → repair → recheck (passed) → output, which waits on both checks and then failed.
+            var root = new ZalvoTo.Core.Models.NodeModel { Prompt = "Bakery email", Metadata = { ["AutomationNodeKind"] = "ai-task", ["AutomationRunState"] = "failed", ["CanvasTaskUserRequest"] = "Write a bakery email" } };
+            ZalvoTo.Core.Models.NodeModel Step(string kind, string state) => new() { Prompt = kind, Metadata = { ["AutomationNodeKind"] = kind, ["AutomationRunState"] = state, ["AutomationLastRunStatus"] = state, ["AutomationParentTaskNodeId"] = root.Id.ToString("D") } };
+            var (draft, check, repair, recheck, output) = (Step("create", "completed"), Step("validate", "validation-failed"), Step("revise", "completed"), Step("validate", "completed"), Step("output", "failed"));
+            foreach (var (from, to) in new[] { (draft, check), (check, repair), (repair, recheck), (check, output), (recheck, output) })
+                from.Metadata["AutomationOutgoingEdges"] = BusinessAutomationNodeCatalog.SerializeEdges([.. BusinessAutomationNodeCatalog.DeserializeEdges(from.Metadata.GetValueOrDefault("AutomationOutgoingEdges")),
+                    new(Guid.NewGuid().ToString("N"), from.Id.ToString("D"), "result", to.Id.ToString("D"), "input", "Text", null, DateTime.UtcNow)]);
+            map.AddNodesSyncWithUndo([root, draft, check, repair, recheck, output], "Paste nodes");
+
+            // Retry Task → Review retry: the output is retried, the repaired check is not run again.
+            var preview = await map.PrepareTaskRecoveryAsync(root.Id, null, deadline.Token);
+            Assert.Equal(output.Id, Assert.Single(preview.Steps).Id);
+        });
+    }
+
+    [Fact]
     public async Task A_board_loaded_with_a_Task_left_running_offers_Resume_Task()
     {
         await WithStandInsAsync(async (map, deadline) =>

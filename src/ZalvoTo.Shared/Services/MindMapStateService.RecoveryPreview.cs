@@ -41,10 +41,10 @@ public partial class MindMapStateService : IMindMapService
             ? new[] { s.Id, RelatedOutput(s.Id) }
             : (IEnumerable<Guid>)[s.Id]).ToHashSet();
         // Steps tied to a failed step stay in the retry: a check or a human review is pulled in
-        // only when no correction is saved. Either way its related output must be affected and its own status must be
+        // only when no correction is saved, and a check only when no repair answered it yet. Either way its related output must be affected and its own status must be
         // settled, not running.
         var retryable = task.Steps.Where(s => affected.Contains(s.Id) || (s.Status is not MediaGenerationStatusCompleted and not CanvasTaskOutcomePolicy.Failed and not MediaGenerationStatusCanceled and not MediaGenerationStatusRunning
-            && ((s.Kind == "validate" && correction is null && affected.Contains(RelatedOutput(s.Id)))
+            && ((s.Kind == "validate" && correction is null && !repaired.Contains(s.Id) && affected.Contains(RelatedOutput(s.Id)))
                 || (s.Kind == "human-review" && correction is null && affected.Contains(RelatedOutput(s.Id)))))).ToArray();
         if (correction is not null)
         {
