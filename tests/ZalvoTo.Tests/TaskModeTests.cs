@@ -143,6 +143,33 @@ public class TaskModeTests
     }
 
     [Fact]
+    public async Task A_check_that_finds_a_draft_error_adds_a_correction_the_output_then_waits_on()
+    {
+        var failed = 0;
+        await WithStandInsAsync(async (map, deadline) =>
+        {
+            await map.SubmitCanvasTaskFlowAsync("Write a short onboarding email for new bakery customers and check it against the goal", [], deadline.Token);
+            var root = await map.StartCanvasWorkspaceTaskAsync(Assert.Single(map.ReadCanvasPreparedWork(), r => r.CanStart).Id, deadline.Token);
+
+            // The output now waits on the recheck after the correction, and the correction is recorded as applied.
+            var steps = map.GetCanvasTaskPanelSnapshot(root)!.Steps;
+            var recheck = steps.Single(s => s.Id == Assert.Single(steps.Single(o => o.Kind == "output").After));
+            Assert.Equal("revise", steps.Single(s => s.Id == Assert.Single(recheck.After)).Kind);
+            Assert.Equal("applied", System.Text.Json.JsonDocument.Parse(map.GetNodeClone(root)!.Metadata["TaskValidationCorrectionV1"]).RootElement.GetProperty("status").GetString());
+        }, async (http, next) =>
+        {
+            // The first check's answer fails it, as a model that finds a concrete error answers.
+            var body = http.Response.Body;
+            using var answer = new MemoryStream();
+            http.Response.Body = answer;
+            await next(http);
+            http.Response.Body = body;
+            var text = Encoding.UTF8.GetString(answer.ToArray());
+            await http.Response.WriteAsync(text.Contains("\\\"checks\\\"") && Interlocked.Exchange(ref failed, 1) == 0 ? text.Replace("\\\"passed\\\":true", "\\\"passed\\\":false") : text);
+        });
+    }
+
+    [Fact]
     public async Task A_retry_of_a_failed_output_leaves_out_the_check_a_repair_already_answered()
     {
         await WithStandInsAsync(async (map, deadline) =>

@@ -104,6 +104,7 @@ public partial class MindMapStateService : IMindMapService
             // draft read or a request; the original findings stay on the failed node untouched.
             if (findings.Length > 10000)
                 throw new IOException("The saved validation findings exceed the bounded correction input; the full report is preserved and no correction request was sent.");
+            var stamp = OutputRevisionGraphStamp(rootId);
             var draft = await ReadVerifiedCorrectionDraftAsync(rootId, sourceNode, ct);
             // Example: 15000 draft characters plus 8000 findings characters gives 23000 > 22000,
             // which is rejected.
@@ -124,7 +125,6 @@ public partial class MindMapStateService : IMindMapService
                     return false;
                 }
             }
-            var stamp = OutputRevisionGraphStamp(rootId);
             List<BusinessAutomationEdge> edges;
             lock (_lock) edges = GetBusinessAutomationEdgesLocked()
                 .Where(IsBusinessAutomationFlowEdge).ToList();
@@ -138,6 +138,10 @@ public partial class MindMapStateService : IMindMapService
             // No draft edge is allowed, but two are ambiguous about which final connection to
             // replace.
             if (oldDraftEdge.Length > 1) throw new IOException("The original draft has ambiguous final connections.");
+            // If the output graph changed while the draft and usage were being read, the edit is
+            // abandoned as cancelled rather than applied to a stale graph.
+            if (OutputRevisionGraphStamp(rootId) != stamp)
+                throw new OperationCanceledException(ct);
             var added = CreateTextValidationCorrectionNodes(rootId,
                 task.Request, failedNode, outputNode, default, default);
             reviseId = added[0].Id;
@@ -149,7 +153,10 @@ public partial class MindMapStateService : IMindMapService
             AddProductionBusinessAutomationEdge(sourceNode.Id, reviseId);
             AddProductionBusinessAutomationEdge(failedNode.Id, reviseId);
             AddProductionBusinessAutomationEdge(reviseId, recheckId);
-            AddProductionBusinessAutomationEdge(recheckId, outputNode.Id);
+            // The output's link from the failed check moves to the recheck and keeps the output's
+            // pin; an output has no "input" pin for a new link.
+            if (CreateBusinessAutomationEdge(recheckId, "result", outputNode.Id, oldDraftEdge.FirstOrDefault()?.TargetPinId ?? "input", out var linkError) is null)
+                throw new IOException(linkError);
             if (oldDraftEdge.Length == 1 && !DeleteBusinessAutomationEdge(oldDraftEdge[0].Id, out _, out var deleteError))
                 throw new IOException(deleteError);
             var graph = task.Steps.ToDictionary(step => step.Id.ToString("D"),
@@ -166,10 +173,6 @@ public partial class MindMapStateService : IMindMapService
             // Ordering the edited graph catches a cycle or dangling dependency before anything is
             // saved. The graph is a local copy, so the saved task steps are not changed here.
             CanvasTaskDependencies.Order(graph);
-            // If the output graph changed while the draft and usage were being read, the edit is
-            // abandoned as cancelled rather than applied to a stale graph.
-            if (OutputRevisionGraphStamp(rootId) != stamp)
-                throw new OperationCanceledException(ct);
             var state = new TaskValidationCorrectionState(rootId, sourceNode.Id, failedNode.Id,
                 outputNode.Id, reviseId, recheckId,
                 CanvasImageBatchPolicy.Hash(ResolveBusinessAutomationInstruction(root)),
