@@ -310,12 +310,7 @@ namespace ZalvoTo.Shared.Services
             }
             catch (Exception ex)
             {
-                await UpdateProgramRunBlockAsync(programRootId, runId, blockId, item =>
-                {
-                    item.Status = "waiting-recovery";
-                    item.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 2_000);
-                }, CancellationToken.None);
-                await SetProgramRunStatusAsync(programRootId, runId, run.Status, run.WaitingReason, CancellationToken.None);
+                await ReturnProgramRunBlockToRecoveryAsync(programRootId, run, blockId, ex);
                 throw;
             }
             await UpdateProgramRunBlockAsync(programRootId, runId, blockId, item =>
@@ -342,15 +337,23 @@ namespace ZalvoTo.Shared.Services
             }
             catch (Exception ex)
             {
-                await UpdateProgramRunBlockAsync(programRootId, runId, blockId, item =>
-                {
-                    item.Status = "waiting-recovery";
-                    item.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 2_000);
-                }, CancellationToken.None);
-                await SetProgramRunStatusAsync(programRootId, runId, run.Status, run.WaitingReason, CancellationToken.None);
+                await ReturnProgramRunBlockToRecoveryAsync(programRootId, run, blockId, ex);
                 throw;
             }
             return await AdvanceTaskBusinessProgramRunAsync(programRootId, runId, ct);
+        }
+
+        // A retry that threw leaves the block waiting for recovery with its error, and the run with
+        // the status and waiting reason it had before the retry.
+        private async Task ReturnProgramRunBlockToRecoveryAsync(
+            Guid programRootId, TaskBusinessProgramRun run, Guid blockId, Exception ex)
+        {
+            await UpdateProgramRunBlockAsync(programRootId, run.Id, blockId, item =>
+            {
+                item.Status = "waiting-recovery";
+                item.Error = TaskBusinessProgramRuntimePolicy.Clip(ex.Message, 2_000);
+            }, CancellationToken.None);
+            await SetProgramRunStatusAsync(programRootId, run.Id, run.Status, run.WaitingReason, CancellationToken.None);
         }
 
         /// <summary>Durably stop an interrupted business run and mark unfinished work/blocks partial. Completed state is kept.</summary>
